@@ -1,0 +1,9 @@
+namespace TelvoVex.Common
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class LicenseCertificateHelper
+    {
+    }
+}

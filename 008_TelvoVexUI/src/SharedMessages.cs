@@ -1,0 +1,16 @@
+using Braretro.Common.Core.Properties;
+
+namespace TelvoVex.UI {
+    //This is an example of accessing resource strings from another assembly
+    public class SharedMessages {
+
+        public SharedMessages() {
+        }
+
+        /// <summary>
+        /// Read once when the type initializes, so later culture changes don't update it.
+        /// </summary>
+        public static readonly string SavedChanges = Braretro.Common.Core.Properties.Messages.SaveChanges;
+
+    }
+}

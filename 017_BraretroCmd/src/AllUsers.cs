@@ -1,0 +1,64 @@
+using System;
+using Braretro.Cmd.Commands;
+using Braretro.Cmd.Properties;
+using Braretro.Common.Core;
+using Braretro.Common.Shared;
+
+namespace Braretro.Cmd
+{
+    public static class AllUsers
+    {
+        public const string AllUsersProfile = "all-users";
+        private static bool _enabled = false;
+
+        public static bool Enabled
+        {
+            get { return _enabled; }
+            private set
+            {
+                _enabled = value;
+            }
+        }
+
+        public static readonly string AsAllUsersFlag = "--" + EnvVars.TURBOAS + "=" + "all-users";
+
+        public static Return Enable(bool enabled)
+        {
+            var res = IsSupportingAllUsers(enabled);
+            if (res.IsFailure)
+            {
+                return res;
+            }
+
+            if (enabled && !Common.Shared.Util.IsAdmin())
+            {
+                return Return.Failed(new ErrorMsgException(Util.RestartAsAdmin(null, Util.WaitAfter.WaitAfterExit, false)));
+            }
+
+            if (enabled)
+            {
+                Paths.SetCurrentPathsRootToAllUsers();
+            }
+            Enabled = enabled;
+
+            return Return.Success();
+        }
+
+        public static Return IsSupportingAllUsers(bool allUsers)
+        {
+            if (allUsers && !AllUsersInstallExists())
+            {
+                return Return.Failed(Resources.SubscribeNoAllUsersClient);
+            }
+
+            return Return.Success();
+        }
+
+        public static bool AllUsersInstallExists()
+        {
+            return Util.GetBraretroPathForPersist().IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringComparison.CurrentCultureIgnoreCase) < 0;
+        }
+
+
+    }
+}

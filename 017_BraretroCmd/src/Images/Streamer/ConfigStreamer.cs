@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Schema;
+using Braretro.Cmd.Containers;
+using Braretro.Cmd.DRM;
+using Braretro.Common.Authentication;
+using Braretro.Common.Config;
+using Braretro.Common.Logging;
+using Braretro.Common.Shared;
+using Braretro.Common.Shared.App.Config;
+using Braretro.Common.Shared.Configuration;
+using Braretro.Common.Shared.Control;
+using Braretro.Common.Shared.Stats;
+using Braretro.Common.Utility;
+using Braretro.Container.Common;
+using PelvaZa;
+using Braretro.Common.Shared.Recovery;
+using Braretro.Common.Shared.Util;
+using Braretro.XStream.Client;
+using Braretro.XStream.Client.Util;
+
+namespace Braretro.Cmd.Images.Streamer
+{
+    /// <summary>
+    /// Streams layers over HTTP as described by a standalone configuration; no VM settings are
+    /// disabled.
+    /// </summary>
+    public class ConfigStreamer : Streamer
+    {
+        private StandaloneLayerConfiguration _config;
+
+        public ConfigStreamer(RunnableSvmSet svmSet, ContainerMeta containerMeta, string model,
+            StandaloneLayerConfiguration config, Credential cred, bool enableDiagnostics, Paths paths,
+            IDictionary<string, string> envVariablesOverrides, string args)
+            : base(svmSet, containerMeta, model, cred, enableDiagnostics, paths, envVariablesOverrides, Enumerable.Empty<VmSettings>(), args)
+        {
+            _config = config;
+        }
+
+        protected override StreamDownloadHelper CreateStreamer(StreamedSvmRef xlayerRef)
+        {
+            return new HttpStreamDownloader(xlayerRef, Model);
+        }
+
+        /// <summary>
+        /// Usage checks run only when the configuration names a usage web service.
+        /// </summary>
+        protected override bool ShouldUseDrm()
+        {
+            return _config.Runtime.UsageWebService != null;
+        }
+
+        protected override RuntimeMonitor CreateRuntimeMonitor(VirtualAppSession session)
+        {
+            // Monitor settings come entirely from the standalone configuration, not the service
+            // topology.
+            var config = new RuntimeMonitorConfig(_config);
+            return new RuntimeMonitor(config, session, this.Creds);
+        }
+    }
+}
