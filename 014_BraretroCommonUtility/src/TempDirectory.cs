@@ -39,6 +39,13 @@ public class TempDirectory : IDisposable
         Directory.CreateDirectory(_sTempPath);
     }
 
+    /// <summary>Uses sPath itself as the temporary folder, creating it when missing.</summary>
+    protected TempDirectory(string sPath, bool bExactPath)
+    {
+        _sTempPath = sPath;
+        Directory.CreateDirectory(_sTempPath);
+    }
+
 
     public string TempPath
     {

@@ -18,4 +18,29 @@ public class TempDirectoryTests
         }
         Assert.False(Directory.Exists(path));
     }
+
+    [Fact]
+    public void TempDirAtAGivenPathUsesThatPathAndRemovesIt()
+    {
+        using var root = new TempDirectory();
+        var path = Path.Combine(root.TempPath, "temp-1");
+        using (var dir = new TempDir(path))
+        {
+            Assert.Equal(path, dir.Path);
+            File.WriteAllText(Path.Combine(dir.Path, "part.svm"), "x");
+        }
+        Assert.False(Directory.Exists(path));
+    }
+
+    [Fact]
+    public void TempFileStreamDeletesItsFileOnClose()
+    {
+        using var root = new TempDirectory();
+        using (var stream = new TempFileStream(root.TempPath))
+        {
+            stream.WriteByte(1);
+            Assert.Single(Directory.GetFiles(root.TempPath));
+        }
+        Assert.Empty(Directory.GetFiles(root.TempPath));
+    }
 }
