@@ -7,7 +7,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Threading;
 using Braretro.Common.Utility;
-using Braretro.Common.Utility.Compress.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using TelvoVex.Net;
 using PelvaZa.Config;
 

@@ -5,7 +5,7 @@ namespace TelvoVex.UI {
 	using System.Xml.XPath;
 	using TelvoVex.Common;
 	using PelvaZa.Config;
-	using Garrario.Client.Attributes;
+	using Xenocode.Client.Attributes;
 
 	/// <summary>
 	/// UI plugin dll interface

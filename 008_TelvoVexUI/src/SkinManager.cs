@@ -1,5 +1,5 @@
 using System.Linq;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 using System.Windows;
 using Braretro.Common.Shared;

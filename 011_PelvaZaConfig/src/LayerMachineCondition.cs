@@ -3,7 +3,7 @@ using System.Xml;
 namespace PelvaZa.Config
 {
     using PelvaZa.Config.Properties;
-    using Garrario.Client.Attributes;
+    using Xenocode.Client.Attributes;
     public class LayerMachineCondition : LayerCondition
     {
         [RenameSymbol(false)]

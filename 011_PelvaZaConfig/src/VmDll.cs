@@ -5,8 +5,8 @@ namespace PelvaZa.Config
 	using System.Linq;
 	using System.Text;
 	using Braretro.Common.Utility;
-	using Braretro.Common.Utility.Compress.Zip.Compression;
-	using Braretro.Common.Utility.Compress.Zip.Compression.Streams;
+	using ICSharpCode.SharpZipLib.Zip.Compression;
+	using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 	using PelvaZa.Core.Images.PE;
 	using PelvaZa.Core.Metadata;
 

@@ -11,8 +11,8 @@ using Braretro.Common.Core.Images.Icon;
 using Braretro.Common.Core.Images.PE;
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
-using Braretro.Common.Utility.Compress.Zip.Compression;
-using Braretro.Common.Utility.Compress.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Util = Braretro.Common.Utility.Util;
 
 namespace Braretro.Common.Config

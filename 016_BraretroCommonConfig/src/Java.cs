@@ -1,6 +1,6 @@
 using System;
 using System.Xml;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 namespace Braretro.Common.Config
 {

@@ -6,7 +6,8 @@ namespace Braretro.Common.Config
     using System.IO;
     using Braretro.Common.Logging;
     using Braretro.Common.Utility;
-    using Braretro.Common.Utility.Compress.Zip.Compression;
+    using ICSharpCode.SharpZipLib.Zip.Compression;
+    using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
     using Braretro.Common.Utility.Compress.Zip.Compression.Streams;
     using Braretro.Common.Config.Properties;
     using System.Xml;

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using Braretro.Common.Utility.Compress.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Braretro.Common.Utility.Compress.Zip.Compression.Streams;
 
 namespace Braretro.Common.Utility.Delta

@@ -24,7 +24,7 @@ namespace TelvoVex.UI.Debugger.Logs
         /// Enum names are shown directly in the combo boxes, so renaming a member changes the
         /// visible text.
         /// </summary>
-        [Garrario.Client.Attributes.RenameSymbol(false)]
+        [Xenocode.Client.Attributes.RenameSymbol(false)]
         private enum LogFilter
         {
             None,
@@ -34,7 +34,7 @@ namespace TelvoVex.UI.Debugger.Logs
             DLLs,
         }
 
-        [Garrario.Client.Attributes.RenameSymbol(false)]
+        [Xenocode.Client.Attributes.RenameSymbol(false)]
         private enum LogTimeMode
         {
             Ticks,

@@ -8,7 +8,7 @@ using Braretro.Cmd;
 using Braretro.Common.Utility;
 using TelvoVex.Common.Debugger.Logs;
 using TelvoVex.UI.Debugger.TextEditor;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 using Exceptions = TelvoVex.Common.Debugger.Logs.Exceptions;
 
 namespace TelvoVex.UI.Debugger.Logs

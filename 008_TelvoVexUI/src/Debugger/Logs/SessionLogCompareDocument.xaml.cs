@@ -8,7 +8,7 @@ using TelvoVex.Common.Debugger.Logs;
 using Braretro.Cmd;
 using Exceptions = TelvoVex.Common.Debugger.Logs.Exceptions;
 using System.Runtime.CompilerServices;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 
 namespace TelvoVex.UI.Debugger.Logs

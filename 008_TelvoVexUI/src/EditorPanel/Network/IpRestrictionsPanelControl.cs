@@ -243,7 +243,7 @@ namespace TelvoVex.UI.EditorPanel.Network
         /// The member names are shown in the Action combo box, so renaming them would change what
         /// the user sees.
         /// </summary>
-        [Garrario.Client.Attributes.RenameSymbol(false)]
+        [Xenocode.Client.Attributes.RenameSymbol(false)]
         private enum RouteActionComboBoxItem
         {
             Allow = 0,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 using Braretro.Common.Config;
 using Braretro.Cmd;
 using Braretro.Common.Logging;

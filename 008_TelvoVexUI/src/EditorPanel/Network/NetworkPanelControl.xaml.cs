@@ -1,5 +1,5 @@
 using Braretro.Common.Config;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 using Braretro.Common.Config;
 using Braretro.Common.Logging;
 
