@@ -47,16 +47,28 @@ public static class LongFile
 
     /// <summary>
     /// Returns true when the directory is gone afterwards. A missing directory returns
-    /// ignoreNotExists; other failures throw.
+    /// ignoreNotExists. ignoreReadOnly clears read-only attributes below it first. Other failures
+    /// throw, or return false when throwOnFailure is false.
     /// </summary>
-    public static bool DeleteDirectory(string path, bool recursive = true, bool ignoreNotExists = false)
+    public static bool DeleteDirectory(string path, bool recursive = true, bool ignoreNotExists = false, bool ignoreReadOnly = false, bool throwOnFailure = true)
     {
         if (!Directory.Exists(path))
         {
             return ignoreNotExists;
         }
-        Directory.Delete(path, recursive);
-        return true;
+        try
+        {
+            if (ignoreReadOnly)
+            {
+                TempDirectory.UnprotectDirectory(path);
+            }
+            Directory.Delete(path, recursive);
+            return true;
+        }
+        catch (Exception) when (!throwOnFailure)
+        {
+            return false;
+        }
     }
 
     /// <summary>Returns false when the file could not be deleted, unless throwOnError.</summary>
@@ -73,7 +85,15 @@ public static class LongFile
         }
     }
 
-    public static void CopyFile(string source, string target, bool overwrite = false) => File.Copy(source, target, overwrite);
+    /// <summary>With ignoreReadonly a read-only target does not stop an overwrite.</summary>
+    public static void CopyFile(string source, string target, bool overwrite = false, bool ignoreReadonly = false)
+    {
+        if (ignoreReadonly && File.Exists(target))
+        {
+            File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
+        }
+        File.Copy(source, target, overwrite);
+    }
     public static void Move(string source, string target) => File.Move(source, target);
 
     /// <summary>Makes link a second name of existing; false when the system can't.</summary>

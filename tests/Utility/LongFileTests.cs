@@ -66,5 +66,7 @@ public class LongFileTests
         Assert.False(LongFile.DeleteDirectory(missing, true, false));
         Directory.CreateDirectory(Path.Combine(missing, "inner"));
         Assert.Throws<IOException>(() => LongFile.DeleteDirectory(missing, recursive: false));
+        Assert.False(LongFile.DeleteDirectory(missing, recursive: false, throwOnFailure: false));
+        Assert.True(LongFile.DeleteFile(Path.Combine(missing, "never-there.txt")));
     }
 }
