@@ -138,8 +138,14 @@ public static class LongFile
         modified = File.GetLastWriteTimeUtc(path);
     }
 
+    /// <summary>On Unix the handle is a descriptor, whose file /proc/self/fd names.</summary>
     public static void GetFileTimes(SafeFileHandle handle, out DateTime created, out DateTime accessed, out DateTime modified)
     {
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            GetFileTimes("/proc/self/fd/" + handle.DangerousGetHandle(), out created, out accessed, out modified);
+            return;
+        }
         if (!Win32Api.GetFileTime(handle, out long c, out long a, out long m))
         {
             throw new IOException("GetFileTime failed", System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error());

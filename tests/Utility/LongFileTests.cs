@@ -47,6 +47,9 @@ public class LongFileTests
         LongFile.SetFileTimes(file, modified, modified, modified);
         LongFile.GetFileTimes(file, out _, out _, out var read);
         Assert.Equal(modified, read);
+        using (var stream = LongFile.OpenRead(file))
+            LongFile.GetFileTimes(stream.SafeFileHandle, out _, out _, out read);
+        Assert.Equal(modified, read);
     }
 
     [Fact]
