@@ -138,12 +138,21 @@ public static class LongFile
         modified = File.GetLastWriteTimeUtc(path);
     }
 
-    /// <summary>On Unix the handle is a descriptor, whose file /proc/self/fd names.</summary>
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    static extern IntPtr readlink(string path, byte[] buffer, IntPtr size);
+
+    /// <summary>On Unix the handle is a descriptor: the link /proc/self/fd/N names its file.</summary>
     public static void GetFileTimes(SafeFileHandle handle, out DateTime created, out DateTime accessed, out DateTime modified)
     {
         if (Environment.OSVersion.Platform == PlatformID.Unix)
         {
-            GetFileTimes("/proc/self/fd/" + handle.DangerousGetHandle(), out created, out accessed, out modified);
+            var buffer = new byte[4096];
+            long length = (long)readlink("/proc/self/fd/" + handle.DangerousGetHandle(), buffer, (IntPtr)buffer.Length);
+            if (length < 0)
+            {
+                throw new IOException("readlink failed", System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+            }
+            GetFileTimes(System.Text.Encoding.UTF8.GetString(buffer, 0, (int)length), out created, out accessed, out modified);
             return;
         }
         if (!Win32Api.GetFileTime(handle, out long c, out long a, out long m))
