@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
+using Braretro.Common.Logging;
 using Microsoft.Win32;
 
 namespace Braretro.Common.Utility;
@@ -172,7 +172,7 @@ public static class Util
         return sb.ToString();
     }
 
-    public static void TraceException(Exception e) => Trace.TraceError(GetExceptionDetails(e));
+    public static void TraceException(Exception e) => LogManager.Current.Trace(LogManager.TraceLevel.Error, "{0}", GetExceptionDetails(e));
 
     public static string RenderJson(Dictionary<string, object> values) => new JavaScriptSerializer().Serialize(values);
 }
