@@ -13,6 +13,11 @@ namespace PelvaZa
     public enum NotificationFlags
     {
         /// <summary>
+        /// Send no notifications.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
         /// Send execution statistics.
         /// </summary>
         SendExecutionStats = (1 << 0),

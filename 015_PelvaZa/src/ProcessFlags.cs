@@ -41,5 +41,15 @@ namespace PelvaZa
         /// Launch the process in a detached state.
         /// </summary>
         LaunchDetached = (1 << 5),
+
+        /// <summary>
+        /// Protect the launched process from being ended or opened from outside the sandbox.
+        /// </summary>
+        ProtectProcess = (1 << 6),
+
+        /// <summary>
+        /// Compile jitted code on a background thread.
+        /// </summary>
+        UseBackgroundJitThread = (1 << 7),
     }
 }

@@ -321,5 +321,25 @@ namespace PelvaZa
         /// Isolate Office/SPP licensing activation calls (e.g. SLIsGenuineLocal) against a per-launch isolated licensing state.
         /// </summary>
         IsolateOfficeSppLicensing = 61,
+
+        /// <summary>
+        /// Turn copy-on-write off for the sandbox.
+        /// </summary>
+        NoCow = 62,
+
+        /// <summary>
+        /// Override the root of the virtual file system.
+        /// </summary>
+        RootOverride = 63,
+
+        /// <summary>
+        /// Override the redirector of the virtual file system root.
+        /// </summary>
+        RootRedirectorOverride = 64,
+
+        /// <summary>
+        /// Do not force hooks into processes (e.g. a plain command prompt).
+        /// </summary>
+        NoForceHooks = 65,
     }
 }
