@@ -68,4 +68,122 @@ public class VirtualAppSessionTests : IDisposable
         }
         Assert.False(Utils.IsAppSessionRunning(_sandbox));
     }
+
+    [Fact]
+    public void ASecondSessionInTheSameSandboxIsRefused()
+    {
+        using (var manager = new VirtualAppManager(4096, _name))
+        using (var session = manager.CreateSession())
+        using (var other = new VirtualAppManager(4096, _name + "-2"))
+        {
+            session.Init(StartInfo(), 0);
+            Assert.Throws<SandboxInUseException>(() => other.CreateSession().Init(StartInfo(), 200));
+        }
+    }
+
+    [Fact]
+    public void ASecondManagerOfTheSameNameIsRefused()
+    {
+        using (new VirtualAppManager(4096, _name))
+            Assert.Throws<ManagerInUseException>(() => new VirtualAppManager(4096, _name));
+        new VirtualAppManager(4096, _name).Dispose();
+    }
+
+    [Fact]
+    public void NoLaunchIsTakenAfterShutdown()
+    {
+        using (var manager = new VirtualAppManager(4096, _name))
+        using (var session = manager.CreateSession())
+        {
+            session.Init(StartInfo(), 0);
+            session.Shutdown();
+            Assert.Throws<InvalidOperationException>(() => session.Launch("app.exe", null, null, null, null, null));
+        }
+    }
+
+    static byte[] ConnectMessage(long idSession, uint pid, string name)
+    {
+        var stm = new MemoryStream();
+        var writer = new BinaryWriter(stm, Encoding.Unicode);
+        writer.Write(6);
+        writer.Write(idSession);
+        writer.Write(pid);
+        writer.Write(7u);
+        writer.Write(name.Length);
+        writer.Write(0);
+        writer.Write(name.ToCharArray());
+        writer.Write(new byte[612 - 24 - 2 * name.Length]);
+        return stm.ToArray();
+    }
+
+    [Fact]
+    public void AMessageSplitAcrossWritesIsReadWhole()
+    {
+        using (var manager = new VirtualAppManager(4096, _name))
+        using (var session = manager.CreateSession())
+        {
+            var info = StartInfo();
+            info.ExclusiveXLayerIdToSendExecutionStatsFor = info.EntrySvm.Id;
+            session.Init(info, 0);
+            var started = new ManualResetEvent(false);
+            SvmExecutionStatistic stat = null;
+            session.ProcessStarted += (s, pid, pseudoPid, name, path) => started.Set();
+            session.ExecutionStatistic += (s, st) => stat = st;
+
+            var connect = ConnectMessage(session.Id, 4242, "app");
+            var chunk = new MemoryStream();
+            var writer = new BinaryWriter(chunk);
+            writer.Write(2); writer.Write(100u); writer.Write(3u); writer.Write(1u); writer.Write(0x5000u); writer.Write(9L); writer.Write(1L);
+            using (var pipe = new NamedPipeClientStream(".", manager.PipeName, PipeDirection.Out))
+            {
+                pipe.Connect(5000);
+                pipe.Write(connect, 0, 100);
+                pipe.Flush();
+                Thread.Sleep(200);
+                pipe.Write(connect, 100, connect.Length - 100);
+                pipe.Write(chunk.ToArray(), 0, (int)chunk.Length);
+                pipe.Flush();
+                Assert.True(started.WaitOne(5000));
+                Assert.Equal(new uint[] { 4242 }, session.GetCurrentProcessIds());
+            }
+            Assert.True(session.WaitForIdle(5000));
+            Assert.Equal(7u, stat.PseudoPid);
+            Assert.Equal(3u, stat.PseudoTid);
+            Assert.Equal(0x5000, stat.Offset);
+            Assert.True(stat.Blocked);
+            Assert.Equal(info.EntrySvm.Id, stat.SvmId);
+        }
+    }
+
+    [Fact]
+    public void AnUnknownMessageEndsTheProcessOfItsConnection()
+    {
+        using (var manager = new VirtualAppManager(4096, _name))
+        using (var session = manager.CreateSession())
+        {
+            session.Init(StartInfo(), 0);
+            var ended = new ManualResetEvent(false);
+            session.ProcessEnded += (s, pseudoPid) => ended.Set();
+            using (var pipe = new NamedPipeClientStream(".", manager.PipeName, PipeDirection.Out))
+            {
+                pipe.Connect(5000);
+                var connect = ConnectMessage(session.Id, 4243, "app");
+                pipe.Write(connect, 0, connect.Length);
+                pipe.Write(BitConverter.GetBytes(99), 0, 4);
+                pipe.Flush();
+                Assert.True(ended.WaitOne(5000));
+                Assert.Empty(session.GetCurrentProcessIds());
+            }
+        }
+    }
+
+    [Fact]
+    public void TheVmApiDescriptorHoldsTheGeneratedMessages()
+    {
+        Assert.Equal("RuntimeObjectMapping", RuntimeObjectMapping.Descriptor.Name);
+        Assert.Equal("LaunchInSandboxResult", LaunchInSandboxResult.Descriptor.Name);
+        var config = new NetworkConfiguration { NetworkNameA = "net" };
+        config.Hosts.Add(new RuntimeNetworkHost { NameA = "db", AddressA = "10.0.0.2" });
+        Assert.Equal("{ \"networkNameA\": \"net\", \"hosts\": [ { \"nameA\": \"db\", \"addressA\": \"10.0.0.2\" } ] }", config.ToString());
+    }
 }
