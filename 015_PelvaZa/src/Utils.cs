@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using Google.Protobuf;
 
 namespace PelvaZa
 {
@@ -17,6 +19,37 @@ namespace PelvaZa
         {
             return Path.Combine(sandboxPath, SessionFileName);
         }
+
+        internal static string GetLaunchPipeName(string sandboxPath)
+        {
+            return string.Format("_xmgr_sandbox_{0:X16}_launch", new Sandbox(sandboxPath).Hash());
+        }
+
+        /// <summary>
+        /// Asks the session running in the sandbox to launch a file; gives the pid of the launched
+        /// process, or null when the session could not launch it. TimeoutException when no session
+        /// answers.
+        /// </summary>
+        public static uint? LaunchInSandbox(string sandboxPath, string verb, string file, string parameters, string workingDir, string[] mergeFiles)
+        {
+            var command = new LaunchInSandboxCommand();
+            if (verb != null) command.VerbW = ByteString.CopyFromUtf8(verb);
+            if (file != null) command.FileW = ByteString.CopyFromUtf8(file);
+            if (parameters != null) command.ParametersW = ByteString.CopyFromUtf8(parameters);
+            if (workingDir != null) command.DirectoryW = ByteString.CopyFromUtf8(workingDir);
+            if (mergeFiles != null) command.MergeFilesW.AddRange(mergeFiles.Select(ByteString.CopyFromUtf8));
+
+            using (var pipe = new NamedPipeClientStream(".", GetLaunchPipeName(sandboxPath), PipeDirection.InOut))
+            {
+                pipe.Connect(LaunchTimeout);
+                command.WriteDelimitedTo(pipe);
+                pipe.Flush();
+                var result = LaunchInSandboxResult.Parser.ParseDelimitedFrom(pipe);
+                return result.HasPid ? result.Pid : (uint?)null;
+            }
+        }
+
+        const int LaunchTimeout = 5000;
 
         public static bool IsAppSessionRunning(string sandboxPath)
         {

@@ -38,6 +38,7 @@ namespace PelvaZa
         readonly List<Process> _launches = new List<Process>();
         readonly ManualResetEvent _idle = new ManualResetEvent(true);
         FileStream _stmSessionFile;
+        SandboxLaunchServer _launchServer;
         long _cPagesArrived;
 
         internal VirtualAppSession(VirtualAppManager manager, long id)
@@ -87,6 +88,7 @@ namespace PelvaZa
                 throw new SandboxInUseException();
             }
             StartInfo = startInfo;
+            _launchServer = new SandboxLaunchServer(Utils.GetLaunchPipeName(startInfo.SandboxPath), this);
             foreach (var svm in _Layers())
                 svm.OwningSession = this;
             lock (_lock)
@@ -102,12 +104,20 @@ namespace PelvaZa
         /// </summary>
         public VirtualProcess Launch(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment)
         {
+            return Launch(sFile, sVerb, sParameters, sWorkingDir, sTrigger, environment, null);
+        }
+
+        /// <summary>
+        /// The same, with files the runtime merges into the sandbox for this launch.
+        /// </summary>
+        internal VirtualProcess Launch(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment, IEnumerable<string> mergeFiles)
+        {
             lock (_lock)
             {
                 if (State == VmState.PreInit || State == VmState.Stopping || State == VmState.Disposed)
                     throw new InvalidOperationException(string.Format("The session cannot launch in state {0}.", State));
 
-                var psi = new ProcessStartInfo(StartInfo.RuntimePath, _MakeRuntimeArguments(sFile, sVerb, sParameters, sWorkingDir, sTrigger, environment));
+                var psi = new ProcessStartInfo(StartInfo.RuntimePath, _MakeRuntimeArguments(sFile, sVerb, sParameters, sWorkingDir, sTrigger, environment, mergeFiles));
                 psi.UseShellExecute = false;
                 psi.RedirectStandardInput = (StartInfo.ProcessFlags & ProcessFlags.RedirectStandardInput) != 0;
                 psi.RedirectStandardOutput = (StartInfo.ProcessFlags & ProcessFlags.RedirectStandardOutput) != 0;
@@ -156,7 +166,7 @@ namespace PelvaZa
                 .Where(svm => svm != null).Distinct();
         }
 
-        string _MakeRuntimeArguments(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment)
+        string _MakeRuntimeArguments(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment, IEnumerable<string> mergeFiles)
         {
             var args = new List<KeyValuePair<string, string>>();
             Action<string, object> add = (name, value) => { if (value != null) args.Add(new KeyValuePair<string, string>(name, value.ToString())); };
@@ -175,6 +185,8 @@ namespace PelvaZa
             add("stats-layer", StartInfo.ExclusiveXLayerIdToSendExecutionStatsFor);
             foreach (var svm in _Layers())
                 add("layer", svm.Path);
+            foreach (var file in mergeFiles ?? StartInfo.AdditionalMergeFiles)
+                add("merge", file);
             foreach (var variable in _Environment(environment))
                 add("env", variable.Key + "=" + variable.Value);
             foreach (var setting in StartInfo.ForceEnableSettings)
@@ -381,6 +393,8 @@ namespace PelvaZa
             lock (_lock)
             {
                 State = VmState.Disposed;
+                if (_launchServer != null)
+                    _launchServer.Dispose();
                 if (_stmSessionFile != null)
                 {
                     var path = _stmSessionFile.Name;

@@ -70,6 +70,24 @@ public class VirtualAppSessionTests : IDisposable
     }
 
     [Fact]
+    public void AnotherProcessLaunchesInTheRunningSessionsSandbox()
+    {
+        using (var manager = new VirtualAppManager(4096, _name))
+        using (var session = manager.CreateSession())
+        {
+            session.Init(StartInfo(), 0);
+            uint? pid = Utils.LaunchInSandbox(_sandbox, null, @"C:\Apps\tool.exe", "/q", null, new[] { "extra.svm" });
+            Assert.NotNull(pid);
+            Assert.True(session.WaitForIdle(10000));
+            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", "vmruntime_" + pid + ".log"));
+            Assert.Contains(@"file: C:\Apps\tool.exe", log);
+            Assert.Contains("params: /q", log);
+            Assert.Contains("merge: extra.svm", log);
+            Assert.DoesNotContain(log, l => l.StartsWith("verb:"));
+        }
+    }
+
+    [Fact]
     public void ASecondSessionInTheSameSandboxIsRefused()
     {
         using (var manager = new VirtualAppManager(4096, _name))
