@@ -222,7 +222,8 @@ namespace PelvaZa
 
             private bool _ReadConnectPipeMessageEx(BinaryReader reader)
             {
-                var posBegin = reader.BaseStream.Position;
+                // The caller has read the type field already.
+                var posBegin = reader.BaseStream.Position - sizeof(int);
                 if (24 > reader.BaseStream.Length - reader.BaseStream.Position)
                     return false;
 

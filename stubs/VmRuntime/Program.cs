@@ -13,8 +13,9 @@ using System.Text;
 static class Program
 {
     const int ConnectExType = 6;
-    // bytes of a connect record after its type field
+    // bytes of a connect record, its type field included
     const int ConnectExSize = 612;
+    const int ConnectExHeaderSize = 28;
 
     static int Main(string[] args)
     {
@@ -31,7 +32,7 @@ static class Program
             var writer = new BinaryWriter(pipe, Encoding.Unicode);
             string name = Path.GetFileNameWithoutExtension(file);
             // name and path share the record's text space
-            string path = file.Substring(0, Math.Min(file.Length, (ConnectExSize - 24) / 2 - name.Length));
+            string path = file.Substring(0, Math.Min(file.Length, (ConnectExSize - ConnectExHeaderSize) / 2 - name.Length));
             writer.Write(ConnectExType);
             writer.Write(long.Parse(get("session")));
             writer.Write(pid);
@@ -40,7 +41,7 @@ static class Program
             writer.Write(path.Length);
             writer.Write(name.ToCharArray());
             writer.Write(path.ToCharArray());
-            writer.Write(new byte[ConnectExSize - 24 - 2 * (name.Length + path.Length)]);
+            writer.Write(new byte[ConnectExSize - ConnectExHeaderSize - 2 * (name.Length + path.Length)]);
             writer.Flush();
 
             string logs = get("logs") ?? Path.Combine(get("sandbox"), "logs");

@@ -130,7 +130,7 @@ public class VirtualAppSessionTests : IDisposable
         writer.Write(name.Length);
         writer.Write(0);
         writer.Write(name.ToCharArray());
-        writer.Write(new byte[612 - 24 - 2 * name.Length]);
+        writer.Write(new byte[612 - 28 - 2 * name.Length]);
         return stm.ToArray();
     }
 
