@@ -108,16 +108,24 @@ namespace PelvaZa
         }
 
         /// <summary>
+        /// Has the runtime start a service of the sandbox instead of a file.
+        /// </summary>
+        public VirtualProcess Launch(string sService, IDictionary<string, string> environment)
+        {
+            return Launch(null, null, null, null, null, environment, null, sService);
+        }
+
+        /// <summary>
         /// The same, with files the runtime merges into the sandbox for this launch.
         /// </summary>
-        internal VirtualProcess Launch(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment, IEnumerable<string> mergeFiles)
+        internal VirtualProcess Launch(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment, IEnumerable<string> mergeFiles, string sService = null)
         {
             lock (_lock)
             {
                 if (State == VmState.PreInit || State == VmState.Stopping || State == VmState.Disposed)
                     throw new InvalidOperationException(string.Format("The session cannot launch in state {0}.", State));
 
-                var psi = new ProcessStartInfo(StartInfo.RuntimePath, _MakeRuntimeArguments(sFile, sVerb, sParameters, sWorkingDir, sTrigger, environment, mergeFiles));
+                var psi = new ProcessStartInfo(StartInfo.RuntimePath, _MakeRuntimeArguments(sFile, sVerb, sParameters, sWorkingDir, sTrigger, environment, mergeFiles, sService));
                 psi.UseShellExecute = false;
                 psi.RedirectStandardInput = (StartInfo.ProcessFlags & ProcessFlags.RedirectStandardInput) != 0;
                 psi.RedirectStandardOutput = (StartInfo.ProcessFlags & ProcessFlags.RedirectStandardOutput) != 0;
@@ -166,7 +174,7 @@ namespace PelvaZa
                 .Where(svm => svm != null).Distinct();
         }
 
-        string _MakeRuntimeArguments(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment, IEnumerable<string> mergeFiles)
+        string _MakeRuntimeArguments(string sFile, string sVerb, string sParameters, string sWorkingDir, string sTrigger, IDictionary<string, string> environment, IEnumerable<string> mergeFiles, string sService)
         {
             var args = new List<KeyValuePair<string, string>>();
             Action<string, object> add = (name, value) => { if (value != null) args.Add(new KeyValuePair<string, string>(name, value.ToString())); };
@@ -175,6 +183,7 @@ namespace PelvaZa
             add("xvm", StartInfo.XvmPath);
             add("sandbox", StartInfo.SandboxPath);
             add("logs", StartInfo.LogPath);
+            add("service", sService);
             add("file", sFile);
             add("verb", sVerb);
             add("params", sParameters);

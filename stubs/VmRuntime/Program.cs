@@ -1,5 +1,5 @@
 // Stand-in for the native VM runtime (vm.dll inside the VM runtime image), which can't run here.
-// A session hands it a launch as "--name value" arguments (file, verb, params, dir, env, layer,
+// A session hands it a launch as "--name value" arguments (file or service, verb, params, dir, env, layer,
 // sandbox, logs, pipe, session, ...). It reports itself as the launched process on the session's
 // pipe, the way VirtualAppIPC reads it, writes what it was asked to run to the logs folder, and exits.
 using System;
@@ -24,7 +24,7 @@ static class Program
             launch.Add(new KeyValuePair<string, string>(args[i].TrimStart('-'), args[i + 1]));
         Func<string, string> get = name => launch.Where(a => a.Key == name).Select(a => a.Value).FirstOrDefault();
 
-        string file = get("file") ?? "";
+        string file = get("file") ?? get("service") ?? "";
         uint pid = (uint)Process.GetCurrentProcess().Id;
         using (var pipe = new NamedPipeClientStream(".", get("pipe"), PipeDirection.Out))
         {
