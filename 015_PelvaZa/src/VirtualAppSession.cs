@@ -256,7 +256,10 @@ namespace PelvaZa
             // The hosting process comes first, then the virtual processes.
             if (_stmSessionFile == null)
                 return;
-            var pids = new[] { (uint)Process.GetCurrentProcess().Id }.Concat(_processes.Keys);
+            uint pidHost;
+            using (var host = Process.GetCurrentProcess())
+                pidHost = (uint)host.Id;
+            var pids = new[] { pidHost }.Concat(_processes.Keys);
             var bytes = Encoding.ASCII.GetBytes(string.Join("\n", pids));
             _stmSessionFile.SetLength(0);
             _stmSessionFile.Write(bytes, 0, bytes.Length);
