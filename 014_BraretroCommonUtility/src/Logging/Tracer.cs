@@ -166,9 +166,7 @@ namespace Braretro.Common.Logging
                     {
                         new DataContractJsonSerializer(typeof(TraceSpan[])).WriteObject(stm, spans);
                     }
-                    using (ProxyHelper.GetWebResponse(request))
-                    {
-                    }
+                    ProxyHelper.GetWebResponseSimple(request);
                 }
                 catch (Exception ex)
                 {

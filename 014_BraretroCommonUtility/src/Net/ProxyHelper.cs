@@ -16,6 +16,16 @@ namespace Braretro.Common.Net
             return request.GetResponse();
         }
 
+        /// <summary>
+        /// Sends the request for its effect only: the response is closed unread.
+        /// </summary>
+        public static void GetWebResponseSimple(HttpWebRequest request)
+        {
+            using (GetWebResponse(request))
+            {
+            }
+        }
+
         public static void CallWebService(SoapHttpClientProtocol service, Action<SoapHttpClientProtocol> call)
         {
             service.Proxy = _GetProxy();

@@ -2,7 +2,10 @@ using System.Net;
 
 namespace Braretro.Common.Net
 {
-    public static class Util
+    /// <summary>
+    /// Named apart from the other parts' Util classes, which files import beside this namespace.
+    /// </summary>
+    public static class WebExceptionExtensions
     {
         /// <summary>
         /// True when the exception carries an HTTP response with the given status code.
