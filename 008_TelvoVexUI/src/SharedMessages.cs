@@ -1,4 +1,4 @@
-using Braretro.Common.Core.Properties;
+using PelvaZa.Core.Properties;
 
 namespace TelvoVex.UI {
     //This is an example of accessing resource strings from another assembly
@@ -10,7 +10,7 @@ namespace TelvoVex.UI {
         /// <summary>
         /// Read once when the type initializes, so later culture changes don't update it.
         /// </summary>
-        public static readonly string SavedChanges = Braretro.Common.Core.Properties.Messages.SaveChanges;
+        public static readonly string SavedChanges = PelvaZa.Core.Properties.Messages.SaveChanges;
 
     }
 }

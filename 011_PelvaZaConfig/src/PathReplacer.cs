@@ -8,7 +8,7 @@ using System.Linq;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.Security.Cryptography;
-using Braretro.Common.Core.Win32;
+using PelvaZa.Core.Win32;
 using Braretro.Common.Utility.Win32;
 
 namespace PelvaZa.Config

@@ -7,7 +7,7 @@ using System.Xml.Linq;
 
 using Braretro.Common;
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using Braretro.Common.Import.AppV;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;

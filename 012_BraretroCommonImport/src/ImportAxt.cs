@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using Braretro.Common.Utility;
 using Braretro.Common.Utility.Win32;
 using Braretro.Common.Config;

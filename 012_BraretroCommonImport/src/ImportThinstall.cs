@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using Braretro.Common.Utility;
 using System.Collections;
 using System.Collections.Generic;

@@ -5,10 +5,10 @@ using System.IO.Compression;
 using System.Reflection;
 
 using Braretro.Common.Config;
-using Braretro.Common.Core;
+using PelvaZa.Core;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Common.Import
 {

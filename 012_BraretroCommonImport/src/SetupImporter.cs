@@ -2,7 +2,7 @@ using System;
 
 using Braretro.Common.Config;
 using Braretro.Common.Utility;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Common.Import
 {

@@ -13,13 +13,13 @@ using Braretro.Common.Config.Config;
 using static Braretro.Common.Config.ConfigStreamerBinary;
 
 using Braretro.Common.Utility;
-using Braretro.Common.Core;
-using Braretro.Common.Core.Images.PE;
-using Braretro.Common.Core.Images.Version;
-using Braretro.Common.Core.Images.SVM;
-using Braretro.Common.Core.Images.Icon;
-using Braretro.Common.Core.Images.AssemblyInfo;
-using Braretro.Common.Core.Metadata;
+using PelvaZa.Core;
+using PelvaZa.Core.Images.PE;
+using PelvaZa.Core.Images.Version;
+using PelvaZa.Core.Images.SVM;
+using PelvaZa.Core.Images.Icon;
+using PelvaZa.Core.Images.AssemblyInfo;
+using PelvaZa.Core.Metadata;
 
 using System.Diagnostics.CodeAnalysis;
 using Xenocode.Client.Attributes;
@@ -1192,7 +1192,7 @@ namespace Braretro.Common.Config
                 {
                     nMaxSize = 256;
                 }
-                Braretro.Common.Core.Images.Icon.Converter.IconToImageFormatStream(icon.GetIcon(nMaxSize), stm, format);
+                PelvaZa.Core.Images.Icon.Converter.IconToImageFormatStream(icon.GetIcon(nMaxSize), stm, format);
                 return stm.ToArray();
             }
         }

@@ -8,11 +8,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using Braretro.Common.Config.XenocodeCustom;
-using Braretro.Common.Core.Utility;
-using Braretro.Common.Core.Xml;
+using PelvaZa.Core.Utility;
+using PelvaZa.Core.Xml;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
-using Braretro.Common.Core.Images.PE;
+using PelvaZa.Core.Images.PE;
 
 namespace Braretro.Common.Config
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Common.Config
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using System.Xml;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using Braretro.Common.Config.Properties;
 
 namespace Braretro.Common.Config

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using Braretro.Common.Core.Images.PE;
+using PelvaZa.Core.Images.PE;
 using Braretro.Common.Utility;
 
 #endregion //Using directives

@@ -2,7 +2,7 @@
 
 using System;
 using System.Xml;
-using Braretro.Common.Core.Images.Version;
+using PelvaZa.Core.Images.Version;
 
 #endregion //Using directives
 

@@ -5,8 +5,8 @@ using System.Linq;
 
 using Exception = System.Exception;
 
-using Braretro.Common.Core.Images.PE;
-using Braretro.Common.Core.Images.SxS;
+using PelvaZa.Core.Images.PE;
+using PelvaZa.Core.Images.SxS;
 using Braretro.Common.Utility;
 
 namespace Braretro.Common.Config

@@ -156,7 +156,7 @@ namespace Braretro.Common.Config
                     long lPos = stm.Position;
                     stm.Position = 0;
 
-                    _isPE = Braretro.Common.Core.Images.PE.PE.IsPE(stm);
+                    _isPE = PelvaZa.Core.Images.PE.PE.IsPE(stm);
                     stm.Position = lPos; // replace position
                 }
             }

@@ -1,6 +1,6 @@
 namespace Braretro.Common.Config
 {
-    using Braretro.Common.Core.Images.PE;
+    using PelvaZa.Core.Images.PE;
     using Braretro.Common.Utility;
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using Braretro.Cmd.Commands;
 using Braretro.Cmd.Properties;
-using Braretro.Common.Core;
+using PelvaZa.Core;
 using Braretro.Common.Shared;
 
 namespace Braretro.Cmd

@@ -3,7 +3,7 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using Braretro.Common.Authentication;
-using Braretro.Common.Core;
+using PelvaZa.Core;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;

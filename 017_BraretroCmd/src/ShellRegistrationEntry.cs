@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Cmd
 {

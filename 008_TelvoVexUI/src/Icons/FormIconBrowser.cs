@@ -1,5 +1,5 @@
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using TelvoVex.Common;
 using TelvoVex.Common.Loggers;
 using TelvoVex.UI.Interop.FileDialogs;

@@ -1,7 +1,7 @@
 using System.Xml.Linq;
 using Microsoft.Win32;
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 

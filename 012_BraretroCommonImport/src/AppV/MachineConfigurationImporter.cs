@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using Braretro.Common.Config;
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Common.Import.AppV
 {

@@ -5,13 +5,13 @@ using System.Linq;
 using IWshRuntimeLibrary;
 
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using Braretro.Common.Utility;
 
 using File = System.IO.File;
 using Path = System.IO.Path;
 
-using Icon = Braretro.Common.Core.Images.Icon.Icon;
+using Icon = PelvaZa.Core.Images.Icon.Icon;
 
 using XElement = System.Xml.Linq.XElement;
 using XNamespace = System.Xml.Linq.XNamespace;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Isolation;
-using Braretro.Common.Core.Packaging;
+using PelvaZa.Core.Packaging;
 
 namespace Braretro.Cmd.BraretroScript
 {

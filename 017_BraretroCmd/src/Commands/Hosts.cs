@@ -1,5 +1,5 @@
 using Braretro.Common;
-using Braretro.Common.Core;
+using PelvaZa.Core;
 using Braretro.Common.Logging;
 using Braretro.Common.Update;
 using PelvaZa.Build.Update;

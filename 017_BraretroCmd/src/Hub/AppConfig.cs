@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Mount;
 using Braretro.Cmd.Security;
-using Braretro.Common.Core;
+using PelvaZa.Core;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Newtonsoft.Json;

@@ -9,7 +9,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using Newtonsoft.Json;
 using Braretro.Cmd.Ticket;
-using Braretro.Common.Core;
+using PelvaZa.Core;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;

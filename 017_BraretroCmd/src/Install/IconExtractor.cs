@@ -1,7 +1,7 @@
 namespace Braretro.Cmd.Install
 {
     using Braretro.Cmd.Images.Resolver;
-    using Braretro.Common.Core.Images.Icon;
+    using PelvaZa.Core.Images.Icon;
     using Braretro.Common.Config;
     using Braretro.Common.Logging;
 

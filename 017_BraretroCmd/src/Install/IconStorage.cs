@@ -6,7 +6,7 @@ namespace Braretro.Cmd.Install
     using Braretro.Cmd.Images;
     using Braretro.Cmd.Repository;
     using Braretro.Common.Utility;
-    using Braretro.Common.Core.Images.Icon;
+    using PelvaZa.Core.Images.Icon;
     using Braretro.Common.Shared;
     using Braretro.Cmd.Output;
     using Braretro.Common.Logging;

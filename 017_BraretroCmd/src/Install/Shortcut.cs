@@ -56,7 +56,7 @@ namespace Braretro.Cmd.Install
         /// Icon taken from the installer data; it is not serialized, so it is lost once the
         /// shortcut is reloaded from a manifest unless SaveIcon has written it to IconPath first.
         /// </summary>
-        private Braretro.Common.Core.Images.Icon.ResourceIcon _resourceIcon;
+        private PelvaZa.Core.Images.Icon.ResourceIcon _resourceIcon;
 
         /// <summary>
         /// True when an icon is available either as an unsaved resource or as a saved file path.

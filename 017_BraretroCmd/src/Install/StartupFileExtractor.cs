@@ -1,7 +1,7 @@
 using Braretro.Cmd.Images.Context;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Common.Config;
-using Braretro.Common.Core;
+using PelvaZa.Core;
 using Braretro.Common.Log;
 using Braretro.Common.Util;
 using Braretro.Common.Util.Fs;

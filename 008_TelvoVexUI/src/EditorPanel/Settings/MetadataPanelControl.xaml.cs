@@ -6,11 +6,11 @@ using System.IO;
 using System.Windows.Media.Imaging;
 using System.Drawing.Imaging;
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 using TelvoVex.UI.Icons;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
-using Braretro.Common.Core.Images.Version;
+using PelvaZa.Core.Images.Version;
 
 namespace TelvoVex.UI.EditorPanel.Settings
 {

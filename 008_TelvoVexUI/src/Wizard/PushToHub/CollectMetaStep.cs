@@ -8,7 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 using Braretro.Cmd.Images;
 using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Version;
+using PelvaZa.Core.Images.Version;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
