@@ -8,7 +8,6 @@ using System.Linq;
 using System.Xml;
 using Microsoft.Win32;
 using PelvaZa.Core.Images.PE;
-using PelvaZa.Core.Metadata;
 using Braretro.Common.Utility;
 using Braretro.Common.Utility.Win32;
 using System.Runtime.InteropServices;

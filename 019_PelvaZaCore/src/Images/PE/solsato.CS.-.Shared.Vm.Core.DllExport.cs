@@ -1,7 +1,6 @@
 using System;
 using System.IO.Compression;
 using PelvaZa.Core.Images.Icon;
-using PelvaZa.Core.Metadata;
 
 namespace PelvaZa.Core.Images.PE
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Braretro.Common.Utility.Win32;
 using PelvaZa.Core.Images.PE;
-using PelvaZa.Core.Metadata;
 
 namespace PelvaZa.Core.Images.Version
 {
