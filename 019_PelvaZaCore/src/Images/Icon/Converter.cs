@@ -16,6 +16,17 @@ namespace PelvaZa.Core.Images.Icon
 		}
 
 		/// <summary>
+		/// Writes the icon as one image of the given format (PNG, BMP, ...) at the icon's size.
+		/// </summary>
+		public static void IconToImageFormatStream(System.Drawing.Icon icon, Stream stream, ImageFormat format)
+		{
+			using (Bitmap bmp = icon.ToBitmap())
+			{
+				bmp.Save(stream, format);
+			}
+		}
+
+		/// <summary>
 		/// Wraps a single bitmap so it goes through the same multi-image path.
 		/// </summary>
 		public static ResourceIcon BitmapToIcon(Bitmap img)
