@@ -12,7 +12,7 @@ using Braretro.Cmd;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Isolation;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;

@@ -2,7 +2,7 @@ using System.Windows.Forms;
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace TelvoVex.UI
 {

@@ -5,7 +5,7 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 namespace TelvoVex.UI

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 namespace TelvoVex.UI

@@ -1,5 +1,5 @@
 using TelvoVex.Common;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 

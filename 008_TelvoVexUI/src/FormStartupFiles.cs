@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 

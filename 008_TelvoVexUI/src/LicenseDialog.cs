@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Braretro.Client.Controls;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
 using TelvoVex.UI.Controls;

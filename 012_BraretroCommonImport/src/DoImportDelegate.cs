@@ -1,4 +1,4 @@
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 
 namespace Braretro.Common.Import

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 
 using Braretro.Common;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 using Braretro.Common.Import.AppV;
 using Braretro.Common.Logging;

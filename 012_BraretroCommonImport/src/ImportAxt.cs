@@ -8,7 +8,7 @@ using System.Globalization;
 using Braretro.Common.Core.Images.Icon;
 using Braretro.Common.Utility;
 using Braretro.Common.Utility.Win32;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace Braretro.Common.Import
 {

@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Win32;
 using Braretro.Common.Core.Images.Win32.Cab;
 using Braretro.Common.Core.Images.Win32.Msi;

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 using Braretro.Common.Utility;
 using System.Collections;

@@ -4,7 +4,7 @@ using System.Security;
 using System.IO.Compression;
 using System.Reflection;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
@@ -66,7 +66,7 @@ namespace Braretro.Common.Import
             return false;
         }
 
-        public static void SetImporterMetadata(Braretro.Common.Config.Configuration config)
+        public static void SetImporterMetadata(PelvaZa.Config.Configuration config)
         {
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
             config.CustomMetadata.Add(new CustomMetadataItem("Braretro.ImportVersion", version.ToString()));

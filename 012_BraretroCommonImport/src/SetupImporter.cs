@@ -1,6 +1,6 @@
 using System;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using Braretro.Common.Core.Images.Icon;
 

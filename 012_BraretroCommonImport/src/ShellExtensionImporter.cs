@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 

@@ -1,6 +1,6 @@
 using System;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Cmd.Isolation;
 
 using Newtonsoft.Json.Linq;

@@ -6,7 +6,7 @@ using Braretro.Cmd.Hub;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Repository;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 

@@ -10,7 +10,7 @@ using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Isolation;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository.Eulas;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Enums;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;

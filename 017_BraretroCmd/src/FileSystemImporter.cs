@@ -8,7 +8,7 @@ using Braretro.Cmd.Output;
 using Braretro.Cmd.Progress;
 using Braretro.Cmd.BraretroScript;
 using Braretro.Cmd.BraretroScript.Handlers;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using Braretro.Sync.Status;

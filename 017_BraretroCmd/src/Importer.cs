@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Import;
 using Braretro.Common.Utility;
 using PelvaZa.Build;

@@ -21,7 +21,7 @@ using Braretro.Cmd.Rpc;
 using Braretro.Cmd.BraretroScript;
 using Braretro.Cmd.WebStream;
 using Braretro.Cmd.WindowsApi;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 
 namespace Braretro.Cmd

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Braretro.Cmd.Properties;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Threading;
 using PelvaZa;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using System.Diagnostics;
 using Braretro.Common.Logging;
 

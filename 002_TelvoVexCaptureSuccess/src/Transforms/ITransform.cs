@@ -8,11 +8,11 @@ namespace TelvoVex.CaptureSuccess.Transforms
         /// <summary>
         /// Whether the feature is required by the config.
         /// </summary>
-        bool IsNeededForConfig(Vm.Config.Configuration config);
+        bool IsNeededForConfig(PelvaZa.Config.Configuration config);
 
         /// <summary>
         /// Transform the config to meet the feature
         /// </summary>
-        void DoTransform(Vm.Config.Configuration config, out Controls.Page page);
+        void DoTransform(PelvaZa.Config.Configuration config, out Controls.Page page);
     }
 }

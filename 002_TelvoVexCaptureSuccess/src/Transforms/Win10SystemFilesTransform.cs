@@ -29,23 +29,23 @@ namespace TelvoVex.CaptureSuccess.Transforms
             RegexOptions.Compiled | RegexOptions.IgnoreCase
         );
 
-        public bool IsNeededForConfig(Vm.Config.Configuration config)
+        public bool IsNeededForConfig(PelvaZa.Config.Configuration config)
         {
             // Only System32/SysWOW64 matches trigger the transform; WinSxS entries and keys alone
             // never do.
             return (_GetSystem32FilesToMove(config).Any());
         }
 
-        public void DoTransform(Vm.Config.Configuration config, out Controls.Page page)
+        public void DoTransform(PelvaZa.Config.Configuration config, out Controls.Page page)
         {
             // This transform never asks the user anything, so no wizard page is returned.
             page = null;
 
             // Move the system files to a new layer so the will be added to any Windows version before Win10, and not after.
-            var layer = new Vm.Config.Layer(config);
+            var layer = new PelvaZa.Config.Layer(config);
             layer.Name= "Pre-Win10-System-Files";
             // OS condition Win6 is what keeps the new layer to the older Windows versions.
-            layer.Condition = new Vm.Config.LayerOSCondition(Vm.Config.LayerCondition.Operator.And, Vm.Config.LayerOSCondition.OSValue.Win6);
+            layer.Condition = new PelvaZa.Config.LayerOSCondition(PelvaZa.Config.LayerCondition.Operator.And, PelvaZa.Config.LayerOSCondition.OSValue.Win6);
             config.Layers.Add(layer);
             // Each query is materialized with ToList before moving, because moving removes nodes
             // from the collections being enumerated.
@@ -60,23 +60,23 @@ namespace TelvoVex.CaptureSuccess.Transforms
         /// Recreates each node at the same path in the target layer, copies its members, recurses
         /// into directories, then removes the source node; only directories and files are accepted.
         /// </summary>
-        static void _MoveFsNodesToNewLayer(Vm.Config.Layer layer, List<Vm.Config.VirtualNode> nodes)
+        static void _MoveFsNodesToNewLayer(PelvaZa.Config.Layer layer, List<PelvaZa.Config.VirtualNode> nodes)
         {
             foreach (var n in nodes)
             {
-                if (!(n is Vm.Config.VirtualDirNode) && !(n is Vm.Config.VirtualFileNode))
+                if (!(n is PelvaZa.Config.VirtualDirNode) && !(n is PelvaZa.Config.VirtualFileNode))
                 {
                     throw new InvalidOperationException("Invalid node type");
                 }
 
                 // can't use parent dir node, since it may be shared between the layers and then would affect the parent layer
-                var newParent = layer.Filesystem.GetDir(n.Parent.GetFullPath(), createMissingNodes: true, isolation: n.Parent.Isolation) as Vm.Config.VirtualContainerNode;
+                var newParent = layer.Filesystem.GetDir(n.Parent.GetFullPath(), createMissingNodes: true, isolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
                 // The file flag must match the source node kind so the copy is the same kind of
                 // node.
-                var newNode = newParent.GetNode(n.Name, isFile: n is Vm.Config.VirtualFileNode, searchChildrenInPath: true);
+                var newNode = newParent.GetNode(n.Name, isFile: n is PelvaZa.Config.VirtualFileNode, searchChildrenInPath: true);
                 n.CopyNodeMembers(newNode);
 
-                if (n is Vm.Config.VirtualDirNode dirNode)
+                if (n is PelvaZa.Config.VirtualDirNode dirNode)
                 {
                     // Children are moved before the directory itself is removed, otherwise they
                     // would be lost with it.
@@ -92,21 +92,21 @@ namespace TelvoVex.CaptureSuccess.Transforms
         /// Same move as the file version, but for registry keys and values; values are treated as
         /// leaves.
         /// </summary>
-        static void _MoveRegNodesToNewLayer(Vm.Config.Layer layer, List<Vm.Config.VirtualNode> nodes)
+        static void _MoveRegNodesToNewLayer(PelvaZa.Config.Layer layer, List<PelvaZa.Config.VirtualNode> nodes)
         {
             foreach (var n in nodes)
             {
-                if (!(n is Vm.Config.VirtualKeyNode) && !(n is Vm.Config.VirtualValueNode))
+                if (!(n is PelvaZa.Config.VirtualKeyNode) && !(n is PelvaZa.Config.VirtualValueNode))
                 {
                     throw new InvalidOperationException("Invalid node type");
                 }
 
                 // can't use parent dir node, since it may be shared between the layers and then would affect the parent layer
-                var newParent = layer.Registry.GetKey(n.Parent.GetFullPath(), createMissingNodes: true, isolation: n.Parent.Isolation) as Vm.Config.VirtualContainerNode;
-                var newNode = newParent.GetNode(n.Name, isFile: n is Vm.Config.VirtualValueNode, searchChildrenInPath: true);
+                var newParent = layer.Registry.GetKey(n.Parent.GetFullPath(), createMissingNodes: true, isolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
+                var newNode = newParent.GetNode(n.Name, isFile: n is PelvaZa.Config.VirtualValueNode, searchChildrenInPath: true);
                 n.CopyNodeMembers(newNode);
 
-                if (n is Vm.Config.VirtualKeyNode keyNode)
+                if (n is PelvaZa.Config.VirtualKeyNode keyNode)
                 {
                     // Subkeys and values are moved before the key is removed, otherwise they would
                     // be lost with it.
@@ -122,7 +122,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
         /// Yields top-level WinSxS component folders and the files under Manifests whose names
         /// match, from unconditional layers only.
         /// </summary>
-        static IEnumerable<Vm.Config.VirtualNode> _GetWinSxSFilesToMove(Vm.Config.Configuration config)
+        static IEnumerable<PelvaZa.Config.VirtualNode> _GetWinSxSFilesToMove(PelvaZa.Config.Configuration config)
         {
             // We only search (root) layers
             foreach (var layer in config.Layers.Where(l => l.Condition == null))
@@ -132,7 +132,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 {
                     // Only direct subfolders are tested; their contents move with them through the
                     // recursive move.
-                    foreach (Vm.Config.VirtualContainerNode subDir in winsxsDir.Containers.Where(d => _regexWinSxSNames.IsMatch(d.Name)))
+                    foreach (PelvaZa.Config.VirtualContainerNode subDir in winsxsDir.Containers.Where(d => _regexWinSxSNames.IsMatch(d.Name)))
                     {
                         yield return subDir;
                     }
@@ -142,7 +142,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                     {
                         // Directories are skipped here, so only manifest files are yielded.
                         foreach (var f in manifestDir.GetAllChildren()
-                            .Where(f => f is Vm.Config.VirtualFileNode)
+                            .Where(f => f is PelvaZa.Config.VirtualFileNode)
                             .Where(f => _regexWinSxSNames.IsMatch(f.Name)))
                         {
                             yield return f;
@@ -156,7 +156,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
         /// Yields matching Winners subkeys from unconditional layers; their values and subkeys move
         /// with them.
         /// </summary>
-        static IEnumerable<Vm.Config.VirtualNode> _GetSxSKeysToMove(Vm.Config.Configuration config)
+        static IEnumerable<PelvaZa.Config.VirtualNode> _GetSxSKeysToMove(PelvaZa.Config.Configuration config)
         {
             // We only search (root) layers
             var keyName = @"@HKLM@\Software\Microsoft\Windows\CurrentVersion\SideBySide\Winners";
@@ -165,7 +165,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 var key = layer.Registry.GetKey(keyName, false);
                 if (key != null)
                 {
-                    foreach (Vm.Config.VirtualContainerNode c in key.Containers.Where(d => _regexWinSxSNames.IsMatch(d.Name)))
+                    foreach (PelvaZa.Config.VirtualContainerNode c in key.Containers.Where(d => _regexWinSxSNames.IsMatch(d.Name)))
                     {
                         yield return c;
                     }
@@ -177,7 +177,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
         /// Lazily yields matching files under System32 and SysWOW64 in unconditional layers; no
         /// layer means an empty result.
         /// </summary>
-        static IEnumerable<Vm.Config.VirtualNode> _GetSystem32FilesToMove(Vm.Config.Configuration config)
+        static IEnumerable<PelvaZa.Config.VirtualNode> _GetSystem32FilesToMove(PelvaZa.Config.Configuration config)
         {
             foreach (var l in config.Layers)
             {
@@ -192,7 +192,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                         var sys32Files = sys32.GetAllChildren();
                         foreach (var node in sys32Files)
                         {
-                            var f = node as Vm.Config.VirtualFileNode;
+                            var f = node as PelvaZa.Config.VirtualFileNode;
                             if (f != null)
                             {
                                 // verify filename matches regex
@@ -210,7 +210,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                         var sysWow64Files = sysWow64.GetAllChildren();
                         foreach (var node in sysWow64Files)
                         {
-                            var f = node as Vm.Config.VirtualFileNode;
+                            var f = node as PelvaZa.Config.VirtualFileNode;
                             if (f != null)
                             {
                                 // verify filename matches regex

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;

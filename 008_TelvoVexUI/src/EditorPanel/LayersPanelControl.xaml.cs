@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common;

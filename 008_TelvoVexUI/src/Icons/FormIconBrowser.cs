@@ -1,4 +1,4 @@
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 using TelvoVex.Common;
 using TelvoVex.Common.Loggers;

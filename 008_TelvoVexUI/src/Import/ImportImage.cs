@@ -1,5 +1,5 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Import;
 using Braretro.Common.Import.Merge;
 using Braretro.Common.Logging;

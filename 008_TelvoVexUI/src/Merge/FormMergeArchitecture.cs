@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common;

@@ -14,7 +14,7 @@ namespace TelvoVex.UI.Publish {
   using Braretro.Cmd.Images;
   using Braretro.Cmd.Ksync;
   using Braretro.Cmd.Repository;
-  using Braretro.Common.Config;
+  using PelvaZa.Config;
   using Braretro.Common.Logging;
   using Braretro.Common.Net;
   using Braretro.Common.Shared;

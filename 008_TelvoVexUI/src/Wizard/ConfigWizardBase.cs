@@ -1,12 +1,12 @@
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace TelvoVex.UI.Wizard {
     public class ConfigWizardBase : WizardBase {
 
 
-        Braretro.Common.Config.IConfigApp _app;
+        PelvaZa.Config.IConfigApp _app;
         ConfigWizardBase _subwizard;
-        public virtual Braretro.Common.Config.IConfigApp App {
+        public virtual PelvaZa.Config.IConfigApp App {
             get { return _app; }
             protected set {
                 this._app = value;
@@ -16,9 +16,9 @@ namespace TelvoVex.UI.Wizard {
         public ConfigWizardBase(WizardForm formWizard)
             : base(formWizard) {
             // Without a supplied app, starts from an empty configuration so App has a value.
-            this._app = new ConfigOnlyApp(new Braretro.Common.Config.Configuration());
+            this._app = new ConfigOnlyApp(new PelvaZa.Config.Configuration());
         }
-        public ConfigWizardBase(WizardForm formWizard, Braretro.Common.Config.IConfigApp app)
+        public ConfigWizardBase(WizardForm formWizard, PelvaZa.Config.IConfigApp app)
             : base(formWizard) {
             this._app = app;
         }

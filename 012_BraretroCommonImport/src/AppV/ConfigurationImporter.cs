@@ -4,7 +4,7 @@ using System.IO;
 
 using Microsoft.Win32;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
 using Braretro.Common.Core.Images.Icon;

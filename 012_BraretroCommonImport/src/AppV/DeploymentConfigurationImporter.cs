@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Microsoft.Win32;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
 using Braretro.Common.Core.Images.Icon;

@@ -1,6 +1,6 @@
 using System.Xml.Linq;
 using Microsoft.Win32;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;

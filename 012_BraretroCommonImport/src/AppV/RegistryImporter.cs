@@ -4,7 +4,7 @@ using System.Text;
 
 using Microsoft.Win32;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 using IWshRuntimeLibrary;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 using Braretro.Common.Utility;
 

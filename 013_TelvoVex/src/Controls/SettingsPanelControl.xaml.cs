@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 using TelvoVex.UI.EditorPanel;
 

@@ -3,8 +3,8 @@ using Braretro.Cmd.Images;
 using Braretro.Cmd.Properties;
 using Braretro.Common.Utility;
 using ExternalLogger = Braretro.Common.Logging.LogManager;
-using Braretro.Common.Config;
-using Braretro.Common.Config.Requirements;
+using PelvaZa.Config;
+using PelvaZa.Config.Requirements;
 
 namespace Braretro.Cmd.BraretroScript
 {

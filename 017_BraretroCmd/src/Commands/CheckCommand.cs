@@ -20,7 +20,7 @@ using Braretro.Cmd.Rpc;
 using Braretro.Cmd.Utility;
 using Braretro.Cmd.WebStream;
 using Braretro.Common.Authentication;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using PelvaZa;

@@ -9,7 +9,7 @@ using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Rpc;
 using Braretro.Cmd.Security;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 

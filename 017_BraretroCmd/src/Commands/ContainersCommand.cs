@@ -8,7 +8,7 @@ using Braretro.Cmd.Containers;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Rpc;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using PelvaZa;

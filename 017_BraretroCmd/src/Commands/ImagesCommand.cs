@@ -8,7 +8,7 @@ using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Linq;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using PelvaZa;
 
 namespace Braretro.Cmd.Commands

@@ -8,7 +8,7 @@ using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;
 
 using Braretro.Common.Utility;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 using ManyConsole;
 

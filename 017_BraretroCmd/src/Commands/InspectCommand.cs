@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
-using Braretro.Common.Config;
-using Braretro.Common.Config.Requirements;
+using PelvaZa.Config;
+using PelvaZa.Config.Requirements;
 using PelvaZa;
 
 namespace Braretro.Cmd.Commands

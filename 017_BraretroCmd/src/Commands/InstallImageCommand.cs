@@ -13,7 +13,7 @@ using Braretro.Cmd.Linq;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Subscriptions;
 using Braretro.Common;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility.Return;

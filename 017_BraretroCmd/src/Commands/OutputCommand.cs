@@ -90,7 +90,7 @@ namespace Braretro.Cmd.Commands
             this.HasOption("wait-after-error", Resources.Command_GenericWaitAfterErrorHelp, v => this.WaitAfterError = true);
             this.HasOption("all-users", Resources.Config_Command_AllUsers, (string opt) => this._asAllUsers = true);
                 
-            foreach (var envVar in Braretro.Common.Config.EnvVars.All)
+            foreach (var envVar in PelvaZa.Config.EnvVars.All)
             {
                 _HasEnvVar(envVar);
             }
@@ -161,8 +161,8 @@ namespace Braretro.Cmd.Commands
             // All-users mode is turned on by the --all-users option, or by the TURBOAS variable
             // set to "all-users" or "allusers" in any case.
             allUsers = AllUsers.Enable(this._asAllUsers || 
-                string.Equals(EnvVars.GetEnvVar(Braretro.Common.Config.EnvVars.TURBOAS), "all-users", StringComparison.OrdinalIgnoreCase) || 
-                string.Equals(EnvVars.GetEnvVar(Braretro.Common.Config.EnvVars.TURBOAS), "allusers", StringComparison.OrdinalIgnoreCase));
+                string.Equals(EnvVars.GetEnvVar(PelvaZa.Config.EnvVars.TURBOAS), "all-users", StringComparison.OrdinalIgnoreCase) || 
+                string.Equals(EnvVars.GetEnvVar(PelvaZa.Config.EnvVars.TURBOAS), "allusers", StringComparison.OrdinalIgnoreCase));
 
             if (allUsers.IsFailure)
             {

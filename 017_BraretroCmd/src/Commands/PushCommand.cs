@@ -14,7 +14,7 @@ using Braretro.Cmd.Output;
 using Braretro.Cmd.Progress;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;

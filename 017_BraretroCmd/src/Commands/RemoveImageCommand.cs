@@ -12,7 +12,7 @@ using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository;
 using Braretro.Cmd.Rpc;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Linq;
 using Braretro.Common.Authentication;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Cmd.Commands.Mappings;

@@ -5,7 +5,7 @@ using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.FileSystem

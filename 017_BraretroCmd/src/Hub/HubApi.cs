@@ -16,7 +16,7 @@ using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using Newtonsoft.Json;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Net;
 using Braretro.Sync;
 using Braretro.Sync.Status;

@@ -12,7 +12,7 @@ using Braretro.Cmd.Repository;
 using Braretro.Cmd.Utils;
 using Braretro.Cmd.WindowsApi;
 using Braretro.Common.Authentication.Cache;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 using Braretro.Common.Core.Images.Version;
 using Braretro.Common.Logging;

@@ -2,7 +2,7 @@ namespace Braretro.Cmd.Install
 {
     using Braretro.Cmd.Images.Resolver;
     using Braretro.Common.Core.Images.Icon;
-    using Braretro.Common.Config;
+    using PelvaZa.Config;
     using Braretro.Common.Logging;
 
     using System;

@@ -10,7 +10,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Principal;
 using Braretro.Common.Shared;
 using System.Runtime.Serialization;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace Braretro.Cmd.Install
 {

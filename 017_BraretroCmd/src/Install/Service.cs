@@ -3,7 +3,7 @@ using Braretro.Cmd.Images.Config;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Subscriptions;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
@@ -62,7 +62,7 @@ namespace Braretro.Cmd.Install
             FailureActions = Enumerable.Empty<ServiceFailureAction>();
         }
 
-        public Service(Braretro.Common.Config.Service service)
+        public Service(PelvaZa.Config.Service service)
         {
             ServiceName = service.Name;
             DisplayName = service.FriendlyName;

@@ -8,7 +8,7 @@ using Braretro.Cmd.WindowsApi;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using Braretro.Common.Shared;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Cmd.Subscriptions;
 using Braretro.Cmd.Images;
 

@@ -1,6 +1,6 @@
 using Braretro.Cmd.Images.Context;
 using Braretro.Cmd.Images.Resolver;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core;
 using Braretro.Common.Log;
 using Braretro.Common.Util;

@@ -1,5 +1,5 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace Braretro.Cmd.Isolation
 {
@@ -46,7 +46,7 @@ namespace Braretro.Cmd.Isolation
             this.Isolation = iso;
         }
 
-	    public Braretro.Common.Config.VirtualNodeIsolation GetConfigIsolation()
+	    public PelvaZa.Config.VirtualNodeIsolation GetConfigIsolation()
 	    {
 		    switch (Isolation)
 		    {

@@ -1,7 +1,7 @@
 using System;
 using System.CodeDom;
 using Braretro.Cmd.Properties;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Json;
 using Braretro.Common.Logging;
 

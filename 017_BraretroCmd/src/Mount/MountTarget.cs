@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace Braretro.Cmd.Mount {
 public class MountTarget {

@@ -1,5 +1,5 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace Braretro.Cmd.Output
 {

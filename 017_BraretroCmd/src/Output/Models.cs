@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 using System.Collections.Generic;
 using System.Linq;
 using Braretro.Cmd.DRM;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 
 namespace Braretro.Cmd.Output

@@ -7,7 +7,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Braretro.Cmd.AddRemoveProgram;
 using Braretro.Cmd.Properties;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;

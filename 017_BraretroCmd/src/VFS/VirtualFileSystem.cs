@@ -7,7 +7,7 @@ using Braretro.Cmd.Commands;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Mount;
 using Braretro.Cmd.Properties;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.VFS

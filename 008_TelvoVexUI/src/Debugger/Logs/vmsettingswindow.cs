@@ -3,7 +3,7 @@ namespace TelvoVex.UI.Debugger.Logs
     using System;
     using System.Collections.Generic;
     using System.Windows;
-    using Braretro.Common.Config;
+    using PelvaZa.Config;
 
     public static class VmSettingsWindow
     {

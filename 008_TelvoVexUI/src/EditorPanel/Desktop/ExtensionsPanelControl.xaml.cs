@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 namespace TelvoVex.UI.EditorPanel.Desktop

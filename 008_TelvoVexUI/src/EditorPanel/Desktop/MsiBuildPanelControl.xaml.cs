@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Windows;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.UI.Interop;
 using System.Windows.Controls;
 using Braretro.Common.Utility;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Windows.Media;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 namespace TelvoVex.UI.EditorPanel.Desktop

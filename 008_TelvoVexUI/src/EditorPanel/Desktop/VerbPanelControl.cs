@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.UI.EditorPanel.Desktop.XamlResources;
 
 namespace TelvoVex.UI.EditorPanel.Desktop

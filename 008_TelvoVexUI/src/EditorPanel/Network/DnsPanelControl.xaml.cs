@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 namespace TelvoVex.UI.EditorPanel.Network

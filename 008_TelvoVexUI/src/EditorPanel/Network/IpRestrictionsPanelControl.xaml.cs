@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Garrario.Client.Attributes;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Cmd;
 using Braretro.Common.Logging;
 using System.Text.RegularExpressions;

@@ -1,4 +1,4 @@
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Garrario.Client.Attributes;
 using System.Windows;
 using System.Windows.Controls;

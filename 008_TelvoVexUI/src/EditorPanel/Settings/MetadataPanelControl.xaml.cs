@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.IO;
 using System.Windows.Media.Imaging;
 using System.Drawing.Imaging;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Icon;
 using TelvoVex.UI.Icons;
 using Braretro.Common.Logging;

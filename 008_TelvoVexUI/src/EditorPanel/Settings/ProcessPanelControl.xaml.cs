@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Braretro.Common.Config;
-using Braretro.Common.Config.LayerOSCondition;
-using Braretro.Common.Config.Requirements;
+using PelvaZa.Config;
+using PelvaZa.Config.LayerOSCondition;
+using PelvaZa.Config.Requirements;
 using TelvoVex.Common;
 using UserControl = System.Windows.Controls.UserControl;
 

@@ -51,7 +51,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
                 checkBoxWipeSandbox.IsChecked = _configApp.Config.VirtualMachine.DeleteSandbox;
                 checkBoxIsolateWindowClasses.IsChecked = _configApp.Config.VirtualMachine.IsolateWindowClasses;
                 // The checkbox shows Isolated only; any other DirectionMode displays as unchecked.
-                checkBoxIsolateClipboard.IsChecked = _configApp.Config.Clipboard.DirectionMode == Vm.Config.ClipboardDirectionMode.Isolated;
+                checkBoxIsolateClipboard.IsChecked = _configApp.Config.Clipboard.DirectionMode == PelvaZa.Config.ClipboardDirectionMode.Isolated;
                 checkBoxIsolateProcessNames.IsChecked = _configApp.Config.VirtualMachine.IsolateProcessNames;
                 checkBoxIsolateNonSystemDrives.IsChecked = _configApp.Config.VirtualMachine.IsolateNonSystemDrives;
                 checkBoxIsolateNetworkShares.IsChecked = _configApp.Config.VirtualMachine.IsolateNetworkShares;
@@ -178,7 +178,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
             }
 
             // Unchecking always stores Both, even if Config held some other direction mode before.
-            _configApp.Config.Clipboard.DirectionMode = checkBoxIsolateClipboard.IsChecked.GetValueOrDefault(false) ? Vm.Config.ClipboardDirectionMode.Isolated : Vm.Config.ClipboardDirectionMode.Both;
+            _configApp.Config.Clipboard.DirectionMode = checkBoxIsolateClipboard.IsChecked.GetValueOrDefault(false) ? PelvaZa.Config.ClipboardDirectionMode.Isolated : PelvaZa.Config.ClipboardDirectionMode.Both;
             _configApp.RefreshTitle();
         }
 

@@ -147,7 +147,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
     /// Always returns the last startup shim, the same one RefreshSettings shows; it throws when the
     /// list is empty.
     /// </summary>
-    private Vm.Config.Shim _GetDefaultShim()
+    private PelvaZa.Config.Shim _GetDefaultShim()
     {
       if (!_HasDefaultShim())
         throw new Exception("Can't get a default shim if no default shim exists");
@@ -222,7 +222,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
 
         if (result == MessageBoxResult.Yes) {
           _configApp.Config.VirtualMachine.ExeOptimization        = true;
-          _configApp.Config.WorkingDirectory.DirectoryOption = Vm.Config.WorkingDirectory.Option.Application;
+          _configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.Application;
           _configApp.RefreshGuiState();
         }
         else
@@ -336,10 +336,10 @@ namespace TelvoVex.UI.EditorPanel.Settings
       if (_HasDefaultShim()) {
         var shim = _GetDefaultShim();
         shim.SourcePath = pathToFile;
-        shim.ShimArchitecure = Vm.Config.Shim.GetArchitectureOfShim(pathToFile);
+        shim.ShimArchitecure = PelvaZa.Config.Shim.GetArchitectureOfShim(pathToFile);
       }
       else
-        _configApp.Config.StartupShims.Add(pathToFile, String.Empty, Vm.Config.Shim.GetArchitectureOfShim(pathToFile));
+        _configApp.Config.StartupShims.Add(pathToFile, String.Empty, PelvaZa.Config.Shim.GetArchitectureOfShim(pathToFile));
 
       RefreshSettings();
     }
@@ -372,10 +372,10 @@ namespace TelvoVex.UI.EditorPanel.Settings
       if (_configApp.Config.ShutdownShims.Count > 0) {
         var shim = _configApp.Config.ShutdownShims[_configApp.Config.ShutdownShims.Count - 1];
         shim.SourcePath      = pathToFile;
-        shim.ShimArchitecure = Vm.Config.Shim.GetArchitectureOfShim(pathToFile);
+        shim.ShimArchitecure = PelvaZa.Config.Shim.GetArchitectureOfShim(pathToFile);
       }
       else
-        _configApp.Config.ShutdownShims.Add(pathToFile, String.Empty, Vm.Config.Shim.GetArchitectureOfShim(pathToFile));
+        _configApp.Config.ShutdownShims.Add(pathToFile, String.Empty, PelvaZa.Config.Shim.GetArchitectureOfShim(pathToFile));
 
       RefreshSettings();
     }

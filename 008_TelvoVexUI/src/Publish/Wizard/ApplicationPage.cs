@@ -1,5 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
 using TelvoVex.UI.Wizard;

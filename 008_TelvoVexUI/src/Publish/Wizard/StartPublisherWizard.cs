@@ -1,7 +1,7 @@
 namespace TelvoVex.UI.Publish.Wizard
 {
     using System;
-    using Braretro.Common.Config;
+    using PelvaZa.Config;
     using UI.Wizard;
 
     public class StartPublisherWizard : ConfigWizardBase, IDisposable

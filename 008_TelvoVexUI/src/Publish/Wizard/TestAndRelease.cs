@@ -1,7 +1,7 @@
 namespace TelvoVex.UI.Publish.Wizard
 {
     using Braretro.Client.Controls;
-    using Braretro.Common.Config;
+    using PelvaZa.Config;
     using Braretro.Common.Shared;
     using Braretro.Common.Utility;
     using TelvoVex.Common;

@@ -10,7 +10,7 @@ using Braretro.Client.Controls;
 using Braretro.Cmd;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Patterns;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility.Win32;
 using TelvoVex.Common;

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using TelvoVex.Common;
 using TelvoVex.Common.Container;

@@ -8,7 +8,7 @@ namespace TelvoVex.UI.Wizard.PublishToLocalRepository
         private readonly CollectMetaStep nameImageStep;
         private readonly PublishDoneStep publishDoneStep;
 
-        public static void RunPublishProcess(System.Windows.Forms.IWin32Window owner, Braretro.Common.Config.IConfigApp app)
+        public static void RunPublishProcess(System.Windows.Forms.IWin32Window owner, PelvaZa.Config.IConfigApp app)
         {
             using (var wizardForm = new WizardForm("HideWizard"))
             {
@@ -23,7 +23,7 @@ namespace TelvoVex.UI.Wizard.PublishToLocalRepository
             }
         }
 
-        public PublishToLocalRepositoryWizard(WizardForm formWizard, Braretro.Common.Config.IConfigApp app) : base(formWizard)
+        public PublishToLocalRepositoryWizard(WizardForm formWizard, PelvaZa.Config.IConfigApp app) : base(formWizard)
         {
           nameImageStep = new CollectMetaStep(this, app);
           publishDoneStep = new PublishDoneStep(this);

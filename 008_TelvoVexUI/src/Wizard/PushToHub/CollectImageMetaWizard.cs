@@ -1,5 +1,5 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.UI.Publish;
 
 namespace TelvoVex.UI.Wizard.PushToHub {

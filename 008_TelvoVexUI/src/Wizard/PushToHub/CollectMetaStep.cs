@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Braretro.Cmd.Images;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Core.Images.Version;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.Common;
 using TelvoVex.Common.Utility;
 using TelvoVex.UI.Publish;

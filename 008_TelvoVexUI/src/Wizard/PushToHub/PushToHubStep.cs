@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Shared;
 using TelvoVex.Common;
 using TelvoVex.Common.Utility;

@@ -1,4 +1,4 @@
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.UI.Wizard.Common;
 
 namespace TelvoVex.UI.Wizard.PushToHub

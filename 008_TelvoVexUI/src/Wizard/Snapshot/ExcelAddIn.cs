@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace TelvoVex.UI.Wizard.Snapshot
 {

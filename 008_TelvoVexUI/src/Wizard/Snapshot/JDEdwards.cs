@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace TelvoVex.UI.Wizard.Snapshot
 {

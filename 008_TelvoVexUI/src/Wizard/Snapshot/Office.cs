@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using TelvoVex.UI.Wizard.Normalize;
 
 namespace TelvoVex.UI.Wizard.Snapshot

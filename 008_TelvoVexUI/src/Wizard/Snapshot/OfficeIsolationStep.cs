@@ -1,5 +1,5 @@
 using System.Windows.Forms;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace TelvoVex.UI.Wizard.Snapshot {
     internal partial class OfficeIsolationStep : WizardPageControl {

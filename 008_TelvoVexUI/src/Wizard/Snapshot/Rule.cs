@@ -1,5 +1,5 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace TelvoVex.UI.Wizard.Snapshot {
     public class Rule {

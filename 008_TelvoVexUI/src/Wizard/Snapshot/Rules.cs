@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace TelvoVex.UI.Wizard.Snapshot {
     public class Rules {

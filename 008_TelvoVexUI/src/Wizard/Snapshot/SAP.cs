@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using Braretro.Common.Config;
-using NamedObjectIsolation = Braretro.Common.Config.NamedObjectIsolation;
+using PelvaZa.Config;
+using NamedObjectIsolation = PelvaZa.Config.NamedObjectIsolation;
 
 namespace TelvoVex.UI.Wizard.Snapshot {
     public static class SAP {

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Cmd.Containers;
 using Braretro.Cmd.FileSystem;
 using Braretro.Cmd.Output;

@@ -1,6 +1,6 @@
 using System.Linq;
 using Braretro.Cmd.Output;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace Braretro.Cmd.BraretroScript.Handlers
 {

@@ -1,5 +1,5 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Properties;

@@ -6,7 +6,7 @@ namespace Braretro.Cmd.BraretroScript.Handlers
     using System.IO;
     using System.Text;
     using System.Text.RegularExpressions;
-    using Braretro.Common.Config;
+    using PelvaZa.Config;
     using Braretro.Common.Utility;
     using Braretro.Cmd.Containers;
     using Braretro.Cmd.Images;

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using Microsoft.Win32;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.Commands.Diff

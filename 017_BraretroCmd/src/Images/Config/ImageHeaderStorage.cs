@@ -3,7 +3,7 @@ using System.IO;
 using Braretro.Cmd.Commands;
 using Braretro.Cmd.Hub;
 using Braretro.Cmd.Images.Resolver;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Shared;
 
 namespace Braretro.Cmd.Images.Config

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 
 namespace Braretro.Cmd.Images.Resolver
 {

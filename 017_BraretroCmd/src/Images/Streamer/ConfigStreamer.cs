@@ -5,7 +5,7 @@ using Newtonsoft.Json.Schema;
 using Braretro.Cmd.Containers;
 using Braretro.Cmd.DRM;
 using Braretro.Common.Authentication;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Shared.App.Config;
