@@ -213,7 +213,7 @@ namespace PelvaZa.Config
             // replace directory actions (blank layer) in the arch configs with copy actions in the common config
             foreach (var action in commonConfig.HarvestSettings.Actions)
             {
-                if (action.ActionType == HarvestActionType.CopySources && action.PathType == HarvestActionPathType.LayerFiles)
+                if (action.ActionType == HarvestActionType.Add && action.PathType == HarvestPathType.Layer)
                 {
                     var sourceLayerFilesPath = commonConfig.GetFilesPathForLayer(action.LayerName);
                     Merger.CopySources(action.Nodes, System.IO.Path.Combine(sourceLayerFilesPath, action.Path));

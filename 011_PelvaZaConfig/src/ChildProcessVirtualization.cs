@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System;
 using System.Xml;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 namespace PelvaZa.Config
 {

@@ -1,6 +1,6 @@
 namespace PelvaZa.Config
 {
-    using Garrario.Client.Attributes;
+    using Xenocode.Client.Attributes;
     
     public delegate string ApplicationNameCallback();
     

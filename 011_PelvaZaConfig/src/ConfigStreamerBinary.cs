@@ -1236,7 +1236,7 @@ namespace PelvaZa.Config
                 else if ((flagEx & VmFlagEx.CompiledArm64) != 0)
                     _config.VirtualMachine.TargetArchitecture = TargetArchitecture.Arm64;
                 else
-                    _config.VirtualMachine.TargetArchitecture = (flag & ConfigStreamerBinary.VmFlag.CompiledX86) != 0 ? TargetArchitecture.Intel : TargetArchitecture.AmdOr64;
+                    _config.VirtualMachine.TargetArchitecture = (flag & ConfigStreamerBinary.VmFlag.CompiledX86) != 0 ? TargetArchitecture.x86 : TargetArchitecture.x64;
 
                 // Remembered for Load, which skips payload alignment padding only when this flag
                 // is set.

@@ -13,7 +13,6 @@ namespace PelvaZa.Config
     using System.Xml;
     using Xenocode.Client.Attributes;
     using Braretro.Common.Utility;
-    using ConfigStreamers;
     using PelvaZa.Core.Helpers;
     using PelvaZa.Core.Images.Icon;
     using PelvaZa.Core.Images.PE;
@@ -879,7 +878,7 @@ namespace PelvaZa.Config
                     maxSize = 256;
 
                 var icon = resourceIcon.GetIcon(maxSize);
-                Vm.Core.Images.Icon.Converter.IconToImageFormatStream(icon, stream, format);
+                PelvaZa.Core.Images.Icon.Converter.IconToImageFormatStream(icon, stream, format);
                 return stream.ToArray();
             }
         }
@@ -1398,13 +1397,13 @@ namespace PelvaZa.Config
             flags = 0;
             flagsEx = 0;
             if (VirtualMachine.ReadOnlyVirtualization)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.SandboxReadOnly;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.ReadOnly;
             if (VirtualMachine.ExeOptimization)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.EnableExecutableOptimization;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.ExeOptimization;
             if (VirtualMachine.EnableLegacySecurityPassthrough)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.LegacySecurityPassthrough;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.EnableLegacySecurityPassthrough;
             if (VirtualMachine.HookMsi)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.MsiHook;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.HookMsi;
             if (VirtualMachine.NullifyLpcSID)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.NullifyLpcSID;
             if (VirtualMachine.DisableDllInjection)
@@ -1412,23 +1411,23 @@ namespace PelvaZa.Config
             if (VirtualMachine.FaultExecutablesIntoSandbox)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.FaultExecutablesIntoSandbox;
             if (VirtualMachine.SuppressLogging)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.SilentOperation;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.SuppressLogging;
             if (VirtualMachine.SuppressBranding)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.SuppressBranding;
             if (VirtualMachine.DisableXenocodeCommandLine)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.CommandLineActions;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.DisableXCmdLine;
             if (VirtualMachine.CompressPayload)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.CompressPayload;
             if (VirtualMachine.IsolateWindowClasses)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.ClassIsolation;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.IsolateWindowClasses;
             if (VirtualMachine.DeleteSandbox)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.DeleteSandbox;
             if (VirtualMachine.AccurateFolders)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.AccurateFolders;
             if (VirtualMachine.NotifyProcessStarts)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.ForceProcessStartNotification;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.NotifyProcessStarts;
             if (VirtualMachine.ForceReadShareFiles)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.ForceReadSharedFiles;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.ForceReadShareFiles;
             if (VirtualMachine.EnableArmadilloShim)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.EnableArmadilloShim;
             if (VirtualMachine.EnableAVStubExeShim)
@@ -1442,31 +1441,31 @@ namespace PelvaZa.Config
             if (VirtualMachine.ForceIndicateRunningElevated)
                 flags |= (uint)ConfigStreamerBinary.VmFlag.ForceIndicateRunningElevated;
             // These two bits are always set, whatever the settings say.
-            flags |= (uint)ConfigStreamerBinary.VmFlag.SignatureVerificationOnEnforce;
-            flags |= (uint)ConfigStreamerBinary.VmFlag.EnableSANC;
+            flags |= (uint)ConfigStreamerBinary.VmFlag.PayloadPageAligned;
+            flags |= (uint)ConfigStreamerBinary.VmFlag.UseX64Folders;
             // AnyCpu, x86 and Arm64 each set their own bit, and x64 sets none; ApplyFlags reads
             // AnyCpu first, then Arm64, then x86, and takes x64 when none is set.
             if (VirtualMachine.TargetArchitecture == TargetArchitecture.AnyCpu)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.DisableXenocodeNativeExecutable;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.CompiledAnyCPU;
 
             if (VirtualMachine.TargetArchitecture == TargetArchitecture.x86)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.EngineNot64Bit;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.CompiledX86;
 
             if (VirtualMachine.TargetArchitecture == TargetArchitecture.Arm64)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.EngineArm64;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.CompiledArm64;
 
             // macOS is written as the PartialSandbox bit, and ApplyFlags reads that bit back as
             // macOS.
             if (VirtualMachine.TargetPlatform == TargetPlatformEnum.macOS)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.PartialSandbox;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.TargetsMacOS;
 
             if (VirtualMachine.ChildProcessVirtualization.SpawnVm)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.VirtualizeAllProcs;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.SpawnVm;
             if (VirtualMachine.ChildProcessVirtualization.SpawnComServers)
-                flags |= (uint)ConfigStreamerBinary.VmFlag.CreateExternalComServers;
+                flags |= (uint)ConfigStreamerBinary.VmFlag.SpawnComServers;
 
             if (VirtualMachine.HonorWow6464AccessFlag)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.HonorWow6464FlagInGetRegView;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.HonorWow6464AccessFlag;
             if (VirtualMachine.RequireSessionTicket)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.RequireSessionTicket;
             if (VirtualMachine.SuppressPopups)
@@ -1476,27 +1475,27 @@ namespace PelvaZa.Config
             if (VirtualMachine.EnableActiveDrm)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.EnableActiveDrm;
             if (VirtualMachine.DisableAllDrm)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.DisallowDrm;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.DisableAllDrm;
             if (Output.DiagnosticMode)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.DiagnosticMode;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.EnableDiagnostics;
             if (VirtualMachine.SuppressSandboxCollisionCheck)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.SuppressSandboxCollisionCheck;
             if (VirtualMachine.IsDriverSVM)
             {
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.SuppressInheritanceRecord;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.IsDriverSVM;
             }
             if (VirtualMachine.ForceEntryLayerIsolation)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.ForceInitialLayerIsolation;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.ForceEntryLayerIsolation;
             if (VirtualMachine.HttpUrlPassthrough)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.HttpUrlPassthrough;
             if (VirtualMachine.WaitForChildOnly)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.WaitForChildOnly;
             if (VirtualMachine.MergeStartupDir)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.MergeStartup;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.MergeStartupDir;
             if (VirtualMachine.AllowGlobalWindowHooks)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.AllowGlobalUserHooks;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.AllowGlobalWindowHooks;
             if (VirtualMachine.BreakIdenticalSendMessageRecursion)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.BreakSendMessageRecursion;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.BreakIdenticalSendMessageRecursion;
             if (VirtualMachine.ExtendedWinXPCompatibility)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.ExtendedWinXPCompatibility;
             if (VirtualMachine.IsolateProcessNames)
@@ -1514,9 +1513,9 @@ namespace PelvaZa.Config
             if (VirtualMachine.IsolateDDE)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.IsolateDDE;
             if (VirtualMachine.AggressiveRegistrySandboxCachePolicy)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.AggressiveRegistryCaching;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.AggressiveRegistrySandboxCachePolicy;
             if (VirtualMachine.ChromiumSupport)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.EnableChromiumSupport;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.ChromiumSupport;
             if (VirtualMachine.HandleExplorerShellEx)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.HandleExplorerShellEx;
             if (VirtualMachine.HideElevated)
@@ -1524,7 +1523,7 @@ namespace PelvaZa.Config
             if (VirtualMachine.UseDllInjection)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.UseDllInjection;
             if (VirtualMachine.IsolateComActiveObjects)
-                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.IsolateClsidsDeclaredInAppX;
+                flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.IsolateComActiveObjects;
             if (VirtualMachine.IsolateProcessEnumeration)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.IsolateProcessEnumeration;
             if (VirtualMachine.IsolateDragDrop)
@@ -1545,21 +1544,21 @@ namespace PelvaZa.Config
 
         public void ApplyFlags(uint flags, ulong flagsEx)
         {
-            VirtualMachine.ExeOptimization = (flags & (uint)ConfigStreamerBinary.VmFlag.EnableExecutableOptimization) != 0;
-            VirtualMachine.EnableLegacySecurityPassthrough = (flags & (uint)ConfigStreamerBinary.VmFlag.LegacySecurityPassthrough) != 0;
-            VirtualMachine.ReadOnlyVirtualization = (flags & (uint)ConfigStreamerBinary.VmFlag.SandboxReadOnly) != 0;
+            VirtualMachine.ExeOptimization = (flags & (uint)ConfigStreamerBinary.VmFlag.ExeOptimization) != 0;
+            VirtualMachine.EnableLegacySecurityPassthrough = (flags & (uint)ConfigStreamerBinary.VmFlag.EnableLegacySecurityPassthrough) != 0;
+            VirtualMachine.ReadOnlyVirtualization = (flags & (uint)ConfigStreamerBinary.VmFlag.ReadOnly) != 0;
             VirtualMachine.CompressPayload = (flags & (uint)ConfigStreamerBinary.VmFlag.CompressPayload) != 0;
-            VirtualMachine.SuppressLogging = (flags & (uint)ConfigStreamerBinary.VmFlag.SilentOperation) != 0;
+            VirtualMachine.SuppressLogging = (flags & (uint)ConfigStreamerBinary.VmFlag.SuppressLogging) != 0;
             VirtualMachine.SuppressBranding = (flags & (uint)ConfigStreamerBinary.VmFlag.SuppressBranding) != 0;
-            VirtualMachine.HookMsi = (flags & (uint)ConfigStreamerBinary.VmFlag.MsiHook) != 0;
-            VirtualMachine.DisableXenocodeCommandLine = (flags & (uint)ConfigStreamerBinary.VmFlag.CommandLineActions) != 0;
-            VirtualMachine.ChildProcessVirtualization.SpawnVm = (flags & (uint)ConfigStreamerBinary.VmFlag.VirtualizeAllProcs) != 0;
-            VirtualMachine.ChildProcessVirtualization.SpawnComServers = (flags & (uint)ConfigStreamerBinary.VmFlag.CreateExternalComServers) != 0;
-            VirtualMachine.IsolateWindowClasses = (flags & (uint)ConfigStreamerBinary.VmFlag.ClassIsolation) != 0;
+            VirtualMachine.HookMsi = (flags & (uint)ConfigStreamerBinary.VmFlag.HookMsi) != 0;
+            VirtualMachine.DisableXenocodeCommandLine = (flags & (uint)ConfigStreamerBinary.VmFlag.DisableXCmdLine) != 0;
+            VirtualMachine.ChildProcessVirtualization.SpawnVm = (flags & (uint)ConfigStreamerBinary.VmFlag.SpawnVm) != 0;
+            VirtualMachine.ChildProcessVirtualization.SpawnComServers = (flags & (uint)ConfigStreamerBinary.VmFlag.SpawnComServers) != 0;
+            VirtualMachine.IsolateWindowClasses = (flags & (uint)ConfigStreamerBinary.VmFlag.IsolateWindowClasses) != 0;
             VirtualMachine.DeleteSandbox = (flags & (uint)ConfigStreamerBinary.VmFlag.DeleteSandbox) != 0;
             VirtualMachine.AccurateFolders = (flags & (uint)ConfigStreamerBinary.VmFlag.AccurateFolders) != 0;
-            VirtualMachine.NotifyProcessStarts = (flags & (uint)ConfigStreamerBinary.VmFlag.ForceProcessStartNotification) != 0;
-            VirtualMachine.ForceReadShareFiles = (flags & (uint)ConfigStreamerBinary.VmFlag.ForceReadSharedFiles) != 0;
+            VirtualMachine.NotifyProcessStarts = (flags & (uint)ConfigStreamerBinary.VmFlag.NotifyProcessStarts) != 0;
+            VirtualMachine.ForceReadShareFiles = (flags & (uint)ConfigStreamerBinary.VmFlag.ForceReadShareFiles) != 0;
             VirtualMachine.EnableArmadilloShim = (flags & (uint)ConfigStreamerBinary.VmFlag.EnableArmadilloShim) != 0;
             VirtualMachine.EnableAVStubExeShim = (flags & (uint)ConfigStreamerBinary.VmFlag.EnableAVStubExeShim) != 0;
             VirtualMachine.LaunchChildProcsAsUser = (flags & (uint)ConfigStreamerBinary.VmFlag.LaunchChildProcsAsUser) != 0;
@@ -1572,32 +1571,32 @@ namespace PelvaZa.Config
 
             // The order of checks matters: the AnyCpu bit wins even when the Arm64 bit is also
             // set.
-            if ((flags & (uint)ConfigStreamerBinary.VmFlag.DisableXenocodeNativeExecutable) != 0)
+            if ((flags & (uint)ConfigStreamerBinary.VmFlag.CompiledAnyCPU) != 0)
                 VirtualMachine.TargetArchitecture = TargetArchitecture.AnyCpu;
-            else if ((flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.EngineArm64) != 0)
+            else if ((flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.CompiledArm64) != 0)
                 VirtualMachine.TargetArchitecture = TargetArchitecture.Arm64;
             else
-                VirtualMachine.TargetArchitecture = (flags & (uint)ConfigStreamerBinary.VmFlag.EngineNot64Bit) != 0 ? TargetArchitecture.x86 : TargetArchitecture.x64;
+                VirtualMachine.TargetArchitecture = (flags & (uint)ConfigStreamerBinary.VmFlag.CompiledX86) != 0 ? TargetArchitecture.x86 : TargetArchitecture.x64;
 
-            VirtualMachine.TargetPlatform = ((flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.PartialSandbox) != 0)
+            VirtualMachine.TargetPlatform = ((flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.TargetsMacOS) != 0)
                 ? TargetPlatformEnum.macOS
                 : TargetPlatformEnum.Windows;
 
-            VirtualMachine.HonorWow6464AccessFlag = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.HonorWow6464FlagInGetRegView) != 0;
+            VirtualMachine.HonorWow6464AccessFlag = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.HonorWow6464AccessFlag) != 0;
             VirtualMachine.RequireSessionTicket = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.RequireSessionTicket) != 0;
             VirtualMachine.SuppressPopups = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.SuppressPopups) != 0;
             VirtualMachine.HideShellWindow = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.HideShellWindow) != 0;
             VirtualMachine.EnableActiveDrm = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.EnableActiveDrm) != 0;
-            VirtualMachine.DisableAllDrm = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.DisallowDrm) != 0;
-            Output.DiagnosticMode = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.DiagnosticMode) != 0;
+            VirtualMachine.DisableAllDrm = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.DisableAllDrm) != 0;
+            Output.DiagnosticMode = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.EnableDiagnostics) != 0;
             VirtualMachine.SuppressSandboxCollisionCheck = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.SuppressSandboxCollisionCheck) != 0;
-            VirtualMachine.IsDriverSVM = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.SuppressInheritanceRecord) != 0;
-            VirtualMachine.ForceEntryLayerIsolation = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.ForceInitialLayerIsolation) != 0;
+            VirtualMachine.IsDriverSVM = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsDriverSVM) != 0;
+            VirtualMachine.ForceEntryLayerIsolation = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.ForceEntryLayerIsolation) != 0;
             VirtualMachine.WaitForChildOnly = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.WaitForChildOnly) != 0;
             VirtualMachine.HttpUrlPassthrough = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.HttpUrlPassthrough) != 0;
-            VirtualMachine.MergeStartupDir = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.MergeStartup) != 0;
-            VirtualMachine.AllowGlobalWindowHooks = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.AllowGlobalUserHooks) != 0;
-            VirtualMachine.BreakIdenticalSendMessageRecursion = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.BreakSendMessageRecursion) != 0;
+            VirtualMachine.MergeStartupDir = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.MergeStartupDir) != 0;
+            VirtualMachine.AllowGlobalWindowHooks = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.AllowGlobalWindowHooks) != 0;
+            VirtualMachine.BreakIdenticalSendMessageRecursion = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.BreakIdenticalSendMessageRecursion) != 0;
             VirtualMachine.ExtendedWinXPCompatibility = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.ExtendedWinXPCompatibility) != 0;
             VirtualMachine.IsolateProcessNames = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsolateProcessNames) != 0;
             VirtualMachine.IsolateNonSystemDrives = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsolateNonSystemDrives) != 0;
@@ -1606,12 +1605,12 @@ namespace PelvaZa.Config
             VirtualMachine.ForceFIPSCompliance = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.ForceFIPSCompliance) != 0;
             VirtualMachine.DisableProxySupportForRouteMaps = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.DisableProxySupportForRouteMaps) != 0;
             VirtualMachine.IsolateDDE = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsolateDDE) != 0;
-            VirtualMachine.AggressiveRegistrySandboxCachePolicy = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.AggressiveRegistryCaching) != 0;
-            VirtualMachine.ChromiumSupport = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.EnableChromiumSupport) != 0;
+            VirtualMachine.AggressiveRegistrySandboxCachePolicy = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.AggressiveRegistrySandboxCachePolicy) != 0;
+            VirtualMachine.ChromiumSupport = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.ChromiumSupport) != 0;
             VirtualMachine.HandleExplorerShellEx = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.HandleExplorerShellEx) != 0;
             VirtualMachine.HideElevated = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.HideElevated) != 0;
             VirtualMachine.UseDllInjection = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.UseDllInjection) != 0;
-            VirtualMachine.IsolateComActiveObjects = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsolateClsidsDeclaredInAppX) != 0;
+            VirtualMachine.IsolateComActiveObjects = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsolateComActiveObjects) != 0;
             VirtualMachine.IsolateProcessEnumeration = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsolateProcessEnumeration) != 0;
             VirtualMachine.IsolateDragDrop = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.IsolateDragDrop) != 0;
             VirtualMachine.CacheFileInfo = (flagsEx & (ulong)ConfigStreamerBinary.VmFlagEx.CacheFileInfo) != 0;

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 using PelvaZa.Config.Extensions;
 
 namespace PelvaZa.Config

@@ -1,4 +1,4 @@
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 namespace PelvaZa.Config
 {

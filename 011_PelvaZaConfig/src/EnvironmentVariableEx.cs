@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 namespace PelvaZa.Config
 {

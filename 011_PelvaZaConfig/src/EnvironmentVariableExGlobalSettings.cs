@@ -1,6 +1,6 @@
 using System.Xml;
 using PelvaZa.Config.Extensions;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 namespace PelvaZa.Config
 {

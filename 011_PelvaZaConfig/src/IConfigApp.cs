@@ -1,5 +1,5 @@
 using System.Windows.Forms;
-using Garrario.Client.Attributes;
+using Xenocode.Client.Attributes;
 
 namespace PelvaZa.Config
 {

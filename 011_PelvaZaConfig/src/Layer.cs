@@ -5,7 +5,6 @@ namespace PelvaZa.Config
     using PelvaZa.Config.Extensions;
     using System.Xml.XPath;
     using System.Collections.Generic;
-    using PelvaZa.Config.InvalidConfig;
     using System.Linq;
 
 	/// <summary>

@@ -3,7 +3,7 @@ using System.Xml;
 namespace PelvaZa.Config
 {
     using PelvaZa.Config.Properties;
-    using Garrario.Client.Attributes;
+    using Xenocode.Client.Attributes;
     public class LayerMachineCondition : LayerCondition
     {
         [RenameSymbol(false)]
@@ -24,6 +24,9 @@ namespace PelvaZa.Config
                     throw (new ArgumentException("MACHINE conditions only accept X86 and X64 values", "op"));
             }
         }
+        public override string Name { get { return Variable; } }
+        public override string Value { get { return _val.ToString(); } }
+        public override System.Collections.Generic.List<Operator> SupportedOperators { get { return new System.Collections.Generic.List<Operator> { Operator.Equal }; } }
         public string Val { get { return _val.ToString(); } }
         public MachineValue MachineVal { get { return _val; } }
         public override bool Test(EnvironmentStats env)

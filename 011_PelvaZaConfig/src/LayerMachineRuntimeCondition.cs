@@ -30,6 +30,9 @@ namespace PelvaZa.Config
 			}
 		}
 
+		public override string Name { get { return Variable; } }
+		public override string Value { get { return _val.ToString(); } }
+		public override System.Collections.Generic.List<Operator> SupportedOperators { get { return new System.Collections.Generic.List<Operator> { Operator.Equal }; } }
 		public string Val
 		{
 			get

@@ -239,7 +239,7 @@ namespace PelvaZa.Config {
 			// Any failure, including an unsupported machine type, yields null.
 			try {
 				using (var inputStream = File.OpenRead(path)) {
-					var pe = new Vm.Core.Images.PE.PE(inputStream, false, path, true, true, true, null, null);
+					var pe = new PelvaZa.Core.Images.PE.PE(inputStream, false, path, true, true, true, null, null);
 					switch (pe.MachineType) {
 					case PE.MachineTypeValue.x64:
 						return OSArchitecture.x64;

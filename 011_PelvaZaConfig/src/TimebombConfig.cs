@@ -8,7 +8,7 @@ namespace PelvaZa.Config
     /// Expiration settings for a package, read from and written to the "Expiration" element; every
     /// setter raises Changed only when the value really differs, and Load leaves Changed untouched.
     /// </summary>
-    public class TimebombConfig : PelvaZa.IConfigHandler
+    public class TimebombConfig : IConfigHandler
     {
         #region properties
 
@@ -40,8 +40,8 @@ namespace PelvaZa.Config
             get
             {
                 // if global expiration time is earlier, then use that instead
-                if (PelvaZa.ConfigSettings.ExpirationDateOutputs < _dtExpirationDate)
-                    return PelvaZa.ConfigSettings.ExpirationDateOutputs;
+                if (ConfigSettings.ExpirationDateOutputs < _dtExpirationDate)
+                    return ConfigSettings.ExpirationDateOutputs;
 
                 return _dtExpirationDate;
             }
@@ -53,8 +53,8 @@ namespace PelvaZa.Config
                 if (_dtExpirationDate != value)
                 {
                     // don't set epxiration date if global expiration denied this
-                    if (PelvaZa.ConfigSettings.ExpirationDateOutputs > value ||
-                        _dtExpirationDate <= PelvaZa.ConfigSettings.ExpirationDateOutputs)
+                    if (ConfigSettings.ExpirationDateOutputs > value ||
+                        _dtExpirationDate <= ConfigSettings.ExpirationDateOutputs)
                     {
                         _dtExpirationDate = value;
                         _fChanged = true;
@@ -174,20 +174,20 @@ namespace PelvaZa.Config
         public TimebombConfig()
         {
             // Set default values
-            if (PelvaZa.StringTable.Vm.HasString(NonTrialLicenseHasExpired))
-                _sExpiredMessage = PelvaZa.StringTable.Vm.GetString(NonTrialLicenseHasExpired);
+            if (StringTable.Vm.HasString(NonTrialLicenseHasExpired))
+                _sExpiredMessage = StringTable.Vm.GetString(NonTrialLicenseHasExpired);
 
-            if (PelvaZa.StringTable.Vm.HasString(NonTrialLicenseExpirationWarning))
-                _sExpirationWarning = PelvaZa.StringTable.Vm.GetString(NonTrialLicenseExpirationWarning);
+            if (StringTable.Vm.HasString(NonTrialLicenseExpirationWarning))
+                _sExpirationWarning = StringTable.Vm.GetString(NonTrialLicenseExpirationWarning);
 
-            if (PelvaZa.StringTable.Vm.HasString(DefaultUnreachableWarning))
-                _sUnreachableWarning = PelvaZa.StringTable.Vm.GetString(DefaultUnreachableWarning);
+            if (StringTable.Vm.HasString(DefaultUnreachableWarning))
+                _sUnreachableWarning = StringTable.Vm.GetString(DefaultUnreachableWarning);
 
             _dtExpirationDate = TimebombConfig.NoTimebombDate;
             _iDaysLimit = NoDaysLimit;
             // A warning period of 14 days applies only when a global expiration limit is in force;
             // with no limit, warnings are off.
-            if (PelvaZa.ConfigSettings.ExpirationDateOutputs < DateTime.MaxValue)
+            if (ConfigSettings.ExpirationDateOutputs < DateTime.MaxValue)
                 _iExpirationWarningDays = 14;
             else
                 _iExpirationWarningDays = NoExpirationWarningDays;

@@ -1773,9 +1773,9 @@ namespace PelvaZa.Config
             config.Add("suppressSandboxCollisionCheck", _fSuppressSandboxCollisionCheck.ToString());
             config.Add("subsystem", _subsystem.ToString());
             config.Add("targetArchitecture", _targetArchitecture.ToString());
-            // Auto is not written. On load the platform then stays at the value the constructor
+            // Windows is not written. On load the platform then stays at the value the constructor
             // gives it.
-            if (_targetPlatform != TargetPlatformEnum.Auto)
+            if (_targetPlatform != TargetPlatformEnum.Windows)
                 config.Add("targetPlatform", _targetPlatform.ToString());
             // This value can be null if SandboxLocation was set to null. The dictionary accepts
             // null values.

@@ -363,7 +363,7 @@ namespace PelvaZa.Config
             {
                 // Only harvest actions that target layer files have their sources copied, into
                 // that layer's files folder plus the action path.
-                if (ha.ActionType == HarvestActionType.harvest && ha.PathType == HarvestActionPathType.layerfiles)
+                if (ha.ActionType == HarvestActionType.Add && ha.PathType == HarvestPathType.Layer)
                 {
                     var basePath = commonConfig.GetFilesPathForLayer(ha.LayerName);
                     CopySources(ha.Nodes, Path.Combine(basePath, ha.Path));

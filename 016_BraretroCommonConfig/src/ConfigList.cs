@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Braretro.Common.Config
+namespace PelvaZa.Config
 {
     /// <summary>
     /// A List that keeps track of changes to the underlying collection

@@ -5,9 +5,9 @@ using Braretro.Common.Utility;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
-using Braretro.Common.Config.Properties;
+using PelvaZa.Config.Properties;
 
-namespace Braretro.Common.Config
+namespace PelvaZa.Config
 {
     /// <summary>
     /// Folds a sandbox's file and registry changes into a Configuration. Deletions are applied

@@ -6,7 +6,7 @@ using System.Text;
 
 #endregion //Using directives
 
-namespace Braretro.Common.Config {
+namespace PelvaZa.Config {
     #region Classes
 
     /// <summary>

@@ -7,7 +7,7 @@ using System.Xml;
 
 #endregion //Using directives
 
-namespace Braretro.Common.Config {
+namespace PelvaZa.Config {
     #region SnapshotDirectories
 
     /// <summary>
