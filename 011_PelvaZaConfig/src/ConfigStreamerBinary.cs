@@ -2067,7 +2067,7 @@ namespace PelvaZa.Config
             using( SizeReader sizeReader = _GetDecryptingReader( reader))
             {
                 bool hasImage = sizeReader.ReadBoolean();
-                _config.Splash.SplashTransparency = SplashImage.ColorFromArgb( sizeReader.ReadInt32());
+                _config.Splash.SplashTransparency = System.Drawing.Color.FromArgb( sizeReader.ReadInt32());
                 _config.Splash.DisplaySeconds = sizeReader.ReadInt32();
             }
         }
@@ -3261,7 +3261,7 @@ namespace PelvaZa.Config
                 file.Upgradeable = (flag & FileRegFlag.Upgradeable) != 0;
                 file.Precacheable = (flag & FileRegFlag.Precacheable) != 0
                     || _IsPrecacheableByDefault(fileName);
-                file.SetSourceSvm(offset, compressedSize, fileSize, randomSeed, md5hash);
+                file.SetSourceSvm(offset, compressedSize, fileSize, randomSeed, md5hash, null, null);
                 // Cleared before Mac metadata is read so that pre-3.5 images, which carry none,
                 // never keep values from an existing node.
                 file.UnixMode = null;

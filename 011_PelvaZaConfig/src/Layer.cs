@@ -178,7 +178,7 @@ namespace PelvaZa.Config
             _progIds = new ProgIdCollection(this);
             _extensions = new ExtensionCollection(this);
             _defaultPrograms = new DefaultProgramCollection(this);
-            _snapshotDirectories = new SnapshotDirectories();
+            _snapshotDirectories = new SnapshotDirectories(_config);
 	        _shellExtensions = new ShellExtensionCollection(this);
 		}
 		#endregion
@@ -239,7 +239,7 @@ namespace PelvaZa.Config
 			clone._extensions = this._extensions.CreateCopy(clone);
             clone._shortcuts = this._shortcuts.CreateCopy(clone);
             clone._defaultPrograms = this._defaultPrograms.CreateCopy(clone);
-            clone._snapshotDirectories = this._snapshotDirectories.CreateCopy();
+            clone._snapshotDirectories = this._snapshotDirectories.CreateCopy(config);
 			clone._shellExtensions = this._shellExtensions.CreateCopy(clone);
 			return clone;
 		}

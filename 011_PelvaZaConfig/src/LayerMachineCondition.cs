@@ -34,8 +34,8 @@ namespace PelvaZa.Config
             if (env == null) throw (new ArgumentNullException("env"));
             // An unknown OS bitness never matches either value, so the layer condition fails
             // rather than guessing.
-            if (env.IsOS64Bit == null) return false;
-            return _Test(env.IsOS64Bit.Value);
+            if (env.Architecture == null) return false;
+            return _Test(env.Architecture.Value != OSArchitecture.x86);
         }
         private bool _Test(bool fIsOS64Bit)
         {

@@ -56,11 +56,11 @@ namespace PelvaZa.Config
 				throw new ArgumentNullException("env");
 			}
 			// An unknown bitness never matches either value.
-			if (env.IsOS64Bit == null)
+			if (env.Architecture == null)
 			{
 				return false;
 			}
-			return (_Test(env.IsOS64Bit.Value));
+			return (_Test(env.Architecture.Value != OSArchitecture.x86));
 		}
 
 

@@ -67,6 +67,9 @@ namespace PelvaZa.Config
 
         public Layer DefaultLayer => this["Default"];
 
+        /// <summary>The layer that edits and merged sandbox changes go to: the Default layer.</summary>
+        public Layer ActiveLayer => DefaultLayer;
+
         public Layer GetSystemLayer(SystemLayer layer)
         {
             string layerName;

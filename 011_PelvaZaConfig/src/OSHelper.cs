@@ -69,7 +69,7 @@ namespace PelvaZa.Config
                         continue;
                     }
                     else if (layer.Condition is LayerOSCondition &&
-                        (layer.Condition as LayerOSCondition).Val == eOSValue.ToString() &&
+                        (layer.Condition as LayerOSCondition).Value == eOSValue.ToString() &&
                         layer.Condition.Op == LayerCondition.Operator.Equal)
                     {
                         _dictChildLayers.Add(layer, new List<Layer>());
@@ -82,12 +82,12 @@ namespace PelvaZa.Config
                         LayerBoolCondition lCondition = layer.Condition as LayerBoolCondition;
                         foreach (LayerOSCondition lOSCondition in lCondition.Conditions)
                         {
-                            if (lOSCondition.Val != eOSValue.ToString())
+                            if (lOSCondition.Value != eOSValue.ToString())
                             {
                                 // A name with no matching layer still adds a null entry to the
                                 // child list, but sets no parent link.
-                                _dictChildLayers[layer].Add(_layers[lOSCondition.Val]);
-                                Layer lLayer = _layers[lOSCondition.Val];
+                                _dictChildLayers[layer].Add(_layers[lOSCondition.Value]);
+                                Layer lLayer = _layers[lOSCondition.Value];
                                 if (lLayer != null)
                                 {
                                     _dictParentLayer[lLayer] = layer;
@@ -208,7 +208,7 @@ namespace PelvaZa.Config
                 {
                     foreach (LayerOSCondition c in (lOldInheritLayer.Condition as LayerBoolCondition).Conditions)
                     {
-                        if (c.Val == layer.Name)
+                        if (c.Value == layer.Name)
                         {
                             (lOldInheritLayer.Condition as LayerBoolCondition).Conditions.Remove(c);
                             lHelper._layers.MarkChanged();
@@ -287,7 +287,7 @@ namespace PelvaZa.Config
             // check for duplicates
             foreach (LayerOSCondition sub in boolCond.Conditions)
             {
-                if (sub.Val == c.Val && sub.Op == c.Op)
+                if (sub.Value == c.Value && sub.Op == c.Op)
                     return;
             }
             boolCond.Conditions.Add(c);

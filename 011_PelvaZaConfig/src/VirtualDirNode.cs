@@ -56,6 +56,15 @@ namespace PelvaZa.Config
 		}
 
 		/// <summary>
+		/// A top-level directory: it has no parent directory and belongs to the given filesystem.
+		/// </summary>
+		protected VirtualDirNode(Layer layer, VirtualFilesystem filesystem, string name, VirtualNodeIsolation isolation, bool noSync)
+			: base(layer, null, name, isolation, false, false, null, null, noSync)
+		{
+			_filesystem = filesystem;
+		}
+
+		/// <summary>
 		/// Sets the source path.
 		/// </summary>
 		private void _SetSourcePath(string sourcePath)

@@ -26,6 +26,15 @@ namespace PelvaZa.Config
             // registry.
             _reg = parent.Registry;
         }
+
+        /// <summary>
+        /// A top-level key: it has no parent key and belongs to the given registry.
+        /// </summary>
+        protected VirtualKeyNode(Layer layer, VirtualRegistry reg, string name, VirtualNodeIsolation isolation)
+            : base(layer, null, name, isolation, false, false, null, null, false)
+        {
+            _reg = reg;
+        }
         #endregion
 
         #region Methods

@@ -119,7 +119,7 @@ namespace PelvaZa.Config
 
 		protected VirtualNode(Layer layer, VirtualContainerNode parent, string name,
 			VirtualNodeIsolation? isolation, bool? readOnly, bool? hide,
-			DateTime? created, DateTime? modified, string pattern)
+			DateTime? created, DateTime? modified, string pattern = null)
 		{
 			if (layer == null || name == null) throw new ArgumentNullException("Certain VirtualNode args can't be null");
 			_layer = layer;

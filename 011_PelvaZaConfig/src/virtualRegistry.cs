@@ -93,13 +93,13 @@ namespace PelvaZa.Config {
         } // CreateCopy
 
         public VirtualValueNode GetVal(string path, bool create = false) {
-            VirtualContainerNode node = GetNode(path, true, create);
+            VirtualNode node = GetNode(path, true, create);
 
             return (VirtualValueNode)node;
         } // GetVal
 
         public VirtualKeyNode GetKey(string path, bool create = false, VirtualNodeIsolation? defaultIsolation = null) {
-            VirtualContainerNode node = GetNode(path, false, create, defaultIsolation);
+            VirtualNode node = GetNode(path, false, create, defaultIsolation);
 
             return (VirtualKeyNode)node;
         } // GetKey

@@ -26,6 +26,16 @@ namespace PelvaZa.Config
             _config = config;
         }
 
+        readonly Layer _layer;
+
+        /// <summary>The layer whose items these are; changes are reported to its configuration.</summary>
+        public Layer Layer { get { return _layer; } }
+
+        public ConfigList(Layer layer) : this(layer.Config)
+        {
+            _layer = layer;
+        }
+
         public T this[int index]
         {
             get { return this._listBase[index]; }

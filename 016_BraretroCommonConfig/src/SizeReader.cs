@@ -60,6 +60,14 @@ namespace PelvaZa.Config {
             get { return _reader.BaseStream.Position < _lEndPosition; }
         }
 
+
+        /// <summary>
+        /// Bytes left before the block end, or before the stream end while no end is known.
+        /// </summary>
+        public long RemainingBytes {
+            get { return Math.Min(_lEndPosition, _reader.BaseStream.Length) - _reader.BaseStream.Position; }
+        }
+
         #endregion //Properties
 
         #region Public methods
