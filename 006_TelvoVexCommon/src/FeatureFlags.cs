@@ -16,8 +16,8 @@ namespace TelvoVex.Common {
 		public static ProjectTypeEnum TranslateProjectType(ProjectTypeEnum type) {
 			// Only the Braretro edition downgrades a standalone executable to a DLL; every other
 			// type and edition passes through unchanged.
-			if (IsBraretroEdition() && type == ProjectTypeEnum.Executable && !IsAllowedToBuildStandaloneExe()) {
-				return ProjectTypeEnum.Dll;
+			if (IsBraretroEdition() && type == ProjectTypeEnum.Application && !IsAllowedToBuildStandaloneExe()) {
+				return ProjectTypeEnum.Component;
 			}
 
 			return type;

@@ -78,7 +78,7 @@ namespace PelvaZa.Import
                 _ReadFilesystemMetadata(packageTempFolder, status, out rootVfsPath);
 
                 // retrieve file system information
-                _ReadFiles(config, packageTempFolder, rootVfsPath, VirtualNodeIsolation.Merged, true, status);
+                _ReadFiles(config, packageTempFolder, rootVfsPath, VirtualNodeIsolation.Merge, true, status);
 
                 // retrieve information from package manifest
                 _ReadPackage(config, configExtensions, packageTempFolder, appCache, iconCache, status);
@@ -89,7 +89,7 @@ namespace PelvaZa.Import
                 {
                     // Registry.dat is optional. When it is missing, only a warning is logged and
                     // the import still goes on.
-                    _ReadRegistry(config.Layers.DefaultLayer.Registry, registryFilePath, VirtualNodeIsolation.Merged, status);
+                    _ReadRegistry(config.Layers.DefaultLayer.Registry, registryFilePath, VirtualNodeIsolation.Merge, status);
                 }
                 else
                 {
@@ -160,7 +160,7 @@ namespace PelvaZa.Import
                 _ReadFilesystemMetadata(rootLocation, status, out var rootVfsPath);
 
                 // retrieve file system information
-                _ReadFiles(config, rootLocation, rootVfsPath, VirtualNodeIsolation.Merged, false, status);
+                _ReadFiles(config, rootLocation, rootVfsPath, VirtualNodeIsolation.Merge, false, status);
 
                 // retreive registry environment files
                 var vregPath = Path.Combine(rootLocation, "root\\vreg");
@@ -171,7 +171,7 @@ namespace PelvaZa.Import
                 {
                     foreach(var vregFile in Directory.EnumerateFiles(vregPath).Where(f => f.EndsWith(".dat")))
                     {
-                        _ReadRegistry(config.Layers.DefaultLayer.Registry, vregFile, VirtualNodeIsolation.Merged, status);
+                        _ReadRegistry(config.Layers.DefaultLayer.Registry, vregFile, VirtualNodeIsolation.Merge, status);
                     }
                 }
 
@@ -364,13 +364,13 @@ namespace PelvaZa.Import
                             var targetPath = Pathing.ReplacePathTokens(target);
 
                             // Creates an entry point for wow64 applications, as there is no way to determine if the application is wow64 othewise
-                            var entryPoint = new StartupFile(config, targetPath, appName, null, false, TargetArchitecture.X86);
+                            var entryPoint = new StartupFile(config, targetPath, appName, null, false, TargetArchitecture.x86);
 
                             config.StartupFiles.Add(entryPoint);
 
                             // Creates an entry point with the same settings for the extensions, this is to allow extensions
                             // to be applied to all, the invalid entry points will simply be ignored
-                            var extensionPoint = new StartupFile(extensionsConfig, targetPath, appName, null, false, TargetArchitecture.X86);
+                            var extensionPoint = new StartupFile(extensionsConfig, targetPath, appName, null, false, TargetArchitecture.x86);
 
                             extensionsConfig.StartupFiles.Add(extensionPoint);
 
@@ -664,7 +664,7 @@ namespace PelvaZa.Import
                     // Creates a user configuration
                     var configUser = _CreateConfiguration(outputFolder);
 
-                    if (UserConfigurationImporter.Load(appvConf, configUser, VirtualNodeIsolation.Merged, appCache, iconCache))
+                    if (UserConfigurationImporter.Load(appvConf, configUser, VirtualNodeIsolation.Merge, appCache, iconCache))
                     {
                         var configName = imageName + ".xappl";
 
@@ -681,7 +681,7 @@ namespace PelvaZa.Import
                     var configDeploymentUser = _CreateConfiguration(outputFolder);
                     var configDeploymentMachine = _CreateConfiguration(outputFolder);
 
-                    if (DeploymentConfigurationImporter.Load(appvConf, configDeploymentUser, configDeploymentMachine, VirtualNodeIsolation.Merged, appCache, iconCache))
+                    if (DeploymentConfigurationImporter.Load(appvConf, configDeploymentUser, configDeploymentMachine, VirtualNodeIsolation.Merge, appCache, iconCache))
                     {
                         var configUserName = imageName + "_User.xappl";
                         var configMachineName = imageName + "_Machine.xappl";

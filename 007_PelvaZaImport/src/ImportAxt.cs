@@ -408,7 +408,7 @@ namespace PelvaZa.Import
                                                   config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(executablePath)),
                                                   string.Empty,
                                                   config.StartupFiles.Count == 0,
-                                                  TargetArchitecture.AnyArchitecture);
+                                                  TargetArchitecture.AnyCpu);
 
                     config.StartupFiles.Add(startupFile);
                 }

@@ -51,7 +51,7 @@ namespace PelvaZa.Import
 				ImportUtil.SetImporterMetadata(packagePath, config);
 
 				_ExtractPackage(packagePath, outputFolder, out var extractPath, status);
-				_ReadFiles(config, extractPath, VirtualNodeIsolation.Merged, status);
+				_ReadFiles(config, extractPath, VirtualNodeIsolation.Merge, status);
 				_ReadPackage(config, extractPath, status);
 
 				// The registry is read from the extracted copy, so this step must run before the
@@ -59,7 +59,7 @@ namespace PelvaZa.Import
 				string registryDat = Path.Combine(extractPath, "registry.dat");
 				if (LongFile.FileExists(registryDat))
 				{
-					_ReadRegistry(config.Layers.DefaultLayer.Registry, registryDat, VirtualNodeIsolation.Merged, status);
+					_ReadRegistry(config.Layers.DefaultLayer.Registry, registryDat, VirtualNodeIsolation.Merge, status);
 				}
 				else
 				{

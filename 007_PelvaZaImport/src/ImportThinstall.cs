@@ -452,7 +452,7 @@ namespace PelvaZa.Import
             switch (sIsolationMode.ToLower().Trim())
             {
                 case "full": return VirtualNodeIsolation.Full;
-                case "merged": return VirtualNodeIsolation.Merged;
+                case "merged": return VirtualNodeIsolation.Merge;
                 case "writecopy": return VirtualNodeIsolation.WriteCopy;
             }
 
@@ -480,7 +480,7 @@ namespace PelvaZa.Import
             // Captured By default
             config.Output.DiagnosticMode = true;
             defaultFilesystemIsolation = VirtualNodeIsolation.WriteCopy; // a.k.a "Captured"
-            defaultRegistryIsolation = VirtualNodeIsolation.Merged;
+            defaultRegistryIsolation = VirtualNodeIsolation.Merge;
             fAutoStartServices = true;
             fKeepAliveServices = false;
 
@@ -593,7 +593,7 @@ namespace PelvaZa.Import
                                                 {
                                                     // WriteCopy is not supported for the registry; fall back to merged isolation.
                                                     ImportLog.LogWarning(ImportResources.ExplicitRegistryWriteCopy);
-                                                    defaultRegistryIsolation = VirtualNodeIsolation.Merged;
+                                                    defaultRegistryIsolation = VirtualNodeIsolation.Merge;
                                                 }
                                                 break;
                                             }
@@ -968,7 +968,7 @@ namespace PelvaZa.Import
                                                 Path.GetFileNameWithoutExtension(sApplicationTargetTokenVariables),
                                                 sCmdArgumentsConverted, /* The first one will be the default at runtime */
                                                 (1 == nonDuplicatingStartupFilter.Count),
-                                                TargetArchitecture.ArchX86
+                                                TargetArchitecture.x86
                                             );
 
                                             config.StartupFiles.Add(startupFile);
@@ -1555,7 +1555,7 @@ namespace PelvaZa.Import
             switch (sIsolationMode.ToLower().Trim())
             {
                 case "full": return VirtualNodeIsolation.Full;
-                case "merged": return VirtualNodeIsolation.Merged;
+                case "merged": return VirtualNodeIsolation.Merge;
                 case "writecopy": return VirtualNodeIsolation.WriteCopy;
             }
 

@@ -135,7 +135,7 @@ namespace PelvaZa.Import
                             {
                                 // Only the first startup file added to an empty list can be the
                                 // default, and only when addDefaultStartupFile is true.
-                                startupFile = new StartupFile(_layer.Config, startupTag, _layer.Config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(startupTag)), PathReplacer.ReplacePath(link.Arguments), addDefaultStartupFile && _layer.Config.StartupFiles.Count == 0, TargetArchitecture.Any);
+                                startupFile = new StartupFile(_layer.Config, startupTag, _layer.Config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(startupTag)), PathReplacer.ReplacePath(link.Arguments), addDefaultStartupFile && _layer.Config.StartupFiles.Count == 0, TargetArchitecture.AnyCpu);
                                 _layer.Config.StartupFiles.Add(startupFile);
                             }
 

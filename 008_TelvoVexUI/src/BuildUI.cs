@@ -115,7 +115,7 @@ namespace TelvoVex.UI {
             // MergeBraretroDependencies, giving 10.
             int maxPhaseCount = Virtualizer.CalcPhaseCount(app.Config) +
                                 (postbuild == null ? 0 : 1) + (prebuild == null ? 0 : 1);
-    if (app.Config.ProjectType == ProjectTypeEnum.BraretroExe) {
+    if (app.Config.ProjectType == ProjectTypeEnum.Application) {
                 maxPhaseCount += Virtualizer.CalcPhaseCount(new Configuration()) + 2;
             }
             if (mergeBraretroDependencies) {
@@ -126,7 +126,7 @@ namespace TelvoVex.UI {
 
     // Checked after the phase count is set but before any progress window is shown. Returning here
     // shows no build dialog.
-    if (app.Config.ProjectType == ProjectTypeEnum.BraretroExe && String.IsNullOrEmpty(BraretroClient.FindLatestBin("ksync.exe"))) {
+    if (app.Config.ProjectType == ProjectTypeEnum.Application && String.IsNullOrEmpty(BraretroClient.FindLatestBin("ksync.exe"))) {
                 Dialogs.ShowDownloadBraretroDialog(ownerWindow);
                 return false;
             }
@@ -265,7 +265,7 @@ namespace TelvoVex.UI {
             // Captured before OutputLocation is redirected to workingDir, so the post-build step
             // still receives the path the user chose.
             var originalOutputPath = config.CalculatedOutputFilePath;
-            if (config.ProjectType == ProjectTypeEnum.BraretroExe) {
+            if (config.ProjectType == ProjectTypeEnum.Application) {
                 config.OutputLocation = workingDir;
             }
 
@@ -353,7 +353,7 @@ namespace TelvoVex.UI {
         }
 
         static bool _PostbuildProcessBraretroExeIf(Progress buildStatus, Configuration config , string originalOutputPath) {
-      if (config.ProjectType == ProjectTypeEnum.BraretroExe) {
+      if (config.ProjectType == ProjectTypeEnum.Application) {
                 StudioCredential login = LoginControl.TryGetLogin();
                 if (login == null) {
                     buildStatus.Exception = true;

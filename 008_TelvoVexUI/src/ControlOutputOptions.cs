@@ -56,7 +56,7 @@ namespace TelvoVex.UI
 
             // For other project types the groups are only disabled, so they keep the last values
             // shown.
-            if (_configApp.Config.ProjectType == ProjectTypeEnum.BraretroEXE)
+            if (_configApp.Config.ProjectType == ProjectTypeEnum.Application)
             {
                 BraretroExeOutputOptions braretroExeOutputOptions = _configApp.Config.Output.BraretroExeOutputOptions;
 

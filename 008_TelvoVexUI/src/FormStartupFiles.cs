@@ -72,9 +72,9 @@ namespace TelvoVex.UI
 
             this.Text = CommonSettings.ProductNameFlavored + Resources.DialogTitleSeparator + Resources.StartupFiles;
 
-            this.architectureBindingSource.Add(TargetArchitecture.X86);
-            this.architectureBindingSource.Add(TargetArchitecture.X64);
-            this.architectureBindingSource.Add(TargetArchitecture.AnyCPU);
+            this.architectureBindingSource.Add(TargetArchitecture.x86);
+            this.architectureBindingSource.Add(TargetArchitecture.x64);
+            this.architectureBindingSource.Add(TargetArchitecture.AnyCpu);
         }
 
         /// <summary>

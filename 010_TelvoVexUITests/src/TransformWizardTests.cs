@@ -52,7 +52,7 @@ namespace TelvoVex.UI.Tests
 			using (Configuration config = new Configuration())
 			{
 				// make sure we have a startup file setup with Word
-				config.StartupFiles.Add(new StartupFile(config, @"c:\program files\microsoft office\root\office16\winword.exe", null, null, true, TargetArchitecture.Both));
+				config.StartupFiles.Add(new StartupFile(config, @"c:\program files\microsoft office\root\office16\winword.exe", null, null, true, TargetArchitecture.AnyCpu));
 
 				// create the transform
 				ExampleO365Transform transform = new ExampleO365Transform();
@@ -74,7 +74,7 @@ namespace TelvoVex.UI.Tests
 			using (Configuration config = new Configuration())
 			{
 				// make sure we have a startup file setup with Word
-				config.StartupFiles.Add(new StartupFile(config, @"c:\program files\microsoft office\office12\winword.exe", null, null, true, TargetArchitecture.Both));
+				config.StartupFiles.Add(new StartupFile(config, @"c:\program files\microsoft office\office12\winword.exe", null, null, true, TargetArchitecture.AnyCpu));
 
 				// create the transform
 				OfficeIsolationTransform transform = new OfficeIsolationTransform();

@@ -71,7 +71,7 @@ namespace Braretro.Common.Import
                 Pathing.LoadPathTokens(fsRootDir);
 
                 // Filesystem Import: Copy files and remap into our virtual FS structure
-                _ReadFiles(config, destinationPath, fsRootDir, VirtualNodeIsolation.Uninitialized, status);
+                _ReadFiles(config, destinationPath, fsRootDir, VirtualNodeIsolation.Defaulted, status);
 
                 // XML Imports: Use the manifest/metadata to create our applications and registry xpath configs
                 _ReadPackage(config, extensionsConfig, destinationPath, appCache, iconCache, status);
@@ -84,7 +84,7 @@ namespace Braretro.Common.Import
                 if (LongFile.FileExists(registryDatFile))
                 {
                     _ReadRegistry(config.Layers.DefaultLayer.Registry, registryDatFile, 
-                        VirtualNodeIsolation.Uninitialized, status);
+                        VirtualNodeIsolation.Defaulted, status);
                 }
                 else
                 {
@@ -549,7 +549,7 @@ namespace Braretro.Common.Import
                     //
 
                     var userConfig = _CreateConfiguration(outputFolder);
-                    if (UserConfigurationImporter.Load(xmlFile, userConfig, VirtualNodeIsolation.Uninitialized, appCache, iconCache))
+                    if (UserConfigurationImporter.Load(xmlFile, userConfig, VirtualNodeIsolation.Defaulted, appCache, iconCache))
                     {
                         string userOutFile = nameNoExt + ".xappl";
                         string userOutPath = Path.Combine(outputFolder, userOutFile);
@@ -566,7 +566,7 @@ namespace Braretro.Common.Import
                     var deploymentMachineConfig = _CreateConfiguration(outputFolder);
 
                     if (DeploymentConfigurationImporter.Load(xmlFile, deploymentUserConfig, deploymentMachineConfig, 
-                        VirtualNodeIsolation.Uninitialized, appCache, iconCache))
+                        VirtualNodeIsolation.Defaulted, appCache, iconCache))
                     {
                         // Arrange our output files
                         string deploymentUserOutFile = nameNoExt + "_User.xappl";

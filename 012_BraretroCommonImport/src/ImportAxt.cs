@@ -419,7 +419,7 @@ namespace Braretro.Common.Import
 		private static string _MapPathTokens(string path)
 		{
 			// AXT allows use of short filenames in the path; we need to convert them into regular paths here as well first
-			path = PathReplacer.ReplacePath(path, TargetArchitecture.Default);
+			path = PathReplacer.ReplacePath(path, TargetArchitecture.AnyCpu);
 			string prevPath = path;
 
 			foreach (string sSearch in s_PathTokens.Keys)
@@ -470,7 +470,7 @@ namespace Braretro.Common.Import
 				{
 					// The first startup file created, when none exist yet, is marked as the
 					// auto-start file; targets already registered are reused.
-					targetStartupFile = new StartupFile(config, exePath, config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(exePath)), string.Empty, config.StartupFiles.Count == 0, TargetArchitecture.X86);
+					targetStartupFile = new StartupFile(config, exePath, config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(exePath)), string.Empty, config.StartupFiles.Count == 0, TargetArchitecture.x86);
 					config.StartupFiles.Add(targetStartupFile);
 				}
 

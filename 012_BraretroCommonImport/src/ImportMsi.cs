@@ -115,12 +115,12 @@ namespace Braretro.Common.Import
                 // Files are read before registry values, because _ReadFiles registers the startup
                 // files. Environment variables are read before the registry so [%NAME] references
                 // can resolve from the package's own variables.
-                _ReadFiles(config, tempFolder, VirtualNodeIsolation.Exclusive, status);
+                _ReadFiles(config, tempFolder, VirtualNodeIsolation.Full, status);
 
                 _ReadEnvVariables(config, msiPath);
 
                 //Mark the following list of registry nodes as exclusive since they hae system specific configurations that should not be packaged
-                VirtualNodeIsolation defaultRegIsolation = VirtualNodeIsolation.Exclusive;
+                VirtualNodeIsolation defaultRegIsolation = VirtualNodeIsolation.Full;
                 // The registry roots are set exclusive before the values are read. Afterwards, the
                 // well-known parents are changed back to merge.
                 config.Layers["Default"].Registry.Classes.Isolation = defaultRegIsolation;
@@ -777,7 +777,7 @@ namespace Braretro.Common.Import
 
                     // Every key touched by the package is set exclusive, even if GetKey returned
                     // one that already existed.
-                    key.Isolation = VirtualNodeIsolation.Exclusive; //Exludes all registry entries
+                    key.Isolation = VirtualNodeIsolation.Full; //Exludes all registry entries
 
                     // Rows with no value and a name of "*", "-" or "+" mark key create or delete
                     // actions. They carry no value to import.

@@ -856,7 +856,7 @@ namespace Braretro.Common.Import
                                         sArguments = PathReplacer.ReplacePath(sArguments);
                                     }
                                     StartupFile startupFile = new StartupFile(
-                                        config, escapedSourcePath, Path.GetFileNameWithoutExtension(escapedSourcePath), sArguments, hashStartupFiles.Count == 1, TargetArchitecture.Both);
+                                        config, escapedSourcePath, Path.GetFileNameWithoutExtension(escapedSourcePath), sArguments, hashStartupFiles.Count == 1, TargetArchitecture.AnyCpu);
                                     config.StartupFiles.Add(startupFile);
 
                                     if (hashStartupFiles.Count == 1)

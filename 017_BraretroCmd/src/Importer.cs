@@ -85,7 +85,7 @@ namespace Braretro.Cmd
                         cfg.Load(outputImage);
                         cfg.OutputFile = Guid.NewGuid().ToString() + ".svm";
                         cfg.OutputLocation = workingDir;
-                        cfg.ProjectType = ProjectTypeEnum.Xvm;
+                        cfg.ProjectType = ProjectTypeEnum.Component;
                         cfg.VirtualMachine.CompressPayload = false;
                         // Changes made to the configuration during the build are rolled back
                         // afterwards.
@@ -114,7 +114,7 @@ namespace Braretro.Cmd
                         cfg.Load(outputImage);
                         cfg.OutputFile = Guid.NewGuid().ToString() + ".svm";
                         cfg.OutputLocation = workingDir;
-                        cfg.ProjectType = ProjectTypeEnum.Xvm;
+                        cfg.ProjectType = ProjectTypeEnum.Component;
                         cfg.VirtualMachine.CompressPayload = false;
                         Configuration.RollbackChanges(new ConfigOnlyApp(cfg), delegate (Configuration c, Stream s, string wd)
                         {

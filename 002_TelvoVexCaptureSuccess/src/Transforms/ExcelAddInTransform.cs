@@ -24,7 +24,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 // Creates Excel\Resiliency under each version key if absent and gives it full
                 // isolation. Keys with non-version names such as "Common" are skipped because
                 // System.Version.TryParse rejects them.
-                officeVerKey.GetKey(@"Excel\Resiliency", true, VirtualNodeIsolation.FullIsolation);
+                officeVerKey.GetKey(@"Excel\Resiliency", true, VirtualNodeIsolation.Full);
             }
         }
 

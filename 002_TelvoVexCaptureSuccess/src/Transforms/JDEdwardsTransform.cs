@@ -32,13 +32,13 @@ namespace TelvoVex.CaptureSuccess.Transforms
             {
                 // Clears isolation on the whole JDEdwards directory tree. It checks both Program
                 // Files roots because either may hold the captured install.
-                _IsolateRecurse(dir, VirtualNodeIsolation.None);
+                _IsolateRecurse(dir, VirtualNodeIsolation.Merge);
             }
 
             dir = filesystem.GetDir(@"@PROGRAMFILESX86@\JDEdwards");
             if (dir != null)
             {
-                _IsolateRecurse(dir, VirtualNodeIsolation.None);
+                _IsolateRecurse(dir, VirtualNodeIsolation.Merge);
             }
 
             dir = filesystem.GetDir(@"@DOCUMENTSCOMMON@");

@@ -75,8 +75,8 @@ namespace TelvoVex.CaptureSuccess.Transforms
             // Registry
             //
 
-            _SetTypelibRegistryIso(_config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.FullIsolation);
-            _SetInstallerRegistryIso(_config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.FullIsolation);
+            _SetTypelibRegistryIso(_config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Full);
+            _SetInstallerRegistryIso(_config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Full);
         }
 
         private void _DoInteropTransform()

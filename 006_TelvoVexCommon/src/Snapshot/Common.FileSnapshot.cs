@@ -261,7 +261,7 @@ namespace TelvoVex.Common.Snapshot
 		{
 			// Leaf files are always isolated. Containers are isolated only when the caller asks
 			// for it.
-			VirtualNodeIsolation iso = ( isolate || !snapItem.IsContainer ) ? VirtualNodeIsolation.Isolated : VirtualNodeIsolation.None;
+			VirtualNodeIsolation iso = ( isolate || !snapItem.IsContainer ) ? VirtualNodeIsolation.Full : VirtualNodeIsolation.Merge;
 			// The parent is always in the map because AddSnapItemDiffToRecipe adds parents before
 			// their children.
 			var dir = (VirtualDirNode)seenItems[snapItem.Parent];

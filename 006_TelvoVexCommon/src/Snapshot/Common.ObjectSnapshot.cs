@@ -62,7 +62,7 @@ namespace TelvoVex.Common.Snapshot
             }
             if ( dict.ContainsKey( item ) )
             {
-                bool iso = dict[ item ].Isolation == VirtualNodeIsolation.Isolated;
+                bool iso = dict[ item ].Isolation == VirtualNodeIsolation.Full;
                 // A node that is already mapped cannot later be asked to become isolated; that
                 // request throws instead.
                 if ( isolate && !iso )
@@ -84,7 +84,7 @@ namespace TelvoVex.Common.Snapshot
                 // path as an all-or-nothing root.
                 var node = funcAddItem( item, dict, isolate || Settings.IsAllOrNothingRoot( item.FullPath, item.IsContainer ) );
                 dict[ item ] = node;
-                return node.Isolation == VirtualNodeIsolation.Isolated;
+                return node.Isolation == VirtualNodeIsolation.Full;
             }
         }
         #endregion

@@ -61,7 +61,7 @@ namespace PelvaZa.Import.AppV
               {
                 // Only cached applications with a target become startup files, always using the
                 // 32-bit view.
-                StartupFile startup = new StartupFile(config, Pathing.ReplacePathTokens(appEntry.Target), appEntry.Name, null, false, TargetArchitecture.Show32BitView);
+                StartupFile startup = new StartupFile(config, Pathing.ReplacePathTokens(appEntry.Target), appEntry.Name, null, false, TargetArchitecture.x86);
                 config.StartupFiles.Add(startup);
               }
             }

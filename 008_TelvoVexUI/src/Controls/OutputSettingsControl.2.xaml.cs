@@ -35,8 +35,8 @@ namespace TelvoVex.UI.Controls
             _refresh = refresh;
             // Items are added here rather than in XAML so selection works through ProjectTypeItem
             // equality against the configured enum value.
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Layer));
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Executable));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Component));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Application));
         }
         #endregion
 
@@ -63,7 +63,7 @@ namespace TelvoVex.UI.Controls
             var ext = ".exe";
             switch ((ProjectTypeEnum)selectedType)
             {
-                case ProjectTypeEnum.Executable:
+                case ProjectTypeEnum.Application:
                     if (!FeatureFlags.IsAllowedToBuildStandaloneExe())
                     {
                         Dialogs.ShowUpsellDialog(Application.Current.MainWindow);
@@ -74,7 +74,7 @@ namespace TelvoVex.UI.Controls
                     }
                     break;
 
-                case ProjectTypeEnum.Layer:
+                case ProjectTypeEnum.Component:
                     ext = ".svm";
                     // Diagnostic mode is turned off for layers; switching back to executable does
                     // not turn it on again.
@@ -194,9 +194,9 @@ namespace TelvoVex.UI.Controls
             {
                 switch (_type)
                 {
-                    case ProjectTypeEnum.Executable:
+                    case ProjectTypeEnum.Application:
                         return "Standalone/ISV Application (EXE)";
-                    case ProjectTypeEnum.Layer:
+                    case ProjectTypeEnum.Component:
                         return "Layer (SVM)";
                 }
                 // Unlisted types show as blank text in the combo box.

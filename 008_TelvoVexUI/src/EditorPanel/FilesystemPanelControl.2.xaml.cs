@@ -994,7 +994,7 @@ namespace TelvoVex.UI.EditorPanel
             if (node == null ||
                 (isolation == VirtualNodeIsolation.Full && _NodeHasDefaultedIsoFiles(node) &&
                     !_AskUserToConvertDefaultedFiles()) ||
-                 (isolation == VirtualNodeIsolation.DefaultedIso && node is VirtualFileNode && node.Parent.Isolation == VirtualNodeIsolation.Full && !_AskUserToConvertFullIsoDir()))
+                 (isolation == VirtualNodeIsolation.Defaulted && node is VirtualFileNode && node.Parent.Isolation == VirtualNodeIsolation.Full && !_AskUserToConvertFullIsoDir()))
             {
                 return;
             }
@@ -1018,13 +1018,13 @@ namespace TelvoVex.UI.EditorPanel
             {
                 foreach (VirtualNode child in ((VirtualDirNode)node).Items)
                 {
-                    if (child.Isolation == VirtualNodeIsolation.DefaultedIso)
+                    if (child.Isolation == VirtualNodeIsolation.Defaulted)
                     {
                         child.Isolation = VirtualNodeIsolation.Full;
                     }
                 }
             }
-            if (isolation == VirtualNodeIsolation.DefaultedIso && node is VirtualFileNode && node.Parent.Isolation == VirtualNodeIsolation.Full)
+            if (isolation == VirtualNodeIsolation.Defaulted && node is VirtualFileNode && node.Parent.Isolation == VirtualNodeIsolation.Full)
             {
                 node.Parent.Isolation = VirtualNodeIsolation.Merge;
             }
@@ -1059,7 +1059,7 @@ namespace TelvoVex.UI.EditorPanel
         private static bool _NodeHasDefaultedIsoFiles(VirtualNode node)
         {
             return node != null && node is VirtualDirNode &&
-                   ((VirtualDirNode) node).Items.Where(x => x.Isolation == VirtualNodeIsolation.DefaultedIso).Count() > 0;
+                   ((VirtualDirNode) node).Items.Where(x => x.Isolation == VirtualNodeIsolation.Defaulted).Count() > 0;
         }
 
         private static bool _AskUserToConvertDefaultedFiles()

@@ -75,7 +75,7 @@ namespace TelvoVex.UI.EditorPanel
 				return;
 
 			// Every target other than X86 counts as 64-bit here.
-			bool is64Bit = (this.ConfigApp.Config.VirtualMachine.TargetArchitecture != TargetArchitecture.X86);
+			bool is64Bit = (this.ConfigApp.Config.VirtualMachine.TargetArchitecture != TargetArchitecture.x86);
 
 			VirtualFilesystem filesys = (VirtualFilesystem)this.GetSubsystem();
 
@@ -945,7 +945,7 @@ namespace TelvoVex.UI.EditorPanel
 			{
 				// The name passed is the uppercase file name without extension, so app.exe gives
 				// APP.
-				StartupFile sf = new StartupFile(ConfigApp.Config, item.ConfigNode.GetFullPath(), System.IO.Path.GetFileNameWithoutExtension(item.ConfigNode.Name.ToUpper()), null, false, TargetArchitecture.All);
+				StartupFile sf = new StartupFile(ConfigApp.Config, item.ConfigNode.GetFullPath(), System.IO.Path.GetFileNameWithoutExtension(item.ConfigNode.Name.ToUpper()), null, false, TargetArchitecture.AnyCpu);
 				ConfigApp.Config.StartupFiles.Add(sf);
 			}
 			ConfigApp.RefreshGuiState();

@@ -114,7 +114,7 @@ namespace TelvoVex.UI.Import
 					status.StartMarqueePhase(ImportImageResources.ConfigurationSave);
 
 					fromConfig.OutputLocation = outputFolder;
-					fromConfig.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.Container);
+					fromConfig.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.Sandbox);
 					// For a prefab, every non-default layer's file system and registry are raised
 					// to private. Then, in every layer, user folders are set public and program
 					// files descendants are raised to passthrough.

@@ -112,7 +112,7 @@ namespace TelvoVex.UI.Import
                     status.StartMarqueePhase(ImportImageResources.ConfigurationSave);
 
                     cfg.OutputLocation = outputFolder;
-                    cfg.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.BraretroPackage);
+                    cfg.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.Component);
 
                     if (importAsPrefab)
                     {

@@ -76,7 +76,7 @@ namespace Braretro.Common.Import.AppV
                                             node.Filename,
                                             null,
                                             false,
-                                            TargetArchitecture.X86);
+                                            TargetArchitecture.x86);
 
                                         config.StartupFiles.Add(startupFile);
                                         node.Target = startupFile;

@@ -64,7 +64,7 @@ namespace Braretro.Common.Import.AppV
 						// startup files. Other Ids are dropped without a log entry.
 						if (app != null && !string.IsNullOrEmpty(app.Target))
 						{
-							StartupFile sf = new StartupFile(config, Pathing.ReplacePathTokens(app.Target), app.Name, null, false, TargetArchitecture.Any);
+							StartupFile sf = new StartupFile(config, Pathing.ReplacePathTokens(app.Target), app.Name, null, false, TargetArchitecture.AnyCpu);
 							config.StartupFiles.Add(sf);
 						}
 					}

@@ -152,7 +152,7 @@ namespace Braretro.Cmd.Commands
 				{
 					// Redirect-isolated nodes are shown as hidden; every other isolation is shown
 					// as a default change.
-					var change = new Diff.Change(file.Isolation == VirtualNodeIsolation.Redirect ? Diff.ChangeType.Hide : Diff.ChangeType.Default,
+					var change = new Diff.Change(file.Isolation == VirtualNodeIsolation.Hide ? Diff.ChangeType.Hide : Diff.ChangeType.Default,
 							PathReplacer.RevertPath(file.GetFullPath(), false));
 					changes.Add(change);
 					result.Add(DiffChangeResult.FromChange(change));
@@ -175,7 +175,7 @@ namespace Braretro.Cmd.Commands
 			{
 				foreach (var reg in layer.Registry.All())
 				{
-					var change = new Diff.Change(reg.Isolation == VirtualNodeIsolation.Redirect ? Diff.ChangeType.Hide : Diff.ChangeType.Default,
+					var change = new Diff.Change(reg.Isolation == VirtualNodeIsolation.Hide ? Diff.ChangeType.Hide : Diff.ChangeType.Default,
 						PathReplacer.GetNativeRegPathFromVirtual(reg.GetFullPath()));
 					changes.Add(change);
 					result.Add(DiffChangeResult.FromChange(change));

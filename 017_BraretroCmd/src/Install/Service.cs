@@ -37,7 +37,7 @@ namespace Braretro.Cmd.Install
             {
                 new ServiceFailureAction()
                 {
-                    ActionType = SC_ACTION_TYPE.SC_ACTION_RESTART,
+                    ActionType = SC_ACTION_TYPE.RestartService,
                     Delay = TimeSpan.FromSeconds(10),
                 }
             },
@@ -471,7 +471,7 @@ namespace Braretro.Cmd.Install
                 LogManager.Current.Trace(LogManager.TraceLevel.Verbose, "Recovery option \"Run a Program\" is not implemented");
             }
 
-            ServiceFailureAction[] filtered = service.FailureActions.Where(a => a.ActionType != SC_ACTION_TYPE.SC_ACTION_RUN_COMMAND).ToArray();
+            ServiceFailureAction[] filtered = service.FailureActions.Where(a => a.ActionType != SC_ACTION_TYPE.RunCommand).ToArray();
             if (filtered.Any())
             {
                 result.AddLast(" actions= " + string.Join("/", filtered.Select(action => _GetParameter(action))));
@@ -496,17 +496,17 @@ namespace Braretro.Cmd.Install
             switch (failureAction.ActionType)
             {
                 //Do nothing 
-                case SC_ACTION_TYPE.SC_ACTION_NONE:
+                case SC_ACTION_TYPE.None:
                 default:
                     return @"""""";
                 //Restart the service 
-                case SC_ACTION_TYPE.SC_ACTION_RESTART:
+                case SC_ACTION_TYPE.RestartService:
                     return @"restart/" + failureAction.Delay.TotalMilliseconds;
                 //Run a command 
-                case SC_ACTION_TYPE.SC_ACTION_RUN_COMMAND:
+                case SC_ACTION_TYPE.RunCommand:
                     return @"run/" + failureAction.Delay.TotalMilliseconds;
                 //Reboot the computer 
-                case SC_ACTION_TYPE.SC_ACTION_REBOOT:
+                case SC_ACTION_TYPE.RebootComputer:
                     return @"reboot/" + failureAction.Delay.TotalMilliseconds;
             }
         }

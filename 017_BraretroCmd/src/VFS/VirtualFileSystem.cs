@@ -106,8 +106,8 @@ namespace Braretro.Cmd.VFS
             }
             switch (vDir.BestIsolation)
             {
-                case VirtualNodeIsolation.None:
-                case VirtualNodeIsolation.Merged:
+                case VirtualNodeIsolation.WriteCopy:
+                case VirtualNodeIsolation.Merge:
                     // When the deepest virtual match is the requested directory itself, it exists
                     // virtually, with no need to touch the disk.
                     if (vDir.Depth + 1 == pathComponents.Length)
@@ -117,12 +117,12 @@ namespace Braretro.Cmd.VFS
                     // Deeper paths below a merged virtual directory can only come from the native
                     // disk.
                     return LongFile.DirectoryExists(PathReplacer.RevertPath(path));
-                case VirtualNodeIsolation.Sibling:
+                case VirtualNodeIsolation.Full:
                     // The sandboxed directory doesn't exist, therefore an isolated directory doesn't exist either
                     return vDir.Depth + 1 == pathComponents.Length;
                 // Hidden directories never exist, not even when a native directory with that name
                 // is on disk.
-                case VirtualNodeIsolation.Hidden:
+                case VirtualNodeIsolation.Hide:
                     return false;
                 default:
                     return false;
@@ -153,12 +153,12 @@ namespace Braretro.Cmd.VFS
 
             switch (vDir.BestIsolation)
             {
-                case VirtualNodeIsolation.None:
-                case VirtualNodeIsolation.Merged: // The native directory is merged with the virtual ones
+                case VirtualNodeIsolation.WriteCopy:
+                case VirtualNodeIsolation.Merge: // The native directory is merged with the virtual ones
                     return new MergedDirectory(vDir.VirtualDirNodes, path, GetSandboxedDirectory(path), null, null);
-                case VirtualNodeIsolation.Sibling: // Isolated; the native directory isn't used
+                case VirtualNodeIsolation.Full: // Isolated; the native directory isn't used
                     return new MergedDirectory(vDir.VirtualDirNodes, null, GetSandboxedDirectory(path), null, null);
-                case VirtualNodeIsolation.Hidden:
+                case VirtualNodeIsolation.Hide:
                     return null;
                 default:
                     return null;
@@ -224,7 +224,7 @@ namespace Braretro.Cmd.VFS
             var virtualDirs = _GetVirtualDirectories();
 
             var deepestMatchedDir = -1;
-            var deepestMatchIsolation = VirtualNodeIsolation.Sibling;
+            var deepestMatchIsolation = VirtualNodeIsolation.Full;
             for (int i = 0; i < pathComponents.Length; i++)
             {
                 // The prefix is rebuilt one component deeper each round, so the last match found
@@ -440,7 +440,7 @@ namespace Braretro.Cmd.VFS
                 {
                     // Only hidden children are collected here; they are used to subtract entries
                     // from the listing.
-                    if (regexFromPrefix.IsMatch(child.Name) && child.Isolation == VirtualNodeIsolation.Hidden)
+                    if (regexFromPrefix.IsMatch(child.Name) && child.Isolation == VirtualNodeIsolation.Hide)
                     {
                         result.Add(Path.Combine(directoryName, child.Name));
                     }

@@ -66,13 +66,13 @@ public partial class ProcessPanelControl : UserControl
                     this.comboBoxTargetArchitecture.SelectionChanged -= new SelectionChangedEventHandler(this.ComboBoxTargetArchitecture_SelectionChanged);
                     // TrueX64 is only offered when the config already uses it; otherwise it is
                     // removed, so the user cannot pick it here.
-                    if (this._configApp.Config.VirtualMachine.TargetArchitecture == PelvaZa.Config.TargetArchitecture.TrueX64)
+                    if (this._configApp.Config.VirtualMachine.TargetArchitecture == PelvaZa.Config.TargetArchitecture.x64)
                     {
-                        if (!this.comboBoxTargetArchitecture.Items.Contains((object)PelvaZa.Config.TargetArchitecture.TrueX64))
-                            this.comboBoxTargetArchitecture.Items.Add((object)PelvaZa.Config.TargetArchitecture.TrueX64);
+                        if (!this.comboBoxTargetArchitecture.Items.Contains((object)PelvaZa.Config.TargetArchitecture.x64))
+                            this.comboBoxTargetArchitecture.Items.Add((object)PelvaZa.Config.TargetArchitecture.x64);
                     }
                     else
-                        this.comboBoxTargetArchitecture.Items.Remove((object)PelvaZa.Config.TargetArchitecture.TrueX64);
+                        this.comboBoxTargetArchitecture.Items.Remove((object)PelvaZa.Config.TargetArchitecture.x64);
                     this.comboBoxTargetArchitecture.SelectedItem = (object)this._configApp.Config.VirtualMachine.TargetArchitecture;
                 }
                 finally

@@ -59,7 +59,7 @@ namespace TelvoVex.UI.Wizard.Snapshot
             config.Layers.Add(layer);
             layer.Name = "hide-icuuc.dll";
             layer.Condition = new LayerFileCondition(LayerCondition.Operator.IfDoesNotExist, @"@SYSWOW64@\icuuc.dll");
-            layer.Filesystem.GetFile(@"@SYSWOW64@\icuuc.dll", true).Isolation = VirtualNodeIsolation.HideFromVm;
+            layer.Filesystem.GetFile(@"@SYSWOW64@\icuuc.dll", true).Isolation = VirtualNodeIsolation.Hide;
 
             return null;
         }

@@ -60,7 +60,7 @@ namespace Braretro.Cmd.BraretroScript.Handlers
             var argsP = PathReplacer.ReplacePath(Util.ArgvToCommandLine(args));
 
             // Each startup file targets all architectures.
-            var newStartupFile = new StartupFile(context.Config, startupFileP, trigger, argsP, false, TargetArchitecture.All);
+            var newStartupFile = new StartupFile(context.Config, startupFileP, trigger, argsP, false, TargetArchitecture.AnyCpu);
 
             context.Config.StartupFiles.Add(newStartupFile);
         }
