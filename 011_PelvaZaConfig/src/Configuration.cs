@@ -538,7 +538,7 @@ namespace PelvaZa.Config
                                     {
                                         case PE.MachineTypeValue.x64:
                                             return TargetArchitecture.x64;
-                                        case PE.MachineTypeValue.X86:
+                                        case PE.MachineTypeValue.x86:
                                             return TargetArchitecture.x86;
                                         case PE.MachineTypeValue.ARM64:
                                             return TargetArchitecture.Arm64;
