@@ -6,7 +6,7 @@ using System.Text;
 
 #endregion //Using directives
 
-namespace Braretro.Common.Config {
+namespace PelvaZa.Config {
     #region Classes
 
     /// <summary>
@@ -58,6 +58,14 @@ namespace Braretro.Common.Config {
             // Only checks that the position is before the end. A read starting just before the
             // end, such as ReadInt32 with one byte left, still reads past it.
             get { return _reader.BaseStream.Position < _lEndPosition; }
+        }
+
+
+        /// <summary>
+        /// Bytes left before the block end, or before the stream end while no end is known.
+        /// </summary>
+        public long RemainingBytes {
+            get { return Math.Min(_lEndPosition, _reader.BaseStream.Length) - _reader.BaseStream.Position; }
         }
 
         #endregion //Properties

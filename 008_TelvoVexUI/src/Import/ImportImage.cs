@@ -1,5 +1,5 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Import;
 using Braretro.Common.Import.Merge;
 using Braretro.Common.Logging;
@@ -112,7 +112,7 @@ namespace TelvoVex.UI.Import
                     status.StartMarqueePhase(ImportImageResources.ConfigurationSave);
 
                     cfg.OutputLocation = outputFolder;
-                    cfg.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.BraretroPackage);
+                    cfg.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.Component);
 
                     if (importAsPrefab)
                     {

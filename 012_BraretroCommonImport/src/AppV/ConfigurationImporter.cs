@@ -4,7 +4,7 @@ using System.IO;
 
 using Microsoft.Win32;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
 using PelvaZa.Core.Images.Icon;
@@ -76,7 +76,7 @@ namespace Braretro.Common.Import.AppV
                                             node.Filename,
                                             null,
                                             false,
-                                            TargetArchitecture.X86);
+                                            TargetArchitecture.x86);
 
                                         config.StartupFiles.Add(startupFile);
                                         node.Target = startupFile;

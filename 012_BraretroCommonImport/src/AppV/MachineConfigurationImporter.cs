@@ -2,7 +2,7 @@ using System.Xml.Linq;
 
 using Microsoft.Win32;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
 using PelvaZa.Core.Images.Icon;
