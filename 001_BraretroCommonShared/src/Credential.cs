@@ -63,6 +63,16 @@ namespace Braretro.Common.Shared
 		public DateTime Created { get; set; }
 
         /// <summary>
+        /// A credential without a ticket (anonymous or offline use). No proxy credential is kept,
+        /// so bProxy marks nothing.
+        /// </summary>
+        public Credential(ServiceTopology server, string sUsername, bool bProxy) :
+                          this(server, sUsername, string.Empty, false)
+        {
+
+        }
+
+        /// <summary>
         /// Created is not written to XML, so a parsed credential is stamped with the current UTC
         /// time.
         /// </summary>

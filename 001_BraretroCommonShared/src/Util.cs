@@ -36,7 +36,7 @@ namespace Braretro.Common.Shared
         /// </summary>
         public static bool IsAdminNonUac()
         {
-            return Imports.IsUserAnAdmin() && Environment.OSVersion.Version.Major > 5;
+            return Imports.IsUserAnAdmin() && System.Environment.OSVersion.Version.Major > 5;
         }
 
         /// <summary>
@@ -664,6 +664,68 @@ namespace Braretro.Common.Shared
             }
         }
 
+
+        /// <summary>
+        /// True when the operating system is 64-bit.
+        /// </summary>
+        public static bool IsOS64Bit
+        {
+            get { return System.Environment.Is64BitOperatingSystem; }
+        }
+
+        private const string c_IdentityTokenKeyValueName = "IdentityTokenKey";
+        private static readonly TimeSpan s_IdentityTokenLifetime = TimeSpan.FromMinutes(5);
+
+        /// <summary>
+        /// A token that proves a message comes from this user on this machine: the UTC time in
+        /// ticks (hex), a '.', and an HMAC of it keyed by a per-user secret kept in the registry.
+        /// </summary>
+        public static string GenerateIdentityToken()
+        {
+            string sTime = DateTime.UtcNow.Ticks.ToString("x");
+            return sTime + "." + _IdentityTokenMac(sTime);
+        }
+
+        /// <summary>
+        /// True when the token was made by GenerateIdentityToken for this user within the last
+        /// five minutes.
+        /// </summary>
+        public static bool ValidateIdentityToken(string sToken)
+        {
+            int nDot = sToken.IndexOf('.');
+            long ticks;
+            if (nDot <= 0 || !long.TryParse(sToken.Substring(0, nDot), System.Globalization.NumberStyles.HexNumber, null, out ticks))
+            {
+                return false;
+            }
+            string sTime = sToken.Substring(0, nDot);
+            if (sToken.Substring(nDot + 1) != _IdentityTokenMac(sTime))
+            {
+                return false;
+            }
+            TimeSpan age = DateTime.UtcNow - new DateTime(ticks, DateTimeKind.Utc);
+            return age.Duration() <= s_IdentityTokenLifetime;
+        }
+
+        private static string _IdentityTokenMac(string sTime)
+        {
+            string sKey;
+            if (!GetStringValueFromStartRegistry(c_IdentityTokenKeyValueName, out sKey) || string.IsNullOrEmpty(sKey))
+            {
+                byte[] abKey = new byte[32];
+                using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+                {
+                    rng.GetBytes(abKey);
+                }
+                sKey = Convert.ToBase64String(abKey);
+                SetStringValueToStartRegistry(c_IdentityTokenKeyValueName, sKey);
+            }
+            using (var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(sKey)))
+            {
+                byte[] abMac = hmac.ComputeHash(Encoding.UTF8.GetBytes(sTime));
+                return BitConverter.ToString(abMac).Replace("-", "").ToLowerInvariant();
+            }
+        }
 
         #region Private Methods
 

@@ -140,7 +140,7 @@ namespace Braretro.Common.Shared.Configuration
 
         static Certificate()
         {
-            c_PrivateKey = ConfigurationManager.AppSettings[c_PrivateKeyElementName];
+            c_PrivateKey = System.Configuration.ConfigurationManager.AppSettings[c_PrivateKeyElementName];
         }
 
         #region Constructors and public methods

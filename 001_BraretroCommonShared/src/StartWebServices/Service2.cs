@@ -26,7 +26,7 @@ namespace Braretro.Common.Shared.StartWebServices {
 
         /// <remarks/>
         public Service2() {
-            this.Url = global::Braretro.Common.Shared.Properties.Settings.Default.Garrario_Sandbox_Shared_StartWebServices_Service;
+            this.Url = global::Braretro.Common.Shared.Properties.Settings.Default.Xenocode_Sandbox_Shared_StartWebServices_Service;
             if ((this.IsLocalFileSystemWebService(this.Url) == true)) {
                 this.UseDefaultCredentials = true;
                 this.useDefaultCredentialsSetExplicitly = false;

@@ -237,7 +237,7 @@ namespace Braretro.Common.Shared.UI
         {
             // The checkboxes stack below the publisher caption, or below the from caption when
             // lblPublisher is not visible.
-            Control control = lblPublisherCaption;
+            System.Windows.Forms.Control control = lblPublisherCaption;
             if( !lblPublisher.Visible )
             {
                 control = lblFromCaption;
@@ -364,7 +364,7 @@ namespace Braretro.Common.Shared.UI
             // picWarningShield
             //
             resources.ApplyResources(this.picWarningShield, "picWarningShield");
-            this.picWarningShield.Image = global::Braretro.Common.Shared.Properties.Resources.SecurityWarningShield;
+            this.picWarningShield.Image = global::Braretro.Common.Shared.UI.Resources.SecurityWarningShield;
             this.picWarningShield.Name = "picWarningShield";
             this.picWarningShield.TabStop = false;
             //

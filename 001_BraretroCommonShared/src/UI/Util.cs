@@ -111,7 +111,7 @@ namespace Braretro.Common.Shared.UI
                         }
                     }
 
-                    Control control = Control.FromChildHandle(msg.hwnd);
+                    System.Windows.Forms.Control control = System.Windows.Forms.Control.FromChildHandle(msg.hwnd);
 
                     if (control != null)
                     {
