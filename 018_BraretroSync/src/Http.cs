@@ -5,6 +5,7 @@ using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using Braretro.Sync.Status;
 using Braretro.Common.Logging;
+using Util = Braretro.Common.Utility.Util;
 
 namespace Braretro.Sync
 {
@@ -60,16 +61,28 @@ namespace Braretro.Sync
         }
 
         /// <summary>
-        /// Retries until the copy completes; a failure before any new bytes arrive loops again from
-        /// the same offset with no limit.
+        /// Failures with no new bytes are tried again up to this many times in a row.
         /// </summary>
+        public const int MaxRetriesWithoutProgress = 3;
+
         public static void DownloadToStream(Credential creds, Uri uri, Stream stream, string item, Action<SyncStatus> callback)
+        {
+            DownloadToStream(creds, uri, stream, item, 0, callback, null);
+        }
+
+        /// <summary>
+        /// Retries until the copy completes, resuming at the bytes already written; a failure with
+        /// no new bytes is tried again up to MaxRetriesWithoutProgress times in a row, then thrown.
+        /// Starts at fromWhere (bytes the target already holds). With a workingDir, a download
+        /// larger than that drive's free space fails with a TSyncException.
+        /// </summary>
+        public static void DownloadToStream(Credential creds, Uri uri, Stream stream, string item, long fromWhere, Action<SyncStatus> callback, string workingDir)
         {
             // Offset for the next ranged request; it only moves forward to the bytes already
             // written to the target stream.
-            long fromWhere = 0;
-            long currentProgressBytes = 0;
+            long currentProgressBytes = fromWhere;
             int retries = 0;
+            int retriesWithoutProgress = 0;
             // Counts bytes written to the target across every attempt, so after a drop it equals
             // the resume offset.
             Util.CopyStatus status = new Util.CopyStatus((bytes) =>
@@ -89,13 +102,19 @@ namespace Braretro.Sync
                         using (Stream responseStream = response.GetResponseStream())
                         {
                             Stream toDownload = responseStream;
-                            string header = response.Headers.Get(WebHeaderCollection.HttpContentLength);
+                            long remainingLength = -1;
+                            string header = response.Headers.Get("Content-Length");
+                            if (header != null && workingDir != null
+                                && long.Parse(header) > new DriveInfo(Path.GetPathRoot(Path.GetFullPath(workingDir))).AvailableFreeSpace)
+                            {
+                                throw new TSyncException(Properties.Resources.DownloadError_NotEnoughDiskSpace);
+                            }
                             if (header != null)
                             {
                                 // Content-Length covers only the requested range, so the offset is
                                 // added to get the full size; resuming at 1000 with 4000 remaining
                                 // gives a total of 5000.
-                                long remainingLength = long.Parse(header);
+                                remainingLength = long.Parse(header);
                                 remainingLength += fromWhere;
                                 // Progress is reported only when a callback exists and the server
                                 // sent a length.
@@ -105,13 +124,19 @@ namespace Braretro.Sync
                                 }
                             }
                             Util.CopyStreamStatus(toDownload, stream, status, chunkSize: chunkSize);
+                            // A connection cut may end the body early without an error; the rest
+                            // is fetched like after any other drop.
+                            if (remainingLength >= 0 && currentProgressBytes < remainingLength)
+                            {
+                                throw new IOException("The connection closed before the whole body arrived.");
+                            }
                         }
                     }
 
                     // if we get here we are successful and outta here
                     break;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is TSyncException))
                 {
 
                     // move the tailpoint up to the prefix of the stream we got
@@ -120,6 +145,7 @@ namespace Braretro.Sync
                         // since we have made progress
                         // update the progress
                         retries++;
+                        retriesWithoutProgress = 0;
                         fromWhere = currentProgressBytes;
                         LogManager.Current.Trace(LogManager.TraceLevel.Info, "Retrying download: {0} Retries: {1}", ex.Message, retries);
                     }
@@ -127,6 +153,10 @@ namespace Braretro.Sync
                     {
                         // nothing to download in stream
 						LogManager.Current.Trace(LogManager.TraceLevel.Info, "Download failed, no progress made: {0} Retries: {1}", ex.Message, retries);
+                        if (++retriesWithoutProgress > MaxRetriesWithoutProgress)
+                        {
+                            throw;
+                        }
                     }
                 }
             }

@@ -13,7 +13,7 @@ namespace Braretro.Sync.Partition
     /// </summary>
     public class FactorBlockPartitioner : BlockPartitioner
     {
-        public void Partition(string source, string sourceRelativePathWithEntryType, int windowSize, BlockingCollection<BlockHasherData> toDeduplicate, SyncUploadStatus syncUploadStatus, Action<SyncStatus> progress = null)
+        public override void Partition(string source, string sourceRelativePathWithEntryType, int windowSize, BlockingCollection<BlockHasherData> toDeduplicate, SyncUploadStatus syncUploadStatus, Action<SyncStatus> progress = null)
         {
             if (source == null)
                 throw new ArgumentNullException("fileStream");

@@ -6,7 +6,7 @@ namespace Braretro.Sync.Partition
 {
     public class NaiveBlockPartitioner : BlockPartitioner   
     {
-        public void Partition(
+        public override void Partition(
             string source, 
             string sourceRelativePathWithEntryType, 
             int windowSize,
@@ -51,7 +51,7 @@ namespace Braretro.Sync.Partition
                         Buffer.BlockCopy(buffer, 0, blockData, 0, bytesRead);
 
                         // Add one more data block
-                        toDeduplicate.Add(new BlockPartitionData(blockData));
+                        toDeduplicate.Add(new BlockPartitionData(blockData), syncUploadStatus.CancellationTokenSource.Token);
 
                         // Update partition status
                         ++syncUploadStatus.NumBlockPartitionsCreated;

@@ -82,8 +82,8 @@ namespace Braretro.Sync.Protocol
             }
             else
             {
-                // Ids other than 0, 1 and -1 are rejected, so a HashList record (id 2) cannot be
-                // read back through here.
+                // Ids other than 0, 1 and -1 are rejected; a HashList record (id 2) is read by
+                // ReadHashListFromStream.
                 throw new Exception(string.Format("Unknown TSync Binary type {0}.", id));
             }
 
@@ -96,6 +96,36 @@ namespace Braretro.Sync.Protocol
 			}
 
             return p;
+        }
+
+        /// <summary>
+        /// Reads a stream holding one HashList between BeginStream and EndOfStream, as the server
+        /// answers the hash PUT.
+        /// </summary>
+        public static HashList ReadHashListFromStream(Stream stream)
+        {
+            if (!(ReadSingleFromStream(stream) is BeginStream))
+            {
+                throw new Exception("Invalid TSync stream, expecting BeginStream");
+            }
+
+            int id = ReadInt(stream);
+            long length = ReadLong(stream);
+            if (id != HashList.Id)
+            {
+                throw new Exception(string.Format("Unexpected TSync Binary type {0}, expecting a hash list.", id));
+            }
+            HashList list = HashList.FromStream(stream);
+            if (list.Length != length)
+            {
+                throw new Exception(string.Format("Inconsistent Tsync Binary read length {0} expected {1}", list.Length, length));
+            }
+
+            if (!(ReadSingleFromStream(stream) is EndOfStream))
+            {
+                throw new Exception("Invalid TSync stream, expecting EndOfStream");
+            }
+            return list;
         }
 
         public static int ReadInt(Stream stream)

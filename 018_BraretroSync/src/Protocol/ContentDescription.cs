@@ -15,6 +15,11 @@ namespace Braretro.Sync.Protocol
         public static Version Version1 = new Version(1, 0, 0, 0);
         public static Version CurrentVersion = new Version(2, 0, 0, 0);
 
+        /// <summary>
+        /// The description of a directory entry: no size, no blocks.
+        /// </summary>
+        public static ContentDescription Empty = new ContentDescription(new ContentMeta(0, ContentMeta.Flags.None), 0, new Sha128(new byte[Sha128.Length]), new Hash[0], new int[0], null);
+
 		private ContentMeta _meta;
         private long _fileSize;
         private Sha128 _hash;
@@ -48,6 +53,32 @@ namespace Braretro.Sync.Protocol
             _blocks = blocks;
             _blockLengths = blockLengths;
             _encryptionContext = encryptionContext;
+            // As written by WriteStream: the encryption section only with a context.
+            Length = 64 + (Sha128.Length + 4) * (long)blocks.Length + (encryptionContext != null ? encryptionContext.Length : 0);
+        }
+
+        /// <summary>
+        /// Writes version 1 (no encryption section) when there is no encryption context.
+        /// </summary>
+        public void WriteStream(Stream s)
+        {
+            BinaryVersion.WriteStream(s, _encryptionContext != null ? CurrentVersion : Version1);
+            _meta.WriteStream(s);
+            Binary.WriteLong(s, _fileSize);
+            s.Write(_hash.Bytes, 0, Sha128.Length);
+            Binary.WriteLong(s, _blocks.Length);
+            foreach (Hash h in _blocks)
+            {
+                s.Write(h.Bytes, 0, h.Bytes.Length);
+            }
+            foreach (int l in _blockLengths)
+            {
+                Binary.WriteInt(s, l);
+            }
+            if (_encryptionContext != null)
+            {
+                _encryptionContext.WriteStream(s);
+            }
         }
 
 		/// <summary>
@@ -102,8 +133,8 @@ namespace Braretro.Sync.Protocol
             if (version.Major > Version1.Major)
             {
                 encryptionContext = EncryptionContext.FromStream(s, blockCount);
-                // Reading a zero marker byte yields a null context, so that dereference throws.
-                length += encryptionContext.Length;
+                // A zero marker byte yields a null context; the marker alone is one byte.
+                length += encryptionContext != null ? encryptionContext.Length : 1;
             }
 
             return new ContentDescription(meta, fileSize, hash, hashes, lengths, encryptionContext) { Length = length };

@@ -39,6 +39,22 @@ namespace Braretro.Sync.Protocol
             get { return _cd; }
         }
 
+        public string RelativePath
+        {
+            get { return _relativePath; }
+        }
+
+        new public void WriteStream(Stream s)
+        {
+            base.WriteStream(s);
+            BinaryVersion.WriteStream(s, CurrentVersion);
+            byte[] pathBytes = Encoding.UTF8.GetBytes(_relativePath);
+            Binary.WriteInt(s, pathBytes.Length);
+            s.Write(pathBytes, 0, pathBytes.Length);
+            _cd.WriteStream(s);
+            Binary.WriteLong(s, (long)_flags);
+        }
+
         public static ContentEnvelope FromStream(Stream stream)
         {
             Version v = BinaryVersion.FromStream(stream);

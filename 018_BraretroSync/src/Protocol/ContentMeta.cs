@@ -27,6 +27,13 @@ namespace Braretro.Sync.Protocol
 			_flags = flags;
 		}
 
+		public void WriteStream(Stream s)
+		{
+			Binary.WriteInt(s, Length);
+			Binary.WriteLong(s, _ts);
+			Binary.WriteLong(s, (long)_flags);
+		}
+
 		public static ContentMeta FromStream(Stream s)
 		{
 			int length = Binary.ReadInt(s);

@@ -25,6 +25,15 @@ namespace Braretro.Sync.Protocol
 			}
 		}
 
+		public void WriteStream(Stream s)
+		{
+			s.WriteByte(1);
+			foreach (Hash h in _hashes ?? new Hash[0])
+			{
+				s.Write(h.Bytes, 0, h.Bytes.Length);
+			}
+		}
+
 		public static EncryptionContext FromStream(Stream s, long count)
 		{
 			// A zero marker means no encryption data follows.

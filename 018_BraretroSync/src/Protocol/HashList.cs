@@ -6,14 +6,16 @@ using Braretro.Sync.Security;
 namespace Braretro.Sync.Protocol
 {
 	/// <summary>
-	/// Record id 2 listing a path's block hashes; it is only written here.
+	/// Record id 2 listing a path's block hashes. The client writes it in the hash PUT and reads
+	/// the server's reply, the hashes it lacks, through Binary.ReadHashListFromStream.
 	/// </summary>
 	public class HashList : Binary
 	{
+		public const int Id = 2;
 		public static Version CurrentVersion = new Version(1, 0, 0, 0);
 
 		private string _relativePath;
-		private Hash[] _blocks;
+		internal Hash[] _blocks;
 
 		public override long Length
 		{
@@ -31,10 +33,24 @@ namespace Braretro.Sync.Protocol
 		}
 
 		public HashList(string relativePath, Hash[] blocks)
-			: base(2)
+			: base(Id)
 		{
 			_relativePath = relativePath;
 			_blocks = blocks;
+		}
+
+		public static HashList FromStream(Stream s)
+		{
+			BinaryVersion.FromStream(s);
+			int pathLength = Binary.ReadInt(s);
+			if (pathLength < 0)
+			{
+				throw new InvalidDataException("Invalid path length " + pathLength);
+			}
+			byte[] pathBytes = new byte[pathLength];
+			Binary.ReadFully(s, pathBytes);
+			long count = Binary.ReadLong(s);
+			return new HashList(Encoding.UTF8.GetString(pathBytes), Hash.FromStream(s, count, Sha128.Length));
 		}
 
 		new public void WriteStream(Stream s)

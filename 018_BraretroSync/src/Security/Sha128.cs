@@ -1,11 +1,12 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using Braretro.Sync.Protocol;
 
 namespace Braretro.Sync.Security
 {
 	/// <summary>
-	/// Fixed sixteen-byte digest read from the sync protocol.
+	/// Fixed sixteen-byte digest read from the sync protocol: the first sixteen bytes of a SHA-256.
 	/// </summary>
 	public class Sha128
 	{
@@ -21,6 +22,43 @@ namespace Braretro.Sync.Security
 			}
 
 			_bytes = bytes;
+		}
+
+		/// <summary>
+		/// The digest of count bytes of data from offset.
+		/// </summary>
+		public Sha128(byte[] data, int offset, int count)
+			: this(_Sha256(data, offset, count), false)
+		{
+		}
+
+		/// <summary>
+		/// The first sixteen bytes of a SHA-256: of the given digest, or with hash set, of the
+		/// SHA-256 of the given bytes.
+		/// </summary>
+		public Sha128(byte[] bytes, bool hash)
+		{
+			byte[] digest = hash ? _Sha256(bytes, 0, bytes.Length) : bytes;
+			if (digest.Length < Length)
+			{
+				throw new Exception("Wrong byte length: expected at least " + Length + " found " + digest.Length);
+			}
+
+			_bytes = new byte[Length];
+			Buffer.BlockCopy(digest, 0, _bytes, 0, Length);
+		}
+
+		public byte[] Bytes
+		{
+			get { return _bytes; }
+		}
+
+		private static byte[] _Sha256(byte[] data, int offset, int count)
+		{
+			using (SHA256 sha = SHA256.Create())
+			{
+				return sha.ComputeHash(data, offset, count);
+			}
 		}
 
 		public static Sha128 FromStream(Stream s)
