@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 
 using Braretro.Common.Utility;
-using PelvaZa.Config;
 using Braretro.XStream.Model.Automata;
 using Braretro.XStream.Model.Assets;
 using Braretro.XStream.Model.Automata.Traversals;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Braretro.Common.Utility;
-using PelvaZa.Config;
 using Braretro.XStream.Model.Assets;
 using Braretro.XStream.Model.Transcript;
 

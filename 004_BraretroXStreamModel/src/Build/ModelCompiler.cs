@@ -329,11 +329,11 @@ namespace Braretro.XStream.Model.Build
 					// Offsets from GetFileSvmInfo are measured from the end of the package
 					// configuration, so the stream position here is added to make them absolute.
 					long lBase = fs.Position;
-					foreach (Layer l in fp.Layers)
+					foreach (PelvaZa.Config.Layer l in fp.Layers)
 					{
 						foreach (VirtualFileNode vfn in l.Filesystem.Files())
 						{
-							vfn.GetFileSvmInfo(ref lOffsetInSpace, ref lSizeOnDisk);
+							vfn.GetFileSvmInfo(out lOffsetInSpace, out lSizeOnDisk);
 
 							if (lSizeOnDisk != 0)
 							{
@@ -441,14 +441,27 @@ namespace Braretro.XStream.Model.Build
 				case AssetTypes.Rest:
 					return RestPrefix + lSequenceId.ToString() + "." + ModelCompiler.XStreamExtension;
 				case AssetTypes.Panic:
+				// Object blocks are page ranges of the panic stream, which holds every page in order.
+				case AssetTypes.Object:
 					return ModelCompiler.PanicPrefix + "." + ModelCompiler.XStreamExtension;
 				case AssetTypes.Prefetch:
+				case AssetTypes.Application:
+				case AssetTypes.StreamingPrefetch:
 					return ModelCompiler.PrefetchPrefix + "." + ModelCompiler.XStreamExtension;
+				// Save writes the object index inside the model file.
+				case AssetTypes.Model:
+				case AssetTypes.ObjectIndex:
+					return ModelCompiler.ModelFilename;
 				case AssetTypes.Registration:
+				case AssetTypes.AppConfig:
+				case AssetTypes.Build:
+				case AssetTypes.Package:
+				case AssetTypes.PackageConfigTransient:
 					// The registration file shares the prefetch prefix and differs only in its
 					// extension.
 					return ModelCompiler.PrefetchPrefix + "." + ModelCompiler.XRegExtension;
 				case AssetTypes.Sequence:
+				case AssetTypes.Transition:
 					return ModelCompiler.XStreamPrefix + lSequenceId.ToString() + "." + ModelCompiler.XStreamExtension;
 				default:
 					return null;

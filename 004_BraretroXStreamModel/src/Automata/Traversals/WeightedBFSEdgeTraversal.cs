@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Braretro.XStream.Model.Transcript;
-using Braretro.XStream.Model.Index;
 
 namespace Braretro.XStream.Model.Automata.Traversals
 {

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Braretro.XStream.Model.Transcript;
-using Braretro.XStream.Model.Index;
 using Braretro.XStream.Model.Prediction;
 
 namespace Braretro.XStream.Model.Automata.Traversals
@@ -33,7 +32,7 @@ namespace Braretro.XStream.Model.Automata.Traversals
       Transcript.Transcript t,
       
       bool fTruncateAtBufferStates,
-      double flTruncationThreshold) : base(m, s)
+      double flTruncationThreshold = 0) : base(m, s)
     {
       _p = p;
       _t = t;
