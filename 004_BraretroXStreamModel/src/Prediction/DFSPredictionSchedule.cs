@@ -11,7 +11,7 @@ namespace Braretro.XStream.Model.Prediction {
   public class DFSPredictionSchedule : PredictionSchedule {
     public const Int32 SearchVolume = 128;
 
-    public DFSPredictionSchedule(Model m, State s, Path p, Braretro.XStream.Model.Transcript.Transcript t) : base(m,s,t) {
+    public DFSPredictionSchedule(Model m, State s, Path p = null, Braretro.XStream.Model.Transcript.Transcript t = null) : base(m,s,t) {
       WeightedDFSEdgeTraversal dfs = new WeightedDFSEdgeTraversal(m,s,p,t,false);
       _sExpectedBufferState = null;
       foreach(Transition e in dfs) {

@@ -109,7 +109,7 @@ namespace Braretro.XStream.Client.Util
 		/// <param name="lOffset">The offset in the file to get.</param>
 		/// <param name="lLength">The size of the buffer to get.  If -1, the rest of the file is read.</param>
 		/// <returns>True if the file was succcessfully obtained, false if not.</returns>
-		protected override bool DownloadFile(Uri uriPath, Stream stmTarget, long lOffset, long lLength)
+		protected override bool DownloadFile(Uri uriPath, System.IO.Stream stmTarget, long lOffset, long lLength)
 		{
 			// Zero or negative length means "to end of file", so the server is asked for the total
 			// length first. With lOffset 1000 and a 5000-byte file this reads 4000 bytes.
@@ -211,7 +211,7 @@ namespace Braretro.XStream.Client.Util
 					StreamDownloadHelper.AddRequestRange(req, lOffsetBytes, lLengthBytes);
 					using (HttpWebResponse hrep = (HttpWebResponse)req.GetResponse())
 						// read into the proper offset in the return buffer.
-					using (Stream stmResponse = hrep.GetResponseStream())
+					using (System.IO.Stream stmResponse = hrep.GetResponseStream())
 					{
 						// reached EOF?
 						int iBytesRead = stmResponse.Read(abBuffer, 0, 4096);
@@ -323,7 +323,7 @@ namespace Braretro.XStream.Client.Util
 		/// <param name="lOffset">The offset in the file to get.</param>
 		/// <param name="lLength">The size of the buffer to get.  If -1, the rest of the file is read.</param>
 		/// <returns>True if the file was succcessfully obtained, false if not.</returns>
-		protected override bool DownloadFile(Uri uriPath, Stream stmTarget, long lOffset, long lLength)
+		protected override bool DownloadFile(Uri uriPath, System.IO.Stream stmTarget, long lOffset, long lLength)
 		{
 			if (lLength <= 0)
 				lLength = new FileInfo(uriPath.LocalPath).Length -lOffset;
