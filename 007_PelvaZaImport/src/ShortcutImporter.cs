@@ -6,6 +6,7 @@ using System.Linq;
 using Braretro.Common.Utility;
 using PelvaZa.Config;
 using PelvaZa.Core.Images.Icon;
+using Braretro.Common.Import;
 
 namespace PelvaZa.Import
 {
@@ -100,7 +101,7 @@ namespace PelvaZa.Import
                             shortcut.Folder = false;
                             shortcut.Arguments = link.Arguments;
                             shortcut.Description = link.Description;
-                            shortcut.ShowCmd = (short)link.DisplayMode;
+                            shortcut.ShowCmd = (short)link.WindowStyle;
                             string linkDir = link.WorkingDirectory;
 
                             shortcut.WorkingDirectory = PathReplacer.ReplacePath(linkDir);
@@ -113,7 +114,7 @@ namespace PelvaZa.Import
                             string target = _host.GetShortcutLinkTarget(path);
                             if (String.IsNullOrEmpty(target))
                             {
-                                target = link.Target;
+                                target = link.TargetPath;
                             }
 
                             string startupTag = null;

@@ -11,11 +11,12 @@ using System.Runtime.InteropServices;
 
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
-using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Win32;
-using Braretro.Common.Core.Images.Win32.Cab;
-using Braretro.Common.Core.Images.Win32.Msi;
-using MsiDb = Braretro.Common.Core.Images.Win32.Msi;
+using PelvaZa.Config;
+using PelvaZa.Core.Images.Win32;
+using PelvaZa.Core.Images.Win32.Cab;
+using PelvaZa.Core.Images.Win32.Msi;
+using MsiDb = PelvaZa.Core.Images.Win32.Msi;
+using PelvaZa.Import;
 
 namespace Braretro.Common.Import
 {
@@ -763,7 +764,7 @@ namespace Braretro.Common.Import
 
             try
             {
-                foreach (Braretro.Common.Core.Images.Win32.Msi.Registry reg in gDb.RegistryKeys)
+                foreach (PelvaZa.Core.Images.Win32.Msi.Registry reg in gDb.RegistryKeys)
                 {
                     string msiRegKeyPath = _CreateRegistryNodePath(reg, true);
                     string msiRegValueTyp = _GetKeyType(reg.Value);
@@ -897,7 +898,7 @@ namespace Braretro.Common.Import
         /// <summary>
         /// Create RegistryNode Path
         /// </summary>
-        private static string _CreateRegistryNodePath(Braretro.Common.Core.Images.Win32.Msi.Registry msiRegistry, bool fPerUser)
+        private static string _CreateRegistryNodePath(PelvaZa.Core.Images.Win32.Msi.Registry msiRegistry, bool fPerUser)
         {
             StringBuilder sb = new StringBuilder();
 

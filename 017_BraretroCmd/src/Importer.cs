@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Braretro.Common.Config;
 using Braretro.Common.Import;
+using PelvaZa.Import;
 using Braretro.Common.Utility;
 using PelvaZa.Build;
 using Braretro.Cmd.Properties;

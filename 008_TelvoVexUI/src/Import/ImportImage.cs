@@ -1,6 +1,7 @@
 using System;
 using Braretro.Common.Config;
 using Braretro.Common.Import;
+using PelvaZa.Import;
 using Braretro.Common.Import.Merge;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;

@@ -16,7 +16,7 @@ namespace TelvoVex.UI.Wizard.Import
     public override WizardPageResult BeginStep()
     {
       // The log is read each time the page begins, so it reflects the finished import.
-      this.textBoxLog.Text = Braretro.Common.Import.ImportLog.GetFinalLog();
+      this.textBoxLog.Text = PelvaZa.Import.ImportLog.GetFinalLog();
       return WizardPageResult.Ok;
     }
   }

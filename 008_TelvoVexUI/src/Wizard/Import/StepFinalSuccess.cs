@@ -10,7 +10,7 @@ namespace TelvoVex.UI.Wizard.Import
     public override WizardPageResult BeginStep()
     {
       // The log is read on entry, not at construction, so it holds the completed run.
-      this.textBoxLog.Text = Braretro.Common.Import.ImportLog.GetFinalLog();
+      this.textBoxLog.Text = PelvaZa.Import.ImportLog.GetFinalLog();
       return WizardPageResult.Ok;
     }
   }

@@ -6,6 +6,7 @@ using TelvoVex.UI.Import;
 using TelvoVex.UI.Interop.FileDialogs;
 using PelvaZa.Config;
 using PelvaZa.Import;
+using Braretro.Common.Import;
 
 namespace TelvoVex.UI.Wizard.Import
 {

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using Braretro.Common.Utility;
 using Braretro.Common.Import;
+using PelvaZa.Import;
 using TelvoVex.Common;
 using TelvoVex.UI.Import;
 using TelvoVex.UI.Interop.FileDialogs;

@@ -5,6 +5,7 @@ using TelvoVex.Common;
 using TelvoVex.UI.Interop.FileDialogs;
 using PelvaZa.Config;
 using PelvaZa.Import;
+using Braretro.Common.Import;
 
 namespace TelvoVex.UI.Wizard.Import
 {

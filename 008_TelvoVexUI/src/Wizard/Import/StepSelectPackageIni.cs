@@ -3,6 +3,7 @@ using System.IO;
 using System.ComponentModel;
 using System.Windows.Forms;
 using Braretro.Common.Import;
+using PelvaZa.Import;
 using TelvoVex.Common;
 using TelvoVex.UI.Interop.FileDialogs;
 
