@@ -8,6 +8,7 @@ using System.Collections;
 using System.Reflection;
 using System.Security.Permissions;
 using System.Runtime.InteropServices;
+using PelvaZa.Import;
 
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
@@ -16,7 +17,6 @@ using PelvaZa.Core.Images.Win32;
 using PelvaZa.Core.Images.Win32.Cab;
 using PelvaZa.Core.Images.Win32.Msi;
 using MsiDb = PelvaZa.Core.Images.Win32.Msi;
-using PelvaZa.Import;
 
 namespace Braretro.Common.Import
 {
