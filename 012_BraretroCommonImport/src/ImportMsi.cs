@@ -8,6 +8,7 @@ using System.Collections;
 using System.Reflection;
 using System.Security.Permissions;
 using System.Runtime.InteropServices;
+using PelvaZa.Import;
 
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
