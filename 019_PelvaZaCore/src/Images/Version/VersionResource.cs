@@ -234,7 +234,7 @@ namespace PelvaZa.Core.Images.Version
 			// Passing false keeps the executable's other resources; only the version entry with
 			// name id 1 and language 0 is replaced.
 			IntPtr intPtr = Win32Api.BeginUpdateResource(sPath, false);
-			Win32Api.GetLastError();
+			System.Runtime.InteropServices.Marshal.GetLastWin32Error();
 			if (intPtr == IntPtr.Zero)
 				return false;
 			// On failure here the update handle stays open and no changes are written.

@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using PelvaZa.Core.Images.Icon;
+using PelvaZa.Core.Images.PE;
+using PelvaZa.Core.Images.Version;
+using Xunit;
+
+namespace Braretro.Tests.Core;
+
+/// <summary>
+/// Reads assemblies the build makes: PelvaZa.Core.dll, and IconData.dll (tests/Core/IconData),
+/// whose Win32 resources carry app.ico.
+/// </summary>
+public class ImagesTests
+{
+    static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
+    static readonly string CoreDll = Path.Combine(OutDir, "PelvaZa.Core.dll");
+
+    [Fact]
+    public void ReadsTheVersionResource()
+    {
+        using (var stm = File.OpenRead(CoreDll))
+        {
+            var vr = new VersionResource(stm, CoreDll);
+            Assert.Equal("PelvaZa.Core", vr.Title);
+            Assert.Equal(typeof(PE).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion, vr.Version);
+        }
+    }
+
+    [Fact]
+    public void ExtractsTheIconItWasBuiltWith()
+    {
+        ResourceIcon icon = Assert.Single(ResourceIcon.ExtractAllIcons(Path.Combine(OutDir, "IconData.dll")));
+        Assert.Equal(new[] { 16 }, icon.AvailableSizes.ToArray());
+        using (var ms = new MemoryStream())
+        {
+            icon.CreateIcoFile(ms);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(OutDir, "app.ico")), ms.ToArray());
+        }
+    }
+}
