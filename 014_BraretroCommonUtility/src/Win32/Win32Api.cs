@@ -75,5 +75,49 @@ namespace Braretro.Common.Utility.Win32
 
         [DllImport("user32.dll")]
         public static extern IntPtr GetParent(IntPtr hWnd);
+
+        public const uint FILE_ATTRIBUTE_NORMAL = 0x80;
+
+        /// <summary>Which of a file's shell icons is asked for.</summary>
+        public enum ImageSizeType
+        {
+            SmallIcon,
+            LargeIcon,
+            OpenIcon,
+        }
+
+        [Flags]
+        public enum SHGFI : uint
+        {
+            SHGFI_LARGEICON = 0x0,
+            SHGFI_SMALLICON = 0x1,
+            SHGFI_OPENICON = 0x2,
+            SHGFI_USEFILEATTRIBUTES = 0x10,
+            SHGFI_ICON = 0x100,
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct SHFILEINFO
+        {
+            public IntPtr hIcon;
+            public int iIcon;
+            public uint dwAttributes;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            public string szDisplayName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
+            public string szTypeName;
+
+            public SHFILEINFO(bool empty)
+            {
+                hIcon = IntPtr.Zero;
+                iIcon = 0;
+                dwAttributes = 0;
+                szDisplayName = string.Empty;
+                szTypeName = string.Empty;
+            }
+        }
+
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+        public static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbFileInfo, SHGFI uFlags);
     }
 }
