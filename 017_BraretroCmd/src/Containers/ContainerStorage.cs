@@ -105,8 +105,7 @@ public class ContainerStorage
         
         foreach (string sandboxDir in sandboxDirs) {
             string id = LongFile.GetFileName(sandboxDir);
-            // This passes the whole sandbox directory where other callers pass a bare id.
-            string metaPath = _paths.GetContainerMetaPath(sandboxDir);
+            string metaPath = _paths.GetContainerMetaPath(id);
             if (LongFile.FileExists(metaPath))
             {
                 ContainerMeta meta = TryLoadFromFile(metaPath);
@@ -264,7 +263,7 @@ public class ContainerStorage
     public static Return PurgeLocalSandbox(string metaId)
     {
         string localPath = Path.Combine(Paths.Current.GetContainerSandboxPath(metaId), "local");
-        if (!LongFile.DeleteDirectory(localPath, recursive: true, ignoreNotFound: true))
+        if (!LongFile.DeleteDirectory(localPath, recursive: true, ignoreNotExists: true))
         {
             return Return.Failed(Resources.Utils_FailedToPurgeLocalSandbox);
         }

@@ -84,8 +84,8 @@ namespace Braretro.Cmd.Isolation
 
         public IsolationSetting(BraretroExeOutputOptions.IsolationLevel level, BraretroExeOutputOptions.IsolationOption options)
         {
-            IsolationLevel = level;
-            IsolationOption = options;
+            IsolationLevel = (IsolationLevel)level;
+            IsolationOption = (IsolationOption)options;
         }
 
         public IsolationLevel IsolationLevel { get; set; }
