@@ -28,6 +28,21 @@ namespace Braretro.Cmd
             _value = default(T);
         }
 
+        public static Return<T> Success(T value)
+        {
+            return new Return<T>(value);
+        }
+
+        public static Return<T> Failed(string errorMsg, params object[] args)
+        {
+            return new Return<T>(new ErrorMsgException(errorMsg, args), true);
+        }
+
+        public static Return<T> Failed(string errorMsg)
+        {
+            return new Return<T>(new ErrorMsgException(errorMsg), true);
+        }
+
         public T Value
         {
             get

@@ -67,6 +67,11 @@ namespace Braretro.Cmd
             return Return.Failed(Error);
         }
 
+        public Return<T> AsFailed<T>()
+        {
+            return AsFailed();
+        }
+
         public override string ToString()
         {
             if (IsSuccess)

@@ -223,6 +223,30 @@ namespace Braretro.Cmd.Rpc
             return new List<string>();
         }
 
+        public byte[] GetPortMappings()
+        {
+            using (var namedPipe = _GetClient())
+            {
+                namedPipe.Connect(ConnectionTimeoutInMilis);
+                using (var jsonRpc = JsonRpc.Attach(namedPipe))
+                {
+                    return jsonRpc.InvokeAsync<byte[]>("GetPortMappings").GetAwaiter().GetResult();
+                }
+            }
+        }
+
+        public byte[] GetObjectMappings()
+        {
+            using (var namedPipe = _GetClient())
+            {
+                namedPipe.Connect(ConnectionTimeoutInMilis);
+                using (var jsonRpc = JsonRpc.Attach(namedPipe))
+                {
+                    return jsonRpc.InvokeAsync<byte[]>("GetObjectMappings").GetAwaiter().GetResult();
+                }
+            }
+        }
+
         public int GetWinSessionId()
         {
             using (var namedPipe = _GetClient())

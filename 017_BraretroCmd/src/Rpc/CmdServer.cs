@@ -11,6 +11,7 @@ using StreamJsonRpc;
 using Braretro.Cmd.Containers;
 using Braretro.Common.Logging;
 using PelvaZa;
+using Google.Protobuf;
 
 namespace Braretro.Cmd.Rpc
 {
@@ -52,8 +53,9 @@ namespace Braretro.Cmd.Rpc
         /// A HashSet drops duplicates when the entry, a dependency and the start-files image share
         /// a path; list order is not defined.
         /// </summary>
-        public List<string> GetSvms(VirtualAppSession app)
+        public List<string> GetSvms()
         {
+            var app = _vam[_sessionId];
             HashSet<string> svmCache = new HashSet<string>();
             svmCache.Add(app.StartInfo.EntrySvm.Path);
             foreach (SvmRef svmRef in app.StartInfo.DependencySvmPaths)
@@ -63,6 +65,22 @@ namespace Braretro.Cmd.Rpc
             svmCache.Add(app.StartInfo.StartFilesSvm.Path);
 
             return svmCache.ToList();
+        }
+
+        /// <summary>
+        /// The port and object maps the runtime last reported, as protobuf bytes (empty before the
+        /// first report).
+        /// </summary>
+        public byte[] GetPortMappings()
+        {
+            var maps = _vam[_sessionId].PortMappings;
+            return maps == null ? new byte[0] : maps.ToByteArray();
+        }
+
+        public byte[] GetObjectMappings()
+        {
+            var maps = _vam[_sessionId].ObjectMappings;
+            return maps == null ? new byte[0] : maps.ToByteArray();
         }
 
         public int GetWinSessionId()
