@@ -1,5 +1,5 @@
 using Braretro.Cmd.Properties;
-using Braretro.Common.Shared.Util;
+using static Braretro.Common.Shared.Util;
 
 namespace Braretro.Cmd.DRM
 {

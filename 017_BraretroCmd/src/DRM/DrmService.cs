@@ -7,7 +7,7 @@ using Braretro.Cmd.Output;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;
-using Braretro.Common.Shared.Util;
+using static Braretro.Common.Shared.Util;
 using Braretro.Common.Shared.WebServices;
 using Environment = Braretro.Common.Shared.Environment;
 

@@ -2,7 +2,7 @@ using System;
 using Braretro.Cmd.Properties;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
-using Braretro.Common.Shared.Util;
+using static Braretro.Common.Shared.Util;
 using PelvaZa;
 
 namespace Braretro.Cmd.DRM

@@ -12,7 +12,6 @@ using Braretro.Common.Utility;
 using Braretro.Container.Common;
 using PelvaZa;
 using Braretro.Common.Shared.Recovery;
-using Braretro.Common.Shared.Util;
 using Braretro.XStream.Client;
 using Braretro.XStream.Client.Util;
 
