@@ -73,7 +73,7 @@ namespace Braretro.Cmd
                 stream.Connect(ConnectionTimeoutInMilis);
                 using (var writer = new BinaryWriter(stream))
                 {
-                    writer.Write((Int32)IpcMessageType.IsPaused);
+                    writer.Write((Int32)IpcMessageType.CheckPaused);
                     var reader = new BinaryReader(stream);
                     return reader.ReadBoolean();
                 }
@@ -89,7 +89,7 @@ namespace Braretro.Cmd
                     stream.Connect(ConnectionTimeoutInMilis);
                     using (var writer = new BinaryWriter(stream))
                     {
-                        writer.Write((Int32)IpcMessageType.PingContainer);
+                        writer.Write((Int32)IpcMessageType.Noop);
                     }
                     // A successful connect and write is taken to mean the container is running; no
                     // reply is read.
@@ -122,7 +122,7 @@ namespace Braretro.Cmd
                 stream.Connect(timeout);
                 using (var writer = new BinaryWriter(stream))
                 {
-                    writer.Write((Int32)IpcMessageType.GetContainerStatus);
+                    writer.Write((Int32)IpcMessageType.GetStatus);
                     var reader = new BinaryReader(stream);
                     return (IpcContainerStatus)reader.ReadInt32();
                 }

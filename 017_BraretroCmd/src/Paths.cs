@@ -296,6 +296,19 @@ namespace Braretro.Cmd
             return Path.Combine(RootDir, "subscriptions", filename);
         }
 
+        /// <summary>The manifest of fonts that installed containers registered.</summary>
+        public String FontsFile(bool allUsers = false)
+        {
+            var root = allUsers ? AllUsersSharedStorage : RepoRootDir;
+            return Path.Combine(root, "installation", "fonts.json");
+        }
+
+        /// <summary>The local image repository folder, which holds the images and the caches beside them.</summary>
+        public String RepoDir { get { return LocalRepoRootDir; } }
+
+        /// <summary>Executables pre-cached out of images, under the repository folder.</summary>
+        public String ExecutablesCacheDir { get { return Path.Combine(RepoDir, "assemblies"); } }
+
         public String TrustedSourcesFile(bool allUsers = false)
         {
             var filename = "trusted-sources.json";

@@ -271,7 +271,7 @@ public class ExecutablesCache
     }
 
     /// <summary>
-    /// Pre-caches the XVB's executables under $Paths.RepoDir/executablesCache/
+    /// Pre-caches the XVB's executables under Paths.ExecutablesCacheDir ($Paths.RepoDir/assemblies/)
     /// </summary>
     /// <param name="image">image to be cached</param>
     /// <param name="exeCacheDir">Executable cache directory.</param>
