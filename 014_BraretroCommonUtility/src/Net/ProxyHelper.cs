@@ -12,7 +12,7 @@ namespace Braretro.Common.Net
     {
         public static WebResponse GetWebResponse(HttpWebRequest request)
         {
-            request.Proxy = _GetProxy();
+            _SignIn(request.Proxy);
             return request.GetResponse();
         }
 
@@ -28,15 +28,21 @@ namespace Braretro.Common.Net
 
         public static void CallWebService(SoapHttpClientProtocol service, Action<SoapHttpClientProtocol> call)
         {
-            service.Proxy = _GetProxy();
+            service.Proxy = WebRequest.DefaultWebProxy;
+            _SignIn(service.Proxy);
             call(service);
         }
 
-        private static IWebProxy _GetProxy()
+        /// <summary>
+        /// The proxy asks for credentials when it answers, so this works even after the request
+        /// body was written.
+        /// </summary>
+        private static void _SignIn(IWebProxy proxy)
         {
-            IWebProxy proxy = WebRequest.GetSystemWebProxy();
-            proxy.Credentials = CredentialCache.DefaultCredentials;
-            return proxy;
+            if (proxy != null && proxy.Credentials == null)
+            {
+                proxy.Credentials = CredentialCache.DefaultCredentials;
+            }
         }
     }
 }
