@@ -24,6 +24,9 @@ namespace PelvaZa.Config
                     throw (new ArgumentException("MACHINE conditions only accept X86 and X64 values", "op"));
             }
         }
+        public override string Name { get { return Variable; } }
+        public override string Value { get { return _val.ToString(); } }
+        public override System.Collections.Generic.List<Operator> SupportedOperators { get { return new System.Collections.Generic.List<Operator> { Operator.Equal }; } }
         public string Val { get { return _val.ToString(); } }
         public MachineValue MachineVal { get { return _val; } }
         public override bool Test(EnvironmentStats env)
@@ -31,8 +34,8 @@ namespace PelvaZa.Config
             if (env == null) throw (new ArgumentNullException("env"));
             // An unknown OS bitness never matches either value, so the layer condition fails
             // rather than guessing.
-            if (env.IsOS64Bit == null) return false;
-            return _Test(env.IsOS64Bit.Value);
+            if (env.Architecture == null) return false;
+            return _Test(env.Architecture.Value != OSArchitecture.x86);
         }
         private bool _Test(bool fIsOS64Bit)
         {

@@ -4,11 +4,11 @@ using System.Security;
 using System.IO.Compression;
 using System.Reflection;
 
-using Braretro.Common.Config;
-using Braretro.Common.Core;
+using PelvaZa.Config;
+using PelvaZa.Core;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Common.Import
 {
@@ -66,7 +66,7 @@ namespace Braretro.Common.Import
             return false;
         }
 
-        public static void SetImporterMetadata(Braretro.Common.Config.Configuration config)
+        public static void SetImporterMetadata(PelvaZa.Config.Configuration config)
         {
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
             config.CustomMetadata.Add(new CustomMetadataItem("Braretro.ImportVersion", version.ToString()));

@@ -47,16 +47,28 @@ public static class LongFile
 
     /// <summary>
     /// Returns true when the directory is gone afterwards. A missing directory returns
-    /// ignoreNotExists; other failures throw.
+    /// ignoreNotExists. ignoreReadOnly clears read-only attributes below it first. Other failures
+    /// throw, or return false when throwOnFailure is false.
     /// </summary>
-    public static bool DeleteDirectory(string path, bool recursive = true, bool ignoreNotExists = false)
+    public static bool DeleteDirectory(string path, bool recursive = true, bool ignoreNotExists = false, bool ignoreReadOnly = false, bool throwOnFailure = true)
     {
         if (!Directory.Exists(path))
         {
             return ignoreNotExists;
         }
-        Directory.Delete(path, recursive);
-        return true;
+        try
+        {
+            if (ignoreReadOnly)
+            {
+                TempDirectory.UnprotectDirectory(path);
+            }
+            Directory.Delete(path, recursive);
+            return true;
+        }
+        catch (Exception) when (!throwOnFailure)
+        {
+            return false;
+        }
     }
 
     /// <summary>Returns false when the file could not be deleted, unless throwOnError.</summary>
@@ -73,7 +85,15 @@ public static class LongFile
         }
     }
 
-    public static void CopyFile(string source, string target, bool overwrite = false) => File.Copy(source, target, overwrite);
+    /// <summary>With ignoreReadonly a read-only target does not stop an overwrite.</summary>
+    public static void CopyFile(string source, string target, bool overwrite = false, bool ignoreReadonly = false)
+    {
+        if (ignoreReadonly && File.Exists(target))
+        {
+            File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
+        }
+        File.Copy(source, target, overwrite);
+    }
     public static void Move(string source, string target) => File.Move(source, target);
 
     /// <summary>Makes link a second name of existing; false when the system can't.</summary>
@@ -118,8 +138,23 @@ public static class LongFile
         modified = File.GetLastWriteTimeUtc(path);
     }
 
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    static extern IntPtr readlink(string path, byte[] buffer, IntPtr size);
+
+    /// <summary>On Unix the handle is a descriptor: the link /proc/self/fd/N names its file.</summary>
     public static void GetFileTimes(SafeFileHandle handle, out DateTime created, out DateTime accessed, out DateTime modified)
     {
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            var buffer = new byte[4096];
+            long length = (long)readlink("/proc/self/fd/" + handle.DangerousGetHandle(), buffer, (IntPtr)buffer.Length);
+            if (length < 0)
+            {
+                throw new IOException("readlink failed", System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+            }
+            GetFileTimes(System.Text.Encoding.UTF8.GetString(buffer, 0, (int)length), out created, out accessed, out modified);
+            return;
+        }
         if (!Win32Api.GetFileTime(handle, out long c, out long a, out long m))
         {
             throw new IOException("GetFileTime failed", System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error());

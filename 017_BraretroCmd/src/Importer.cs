@@ -1,7 +1,8 @@
 using System;
 using System.IO;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Import;
+using PelvaZa.Import;
 using Braretro.Common.Utility;
 using PelvaZa.Build;
 using Braretro.Cmd.Properties;
@@ -85,7 +86,7 @@ namespace Braretro.Cmd
                         cfg.Load(outputImage);
                         cfg.OutputFile = Guid.NewGuid().ToString() + ".svm";
                         cfg.OutputLocation = workingDir;
-                        cfg.ProjectType = ProjectTypeEnum.Xvm;
+                        cfg.ProjectType = ProjectTypeEnum.Component;
                         cfg.VirtualMachine.CompressPayload = false;
                         // Changes made to the configuration during the build are rolled back
                         // afterwards.
@@ -114,7 +115,7 @@ namespace Braretro.Cmd
                         cfg.Load(outputImage);
                         cfg.OutputFile = Guid.NewGuid().ToString() + ".svm";
                         cfg.OutputLocation = workingDir;
-                        cfg.ProjectType = ProjectTypeEnum.Xvm;
+                        cfg.ProjectType = ProjectTypeEnum.Component;
                         cfg.VirtualMachine.CompressPayload = false;
                         Configuration.RollbackChanges(new ConfigOnlyApp(cfg), delegate (Configuration c, Stream s, string wd)
                         {

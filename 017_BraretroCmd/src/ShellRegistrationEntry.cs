@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Config;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Cmd
 {

@@ -47,6 +47,9 @@ public class LongFileTests
         LongFile.SetFileTimes(file, modified, modified, modified);
         LongFile.GetFileTimes(file, out _, out _, out var read);
         Assert.Equal(modified, read);
+        using (var stream = LongFile.OpenRead(file))
+            LongFile.GetFileTimes(stream.SafeFileHandle, out _, out _, out read);
+        Assert.Equal(modified, read);
     }
 
     [Fact]
@@ -66,5 +69,7 @@ public class LongFileTests
         Assert.False(LongFile.DeleteDirectory(missing, true, false));
         Directory.CreateDirectory(Path.Combine(missing, "inner"));
         Assert.Throws<IOException>(() => LongFile.DeleteDirectory(missing, recursive: false));
+        Assert.False(LongFile.DeleteDirectory(missing, recursive: false, throwOnFailure: false));
+        Assert.True(LongFile.DeleteFile(Path.Combine(missing, "never-there.txt")));
     }
 }

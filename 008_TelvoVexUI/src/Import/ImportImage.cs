@@ -1,6 +1,7 @@
 using System;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Import;
+using PelvaZa.Import;
 using Braretro.Common.Import.Merge;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
@@ -112,7 +113,7 @@ namespace TelvoVex.UI.Import
                     status.StartMarqueePhase(ImportImageResources.ConfigurationSave);
 
                     cfg.OutputLocation = outputFolder;
-                    cfg.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.BraretroPackage);
+                    cfg.ProjectType = FeatureFlags.TranslateProjectType(ProjectTypeEnum.Component);
 
                     if (importAsPrefab)
                     {

@@ -1,8 +1,8 @@
 namespace Braretro.Cmd.Install
 {
     using Braretro.Cmd.Images.Resolver;
-    using Braretro.Common.Core.Images.Icon;
-    using Braretro.Common.Config;
+    using PelvaZa.Core.Images.Icon;
+    using PelvaZa.Config;
     using Braretro.Common.Logging;
 
     using System;
