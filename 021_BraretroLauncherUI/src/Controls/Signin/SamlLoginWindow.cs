@@ -1,11 +1,5 @@
 using Braretro.Common.Authentication;
-using Braretro.Common.Authentication.Extensions;
-using Braretro.Common.Authentication.Saml;
-using Braretro.Common.Graphics;
 using Braretro.Common.Logging;
-using Braretro.Common.Utility.Environment;
-using Braretro.Common.Utility.Operation;
-using CommonUtil.WPF;
 using Microsoft.Win32;
 using System;
 using System.Windows;

@@ -1,4 +1,3 @@
-using Braretro.Common.Graphics;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
