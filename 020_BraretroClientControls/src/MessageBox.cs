@@ -63,7 +63,7 @@ namespace Braretro.Client.Controls
 
 			Util.EnsureOnSTAThread(() =>
 			{
-				MessageBox dlg = new MessageBox(hwndParent, text, Resources.MessageBox_Ok, null, true);
+				MessageBox dlg = new MessageBox(hwndParent, text, Properties.Resources.MessageBox_Ok, null, true);
 				ret = dlg.ShowDialog();
 			});
 
