@@ -5,6 +5,7 @@ namespace Braretro.Client.Controls
     using System.Windows.Controls;
     using System.Windows.Interop;
     using System.Windows.Media.Imaging;
+    using Braretro.Launcher.UI;
 
     /// <summary>
     /// Modal dialog with the brand's title bar and header, a panel for its content, and an action
@@ -22,6 +23,8 @@ namespace Braretro.Client.Controls
 
             this.Title = Branding.ProductName;
             this.titleBar.Close += (sender, e) => this.Close();
+            // The dialog has no frame of its own, so it is moved by dragging it anywhere.
+            new DragManager(this);
             if (!string.IsNullOrEmpty(Branding.HeaderImagePath))
             {
                 this.header.Source = new BitmapImage(new Uri(Branding.HeaderImagePath));

@@ -51,7 +51,7 @@ namespace Braretro.Client.Controls
 			var backgroundUrl = "pack://application:,,,/Braretro.Client.Controls;component/Resources/Images/HeaderBackground.png";
 			var iconUrl = "pack://application:,,,/Braretro.Client.Controls;component/Resources/Images/Logo-Normal.png";
 			var allowChangingServer = true;
-			var window = new SigninWindow(false, server, true, allowChangingServer, backgroundUrl, iconUrl, SigninWorker.DoSignIn);
+			var window = new SigninWindow(allowChangingServer, server, true, false, backgroundUrl, iconUrl, SigninWorker.DoSignIn);
 
 			window.SignedIn += onSignedIn;
 

@@ -73,7 +73,7 @@ namespace Braretro.Client.Controls
 			}
 			else
 			{
-				var provider = user.Contains("@") ? ProviderInfoManager.GetMatchingEmail(user) : null;
+				var provider = !string.IsNullOrEmpty(user) && user.Contains("@") ? ProviderInfoManager.GetMatchingEmail(user) : null;
 				if (provider != null && provider.AuthType == ProviderInfo.ProviderType.SAML)
 				{
 					return provider;
