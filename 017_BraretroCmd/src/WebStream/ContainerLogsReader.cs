@@ -85,7 +85,7 @@ internal class ContainerLogsReader : IDisposable {
 
     private uint[] ContainerPids(string containerId) {
         string containerSandboxPath = Paths.Current.GetContainerSandboxPath(containerId);
-        var allPids = Vm.Utils.GetAppSessionProcessIds(containerSandboxPath);
+        var allPids = PelvaZa.Utils.GetAppSessionProcessIds(containerSandboxPath);
         // The first PID is skipped because it is this process itself; this relies on the order
         // returned by GetAppSessionProcessIds.
         return allPids.Skip(1).ToArray();           // first PID is C# process so skip it

@@ -75,7 +75,7 @@ namespace Braretro.Cmd.WebStream
             {
                 try
                 {
-                    _containerPIDs = Utils.GetAppSessionProcessIds(_sandboxPath);
+                    _containerPIDs = PelvaZa.Utils.GetAppSessionProcessIds(_sandboxPath);
 
                     // One process or none is treated as the application not yet running; polling
                     // retries every second.
