@@ -3,7 +3,6 @@ using Braretro.Cmd.Commands;
 using Braretro.Cmd.Properties;
 using Braretro.Common.Authentication;
 using Braretro.Common.Net;
-using Braretro.Common.Package;
 using Braretro.Common.Shared;
 
 namespace Braretro.Cmd.DRM

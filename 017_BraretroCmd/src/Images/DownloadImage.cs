@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Braretro.VM;
 using Braretro.Cmd.Repository;
 
 namespace Braretro.Cmd.Images

@@ -9,9 +9,7 @@ using Braretro.Cmd.Containers;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;
-using Braretro.Cmd.Utils;
 using Braretro.Cmd.WindowsApi;
-using Braretro.Common.Authentication.Cache;
 using PelvaZa.Config;
 using PelvaZa.Core.Images.Icon;
 using PelvaZa.Core.Images.Version;
@@ -19,7 +17,6 @@ using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using Braretro.Sync;
 using PelvaZa;
-using PelvaZa.Build;
 
 namespace Braretro.Cmd.Install
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using Braretro.Common.Authentication;
 using Braretro.Cmd.Subscriptions;
 using Braretro.Cmd.Authentication;
-using Braretro.Cmd.Gateways;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using System.Runtime.Serialization.Json;

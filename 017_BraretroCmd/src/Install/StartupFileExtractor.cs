@@ -1,11 +1,6 @@
-using Braretro.Cmd.Images.Context;
 using Braretro.Cmd.Images.Resolver;
 using PelvaZa.Config;
 using PelvaZa.Core;
-using Braretro.Common.Log;
-using Braretro.Common.Util;
-using Braretro.Common.Util.Fs;
-using Braretro.Common.Util.Process;
 
 namespace Braretro.Cmd.Install
 {

@@ -2,7 +2,6 @@ using System;
 using System.CodeDom;
 using Braretro.Cmd.Properties;
 using PelvaZa.Config;
-using Braretro.Common.Json;
 using Braretro.Common.Logging;
 
 namespace Braretro.Cmd.Isolation

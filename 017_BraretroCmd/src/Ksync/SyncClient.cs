@@ -5,7 +5,7 @@ using System.Threading;
 using System.Text;
 using System.Text.RegularExpressions;
 using Braretro.Common.Logging;
-using SyncObject;
+using static Braretro.Cmd.Ksync.SyncObject;
 using System.Diagnostics;
 using Braretro.Common.Shared.Communication;
 

@@ -12,9 +12,7 @@ using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;
 using Braretro.Common.Shared.Communication;
-using Braretro.Common.Shared.Shared;
 using Braretro.Common.Utility;
-using PelvaZa.Version;
 
 namespace Braretro.Cmd.Ksync
 {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using Braretro.Cmd.Output.RpcLineOutput;
 using Braretro.Common.Logging;
 using Braretro.Cmd.Progress;
 using Braretro.Sync.Status;

@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Shared.Communication;
-using Braretro.Common.Shared.Control.Messenger;
 
 namespace Braretro.Cmd.Redirector
 {

@@ -1,7 +1,6 @@
 using System.IO;
 using Braretro.Cmd.Images;
 using PelvaZa.Config;
-using Braretro.Common.Interop;
 using Braretro.Common.Utility;
 using PelvaZa;
 

@@ -1,4 +1,3 @@
-using Braretro.Commons;
 using Braretro.Cmd.Properties;
 
 namespace Braretro.Cmd.Subscriptions

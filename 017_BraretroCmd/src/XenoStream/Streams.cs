@@ -5,7 +5,6 @@ using Braretro.Cmd.Images.Base;
 using Braretro.Cmd.Repository;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
-using Braretro.Cmd.Shared;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;

@@ -10,7 +10,6 @@ using Braretro.Cmd.Isolation;
 using Braretro.Cmd.Mount;
 using Braretro.Cmd.VFS;
 using PelvaZa;
-using PelvaZa.Build;
 using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.Images.Resolver

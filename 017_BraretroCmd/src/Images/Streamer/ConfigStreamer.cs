@@ -1,22 +1,17 @@
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Schema;
 using Braretro.Cmd.Containers;
+using Braretro.Cmd.Output;
 using Braretro.Cmd.DRM;
 using Braretro.Common.Authentication;
 using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
-using Braretro.Common.Shared.App.Config;
 using Braretro.Common.Shared.Configuration;
 using Braretro.Common.Shared.Control;
-using Braretro.Common.Shared.Stats;
 using Braretro.Common.Utility;
-using Braretro.Container.Common;
 using PelvaZa;
-using Braretro.Common.Shared.Recovery;
-using Braretro.XStream.Client;
 using Braretro.XStream.Client.Util;
 
 namespace Braretro.Cmd.Images.Streamer
@@ -31,8 +26,10 @@ namespace Braretro.Cmd.Images.Streamer
 
         public ConfigStreamer(RunnableSvmSet svmSet, ContainerMeta containerMeta, string model,
             StandaloneLayerConfiguration config, Credential cred, bool enableDiagnostics, Paths paths,
-            IDictionary<string, string> envVariablesOverrides, string args)
-            : base(svmSet, containerMeta, model, cred, enableDiagnostics, paths, envVariablesOverrides, Enumerable.Empty<VmSettings>(), args)
+            IDictionary<string, string> envVariablesOverrides, string args,
+            LineOutput lineOutput, int stopAfterRemoteDisconnect, ContainerStateNotifier notifier, ContainerSession containerSession)
+            : base(svmSet, containerMeta, model, cred, enableDiagnostics, paths, null, envVariablesOverrides, Enumerable.Empty<VmSettings>(), args,
+                lineOutput, stopAfterRemoteDisconnect, notifier, containerSession)
         {
             _config = config;
         }

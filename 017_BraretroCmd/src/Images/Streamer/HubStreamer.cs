@@ -1,18 +1,14 @@
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Schema;
 using Braretro.Cmd.Containers;
+using Braretro.Cmd.Output;
 using Braretro.Cmd.DRM;
 using Braretro.Cmd.Repository;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Shared.Control;
-using Braretro.Common.Shared.Stats;
 using Braretro.Common.Utility;
-using Braretro.Container.Common;
 using PelvaZa;
-using Braretro.Common.Shared.Recovery;
-using Braretro.XStream.Client;
 using Braretro.XStream.Client.Util;
 
 namespace Braretro.Cmd.Images.Streamer
@@ -26,8 +22,10 @@ namespace Braretro.Cmd.Images.Streamer
 
         public HubStreamer(RunnableSvmSet svmSet, ContainerMeta containerMeta, string model, Credential cred, bool enableDiagnostics, Paths paths,
             StreamRepoCache cache,
-            IDictionary<string, string> envVariablesOverrides, IEnumerable<VmSettings> disableVmSettings, string args)
-            : base(svmSet, containerMeta, model, cred, enableDiagnostics, paths, envVariablesOverrides, disableVmSettings, args)
+            IDictionary<string, string> envVariablesOverrides, IEnumerable<VmSettings> disableVmSettings, string args,
+            LineOutput lineOutput, int stopAfterRemoteDisconnect, ContainerStateNotifier notifier, ContainerSession containerSession)
+            : base(svmSet, containerMeta, model, cred, enableDiagnostics, paths, cache, envVariablesOverrides, disableVmSettings, args,
+                lineOutput, stopAfterRemoteDisconnect, notifier, containerSession)
         {
             this._cache = cache;
         }

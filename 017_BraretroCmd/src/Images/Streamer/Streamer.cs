@@ -92,12 +92,12 @@ namespace Braretro.Cmd.Images.Streamer
 			}
 		}
 
-		private StreamDownloadHelper CreateStreamer(StreamedSvmRef svmRef)
+		protected virtual StreamDownloadHelper CreateStreamer(StreamedSvmRef svmRef)
 		{
 			return new RepoStreamDownloader(_cred, svmRef, Model, _cache);
 		}
 
-		private RuntimeMonitor CreateRuntimeMonitor(VirtualAppSession session)
+		protected virtual RuntimeMonitor CreateRuntimeMonitor(VirtualAppSession session)
 		{
 			RuntimeMonitorConfig cfg = null;
 			if (Settings.Current.ServiceTopology.StartWebServiceRoot != null)
@@ -109,6 +109,14 @@ namespace Braretro.Cmd.Images.Streamer
 			}
 
 			return new RuntimeMonitor(cfg, session, Creds);
+		}
+
+		/// <summary>
+		/// Whether the runtime monitor (usage and licence checks) is started for the session.
+		/// </summary>
+		protected virtual bool ShouldUseDrm()
+		{
+			return true;
 		}
 
 		/// <summary>
@@ -273,7 +281,8 @@ namespace Braretro.Cmd.Images.Streamer
 						{
 							// XStream client start downloading content
 							// After prefetch sequence is complete, actual application process/thread starts
-							drm.Start();
+							if (ShouldUseDrm())
+								drm.Start();
 							downloader.Start();
 						}
 						catch (Exception ex)

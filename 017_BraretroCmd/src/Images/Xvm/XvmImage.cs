@@ -1,5 +1,4 @@
 using System;
-using Braretro.Cmd.Repository.Local;
 
 namespace Braretro.Cmd.Images.Xvm
 {
