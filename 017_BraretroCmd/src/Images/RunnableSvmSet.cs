@@ -1,3 +1,4 @@
+using Braretro.Cmd.Images.Resolver;
 using System.Collections.Generic;
 using System.Linq;
 using Braretro.Cmd.Images.Base;

@@ -1,3 +1,4 @@
+using static Braretro.Common.Shared.Control.Messenger;
 using System;
 using System.Diagnostics;
 using System.Net;

@@ -28,11 +28,6 @@ namespace Braretro.Cmd.WebStream
         }
     }
 
-    internal class SnappedEventArgs : EventArgs
-    {
-        public List<Screenshot> Screenshots { get; set; }
-    }
-
     /// <summary>
     /// Each time the finder reports the container's windows, captures them with the capturer and
     /// hands the shots to Snapped (on the finder's thread).

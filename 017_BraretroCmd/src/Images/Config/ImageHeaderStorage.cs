@@ -5,6 +5,7 @@ using Braretro.Cmd.Hub;
 using Braretro.Cmd.Images.Resolver;
 using PelvaZa.Config;
 using Braretro.Common.Shared;
+using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.Images.Config
 {
