@@ -60,7 +60,7 @@ namespace Braretro.Cmd.Hub
 				restApiUtils = new RestUtils(HubApiProtocolVersion, clientOutdatedUri =>
 				{
 					_lineOutput.OutputLine(Resources.NeedNewVersion, clientOutdatedUri);
-				});
+				}, publisherKey: null, userAgent: null);
 			}
 			_restUtils = restApiUtils;
 

@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
+using PelvaZa;
 
 namespace Braretro.Cmd.Install
 {

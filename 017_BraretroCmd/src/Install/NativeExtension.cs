@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Braretro.Common.Authentication;
 using Braretro.Cmd.Subscriptions;
-using Braretro.Cmd.Authentication;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using System.Runtime.Serialization.Json;
