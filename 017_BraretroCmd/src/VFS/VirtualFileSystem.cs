@@ -19,10 +19,10 @@ namespace Braretro.Cmd.VFS
     public class VirtualFileSystem
     {
         readonly string _sandboxFileSystemPath;
-        readonly IEnumerable<Common.Config.VirtualFilesystem> _fileSystems;
+        readonly IEnumerable<VirtualFilesystem> _fileSystems;
         readonly MountConfig _mountConfig;
 
-        public VirtualFileSystem(string sandBoxPath, IEnumerable<Common.Config.VirtualFilesystem> fileSystems, MountConfig mountConfig)
+        public VirtualFileSystem(string sandBoxPath, IEnumerable<VirtualFilesystem> fileSystems, MountConfig mountConfig)
         {
             // Sandboxed copies live under the roaming mods folder of the sandbox, so every
             // sandboxed path is built from this root.
