@@ -48,6 +48,28 @@ namespace Braretro.Common.Authentication
             }
 		}
 
+		/// <summary>
+		/// Retrieves a ticket for the local user with Integrated Windows Auth: the request carries
+		/// the current Windows identity, and the user is read from the returned ticket.
+		/// </summary>
+		public static UserTicket GetTicketIWA(bool rememberMe)
+		{
+			var url = new UriBuilder(Server);
+			url.Path = "/0.1/auth/iwa";
+
+			var wr = (HttpWebRequest)HttpWebRequest.Create(url.Uri);
+			wr.UseDefaultCredentials = true;
+			if (rememberMe)
+				wr.Headers.Add("X-Spoon-RememberMe", bool.TrueString);
+
+			using (var resp = ProxyHelper.GetWebResponse(wr))
+			using (var reader = new StreamReader(resp.GetResponseStream()))
+			{
+				string ticket = reader.ReadToEnd();
+				return ToUserTicket(null, ticket);
+			}
+		}
+
 		public static UserTicket GetOpenIDTicket(string user, string idToken, string accessToken, 
 			string authority, string appId, string tenantId, bool? rememberMe)
 		{
