@@ -30,6 +30,9 @@ namespace PelvaZa.Config
 			}
 		}
 
+		public override string Name { get { return Variable; } }
+		public override string Value { get { return _val.ToString(); } }
+		public override System.Collections.Generic.List<Operator> SupportedOperators { get { return new System.Collections.Generic.List<Operator> { Operator.Equal }; } }
 		public string Val
 		{
 			get
@@ -53,11 +56,11 @@ namespace PelvaZa.Config
 				throw new ArgumentNullException("env");
 			}
 			// An unknown bitness never matches either value.
-			if (env.IsOS64Bit == null)
+			if (env.Architecture == null)
 			{
 				return false;
 			}
-			return (_Test(env.IsOS64Bit.Value));
+			return (_Test(env.Architecture.Value != OSArchitecture.x86));
 		}
 
 

@@ -8,14 +8,15 @@ using System.Collections;
 using System.Reflection;
 using System.Security.Permissions;
 using System.Runtime.InteropServices;
+using PelvaZa.Import;
 
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
-using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Win32;
-using Braretro.Common.Core.Images.Win32.Cab;
-using Braretro.Common.Core.Images.Win32.Msi;
-using MsiDb = Braretro.Common.Core.Images.Win32.Msi;
+using PelvaZa.Config;
+using PelvaZa.Core.Images.Win32;
+using PelvaZa.Core.Images.Win32.Cab;
+using PelvaZa.Core.Images.Win32.Msi;
+using MsiDb = PelvaZa.Core.Images.Win32.Msi;
 
 namespace Braretro.Common.Import
 {
@@ -115,12 +116,12 @@ namespace Braretro.Common.Import
                 // Files are read before registry values, because _ReadFiles registers the startup
                 // files. Environment variables are read before the registry so [%NAME] references
                 // can resolve from the package's own variables.
-                _ReadFiles(config, tempFolder, VirtualNodeIsolation.Exclusive, status);
+                _ReadFiles(config, tempFolder, VirtualNodeIsolation.Full, status);
 
                 _ReadEnvVariables(config, msiPath);
 
                 //Mark the following list of registry nodes as exclusive since they hae system specific configurations that should not be packaged
-                VirtualNodeIsolation defaultRegIsolation = VirtualNodeIsolation.Exclusive;
+                VirtualNodeIsolation defaultRegIsolation = VirtualNodeIsolation.Full;
                 // The registry roots are set exclusive before the values are read. Afterwards, the
                 // well-known parents are changed back to merge.
                 config.Layers["Default"].Registry.Classes.Isolation = defaultRegIsolation;
@@ -763,7 +764,7 @@ namespace Braretro.Common.Import
 
             try
             {
-                foreach (Braretro.Common.Core.Images.Win32.Msi.Registry reg in gDb.RegistryKeys)
+                foreach (PelvaZa.Core.Images.Win32.Msi.Registry reg in gDb.RegistryKeys)
                 {
                     string msiRegKeyPath = _CreateRegistryNodePath(reg, true);
                     string msiRegValueTyp = _GetKeyType(reg.Value);
@@ -777,7 +778,7 @@ namespace Braretro.Common.Import
 
                     // Every key touched by the package is set exclusive, even if GetKey returned
                     // one that already existed.
-                    key.Isolation = VirtualNodeIsolation.Exclusive; //Exludes all registry entries
+                    key.Isolation = VirtualNodeIsolation.Full; //Exludes all registry entries
 
                     // Rows with no value and a name of "*", "-" or "+" mark key create or delete
                     // actions. They carry no value to import.
@@ -897,7 +898,7 @@ namespace Braretro.Common.Import
         /// <summary>
         /// Create RegistryNode Path
         /// </summary>
-        private static string _CreateRegistryNodePath(Braretro.Common.Core.Images.Win32.Msi.Registry msiRegistry, bool fPerUser)
+        private static string _CreateRegistryNodePath(PelvaZa.Core.Images.Win32.Msi.Registry msiRegistry, bool fPerUser)
         {
             StringBuilder sb = new StringBuilder();
 

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Braretro.Common.Config
+namespace PelvaZa.Config
 {
     /// <summary>
     /// A List that keeps track of changes to the underlying collection
@@ -24,6 +24,16 @@ namespace Braretro.Common.Config
         public ConfigList(Configuration config)
         {
             _config = config;
+        }
+
+        readonly Layer _layer;
+
+        /// <summary>The layer whose items these are; changes are reported to its configuration.</summary>
+        public Layer Layer { get { return _layer; } }
+
+        public ConfigList(Layer layer) : this(layer.Config)
+        {
+            _layer = layer;
         }
 
         public T this[int index]

@@ -4,10 +4,10 @@ using System.IO;
 
 using Microsoft.Win32;
 
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Utility;
 using Braretro.Common.Logging;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Core.Images.Icon;
 
 namespace Braretro.Common.Import.AppV
 {
@@ -76,7 +76,7 @@ namespace Braretro.Common.Import.AppV
                                             node.Filename,
                                             null,
                                             false,
-                                            TargetArchitecture.X86);
+                                            TargetArchitecture.x86);
 
                                         config.StartupFiles.Add(startupFile);
                                         node.Target = startupFile;
