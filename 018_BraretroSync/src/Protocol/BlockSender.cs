@@ -207,15 +207,16 @@ namespace Braretro.Sync.Protocol
         /// <param name="blockBatchRequestState"></param>
         private void GetResponseAndResetRequest(BlockBatchRequestState blockBatchRequestState)
         {
-            // The counters and the reset happen only when a response arrives; if GetResponse
-            // throws, the blocks stay queued for replay.
+            // Closing the request stream sends the last chunk, which the server waits for before
+            // it answers. The counters and the reset happen only when a response arrives; if
+            // GetResponse throws, the blocks stay queued for replay.
+            blockBatchRequestState.Stream.Dispose();
             using (blockBatchRequestState.Request.GetResponse())
             {
                 _syncUploadStatus.MaxBlocksSentInPostRequest = Math.Max(_syncUploadStatus.MaxBlocksSentInPostRequest, blockBatchRequestState.BatchCount);
                 _syncUploadStatus.NumBlocksPosted += blockBatchRequestState.BatchCount;
                 _syncUploadStatus.NumPostRequests++;
                 
-                blockBatchRequestState.Stream.Dispose();
                 blockBatchRequestState.Request = null;
                 blockBatchRequestState.BatchBlocks.Clear();
             }

@@ -15,7 +15,7 @@ namespace Braretro.Sync.Protocol
 		public static Version CurrentVersion = new Version(1, 0, 0, 0);
 
 		private string _relativePath;
-		internal Hash[] _blocks;
+		public Hash[] _blocks;
 
 		public override long Length
 		{
