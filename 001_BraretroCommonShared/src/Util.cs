@@ -666,6 +666,28 @@ namespace Braretro.Common.Shared
 
 
         /// <summary>
+        /// The highest version among the folders named by a version under
+        /// sInstallRoot\braretro (one folder per installed client revision); null when none.
+        /// </summary>
+        public static Version FindLatestSandmanRevision(string sInstallRoot)
+        {
+            Version latest = null;
+            string sDir = Path.Combine(sInstallRoot, "braretro");
+            if (Directory.Exists(sDir))
+            {
+                foreach (string sSubDir in Directory.GetDirectories(sDir))
+                {
+                    Version ver;
+                    if (Version.TryParse(Path.GetFileName(sSubDir), out ver) && (latest == null || ver > latest))
+                    {
+                        latest = ver;
+                    }
+                }
+            }
+            return latest;
+        }
+
+        /// <summary>
         /// True when the operating system is 64-bit.
         /// </summary>
         public static bool IsOS64Bit
