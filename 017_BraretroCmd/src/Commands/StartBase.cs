@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using System.Linq;
+using Mono.Options;
 using Braretro.Common.Authentication;
 using Braretro.Common.Config;
 using Braretro.Common.Logging;
@@ -270,7 +271,7 @@ namespace Braretro.Cmd.Commands
             {
                 _fetchRule = ImageFetchRule.LocalFirst;
             });
-            HasOption("offline", "Resources.Run_Command_Offline", ignored => _SetOfflineMode(), hidden:true);
+            HasOption("offline", Properties.Resources.Run_Command_Offline, ignored => _SetOfflineMode(), hidden:true);
             HasOption("route-add=", Properties.Resources.Start_Command_RouteAdd, v =>
             {
                 _appConfig.Routes.Add(new NetworkRoute(v, NetworkRoute.Types.Allow));
@@ -1588,12 +1589,12 @@ namespace Braretro.Cmd.Commands
             /// returned in Remaining rather than in ParsedArguments.
             /// </summary>
             public static OrginalFlags OriginalFlags(
-                NDesk.Options.OptionSet options, IEnumerable<string> arguments)
+                Mono.Options.OptionSet options, IEnumerable<string> arguments)
             {
                 List<string> parsedOutFlags = new List<string>();
 
                 OptionSet set = new OptionSet();
-                foreach (NDesk.Options.Option theOption1 in options)
+                foreach (Mono.Options.Option theOption1 in options)
                 {
                     // This copies the loop variable into a local so that each lambda captures its
                     // own option, not a shared one.
@@ -1605,7 +1606,7 @@ namespace Braretro.Cmd.Commands
                         // "attach". For a valued option it keeps its trailing "=" or ":", which is
                         // why the value is appended directly below.
                         string longestFormOfOption = originOption.Prototype.Split('|').Last();
-                        if (originOption.OptionValueType == NDesk.Options.OptionValueType.None)
+                        if (originOption.OptionValueType == Mono.Options.OptionValueType.None)
                         {
                             parsedOutFlags.Add("--" + longestFormOfOption);
 
