@@ -4,14 +4,14 @@ using System.Linq;
 
 using IWshRuntimeLibrary;
 
-using Braretro.Common.Config;
-using Braretro.Common.Core.Images.Icon;
+using PelvaZa.Config;
+using PelvaZa.Core.Images.Icon;
 using Braretro.Common.Utility;
 
 using File = System.IO.File;
 using Path = System.IO.Path;
 
-using Icon = Braretro.Common.Core.Images.Icon.Icon;
+using Icon = PelvaZa.Core.Images.Icon.Icon;
 
 using XElement = System.Xml.Linq.XElement;
 using XNamespace = System.Xml.Linq.XNamespace;
@@ -64,7 +64,7 @@ namespace Braretro.Common.Import.AppV
 						// startup files. Other Ids are dropped without a log entry.
 						if (app != null && !string.IsNullOrEmpty(app.Target))
 						{
-							StartupFile sf = new StartupFile(config, Pathing.ReplacePathTokens(app.Target), app.Name, null, false, TargetArchitecture.Any);
+							StartupFile sf = new StartupFile(config, Pathing.ReplacePathTokens(app.Target), app.Name, null, false, TargetArchitecture.AnyCpu);
 							config.StartupFiles.Add(sf);
 						}
 					}

@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using Mono.Options;
 using Braretro.Common.Authentication;
-using Braretro.Common.Config;
+using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Cmd.Commands.Mappings;
