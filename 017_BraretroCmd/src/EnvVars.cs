@@ -30,13 +30,13 @@ namespace Braretro.Cmd
         /// </summary>
         static EnvVars()
         {
-            // Only names in this list are accepted from the command line; other --BRARETRO arguments
+            // Only names in this list are accepted from the command line; other --TURBO arguments
             // are ignored.
             All = new string[] { TURBOAS, TURBOCONTAINERSESSIONID, TURBOCONTANERNAME, TURBODOMAIN, TURBODIRECTDOWNLOAD, TURBOHOST, TURBOIMAGEACCESS, TURBOLAUNCHER, TURBOLAUNCHID, TURBONAMEDARGS, TURBOREPO, TURBOROOT, TURBOUSER, TURBOUSERAGENT, TURBOTICKET };
             var args = Environment.GetCommandLineArgs();
             foreach(var arg in args)
             {
-                if (arg.StartsWith("--BRARETRO", StringComparison.OrdinalIgnoreCase))
+                if (arg.StartsWith("--TURBO", StringComparison.OrdinalIgnoreCase))
                 {
                     // Only the text between the first and second '=' is used, so a value
                     // containing '=' is cut short.
