@@ -98,12 +98,14 @@ namespace Braretro.Cmd.BraretroScript
                 if (condition != null && !condition.Evaluate())
                     continue;
 
-                Return<Command> parsed = null;
-                if (symbol != SymbolConstants.SYMBOL_BATCH && symbol != SymbolConstants.SYMBOL_VAR)
+                var isBatchOrVar = symbol == SymbolConstants.SYMBOL_BATCH || symbol == SymbolConstants.SYMBOL_VAR;
+                var parsed = isBatchOrVar ? null : Build(symbol, rest);
+                var wrongForm = symbol == SymbolConstants.SYMBOL_BATCH ? Words(rest).Count > 1
+                    : symbol == SymbolConstants.SYMBOL_VAR ? KeyValue(rest).Item2 == null : parsed == null;
+                if (wrongForm)
+                    return Error(new UnexpectedTokenError(rest.Trim().Length > 0 ? rest.Trim() : "(EOL)", i + 1, indent + word.Length + 2), token);
+                if (!isBatchOrVar)
                 {
-                    parsed = Build(symbol, rest);
-                    if (parsed == null)
-                        return Error(new UnexpectedTokenError(rest.Trim().Length > 0 ? rest.Trim() : "(EOL)", i + 1, indent + word.Length + 2), token);
                     if (parsed.IsFailure)
                         return Error(new ParserError(parsed.ErrorMsg, i + 1, indent + 1), token);
                     // The first line of a batch block opens the scope that gathers the block's commands.
