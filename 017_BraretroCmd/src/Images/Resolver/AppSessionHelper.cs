@@ -37,7 +37,7 @@ namespace Braretro.Cmd.Images.Resolver
 
             info.MessageBoxTitle = Properties.Resources.VmTitle;
 
-            info.NotificationFlags = NotificationFlags.ExitProcess | (sendStats ? NotificationFlags.ProcessMetrics : NotificationFlags.None);
+            info.NotificationFlags = NotificationFlags.SendProcessNotifications | (sendStats ? NotificationFlags.SendExecutionStats : NotificationFlags.None);
             info.ExclusiveXLayerIdToSendExecutionStatsFor = exclusiveXLayerIdToSendExecutionStatsFor;
             info.ProcessFlags = ProcessFlags.ProtectProcess;
             info.ForceEnableSettings.AddRange(VmSettingsProvider.GetForceEnableSettings(meta, enableDiagnostics, disableDrm));
