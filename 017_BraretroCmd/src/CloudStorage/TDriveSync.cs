@@ -65,7 +65,7 @@ namespace Braretro.Cmd.CloudStorage
             {
                 // The first step swallows every failure, so the snapshot below still runs and
                 // later uploads still have a baseline.
-                string remote = Settings.Current.ServiceTopology.Domain;
+                var remote = Settings.Current.ServiceTopology.Domain;
                 string workingDir = meta.WorkingDir;
                 if (string.IsNullOrEmpty(workingDir))
                 {
@@ -141,9 +141,9 @@ namespace Braretro.Cmd.CloudStorage
                     string itemName = LongFile.GetFileName(detail.Path);
                     // Any upload failure ends the loop, so the remaining files are not tried and
                     // the error is only logged.
-                    FilesApiClient.Upload(_creds.Server.Domain, detail.Path, _remotePath, itemName, _creds);
+                    FilesApiClient.Upload(_creds.Server.Domain, detail.Path, _remotePath, itemName, _creds, System.Threading.CancellationToken.None);
                     LogManager.Current.Trace(LogManager.TraceLevel.Warning, "[TDriveSync] Uploaded file: {0}", itemName);
-                    output.OutputEvent("tdrive-upload", null, null, null, null, null, null, itemName);
+                    output.Output(new RpcOutput { Event = "tdrive-upload", Name = itemName });
                 }
             }
             catch (Exception ex)

@@ -3,6 +3,7 @@ using System.CodeDom;
 using Braretro.Cmd.Properties;
 using PelvaZa.Config;
 using Braretro.Common.Logging;
+using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.Isolation
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Braretro.Common.Logging;
 using Braretro.Cmd.Progress;
+using static Braretro.Cmd.Output.RpcLineOutput;
 using Braretro.Sync.Status;
 
 namespace Braretro.Cmd.Ksync

@@ -18,6 +18,17 @@ namespace Braretro.Cmd.Mount
         [DataMember(Name = "target")]
         public string TargetPath;
 
+        /// <summary>The host folder behind the mount: the native path, or the folder in the other container's sandbox.</summary>
+        public string SourcePath
+        {
+            get
+            {
+                if (Source.HostNative != null)
+                    return Source.HostNative;
+                return System.IO.Path.Combine(Paths.Current.GetRoamingModsPath(Source.Container.Id), Source.Container.Path);
+            }
+        }
+
         public MountPoint(MountTarget source, string targetPath)
         {
             Source = source;

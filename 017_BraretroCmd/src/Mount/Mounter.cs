@@ -33,11 +33,7 @@ namespace Braretro.Cmd.Mount
         /// </summary>
         public string MountSourcePath(MountPoint mount)
         {
-            if (mount.Source.HostNative != null)
-            {
-                return mount.Source.HostNative;
-            }
-            return Path.Combine(Paths.Current.GetRoamingModsPath(mount.Source.Container.Id), mount.Source.Container.Path);
+            return mount.SourcePath;
         }
 
         /// <summary>

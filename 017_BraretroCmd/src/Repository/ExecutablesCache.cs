@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Braretro.Cmd.Images;
+using Braretro.Cmd.Images.Base;
 using Braretro.Cmd.Install;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Xml;
 using Braretro.Common.Logging;
+using Braretro.Common.Utility;
 using Console=System.Console;
 using Braretro.Cmd.Properties;
 

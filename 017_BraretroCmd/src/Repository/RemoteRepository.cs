@@ -153,7 +153,7 @@ namespace Braretro.Cmd.Repository
             // reference missing data.
             var syncStatus = PushImage(localMeta, progress);
             if (syncStatus.IsFailure) {
-                return new Return<PushResult>(syncStatus);
+                return new Return<PushResult>(syncStatus.Error, true);
             }
             return PostRevision(localMeta);
         }
@@ -172,7 +172,7 @@ namespace Braretro.Cmd.Repository
             var syncResult = PushModel(image, modelLocation, modelRevision, progress);
             if (syncResult.IsFailure)
             {
-                return new Return<PushResult>(syncResult);
+                return new Return<PushResult>(syncResult.Error, true);
             }
             return PostModelRevision(image, modelRevision);
         }
@@ -184,15 +184,15 @@ namespace Braretro.Cmd.Repository
             var recipeHash = _GetRecipeHash(recipeLocation);
             if (recipeHash.IsFailure)
                 return
-                    new Return<PushResult>(recipeHash.Error);
+                    new Return<PushResult>(recipeHash.Error, true);
             var recipeRevision = _GetNextRecipeRevision(image, recipeHash);
             if (recipeRevision.IsFailure)
                 return
-                    new Return<PushResult>(recipeRevision.Error);
+                    new Return<PushResult>(recipeRevision.Error, true);
             var syncResult = PushRecipe(image, recipeLocation, recipeHash, recipeRevision, progress);
             if (syncResult.IsFailure)
                 return
-                    new Return<PushResult>(syncResult);
+                    new Return<PushResult>(syncResult.Error, true);
             return PostRecipeRevision(image, recipeHash, recipeRevision);
         }
 

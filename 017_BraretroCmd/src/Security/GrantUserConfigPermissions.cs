@@ -49,7 +49,7 @@ namespace Braretro.Cmd.Security
                         );
                 }
 
-                using (var images = new LocalExclusiveStorage(settings.ImagePath))
+                using (var images = new LocalExclusiveStorage(settings.ImagePath, null))
                 {
                     // The repo files are created if needed so that per-file rights can be set on
                     // them before any user opens them.

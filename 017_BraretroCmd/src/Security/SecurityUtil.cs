@@ -1,3 +1,4 @@
+using Braretro.Common.Utility;
 using Braretro.Common.Logging;
 using System;
 using System.Diagnostics;

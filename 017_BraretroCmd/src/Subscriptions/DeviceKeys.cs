@@ -249,7 +249,7 @@ namespace Braretro.Cmd.Subscriptions
                     pubKeyValue.Member = creds.Username;
                 }
                 string path = "/0.1/device-keys";
-                var manageHostsUri = new UriBuilder(creds.Server.GetApiWebServiceWithFallback(useTnlr: true));
+                var manageHostsUri = new UriBuilder(creds.Server.GetApiWebServiceWithFallback(isFallBack: true));
                 manageHostsUri.Path = Paths.UrlCombine(manageHostsUri.Path, path);
 
                 string pubKeyJson = JsonConvert.SerializeObject(pubKeyValue);
@@ -434,7 +434,7 @@ namespace Braretro.Cmd.Subscriptions
                 }}
             }, deviceKey.PrivateKey, JwsAlgorithm.RS256);
 
-            var baseUrl = topology.GetApiWebServiceWithFallback(useTnlr: true).AbsoluteUri;
+            var baseUrl = topology.GetApiWebServiceWithFallback(isFallBack: true).AbsoluteUri;
             var uri = Paths.UrlCombine(baseUrl, "/0.1/device-keys/login");
             var request = WebRequest.Create(uri);
             request.Headers.Add("X-Braretro-Device-Key", devTicket);

@@ -197,6 +197,11 @@ namespace Braretro.Cmd.Subscriptions
                 }
             }
 
+            public string ToJsonString()
+            {
+                return JsonConvert.SerializeObject(this);
+            }
+
             public bool Remove(Subscription sub)
             {
                 var old = _subscriptions;
