@@ -70,6 +70,7 @@ namespace Braretro.Cmd
         public static void CopyStream(Stream source, Stream target) { Braretro.Common.Utility.Util.CopyStream(source, target); }
         public static string ArgvToCommandLine(IEnumerable<string> argv) { return Braretro.Common.Shared.Util.ArgvToCommandLine(argv); }
         public static bool GetIntValueFromStartRegistry(string name, out int value) { return Braretro.Common.Shared.Util.GetIntValueFromStartRegistry(name, out value); }
+        public static bool GetIntValueFromStartRegistry(RegistryKey root, string name, out int value) { return Braretro.Common.Shared.Util.GetIntValueFromStartRegistry(root, name, out value); }
 
         /// <summary>Lower-case hex, two digits a byte.</summary>
         public static string ToHex(byte[] bytes)

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using Braretro.Common.Utility;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -32,7 +32,7 @@ public class ContainerMeta {
     [DataMember(Name = "lastModified")] public DateTime LastModifiedTime;
     [DataMember(Name = "lastSaved")] public DateTime LastSavedTime;
     [DataMember(Name = "images")] public string[] ImageNames;
-    [DataMember(Name = "inputImages")] public string[] InputImageNames;
+    [DataMember(Name = "inputImages")] public List<string> InputImageNames;
     [DataMember(Name = "xvm")] public string XvmName;
     [DataMember(Name = "isolation")] public IsolationLevel Isolation = IsolationLevel.Full;
     [DataMember(Name = "isolationOption")] public IsolationOption IsolationOption = IsolationOption.None;
@@ -58,7 +58,7 @@ public class ContainerMeta {
     [DataMember(Name = "objectMaps")] private string[] _objectMaps;
     [DataMember(Name = "hosts")] private string[] _hosts;
     [DataMember(Name = "links")] private string[] _links;
-    [DataMember(Name = "shortcuts")] private List<string> _registeredShortcuts;
+    [DataMember(Name = "shortcuts")] private HashSet<string> _registeredShortcuts;
     [DataMember(Name = "mounts")] public MountConfig MountConfig;
     [DataMember(Name = "sync")] public ContainerSync ContainerSync;
     [DataMember(Name = "proxy")] public ProxySettings ProxySettings;
@@ -79,7 +79,7 @@ public class ContainerMeta {
     public string[] ObjectMaps { get { return _objectMaps ?? (_objectMaps = new string[0]); } set { _objectMaps = value; } }
     public string[] Hosts { get { return _hosts ?? (_hosts = new string[0]); } set { _hosts = value; } }
     public string[] Links { get { return _links ?? (_links = new string[0]); } set { _links = value; } }
-    public List<string> RegisteredShortcuts { get { return _registeredShortcuts ?? (_registeredShortcuts = new List<string>()); } set { _registeredShortcuts = value; } }
+    public HashSet<string> RegisteredShortcuts { get { return _registeredShortcuts ?? (_registeredShortcuts = new HashSet<string>()); } set { _registeredShortcuts = value; } }
     public ActiveDirectoryConfig ADConfig { get { return _adConfig ?? (_adConfig = new ActiveDirectoryConfig()); } set { _adConfig = value; } }
 
     public XvmImage Xvm {
@@ -116,11 +116,11 @@ public class ContainerMeta {
 
     /// <summary>The images as the user named them when the container was made.</summary>
     public IEnumerable<Image> InputImages() {
-        return (InputImageNames ?? new string[0]).Select(Image.FromString).ToList();
+        return (InputImageNames ?? new List<string>()).Select(Image.FromString).ToList();
     }
 
     public void SetInputImages(IEnumerable<Image> images) {
-        InputImageNames = images.Select(i => i.ToString()).ToArray();
+        InputImageNames = images.Select(i => i.ToString()).ToList();
     }
 
     public void SetImages(IEnumerable<ResolvedImage> images, LineOutput lineOutput = null) {

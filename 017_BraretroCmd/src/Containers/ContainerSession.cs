@@ -20,6 +20,13 @@ public class ContainerSession
     [DataMember(Name = "launchId")]
     public readonly string LaunchId;
 
+    private static ContainerSession _current;
+
+    /// <summary>This process's session: the first one made here.</summary>
+    public static ContainerSession Current {
+        get { return _current ?? new ContainerSession(); }
+    }
+
     public ContainerSession() {
         Id = EnvVars.GetEnvVar(EnvVars.TURBOCONTAINERSESSIONID);
         // Reusing the id from the environment keeps one session id across processes; otherwise a
@@ -28,6 +35,7 @@ public class ContainerSession
         // LaunchId stays null when the variable is not set.
         LaunchId = EnvVars.GetEnvVar(EnvVars.TURBOLAUNCHID);
         LogManager.Current.Trace(LogManager.TraceLevel.DEBUG, "Container session id: {0} launch id: {1}", Id, LaunchId);
+        if (_current == null) _current = this;
     }
 
     public bool EqualsId(string otherId) {

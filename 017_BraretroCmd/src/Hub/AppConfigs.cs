@@ -148,7 +148,7 @@ namespace Braretro.Cmd.Hub {
     public static HashSet<string> ConfigHashesInShortcuts() {
       var ret = new HashSet<string>();
 
-      var shortcuts = Paths.Current.ShortcutsDir(forceExists: false);
+      var shortcuts = Paths.Current.ShortcutsDir();
       var shortcutFiles = new string[0];
       if (Directory.Exists(shortcuts)) {
         shortcutFiles = Directory.GetFiles(shortcuts, "*.txt", SearchOption.AllDirectories);
@@ -335,7 +335,7 @@ namespace Braretro.Cmd.Hub {
         using (var sha = SHA256.Create()) {
           // Hashes from the stream's current position, so callers pass a stream at its start.
           computedHash = sha.ComputeHash(stream);
-          ret = hash.SequenceEqual(computedHash);
+          ret = Enumerable.SequenceEqual(hash, computedHash);
         }
       } else {
         LogManager.Current.Trace(LogManager.TraceLevel.Warning, "Unexpected hash type: {0}", hashType);

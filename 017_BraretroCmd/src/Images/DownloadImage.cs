@@ -1,4 +1,5 @@
 using System;
+using Braretro.Common.Utility;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Braretro.Cmd.Repository;

@@ -1,4 +1,5 @@
 using System;
+using Braretro.Common.Utility;
 using System.Text.RegularExpressions;
 
 namespace Braretro.Cmd.Images

@@ -123,12 +123,12 @@ namespace Braretro.Cmd.Install
             }
 
             // let's return our own default icon
-            return Util.GetBraretroPathForPersist() + ",0";
+            return Braretro.Cmd.Util.GetBraretroPathForPersist() + ",0";
         }
 
         public string CreateIcon(LineOutput output, ResolvedImage image, string iconName, bool allusers, bool offlineMode, AppConfig config = null)
         {
-            string defaultValue = Util.GetBraretroPathForPersist() + ",0";
+            string defaultValue = Braretro.Cmd.Util.GetBraretroPathForPersist() + ",0";
             string iconPath = _GetSharedIconPath(iconName, allusers);
             // An icon already at the shared path is reused and nothing is downloaded or extracted.
             bool iconSuccess = LongFile.FileExists(iconPath);

@@ -133,6 +133,10 @@ namespace Braretro.Cmd.Install
         [DataMember(Name = "subscriptionId")]
         private string _subscriptionId;
 
+        /// <summary>InstallState's hash of what the item was installed with.</summary>
+        [DataMember(Name = "stateHash")]
+        public string StateHash;
+
         public InstalledItem() { }
 
         public InstalledItem(string installName, List<Images.Image> images, InstalledService[] services)

@@ -96,7 +96,7 @@ namespace Braretro.Cmd.Install
                 return IID.Equals(ne.IID)
                     && DllPath.Equals(ne.DllPath)
                     && InstalledDllPath.Equals(ne.InstalledDllPath)
-                    && AdditionalFiles.SequenceEqual(ne.AdditionalFiles)
+                    && Enumerable.SequenceEqual(AdditionalFiles, ne.AdditionalFiles)
                     && Description.Equals(ne.Description)
                     && CommandExec.Equals(ne.CommandExec)
                     && CommandParams.Equals(ne.CommandParams)

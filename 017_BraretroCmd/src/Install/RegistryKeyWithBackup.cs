@@ -1,3 +1,4 @@
+using Braretro.Common.Utility;
 namespace Braretro.Cmd.Install
 {
     using Microsoft.Win32;

@@ -259,7 +259,7 @@ namespace Braretro.Cmd.Install
         private static int _MakeServiceControlManagerCall(string args)
         {
             ProcessStartInfo psi = new ProcessStartInfo();
-            psi.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "sc.exe");
+            psi.FileName = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "sc.exe");
             psi.Arguments = args;
             psi.WindowStyle = ProcessWindowStyle.Hidden;
 

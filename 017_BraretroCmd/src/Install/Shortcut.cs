@@ -105,7 +105,7 @@ namespace Braretro.Cmd.Install
                 }
             }
             // Never leaves TargetParameters null; an empty array means no arguments.
-            result.TargetParameters = string.IsNullOrEmpty(args) ? new string[0] : CommandLineParser.Parse(args);
+            result.TargetParameters = string.IsNullOrEmpty(args) ? new string[0] : Braretro.Common.Utility.Util.CommandLineToArgs(args);
             result._resourceIcon = s.ResourceIcon;
             return result;
         }

@@ -34,7 +34,7 @@ namespace Braretro.Cmd.Install
         {
             // Getting the folder also creates it, so the returned path always exists.
             string testOverride = allUsers ? _testOverrideCommonPrograms : _testOverridePrograms;
-            var result = testOverride == null ? Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs) : testOverride;
+            var result = testOverride == null ? System.Environment.GetFolderPath(allUsers ? System.Environment.SpecialFolder.CommonPrograms : System.Environment.SpecialFolder.Programs) : testOverride;
             if (!LongFile.DirectoryExists(result))
             {
                 LongFile.CreateDirectory(result, recursive: true);
@@ -45,7 +45,7 @@ namespace Braretro.Cmd.Install
         public static string GetDesktopDir(bool allUsers)
         {
             string testOverride = allUsers ? _testOverrideCommonDesktop : _testOverrideDesktop;
-            var result = testOverride == null ? Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory) : testOverride;
+            var result = testOverride == null ? System.Environment.GetFolderPath(allUsers ? System.Environment.SpecialFolder.CommonDesktopDirectory : System.Environment.SpecialFolder.DesktopDirectory) : testOverride;
             if (!LongFile.DirectoryExists(result))
             {
                 LongFile.CreateDirectory(result, recursive: true);
@@ -61,7 +61,7 @@ namespace Braretro.Cmd.Install
             var result = testOverride == null ?
                     allUsers ?
                             null :
-                            Environment.GetFolderPath(Environment.SpecialFolder.SendTo) :
+                            System.Environment.GetFolderPath(System.Environment.SpecialFolder.SendTo) :
                     testOverride;
             if (!string.IsNullOrEmpty(result) && !LongFile.DirectoryExists(result))
             {
@@ -437,7 +437,7 @@ namespace Braretro.Cmd.Install
         {
             // Takes the second argument that does not start with "-"; the first is the "run" verb.
             // If there is no such argument, an empty image list is parsed.
-            return ImageList.ParseImages(CommandLineParser.Parse(File.ReadAllText(shortCutTxt))
+            return ImageList.ParseImages(Braretro.Common.Utility.Util.CommandLineToArgs(File.ReadAllText(shortCutTxt))
               .Where(c => c.First() != '-')
               .ElementAtOrDefault(1) ?? "", isRelative: true, imageDb: null).Value;
         }
@@ -445,7 +445,7 @@ namespace Braretro.Cmd.Install
         public static string GetShortcutConfigHash(string shortcut)
         {
             // Returns the first argument that starts with "sha256:", or null when there is none.
-            return CommandLineParser.Parse(File.ReadAllText(shortcut))
+            return Braretro.Common.Utility.Util.CommandLineToArgs(File.ReadAllText(shortcut))
              .Where(c => c.StartsWith("sha256:")).FirstOrDefault();
         }
 

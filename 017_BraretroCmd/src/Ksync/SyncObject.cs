@@ -656,7 +656,7 @@ namespace Braretro.Cmd.Ksync
 
                 if (string.IsNullOrEmpty(sWorkingDir))
                 {
-                    sWorkingDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                    sWorkingDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
                 }
 
                 return new ProcessStartInfo

@@ -34,7 +34,7 @@ public class RedirectorFacade {
     private RedirectorConfig LoadSubscriptionConfig() {
         // Subscriptions with the same Id are reduced to the first one listed.
         IEnumerable<Subscription> subscriptions = 
-            from s in _subscriptionStorage.ListSubscription() 
+            from s in _subscriptionStorage.ListSubscriptions() 
             group s by s.Id into g 
             select g.First();
         

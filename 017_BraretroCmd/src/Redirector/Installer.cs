@@ -32,12 +32,12 @@ namespace Braretro.Cmd.Redirector
             // Version folders are looked up under the per-user install root, which is also the
             // source of the DLLs copied below.
             var latestVersion = Braretro.Common.Shared.Util.FindLatestSandmanRevision(userLevelInstallationLocation);
-            var progFilesInstallationLocation = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            var progFilesInstallationLocation = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86);
 
             // On a 32-bit OS the x86 Program Files folder can come back empty, so the plain
             // Program Files folder is used instead.
             if (String.IsNullOrEmpty(progFilesInstallationLocation))
-                progFilesInstallationLocation = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                progFilesInstallationLocation = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
 
             // Copying into Program Files and writing the registry both need elevation, so the
             // command is restarted as admin.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Braretro.Cmd.XenoStream;
 using Braretro.Cmd.Commands;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;

@@ -216,7 +216,7 @@ namespace Braretro.Cmd.Subscriptions
             try
             {
                 var rsa = new RSACryptoServiceProvider(1024);
-                var windowsUser = Environment.UserName;
+                var windowsUser = System.Environment.UserName;
                 if (allUser)
                 {
                     // An all-users key is registered under the SYSTEM account name, which matches
@@ -231,12 +231,12 @@ namespace Braretro.Cmd.Subscriptions
                     User        = creds.Username,
                     Namespace   = @namespace,
                     Domain      = domain,
-                    MachineName = Environment.MachineName,
+                    MachineName = System.Environment.MachineName,
                     WindowsUser = windowsUser,
                 };
                 var pubKeyValue = new DevicePublicKey()
                 {
-                    Device          = Environment.MachineName,
+                    Device          = System.Environment.MachineName,
                     OperatingSystem = Util.OsProductName,
                     PublicKey       = rsa.ToXmlString(false),
                     WindowsUser     = windowsUser

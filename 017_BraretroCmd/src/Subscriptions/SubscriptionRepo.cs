@@ -12,6 +12,12 @@ namespace Braretro.Cmd.Subscriptions
     /// Json.NET.
     /// </summary>
     [DataContract]
+    public enum SubscriptionStatus
+    {
+        Subscribed,
+        Unsubscribed,
+    }
+
     public class SubscriptionRepo
     {
         [DataMember(Name = "resolvedImage")] private string _resolvedImage;
@@ -23,6 +29,9 @@ namespace Braretro.Cmd.Subscriptions
         /// explicitly.
         /// </summary>
         [DataMember(Name = "star")] public AppConfig AppConfig = new AppConfig();
+
+        /// <summary>Whether the repo is still subscribed; an entry without one reads as subscribed.</summary>
+        [DataMember(Name = "status")] public SubscriptionStatus Status;
 
         /// <summary>
         /// Not serialized, so after deserialization it holds DateTime.MinValue.

@@ -65,7 +65,7 @@ namespace Braretro.Cmd.Images.Resolver
             info.ContainerColor = meta.SkinColor;
 
             // Dependency Layers
-            foreach (var img in svmSet.DependencySvms.Reverse())
+            foreach (var img in Enumerable.Reverse(svmSet.DependencySvms))
             {
                 info.DependencySvmPaths.Add(img);
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Braretro.Cmd.XenoStream;
 using Braretro.Cmd.Commands;
 using Braretro.Cmd.Hub;
 using Braretro.Cmd.Ksync;
@@ -135,7 +136,7 @@ namespace Braretro.Cmd.Images.Resolver
                 // We don't store meta data for tag repositories, so don't create one if it's not there
                 if (existingTag == null || remote.ResolveTime > existingTag.ResolveTimeOrMin)
                 {
-                    _repo.UpdateRepo(remote.Source.Namespace, remote.Source.Name, null, resolveTime: remote.ResolveTime);
+                    _repo.UpdateRepo(remote.Source.Namespace, remote.Source.Name, null, lastOnlineCheck: remote.ResolveTime);
                 }
             }
         }
@@ -180,7 +181,7 @@ namespace Braretro.Cmd.Images.Resolver
                 var progress = progressHandler(marquee);
                 zipPath = _hubApi.DownloadImage(creds, image, remote.Hash, progress.Progress);
             }
-            var unzipped = new SvmPath(zipPath);
+            var unzipped = new SvmPath(zipPath, AllUsers.Enabled);
             return new DownloadedImage(unzipped, remote.Hash, remote.Source);
         }
 
@@ -199,7 +200,7 @@ namespace Braretro.Cmd.Images.Resolver
                 var image = stream.Source;
 
                 var downloadedImage = new DownloadedImage(
-                    new SvmPath(_streamDownloader.DownloadPackageConfig(image, stream.Hash, pkgCfg)),
+                    new SvmPath(_streamDownloader.DownloadPackageConfig(image, stream.Hash, pkgCfg), AllUsers.Enabled),
                     stream.Hash, image, pkgCfg.Model);
                 var prefetchResult = _streamDownloader.DownloadPrefetch(image, pkgCfg);
                 if (prefetchResult.IsFailure)

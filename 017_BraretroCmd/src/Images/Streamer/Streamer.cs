@@ -6,6 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Braretro.Cmd.Containers;
 using Braretro.Cmd.DRM;
+using Braretro.Cmd.Images.Resolver;
+using Braretro.Cmd.Ksync;
 using Braretro.Cmd.Mount;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;

@@ -10,12 +10,12 @@ namespace Braretro.Cmd.Images.Xvm
         public static readonly XvmImage Image = new XvmImage(Release.Unspecified, Hash.Unspecified);
 
         public XvmImage(Image image)
-            : base(Namespace.Empty, XvmName, image.Tag)
+            : base(Namespace.Global, XvmName, image.Tag)
         {
         }
 
         public XvmImage(Release tag, Hash hash)
-            : base(Namespace.Empty, XvmName, tag, hash)
+            : base(Namespace.Global, XvmName, tag, hash, null)
         {
         }
 
