@@ -51,6 +51,7 @@ public class ContainerMeta {
     [DataMember(Name = "hiddenDrives")] public uint HiddenDrivesBitmap;
     [DataMember(Name = "enabledVmSettings")] public string[] EnabledVmSettings;
     [DataMember(Name = "disabledVmSettings")] public string[] DisabledVmSettings;
+    [DataMember(Name = "forceDisabledVmSettings")] public string[] ForceDisabledVmSettings;
     [DataMember(Name = "additionalMergeFiles")] public string[] AdditionalMergeFiles;
     [DataMember(Name = "isolationOverrides")] private string[] _isolationOverrides;
     [DataMember(Name = "env")] private string[] _envVariables;
@@ -159,13 +160,14 @@ public class ContainerMeta {
         return _ParseSettings(DisabledVmSettings);
     }
 
-    /// <summary>Settings the container's isolation level rules out whatever its images enable.</summary>
+    /// <summary>Settings kept off even where the container's images turn them on.</summary>
     public List<VmSettings> GetForceDisabledSettings() {
-        var settings = new List<VmSettings>();
-        if (Isolation != IsolationLevel.WriteCopy) {
-            settings.Add(VmSettings.ForceWriteCopyIsolation);
-        }
-        return settings;
+        return _ParseSettings(ForceDisabledVmSettings);
+    }
+
+    /// <summary>A shallow copy, for a launch that changes settings only for that run.</summary>
+    public new ContainerMeta MemberwiseClone() {
+        return (ContainerMeta)base.MemberwiseClone();
     }
 
     private static List<VmSettings> _ParseSettings(IEnumerable<string> names) {
@@ -184,7 +186,7 @@ public class ContainerMeta {
     /// install state and registered shortcuts stay with the original.
     /// </summary>
     public ContainerMeta ForkNewContainer(string name = null) {
-        var fork = (ContainerMeta)MemberwiseClone();
+        var fork = MemberwiseClone();
         fork.Id = Guid.NewGuid().ToString("N");
         fork.Name = name ?? Name;
         fork.Created = DateTime.UtcNow;

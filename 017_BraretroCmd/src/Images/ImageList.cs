@@ -40,7 +40,7 @@ namespace Braretro.Cmd.Images
             public List<Image> Images { get { return _valid; } }
         }
 
-        public static Return<List<Image>> ParseImages(string imagesString, bool allowBase,
+        public static Return<List<Image>> ParseImages(string imagesString, bool allowBase = true,
             List<Image> existing = null)
         {
             var parsed = new ParsedImages(existing);

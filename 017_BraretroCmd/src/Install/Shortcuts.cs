@@ -439,7 +439,7 @@ namespace Braretro.Cmd.Install
             // If there is no such argument, an empty image list is parsed.
             return ImageList.ParseImages(Braretro.Common.Utility.Util.CommandLineToArgs(File.ReadAllText(shortCutTxt))
               .Where(c => c.First() != '-')
-              .ElementAtOrDefault(1) ?? "", isRelative: true, imageDb: null).Value;
+              .ElementAtOrDefault(1) ?? "", allowBase: true).Value;
         }
 
         public static string GetShortcutConfigHash(string shortcut)
