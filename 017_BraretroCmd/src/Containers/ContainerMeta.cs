@@ -95,7 +95,7 @@ public class ContainerMeta {
     }
 
     /// <summary>Name and id as "name#id"; the id alone when the container has no name.</summary>
-    public string PrintId(bool shortId) {
+    public string PrintId(bool shortId = false) {
         string id = Hash.FormatHash(Id, shortId);
         return string.IsNullOrEmpty(Name) ? id : Name + "#" + id;
     }
@@ -109,10 +109,25 @@ public class ContainerMeta {
         return LongFile.FileExists(path) ? File.GetLastWriteTimeUtc(path) : Created;
     }
 
-    /// <summary>The images the container runs, with their hashes; base images only when asked for.</summary>
-    public IEnumerable<Image> Images(bool includeBaseImages) {
-        return (ImageNames ?? new string[0]).Select(Image.FromString)
-            .Where(i => includeBaseImages || !Braretro.Cmd.Images.Base.BaseImage.IsCleanOrBase(i)).ToList();
+    /// <summary>
+    /// The images the container runs, with their hashes; base images only when asked for. With
+    /// forceInputLock the images the user named are given instead, each pinned to the hash it ran
+    /// with; with useXvmTag the VM runtime image follows when the container names one.
+    /// </summary>
+    public IEnumerable<Image> Images(bool includeBaseImages = false, bool useXvmTag = false, bool forceInputLock = false) {
+        List<Image> layers = (ImageNames ?? new string[0]).Select(Image.FromString).ToList();
+        List<Image> images = layers;
+        if (forceInputLock && InputImageNames != null) {
+            images = InputImages().Select(input => {
+                Image ran = layers.FirstOrDefault(l => l.NamespaceAndName == input.NamespaceAndName);
+                return ran == null || input.Hash.IsSpecified ? input : input.Update(hash: ran.Hash);
+            }).ToList();
+        }
+        images = images.Where(i => includeBaseImages || !Braretro.Cmd.Images.Base.BaseImage.IsCleanOrBase(i)).ToList();
+        if (useXvmTag && XvmName != null) {
+            images.Add(Xvm);
+        }
+        return images;
     }
 
     /// <summary>The images as the user named them when the container was made.</summary>

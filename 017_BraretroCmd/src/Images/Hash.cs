@@ -76,7 +76,7 @@ namespace Braretro.Cmd.Images
             return FormatHash(_hash, shortId);
         }
 
-        public static string FormatHash(string hash, bool shortId)
+        public static string FormatHash(string hash, bool shortId = false)
         {
             if (string.IsNullOrEmpty(hash))
                 return "";

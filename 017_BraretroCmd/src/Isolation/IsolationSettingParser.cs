@@ -15,7 +15,7 @@ namespace Braretro.Cmd.Isolation
         /// Accepts "level" or "level+merge-user". Null or empty means full; an unknown level uses
         /// defaultValue when one is given, otherwise it fails.
         /// </summary>
-        public static Return<IsolationSetting> FromString(string s, IsolationLevel? defaultValue)
+        public static Return<IsolationSetting> FromString(string s, IsolationLevel? defaultValue = null)
         {
             if (s == null)
             {
