@@ -36,7 +36,7 @@ namespace Braretro.Cmd.Containers
             }
 
             //if a descriptive tag, use it, otherwise, stick with the image name
-            Tag t = mainImage.Tag;
+            Release t = mainImage.Tag;
             string tfullname = t.PrintTagSuffix(TagDisplay.Compact);
             string tDesc = t.PrintTagSuffix(TagDisplay.Trimmed);
             if ((nn.Length + tDesc.Length) < 24)

@@ -51,7 +51,7 @@ namespace Braretro.Cmd.Images.Resolver
             // Downloads into a temp directory first so a partial download never appears in the
             // cache; only the finished file is moved in.
             using (_lineOutput.OutputMarquee())
-            using (var scope = new TempDir())
+            using (var scope = new Braretro.Common.Utility.TempDir())
             {
                 var destinationDir = scope.Path;
                 // new Guid() is the all-zero Guid, so this name is the same on every call;
