@@ -22,7 +22,7 @@ namespace Braretro.Cmd
 
         public static readonly string AsAllUsersFlag = "--" + EnvVars.TURBOAS + "=" + "all-users";
 
-        public static Return Enable(bool enabled)
+        public static Return Enable(bool enabled, Util.WaitAfter waitAfter = Util.WaitAfter.WaitAfterExit)
         {
             var res = IsSupportingAllUsers(enabled);
             if (res.IsFailure)
@@ -32,7 +32,7 @@ namespace Braretro.Cmd
 
             if (enabled && !Common.Shared.Util.IsAdmin())
             {
-                return Return.Failed(new ErrorMsgException(Util.RestartAsAdmin(null, Util.WaitAfter.WaitAfterExit, false)));
+                return Return.Failed(new ErrorMsgException(Util.RestartAsAdmin(null, waitAfter, false)));
             }
 
             if (enabled)

@@ -71,7 +71,7 @@ namespace Braretro.Cmd
                     using (var cfg = new Configuration())
                     {
                         cfg.OutputFile = "image.xappl";
-                        ImportMsi.DoImport(cfg, filePath, workingDir, cfg.OutputFile);
+                        ImportMsi.DoImport(cfg, filePath, workingDir, cfg.OutputFile, null);
                         var outputImage = Path.Combine(workingDir, cfg.OutputFile);
                         if (!LongFile.FileExists(outputImage))
                         {

@@ -67,15 +67,49 @@ namespace Braretro.Cmd.Commands
         }
 
         protected bool _offline = false;
-        private bool _asAllUsers { get; set; }
+        protected bool _asAllUsers { get; set; }
+
+        private readonly bool _showWelcome;
+        private readonly bool _quiet;
+        private readonly bool _supressOutput;
+        private readonly bool _requiresRuntime;
+        private readonly bool _explicitOutputs;
+
+        /// <summary>
+        /// Whether the verb takes --all-users; a verb that handles all users itself says no.
+        /// </summary>
+        protected virtual bool HasAllUsers
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// What the elevated copy waits for when --all-users restarts the verb as administrator.
+        /// </summary>
+        protected virtual Util.WaitAfter AllUsersWaitAfter
+        {
+            get { return Util.WaitAfter.WaitAfterExit; }
+        }
 
         /// <summary>
         /// Each known environment variable is registered as a "name=" option with a no-op handler.
         /// Passing one on the command line is therefore accepted without error, and the parsed
         /// value is discarded here.
         /// </summary>
-        public OutputCommand(bool addFormatOption = true) 
+        /// <param name="showWelcome">prints the client's version line before the verb runs (plain format)</param>
+        /// <param name="quiet">the verb's lines are kept in memory, not printed (plain format)</param>
+        /// <param name="hasContainer">the verb acts on a container: --containerId names it as a named-argument run does</param>
+        /// <param name="supressOutput">no "start" event and no exit-code line around the verb's own output</param>
+        /// <param name="requiresRuntime">the VM runtime is fetched before the verb runs; the verb fails without it</param>
+        /// <param name="explicitOutputs">the JSON output holds the verb's result only, not its printed lines</param>
+        public OutputCommand(bool addFormatOption = true, bool showWelcome = false, bool quiet = false, bool hasContainer = false,
+            bool supressOutput = false, bool requiresRuntime = false, bool explicitOutputs = false) 
         {
+            _showWelcome = showWelcome;
+            _quiet = quiet;
+            _supressOutput = supressOutput;
+            _requiresRuntime = requiresRuntime;
+            _explicitOutputs = explicitOutputs;
             Interactive = true;
             OutputFormat = string.Empty;
 
@@ -88,7 +122,14 @@ namespace Braretro.Cmd.Commands
             this.WaitAfterError = false;
             this.HasOption("wait-after-exit", Resources.Command_GenericWaitAfterExitHelp, v => this.WaitAfterExit = true);
             this.HasOption("wait-after-error", Resources.Command_GenericWaitAfterErrorHelp, v => this.WaitAfterError = true);
-            this.HasOption("all-users", Resources.Config_Command_AllUsers, (string opt) => this._asAllUsers = true);
+            if (HasAllUsers)
+            {
+                this.HasOption("all-users", Resources.Config_Command_AllUsers, (string opt) => this._asAllUsers = true);
+            }
+            if (hasContainer)
+            {
+                this.HasOption("containerId=", "", v => NamedArgs["containerId"] = v, true);
+            }
                 
             foreach (var envVar in PelvaZa.Config.EnvVars.All)
             {
@@ -150,19 +191,30 @@ namespace Braretro.Cmd.Commands
                     }
                 }
             }
+            else if (_quiet) // Plain format, nothing shown
+            {
+                lineOutput = new InMemoryLineOutput();
+            }
             else // Defaults to HtmlConsoleLineOutput
             {
                 lineOutput = new HtmlConsoleLineOutput();
             }
             applicationFactory.SetLineOutput(lineOutput);
 
-            lineOutput.OutputLine(new RpcOutput { Event = "start", Args = Environment.GetCommandLineArgs() });
+            if (!_supressOutput)
+            {
+                lineOutput.OutputLine(new RpcOutput { Event = "start", Args = Environment.GetCommandLineArgs() });
+            }
+            if (_showWelcome && Interactive)
+            {
+                lineOutput.OutputLine(Resources.Version_Command_OutputFormat1, Util.ClientVersion);
+            }
 
             // All-users mode is turned on by the --all-users option, or by the TURBOAS variable
             // set to "all-users" or "allusers" in any case.
             allUsers = AllUsers.Enable(this._asAllUsers || 
                 string.Equals(EnvVars.GetEnvVar(PelvaZa.Config.EnvVars.TURBOAS), "all-users", StringComparison.OrdinalIgnoreCase) || 
-                string.Equals(EnvVars.GetEnvVar(PelvaZa.Config.EnvVars.TURBOAS), "allusers", StringComparison.OrdinalIgnoreCase));
+                string.Equals(EnvVars.GetEnvVar(PelvaZa.Config.EnvVars.TURBOAS), "allusers", StringComparison.OrdinalIgnoreCase), AllUsersWaitAfter);
 
             if (allUsers.IsFailure)
             {
@@ -170,14 +222,14 @@ namespace Braretro.Cmd.Commands
             }
             else
             {
-                result = this.RunWithOutput(remainingArguments, applicationFactory, lineOutput);
+                result = _FetchRuntimeIf(applicationFactory) ?? this.RunWithOutput(remainingArguments, applicationFactory, lineOutput);
             }
             
             // The command may have replaced the sink through the factory, so it is re-read before
             // the exit code and the exit event are written.
             lineOutput = applicationFactory.GetLineOutput();    // Make sure we have latest lineOutput
 
-            if (result.AppExitCode != null)
+            if (result.AppExitCode != null && !_supressOutput)
             {
                 lineOutput.OutputLine(Resources.Command_ExitCode, result.AppExitCode.ToString());
             }
@@ -199,7 +251,7 @@ namespace Braretro.Cmd.Commands
             }
             lineOutput.OutputLine(new RpcOutput(errorMessage) { Event = "exit", Value = result.ExitCode.ToString(), AppExitCode = result.AppExitCode });
 
-            this.Output = new CommandOutput(this.GetCommand(), allArguments, result, lineOutput.Messages);
+            this.Output = new CommandOutput(this.GetCommand(), allArguments, result, _explicitOutputs ? new List<string>() : lineOutput.Messages);
             // Written as a one-element array so the JSON shape is always a list of command
             // outputs.
             if (_IsJson(OutputFormat))
@@ -218,6 +270,28 @@ namespace Braretro.Cmd.Commands
 
             // Which of the two codes wins is decided inside ExitCodeOrAppExitCode.
             return this.Output.Result.ExitCodeOrAppExitCode();
+        }
+
+        /// <summary>
+        /// For a verb that needs the VM runtime: null once the runtime is in the local repository,
+        /// else the failure to show.
+        /// </summary>
+        private Result _FetchRuntimeIf(ApplicationFactory factory)
+        {
+            if (!_requiresRuntime)
+            {
+                return null;
+            }
+            try
+            {
+                factory.GetImageDownloader(Verbosity.Quiet).DownloadRunnableXvm();
+                return null;
+            }
+            catch (Exception e)
+            {
+                LogManager.Current.Trace(LogManager.TraceLevel.Error, "Failed to fetch the VM runtime: {0}", e);
+                return Result.Failed(e.Message);
+            }
         }
 
         /// <summary>

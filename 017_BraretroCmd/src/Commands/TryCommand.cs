@@ -3,7 +3,7 @@ using Braretro.Cmd.Properties;
 namespace Braretro.Cmd.Commands
 {
     /// <summary>
-    /// Same as run, except a hub sync is always forced.
+    /// Same as run, except a new container is always made.
     /// </summary>
     public class TryCommand : RunCommand
     {
@@ -13,7 +13,7 @@ namespace Braretro.Cmd.Commands
                 Resources.Try_Command_ShortDescription,
                 Resources.Try_Command_LongDescription,
                 Resources.Try_Command_AdditionalArguments,
-                forceSync: true)
+                alwaysNew: true)
         {
         }
     }
