@@ -4,26 +4,23 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Braretro.Cmd.Eventing;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Isolation;
 using Braretro.Cmd.Properties;
-using Braretro.Cmd.Repository.Eulas;
+using static Braretro.Cmd.Repository.Eulas;
 using PelvaZa.Config;
-using Braretro.Common.Enums;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using PelvaZa;
-using PelvaZa.Build;
 
 namespace Braretro.Cmd
 {
 	public class Exporter
 	{
-		public static Return EmbedIntoBraretroSetup(Uri hub, Image image, ImageDownloader resolver, String imagePath, Configuration imageJustBuilt, string outputImage, Progress progress)
+		public static Return EmbedIntoBraretroSetup(Uri hub, Image image, ImageDownloader resolver, String imagePath, Configuration imageJustBuilt, string outputImage, Braretro.Common.Utility.Progress progress)
 		{
 			//download braretro.exe
 			progress.StartMarqueePhase(Resources.DownloadingSetupLayer);
@@ -88,7 +85,7 @@ namespace Braretro.Cmd
 						}
 				}
 
-				Merger.FastMergeConfigs(new Progress(), braretroConfig, new List<Config.NamedConfiguration>(new[] {new Config.NamedConfiguration("braretro-setup-layer-" + Guid.NewGuid(), setupConfig)}), true, true);
+				Merger.FastMergeConfigs(new Braretro.Common.Utility.Progress(), braretroConfig, new List<PelvaZa.Config.NamedConfiguration>(new[] {new PelvaZa.Config.NamedConfiguration("braretro-setup-layer-" + Guid.NewGuid(), setupConfig)}), true, true);
 				// Payload compression is switched off on the merged config.
 				braretroConfig.VirtualMachine.CompressPayload = false;
 
@@ -135,7 +132,7 @@ namespace Braretro.Cmd
 				{
 					string destEula = Path.Combine(images, "eulas");
 					Directory.CreateDirectory(destEula);
-					vfs.GetDir(@"@APPDIR@\images\eulas", true, Config.VirtualNodeIsolation.BindRw).SourcePath = destEula;
+					vfs.GetDir(@"@APPDIR@\images\eulas", true, PelvaZa.Config.VirtualNodeIsolation.BindRw).SourcePath = destEula;
 					foreach (ImageWithEula e in eulas)
 						File.WriteAllText(Path.Combine(destEula, e.Image.Hash + ".txt"), e.Eula);
 				}
@@ -152,7 +149,7 @@ namespace Braretro.Cmd
 				// their downloaded file names.
 				_AddJustBuiltImage(images, imagePath, NameAndTagFull, image.Hash.ToString(false), afterInstallCommands);
 				
-				vfs.GetDir(@"@APPDIR@\images", true, Config.VirtualNodeIsolation.BindRw).SourcePath = images;
+				vfs.GetDir(@"@APPDIR@\images", true, PelvaZa.Config.VirtualNodeIsolation.BindRw).SourcePath = images;
 
 				commands.AppendLine(Util.ArgvToCommandLine(afterInstallCommands));
 				// Line two runs the built image pinned by hash in the same VM version that was

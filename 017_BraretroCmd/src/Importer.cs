@@ -4,7 +4,6 @@ using PelvaZa.Config;
 using Braretro.Common.Import;
 using PelvaZa.Import;
 using Braretro.Common.Utility;
-using PelvaZa.Build;
 using Braretro.Cmd.Properties;
 
 namespace Braretro.Cmd

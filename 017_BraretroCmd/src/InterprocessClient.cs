@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Braretro.Common.Logging;
-using Braretro.Cmd.Diagnostics;
 using static Braretro.Common.Logging.LogManager;
 
 namespace Braretro.Cmd

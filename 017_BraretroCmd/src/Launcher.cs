@@ -26,7 +26,6 @@ using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using PelvaZa;
-using PelvaZa.Build;
 using Braretro.Common.Authentication;
 
 namespace Braretro.Cmd

@@ -2,7 +2,6 @@ using System;
 using System.Timers;
 using Microsoft.Win32;
 using Braretro.Cmd.Containers;
-using Braretro.Cmd.Diagnostics;
 using Braretro.Common.Logging;
 using static Braretro.Common.Logging.LogManager;
 

@@ -122,13 +122,13 @@ namespace Braretro.Cmd.Commands
                 // Check if file is an XAPPL file.
                 try
                 {
-                    using (var config = new Common.Config.Configuration())
+                    using (var config = new PelvaZa.Config.Configuration())
                     {
                         config.Load(file);
                         _xappl = file;
                     }
                 }
-                catch (Common.Config.InvalidConfigException)
+                catch (PelvaZa.Config.InvalidConfigException)
                 {
                     if (extension == ".XAPPL")
                     {
@@ -158,13 +158,13 @@ namespace Braretro.Cmd.Commands
             {
                 using (lineOutput.OutputMarquee())
                 {
-                    using (var config = new Common.Config.Configuration())
+                    using (var config = new PelvaZa.Config.Configuration())
                     {
                         config.Load(_xappl);
                         Builder.PrepareNewImageConfiguration(config, tempDir.Path);
                         Builder.MergeEnvVariables(config, this.BuildSettings.EnvironmentVariables.ToArray());
 
-                        Common.Config.Configuration.RollbackChanges(new Common.Config.ConfigOnlyApp(config), rollbackOperation: (c, s, wd) =>
+                        PelvaZa.Config.Configuration.RollbackChanges(new PelvaZa.Config.ConfigOnlyApp(config), rollbackOperation: (c, s, wd) =>
                         {
                             Common.Utility.Progress progress = null;
                             Vm.Build.BuildHelper.Build(progress, c, s, wd);

@@ -8,8 +8,6 @@ using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Ksync;
 using Braretro.Cmd.Output;
-using Braretro.Cmd.Storage;
-using Braretro.Common.Authentication.Authorization;
 using Braretro.Common.Logging;
 using Braretro.Sync;
 using ConsoleHelpError = ManyConsole.ConsoleHelpError;

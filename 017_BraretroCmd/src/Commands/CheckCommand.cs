@@ -14,7 +14,6 @@ using Braretro.Cmd.Containers;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Output;
-using Braretro.Cmd.Profiler;
 using Braretro.Cmd.Repository;
 using Braretro.Cmd.Rpc;
 using Braretro.Cmd.Utility;

@@ -14,7 +14,6 @@ using Braretro.Common.Utility;
 using PelvaZa;
 using Resources = Braretro.Cmd.Properties.Resources;
 using Braretro.Cmd.Commands.Mappings;
-using PelvaZa.Shared;
 using Braretro.Cmd.Isolation;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Linq;

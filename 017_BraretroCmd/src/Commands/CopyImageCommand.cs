@@ -4,15 +4,12 @@ using System.Linq;
 using ManyConsole;
 using Newtonsoft.Json;
 using Braretro.Cmd.Images;
-using Braretro.Cmd.Images.Hashing;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Linq;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository;
 using Braretro.Common.Logging;
-using Braretro.Common.Net.Http;
-using Braretro.Common.Settings;
 using Braretro.Common.Utility;
 using PelvaZa;
 

@@ -76,7 +76,7 @@ namespace Braretro.Cmd.Commands
             var resolver = factory.GetImageDownloader(Verbosity.Quiet);
 
             // Download configs quietly and display a marquee instead
-            Common.Config.Configuration[] configs = _LoadConfigurations(meta, resolver, lineOutput);
+            PelvaZa.Config.Configuration[] configs = _LoadConfigurations(meta, resolver, lineOutput);
 
             // An empty or missing --subsystems list means both files and registry, in that order.
             if (_subsystems == null || _subsystems.Count == 0)
@@ -139,7 +139,7 @@ namespace Braretro.Cmd.Commands
             return new Result() { Diff = result };
         }
 
-        private Common.Config.Configuration[] _LoadConfigurations(Containers.ContainerMeta meta, Images.Resolver.ImageDownloader resolver, LineOutput lineOutput)
+        private PelvaZa.Config.Configuration[] _LoadConfigurations(Containers.ContainerMeta meta, Images.Resolver.ImageDownloader resolver, LineOutput lineOutput)
         {
             // Only image configs are needed, so all image layers are included (false); the
             // container's own layers are left out.
@@ -154,7 +154,7 @@ namespace Braretro.Cmd.Commands
 
         private DiffSubsystemResult _ShowFileSystemDiff(
                 string sandboxPath,
-                Common.Config.Configuration[] configurations)
+                PelvaZa.Config.Configuration[] configurations)
         {
             var metaPaths = new[]
             {
@@ -180,13 +180,13 @@ namespace Braretro.Cmd.Commands
             // The path filter is turned into its placeholder form to match the stored paths, and
             // each reported path is turned back for display.
             return _WriteDiff(
-                new Diff.DiffProcessor(Diff.TreeType.FileSystem, metaPaths, modsPaths, existingItems, s => Common.Config.PathReplacer.RevertPath(s, false)),
-                Common.Config.PathReplacer.ReplacePath(_path));
+                new Diff.DiffProcessor(Diff.TreeType.FileSystem, metaPaths, modsPaths, existingItems, s => PelvaZa.Config.PathReplacer.RevertPath(s, false)),
+                PelvaZa.Config.PathReplacer.ReplacePath(_path));
         }
 
         private DiffSubsystemResult _ShowRegistryDiff(
                 string sandboxPath,
-                Common.Config.Configuration[] configurations)
+                PelvaZa.Config.Configuration[] configurations)
         {
             var sandbox = new Vm.Sandbox(sandboxPath);
             var cachedSandbox = new Vm.SandboxCache(sandbox);

@@ -150,8 +150,8 @@ namespace Braretro.Cmd.Commands
                 {
                     // The isolation setting is carried over by enum name, so both enums must have
                     // members with matching names or Enum.Parse throws.
-                    configuration.Output.BraretroExeOutputOptions.IsoLevel = (Common.Config.BraretroExeOutputOptions.IsolationLevel)System.Enum.Parse(typeof(Common.Config.BraretroExeOutputOptions.IsolationLevel), isolation.IsolationLevel.ToString());
-                    configuration.Output.BraretroExeOutputOptions.IsoOptions = (Common.Config.BraretroExeOutputOptions.IsolationOption)System.Enum.Parse(typeof(Common.Config.BraretroExeOutputOptions.IsolationOption), isolation.IsolationOption.ToString());
+                    configuration.Output.BraretroExeOutputOptions.IsoLevel = (PelvaZa.Config.BraretroExeOutputOptions.IsolationLevel)System.Enum.Parse(typeof(PelvaZa.Config.BraretroExeOutputOptions.IsolationLevel), isolation.IsolationLevel.ToString());
+                    configuration.Output.BraretroExeOutputOptions.IsoOptions = (PelvaZa.Config.BraretroExeOutputOptions.IsolationOption)System.Enum.Parse(typeof(PelvaZa.Config.BraretroExeOutputOptions.IsolationOption), isolation.IsolationOption.ToString());
                 }
 
                 return Exporter.EmbedIntoBraretroSetup(

@@ -7,16 +7,13 @@ using Braretro.Cmd.Install;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Images;
-using Braretro.Cmd.Images.Install;
 using Braretro.Cmd.Images.Xvm;
 using Braretro.Cmd.Repository;
-using Braretro.Cmd.Util;
+using static Braretro.Cmd.Util;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
-using Braretro.Common.Internal;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Images.Base;
-using Braretro.Cmd.Storage;
 using DependencyReader = Braretro.Cmd.Images.Resolver.DependencyReader;
 
 namespace Braretro.Cmd.Commands

@@ -3,7 +3,6 @@ using System.Linq;
 using ManyConsole;
 using Braretro.Cmd.Output;
 using Braretro.Common.Logging;
-using SystemExit = Braretro.Common.SystemExit;
 
 namespace Braretro.Cmd.Commands
 {

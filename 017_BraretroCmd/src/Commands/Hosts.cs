@@ -1,19 +1,14 @@
 using Braretro.Common;
 using PelvaZa.Core;
 using Braretro.Common.Logging;
-using Braretro.Common.Update;
-using PelvaZa.Build.Update;
-using PelvaZa.Control.Start;
 using System;
 using System.Collections.Generic;
 using ManyConsole;
 
 using System.Linq;
-using Braretro.Common.Settings;
 using PelvaZa;
 using Newtonsoft.Json;
 using Braretro.Cmd.Output;
-using PelvaZa.Host;
 using Braretro.XStream.Client;
 using Braretro.Cmd.Repository;
 using Braretro.Common.Utility;

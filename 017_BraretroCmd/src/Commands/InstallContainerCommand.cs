@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ManyConsole;
 using Braretro.Cmd.Containers;
-using Braretro.Cmd.Src.Commands.Installi;
 using Braretro.Cmd.Hub;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Install;

@@ -16,13 +16,9 @@ using Braretro.Common;
 using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
-using Braretro.Common.Utility.Return;
 using ImageName = Braretro.Cmd.Images.Name;
-using ApiConfig = Braretro.Cmd.Hub.JsonObjects.Config;
 using Credential = Braretro.Common.Shared.Credential;
-using Platform = Braretro.Cmd.Images.Platform;
 using Repository = Braretro.Cmd.Repository.LocalRepository;
-using SystemExit = Braretro.Common.SystemExit;
 
 namespace Braretro.Cmd.Commands
 {

@@ -6,12 +6,9 @@ using Braretro.Cmd.Install;
 using Braretro.Cmd.Output;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
-using Braretro.Common.Utility.Return;
-using InstalledResult = Braretro.Cmd.Output.InstalledResult;
 using System.Security.Policy;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using SystemExit = Braretro.Common.SystemExit;
 
 namespace Braretro.Cmd.Commands
 {

@@ -1,4 +1,3 @@
-using Braretro.Cmd.Argument;
 using Braretro.Cmd.Output;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;

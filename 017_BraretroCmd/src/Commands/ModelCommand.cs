@@ -1,8 +1,6 @@
-using Braretro.Cmd.Commands.Arguments;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Output;
-using Braretro.Cmd.Profiler;
 using Braretro.Cmd.Properties;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;

@@ -13,7 +13,6 @@ using Braretro.Cmd.Properties;
 using Braretro.Common;
 using Braretro.Common.Import;
 using Braretro.Common.Logging;
-using Braretro.Common.Sync;
 
 namespace Braretro.Cmd.Commands
 {

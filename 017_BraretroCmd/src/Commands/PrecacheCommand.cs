@@ -6,8 +6,6 @@ using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;
 using Braretro.Common;
-using Braretro.Common.Utility.Return;
-using SystemExit = Braretro.Common.SystemExit;
 
 namespace Braretro.Cmd.Commands
 {

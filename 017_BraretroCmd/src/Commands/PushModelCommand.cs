@@ -1,6 +1,5 @@
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Ksync;
-using Braretro.Cmd.Local;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Progress;
 using Braretro.Cmd.Properties;

@@ -2,17 +2,11 @@ using ManyConsole;
 using System;
 
 using Braretro.Cmd;
-using Braretro.Cmd.Config;
 using Braretro.Cmd.Containers;
 using Braretro.Cmd.Hub;
 using Braretro.Cmd.Images;
-using Braretro.Cmd.Input;
 using Braretro.Cmd.Output;
-using Braretro.Cmd.Reference;
 using Braretro.Cmd.Rpc;
-using Braretro.Cmd.Alias;
-using Braretro.Cmd.Umbra;
-using Braretro.Cmd.Vm;
 using Braretro.Common;
 using Braretro.Common.Utility;
 

@@ -6,19 +6,13 @@ using System.Linq;
 using Braretro.Cmd.Containers;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Commands;
-using Braretro.Common.Journaling;
 using Braretro.Common.Logging;
 using Braretro.Cmd.Output;
 using Braretro.Common;
 using Braretro.Cmd.Hub;
-using Braretro.Cmd.Input;
 using Braretro.Cmd.Install;
-using Braretro.Common.Differencing;
-using Braretro.Cmd.Reference;
-using Braretro.Cmd.Vm;
 using Braretro.Cmd.Rpc;
 using Braretro.Common.Shared;
-using Braretro.Cmd.Alias;
 
 namespace Braretro.Cmd.Commands
 {

@@ -8,7 +8,7 @@ using Braretro.Cmd.PathContext;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository;
 using Braretro.Cmd.BraretroScript;
-using Braretro.Cmd.BraretroScript.ExtractScriptMeta;
+using static Braretro.Cmd.BraretroScript.ExtractScriptMeta;
 using Braretro.Cmd.WebStream;
 using Braretro.Common.Utility;
 

@@ -4,7 +4,6 @@ using System.Linq;
 
 using Braretro.Cmd.Hub;
 using Braretro.Cmd.Output;
-using Braretro.Common.Journaling;
 using Braretro.Common.Shared;
 
 namespace Braretro.Cmd.Commands

@@ -1,4 +1,3 @@
-using Flavors.ProcessWrapper;
 using ManyConsole;
 using System;
 using System.Collections.Generic;
@@ -17,6 +16,7 @@ using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;
+using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.Commands
 {
@@ -354,7 +354,7 @@ namespace Braretro.Cmd.Commands
             }
             catch (System.Net.WebException e)
             {
-                if (!Braretro.Common.Net.Util.IsWebExceptionStatusCode(e, System.Net.HttpStatusCode.NotFound))
+                if (!e.IsWebExceptionStatusCode(System.Net.HttpStatusCode.NotFound))
                 {
                     throw;
                 }

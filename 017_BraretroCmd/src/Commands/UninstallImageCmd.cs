@@ -9,7 +9,6 @@ using IOPath = System.IO.Path;
 using ImageList = System.Collections.Generic.List<Braretro.Cmd.Images.Image>;
 using System.Collections.Generic;
 using System;
-using Braretro.Cmd.Install.Launcher;
 
 using Braretro.Common.Logging;
 

@@ -1,4 +1,3 @@
-using Braretro.Cmd.Models;
 
 namespace Braretro.Cmd.Output
 {

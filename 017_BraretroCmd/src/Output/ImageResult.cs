@@ -1,5 +1,4 @@
 using Braretro.Cmd.Images;
-using Braretro.Cmd.Models;
 
 namespace Braretro.Cmd.Output
 {

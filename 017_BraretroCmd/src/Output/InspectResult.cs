@@ -1,6 +1,5 @@
 namespace Braretro.Cmd.Output
 {
-    using Braretro.Cmd.Inspect;
     using System;
     using System.Collections.Generic;
     using System.Runtime.Serialization;

@@ -1,7 +1,6 @@
 namespace Braretro.Cmd.Output
 {
     using Highlight;
-    using Hints;
     using Progress;
     using System;
     using System.Collections.Generic;
