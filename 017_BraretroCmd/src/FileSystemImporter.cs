@@ -13,6 +13,7 @@ using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using Braretro.Sync.Status;
 using Resources = Braretro.Cmd.Properties.Resources;
+using OutputCommand = Braretro.Cmd.BraretroScript.OutputCommand;
 
 namespace Braretro.Cmd
 {

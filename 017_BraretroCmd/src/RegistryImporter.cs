@@ -12,6 +12,7 @@ using Braretro.Cmd.BraretroScript;
 using Braretro.Common.Logging;
 using Braretro.Sync.Status;
 using Resources = Braretro.Cmd.Properties.Resources;
+using OutputCommand = Braretro.Cmd.BraretroScript.OutputCommand;
 
 namespace Braretro.Cmd
 {

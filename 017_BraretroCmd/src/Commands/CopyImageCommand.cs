@@ -123,7 +123,7 @@ namespace Braretro.Cmd.Commands
             // first, as a pull would.
             if (!SvmStorage.Exists(oldLocal.Hash)) //not already hashed, so download the source image as with pull.
             {
-                var oldSrc = resolver.DownloadImageFully(oldLocal.Source, ImageFetchRule.LocalFirst, skipHashValidation: false);
+                var oldSrc = resolver.DownloadImageFully(oldLocal.Source, ImageFetchRule.LocalFirst);
                 if (oldSrc.IsFailure)
                 {
                     return oldSrc.AsFailed();

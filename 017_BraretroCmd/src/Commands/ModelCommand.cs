@@ -85,10 +85,8 @@ namespace Braretro.Cmd.Commands
             // The image is taken from local storage first, and is fetched only if it is absent.
             var downloadImageResult = imageDownloader.DownloadImageFully(
                 parseImageResult.Value,
-                fetchRule: ImageFetchRule.LocalFirst,
-                forceUpdate: false,
-                displayAsOptional: false,
-                useImageLock: false);
+                fetch: ImageFetchRule.LocalFirst,
+                force: false);
             if (downloadImageResult.IsFailure)
             {
                 return downloadImageResult.ToResult();
