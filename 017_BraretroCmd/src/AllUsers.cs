@@ -56,7 +56,7 @@ namespace Braretro.Cmd
 
         public static bool AllUsersInstallExists()
         {
-            return Util.GetBraretroPathForPersist().IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringComparison.CurrentCultureIgnoreCase) < 0;
+            return Util.GetBraretroPathForPersist().IndexOf(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), StringComparison.CurrentCultureIgnoreCase) < 0;
         }
 
 

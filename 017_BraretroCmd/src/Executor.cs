@@ -1,6 +1,7 @@
 using ManyConsole;
 using Braretro.Cmd.Commands;
 using Braretro.Cmd.Highlight;
+using Braretro.Cmd.Linq;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Common.Logging;

@@ -11,6 +11,7 @@ using Braretro.Cmd.Progress;
 using Braretro.Cmd.BraretroScript;
 using Braretro.Common.Logging;
 using Braretro.Sync.Status;
+using Braretro.Common.Utility;
 using Resources = Braretro.Cmd.Properties.Resources;
 using OutputCommand = Braretro.Cmd.BraretroScript.OutputCommand;
 

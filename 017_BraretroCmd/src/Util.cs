@@ -162,6 +162,25 @@ namespace Braretro.Cmd
             }
         }
 
+        /// <summary>
+        /// An http(s) address from text that may lack the scheme ("hub.example.com" with https gives
+        /// "https://hub.example.com/"); any other scheme or a malformed address fails.
+        /// </summary>
+        public static Return<Uri> StringToHttpUri(string text, string defaultScheme)
+        {
+            var value = (text ?? string.Empty).Trim();
+            if (!value.Contains("://"))
+            {
+                value = defaultScheme + "://" + value;
+            }
+            Uri uri;
+            if (!Uri.TryCreate(value, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) || string.IsNullOrEmpty(uri.Host))
+            {
+                return Return.Failed(Resources.Config_InvalidURI);
+            }
+            return uri;
+        }
+
         public static string ArgvToCommandLine(IEnumerable<string> argv)
         {
             return Shared.Util.ArgvToCommandLine(argv);

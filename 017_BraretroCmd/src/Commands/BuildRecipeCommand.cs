@@ -10,6 +10,7 @@ using Braretro.Cmd.Ksync;
 using Braretro.Cmd.Output;
 using Braretro.Common.Logging;
 using Braretro.Sync;
+using Braretro.Common.Utility;
 using ConsoleHelpError = ManyConsole.ConsoleHelpError;
 using Image = Braretro.Cmd.Images.Image;
 using Credential = Braretro.Common.Shared.Credential;
@@ -75,7 +76,7 @@ namespace Braretro.Cmd.Commands
 			if (_workingDirectory != null)
 			{
 				var workingDir = Util.GetFullPathToExistingDirectory(_workingDirectory);
-				if (workingDir.IsFailure) return Output.Result.Failed(workingDir.ErrorMsg);
+				if (workingDir.IsFailure) return Cmd.Output.Result.Failed(workingDir.ErrorMsg);
 				return _RunWithWorkingDir(workingDir, applicationFactory, lineOutput);
 			}
 
@@ -114,7 +115,7 @@ namespace Braretro.Cmd.Commands
 			lineOutput.OutputLine(Properties.Resources.Pull_Command_PullComplete);
 
 			// With --no-run the command stops after the recipe is downloaded.
-			if(_noRun) return Output.Result.Success();
+			if(_noRun) return Cmd.Output.Result.Success();
 
 			var imageResult = _HarvestImage(scriptResult, image, applicationFactory, lineOutput);
 			if(imageResult.IsFailure)
@@ -122,7 +123,7 @@ namespace Braretro.Cmd.Commands
 				return imageResult.ToResult();
 			}
 
-			return Output.Result.Success();
+			return Cmd.Output.Result.Success();
 		}
 
 		private Return<Image> _HarvestImage(string scriptPath, Image image, ApplicationFactory applicationFactory, LineOutput lineOutput)

@@ -184,7 +184,7 @@ namespace Braretro.Cmd.Commands
                         cts.Cancel();
                         // Reading startTask.Result blocks until the container task ends, and a
                         // result is always present because _RunContainer catches every exception.
-                        return Output.Result.Failed(Properties.Resources.Check_Command_TestsNotComplete2, meta.PrintId(false), startTask.Result.ErrorMessage);
+                        return Cmd.Output.Result.Failed(Properties.Resources.Check_Command_TestsNotComplete2, meta.PrintId(false), startTask.Result.ErrorMessage);
                     }
 
                     var testResult = checkTask.Result;
@@ -203,7 +203,7 @@ namespace Braretro.Cmd.Commands
                         var expected = _settings.ExitCode.Value;
                         if (actual != expected)
                         {
-                            return Output.Result.Failed(Properties.Resources.Check_Command_UnexpectedExitCode2, actual, expected);
+                            return Cmd.Output.Result.Failed(Properties.Resources.Check_Command_UnexpectedExitCode2, actual, expected);
                         }
                     }
 
@@ -424,7 +424,7 @@ namespace Braretro.Cmd.Commands
                 catch (OperationCanceledException)
                 {
                     // Do not emit error because it will be ignored upstream as the proxy container will have signaled completion
-                    return Output.Result.Failed(Properties.Resources.Check_Command_TestsCancelled);
+                    return Cmd.Output.Result.Failed(Properties.Resources.Check_Command_TestsCancelled);
                 }
             }
 
@@ -450,7 +450,7 @@ namespace Braretro.Cmd.Commands
                     return screenshotResult;
                 }
 
-                return Output.Result.Success();
+                return Cmd.Output.Result.Success();
             }
 
             private Output.Result _TakeScreenshots(bool captureHiddenWindows)
@@ -465,7 +465,7 @@ namespace Braretro.Cmd.Commands
                             return save.ToResult();
                     }
                 }
-                return Output.Result.Success();
+                return Cmd.Output.Result.Success();
             }
 
             private Return _HasChildProcess()

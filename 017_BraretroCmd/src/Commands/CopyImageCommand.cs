@@ -12,6 +12,7 @@ using Braretro.Cmd.Repository;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using PelvaZa;
+using Braretro.Cmd.XenoStream;
 
 namespace Braretro.Cmd.Commands
 {
@@ -139,7 +140,7 @@ namespace Braretro.Cmd.Commands
             // have fetched the source.
             if (!_overwrite && local.Exists(newImgRet))
             {
-                return Return.Failed<Images.Image>(Resources.Error_Image_Exists);
+                return Return<Images.Image>.Failed(Resources.Error_Image_Exists);
             }
 
             //go ahead and copy the JSON file.

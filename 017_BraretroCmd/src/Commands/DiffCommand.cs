@@ -188,8 +188,8 @@ namespace Braretro.Cmd.Commands
                 string sandboxPath,
                 PelvaZa.Config.Configuration[] configurations)
         {
-            var sandbox = new Vm.Sandbox(sandboxPath);
-            var cachedSandbox = new Vm.SandboxCache(sandbox);
+            var sandbox = new PelvaZa.Sandbox(sandboxPath);
+            var cachedSandbox = new PelvaZa.SandboxCache(sandbox);
 
             var existingItems = new HashSet<string>(System.StringComparer.InvariantCultureIgnoreCase);
             foreach (var configuration in configurations)

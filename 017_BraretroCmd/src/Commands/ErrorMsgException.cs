@@ -25,6 +25,14 @@ namespace Braretro.Cmd.Commands
 		{
 		}
 
+		/// <summary>
+		/// The exit code a failure of this kind gives; a kind with its own code overrides it.
+		/// </summary>
+		public virtual int Code
+		{
+			get { return Result.GenericErrorCode; }
+		}
+
 		public Result ToResult()
 		{
             // Only the Result constructor sets _result; the other constructors build a failed
@@ -32,7 +40,7 @@ namespace Braretro.Cmd.Commands
             if (_result != null) {
                 return _result;
             }
-			return Result.Failed(Message);
+			return new Result(Code) { ErrorMessage = Message };
 		}
 	}
 }

@@ -8,6 +8,7 @@ namespace Braretro.Cmd.Commands
     using Output;
     using Progress;
     using Repository;
+    using Braretro.Cmd.XenoStream;
 
     /// <summary>
     /// Writes a local image out either as a copy of the image file or as a self-installing

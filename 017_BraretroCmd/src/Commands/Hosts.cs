@@ -30,7 +30,7 @@ namespace Braretro.Cmd.Commands
                 {
                     // The whole call fails on the first spec without a colon; no partial list is
                     // returned.
-                    return Return.Failed<string[]>(Resources.Hosts_InvalidHostSpecificationFormat, iow);
+                    return Return<string[]>.Failed(Resources.Hosts_InvalidHostSpecificationFormat, iow);
                 }
 
                 var start = iow.Substring(0, split);

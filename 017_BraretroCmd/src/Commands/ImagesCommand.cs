@@ -10,6 +10,7 @@ using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;
 using PelvaZa.Config;
 using PelvaZa;
+using Braretro.Cmd.XenoStream;
 
 namespace Braretro.Cmd.Commands
 {

@@ -16,6 +16,7 @@ using Braretro.Common;
 using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
+using Braretro.Common.Utility;
 using ImageName = Braretro.Cmd.Images.Name;
 using Credential = Braretro.Common.Shared.Credential;
 using Repository = Braretro.Cmd.Repository.LocalRepository;

@@ -152,7 +152,7 @@ namespace Braretro.Cmd.Commands
                 // Save writes to the raw argument, not the resolved full path, so relative paths
                 // resolve against the current directory.
                 modelCompiler.Save(_modelDir, new ModelCompilerProgressSink());
-                return Output.Result.Success();
+                return Cmd.Output.Result.Success();
             }
             catch (UnauthorizedAccessException e)
             {
@@ -161,7 +161,7 @@ namespace Braretro.Cmd.Commands
                     "Failed to save model: {0}\n{1}",
                     e.Message,
                     e.StackTrace);
-                return Output.Result.Failed(Resources.Model_Command_SaveModelFailedAccessDenied);
+                return Cmd.Output.Result.Failed(Resources.Model_Command_SaveModelFailedAccessDenied);
             }
             catch (Exception e)
             {
@@ -170,7 +170,7 @@ namespace Braretro.Cmd.Commands
                     "Failed to save model: {0}\n{1}",
                     e.Message,
                     e.StackTrace);
-                return Output.Result.Failed(Resources.Model_Command_SaveModelFailed);
+                return Cmd.Output.Result.Failed(Resources.Model_Command_SaveModelFailed);
             }
         }
 

@@ -56,7 +56,7 @@ namespace Braretro.Cmd.Commands
             var sandboxPath = Paths.Current.GetContainerSandboxPath(meta.Id);
             // The sandbox path is computed even if the directory does not exist. A container that
             // is stored but not running fails here before any section is printed.
-            var containerRunning = Vm.Utils.IsAppSessionRunning(sandboxPath);
+            var containerRunning = PelvaZa.Utils.IsAppSessionRunning(sandboxPath);
 
             if (!containerRunning)
             {

@@ -127,10 +127,10 @@ namespace Braretro.Cmd.Commands
             }
             if (hasContainer)
             {
-                this.HasOption("containerId=", "", v => NamedArgs["containerId"] = v, true);
+                this.HasOption("containerId=", "", (string v) => NamedArgs["containerId"] = v, true);
             }
                 
-            foreach (var envVar in PelvaZa.Config.EnvVars.All)
+            foreach (var envVar in EnvVars.All)
             {
                 _HasEnvVar(envVar);
             }
@@ -212,8 +212,8 @@ namespace Braretro.Cmd.Commands
             // All-users mode is turned on by the --all-users option, or by the TURBOAS variable
             // set to "all-users" or "allusers" in any case.
             allUsers = AllUsers.Enable(this._asAllUsers || 
-                string.Equals(EnvVars.GetEnvVar(PelvaZa.Config.EnvVars.TURBOAS), "all-users", StringComparison.OrdinalIgnoreCase) || 
-                string.Equals(EnvVars.GetEnvVar(PelvaZa.Config.EnvVars.TURBOAS), "allusers", StringComparison.OrdinalIgnoreCase), AllUsersWaitAfter);
+                string.Equals(EnvVars.GetEnvVar(EnvVars.TURBOAS), "all-users", StringComparison.OrdinalIgnoreCase) || 
+                string.Equals(EnvVars.GetEnvVar(EnvVars.TURBOAS), "allusers", StringComparison.OrdinalIgnoreCase), AllUsersWaitAfter);
 
             if (allUsers.IsFailure)
             {

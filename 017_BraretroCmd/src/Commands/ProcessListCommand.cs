@@ -190,7 +190,7 @@ namespace Braretro.Cmd.Commands
         private WindowsApi.ProcessDetails[] _GetContainerProcesses(string sandboxPath)
         {
             // The first process id of the app session is skipped, so it never appears in the list.
-            return WindowsApi.ProcessDetails.Get(Vm.Utils.GetAppSessionProcessIds(sandboxPath).Skip(1).ToArray());
+            return WindowsApi.ProcessDetails.Get(PelvaZa.Utils.GetAppSessionProcessIds(sandboxPath).Skip(1).ToArray());
         }
 
         private void _FillProcessesList(SortedList<uint, Tuple<string, string, string, string, string, string, string>> lines, WindowsApi.ProcessDetails[] procs, string container)

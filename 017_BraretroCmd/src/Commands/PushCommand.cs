@@ -19,6 +19,7 @@ using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using Braretro.Sync.Status;
+using Braretro.Cmd.XenoStream;
 
 namespace Braretro.Cmd.Commands
 {
@@ -228,7 +229,7 @@ namespace Braretro.Cmd.Commands
                         var pushHeaderResult = remote.PushConfig(local, headerPath, progressTrans.Progress);
                         if (pushHeaderResult.IsFailure)
                         {
-                            return Return.Failed<RemoteRepository.PushResult>(string.Format("Failed to push image header for repo {0}: {1}",
+                            return Return<RemoteRepository.PushResult>.Failed(string.Format("Failed to push image header for repo {0}: {1}",
                                 local.Source,
                                 pushHeaderResult.Error));
                         }
@@ -297,14 +298,14 @@ namespace Braretro.Cmd.Commands
                 }
                 catch (Exception ex)
                 {
-                    return Return.Failed<string>(string.Format("Failed to generate image header for repo {0}, error: {1}",
+                    return Return<string>.Failed(string.Format("Failed to generate image header for repo {0}, error: {1}",
                         remoteMeta.Source,
                         ex));
                 }
             }
             catch (Exception ex)
             {
-                return Return.Failed<string>(string.Format("Failed to load image header or repo {0}: {1}",
+                return Return<string>.Failed(string.Format("Failed to load image header or repo {0}: {1}",
                     remoteMeta.Source,
                     ex));
             }

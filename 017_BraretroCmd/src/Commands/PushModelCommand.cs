@@ -124,7 +124,7 @@ namespace Braretro.Cmd.Commands
             // so the image must be pushed first.
             if (!factory.GetHubApi().ExistsImage(remoteImage.Source, remoteImage.Hash, factory.GetCredential()))
             {
-                return Output.Result.Failed(Resources.PushModel_Command_ImageNotFoundRemotelyFormat1, remoteImage.Source.PrintIdentifier(TagDisplay.Trimmed, true));
+                return Cmd.Output.Result.Failed(Resources.PushModel_Command_ImageNotFoundRemotelyFormat1, remoteImage.Source.PrintIdentifier(TagDisplay.Trimmed, true));
             }
 
             var marqueeMessage = string.Format(
@@ -155,7 +155,7 @@ namespace Braretro.Cmd.Commands
                         "Push was interrupted by exception: {0}\n{1}",
                         e.Message,
                         e.StackTrace);
-                    return Output.Result.Failed(Resources.Push_Failed);
+                    return Cmd.Output.Result.Failed(Resources.Push_Failed);
                 }
             }
 

@@ -13,6 +13,7 @@ using Braretro.Cmd.Rpc;
 using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
+using Braretro.Cmd.XenoStream;
 
 namespace Braretro.Cmd.Commands
 {

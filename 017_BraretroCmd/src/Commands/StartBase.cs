@@ -1131,12 +1131,12 @@ namespace Braretro.Cmd.Commands
 
                 // An outer value is kept. Nested starts therefore report the outermost container
                 // name.
-                if (Environment.GetEnvironmentVariable(EnvVars.TURBOCONTANERNAME) == null)
+                if (System.Environment.GetEnvironmentVariable(EnvVars.TURBOCONTANERNAME) == null)
                 {
-                    Environment.SetEnvironmentVariable(EnvVars.TURBOCONTANERNAME, meta.Id);
+                    System.Environment.SetEnvironmentVariable(EnvVars.TURBOCONTANERNAME, meta.Id);
                 }
 
-                var isDetached = Environment.GetEnvironmentVariable("__BRARETRO_IS_DETACHED") != null;
+                var isDetached = System.Environment.GetEnvironmentVariable("__BRARETRO_IS_DETACHED") != null;
                 // The parent returns right after spawning: exit code 0 if the child process
                 // started and 1 otherwise. The child re-enters here with the marker set and runs
                 // the container.
@@ -1279,7 +1279,7 @@ namespace Braretro.Cmd.Commands
             if (string.IsNullOrEmpty(EnvVars.GetEnvVar(EnvVars.TURBOIMAGEACCESS)) &&
                 frontImage != null && frontImage.Hash.IsSpecified)
             {
-                Environment.SetEnvironmentVariable(EnvVars.TURBOIMAGEACCESS, frontImage.Hash.ToString());
+                System.Environment.SetEnvironmentVariable(EnvVars.TURBOIMAGEACCESS, frontImage.Hash.ToString());
             }
 
             var runnableImages = factory.GetImageDownloader(Verbosity.Verbose).DownloadRunnableImageSet(

@@ -176,7 +176,7 @@ namespace Braretro.Cmd.Commands
             bool isRunning = true;
             try
             {
-                isRunning = Vm.Utils.IsAppSessionRunning(sandboxPath);
+                isRunning = PelvaZa.Utils.IsAppSessionRunning(sandboxPath);
                 if (!isRunning)
                 {
                     // Not in a race by declaring success, because there's no progress indicator while it waits
@@ -193,7 +193,7 @@ namespace Braretro.Cmd.Commands
                     { // 5 seconds before we give up and list the processes remaining
                         Thread.Sleep(sleepInterval);
                         elapsedTime += sleepInterval;
-                        isRunning = Vm.Utils.IsAppSessionRunning(sandboxPath);
+                        isRunning = PelvaZa.Utils.IsAppSessionRunning(sandboxPath);
                     }
                 }
 
@@ -229,7 +229,7 @@ namespace Braretro.Cmd.Commands
                         {
                             Thread.Sleep(sleepInterval);
                             elapsedTime += sleepInterval;
-                            isRunning = Vm.Utils.IsAppSessionRunning(sandboxPath);
+                            isRunning = PelvaZa.Utils.IsAppSessionRunning(sandboxPath);
                         }
                     }
                 }
@@ -250,7 +250,7 @@ namespace Braretro.Cmd.Commands
             {
                 // If the process ids cannot be read, an empty list is returned and the "no
                 // processes" message is printed.
-                processes = Vm.Utils.GetAppSessionProcessIds(sandboxPath);
+                processes = PelvaZa.Utils.GetAppSessionProcessIds(sandboxPath);
             }
             catch (Exception)
             {

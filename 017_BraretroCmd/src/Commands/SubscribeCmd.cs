@@ -65,7 +65,7 @@ namespace Braretro.Cmd.Commands
                 {
                     LogManager.Current.Trace(LogManager.TraceLevel.Warning, "Exception while setting subscription update interval to {0}: {1}", _updateIntervalMinutes, ex);
 
-                    return Output.Result.Failed(Resources.Subscription_Invalid_UpdateInterval);
+                    return Cmd.Output.Result.Failed(Resources.Subscription_Invalid_UpdateInterval);
                 }
             }
 
@@ -183,7 +183,7 @@ namespace Braretro.Cmd.Commands
                 registerAddRemoveProgramAction.Commit();
             }
 
-            return Output.Result.Success();
+            return Cmd.Output.Result.Success();
         }
 
         public static Output.Result UpdateSubscriptionRepos(
