@@ -81,7 +81,7 @@ namespace Braretro.Cmd
 
             // An isolation string that does not parse falls back to the default isolation instead
             // of failing the load.
-            Return<IsolationSetting> isolationR = IsolationSettingParser.FromString(isolationString);
+            Return<IsolationSetting> isolationR = IsolationSettingParser.FromString(isolationString, null);
             if (isolationR.IsFailure)
             {
                 // Should never fail, if it does, use default.

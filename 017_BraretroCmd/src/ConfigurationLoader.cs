@@ -27,7 +27,7 @@ namespace Braretro.Cmd
 
 			if (!_cache.TryGetValue(path, out c))
 			{
-				c = ConfigStreamerBinary.GetPackageConfig(path);
+				c = ConfigStreamerBinary.GetPackageConfig(path, true);
 				_cache[path] = c;
 			}
 
@@ -45,7 +45,7 @@ namespace Braretro.Cmd
 			{
 				try
 				{
-					c = ConfigStreamerBinary.GetPackageConfig(path);
+					c = ConfigStreamerBinary.GetPackageConfig(path, true);
 					_cache[path] = c;
 				}
 				catch (Exception e)
@@ -63,14 +63,14 @@ namespace Braretro.Cmd
 		/// </summary>
 		public static Configuration GetFull(string path)
 		{
-			return ConfigStreamerBinary.GetPackageConfig(path, packOnly: false);
+			return ConfigStreamerBinary.GetPackageConfig(path, false);
 		}
 
 		public static Configuration GetFullNoThrow(string path)
 		{
             try
             {
-                return ConfigStreamerBinary.GetPackageConfig(path, packOnly:false, header: false);
+                return ConfigStreamerBinary.GetPackageConfig(path, false);
             }
             catch
             { 
@@ -80,7 +80,7 @@ namespace Braretro.Cmd
 
 		public static Configuration GetWithFiles(string path)
 		{
-			return ConfigStreamerBinary.GetPackageConfig(path, packOnly: false, files: true);
+			return ConfigStreamerBinary.GetPackageConfig(path, false);
 		}
 
 

@@ -77,7 +77,7 @@ namespace Braretro.Cmd
 					//take away the dotnet image to reduce size of file
 					System.Text.RegularExpressions.Regex dotnet = new Regex(@"dotnet.*\.svm.zip", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 					// Only the first matching dotnet archive in the app directory is removed.
-					foreach (VirtualFileNode vfNode in ((VirtualContainerNode)setupConfig.Layers.DefaultLayer.Filesystem.GetDir(PathReplacer.Dirs.AppDir, false, null)).Items)
+					foreach (VirtualFileNode vfNode in ((VirtualContainerNode)setupConfig.Layers.DefaultLayer.Filesystem.GetDir(PathReplacer.TokenAppDir, false, null)).Items)
 						if (dotnet.IsMatch(vfNode.Name))
 						{
 							vfNode.RemoveSelf();
@@ -85,7 +85,7 @@ namespace Braretro.Cmd
 						}
 				}
 
-				Merger.FastMergeConfigs(new Braretro.Common.Utility.Progress(), braretroConfig, new List<PelvaZa.Config.NamedConfiguration>(new[] {new PelvaZa.Config.NamedConfiguration("braretro-setup-layer-" + Guid.NewGuid(), setupConfig)}), true, true);
+				Merger.FastMergeConfigs(new Braretro.Common.Utility.Progress(), braretroConfig, new List<PelvaZa.Config.Config.NamedConfiguration>(new[] {new PelvaZa.Config.Config.NamedConfiguration("braretro-setup-layer-" + Guid.NewGuid(), setupConfig)}), true, true);
 				// Payload compression is switched off on the merged config.
 				braretroConfig.VirtualMachine.CompressPayload = false;
 
@@ -111,7 +111,7 @@ namespace Braretro.Cmd
 				turboargs = mainProgram.CommandLine + " --sandbox=\"" + sandBoxDir + "\" " + turboargs;
 				mainProgram.CommandLine = turboargs.Trim();
 
-				string normalizedPath = Path.Combine(Paths.GetRoamingModsPathFromSandbox(setupTempDir.TempPath), PathReplacer.ReplacePath(PathReplacer.Dirs.AppDir));
+				string normalizedPath = Path.Combine(Paths.GetRoamingModsPathFromSandbox(setupTempDir.TempPath), PathReplacer.ReplacePath(PathReplacer.TokenAppDir));
 				string images = Path.Combine(normalizedPath, "images");
 				Directory.CreateDirectory(images);
 
@@ -132,7 +132,7 @@ namespace Braretro.Cmd
 				{
 					string destEula = Path.Combine(images, "eulas");
 					Directory.CreateDirectory(destEula);
-					vfs.GetDir(@"@APPDIR@\images\eulas", true, PelvaZa.Config.VirtualNodeIsolation.BindRw).SourcePath = destEula;
+					vfs.GetDir(@"@APPDIR@\images\eulas", true, PelvaZa.Config.VirtualNodeIsolation.Merge).SourcePath = destEula;
 					foreach (ImageWithEula e in eulas)
 						File.WriteAllText(Path.Combine(destEula, e.Image.Hash + ".txt"), e.Eula);
 				}
@@ -149,7 +149,7 @@ namespace Braretro.Cmd
 				// their downloaded file names.
 				_AddJustBuiltImage(images, imagePath, NameAndTagFull, image.Hash.ToString(false), afterInstallCommands);
 				
-				vfs.GetDir(@"@APPDIR@\images", true, PelvaZa.Config.VirtualNodeIsolation.BindRw).SourcePath = images;
+				vfs.GetDir(@"@APPDIR@\images", true, PelvaZa.Config.VirtualNodeIsolation.Merge).SourcePath = images;
 
 				commands.AppendLine(Util.ArgvToCommandLine(afterInstallCommands));
 				// Line two runs the built image pinned by hash in the same VM version that was
@@ -174,7 +174,7 @@ namespace Braretro.Cmd
 				braretroConfig.VirtualMachine.ChildProcessVirtualization.SpawnVm = setupConfig.VirtualMachine.ChildProcessVirtualization.SpawnVm;
 				braretroConfig.WorkingDirectory.SpecificDirectory = setupConfig.WorkingDirectory.SpecificDirectory;
 				braretroConfig.VirtualMachine.ReadOnlyVirtualization = setupConfig.VirtualMachine.ReadOnlyVirtualization;
-				braretroConfig.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.SpecificEnvVariable;
+				braretroConfig.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.SpecificDirectory;
 				braretroConfig.EnvironmentVariableExGlobalSettings.IsolationMode = setupConfig.EnvironmentVariableExGlobalSettings.IsolationMode;
 				// A unique sandbox per installer build, deleted afterwards, keeps setup runs apart
 				// from the application's own sandbox.
@@ -208,7 +208,7 @@ namespace Braretro.Cmd
 			Configuration ret = new Configuration();
 			ret.OutputLocation = workingDir;
 			ret.OutputFile = "setup.exe";
-			ret.ProjectType = ProjectTypeEnum.None;
+			ret.ProjectType = ProjectTypeEnum.Application;
 			ret.SetConfigurationRootDirPath(workingDir);
 			return ret;
 		}

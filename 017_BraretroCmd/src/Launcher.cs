@@ -121,7 +121,7 @@ namespace Braretro.Cmd
 			foreach (Images.DownloadedImages image in images.ImagesFlattened)
 			{
 				Configuration c = ConfigurationLoader.Get(image.Path);
-				foreach (Config.DisabledVmSettings.DisabledVmSetting setting in c.DisabledVmSettings.List)
+				foreach (PelvaZa.Config.Config.DisabledVmSettings.DisabledVmSetting setting in c.DisabledVmSettings.List)
 				{
 					// Setting names are matched case-insensitively. Unknown names are logged and
 					// skipped rather than failing the launch.
@@ -183,7 +183,7 @@ namespace Braretro.Cmd
             if (redirectOutput)
             {
                 // Redirect flags are added to the existing flags, not replacing them.
-                sessionInfo.ProcessFlags = sessionInfo.ProcessFlags | ProcessFlags.Child_Output_Redirect | ProcessFlags.Child_Stdout_Redirect;
+                sessionInfo.ProcessFlags = sessionInfo.ProcessFlags | ProcessFlags.RedirectStandardOutput | ProcessFlags.RedirectStandardError;
             }
             else
             {
@@ -508,7 +508,7 @@ namespace Braretro.Cmd
 					// right away, before other API calls overwrite it.
 					if (ret == 0)
 					{
-						var error = Kernel32API.GetLastError();
+						var error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
 						LogManager.Current.Trace(LogManager.TraceLevel.Verbose, "Connect failed with error {0}", error);
 						lineOutput.OutputLine(new RpcOutput(Resources.ExistingInDiffWinSession, exSession.ExistingWinSessionId) { Event = "existing-session-connect-error" });
 					}

@@ -167,7 +167,7 @@ namespace Braretro.Cmd
             Braretro.Common.Authentication.Api.Server = _server.ApiWebServiceRoot;
             try
             {
-                UserTicket userTicket = Api.GetTicketIWA(true);
+                UserTicket userTicket = Braretro.Common.Authentication.Api.GetTicketIWA(true);
 
                 if (userTicket != null)
                 {

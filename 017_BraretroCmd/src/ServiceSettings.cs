@@ -62,7 +62,7 @@ namespace Braretro.Cmd
                 }
                 else
                 {
-                    ss.Auth = new ProviderInfo{ AuthType = ProviderInfo.ProviderType.Credentials };
+                    ss.Auth = new ProviderInfo{ AuthType = ProviderInfo.ProviderType.Braretro };
                 }
                 return ss;
             }

@@ -68,7 +68,7 @@ namespace Braretro.Cmd
                 {
                     Verb verb = new Verb();
                     verb.Name = msiverb.Name;
-                    verb.Description = msiverb.CommandName;
+                    verb.Description = msiverb.Command;
 
                     // Matching ignores case. The default verb goes to index 0; if several match,
                     // the last one wins that spot.

@@ -85,7 +85,7 @@ namespace Braretro.Cmd
             VirtualAppSession session = _vam[_sessionId];
             // Sessions already stopping or exited are only logged, so a second disconnect does not
             // shut the session down twice.
-            if (session.State != VmState.Exited && session.State != VmState.Stopping)
+            if (session.State != VmState.Disposed && session.State != VmState.Stopping)
             {
                 session.ResumeAll();
                 session.Shutdown();

@@ -646,7 +646,7 @@ namespace Braretro.Cmd.Commands
             // string does not parse, it is left as is.
             if (config.MergeUser)
             {
-                var isolationSettingDecodedFromString = IsolationSettingParser.FromString(_appConfig.Isolation);
+                var isolationSettingDecodedFromString = IsolationSettingParser.FromString(_appConfig.Isolation, null);
                 if (isolationSettingDecodedFromString.IsSuccess)
                 {
                     var mergedIsolationSetting = isolationSettingDecodedFromString.Value;

@@ -263,7 +263,7 @@ namespace Braretro.Cmd.Commands
                 var images = new [] { repo.Image };
 
                 // Reading .Value assumes the stored isolation string parses successfully.
-                var isolation = IsolationSettingParser.FromString(repo.AppConfig.Isolation).Value;
+                var isolation = IsolationSettingParser.FromString(repo.AppConfig.Isolation, null).Value;
 
                 var result = downloader.DownloadRunnableImageSet(
                     images,
