@@ -80,7 +80,7 @@ namespace Braretro.Cmd.Commands
                 return Util.RestartAsAdmin(OriginalArguments, Util.WaitAfter.WaitAfterExit, throwException: true);
             }
 
-            var downloader = new BraretroMeDownloader(factory.GetHubApi(), factory.GetCredential(interactive: false), Paths.Current);
+            var downloader = new BraretroMeDownloader(factory.GetHubApi(), factory.GetCredential(), Paths.Current);
 
             var scriptFile = downloader.UseOrDownloadFile(_scriptArgument);
             if (!LongFile.FileExists(scriptFile))
@@ -164,17 +164,17 @@ namespace Braretro.Cmd.Commands
                         Builder.PrepareNewImageConfiguration(config, tempDir.Path);
                         Builder.MergeEnvVariables(config, this.BuildSettings.EnvironmentVariables.ToArray());
 
-                        PelvaZa.Config.Configuration.RollbackChanges(new PelvaZa.Config.ConfigOnlyApp(config), rollbackOperation: (c, s, wd) =>
+                        PelvaZa.Config.Configuration.RollbackChanges(config, run: (c, s, wd) =>
                         {
                             Common.Utility.Progress progress = null;
-                            Vm.Build.BuildHelper.Build(progress, c, s, wd);
+                            PelvaZa.Build.BuildHelper.Build(progress, c, s, wd);
                         });
 
                         var outfile = Path.Combine(config.OutputLocation, config.OutputFile);
                         var hashValue = Util.GetHash(outfile);
                         hash = new Cmd.Images.Hash(hashValue);
 
-                        localRepositories.UpdateImage(imageName, hash, new string[0], DateTime.UtcNow, null, DateTime.UtcNow, isStream: false);
+                        localRepositories.UpdateImage(imageName, hash, new string[0], DateTime.UtcNow, null, DateTime.UtcNow);
 
                         var spoonFilePath = SvmStorage.GetPath(hash);
                         LongFile.CreateDirectory(LongFile.GetDirectoryName(spoonFilePath));
@@ -184,7 +184,7 @@ namespace Braretro.Cmd.Commands
                 lineOutput.OutputLine(Resources.OutputImageFormat1, imageName.PrintIdentifierFull);
             }
 
-            return new Result { Image = new ImageResult { Id = imageName.PrintIdentifier(TagDisplay.Trimmed, includeHost: true), Namespace = imageName.Namespace, Name = imageName.Name, Tag = imageName.Tag.ToString(), Hash = hash.ToString() } };
+            return new Result { Image = new ImageResult { Id = imageName.PrintIdentifier(TagDisplay.Trimmed), Namespace = imageName.Namespace, Name = imageName.Name, Tag = imageName.Tag.ToString(), Hash = hash.ToString() } };
         }
     }
 }

@@ -7,6 +7,7 @@ using ManyConsole;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;
+using Braretro.Cmd.Images.Base;
 
 namespace Braretro.Cmd.Commands
 {
@@ -47,7 +48,7 @@ namespace Braretro.Cmd.Commands
 				return imagesOrFail.ToResult();
 
 
-			var setOrFail = factory.GetImageDownloader(Verbosity.Verbose).DownloadRunnableImageSet(imagesOrFail.Value, Enumerable.Empty<Image>(), ImageFetchRule.LocalFirst, Isolation.IsolationLevel.WriteCopy, null, false, false, false, null);
+			var setOrFail = factory.GetImageDownloader(Verbosity.Verbose).DownloadRunnableImageSet(imagesOrFail.Value, Enumerable.Empty<Image>(), ImageFetchRule.LocalFirst, Isolation.IsolationLevel.WriteCopy, null, false, false, false);
 			if (setOrFail.IsFailure)
 				return setOrFail.ToResult();
 

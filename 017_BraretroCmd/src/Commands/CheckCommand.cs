@@ -83,7 +83,7 @@ namespace Braretro.Cmd.Commands
 
         protected override Output.Result RunAction(ApplicationFactory factory, LineOutput lineOutput)
         {
-            GlobalMutex.DebugOutput = true;
+            PelvaZa.GlobalMutex.DebugOutput = true;
 
             var imagesResult = ImageList.ParseImages(_imagesString, true);
             if (imagesResult.IsFailure)

@@ -225,9 +225,9 @@ namespace Braretro.Cmd.Commands
                 // "current-dir", in any case, means the directory the commit command runs in, not
                 // a literal path.
                 if (_workingDir.Equals(WorkingDirCurrentDirValue, StringComparison.OrdinalIgnoreCase))
-                    builder = builder.WithWorkingDirectory(WorkingDirectory.Option.CurrentDirectoryOfCommitCommand);
+                    builder = builder.WithWorkingDirectory(WorkingDirectory.Option.CurrentDirectory);
                 else
-                    builder = builder.WithWorkingDirectory(WorkingDirectory.Option.SetExplicitPath, _workingDir);
+                    builder = builder.WithWorkingDirectory(WorkingDirectory.Option.SpecificDirectory, _workingDir);
             }
             
             if (!string.IsNullOrEmpty(_trigger))

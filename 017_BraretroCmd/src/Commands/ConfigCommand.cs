@@ -202,7 +202,7 @@ namespace Braretro.Cmd.Commands
                 if (_using != null)
                 {
                     // The list is parsed only to validate it; the raw string is what gets stored.
-                    var loadResult = ImageList.ParseImages(_using);
+                    var loadResult = ImageList.ParseImages(_using, true);
                     if (loadResult.IsFailure)
                     {
                         return loadResult.ToResult();

@@ -283,7 +283,7 @@ namespace Braretro.Cmd.Commands
                 foreach(var c in configs)
                 {
                     uint fl = 0; ulong flEx = 0;
-                    c.GetDisabledFlags(ref fl, ref flEx);
+                    c.GetDisabledFlags(out fl, out flEx);
                     flags &= ~fl;
                     flagsEx &= ~flEx;
                 }
@@ -296,8 +296,8 @@ namespace Braretro.Cmd.Commands
                 flagsEx &= ~meta.GetForceDisabledSettings().MakeFlagsExFromSettingsList();
 
                 var result = new HashSet<VmSettings>();
-                flags.MakeSettingsListFromFlags().ForEach(s => result.Add(s));
-                flagsEx.MakeSettingsListFromFlagsEx().ForEach(s => result.Add(s));
+                VirtualAppSession.MakeSettingsListFromFlags(flags).ForEach(s => result.Add(s));
+                VirtualAppSession.MakeSettingsListFromFlagsEx(flagsEx).ForEach(s => result.Add(s));
                 // These two settings are removed from the displayed set even when the flags enable
                 // them.
                 result.Remove(VmSettings.RootOverride);

@@ -21,7 +21,7 @@ namespace Braretro.Cmd.Commands
                 "continue",
                 Properties.Resources.Continue_Command_ShortDescription,
                 null,
-                Images.ImageFetchRule.LocalFirst,
+                ImageFetchRule.LocalFirst,
                 "")
         {
             AllowsAnyAdditionalArguments(Properties.Resources.Continue_Command_AdditionalArguments);
@@ -106,8 +106,7 @@ namespace Braretro.Cmd.Commands
                 factory,
                 lineOutput,
                 _remainingArguments,
-                meta.Images(true),
-                restoreSandboxFirst: true);
+                meta.Images(true));
         }
 
         private Return<string> PullContainerState(
@@ -131,13 +130,13 @@ namespace Braretro.Cmd.Commands
             var menu = new Containers.ContainerStorage();
             var containerName = menu.GetContainerNameFromId(remote.ContainerId);
 
-            var message = string.Format(messageFormat, containerName, Images.Hash.FormatHash(remote.VersionHash));
+            var message = string.Format(messageFormat, containerName, Images.Hash.FormatHash(remote.VersionHash, true));
             using (var marquee = lineOutput.OutputMarquee(
                                             new RpcOutput(message)
                                             {
                                                 Event = "continuing",
                                                 Name = containerName,
-                                                Hash = Images.Hash.FormatHash(remote.VersionHash)
+                                                Hash = Images.Hash.FormatHash(remote.VersionHash, false)
                                             }))
             {
                 var syncProgressWrapper = SyncProgressWrapper.Transfer(marquee);

@@ -88,7 +88,7 @@ namespace Braretro.Cmd.Commands
         /// </summary>
         private Return<Images.Image> CopyImage(LocalRepositories local, ImageDownloader resolver, LineOutput output, CopyTarget img)
         {
-            var newImgRet = Images.Image.Parse(img.NewImageName, allowHash: false);
+            var newImgRet = Images.Image.Parse(img.NewImageName);
             if (newImgRet.IsFailure)
             {
                 return newImgRet.AsFailed();

@@ -89,7 +89,7 @@ namespace Braretro.Cmd.Commands
 
                 containerStorage.Save(forkedMeta);
 
-                lineOutput.OutputLine(Resources.Build_Command_CreatedContainerFormat1, forkedMeta.PrintId());
+                lineOutput.OutputLine(Resources.Build_Command_CreatedContainerFormat1, forkedMeta.PrintId(true));
 
                 return new Result {Container = ContainerResult.FromMeta(forkedMeta)};
             }

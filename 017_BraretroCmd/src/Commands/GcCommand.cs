@@ -126,7 +126,7 @@ namespace Braretro.Cmd.Commands
                 if (Meta == null) { return SandboxId; }
 
                 return new ContainerSpec(Meta.Name, Meta.Id)
-                    .ToString(includeVersion: true);
+                    .ToString(false);
             }
         }
     }

@@ -581,7 +581,7 @@ namespace Braretro.Cmd.Commands
     {
       // These images are kept only if they resolve to a local image. Ones that aren't installed
       // are simply skipped.
-      return new [] { XvmImage.Image, BaseImage.Base, BaseImage.Clean }
+      return new Image[] { XvmImage.Image, BaseImage.Base, BaseImage.Clean }
         .Select(img => new {img, locImg = local.GetBestMatch(img)})
         .Where(a => a.locImg.IsSuccess && a.locImg.Value != null)
         .Select(a => a.locImg.Value);

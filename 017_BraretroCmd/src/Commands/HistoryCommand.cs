@@ -95,7 +95,7 @@ namespace Braretro.Cmd.Commands
                 var historyImage = Images.Image.FromString(u.ImageName);
                 images.Add(new HistoryImageResult
                 {
-                    Id = historyImage.PrintIdentifier(TagDisplay.Trimmed, showNamespaceIfCurrent: true),
+                    Id = historyImage.PrintIdentifier(TagDisplay.Trimmed),
                     Namespace = historyImage.Namespace,
                     Name = historyImage.Name,
                     Tag = u.Tag,

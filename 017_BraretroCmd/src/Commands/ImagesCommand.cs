@@ -322,7 +322,7 @@ namespace Braretro.Cmd.Commands
 
             // The copy-on-write settings are removed from the list, so they never appear in the
             // Settings column or in the result flags.
-            settings.Remove(VmSettings.WriteCow);
+            settings.Remove(VmSettings.ForceWriteCopyIsolation);
             settings.Remove(VmSettings.NoCow);
 
             return settings;

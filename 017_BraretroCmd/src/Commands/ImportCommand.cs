@@ -137,7 +137,7 @@ namespace Braretro.Cmd.Commands
 					.Value
 					.Update(hash: new Hash(snapshotHashString));
 
-				ImageUsageTracking.TouchImages(imageWithHash);
+				ImageUsageTracking.TouchImages(new[] { imageWithHash });
 			}
 
 			lineOutput.OutputLine(Properties.Resources.OutputImageFormat1, imageR.Value.PrintIdentifierFull);

@@ -192,7 +192,7 @@ namespace Braretro.Cmd.Commands
 
 		private List<string> _ShowServices(Configuration config, LineOutput lineOutput)
 		{
-			var services = new List<Service>();
+			var services = new List<PelvaZa.Config.Service>();
 			foreach (var layer in config.Layers)
 				foreach (var service in layer.Services)
 					services.Add(service);

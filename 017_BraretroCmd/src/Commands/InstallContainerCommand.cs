@@ -101,7 +101,7 @@ namespace Braretro.Cmd.Commands
                 }
 
                 var container = selectedContainer.Value;
-                var tags = container.Images(useXvmTag: true);
+                var tags = container.Images(true);
                 var imageDownloader = factory.GetImageDownloader(Verbosity.Verbose);
 
                 var downloadImagesResult = imageDownloader
@@ -128,14 +128,14 @@ namespace Braretro.Cmd.Commands
                 var installResult = factory.GetInstaller().RegisterContainer(container, nonSystemImages, command, _integrationFlags);
                 if (installResult.IsSuccess)
                 {
-                    return new Result(ResultCode.Success) { Container = ContainerResult.FromMeta(container) };
+                    return new Result(Result.SuccessErrorCode) { Container = ContainerResult.FromMeta(container) };
                 }
 
                 return installResult.ToResult();
             }
             else if (_installType == InstallType.Image)
             {
-                var specOrError = ImageList.ParseImages(_installTarget);
+                var specOrError = ImageList.ParseImages(_installTarget, true);
                 if (specOrError.IsFailure)
                 {
                     return specOrError.ToResult();
@@ -170,7 +170,7 @@ namespace Braretro.Cmd.Commands
                     Settings.Current.ServiceTopology = ServiceTopology.GetTopologyFromDomainWithFallback(tenantUri);
                 }
 
-                var credential = factory.GetCredential(interactive: false);
+                var credential = factory.GetCredential();
                 if (credential == null)
                 {
                     lineOutput.OutputLine(new RpcOutput { Event = "login" });
@@ -192,7 +192,7 @@ namespace Braretro.Cmd.Commands
                 if (profileConfig.IntegrationFlags != null)
                 {
                     _integrationFlags |= Install.Installer.IntegrationFlags.Services | Install.Installer.IntegrationFlags.GenerateDefaultShortcuts;
-                    _integrationFlags &= profileConfig.IntegrationFlags.Value;
+                    _integrationFlags &= (Install.Installer.IntegrationFlags)profileConfig.IntegrationFlags.Value;
                 }
 
                 return InstallImageCommand.Install(

@@ -97,7 +97,7 @@ namespace Braretro.Cmd.Commands
             // Offline mode gets no hub API; ImageHeaderStorage later receives this null together
             // with a null credential.
             var api = offlineInstall ? null : factory.GetHubApi();
-            Braretro.Common.Shared.Credential credential = factory.GetCredential(failOnMissing: false);
+            Braretro.Common.Shared.Credential credential = factory.GetCredential();
             if (offlineInstall)
             {
                 credential = null;
@@ -139,8 +139,7 @@ namespace Braretro.Cmd.Commands
                                                                             Enumerable.Empty<Image>(),
                                                                             imageFetchRule,
                                                                             IsolationLevel.Full,
-                                                                            release: null,
-                                                                            dumpRoot: true, extractDependencies: false, pruneFullExtracted: false);
+                                                                            xvm: null);
                     if (download.IsFailure) return download.AsFailed().ToResult();
                     // This is a lazy query, so it may load configurations again each time configs
                     // is enumerated later.
@@ -151,7 +150,7 @@ namespace Braretro.Cmd.Commands
                 else
                 {
                     // Here we need to get the config without pulling images.
-                    configs = ConfigurationLoader.DownloadConfigurationsRecursively(factory.GetHubApi(), factory.GetCredential(failOnMissing: false), resolvedImages);
+                    configs = ConfigurationLoader.DownloadConfigurationsRecursively(factory.GetHubApi(), factory.GetCredential(), resolvedImages);
                 }
             }
 
@@ -216,7 +215,7 @@ namespace Braretro.Cmd.Commands
                     services = Braretro.Cmd.Install.Service.ExtractServices(imageHeaderStorage, lineOutput, resolvedImages);
                 }
 
-                var shortcuts = new List<Shortcut>();
+                var shortcuts = new List<Braretro.Cmd.Install.Shortcut>();
                 var generateDefaultShortcut = integrationFlags.HasFlag(Braretro.Cmd.Install.Installer.IntegrationFlags.GenerateDefaultShortcuts);
                 if ((integrationFlags & Braretro.Cmd.Install.Installer.IntegrationFlags.AllShorcuts) != Braretro.Cmd.Install.Installer.IntegrationFlags.NoIntegration)
                 {
@@ -249,12 +248,12 @@ namespace Braretro.Cmd.Commands
 
                     if (!alreadyHasShortcut)
                     {
-                        shortcuts.Add(new Shortcut(shortcutPath));
+                        shortcuts.Add(new Braretro.Cmd.Install.Shortcut(shortcutPath));
                     }
                 }
 
                 Return result = null;
-                using (var s = new InstallationStorage(Braretro.Common.Paths.Current.InstallationStorageDir(allUsers)))
+                using (var s = new InstallationStorage(Paths.Current.InstallationStorageDir(allUsers)))
                 {
                     // Name lookups ignore case here, so "App" and "app" count as the same install.
                     var installed = s.ReadDictionary(System.StringComparer.OrdinalIgnoreCase);
@@ -263,7 +262,7 @@ namespace Braretro.Cmd.Commands
 
                     if (services.Any())
                     {
-                        var servicePrerequisiteResult = Service.CheckRuntimeRequirements(lineOutput, services, allUsers: allUsers, hasInstalled: added);
+                        var servicePrerequisiteResult = Braretro.Cmd.Install.Service.CheckRuntimeRequirements(lineOutput, services, allUsers: allUsers, newInstall: added);
                         if (servicePrerequisiteResult.IsFailure) return servicePrerequisiteResult.ToResult();
                     }
 
@@ -314,7 +313,7 @@ namespace Braretro.Cmd.Commands
             // check both local and all user locations
             foreach (var allUsers in new[] { true, false })
             {
-                using (var s = new InstallationStorage(Braretro.Common.Paths.Current.InstallationStorageDir(allUsers)))
+                using (var s = new InstallationStorage(Paths.Current.InstallationStorageDir(allUsers)))
                 {
                     // This lookup passes a null comparer, unlike the case-insensitive lookup used
                     // when recording the install.
@@ -386,7 +385,7 @@ namespace Braretro.Cmd.Commands
                 {
                     // The last resolved image supplies the repository whose display name is used.
                     var resolvedImage = results.Value.Last().Source;
-                    var repo = factory.GetHubApi().GetRepo((string)resolvedImage.Namespace, (string)resolvedImage.Name, factory.GetCredential(failOnMissing: false));
+                    var repo = factory.GetHubApi().GetRepo((string)resolvedImage.Namespace, (string)resolvedImage.Name, factory.GetCredential());
                     if (repo != null && !string.IsNullOrEmpty(repo.DisplayName))
                     {
                         return repo.DisplayName;

@@ -123,11 +123,11 @@ namespace Braretro.Cmd.Commands
             this.HasOption("wait-after-error", Resources.Command_GenericWaitAfterErrorHelp, v => this.WaitAfterError = true);
             if (HasAllUsers)
             {
-                this.HasOption("all-users", Resources.Config_Command_AllUsers, (string opt) => this._asAllUsers = true);
+                this.HasOption("all-users", Resources.Config_Command_AllUsers, opt => this._asAllUsers = true);
             }
             if (hasContainer)
             {
-                this.HasOption("containerId=", "", (string v) => NamedArgs["containerId"] = v, true);
+                this.HasOption("containerId=", "", v => NamedArgs["containerId"] = v, true);
             }
                 
             foreach (var envVar in EnvVars.All)

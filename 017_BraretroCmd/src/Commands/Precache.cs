@@ -71,7 +71,7 @@ namespace Braretro.Cmd.Commands
             foreach (var img in downloadedImages.Value.ImagesFlattened.Where(
                 i => !BaseImage.IsCleanOrBase(i.Source.Namespace, i.Source.Name)))
             {
-                var result = AssemblyCache.Precache(img, lineOutput: lineOutput);
+                var result = AssemblyCache.Precache(img, output: lineOutput);
                 if (result.IsFailure)
                 {
                     return result;

@@ -47,9 +47,8 @@ namespace Braretro.Cmd.Commands
                 .DownloadRunnableImageSet(images.Value,
                     Enumerable.Empty<Image>(),
                     ImageFetchRule.LocalFirst,
-                    isolationLevel: Isolation.IsolationLevel.Full,
-                    release: null,
-                    dumpRoot: false, extractDependencies: false, pruneFullExtracted: false);
+                    isolation: Isolation.IsolationLevel.Full,
+                    xvm: null);
             if (download.IsFailure) return download.ToResult();
 
             // Clean and base images are skipped, and the first image that fails to precache stops

@@ -65,7 +65,7 @@ namespace Braretro.Cmd.Commands
 
             PushRecipeCommandUtils utils = new PushRecipeCommandUtils(applicationFactory);
 
-            Images.Image remoteImage = utils.GetRemoteImage(imageParseResult, defaultRepository: null, noDefault: _noDefault);
+            Images.Image remoteImage = utils.GetRemoteImage(imageParseResult, remoteName: null, noDefaultNamespace: _noDefault);
             RemoteRepository.PushResult pushResult;
             // Returning from inside this block still disposes the marquee, so a failed push does
             // not leave progress output running.

@@ -236,7 +236,7 @@ namespace Braretro.Cmd.Commands
             // is not running.
             if (CmdClient.IsRunning(sandboxPath))
             {
-                containerImages = match.Images();
+                containerImages = match.Images(true).ToList();
             }
 
             traceSpan.End();
@@ -300,7 +300,7 @@ namespace Braretro.Cmd.Commands
             }
             else if (_runType == RunType.Image)
             {
-                var imagesRet = ImageList.ParseImages(_runTarget);
+                var imagesRet = ImageList.ParseImages(_runTarget, true);
                 if (imagesRet.IsFailure)
                 {
                     return imagesRet.ToResult();

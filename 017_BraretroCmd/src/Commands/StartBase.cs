@@ -320,7 +320,7 @@ namespace Braretro.Cmd.Commands
             });
             HasOption("using=", Properties.Resources.Run_Command_Using, arg =>
             {
-                var result = ImageList.ParseImages(arg);
+                var result = ImageList.ParseImages(arg, true);
                 if (result.IsSuccess)
                 {
                     // Each --using replaces any earlier --using list.

@@ -139,7 +139,7 @@ namespace Braretro.Cmd.Commands
             containerMeta = localContainer.Value;
 
             // Start container
-            return StartContainer(containerMeta, containerStorage, factory, lineOutput, Arguments, containerMeta.Images(forceInputLock: true), isFresh: true);
+            return StartContainer(containerMeta, containerStorage, factory, lineOutput, Arguments, containerMeta.Images(true));
         }
     }
 }

@@ -128,7 +128,7 @@ namespace Braretro.Cmd.Commands
                     }
                     else
                     {
-                        status = Result.Failed(Resources.Stop_Command_IPCError, meta.PrintId());
+                        status = Result.Failed(Resources.Stop_Command_IPCError, meta.PrintId(false));
                     }
                 }
                 else

@@ -136,7 +136,7 @@ namespace Braretro.Cmd.Commands
             // Registration therefore depends only on the flag.
             if (updateResult.IsSuccess && _register)
             {
-                SubscriptionCmd.RegisterSubscriptionRepos(factory, subscription, line, requiresRunCapability: true);
+                SubscriptionCmd.RegisterSubscriptionRepos(factory, subscription, line);
             }
 
             if (updating)
@@ -232,7 +232,7 @@ namespace Braretro.Cmd.Commands
                     password = creds.Ticket;
                 }
 
-                WorkspaceJson ws = api.QueryObj<WorkspaceJson>("workspaces", subId.ToString(), username: username, password: password);
+                WorkspaceJson ws = api.QueryObj<WorkspaceJson>("workspaces", subId.ToString(), user: username, ticket: password);
 
                 LogManager.Current.Trace(LogManager.TraceLevel.Debug, "Found workspace to subscribe {0}", ws);
 
@@ -268,8 +268,8 @@ namespace Braretro.Cmd.Commands
                 var result = downloader.DownloadRunnableImageSet(
                     images,
                     repo.AppConfig.TempImages,
-                    requestedFetchRule: ImageFetchRule.OnlineOnly,
-                    isolationLevel: isolation.IsolationLevel);
+                    imageFetch: ImageFetchRule.OnlineOnly,
+                    isolation: isolation.IsolationLevel);
                 // A failed pull is printed and skipped, so one repo cannot stop the others, and
                 // the whole command still reports success.
                 if (result.IsFailure)
@@ -284,7 +284,7 @@ namespace Braretro.Cmd.Commands
                     // layers are precached.
                     foreach (var i in result.Value.ImagesFlattened.Where(i => !BaseImage.IsCleanOrBase(i.Source.Namespace, i.Source.Name)))
                     {
-                        AssemblyCache.Precache(i);
+                        AssemblyCache.Precache(i, line);
                     }
                 }
             }

@@ -260,7 +260,7 @@ namespace Braretro.Cmd.Commands
 
                         // This empty array is passed to the installer and later mapped to
                         // installed services, so every recorded item has no services.
-                        var services = new Service[0];
+                        var services = new Install.Service[0];
                         Return installTry = installer.RegisterImage(new ResolvedImage[] { resolvedImage },
                                                                     subscription.DeviceKeyId,
                                                                     subscription.AllUsers,
@@ -377,7 +377,7 @@ namespace Braretro.Cmd.Commands
 
             if (result.Value.AllUsers && !Braretro.Common.Shared.Util.IsAdmin())
             {
-                Result adminResult = Commands.Util.RestartAsAdmin(waitFor: Util.WaitAfter.WaitAfterExit);
+                Result adminResult = Util.RestartAsAdmin(waitFor: Util.WaitAfter.WaitAfterExit);
                 if (adminResult.IsFailure)
                 {
                     return (Return<Subscription>)Return.Failed(adminResult.ErrorMessage);
@@ -403,7 +403,7 @@ namespace Braretro.Cmd.Commands
                             subscription.Id,
                             subscription.AllUsers ? "all users" : "the current user",
                             subscription.CreatedToDisplay,
-                            subscription.GetUpdatedString(),
+                            subscription.GetUpdatedString(false),
                             subscription.Enabled ? "automatic" : "disabled");
 
             var repos = subscription.Repos;

@@ -94,7 +94,7 @@ namespace Braretro.Cmd.Commands
             {
                 // If the argument does not parse as an image list, it is treated as an install
                 // name and overrides --name.
-                var imagesResult = Images.ImageList.ParseImages(nameOrImage, rejectDigests: true);
+                var imagesResult = Images.ImageList.ParseImages(nameOrImage, true);
                 if (!imagesResult.IsFailure)
                 {
                     images = imagesResult.Value;

@@ -82,7 +82,7 @@ namespace Braretro.Cmd.Commands
                     anyError = true;
                     line.OutputLine(Properties.Resources.UnsubscribeFailedNotFound, name);
 
-                    SubscriptionCmd.Unregister(factory, name, null);
+                    SubscriptionCmd.Unregister(factory, name, (Subscription)null);
                     storage.RemoveSubscription(name);
                 }
                 else
