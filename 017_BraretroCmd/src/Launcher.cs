@@ -62,7 +62,7 @@ namespace Braretro.Cmd
 		}
 		#endregion
 
-		public Result Launch(ContainerMeta meta, bool enableDiagnostics, RunnableImageSet images, IDictionary<string, string> runtimeEnvironmentOverrides, bool redirectOutput, ShowWindow showWindow, string args, List<string> mergeFiles, int stopAfterRemoteDisconnect, ContainerStateNotifier notifier, ExistingSessionPolicy existingSessionPolicy)
+		public Result Launch(ContainerMeta meta, bool enableDiagnostics, RunnableImageSet images, IDictionary<string, string> runtimeEnvironmentOverrides, bool redirectOutput, ShowWindow showWindow, string args, List<string> mergeFiles = null, int stopAfterRemoteDisconnect = -1, ContainerStateNotifier notifier = null, ExistingSessionPolicy existingSessionPolicy = ExistingSessionPolicy.Default)
 		{
 			// The mounter is rebuilt on every launch and bound to this container's sandbox path.
 			// LaunchLocalImage reads _mounter, so Launch must run before it when called through

@@ -59,6 +59,16 @@ namespace Braretro.Cmd.Output
             return this.OutputMarquee(rpc.Message);
         }
         
+        /// <summary>
+        /// An event for RPC readers (such as "tdrive-upload" with the uploaded item's name); plain
+        /// output shows only its message, when it has one.
+        /// </summary>
+        public virtual void OutputEvent(string @event, string message = null, string value = null, string type = null,
+            string url = null, string containerId = null, string hash = null, string name = null)
+        {
+            Output(new RpcOutput(message) { Event = @event, Value = value, Type = type, Url = url, ContainerId = containerId, Hash = hash, Name = name });
+        }
+
         public virtual bool Interactive
         {
             get { return false; }
