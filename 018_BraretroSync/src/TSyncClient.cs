@@ -112,7 +112,7 @@ namespace Braretro.Sync
         /// <summary>
         /// The file's Sha128: the first sixteen bytes of its SHA-256, as in a content description.
         /// </summary>
-        public static byte[] GetFileHash(string path)
+        private static byte[] GetFileHash(string path)
         {
             using (Stream fs = LongFile.OpenRead(path))
             using (SHA256 sha = SHA256.Create())

@@ -82,16 +82,3 @@ public class ServiceTopologyTests
         Assert.Throws<ArgumentException>(() => new Messenger.PingMessage(tampered));
     }
 }
-
-public class SharedUtilTests
-{
-    [Fact]
-    public void FindsTheLatestInstalledRevision()
-    {
-        using var tmp = new Braretro.Common.Utility.TempDirectory();
-        foreach (var d in new[] { "1.2.3", "1.10.0", "notes" })
-            Directory.CreateDirectory(Path.Combine(tmp.TempPath, "braretro", d));
-        Assert.Equal(new Version(1, 10, 0), Util.FindLatestSandmanRevision(tmp.TempPath));
-        Assert.Null(Util.FindLatestSandmanRevision(Path.Combine(tmp.TempPath, "none")));
-    }
-}

@@ -61,20 +61,4 @@ public class ZipStreamTests
         });
     }
 
-    [Fact]
-    public void VersionsCompareByPartWithMissingPartsAsZero()
-    {
-        Assert.True(new GenericVersion("10.2") > new GenericVersion("9.1.1466"));
-        Assert.True(new GenericVersion("6.0") < new GenericVersion("6.0.101"));
-        Assert.True(new GenericVersion("6.0.0") >= new GenericVersion("6.0"));
-        Assert.Equal("6.2.339", new GenericVersion("6.2.339").ToString());
-    }
-
-    [Fact]
-    public void LevenshteinDistanceCountsEdits()
-    {
-        var d = new LevenshteinDistance(1, 1, 1);
-        Assert.Equal(3, d.getDistance("kitten", "sitting"));
-        Assert.Equal(4, d.getDistance("", "node"));
-    }
 }

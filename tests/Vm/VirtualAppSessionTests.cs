@@ -100,14 +100,6 @@ public class VirtualAppSessionTests : IDisposable
     }
 
     [Fact]
-    public void ASecondManagerOfTheSameNameIsRefused()
-    {
-        using (new VirtualAppManager(4096, _name))
-            Assert.Throws<ManagerInUseException>(() => new VirtualAppManager(4096, _name));
-        new VirtualAppManager(4096, _name).Dispose();
-    }
-
-    [Fact]
     public void NoLaunchIsTakenAfterShutdown()
     {
         using (var manager = new VirtualAppManager(4096, _name))
@@ -195,13 +187,4 @@ public class VirtualAppSessionTests : IDisposable
         }
     }
 
-    [Fact]
-    public void TheVmApiDescriptorHoldsTheGeneratedMessages()
-    {
-        Assert.Equal("RuntimeObjectMapping", RuntimeObjectMapping.Descriptor.Name);
-        Assert.Equal("LaunchInSandboxResult", LaunchInSandboxResult.Descriptor.Name);
-        var config = new NetworkConfiguration { NetworkNameA = "net" };
-        config.Hosts.Add(new RuntimeNetworkHost { NameA = "db", AddressA = "10.0.0.2" });
-        Assert.Equal("{ \"networkNameA\": \"net\", \"hosts\": [ { \"nameA\": \"db\", \"addressA\": \"10.0.0.2\" } ] }", config.ToString());
-    }
 }

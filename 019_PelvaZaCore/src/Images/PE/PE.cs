@@ -33,7 +33,6 @@ namespace PelvaZa.Core.Images.PE
         public const int MinSize = 0x40 + 4 + 20;
 
         private string _sFileName;
-        private bool _fIsCurrentModule;
         private MachineTypeValue _machine;
         private uint _ulSizeOfHeaders;
         private PEDataDirectoryEntry[] _aDirectories = new PEDataDirectoryEntry[0];
@@ -43,7 +42,6 @@ namespace PelvaZa.Core.Images.PE
 
         public Stream BaseStream { get; set; }
         public string FileName { get { return _sFileName; } }
-        public bool IsCurrentModule { get { return _fIsCurrentModule; } }
         public MachineTypeValue MachineType { get { return _machine; } }
         public bool IsX64 { get { return _machine == MachineTypeValue.AMD64; } }
         public SectionList Sections { get { return _sections; } }
@@ -73,7 +71,6 @@ namespace PelvaZa.Core.Images.PE
         {
             BaseStream = stm;
             _sFileName = sFileName;
-            _fIsCurrentModule = isFileNameOfCurrentModule;
             try
             {
                 BinaryReader reader = new BinaryReader(stm, Encoding.ASCII, true);
