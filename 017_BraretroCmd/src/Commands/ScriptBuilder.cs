@@ -11,6 +11,7 @@ using Braretro.Cmd.BraretroScript;
 using static Braretro.Cmd.BraretroScript.ExtractScriptMeta;
 using Braretro.Cmd.WebStream;
 using Braretro.Common.Utility;
+using Braretro.Cmd.Images.Build;
 
 namespace Braretro.Cmd.Commands
 {
