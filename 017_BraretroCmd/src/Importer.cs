@@ -100,7 +100,7 @@ namespace Braretro.Cmd
                     using (var cfg = new Configuration())
                     {
                         cfg.OutputFile = "image.xappl";
-                        ImportThinstall.DoImport(cfg, filePath, workingDir, cfg.OutputFile);
+                        ImportThinstall.DoImport(cfg, filePath, workingDir, cfg.OutputFile, null);
                         var outputImage = Path.Combine(workingDir, cfg.OutputFile);
                         if (!LongFile.FileExists(outputImage))
                         {
