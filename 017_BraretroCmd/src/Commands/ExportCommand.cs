@@ -8,6 +8,7 @@ namespace Braretro.Cmd.Commands
     using Output;
     using Progress;
     using Repository;
+    using Braretro.Cmd.XenoStream;
 
     /// <summary>
     /// Writes a local image out either as a copy of the image file or as a self-installing
@@ -31,9 +32,9 @@ namespace Braretro.Cmd.Commands
             HasOption("type=",
                 Properties.Resources.Export_Command_Types,
                 v => _typeString = v);
-            HasOption("exe-splash=", "Path to an image file to use for the embedded installer splash", v => _exeSplash = v, optional: true);
-            HasOption("exe-include-dotnet", "Whether to include the .net svm for xp/win7 compat", v => _exeIncludeDotnet = true, optional: true);
-            HasOption("exe-isolate=", "Isolation level of turboexe output", v => _exeIsolation = v, optional: true);
+            HasOption("exe-splash=", "Path to an image file to use for the embedded installer splash", v => _exeSplash = v);
+            HasOption("exe-include-dotnet", "Whether to include the .net svm for xp/win7 compat", v => _exeIncludeDotnet = true);
+            HasOption("exe-isolate=", "Isolation level of turboexe output", v => _exeIsolation = v);
             HasAdditionalArguments(2, Properties.Resources.Export_Command_AdditionalArguments);
         }
 
@@ -150,8 +151,8 @@ namespace Braretro.Cmd.Commands
                 {
                     // The isolation setting is carried over by enum name, so both enums must have
                     // members with matching names or Enum.Parse throws.
-                    configuration.Output.BraretroExeOutputOptions.IsoLevel = (Common.Config.BraretroExeOutputOptions.IsolationLevel)System.Enum.Parse(typeof(Common.Config.BraretroExeOutputOptions.IsolationLevel), isolation.IsolationLevel.ToString());
-                    configuration.Output.BraretroExeOutputOptions.IsoOptions = (Common.Config.BraretroExeOutputOptions.IsolationOption)System.Enum.Parse(typeof(Common.Config.BraretroExeOutputOptions.IsolationOption), isolation.IsolationOption.ToString());
+                    configuration.Output.BraretroExeOutputOptions.IsoLevel = (PelvaZa.Config.BraretroExeOutputOptions.IsolationLevel)System.Enum.Parse(typeof(PelvaZa.Config.BraretroExeOutputOptions.IsolationLevel), isolation.IsolationLevel.ToString());
+                    configuration.Output.BraretroExeOutputOptions.IsoOptions = (PelvaZa.Config.BraretroExeOutputOptions.IsolationOption)System.Enum.Parse(typeof(PelvaZa.Config.BraretroExeOutputOptions.IsolationOption), isolation.IsolationOption.ToString());
                 }
 
                 return Exporter.EmbedIntoBraretroSetup(

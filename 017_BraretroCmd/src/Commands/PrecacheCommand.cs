@@ -6,8 +6,6 @@ using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Repository;
 using Braretro.Common;
-using Braretro.Common.Utility.Return;
-using SystemExit = Braretro.Common.SystemExit;
 
 namespace Braretro.Cmd.Commands
 {
@@ -49,9 +47,8 @@ namespace Braretro.Cmd.Commands
                 .DownloadRunnableImageSet(images.Value,
                     Enumerable.Empty<Image>(),
                     ImageFetchRule.LocalFirst,
-                    isolationLevel: Isolation.IsolationLevel.Full,
-                    release: null,
-                    dumpRoot: false, extractDependencies: false, pruneFullExtracted: false);
+                    isolation: Isolation.IsolationLevel.Full,
+                    xvm: null);
             if (download.IsFailure) return download.ToResult();
 
             // Clean and base images are skipped, and the first image that fails to precache stops

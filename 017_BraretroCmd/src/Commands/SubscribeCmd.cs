@@ -65,7 +65,7 @@ namespace Braretro.Cmd.Commands
                 {
                     LogManager.Current.Trace(LogManager.TraceLevel.Warning, "Exception while setting subscription update interval to {0}: {1}", _updateIntervalMinutes, ex);
 
-                    return Output.Result.Failed(Resources.Subscription_Invalid_UpdateInterval);
+                    return Cmd.Output.Result.Failed(Resources.Subscription_Invalid_UpdateInterval);
                 }
             }
 
@@ -136,7 +136,7 @@ namespace Braretro.Cmd.Commands
             // Registration therefore depends only on the flag.
             if (updateResult.IsSuccess && _register)
             {
-                SubscriptionCmd.RegisterSubscriptionRepos(factory, subscription, line, requiresRunCapability: true);
+                SubscriptionCmd.RegisterSubscriptionRepos(factory, subscription, line);
             }
 
             if (updating)
@@ -183,7 +183,7 @@ namespace Braretro.Cmd.Commands
                 registerAddRemoveProgramAction.Commit();
             }
 
-            return Output.Result.Success();
+            return Cmd.Output.Result.Success();
         }
 
         public static Output.Result UpdateSubscriptionRepos(
@@ -232,7 +232,7 @@ namespace Braretro.Cmd.Commands
                     password = creds.Ticket;
                 }
 
-                WorkspaceJson ws = api.QueryObj<WorkspaceJson>("workspaces", subId.ToString(), username: username, password: password);
+                WorkspaceJson ws = api.QueryObj<WorkspaceJson>("workspaces", subId.ToString(), user: username, ticket: password);
 
                 LogManager.Current.Trace(LogManager.TraceLevel.Debug, "Found workspace to subscribe {0}", ws);
 
@@ -263,13 +263,13 @@ namespace Braretro.Cmd.Commands
                 var images = new [] { repo.Image };
 
                 // Reading .Value assumes the stored isolation string parses successfully.
-                var isolation = IsolationSettingParser.FromString(repo.AppConfig.Isolation).Value;
+                var isolation = IsolationSettingParser.FromString(repo.AppConfig.Isolation, null).Value;
 
                 var result = downloader.DownloadRunnableImageSet(
                     images,
                     repo.AppConfig.TempImages,
-                    requestedFetchRule: ImageFetchRule.OnlineOnly,
-                    isolationLevel: isolation.IsolationLevel);
+                    imageFetch: ImageFetchRule.OnlineOnly,
+                    isolation: isolation.IsolationLevel);
                 // A failed pull is printed and skipped, so one repo cannot stop the others, and
                 // the whole command still reports success.
                 if (result.IsFailure)
@@ -284,7 +284,7 @@ namespace Braretro.Cmd.Commands
                     // layers are precached.
                     foreach (var i in result.Value.ImagesFlattened.Where(i => !BaseImage.IsCleanOrBase(i.Source.Namespace, i.Source.Name)))
                     {
-                        AssemblyCache.Precache(i);
+                        AssemblyCache.Precache(i, line);
                     }
                 }
             }
