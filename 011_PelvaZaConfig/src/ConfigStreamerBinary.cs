@@ -11,7 +11,6 @@ using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using PelvaZa.Config.Properties;
 using PelvaZa.Core;
 using PelvaZa.Core.Images.Icon;
-using PelvaZa.Core.Registry;
 using MessagesX2 = PelvaZa.Config.Messages;
 
 namespace PelvaZa.Config

@@ -13,11 +13,9 @@ namespace PelvaZa.Config
     using System.Xml;
     using Xenocode.Client.Attributes;
     using Braretro.Common.Utility;
-    using PelvaZa.Core.Helpers;
     using PelvaZa.Core.Images.Icon;
     using PelvaZa.Core.Images.PE;
     using PelvaZa.Core.Images.Version;
-    using PelvaZa.Core.Metadata;
 
     [RenameSymbol(false, Inherit = true)]
     public class Configuration : IDisposable

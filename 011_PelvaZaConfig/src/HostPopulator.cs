@@ -439,8 +439,7 @@ namespace PelvaZa.Config
 
       bool success = false;
 
-      // The bytes total is 0 because the size is not known before the copy.
-      progress.StartObject(0, sSourcePath);
+      progress.StartObject(sSourcePath);
 
       try
       {

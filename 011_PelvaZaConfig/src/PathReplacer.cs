@@ -8,7 +8,6 @@ using System.Linq;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.Security.Cryptography;
-using PelvaZa.Core.Win32;
 using Braretro.Common.Utility.Win32;
 
 namespace PelvaZa.Config

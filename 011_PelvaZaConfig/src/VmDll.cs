@@ -8,7 +8,6 @@ namespace PelvaZa.Config
 	using ICSharpCode.SharpZipLib.Zip.Compression;
 	using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 	using PelvaZa.Core.Images.PE;
-	using PelvaZa.Core.Metadata;
 
 	/// <summary>
 	/// Holds the x86, x64 and optional ARM64 VM libraries after the end of a PE image. Each payload
