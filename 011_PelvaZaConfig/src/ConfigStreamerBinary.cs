@@ -2420,7 +2420,7 @@ namespace PelvaZa.Config
                         }
                     }
                 }
-                sizeWriter.Write((uint)(ObjectType.CollectionBit | ObjectType.Shortcut));
+                sizeWriter.Write((uint)(ObjectType.CollectionBit | ObjectType.Unspecified));
                 using (SizeWriter itemSizeWriter = new SizeWriter(sizeWriter.BaseStream))
                 {
                     itemSizeWriter.Write(layer.Shortcuts.Count);
@@ -3106,7 +3106,7 @@ namespace PelvaZa.Config
                 if( parent is Layer)
                     dir = (parent as Layer).Filesystem.GetOrAddPlatformRoot(name);
                 else
-                    dir = (parent as VirtualDirNode).GetDir(name);
+                    dir = (parent as VirtualDirNode).GetDir(name, true);
                 dir.Hide = (flag & FileRegFlag.Hidden) != 0;
                 dir.ReadOnly = (flag & FileRegFlag.ReadOnly) != 0;
                 // Defaulted is a "pseudo-isolation" flag, having no stored value
@@ -3148,13 +3148,13 @@ namespace PelvaZa.Config
 					foreach( string sSrcFile in LongFile.GetFiles(node.SourcePath, "*", SearchOption.TopDirectoryOnly))
 					{
 						string sFile = LongFile.GetFileName(sSrcFile);
-						VirtualFileNode fileNode = node.GetFile(sFile);
+						VirtualFileNode fileNode = node.GetFile(sFile, true);
                         fileNode.SetSourcePath(sSrcFile);
 					}
 					foreach( string sSubdir in LongFile.GetDirectories(node.SourcePath, "*", SearchOption.TopDirectoryOnly))
 					{
 						string sDir = LongFile.GetFileName(sSubdir);
-						VirtualDirNode dirNode = node.GetDir(sDir);
+						VirtualDirNode dirNode = node.GetDir(sDir, true);
                         dirNode.SourcePath = sSubdir;
 					}
 				}
@@ -3252,7 +3252,7 @@ namespace PelvaZa.Config
                 byte[] md5hash = sizeReader.ReadBytes(16);
                 long created = sizeReader.ReadInt64();
                 long modified = sizeReader.ReadInt64();
-                VirtualFileNode file = parent.GetFile(fileName);
+                VirtualFileNode file = parent.GetFile(fileName, true);
                 file.Hide = (flag & FileRegFlag.Hidden) != 0;
                 file.ReadOnly = (flag & FileRegFlag.ReadOnly) != 0;
                 file.SystemFile = (flag & FileRegFlag.System) != 0;
