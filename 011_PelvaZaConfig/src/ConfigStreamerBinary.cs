@@ -1631,8 +1631,11 @@ namespace PelvaZa.Config
             while( stm.Position < lEndPosition)
             {
                 int ch = stm.ReadByte();
-                // left cycles 0,1,2,3,0,... so byte i lands in bits 8*(i%4). The loop is bounded
-                // by Position, so ReadByte never reaches its -1 end marker inside the range.
+                // A range that runs past the end of a cut-off stream ends the fold early; the sum
+                // then differs and the caller reports the data as corrupt.
+                if( ch == -1)
+                    break;
+                // left cycles 0,1,2,3,0,... so byte i lands in bits 8*(i%4).
                 nCrc ^= ch << left * 8;
                 left = ++left % 4;
             }
