@@ -4,26 +4,23 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Braretro.Cmd.Eventing;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Isolation;
 using Braretro.Cmd.Properties;
-using Braretro.Cmd.Repository.Eulas;
+using static Braretro.Cmd.Repository.Eulas;
 using PelvaZa.Config;
-using Braretro.Common.Enums;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using PelvaZa;
-using PelvaZa.Build;
 
 namespace Braretro.Cmd
 {
 	public class Exporter
 	{
-		public static Return EmbedIntoBraretroSetup(Uri hub, Image image, ImageDownloader resolver, String imagePath, Configuration imageJustBuilt, string outputImage, Progress progress)
+		public static Return EmbedIntoBraretroSetup(Uri hub, Image image, ImageDownloader resolver, String imagePath, Configuration imageJustBuilt, string outputImage, Braretro.Common.Utility.Progress progress)
 		{
 			//download braretro.exe
 			progress.StartMarqueePhase(Resources.DownloadingSetupLayer);
@@ -80,7 +77,7 @@ namespace Braretro.Cmd
 					//take away the dotnet image to reduce size of file
 					System.Text.RegularExpressions.Regex dotnet = new Regex(@"dotnet.*\.svm.zip", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 					// Only the first matching dotnet archive in the app directory is removed.
-					foreach (VirtualFileNode vfNode in ((VirtualContainerNode)setupConfig.Layers.DefaultLayer.Filesystem.GetDir(PathReplacer.Dirs.AppDir, false, null)).Items)
+					foreach (VirtualFileNode vfNode in ((VirtualContainerNode)setupConfig.Layers.DefaultLayer.Filesystem.GetDir(PathReplacer.TokenAppDir, false, null)).Items)
 						if (dotnet.IsMatch(vfNode.Name))
 						{
 							vfNode.RemoveSelf();
@@ -88,7 +85,7 @@ namespace Braretro.Cmd
 						}
 				}
 
-				Merger.FastMergeConfigs(new Progress(), braretroConfig, new List<Config.NamedConfiguration>(new[] {new Config.NamedConfiguration("braretro-setup-layer-" + Guid.NewGuid(), setupConfig)}), true, true);
+				Merger.FastMergeConfigs(new Braretro.Common.Utility.Progress(), braretroConfig, new List<PelvaZa.Config.Config.NamedConfiguration>(new[] {new PelvaZa.Config.Config.NamedConfiguration("braretro-setup-layer-" + Guid.NewGuid(), setupConfig)}), true, true);
 				// Payload compression is switched off on the merged config.
 				braretroConfig.VirtualMachine.CompressPayload = false;
 
@@ -114,7 +111,7 @@ namespace Braretro.Cmd
 				turboargs = mainProgram.CommandLine + " --sandbox=\"" + sandBoxDir + "\" " + turboargs;
 				mainProgram.CommandLine = turboargs.Trim();
 
-				string normalizedPath = Path.Combine(Paths.GetRoamingModsPathFromSandbox(setupTempDir.TempPath), PathReplacer.ReplacePath(PathReplacer.Dirs.AppDir));
+				string normalizedPath = Path.Combine(Paths.GetRoamingModsPathFromSandbox(setupTempDir.TempPath), PathReplacer.ReplacePath(PathReplacer.TokenAppDir));
 				string images = Path.Combine(normalizedPath, "images");
 				Directory.CreateDirectory(images);
 
@@ -135,7 +132,7 @@ namespace Braretro.Cmd
 				{
 					string destEula = Path.Combine(images, "eulas");
 					Directory.CreateDirectory(destEula);
-					vfs.GetDir(@"@APPDIR@\images\eulas", true, Config.VirtualNodeIsolation.BindRw).SourcePath = destEula;
+					vfs.GetDir(@"@APPDIR@\images\eulas", true, PelvaZa.Config.VirtualNodeIsolation.Merge).SourcePath = destEula;
 					foreach (ImageWithEula e in eulas)
 						File.WriteAllText(Path.Combine(destEula, e.Image.Hash + ".txt"), e.Eula);
 				}
@@ -152,7 +149,7 @@ namespace Braretro.Cmd
 				// their downloaded file names.
 				_AddJustBuiltImage(images, imagePath, NameAndTagFull, image.Hash.ToString(false), afterInstallCommands);
 				
-				vfs.GetDir(@"@APPDIR@\images", true, Config.VirtualNodeIsolation.BindRw).SourcePath = images;
+				vfs.GetDir(@"@APPDIR@\images", true, PelvaZa.Config.VirtualNodeIsolation.Merge).SourcePath = images;
 
 				commands.AppendLine(Util.ArgvToCommandLine(afterInstallCommands));
 				// Line two runs the built image pinned by hash in the same VM version that was
@@ -177,7 +174,7 @@ namespace Braretro.Cmd
 				braretroConfig.VirtualMachine.ChildProcessVirtualization.SpawnVm = setupConfig.VirtualMachine.ChildProcessVirtualization.SpawnVm;
 				braretroConfig.WorkingDirectory.SpecificDirectory = setupConfig.WorkingDirectory.SpecificDirectory;
 				braretroConfig.VirtualMachine.ReadOnlyVirtualization = setupConfig.VirtualMachine.ReadOnlyVirtualization;
-				braretroConfig.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.SpecificEnvVariable;
+				braretroConfig.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.SpecificDirectory;
 				braretroConfig.EnvironmentVariableExGlobalSettings.IsolationMode = setupConfig.EnvironmentVariableExGlobalSettings.IsolationMode;
 				// A unique sandbox per installer build, deleted afterwards, keeps setup runs apart
 				// from the application's own sandbox.
@@ -211,7 +208,7 @@ namespace Braretro.Cmd
 			Configuration ret = new Configuration();
 			ret.OutputLocation = workingDir;
 			ret.OutputFile = "setup.exe";
-			ret.ProjectType = ProjectTypeEnum.None;
+			ret.ProjectType = ProjectTypeEnum.Application;
 			ret.SetConfigurationRootDirPath(workingDir);
 			return ret;
 		}

@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Braretro.Common.Logging;
-using Braretro.Cmd.Diagnostics;
 using static Braretro.Common.Logging.LogManager;
 
 namespace Braretro.Cmd
@@ -73,7 +72,7 @@ namespace Braretro.Cmd
                 stream.Connect(ConnectionTimeoutInMilis);
                 using (var writer = new BinaryWriter(stream))
                 {
-                    writer.Write((Int32)IpcMessageType.IsPaused);
+                    writer.Write((Int32)IpcMessageType.CheckPaused);
                     var reader = new BinaryReader(stream);
                     return reader.ReadBoolean();
                 }
@@ -89,7 +88,7 @@ namespace Braretro.Cmd
                     stream.Connect(ConnectionTimeoutInMilis);
                     using (var writer = new BinaryWriter(stream))
                     {
-                        writer.Write((Int32)IpcMessageType.PingContainer);
+                        writer.Write((Int32)IpcMessageType.Noop);
                     }
                     // A successful connect and write is taken to mean the container is running; no
                     // reply is read.
@@ -122,7 +121,7 @@ namespace Braretro.Cmd
                 stream.Connect(timeout);
                 using (var writer = new BinaryWriter(stream))
                 {
-                    writer.Write((Int32)IpcMessageType.GetContainerStatus);
+                    writer.Write((Int32)IpcMessageType.GetStatus);
                     var reader = new BinaryReader(stream);
                     return (IpcContainerStatus)reader.ReadInt32();
                 }

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ManyConsole;
-using Braretro.Cmd.Arch;
 using Braretro.Cmd.Containers;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Config;
-using Braretro.Cmd.Installer;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository;
@@ -15,6 +13,7 @@ using Braretro.Cmd.Rpc;
 using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
+using Braretro.Cmd.XenoStream;
 
 namespace Braretro.Cmd.Commands
 {

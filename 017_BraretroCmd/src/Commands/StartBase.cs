@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using System.Linq;
+using Mono.Options;
 using Braretro.Common.Authentication;
 using PelvaZa.Config;
 using Braretro.Common.Logging;
@@ -270,7 +271,7 @@ namespace Braretro.Cmd.Commands
             {
                 _fetchRule = ImageFetchRule.LocalFirst;
             });
-            HasOption("offline", "Resources.Run_Command_Offline", ignored => _SetOfflineMode(), hidden:true);
+            HasOption("offline", Properties.Resources.Run_Command_Offline, ignored => _SetOfflineMode(), hidden:true);
             HasOption("route-add=", Properties.Resources.Start_Command_RouteAdd, v =>
             {
                 _appConfig.Routes.Add(new NetworkRoute(v, NetworkRoute.Types.Allow));
@@ -319,7 +320,7 @@ namespace Braretro.Cmd.Commands
             });
             HasOption("using=", Properties.Resources.Run_Command_Using, arg =>
             {
-                var result = ImageList.ParseImages(arg);
+                var result = ImageList.ParseImages(arg, true);
                 if (result.IsSuccess)
                 {
                     // Each --using replaces any earlier --using list.
@@ -645,7 +646,7 @@ namespace Braretro.Cmd.Commands
             // string does not parse, it is left as is.
             if (config.MergeUser)
             {
-                var isolationSettingDecodedFromString = IsolationSettingParser.FromString(_appConfig.Isolation);
+                var isolationSettingDecodedFromString = IsolationSettingParser.FromString(_appConfig.Isolation, null);
                 if (isolationSettingDecodedFromString.IsSuccess)
                 {
                     var mergedIsolationSetting = isolationSettingDecodedFromString.Value;
@@ -1130,12 +1131,12 @@ namespace Braretro.Cmd.Commands
 
                 // An outer value is kept. Nested starts therefore report the outermost container
                 // name.
-                if (Environment.GetEnvironmentVariable(EnvVars.TURBOCONTANERNAME) == null)
+                if (System.Environment.GetEnvironmentVariable(EnvVars.TURBOCONTANERNAME) == null)
                 {
-                    Environment.SetEnvironmentVariable(EnvVars.TURBOCONTANERNAME, meta.Id);
+                    System.Environment.SetEnvironmentVariable(EnvVars.TURBOCONTANERNAME, meta.Id);
                 }
 
-                var isDetached = Environment.GetEnvironmentVariable("__BRARETRO_IS_DETACHED") != null;
+                var isDetached = System.Environment.GetEnvironmentVariable("__BRARETRO_IS_DETACHED") != null;
                 // The parent returns right after spawning: exit code 0 if the child process
                 // started and 1 otherwise. The child re-enters here with the marker set and runs
                 // the container.
@@ -1278,7 +1279,7 @@ namespace Braretro.Cmd.Commands
             if (string.IsNullOrEmpty(EnvVars.GetEnvVar(EnvVars.TURBOIMAGEACCESS)) &&
                 frontImage != null && frontImage.Hash.IsSpecified)
             {
-                Environment.SetEnvironmentVariable(EnvVars.TURBOIMAGEACCESS, frontImage.Hash.ToString());
+                System.Environment.SetEnvironmentVariable(EnvVars.TURBOIMAGEACCESS, frontImage.Hash.ToString());
             }
 
             var runnableImages = factory.GetImageDownloader(Verbosity.Verbose).DownloadRunnableImageSet(
@@ -1588,12 +1589,12 @@ namespace Braretro.Cmd.Commands
             /// returned in Remaining rather than in ParsedArguments.
             /// </summary>
             public static OrginalFlags OriginalFlags(
-                NDesk.Options.OptionSet options, IEnumerable<string> arguments)
+                Mono.Options.OptionSet options, IEnumerable<string> arguments)
             {
                 List<string> parsedOutFlags = new List<string>();
 
                 OptionSet set = new OptionSet();
-                foreach (NDesk.Options.Option theOption1 in options)
+                foreach (Mono.Options.Option theOption1 in options)
                 {
                     // This copies the loop variable into a local so that each lambda captures its
                     // own option, not a shared one.
@@ -1605,7 +1606,7 @@ namespace Braretro.Cmd.Commands
                         // "attach". For a valued option it keeps its trailing "=" or ":", which is
                         // why the value is appended directly below.
                         string longestFormOfOption = originOption.Prototype.Split('|').Last();
-                        if (originOption.OptionValueType == NDesk.Options.OptionValueType.None)
+                        if (originOption.OptionValueType == Mono.Options.OptionValueType.None)
                         {
                             parsedOutFlags.Add("--" + longestFormOfOption);
 

@@ -1,4 +1,3 @@
-using Flavors.ProcessWrapper;
 using ManyConsole;
 using System;
 using System.Collections.Generic;
@@ -17,6 +16,7 @@ using PelvaZa.Config;
 using Braretro.Common.Logging;
 using Braretro.Common.Net;
 using Braretro.Common.Shared;
+using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.Commands
 {
@@ -260,7 +260,7 @@ namespace Braretro.Cmd.Commands
 
                         // This empty array is passed to the installer and later mapped to
                         // installed services, so every recorded item has no services.
-                        var services = new Service[0];
+                        var services = new Install.Service[0];
                         Return installTry = installer.RegisterImage(new ResolvedImage[] { resolvedImage },
                                                                     subscription.DeviceKeyId,
                                                                     subscription.AllUsers,
@@ -354,7 +354,7 @@ namespace Braretro.Cmd.Commands
             }
             catch (System.Net.WebException e)
             {
-                if (!Braretro.Common.Net.Util.IsWebExceptionStatusCode(e, System.Net.HttpStatusCode.NotFound))
+                if (!e.IsWebExceptionStatusCode(System.Net.HttpStatusCode.NotFound))
                 {
                     throw;
                 }
@@ -377,7 +377,7 @@ namespace Braretro.Cmd.Commands
 
             if (result.Value.AllUsers && !Braretro.Common.Shared.Util.IsAdmin())
             {
-                Result adminResult = Commands.Util.RestartAsAdmin(waitFor: Util.WaitAfter.WaitAfterExit);
+                Result adminResult = Util.RestartAsAdmin(waitFor: Util.WaitAfter.WaitAfterExit);
                 if (adminResult.IsFailure)
                 {
                     return (Return<Subscription>)Return.Failed(adminResult.ErrorMessage);
@@ -403,7 +403,7 @@ namespace Braretro.Cmd.Commands
                             subscription.Id,
                             subscription.AllUsers ? "all users" : "the current user",
                             subscription.CreatedToDisplay,
-                            subscription.GetUpdatedString(),
+                            subscription.GetUpdatedString(false),
                             subscription.Enabled ? "automatic" : "disabled");
 
             var repos = subscription.Repos;

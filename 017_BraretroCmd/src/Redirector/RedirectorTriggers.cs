@@ -1,3 +1,4 @@
+using static Braretro.Common.Shared.Control.Messenger;
 using System;
 using System.Diagnostics;
 using System.Net;
@@ -6,7 +7,6 @@ using Microsoft.Win32;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
 using Braretro.Common.Shared.Communication;
-using Braretro.Common.Shared.Control.Messenger;
 
 namespace Braretro.Cmd.Redirector
 {
