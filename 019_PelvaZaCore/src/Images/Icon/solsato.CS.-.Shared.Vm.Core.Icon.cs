@@ -23,6 +23,8 @@ namespace PelvaZa.Core.Images.Icon
     public class ResourceIcon
     {
         public const string ElementName = "IconResource";
+        /// <summary>The icon's Mac artwork (icns), carried beside the Windows icons.</summary>
+        public byte[] MacIcns { get; set; }
         private const string c_sDataAttribute = "data";
 
         private List<ResourceEntry> _alIcons = new List<ResourceEntry>();

@@ -16,6 +16,21 @@ namespace PelvaZa.Core.Images.Version
 		private VS_VersionInfo _versionInfo;
 
 		/// <summary>
+		/// Assembly Copyright property
+		/// </summary>
+		public string Copyright
+		{
+			get
+			{
+				return _GetString("LegalCopyright");
+			}
+			set
+			{
+				_SetString("LegalCopyright", value);
+			}
+		}
+
+		/// <summary>
 		/// Assembly Title property
 		/// </summary>
 		public string Title

@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Linq;
+using PelvaZa.Config;
+using Xunit;
+
+namespace Braretro.Tests.Config;
+
+public class ConfigurationTests : IDisposable
+{
+    // A hand-written project: two layers (the second with an OS condition), files with sources,
+    // registry keys and values, and one startup file.
+    const string Xappl = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<Configuration version=""10.18"">
+  <StartupFiles>
+    <StartupFile node=""@APPDIR@\app.exe"" tag=""app"" commandLine=""-run"" default=""True"" architecture=""AnyCpu"" />
+  </StartupFiles>
+  <Layers>
+    <Layer name=""Default"">
+      <Filesystem>
+        <Directory name=""@APPDIR@"" isolation=""Full"" noSync=""False"">
+          <File name=""app.exe"" isolation=""Full"" source=""{0}"" />
+          <Directory name=""data"" isolation=""WriteCopy"" noSync=""False"">
+            <File name=""readme.txt"" isolation=""Merge"" source=""{1}"" />
+          </Directory>
+        </Directory>
+      </Filesystem>
+      <Registry>
+        <Key name=""@HKLM@"" isolation=""Merge"" noSync=""False"">
+          <Key name=""Software"" isolation=""Merge"" noSync=""False"">
+            <Key name=""Braretro"" isolation=""Full"" noSync=""False"">
+              <Value name=""Mode"" isolation=""Full"" type=""String"" value=""fast"" />
+              <Value name=""Count"" isolation=""Full"" type=""DWORD"" value=""7"" />
+            </Key>
+          </Key>
+        </Key>
+      </Registry>
+    </Layer>
+    <Layer name=""Win10"">
+      <Condition variable=""OS"" operator=""GreaterEqual"" value=""Win10"" />
+      <Filesystem>
+        <Directory name=""@SYSTEM@"" isolation=""Merge"" noSync=""False"">
+          <File name=""extra.dll"" isolation=""Full"" source=""{2}"" />
+        </Directory>
+      </Filesystem>
+    </Layer>
+  </Layers>
+</Configuration>";
+
+    readonly string _dir = Path.Combine(Path.GetTempPath(), "cfgtest_" + Guid.NewGuid().ToString("N"));
+
+    public ConfigurationTests() { Directory.CreateDirectory(_dir); }
+
+    public void Dispose() { try { Directory.Delete(_dir, true); } catch (IOException) { } }
+
+    string WriteFile(string name, string text)
+    {
+        string path = Path.Combine(_dir, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    Configuration LoadSample()
+    {
+        string xappl = WriteFile("sample.xappl", string.Format(Xappl,
+            WriteFile("app.bin", "MZ-app"), WriteFile("readme.txt", "hello"), WriteFile("extra.bin", "extra")));
+        var config = new Configuration();
+        config.Load(xappl);
+        return config;
+    }
+
+    static void AssertSample(Configuration config)
+    {
+        Assert.Equal(new[] { "Default", "Win10" }, config.Layers.Select(l => l.Name).ToArray());
+        Layer def = config.Layers["Default"];
+        Assert.Equal("MZ-app", new StreamReader(def.Filesystem.GetFile(@"@APPDIR@\app.exe").CreateStream()).ReadToEnd());
+        Assert.Equal(VirtualNodeIsolation.WriteCopy, def.Filesystem.GetDir(@"@APPDIR@\data").Isolation);
+        Assert.Equal("hello", new StreamReader(def.Filesystem.GetFile(@"@APPDIR@\data\readme.txt").CreateStream()).ReadToEnd());
+        Assert.Equal("fast", def.Registry.GetVal(@"@HKLM@\Software\Braretro\Mode").RegValue.ValueText);
+        Assert.Equal(7u, def.Registry.GetVal(@"@HKLM@\Software\Braretro\Count").RegValue.UInt32Value);
+        Layer win10 = config.Layers["Win10"];
+        Assert.Equal("Win10", win10.Condition.Value);
+        Assert.NotNull(win10.Filesystem.GetFile(@"@SYSTEM@\extra.dll"));
+        StartupFile startup = config.StartupFiles.Single();
+        Assert.Equal(@"@APPDIR@\app.exe", startup.FullPath);
+        Assert.Equal("-run", startup.CommandLine);
+        Assert.True(startup.Default);
+    }
+
+    [Fact]
+    public void HandWrittenXapplLoadsAndSavesAndReloadsEqual()
+    {
+        Configuration config = LoadSample();
+        AssertSample(config);
+
+        string saved = Path.Combine(_dir, "saved.xappl");
+        config.Save(saved);
+        var reloaded = new Configuration();
+        reloaded.Load(saved);
+
+        AssertSample(reloaded);
+        string savedAgain = Path.Combine(_dir, "saved2.xappl");
+        reloaded.Save(savedAgain);
+        Assert.Equal(File.ReadAllText(saved), File.ReadAllText(savedAgain));
+    }
+
+    [Fact]
+    public void ConfigurationStreamsToBinaryAndBack()
+    {
+        Configuration config = LoadSample();
+        using (var stm = new MemoryStream())
+        {
+            new ConfigStreamerBinary(config).Save(stm);
+            stm.Position = 0;
+            Configuration back = ConfigStreamerBinary.GetPackageConfig(stm, false, true);
+            AssertSample(back);
+        }
+    }
+
+    [Fact]
+    public void XapplFromNewerFormatIsRefused()
+    {
+        string path = WriteFile("newer.xappl", "<?xml version=\"1.0\"?><Configuration version=\"11.0\"><Layers /></Configuration>");
+        Assert.Throws<InvalidConfigException>(() => new Configuration().Load(path));
+    }
+
+    [Fact]
+    public void UnixModeOnRegistryKeyIsRefused()
+    {
+        string path = WriteFile("bad.xappl", "<?xml version=\"1.0\"?><Configuration version=\"10.18\"><Layers><Layer name=\"Default\"><Registry>"
+            + "<Key name=\"@HKLM@\" isolation=\"Merge\" noSync=\"False\"><Key name=\"A\" isolation=\"Full\" noSync=\"False\" unixMode=\"644\" /></Key>"
+            + "</Registry></Layer></Layers></Configuration>");
+        var ex = Assert.Throws<InvalidConfigException>(() => new Configuration().Load(path));
+        Assert.IsType<InvalidDataException>(ex.InnerException);
+    }
+
+    [Fact]
+    public void TruncatedBinaryConfigurationIsReportedCorrupt()
+    {
+        Configuration config = LoadSample();
+        using (var stm = new MemoryStream())
+        {
+            new ConfigStreamerBinary(config).Save(stm);
+            // The header's checksum range runs past the cut, which once looped forever.
+            var cut = new MemoryStream(stm.ToArray(), 0, 64);
+            Assert.Throws<InvalidDataException>(() => ConfigStreamerBinary.GetPackageConfig(cut, false, true));
+        }
+    }
+}
