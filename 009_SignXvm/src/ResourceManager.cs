@@ -41,7 +41,7 @@ internal static class ResourceManager {
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool EndUpdateResource(IntPtr hUpdate, bool fDiscard);
 
-    [DllImport("Imagehlp.dll ")]
+    [DllImport("Imagehlp.dll")]
     private static extern bool ImageRemoveCertificate(IntPtr handle, int index);
 
     /// <summary>
@@ -154,11 +154,9 @@ internal static class ResourceManager {
 
     private static void _RemoveCerts(string assemblyPath) {
         using var reader = new FileStream(assemblyPath, FileMode.Open, FileAccess.ReadWrite);
-        int i = 0;
-        // Removes certificates one index at a time until the call fails, which happens when no
-        // certificate is left at that index or the file has none.
-        while ( ImageRemoveCertificate(reader.SafeFileHandle.DangerousGetHandle(), i) ) {
-            ++i;
+        // Removing a certificate moves the next one to index 0, so index 0 is removed until the
+        // call fails, which happens when the file has no certificate left.
+        while ( ImageRemoveCertificate(reader.SafeFileHandle.DangerousGetHandle(), 0) ) {
         }
     }
 }
