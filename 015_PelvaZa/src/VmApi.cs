@@ -41,8 +41,8 @@ namespace PelvaZa {
             "ZU5ldHdvcmtIb3N0InoKFkxhdW5jaEluU2FuZGJveENvbW1hbmQSDgoGdmVy",
             "Yl93GAEgASgMEg4KBmZpbGVfdxgCIAEoDBIUCgxwYXJhbWV0ZXJzX3cYAyAB",
             "KAwSEwoLZGlyZWN0b3J5X3cYBCABKAwSFQoNbWVyZ2VfZmlsZXNfdxgFIAMo",
-            "DCIkChVMYXVuY2hJblNhbmRib3hSZXN1bHQSCwoDcGlkGAEgASgNQgqqAgdQ",
-            "ZWx2YVph"));
+            "DCIkChVMYXVuY2hJblNhbmRib3hSZXN1bHQSCwoDcGlkGAEgASgNIiAKEFNh",
+            "bmRib3hQcm9jZXNzZXMSDAoEcGlkcxgBIAMoDUIKqgIHUGVsdmFaYQ=="));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
@@ -59,7 +59,8 @@ namespace PelvaZa {
             null,
             new pbr::GeneratedClrTypeInfo(typeof(global::PelvaZa.NetworkConfiguration), global::PelvaZa.NetworkConfiguration.Parser, new[]{ "NetworkNameA", "Hosts" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::PelvaZa.LaunchInSandboxCommand), global::PelvaZa.LaunchInSandboxCommand.Parser, new[]{ "VerbW", "FileW", "ParametersW", "DirectoryW", "MergeFilesW" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::PelvaZa.LaunchInSandboxResult), global::PelvaZa.LaunchInSandboxResult.Parser, new[]{ "Pid" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::PelvaZa.LaunchInSandboxResult), global::PelvaZa.LaunchInSandboxResult.Parser, new[]{ "Pid" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::PelvaZa.SandboxProcesses), global::PelvaZa.SandboxProcesses.Parser, new[]{ "Pids" }, null, null, null, null)
           }));
     }
     #endregion
@@ -1255,6 +1256,198 @@ namespace PelvaZa {
           }
           case 18: {
             AddressA = input.ReadString();
+            break;
+          }
+        }
+      }
+    }
+    #endif
+
+  }
+
+  /// <summary>
+  /// The processes running in a sandbox (braretro's Warmup serializes one ahead of first use).
+  /// </summary>
+  [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+  public sealed partial class SandboxProcesses : pb::IMessage<SandboxProcesses>
+  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      , pb::IBufferMessage
+  #endif
+  {
+    private static readonly pb::MessageParser<SandboxProcesses> _parser = new pb::MessageParser<SandboxProcesses>(() => new SandboxProcesses());
+    private pb::UnknownFieldSet _unknownFields;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pb::MessageParser<SandboxProcesses> Parser { get { return _parser; } }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pbr::MessageDescriptor Descriptor {
+      get { return global::PelvaZa.VmApiReflection.Descriptor.MessageTypes[14]; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    pbr::MessageDescriptor pb::IMessage.Descriptor {
+      get { return Descriptor; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public SandboxProcesses() {
+      OnConstruction();
+    }
+
+    partial void OnConstruction();
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public SandboxProcesses(SandboxProcesses other) : this() {
+      pids_ = other.pids_.Clone();
+      _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public SandboxProcesses Clone() {
+      return new SandboxProcesses(this);
+    }
+
+    /// <summary>Field number for the "pids" field.</summary>
+    public const int PidsFieldNumber = 1;
+    private static readonly pb::FieldCodec<uint> _repeated_pids_codec
+        = pb::FieldCodec.ForUInt32(8);
+    private readonly pbc::RepeatedField<uint> pids_ = new pbc::RepeatedField<uint>();
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public pbc::RepeatedField<uint> Pids {
+      get { return pids_; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override bool Equals(object other) {
+      return Equals(other as SandboxProcesses);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool Equals(SandboxProcesses other) {
+      if (ReferenceEquals(other, null)) {
+        return false;
+      }
+      if (ReferenceEquals(other, this)) {
+        return true;
+      }
+      if(!pids_.Equals(other.pids_)) return false;
+      return Equals(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override int GetHashCode() {
+      int hash = 1;
+      hash ^= pids_.GetHashCode();
+      if (_unknownFields != null) {
+        hash ^= _unknownFields.GetHashCode();
+      }
+      return hash;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override string ToString() {
+      return pb::JsonFormatter.ToDiagnosticString(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void WriteTo(pb::CodedOutputStream output) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      output.WriteRawMessage(this);
+    #else
+      pids_.WriteTo(output, _repeated_pids_codec);
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(output);
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+      pids_.WriteTo(ref output, _repeated_pids_codec);
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(ref output);
+      }
+    }
+    #endif
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public int CalculateSize() {
+      int size = 0;
+      size += pids_.CalculateSize(_repeated_pids_codec);
+      if (_unknownFields != null) {
+        size += _unknownFields.CalculateSize();
+      }
+      return size;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(SandboxProcesses other) {
+      if (other == null) {
+        return;
+      }
+      pids_.Add(other.pids_);
+      _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(pb::CodedInputStream input) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      input.ReadRawMessage(this);
+    #else
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
+            break;
+          case 10:
+          case 8: {
+            pids_.AddEntriesFrom(input, _repeated_pids_codec);
+            break;
+          }
+        }
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+            break;
+          case 10:
+          case 8: {
+            pids_.AddEntriesFrom(ref input, _repeated_pids_codec);
             break;
           }
         }

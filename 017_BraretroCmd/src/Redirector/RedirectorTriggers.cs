@@ -54,7 +54,7 @@ namespace Braretro.Cmd.Redirector
 
                 try
                 {
-                    var reply = client.SendCommand(CommandMessage.CommandTypes.ReloadRedirectConfig);
+                    var reply = client.SendCommand(CommandMessage.CommandTypes.RefreshRedirectorConfig);
                     // An empty or null reply is taken as the manager declining the request.
                     if (string.IsNullOrEmpty(reply))
                     {
