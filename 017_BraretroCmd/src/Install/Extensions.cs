@@ -603,14 +603,14 @@ namespace Braretro.Cmd.Install
             foreach (var layer in config.Layers)
             {
                 var registeredProgIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                var progIdsByName = new Dictionary<string, MsiProgId>(StringComparer.OrdinalIgnoreCase);
-                foreach (var progId in layer.MsiProgIds)
+                var progIdsByName = new Dictionary<string, ProgId>(StringComparer.OrdinalIgnoreCase);
+                foreach (var progId in layer.ProgIds)
                 {
                     // For duplicate ProgID names in one layer, the last one listed wins.
-                    progIdsByName[progId.ProgIdName] = progId;
+                    progIdsByName[progId.Name] = progId;
                 }
 
-                foreach (var fileExt in layer.MsiExtensions)
+                foreach (var fileExt in layer.Extensions)
                 {
                     if (c_IgnoredExtensions.Contains(fileExt.Name))
                     {
@@ -625,7 +625,7 @@ namespace Braretro.Cmd.Install
                     }
 
                     ShellRegistrationEntry fileAssoc = null;
-                    MsiProgId progId;
+                    ProgId progId;
                     if (progIdsByName.TryGetValue(fileExt.ProgId, out progId))
                     {
                         fileAssoc = ShellRegistrationEntry.CreateFileAssociation(fileExt, progId);
@@ -643,7 +643,7 @@ namespace Braretro.Cmd.Install
                 // Also look for MsiProgIds that would have been registered by a file association
                 foreach (var progId in progIdsByName.Values)
                 {
-                    if (!registeredProgIds.Contains(progId.ProgIdName))
+                    if (!registeredProgIds.Contains(progId.Name))
                     {
                         var progIdEntry = ShellRegistrationEntry.CreateProgId(progId);
                         if (progIdEntry != null)

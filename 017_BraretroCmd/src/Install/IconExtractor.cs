@@ -59,7 +59,7 @@ namespace Braretro.Cmd.Install
                 // case-insensitive.
                 if (StringComparer.CurrentCultureIgnoreCase.Compare(file.FullPath, command) == 0)
                 {
-                    MsiShortcut shortcut = file.Shortcuts.FirstOrDefault();
+                    PelvaZa.Config.Shortcut shortcut = file.Shortcuts.FirstOrDefault();
                     if (shortcut != null && shortcut.ResourceIcon != null)
                     {
                         return shortcut.ResourceIcon;

@@ -82,7 +82,7 @@ namespace Braretro.Cmd.Install
         /// <summary>
         /// Creates a Shortcut data value based on a Config.MsiShortcut instance.
         /// </summary>
-        public static Shortcut Create(MsiShortcut s, bool allUsers)
+        public static Shortcut Create(PelvaZa.Config.Shortcut s, bool allUsers)
         {
             var result = new Shortcut();
             // The installer path starts with a root key such as "Shortcuts\Desktop"; appending

@@ -127,8 +127,8 @@ namespace Braretro.Cmd.Install
             conf.EnvironmentStats.PopulateFromHost();
             foreach (var layer in conf.Layers.Where(layer => layer.TestCondition(conf.EnvironmentStats)))
             {
-                var q = new List<MsiShortcut>();
-                q.AddRange(layer.MsiShortcuts);
+                var q = new List<PelvaZa.Config.Shortcut>();
+                q.AddRange(layer.Shortcuts);
                 // Breadth-first walk of the shortcut tree. Root folders are filtered by the
                 // include set, while subfolders below an accepted root are always walked.
                 while (q.Any())
