@@ -38,7 +38,7 @@ namespace Braretro.Cmd
         /// </summary>
         private ResourceIcon _resourceIcon;
 
-        public static ShellRegistrationEntry CreateFileAssociation(MsiExtension ext, MsiProgId progid)
+        public static ShellRegistrationEntry CreateFileAssociation(Extension ext, ProgId progid)
         {
             ShellRegistrationEntry fileAssociation = CreateProgId(progid);
 
@@ -53,22 +53,22 @@ namespace Braretro.Cmd
             return fileAssociation;
         }
 
-        public static ShellRegistrationEntry CreateProgId(MsiProgId progid)
+        public static ShellRegistrationEntry CreateProgId(ProgId progid)
         {
             ShellRegistrationEntry shellopen = new ShellRegistrationEntry();
-            shellopen.ProgIdName = progid.ProgIdName;
+            shellopen.ProgIdName = progid.Name;
             shellopen.ProgIdDescription = progid.Description;
             shellopen._resourceIcon = progid.ResourceIcon;
 
             List<Verb> verbs = new List<Verb>();
-            foreach (MsiVerb msiverb in progid.Verbs)
+            foreach (PelvaZa.Config.Verb msiverb in progid.Verbs)
             {
                 // Verbs with a Target are skipped and never become shell commands.
                 if (string.IsNullOrEmpty(msiverb.Target))
                 {
                     Verb verb = new Verb();
                     verb.Name = msiverb.Name;
-                    verb.Description = msiverb.Command;
+                    verb.Description = msiverb.CommandName;
 
                     // Matching ignores case. The default verb goes to index 0; if several match,
                     // the last one wins that spot.

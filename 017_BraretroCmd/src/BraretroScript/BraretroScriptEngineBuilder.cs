@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Braretro.Cmd.Containers;
-using Braretro.Cmd.Engines;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Mount;
@@ -9,8 +8,6 @@ using Braretro.Cmd.PathContext;
 using Braretro.Cmd.BraretroScript.Handlers;
 using Braretro.Cmd.Commands.Mappings;
 using Braretro.Common.Shared;
-using Braretro.Common.Sync;
-using PelvaZa.Build;
 
 namespace Braretro.Cmd.BraretroScript
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Isolation;
-using PelvaZa.Core.Packaging;
 
 namespace Braretro.Cmd.BraretroScript
 {

@@ -1,10 +1,10 @@
 using System;
 using Braretro.Cmd.Images;
+using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Properties;
 using Braretro.Common.Utility;
 using ExternalLogger = Braretro.Common.Logging.LogManager;
 using PelvaZa.Config;
-using PelvaZa.Config.Requirements;
 
 namespace Braretro.Cmd.BraretroScript
 {
@@ -59,7 +59,7 @@ namespace Braretro.Cmd.BraretroScript
             return Return.Success();
         }
 
-        public static Requirement Create(Common.Config.Requirements.Requirement req)
+        public static Requirement Create(Requirements.Requirement req)
         {
             return new Requirement(req.Type, req.Value);
         }

@@ -4,7 +4,6 @@ using System.Linq;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
 using PelvaZa.Config;
-using PelvaZa.Config.Requirements;
 using PelvaZa;
 
 namespace Braretro.Cmd.Commands

@@ -13,7 +13,6 @@ namespace Braretro.Cmd.BraretroScript.Handlers
     using Braretro.Cmd.Images;
     using Braretro.Cmd.Images.Build;
     using Braretro.Cmd.Hub;
-    using Braretro.Cmd.Receivers;
     using Braretro.Cmd.VFS;
     using Braretro.Cmd.Properties;
 
