@@ -13,6 +13,12 @@ public class TempFile : IDisposable
         FilePath = Path.GetTempFileName();
     }
 
+    /// <summary>Guards a file made elsewhere: it is deleted on Dispose.</summary>
+    public TempFile(string filePath)
+    {
+        FilePath = filePath;
+    }
+
     public void Dispose()
     {
         if (LongFile.FileExists(FilePath))

@@ -186,7 +186,7 @@ namespace Braretro.Cmd.BraretroScript
 
         public Return<CommandResult> Execute(Command command, IEnumerable<DownloadedImages> usingImages)
         {
-            Return<CommandResult> result = Return.Success<CommandResult>();
+            Return<CommandResult> result = Return.Success<CommandResult>(null);
 
             // Layer, meta, require and echo commands do not replace the temporary image set and do
             // not save Meta. All other commands do both first.
@@ -294,7 +294,7 @@ namespace Braretro.Cmd.BraretroScript
             }
 
             // The working directory is the process's current directory when the engine is created.
-            var wd = Environment.CurrentDirectory;
+            var wd = System.Environment.CurrentDirectory;
 
             Meta = new ContainerMeta();
             Meta.WorkingDir = wd;
@@ -335,14 +335,14 @@ namespace Braretro.Cmd.BraretroScript
             // The set is cleared before each dispatched command, so the commit only gets the
             // variables recorded by the last command run.
             UppercaseEnvironmentVariablesNotInContainersRegistry.Clear();
-            return _cmdHandler.Handle(this, cmd.Variables, cmd.Interpreted, cmd.Cmd, redirectOutput, warnShouldUseCmdExe: true);
+            return _cmdHandler.Handle(this, cmd.Variables, cmd.Interpreted, cmd.Cmd, redirectOutput, getResult: true);
         }
 
         Return<CommandResult> _HandleBatch(BatchCommand batch)
         {
             // An empty batch writes no file and runs nothing.
             if (batch.Content.Count == 0)
-                return Return.Success<CommandResult>();
+                return Return.Success<CommandResult>(null);
 
             // The macro form is what gets run in the container. The host copy is written to the
             // same spot under the sandbox's roaming mods path. The GUID name keeps concurrent or
@@ -360,7 +360,7 @@ namespace Braretro.Cmd.BraretroScript
 
             // The guard deletes the host file when this block exits, which is after the batch has
             // run. The writer is disposed first, so the file is complete before it runs.
-            using (var tempFileGuard = new TempFileGuard(tempFile))
+            using (var tempFileGuard = new TempFile(tempFile))
             {
                 using (var sw = new StreamWriter(LongFile.Create(tempFile)))
                 {
@@ -383,7 +383,7 @@ namespace Braretro.Cmd.BraretroScript
                     }
                 }
 
-                return _cmdHandler.Handle(this, batch.Variables, interpreted: true, cmd: new CommandLine(tmpFileWithMacro, new List<string>()), redirectOutput: false, warnShouldUseCmdExe: false);
+                return _cmdHandler.Handle(this, batch.Variables, interpreted: true, commandLine: new CommandLine(tmpFileWithMacro, new List<string>()), redirectOutput: false, getResult: false);
             }
         }
 
@@ -404,12 +404,12 @@ namespace Braretro.Cmd.BraretroScript
         }
 
         /// <summary>
-        /// clearScripts: true also drops startup scripts, and the startup file, verb and trigger in
+        /// fReferences: true also drops the startup files' shortcuts, and the startup file, verb and trigger in
         /// Meta are emptied as well.
         /// </summary>
         public void ClearStartupFiles()
         {
-            Config.StartupFiles.Clear(clearScripts: true);
+            Config.StartupFiles.Clear(fReferences: true);
             Meta.StartupFile = "";
             Meta.StartupVerb = "";
             Meta.StartupTrigger = "";
@@ -439,7 +439,7 @@ namespace Braretro.Cmd.BraretroScript
                     return (Return<CommandResult>) rwdr.AsFailed();
                 }
             }
-            return Return.Success<CommandResult>();
+            return Return.Success<CommandResult>(null);
         }
 
         Return<CommandResult> _HandleImport(ImportCommand cmd)
@@ -531,7 +531,7 @@ namespace Braretro.Cmd.BraretroScript
                 }
             }
 
-            return Return.Success<CommandResult>();
+            return Return.Success<CommandResult>(null);
         }
 
         void _HandleIsolate(IsolateCommand cmd)
@@ -543,7 +543,7 @@ namespace Braretro.Cmd.BraretroScript
                 if (cmd.Iso.Isolation == IsolationSettingOverride.IsolationSetting.Full)
                 {
                     // turn into regex exception
-                    var expr = new RegexException(cmd.Iso.Value);
+                    var expr = new NamedObjectIsolation.RegexException(cmd.Iso.Value);
                     Config.NamedObjectIsolation.AddException(expr);
                 }
             }
@@ -575,7 +575,7 @@ namespace Braretro.Cmd.BraretroScript
                         // created.
                         var isFile = cmd.Iso.Value.EndsWith(@"\");
                         var fixedPath = cmd.Iso.Value.TrimEnd(@"\".ToCharArray());
-                        node = Config.Layers.DefaultLayer.Filesystem.GetNode(fixedPath, !isFile, create: true);
+                        node = Config.Layers.DefaultLayer.Filesystem.GetNode(fixedPath, !isFile, createIf: true);
                     }
 
                     node.Isolation = cmd.Iso.GetConfigIsolation();
@@ -599,7 +599,7 @@ namespace Braretro.Cmd.BraretroScript
         {
             foreach (var r in cmd.Requirements)
             {
-                Config.Requirements.AddRequirement(new Requirement(r.Type, r.Value));
+                Config.Requirements.AddRequirement(new PelvaZa.Config.Requirements.Requirement(r.Type, r.Value));
             }
         }
 
@@ -613,7 +613,7 @@ namespace Braretro.Cmd.BraretroScript
 
         private void _HandleShellExtension(ShellExtensionCommand cmd)
         {
-            var sh = ShellExtension.CreateContextMenuHandler(Config, cmd.IID, cmd.DllPath, cmd.AdditionalFiles);
+            var sh = ShellExtension.CreateContextMenuHandler(Config.Layers.DefaultLayer, cmd.IID, cmd.DllPath, cmd.AdditionalFiles);
             Config.Layers.DefaultLayer.ShellExtensions.Add(sh);
         }
 

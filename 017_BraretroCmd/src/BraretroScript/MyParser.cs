@@ -91,7 +91,7 @@ namespace Braretro.Cmd.BraretroScript
                 if (!Enum.IsDefined(typeof(SymbolConstants), name))
                     return Error(new UnexpectedTokenError(word, i + 1, indent + 1), null);
                 var symbol = (SymbolConstants)Enum.Parse(typeof(SymbolConstants), name);
-                var token = new TerminalToken(new Symbol((int)symbol, word), word, new Location(i + 1, indent + 1));
+                var token = new TerminalToken(new Symbol((int)symbol, word), word, new com.calitha.goldparser.Location(i + 1, indent + 1));
 
                 var rest = Regex.Replace(m.Groups[3].Value, "%([^%\\s]+)%", v => _scopes.GetVariable(v.Groups[1].Value, out var value) ? value : v.Value);
                 var condition = SplitCondition(ref rest);

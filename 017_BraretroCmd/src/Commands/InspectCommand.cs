@@ -228,7 +228,7 @@ namespace Braretro.Cmd.Commands
 		private List<string> _ShowRequirements(Configuration config, LineOutput lineOutput)
 		{
 			var requirements = new List<string>();
-			foreach (Requirement r in config.Requirements.RequirementList)
+			foreach (PelvaZa.Config.Requirements.Requirement r in config.Requirements.RequirementList)
 			{
 				requirements.Add(r.Type + ": " + r.Value);
 			}

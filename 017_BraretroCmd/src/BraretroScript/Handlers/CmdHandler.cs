@@ -77,7 +77,7 @@ namespace Braretro.Cmd.BraretroScript.Handlers
                 }
                 // The /c modifier is added before expansion, so %NAME% tokens in both the command
                 // and its arguments are resolved against the container's variables first.
-                commandParams = _ExpandEnvironmentVariables(meta, Util.AddCmdRunModifierIf(commandParams, "/c"));
+                commandParams = _ExpandEnvironmentVariables(meta, Cmd.Util.AddCmdRunModifierIf(commandParams, "/c"));
             }
             else
             {
@@ -107,10 +107,7 @@ namespace Braretro.Cmd.BraretroScript.Handlers
                 //     1. Chocolatey package manager
                 //     2. Authentication key from share service
                 //
-                meta.XvmName == null ? null : Image.FromString(meta.XvmName).Tag,
-                fetchMissingImageData: true,
-                fetchMissingExtStateDir: true,
-                fetchMissingLayers: true);
+                meta.XvmName == null ? null : Image.FromString(meta.XvmName).Tag);
             //
             if (downloadedSet.IsFailure)
             {
@@ -223,7 +220,7 @@ namespace Braretro.Cmd.BraretroScript.Handlers
             // Parse the XTI list of environment variables, reversed since
             // later definitions override earlier ones.
             //
-            foreach (var environmentVariable in meta.EnvVariables.Reverse())
+            foreach (var environmentVariable in Enumerable.Reverse(meta.EnvVariables))
             {
                 EnvironmentVariableEx ev = Builder.ParseEnvironmentVariable(environmentVariable);
                 // Regex.Escape keeps characters in the variable name from acting as pattern

@@ -4,6 +4,7 @@ using Braretro.Cmd.Output;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.BraretroScript.CommandGrammar;
+using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.BraretroScript.Handlers
 {

@@ -26,7 +26,7 @@ namespace Braretro.Cmd.BraretroScript.Handlers
         {
             switch (cmd.Type)
             {
-                case StartupCommand.StartupType.Create:
+                case StartupCommand.StartupType.File:
                 {
                     // An interpreted command uses only the first entry; the rest of the list is
                     // ignored.
