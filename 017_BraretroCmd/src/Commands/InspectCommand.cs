@@ -4,7 +4,6 @@ using System.Linq;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Output;
 using PelvaZa.Config;
-using PelvaZa.Config.Requirements;
 using PelvaZa;
 
 namespace Braretro.Cmd.Commands
@@ -229,7 +228,7 @@ namespace Braretro.Cmd.Commands
 		private List<string> _ShowRequirements(Configuration config, LineOutput lineOutput)
 		{
 			var requirements = new List<string>();
-			foreach (Requirement r in config.Requirements.RequirementList)
+			foreach (PelvaZa.Config.Requirements.Requirement r in config.Requirements.RequirementList)
 			{
 				requirements.Add(r.Type + ": " + r.Value);
 			}
