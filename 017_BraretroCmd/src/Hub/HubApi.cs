@@ -114,7 +114,7 @@ namespace Braretro.Cmd.Hub
 					{
 						response.GetResponseStream().CopyTo(ms);
 						ms.Position = 0;
-						return ConfigStreamerBinary.GetPackageConfig(ms);
+						return ConfigStreamerBinary.GetPackageConfig(ms, false, true);
 					}
 				}
 				catch (WebException e)

@@ -17,6 +17,7 @@ using Braretro.Common.Logging;
 using Braretro.Common.Utility;
 using Braretro.Sync;
 using PelvaZa;
+using PelvaZa.Build;
 
 namespace Braretro.Cmd.Install
 {
@@ -364,7 +365,7 @@ namespace Braretro.Cmd.Install
             // FileMode.Create overwrites an existing file at the target.
             using (var targetStream = LongFile.Open(targetPath, FileMode.Create))
             {
-                Braretro.Common.Utility.Util.CopyStream(sourceFile.GetStream(), targetStream);
+                Braretro.Common.Utility.Util.CopyStream(sourceFile.CreateStream(), targetStream);
             }
 
             return true;
@@ -404,9 +405,9 @@ namespace Braretro.Cmd.Install
 
                                 var dirName = System.IO.Path.GetDirectoryName(ext.DllPath);
                                 var nativeExtDir = defaultLayer.GetDir(dirName, true);
-                                // FirstLayer isolation on the DLL folder and the metadata folder
+                                // Full isolation on the DLL folder and the metadata folder
                                 // lets the packaged files take precedence in the built image.
-                                nativeExtDir.Isolation = VirtualNodeIsolation.FirstLayer;
+                                nativeExtDir.Isolation = VirtualNodeIsolation.Full;
                                 var fileName = System.IO.Path.GetFileName(ext.DllPath);
                                 nativeExtDir.GetFile(fileName, true).SetSourcePath(destination);
                             }
@@ -419,13 +420,13 @@ namespace Braretro.Cmd.Install
 
                     var braretroDir = PathReplacer.ReplacePath(@"c:\__braretro\");
                     var braretroInSvmDir = defaultLayer.GetDir(braretroDir, true);
-                    braretroInSvmDir.Isolation = VirtualNodeIsolation.FirstLayer;
+                    braretroInSvmDir.Isolation = VirtualNodeIsolation.Full;
                     braretroInSvmDir.GetFile(ShellExtMetaFileName, true).SetSourcePath(System.IO.Path.Combine(tempDir, nativeExtInfoPath));
 
                     // Make the new svm
                     config.OutputFile = $"{imageHash}.svm";
                     config.OutputLocation = tempDir;
-                    config.ProjectType = ProjectTypeEnum.FileSystem;
+                    config.ProjectType = ProjectTypeEnum.Component;
 
                     // Don't compress payload because we probably want to reuse it when building containers locally. Compressed
                     // layers don't help when creating containers since we just manipulate the store file directly.
@@ -433,7 +434,7 @@ namespace Braretro.Cmd.Install
 
                     // The build runs inside RollbackChanges, so changes made to the configuration
                     // while building are undone afterwards.
-                    Configuration.RollbackChanges(new ConfigOnlyApp(config), (c, s, wd) =>
+                    Configuration.RollbackChanges(config, (c, s, wd) =>
                     {
                         BuildHelper.Build(null, c, s, wd, true, true, null, null, null, null, null, null);
                     });

@@ -97,7 +97,7 @@ namespace Braretro.Cmd.Install
 
 								string fontDestination = fontCandidate.FontFilePath;
 
-								using (var src = node.GetStream())
+								using (var src = node.CreateStream())
 								using (var dest = new FileStream(fontDestination, FileMode.Create, FileAccess.Write))
 									src.CopyTo(dest);
 

@@ -76,11 +76,11 @@ namespace Braretro.Cmd.Install
             // if it holds no icon.
             foreach (Layer layer in config.Layers)
             {
-                VirtualFileNode file = layer.Filesystem.GetFile(iconFile, throwIfNotFound: false);
+                VirtualFileNode file = layer.Filesystem.GetFile(iconFile);
 
                 if (file != null)
                 {
-                    return ResourceIcon.ExtractAllIcons(file.GetStream(), String.Empty).FirstOrDefault();
+                    return ResourceIcon.ExtractAllIcons(file.CreateStream(), String.Empty).FirstOrDefault();
                 }
             }
 
@@ -90,7 +90,7 @@ namespace Braretro.Cmd.Install
         ResourceIcon _ExtractIconFromNative(string iconFile)
         {
             return ResourceIcon.ExtractAllIcons(
-                PathReplacer.RevertPath(iconFile, resolveVariables: false).Replace("sysnative", "system32")).FirstOrDefault();
+                PathReplacer.RevertPath(iconFile).Replace("sysnative", "system32")).FirstOrDefault();
         }
     }
 }

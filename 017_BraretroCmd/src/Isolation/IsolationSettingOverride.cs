@@ -53,7 +53,7 @@ namespace Braretro.Cmd.Isolation
 			    // Merge is mapped to no isolation here.
 			    case IsolationSetting.No:
 			    case IsolationSetting.Merge:
-				    return VirtualNodeIsolation.NoIsolation;
+				    return VirtualNodeIsolation.Merge;
 			    case IsolationSetting.WriteCopy:
 				    return VirtualNodeIsolation.WriteCopy;
 			    case IsolationSetting.Full:

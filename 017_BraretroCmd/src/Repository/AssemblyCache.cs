@@ -41,7 +41,7 @@ namespace Braretro.Cmd.Repository
                             if (!LongFile.FileExists(cachedPath))
                             {
                                 using (var dst = LongFile.Open(cachedPath, FileMode.CreateNew))
-                                using (var src = vf.GetStream(true))
+                                using (var src = vf.CreateStream(true))
                                 {
                                     Util.CopyStream(src, dst);
                                 }

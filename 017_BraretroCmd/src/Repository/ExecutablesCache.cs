@@ -312,7 +312,7 @@ public class ExecutablesCache
                 {
                     try
                     {
-                        if (!file.Precacheable)
+                        if (file.Precacheable != true)
                         {
                             continue;
                         }
@@ -325,7 +325,7 @@ public class ExecutablesCache
                         {
                             using (var dest = LongFile.Open(cacheFilePath, FileMode.CreateNew))
                             {
-                                using (var src = file.GetStream())
+                                using (var src = file.CreateStream())
                                 {
                                     Util.CopyStream(src, dest);
                                 }
@@ -419,7 +419,7 @@ public class ExecutablesCache
                             foreach (VirtualFileNode file in layer.Filesystem.Files())
                             {
                                 // Skip files here that were skipped by the cache-on-download.
-                                if (!file.Precacheable)
+                                if (file.Precacheable != true)
                                 {
                                     continue;
                                 }
