@@ -518,7 +518,7 @@ namespace PelvaZa.Import
                     if (startupFileInstance == null)
                     {
                         startupFileInstance = new StartupFile(_layer.Config, startupFilePath,
-                                    _layer.Config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(startupFilePath)));
+                                    _layer.Config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(startupFilePath)), null, false);
                         _layer.Config.StartupFiles.Add(startupFileInstance);
                     }
 

@@ -1027,7 +1027,7 @@ namespace PelvaZa.Import
                 else
                 {
                     // No value node, so it's just permissions from this on...
-                    key.Isolation = VirtualNodeIsolation.Layer;
+                    key.Isolation = VirtualNodeIsolation.Merge;
                 }
             }
 

@@ -10,7 +10,7 @@ using Microsoft.Win32;
 using Braretro.Common.Utility;
 using PelvaZa.Config;
 using PelvaZa.Import.AppV;
-using PelvaZa.Import.AppV.Pathing;
+using static PelvaZa.Import.AppV.Pathing;
 
 namespace PelvaZa.Import
 {
@@ -48,7 +48,7 @@ namespace PelvaZa.Import
 				config.SetConfigurationRootDirPath(outputFolder);
 				config.OutputLocation = outputFolder;
 
-				ImportUtil.SetImporterMetadata(packagePath, config);
+				ImportUtil.SetImporterMetadata(config);
 
 				_ExtractPackage(packagePath, outputFolder, out var extractPath, status);
 				_ReadFiles(config, extractPath, VirtualNodeIsolation.Merge, status);
@@ -83,7 +83,7 @@ namespace PelvaZa.Import
 				// control jumps to the catch and the extracted files stay in the output folder.
 				if (LongFile.DirectoryExists(extractPath))
 				{
-					LongFile.DeleteDirectory(extractPath, recurse: true);
+					LongFile.DeleteDirectory(extractPath, recursive: true);
 				}
 
 				return true;
@@ -106,7 +106,7 @@ namespace PelvaZa.Import
 			destinationPath = Path.Combine(outputFolder, destinationName);
 			if (LongFile.DirectoryExists(destinationPath))
 			{
-				LongFile.DeleteDirectory(destinationPath, recurse: true);
+				LongFile.DeleteDirectory(destinationPath, recursive: true);
 			}
 			// The trailing separator makes the prefix test below match whole folder names only:
 			// with root "C:\out\App.tmp\", a target in "C:\out\App.tmpX\" fails the check, where a

@@ -199,7 +199,7 @@ namespace Braretro.Common.Import
 
             status.StartPhase(ImportResources.ExtractMsiFiles, (long)gDb.Files.Count);
 
-            String sMsiAppPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            String sMsiAppPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
             // Handle Patch entry
             if (gDb.Media.Count == 0)
