@@ -1058,10 +1058,10 @@ namespace Braretro.Common.Import
                 case '!':
                     {
                         sFinalValue = _HandleFilePathName(sProperty.Substring(1), ref aPathInfoTuples);
-                        // A file reference in a value gets its tuple tagged as a file path. The
-                        // length check skips this when no tuple array was built.
+                        // A '!' file reference stands for the file's short path, so its tuple is
+                        // flagged ShortPaths. The length check skips this when no tuple array was built.
                         if (aPathInfoTuples.Length > 0)
-                            aPathInfoTuples[0] = (int)PathInfoType.File;
+                            aPathInfoTuples[0] = (int)PathReplacer.PathFlags.ShortPaths;
                     }
                     break;
 
