@@ -251,7 +251,7 @@ namespace PelvaZa.Import
                         // check to see if the dest directory exists, if not, make it
                         if (!LongFile.DirectoryExists(fileDir))
                         {
-                            LongFile.CreateDirectory(fileDir);
+                            LongFile.CreateDirectory(fileDir, true);
                         }
 
                         // FileMode.Create overwrites an existing file, so when two entries resolve
@@ -539,7 +539,7 @@ namespace PelvaZa.Import
                 var physicalDirPath = Path.Combine(layerFilesPath, dir.GetFullPath());
                 if (copyFilesToDest)
                 {
-                    LongFile.CreateDirectory(physicalDirPath);
+                    LongFile.CreateDirectory(physicalDirPath, true);
                 }
 
                 // get each file and read each

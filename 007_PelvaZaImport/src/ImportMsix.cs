@@ -131,7 +131,7 @@ namespace PelvaZa.Import
 						string targetDirectory = LongFile.GetDirectoryName(targetPath);
 						if (!LongFile.DirectoryExists(targetDirectory))
 						{
-							LongFile.CreateDirectory(targetDirectory);
+							LongFile.CreateDirectory(targetDirectory, true);
 						}
 						using (var destination = LongFile.Open(targetPath, FileMode.Create))
 						{
@@ -273,7 +273,7 @@ namespace PelvaZa.Import
 				// holds no loose files.
 				var appDir = fs.GetDir("@APPDIR@", true, defaultIsolation);
 				string appDirTargetPath = Path.Combine(filesRootPath, appDir.GetFullPath());
-				LongFile.CreateDirectory(appDirTargetPath);
+				LongFile.CreateDirectory(appDirTargetPath, true);
 				foreach (string filePath in LongFile.GetFiles(extractPath))
 				{
 					string fileName = LongFile.GetFileName(filePath);
@@ -317,7 +317,7 @@ namespace PelvaZa.Import
 				// The on-disk target mirrors the virtual path of the node, so the source path set
 				// on each file matches the layer's file layout.
 				string targetPath = Path.Combine(layerFilesRootPath, dir.GetFullPath());
-				LongFile.CreateDirectory(targetPath);
+				LongFile.CreateDirectory(targetPath, true);
 				foreach (string filePath in LongFile.GetFiles(sourcePath))
 				{
 					status.StartObject(filePath);

@@ -306,7 +306,7 @@ namespace PelvaZa.Import
             string sDestinationPath = Path.Combine(filesRootPath, dirNode.GetFullPath());
             // Copies land under filesRootPath mirrored by the virtual path, so each virtual node
             // maps to exactly one file on disk.
-            LongFile.CreateDirectory(sDestinationPath);
+            LongFile.CreateDirectory(sDestinationPath, true);
 
             // Copy files in this directory 
             DirectoryInfo source = new DirectoryInfo(sSourcePath);
