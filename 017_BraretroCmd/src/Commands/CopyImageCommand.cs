@@ -4,17 +4,15 @@ using System.Linq;
 using ManyConsole;
 using Newtonsoft.Json;
 using Braretro.Cmd.Images;
-using Braretro.Cmd.Images.Hashing;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Linq;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository;
 using Braretro.Common.Logging;
-using Braretro.Common.Net.Http;
-using Braretro.Common.Settings;
 using Braretro.Common.Utility;
 using PelvaZa;
+using Braretro.Cmd.XenoStream;
 
 namespace Braretro.Cmd.Commands
 {
@@ -90,7 +88,7 @@ namespace Braretro.Cmd.Commands
         /// </summary>
         private Return<Images.Image> CopyImage(LocalRepositories local, ImageDownloader resolver, LineOutput output, CopyTarget img)
         {
-            var newImgRet = Images.Image.Parse(img.NewImageName, allowHash: false);
+            var newImgRet = Images.Image.Parse(img.NewImageName);
             if (newImgRet.IsFailure)
             {
                 return newImgRet.AsFailed();
@@ -126,7 +124,7 @@ namespace Braretro.Cmd.Commands
             // first, as a pull would.
             if (!SvmStorage.Exists(oldLocal.Hash)) //not already hashed, so download the source image as with pull.
             {
-                var oldSrc = resolver.DownloadImageFully(oldLocal.Source, ImageFetchRule.LocalFirst, skipHashValidation: false);
+                var oldSrc = resolver.DownloadImageFully(oldLocal.Source, ImageFetchRule.LocalFirst);
                 if (oldSrc.IsFailure)
                 {
                     return oldSrc.AsFailed();
@@ -142,7 +140,7 @@ namespace Braretro.Cmd.Commands
             // have fetched the source.
             if (!_overwrite && local.Exists(newImgRet))
             {
-                return Return.Failed<Images.Image>(Resources.Error_Image_Exists);
+                return Return<Images.Image>.Failed(Resources.Error_Image_Exists);
             }
 
             //go ahead and copy the JSON file.

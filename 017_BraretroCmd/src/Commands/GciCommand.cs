@@ -7,16 +7,13 @@ using Braretro.Cmd.Install;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Images;
-using Braretro.Cmd.Images.Install;
 using Braretro.Cmd.Images.Xvm;
 using Braretro.Cmd.Repository;
-using Braretro.Cmd.Util;
+using static Braretro.Cmd.Util;
 using Braretro.Common.Logging;
 using Braretro.Common.Utility;
-using Braretro.Common.Internal;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Images.Base;
-using Braretro.Cmd.Storage;
 using DependencyReader = Braretro.Cmd.Images.Resolver.DependencyReader;
 
 namespace Braretro.Cmd.Commands
@@ -584,7 +581,7 @@ namespace Braretro.Cmd.Commands
     {
       // These images are kept only if they resolve to a local image. Ones that aren't installed
       // are simply skipped.
-      return new [] { XvmImage.Image, BaseImage.Base, BaseImage.Clean }
+      return new Image[] { XvmImage.Image, BaseImage.Base, BaseImage.Clean }
         .Select(img => new {img, locImg = local.GetBestMatch(img)})
         .Where(a => a.locImg.IsSuccess && a.locImg.Value != null)
         .Select(a => a.locImg.Value);

@@ -8,9 +8,10 @@ using Braretro.Cmd.PathContext;
 using Braretro.Cmd.Properties;
 using Braretro.Cmd.Repository;
 using Braretro.Cmd.BraretroScript;
-using Braretro.Cmd.BraretroScript.ExtractScriptMeta;
+using static Braretro.Cmd.BraretroScript.ExtractScriptMeta;
 using Braretro.Cmd.WebStream;
 using Braretro.Common.Utility;
+using Braretro.Cmd.Images.Build;
 
 namespace Braretro.Cmd.Commands
 {

@@ -9,7 +9,6 @@ using IOPath = System.IO.Path;
 using ImageList = System.Collections.Generic.List<Braretro.Cmd.Images.Image>;
 using System.Collections.Generic;
 using System;
-using Braretro.Cmd.Install.Launcher;
 
 using Braretro.Common.Logging;
 
@@ -95,7 +94,7 @@ namespace Braretro.Cmd.Commands
             {
                 // If the argument does not parse as an image list, it is treated as an install
                 // name and overrides --name.
-                var imagesResult = Images.ImageList.ParseImages(nameOrImage, rejectDigests: true);
+                var imagesResult = Images.ImageList.ParseImages(nameOrImage, true);
                 if (!imagesResult.IsFailure)
                 {
                     images = imagesResult.Value;
