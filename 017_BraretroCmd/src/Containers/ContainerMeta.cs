@@ -32,7 +32,7 @@ public class ContainerMeta {
     [DataMember(Name = "lastModified")] public DateTime LastModifiedTime;
     [DataMember(Name = "lastSaved")] public DateTime LastSavedTime;
     [DataMember(Name = "images")] public string[] ImageNames;
-    [DataMember(Name = "inputImages")] public string[] InputImageNames;
+    [DataMember(Name = "inputImages")] public List<string> InputImageNames;
     [DataMember(Name = "xvm")] public string XvmName;
     [DataMember(Name = "isolation")] public IsolationLevel Isolation = IsolationLevel.Full;
     [DataMember(Name = "isolationOption")] public IsolationOption IsolationOption = IsolationOption.None;
@@ -51,6 +51,7 @@ public class ContainerMeta {
     [DataMember(Name = "hiddenDrives")] public uint HiddenDrivesBitmap;
     [DataMember(Name = "enabledVmSettings")] public string[] EnabledVmSettings;
     [DataMember(Name = "disabledVmSettings")] public string[] DisabledVmSettings;
+    [DataMember(Name = "forceDisabledVmSettings")] public string[] ForceDisabledVmSettings;
     [DataMember(Name = "additionalMergeFiles")] public string[] AdditionalMergeFiles;
     [DataMember(Name = "isolationOverrides")] private string[] _isolationOverrides;
     [DataMember(Name = "env")] private string[] _envVariables;
@@ -58,7 +59,7 @@ public class ContainerMeta {
     [DataMember(Name = "objectMaps")] private string[] _objectMaps;
     [DataMember(Name = "hosts")] private string[] _hosts;
     [DataMember(Name = "links")] private string[] _links;
-    [DataMember(Name = "shortcuts")] private List<string> _registeredShortcuts;
+    [DataMember(Name = "shortcuts")] private HashSet<string> _registeredShortcuts;
     [DataMember(Name = "mounts")] public MountConfig MountConfig;
     [DataMember(Name = "sync")] public ContainerSync ContainerSync;
     [DataMember(Name = "proxy")] public ProxySettings ProxySettings;
@@ -79,7 +80,7 @@ public class ContainerMeta {
     public string[] ObjectMaps { get { return _objectMaps ?? (_objectMaps = new string[0]); } set { _objectMaps = value; } }
     public string[] Hosts { get { return _hosts ?? (_hosts = new string[0]); } set { _hosts = value; } }
     public string[] Links { get { return _links ?? (_links = new string[0]); } set { _links = value; } }
-    public List<string> RegisteredShortcuts { get { return _registeredShortcuts ?? (_registeredShortcuts = new List<string>()); } set { _registeredShortcuts = value; } }
+    public HashSet<string> RegisteredShortcuts { get { return _registeredShortcuts ?? (_registeredShortcuts = new HashSet<string>()); } set { _registeredShortcuts = value; } }
     public ActiveDirectoryConfig ADConfig { get { return _adConfig ?? (_adConfig = new ActiveDirectoryConfig()); } set { _adConfig = value; } }
 
     public XvmImage Xvm {
@@ -94,7 +95,7 @@ public class ContainerMeta {
     }
 
     /// <summary>Name and id as "name#id"; the id alone when the container has no name.</summary>
-    public string PrintId(bool shortId) {
+    public string PrintId(bool shortId = false) {
         string id = Hash.FormatHash(Id, shortId);
         return string.IsNullOrEmpty(Name) ? id : Name + "#" + id;
     }
@@ -108,19 +109,34 @@ public class ContainerMeta {
         return LongFile.FileExists(path) ? File.GetLastWriteTimeUtc(path) : Created;
     }
 
-    /// <summary>The images the container runs, with their hashes; base images only when asked for.</summary>
-    public IEnumerable<Image> Images(bool includeBaseImages) {
-        return (ImageNames ?? new string[0]).Select(Image.FromString)
-            .Where(i => includeBaseImages || !Braretro.Cmd.Images.Base.BaseImage.IsCleanOrBase(i)).ToList();
+    /// <summary>
+    /// The images the container runs, with their hashes; base images only when asked for. With
+    /// forceInputLock the images the user named are given instead, each pinned to the hash it ran
+    /// with; with useXvmTag the VM runtime image follows when the container names one.
+    /// </summary>
+    public IEnumerable<Image> Images(bool includeBaseImages = false, bool useXvmTag = false, bool forceInputLock = false) {
+        List<Image> layers = (ImageNames ?? new string[0]).Select(Image.FromString).ToList();
+        List<Image> images = layers;
+        if (forceInputLock && InputImageNames != null) {
+            images = InputImages().Select(input => {
+                Image ran = layers.FirstOrDefault(l => l.NamespaceAndName == input.NamespaceAndName);
+                return ran == null || input.Hash.IsSpecified ? input : input.Update(hash: ran.Hash);
+            }).ToList();
+        }
+        images = images.Where(i => includeBaseImages || !Braretro.Cmd.Images.Base.BaseImage.IsCleanOrBase(i)).ToList();
+        if (useXvmTag && XvmName != null) {
+            images.Add(Xvm);
+        }
+        return images;
     }
 
     /// <summary>The images as the user named them when the container was made.</summary>
     public IEnumerable<Image> InputImages() {
-        return (InputImageNames ?? new string[0]).Select(Image.FromString).ToList();
+        return (InputImageNames ?? new List<string>()).Select(Image.FromString).ToList();
     }
 
     public void SetInputImages(IEnumerable<Image> images) {
-        InputImageNames = images.Select(i => i.ToString()).ToArray();
+        InputImageNames = images.Select(i => i.ToString()).ToList();
     }
 
     public void SetImages(IEnumerable<ResolvedImage> images, LineOutput lineOutput = null) {
@@ -159,13 +175,14 @@ public class ContainerMeta {
         return _ParseSettings(DisabledVmSettings);
     }
 
-    /// <summary>Settings the container's isolation level rules out whatever its images enable.</summary>
+    /// <summary>Settings kept off even where the container's images turn them on.</summary>
     public List<VmSettings> GetForceDisabledSettings() {
-        var settings = new List<VmSettings>();
-        if (Isolation != IsolationLevel.WriteCopy) {
-            settings.Add(VmSettings.ForceWriteCopyIsolation);
-        }
-        return settings;
+        return _ParseSettings(ForceDisabledVmSettings);
+    }
+
+    /// <summary>A shallow copy, for a launch that changes settings only for that run.</summary>
+    public new ContainerMeta MemberwiseClone() {
+        return (ContainerMeta)base.MemberwiseClone();
     }
 
     private static List<VmSettings> _ParseSettings(IEnumerable<string> names) {
@@ -184,7 +201,7 @@ public class ContainerMeta {
     /// install state and registered shortcuts stay with the original.
     /// </summary>
     public ContainerMeta ForkNewContainer(string name = null) {
-        var fork = (ContainerMeta)MemberwiseClone();
+        var fork = MemberwiseClone();
         fork.Id = Guid.NewGuid().ToString("N");
         fork.Name = name ?? Name;
         fork.Created = DateTime.UtcNow;
