@@ -3,7 +3,6 @@ using System.IO;
 
 using Braretro.Common.Utility;
 using PelvaZa;
-using PelvaZa.Config;
 using Braretro.XStream.Model.Transcript;
 
 namespace Braretro.XStream.Client.Util
@@ -34,7 +33,7 @@ namespace Braretro.XStream.Client.Util
                 LongFile.CreateDirectory(sSandboxPath);
             VirtualAppStartInfo startInfo = new VirtualAppStartInfo(sXVmPath, sSandboxPath, xEntrySvm, sSessionTicket, null);
             startInfo.ProcessFlags |= ProcessFlags.UseBackgroundJitThread;
-            startInfo.NotificationFlags = NotificationFlags.ProcessStarted | NotificationFlags.ExecutionStatistic | NotificationFlags.ThreadStarted;
+            startInfo.NotificationFlags = NotificationFlags.SendProcessNotifications | NotificationFlags.SendExecutionStats;
             // Execution statistics are limited to the entry SVM's layer.
             startInfo.ExclusiveXLayerIdToSendExecutionStatsFor = xEntrySvm.Id;
 
@@ -65,7 +64,7 @@ namespace Braretro.XStream.Client.Util
             String sSandboxPath = Path.Combine(Path.GetTempPath(), String.Format("XStreamProfiling\\{0}", Guid.NewGuid().ToString()));
             LongFile.CreateDirectory(sSandboxPath);
             VirtualAppStartInfo startInfo = new VirtualAppStartInfo(sXVmPath, sSandboxPath, xlayerRef, sSessionTicket, null);
-            startInfo.NotificationFlags = NotificationFlags.ProcessStarted | NotificationFlags.ExecutionStatistic | NotificationFlags.ThreadStarted;
+            startInfo.NotificationFlags = NotificationFlags.SendProcessNotifications | NotificationFlags.SendExecutionStats;
             startInfo.ExclusiveXLayerIdToSendExecutionStatsFor = xlayerRef.Id;
 
             session.Init(startInfo, 30000);
