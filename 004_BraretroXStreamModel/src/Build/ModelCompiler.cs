@@ -265,10 +265,13 @@ namespace Braretro.XStream.Model.Build
 			// lTotalPages throws.
 			long[] lCounts = new long[lTotalPages];
 
-			// count the number of accesses to each page
+			// count the number of accesses to each page; they are recorded in the thread
+			// transcripts, the children of each process transcript
 			int cImages = 0;
-			foreach (Transcript.Transcript t in lTranscripts)
+			foreach (Transcript.Transcript tRoot in lTranscripts)
 			{
+				foreach (Transcript.Transcript tProcess in tRoot.Children)
+				foreach (Transcript.Transcript t in tProcess.Children)
 				for (int i = 0; i < t.Length; i++)
 				{
 					if (t[i] is PageAccessTranscriptEvent)
