@@ -4,7 +4,6 @@ using PelvaZa.Config;
 using Braretro.Common.Import;
 using PelvaZa.Import;
 using Braretro.Common.Utility;
-using PelvaZa.Build;
 using Braretro.Cmd.Properties;
 
 namespace Braretro.Cmd
@@ -71,7 +70,7 @@ namespace Braretro.Cmd
                     using (var cfg = new Configuration())
                     {
                         cfg.OutputFile = "image.xappl";
-                        ImportMsi.DoImport(cfg, filePath, workingDir, cfg.OutputFile);
+                        ImportMsi.DoImport(cfg, filePath, workingDir, cfg.OutputFile, null);
                         var outputImage = Path.Combine(workingDir, cfg.OutputFile);
                         if (!LongFile.FileExists(outputImage))
                         {
@@ -101,7 +100,7 @@ namespace Braretro.Cmd
                     using (var cfg = new Configuration())
                     {
                         cfg.OutputFile = "image.xappl";
-                        ImportThinstall.DoImport(cfg, filePath, workingDir, cfg.OutputFile);
+                        ImportThinstall.DoImport(cfg, filePath, workingDir, cfg.OutputFile, null);
                         var outputImage = Path.Combine(workingDir, cfg.OutputFile);
                         if (!LongFile.FileExists(outputImage))
                         {

@@ -80,7 +80,7 @@ namespace Braretro.Cmd.Commands
                 return Util.RestartAsAdmin(OriginalArguments, Util.WaitAfter.WaitAfterExit, throwException: true);
             }
 
-            var downloader = new BraretroMeDownloader(factory.GetHubApi(), factory.GetCredential(interactive: false), Paths.Current);
+            var downloader = new BraretroMeDownloader(factory.GetHubApi(), factory.GetCredential(), Paths.Current);
 
             var scriptFile = downloader.UseOrDownloadFile(_scriptArgument);
             if (!LongFile.FileExists(scriptFile))
@@ -122,13 +122,13 @@ namespace Braretro.Cmd.Commands
                 // Check if file is an XAPPL file.
                 try
                 {
-                    using (var config = new Common.Config.Configuration())
+                    using (var config = new PelvaZa.Config.Configuration())
                     {
                         config.Load(file);
                         _xappl = file;
                     }
                 }
-                catch (Common.Config.InvalidConfigException)
+                catch (PelvaZa.Config.InvalidConfigException)
                 {
                     if (extension == ".XAPPL")
                     {
@@ -158,23 +158,23 @@ namespace Braretro.Cmd.Commands
             {
                 using (lineOutput.OutputMarquee())
                 {
-                    using (var config = new Common.Config.Configuration())
+                    using (var config = new PelvaZa.Config.Configuration())
                     {
                         config.Load(_xappl);
                         Builder.PrepareNewImageConfiguration(config, tempDir.Path);
                         Builder.MergeEnvVariables(config, this.BuildSettings.EnvironmentVariables.ToArray());
 
-                        Common.Config.Configuration.RollbackChanges(new Common.Config.ConfigOnlyApp(config), rollbackOperation: (c, s, wd) =>
+                        PelvaZa.Config.Configuration.RollbackChanges(config, run: (c, s, wd) =>
                         {
                             Common.Utility.Progress progress = null;
-                            Vm.Build.BuildHelper.Build(progress, c, s, wd);
+                            PelvaZa.Build.BuildHelper.Build(progress, c, s, wd);
                         });
 
                         var outfile = Path.Combine(config.OutputLocation, config.OutputFile);
                         var hashValue = Util.GetHash(outfile);
                         hash = new Cmd.Images.Hash(hashValue);
 
-                        localRepositories.UpdateImage(imageName, hash, new string[0], DateTime.UtcNow, null, DateTime.UtcNow, isStream: false);
+                        localRepositories.UpdateImage(imageName, hash, new string[0], DateTime.UtcNow, null, DateTime.UtcNow);
 
                         var spoonFilePath = SvmStorage.GetPath(hash);
                         LongFile.CreateDirectory(LongFile.GetDirectoryName(spoonFilePath));
@@ -184,7 +184,7 @@ namespace Braretro.Cmd.Commands
                 lineOutput.OutputLine(Resources.OutputImageFormat1, imageName.PrintIdentifierFull);
             }
 
-            return new Result { Image = new ImageResult { Id = imageName.PrintIdentifier(TagDisplay.Trimmed, includeHost: true), Namespace = imageName.Namespace, Name = imageName.Name, Tag = imageName.Tag.ToString(), Hash = hash.ToString() } };
+            return new Result { Image = new ImageResult { Id = imageName.PrintIdentifier(TagDisplay.Trimmed), Namespace = imageName.Namespace, Name = imageName.Name, Tag = imageName.Tag.ToString(), Hash = hash.ToString() } };
         }
     }
 }

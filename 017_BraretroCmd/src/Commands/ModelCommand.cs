@@ -1,8 +1,6 @@
-using Braretro.Cmd.Commands.Arguments;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
 using Braretro.Cmd.Output;
-using Braretro.Cmd.Profiler;
 using Braretro.Cmd.Properties;
 using Braretro.Common.Logging;
 using Braretro.Common.Shared;
@@ -87,10 +85,8 @@ namespace Braretro.Cmd.Commands
             // The image is taken from local storage first, and is fetched only if it is absent.
             var downloadImageResult = imageDownloader.DownloadImageFully(
                 parseImageResult.Value,
-                fetchRule: ImageFetchRule.LocalFirst,
-                forceUpdate: false,
-                displayAsOptional: false,
-                useImageLock: false);
+                fetch: ImageFetchRule.LocalFirst,
+                force: false);
             if (downloadImageResult.IsFailure)
             {
                 return downloadImageResult.ToResult();
@@ -156,7 +152,7 @@ namespace Braretro.Cmd.Commands
                 // Save writes to the raw argument, not the resolved full path, so relative paths
                 // resolve against the current directory.
                 modelCompiler.Save(_modelDir, new ModelCompilerProgressSink());
-                return Output.Result.Success();
+                return Cmd.Output.Result.Success();
             }
             catch (UnauthorizedAccessException e)
             {
@@ -165,7 +161,7 @@ namespace Braretro.Cmd.Commands
                     "Failed to save model: {0}\n{1}",
                     e.Message,
                     e.StackTrace);
-                return Output.Result.Failed(Resources.Model_Command_SaveModelFailedAccessDenied);
+                return Cmd.Output.Result.Failed(Resources.Model_Command_SaveModelFailedAccessDenied);
             }
             catch (Exception e)
             {
@@ -174,7 +170,7 @@ namespace Braretro.Cmd.Commands
                     "Failed to save model: {0}\n{1}",
                     e.Message,
                     e.StackTrace);
-                return Output.Result.Failed(Resources.Model_Command_SaveModelFailed);
+                return Cmd.Output.Result.Failed(Resources.Model_Command_SaveModelFailed);
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.CodeDom;
 using Braretro.Cmd.Properties;
 using PelvaZa.Config;
-using Braretro.Common.Json;
 using Braretro.Common.Logging;
 
 namespace Braretro.Cmd.Isolation
@@ -84,8 +83,8 @@ namespace Braretro.Cmd.Isolation
 
         public IsolationSetting(BraretroExeOutputOptions.IsolationLevel level, BraretroExeOutputOptions.IsolationOption options)
         {
-            IsolationLevel = level;
-            IsolationOption = options;
+            IsolationLevel = (IsolationLevel)level;
+            IsolationOption = (IsolationOption)options;
         }
 
         public IsolationLevel IsolationLevel { get; set; }

@@ -10,7 +10,6 @@ using Braretro.Cmd.Isolation;
 using Braretro.Cmd.Mount;
 using Braretro.Cmd.VFS;
 using PelvaZa;
-using PelvaZa.Build;
 using Braretro.Common.Utility;
 
 namespace Braretro.Cmd.Images.Resolver
@@ -38,7 +37,7 @@ namespace Braretro.Cmd.Images.Resolver
 
             info.MessageBoxTitle = Properties.Resources.VmTitle;
 
-            info.NotificationFlags = NotificationFlags.ExitProcess | (sendStats ? NotificationFlags.ProcessMetrics : NotificationFlags.None);
+            info.NotificationFlags = NotificationFlags.SendProcessNotifications | (sendStats ? NotificationFlags.SendExecutionStats : NotificationFlags.None);
             info.ExclusiveXLayerIdToSendExecutionStatsFor = exclusiveXLayerIdToSendExecutionStatsFor;
             info.ProcessFlags = ProcessFlags.ProtectProcess;
             info.ForceEnableSettings.AddRange(VmSettingsProvider.GetForceEnableSettings(meta, enableDiagnostics, disableDrm));
