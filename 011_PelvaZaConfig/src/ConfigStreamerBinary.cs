@@ -11,7 +11,6 @@ using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using PelvaZa.Config.Properties;
 using PelvaZa.Core;
 using PelvaZa.Core.Images.Icon;
-using PelvaZa.Core.Registry;
 using MessagesX2 = PelvaZa.Config.Messages;
 
 namespace PelvaZa.Config
@@ -1632,8 +1631,11 @@ namespace PelvaZa.Config
             while( stm.Position < lEndPosition)
             {
                 int ch = stm.ReadByte();
-                // left cycles 0,1,2,3,0,... so byte i lands in bits 8*(i%4). The loop is bounded
-                // by Position, so ReadByte never reaches its -1 end marker inside the range.
+                // A range that runs past the end of a cut-off stream ends the fold early; the sum
+                // then differs and the caller reports the data as corrupt.
+                if( ch == -1)
+                    break;
+                // left cycles 0,1,2,3,0,... so byte i lands in bits 8*(i%4).
                 nCrc ^= ch << left * 8;
                 left = ++left % 4;
             }
@@ -2421,7 +2423,7 @@ namespace PelvaZa.Config
                         }
                     }
                 }
-                sizeWriter.Write((uint)(ObjectType.CollectionBit | ObjectType.Shortcut));
+                sizeWriter.Write((uint)(ObjectType.CollectionBit | ObjectType.Unspecified));
                 using (SizeWriter itemSizeWriter = new SizeWriter(sizeWriter.BaseStream))
                 {
                     itemSizeWriter.Write(layer.Shortcuts.Count);
@@ -3107,7 +3109,7 @@ namespace PelvaZa.Config
                 if( parent is Layer)
                     dir = (parent as Layer).Filesystem.GetOrAddPlatformRoot(name);
                 else
-                    dir = (parent as VirtualDirNode).GetDir(name);
+                    dir = (parent as VirtualDirNode).GetDir(name, true);
                 dir.Hide = (flag & FileRegFlag.Hidden) != 0;
                 dir.ReadOnly = (flag & FileRegFlag.ReadOnly) != 0;
                 // Defaulted is a "pseudo-isolation" flag, having no stored value
@@ -3149,13 +3151,13 @@ namespace PelvaZa.Config
 					foreach( string sSrcFile in LongFile.GetFiles(node.SourcePath, "*", SearchOption.TopDirectoryOnly))
 					{
 						string sFile = LongFile.GetFileName(sSrcFile);
-						VirtualFileNode fileNode = node.GetFile(sFile);
+						VirtualFileNode fileNode = node.GetFile(sFile, true);
                         fileNode.SetSourcePath(sSrcFile);
 					}
 					foreach( string sSubdir in LongFile.GetDirectories(node.SourcePath, "*", SearchOption.TopDirectoryOnly))
 					{
 						string sDir = LongFile.GetFileName(sSubdir);
-						VirtualDirNode dirNode = node.GetDir(sDir);
+						VirtualDirNode dirNode = node.GetDir(sDir, true);
                         dirNode.SourcePath = sSubdir;
 					}
 				}
@@ -3253,7 +3255,7 @@ namespace PelvaZa.Config
                 byte[] md5hash = sizeReader.ReadBytes(16);
                 long created = sizeReader.ReadInt64();
                 long modified = sizeReader.ReadInt64();
-                VirtualFileNode file = parent.GetFile(fileName);
+                VirtualFileNode file = parent.GetFile(fileName, true);
                 file.Hide = (flag & FileRegFlag.Hidden) != 0;
                 file.ReadOnly = (flag & FileRegFlag.ReadOnly) != 0;
                 file.SystemFile = (flag & FileRegFlag.System) != 0;

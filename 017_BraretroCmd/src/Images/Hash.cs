@@ -1,4 +1,5 @@
 using System;
+using Braretro.Common.Utility;
 using System.Text.RegularExpressions;
 
 namespace Braretro.Cmd.Images
@@ -75,7 +76,7 @@ namespace Braretro.Cmd.Images
             return FormatHash(_hash, shortId);
         }
 
-        public static string FormatHash(string hash, bool shortId)
+        public static string FormatHash(string hash, bool shortId = false)
         {
             if (string.IsNullOrEmpty(hash))
                 return "";
