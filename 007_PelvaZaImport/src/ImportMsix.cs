@@ -10,7 +10,7 @@ using Microsoft.Win32;
 using Braretro.Common.Utility;
 using PelvaZa.Config;
 using PelvaZa.Import.AppV;
-using PelvaZa.Import.AppV.Pathing;
+using static PelvaZa.Import.AppV.Pathing;
 
 namespace PelvaZa.Import
 {
@@ -48,7 +48,7 @@ namespace PelvaZa.Import
 				config.SetConfigurationRootDirPath(outputFolder);
 				config.OutputLocation = outputFolder;
 
-				ImportUtil.SetImporterMetadata(packagePath, config);
+				ImportUtil.SetImporterMetadata(config);
 
 				_ExtractPackage(packagePath, outputFolder, out var extractPath, status);
 				_ReadFiles(config, extractPath, VirtualNodeIsolation.Merge, status);
@@ -83,7 +83,7 @@ namespace PelvaZa.Import
 				// control jumps to the catch and the extracted files stay in the output folder.
 				if (LongFile.DirectoryExists(extractPath))
 				{
-					LongFile.DeleteDirectory(extractPath, recurse: true);
+					LongFile.DeleteDirectory(extractPath, recursive: true);
 				}
 
 				return true;
@@ -106,7 +106,7 @@ namespace PelvaZa.Import
 			destinationPath = Path.Combine(outputFolder, destinationName);
 			if (LongFile.DirectoryExists(destinationPath))
 			{
-				LongFile.DeleteDirectory(destinationPath, recurse: true);
+				LongFile.DeleteDirectory(destinationPath, recursive: true);
 			}
 			// The trailing separator makes the prefix test below match whole folder names only:
 			// with root "C:\out\App.tmp\", a target in "C:\out\App.tmpX\" fails the check, where a
@@ -131,7 +131,7 @@ namespace PelvaZa.Import
 						string targetDirectory = LongFile.GetDirectoryName(targetPath);
 						if (!LongFile.DirectoryExists(targetDirectory))
 						{
-							LongFile.CreateDirectory(targetDirectory);
+							LongFile.CreateDirectory(targetDirectory, true);
 						}
 						using (var destination = LongFile.Open(targetPath, FileMode.Create))
 						{
@@ -273,7 +273,7 @@ namespace PelvaZa.Import
 				// holds no loose files.
 				var appDir = fs.GetDir("@APPDIR@", true, defaultIsolation);
 				string appDirTargetPath = Path.Combine(filesRootPath, appDir.GetFullPath());
-				LongFile.CreateDirectory(appDirTargetPath);
+				LongFile.CreateDirectory(appDirTargetPath, true);
 				foreach (string filePath in LongFile.GetFiles(extractPath))
 				{
 					string fileName = LongFile.GetFileName(filePath);
@@ -317,7 +317,7 @@ namespace PelvaZa.Import
 				// The on-disk target mirrors the virtual path of the node, so the source path set
 				// on each file matches the layer's file layout.
 				string targetPath = Path.Combine(layerFilesRootPath, dir.GetFullPath());
-				LongFile.CreateDirectory(targetPath);
+				LongFile.CreateDirectory(targetPath, true);
 				foreach (string filePath in LongFile.GetFiles(sourcePath))
 				{
 					status.StartObject(filePath);
