@@ -420,6 +420,7 @@ namespace PelvaZa.Config
         void PermuteConfigInBuild(Configuration config);
     }
 
+#if RETIRED_EXE_OPTIONS // repeat of 016's BraretroExeOutputOptions, the copy Output and its callers use
     /// <summary>
     /// Isolation options applied to the Braretro-exe output.
     /// </summary>
@@ -449,6 +450,8 @@ namespace PelvaZa.Config
             MergeUser = 1
         }
     }
+
+#endif
 
     /// <summary>
     /// Set of isolation settings for the Virtual Node level.

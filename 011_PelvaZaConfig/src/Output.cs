@@ -9,6 +9,12 @@ namespace PelvaZa.Config
   public class Output : IConfigHandler
   {
     private bool _fChanged;
+    private readonly Configuration _config;
+
+    /// <summary>
+    /// Options of the packaged executable, saved as attributes on the same element.
+    /// </summary>
+    public BraretroExeOutputOptions BraretroExeOutputOptions { get; private set; }
 
     /// <summary>
     /// Indicates whether the VM executable was built in diagnostic mode.
@@ -77,6 +83,8 @@ namespace PelvaZa.Config
     /// <param name="config">the configuration object to act as the parent.</param>
     public Output(Configuration config)
     {
+      _config = config;
+      BraretroExeOutputOptions = new BraretroExeOutputOptions(config);
       DiagnosticMode = false;
       _fChanged = false;
     }
@@ -96,7 +104,7 @@ namespace PelvaZa.Config
     /// </summary>
     public bool Changed
     {
-      get { return _fChanged; }
+      get { return _fChanged || BraretroExeOutputOptions.Changed; }
     }
 
     /// <summary>
@@ -108,6 +116,8 @@ namespace PelvaZa.Config
       // A missing diagnosticMode attribute makes XmlConvert.ToBoolean throw.
       DiagnosticMode = XmlConvert.ToBoolean(reader.GetAttribute("diagnosticMode"));
       IsolationLevel = _ParseIsolationLevel(reader.GetAttribute("isolationLevel"));
+      BraretroExeOutputOptions = new BraretroExeOutputOptions(_config);
+      BraretroExeOutputOptions.Load(reader);
     }
 
     /// <summary>
@@ -119,6 +129,7 @@ namespace PelvaZa.Config
       writer.WriteAttributeString("diagnosticMode", XmlConvert.ToString(DiagnosticMode));
       if (IsolationLevel.HasValue)
         writer.WriteAttributeString("isolationLevel", IsolationLevel.Value.ToString());
+      BraretroExeOutputOptions.Save(writer);
     }
 
     /// <summary>
@@ -127,6 +138,7 @@ namespace PelvaZa.Config
     public void ResetChanged()
     {
       _fChanged = false;
+      BraretroExeOutputOptions.ResetChanged();
     }
 
     #endregion

@@ -4,7 +4,7 @@ using System.Xml;
 using Xenocode.Client.Attributes;
 using System.IO;
 
-namespace Braretro.Common.Config
+namespace PelvaZa.Config
 {
 	/// <summary>
 	/// Options for the packaged executable, saved as attributes on the Output element. Each setter
@@ -195,8 +195,10 @@ namespace Braretro.Common.Config
 			writer.WriteAttributeString( "enableSync", XmlConvert.ToString( EnableSync ) );
 			writer.WriteAttributeString( "enableAutoUpdate", XmlConvert.ToString( EnableAutoUpdate ) );
 			writer.WriteAttributeString("showLaunchSettings", XmlConvert.ToString(ShowLaunchSettings));
-			// Written by enum name, which Load parses back case-insensitively.
-			writer.WriteAttributeString("isolationLevel", IsoLevel.ToString());
+			// Written by enum name, which Load parses back case-insensitively. The attribute is
+			// shared with Output's own isolation level, which Output writes when it is set.
+			if (!_config.Output.IsolationLevel.HasValue)
+				writer.WriteAttributeString("isolationLevel", IsoLevel.ToString());
 			writer.WriteAttributeString("hub", Hub);
 
 			StringBuilder sb = new StringBuilder();
