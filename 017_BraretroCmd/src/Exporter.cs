@@ -15,6 +15,7 @@ using Braretro.Common.Net;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using PelvaZa;
+using PelvaZa.Build;
 
 namespace Braretro.Cmd
 {

@@ -3,6 +3,7 @@ using System.IO;
 using PelvaZa.Config;
 using Braretro.Common.Import;
 using PelvaZa.Import;
+using PelvaZa.Build;
 using Braretro.Common.Utility;
 using Braretro.Cmd.Properties;
 
@@ -89,7 +90,7 @@ namespace Braretro.Cmd
                         cfg.VirtualMachine.CompressPayload = false;
                         // Changes made to the configuration during the build are rolled back
                         // afterwards.
-                        Configuration.RollbackChanges(new ConfigOnlyApp(cfg), delegate(Configuration c, Stream s, string wd)
+                        Configuration.RollbackChanges(cfg, delegate(Configuration c, Stream s, string wd)
                         {
                             BuildHelper.Build(null, c, s, wd, true, true);
                         });
@@ -116,7 +117,7 @@ namespace Braretro.Cmd
                         cfg.OutputLocation = workingDir;
                         cfg.ProjectType = ProjectTypeEnum.Component;
                         cfg.VirtualMachine.CompressPayload = false;
-                        Configuration.RollbackChanges(new ConfigOnlyApp(cfg), delegate (Configuration c, Stream s, string wd)
+                        Configuration.RollbackChanges(cfg, delegate (Configuration c, Stream s, string wd)
                         {
                             BuildHelper.Build(null, c, s, wd, true, true);
                         });

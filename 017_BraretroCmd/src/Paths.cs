@@ -38,7 +38,7 @@ namespace Braretro.Cmd
             if (IntPtr.Size == 8)
             {
                 // 64-bit process, return Program Files (x86) location
-                programFilesPath = System.Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+                programFilesPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
             }
             ClientInstallPathProgramFiles = System.IO.Path.Combine(programFilesPath, ClientInstallHiveName);
         } 

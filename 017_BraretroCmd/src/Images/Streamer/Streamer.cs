@@ -239,9 +239,9 @@ namespace Braretro.Cmd.Images.Streamer
 					{
 						// The session is shut down only while download is still active or being
 						// prepared.
-						if (sender.CurrentStage == StreamDownloadHelper.Stage.Ready
-							|| sender.CurrentStage == StreamDownloadHelper.Stage.DlPrefetch
-							|| sender.CurrentStage == StreamDownloadHelper.Stage.DlMain)
+						if (sender.CurrentStage == StreamDownloadHelper.Stage.Initialized
+							|| sender.CurrentStage == StreamDownloadHelper.Stage.Prefetching
+							|| sender.CurrentStage == StreamDownloadHelper.Stage.DownloadingSequences)
 						{
 							try
 							{
