@@ -37,8 +37,9 @@ namespace Braretro.Cmd
             // folder; the install lives under the 32-bit one.
             if (IntPtr.Size == 8)
             {
-                // 64-bit process, return Program Files (x86) location
-                programFilesPath = System.Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+                // 64-bit process, return Program Files (x86) location; a system without that
+                // variable (not Windows) keeps the ProgramFiles folder.
+                programFilesPath = System.Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? programFilesPath;
             }
             ClientInstallPathProgramFiles = System.IO.Path.Combine(programFilesPath, ClientInstallHiveName);
         } 
