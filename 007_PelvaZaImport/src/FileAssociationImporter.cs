@@ -707,7 +707,7 @@ namespace PelvaZa.Import
                     string strCommand = commandKey.GetDefaultValue();
                     if (!string.IsNullOrEmpty(strCommand))
                     {
-                        string[] tokens = CommandLineParser.Parse(strCommand);
+                        string[] tokens = Util.CommandLineToArgs(strCommand);
                         ResourceIcon icon = _GetIconFromDefaultValue(tokens.First());
                         if (icon != null)
                             return icon;
