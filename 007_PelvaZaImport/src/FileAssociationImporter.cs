@@ -518,7 +518,7 @@ namespace PelvaZa.Import
                     if (startupFileInstance == null)
                     {
                         startupFileInstance = new StartupFile(_layer.Config, startupFilePath,
-                                    _layer.Config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(startupFilePath)));
+                                    _layer.Config.StartupFiles.CreateUniqueTag(Path.GetFileNameWithoutExtension(startupFilePath)), null, false);
                         _layer.Config.StartupFiles.Add(startupFileInstance);
                     }
 
@@ -707,7 +707,7 @@ namespace PelvaZa.Import
                     string strCommand = commandKey.GetDefaultValue();
                     if (!string.IsNullOrEmpty(strCommand))
                     {
-                        string[] tokens = CommandLineParser.Parse(strCommand);
+                        string[] tokens = Util.CommandLineToArgs(strCommand);
                         ResourceIcon icon = _GetIconFromDefaultValue(tokens.First());
                         if (icon != null)
                             return icon;
