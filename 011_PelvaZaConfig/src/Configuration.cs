@@ -1452,8 +1452,7 @@ namespace PelvaZa.Config
             if (VirtualMachine.TargetArchitecture == TargetArchitecture.Arm64)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.CompiledArm64;
 
-            // macOS is written as the PartialSandbox bit, and ApplyFlags reads that bit back as
-            // macOS.
+            // macOS is written as the TargetsMacOS bit, which ApplyFlags reads back.
             if (VirtualMachine.TargetPlatform == TargetPlatformEnum.macOS)
                 flagsEx |= (ulong)ConfigStreamerBinary.VmFlagEx.TargetsMacOS;
 
