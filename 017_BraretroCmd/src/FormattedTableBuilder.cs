@@ -94,7 +94,8 @@ namespace Braretro.Cmd
             {
                 try
                 {
-                    return Console.WindowWidth;
+                    // Mono gives 0 where output is redirected (Windows throws): no window to measure.
+                    return Console.WindowWidth > 0 ? Console.WindowWidth : 80;
                 }
                 catch (ArgumentOutOfRangeException)
                 {
