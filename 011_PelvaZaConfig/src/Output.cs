@@ -127,8 +127,7 @@ namespace PelvaZa.Config
     public void Save(XmlTextWriter writer)
     {
       writer.WriteAttributeString("diagnosticMode", XmlConvert.ToString(DiagnosticMode));
-      if (IsolationLevel.HasValue)
-        writer.WriteAttributeString("isolationLevel", IsolationLevel.Value.ToString());
+      // The options write the isolationLevel attribute, Output's own level when it is set.
       BraretroExeOutputOptions.Save(writer);
     }
 

@@ -196,9 +196,8 @@ namespace PelvaZa.Config
 			writer.WriteAttributeString( "enableAutoUpdate", XmlConvert.ToString( EnableAutoUpdate ) );
 			writer.WriteAttributeString("showLaunchSettings", XmlConvert.ToString(ShowLaunchSettings));
 			// Written by enum name, which Load parses back case-insensitively. The attribute is
-			// shared with Output's own isolation level, which Output writes when it is set.
-			if (!_config.Output.IsolationLevel.HasValue)
-				writer.WriteAttributeString("isolationLevel", IsoLevel.ToString());
+			// shared with Output's own isolation level (same names), which wins when it is set.
+			writer.WriteAttributeString("isolationLevel", _config.Output.IsolationLevel?.ToString() ?? IsoLevel.ToString());
 			writer.WriteAttributeString("hub", Hub);
 
 			StringBuilder sb = new StringBuilder();
