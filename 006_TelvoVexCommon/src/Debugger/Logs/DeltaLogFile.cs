@@ -23,18 +23,18 @@ namespace TelvoVex.Common.Debugger.Logs
 
         public static string CreateDeltaFilename( string afterLogFilePath )
         {
-            var dir = Path.GetDirectoryName(afterLogFilePath);
-            var fn = Path.GetFileNameWithoutExtension(afterLogFilePath);
-            var ext = Path.GetExtension(afterLogFilePath);
+            var dir = System.IO.Path.GetDirectoryName(afterLogFilePath);
+            var fn = System.IO.Path.GetFileNameWithoutExtension(afterLogFilePath);
+            var ext = System.IO.Path.GetExtension(afterLogFilePath);
 
             // Example: C:\logs\after.log becomes C:\logs\after-DELTA.log.
-            return Path.Combine(dir, String.Format("{0}{1}{2}", fn, DeltaName, ext));
+            return System.IO.Path.Combine(dir, String.Format("{0}{1}{2}", fn, DeltaName, ext));
         }
 
         public static bool IsDeltaLogFile( string path )
         {
             // The suffix match ignores case, so "-delta" is accepted as well.
-            return Path.GetFileNameWithoutExtension(path).EndsWith(DeltaName, StringComparison.OrdinalIgnoreCase);
+            return System.IO.Path.GetFileNameWithoutExtension(path).EndsWith(DeltaName, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

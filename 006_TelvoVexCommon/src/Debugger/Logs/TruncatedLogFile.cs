@@ -22,12 +22,12 @@ namespace TelvoVex.Common.Debugger.Logs
         {
             // Matches "-trunc" anywhere in the base name, ignoring case, so names built by
             // CreateTruncatedLogFileName are always recognised.
-            return Path.GetFileNameWithoutExtension(path).IndexOf(TruncatedName, StringComparison.OrdinalIgnoreCase) >= 0;
+            return System.IO.Path.GetFileNameWithoutExtension(path).IndexOf(TruncatedName, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         public static string CreateTruncatedLogFileName(string path, string namePostfix = null)
         {
-            var name = Path.GetFileNameWithoutExtension(path);
+            var name = System.IO.Path.GetFileNameWithoutExtension(path);
             name += TruncatedName;
 
             if (!string.IsNullOrEmpty(namePostfix))
@@ -35,7 +35,7 @@ namespace TelvoVex.Common.Debugger.Logs
 
             // The extension is always ".txt", whatever the source extension was. For example,
             // "C:\logs\a.log" with postfix "1" gives "C:\logs\a-trunc-1.txt".
-            return Path.Combine(Path.GetDirectoryName(path), name + ".txt");
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), name + ".txt");
         }
     }
 }
