@@ -54,7 +54,7 @@ namespace TelvoVex.Common
 
             // An empty name stands for the key's default value, which is written as a bare @ with
             // no quotes.
-            var valueName = value.Name == "" ? "@" : "\"" + EscapeValueName(PathReplacer.RevertPath(value.Name, remap: false)) + "\"";
+            var valueName = value.Name == "" ? "@" : "\"" + EscapeValueName(PathReplacer.RevertPath(value.Name, honorFolderMapping: false)) + "\"";
             var valueData = FormatValueData(value);
 
             writer.WriteLine($"{valueName}={valueData}");
@@ -93,7 +93,7 @@ namespace TelvoVex.Common
             // string is written.
             if (regVal.StringValue != null)
             {
-                return "\"" + EscapeStringValue(PathReplacer.RevertPath(regVal.StringValue, remap: false)) + "\"";
+                return "\"" + EscapeStringValue(PathReplacer.RevertPath(regVal.StringValue, honorFolderMapping: false)) + "\"";
             }
 
             if (regVal.ExpandStringValue != null)

@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using Braretro.Common.Utility;
 using ICSharpCode.SharpZipLib.Zip;
-using TelvoVex.Net;
+using Braretro.Common.Net;
 using PelvaZa.Config;
 
 namespace TelvoVex.Common

@@ -171,7 +171,7 @@ namespace TelvoVex.Common.Container
 
         public bool IsRunning()
         {
-            return SendSimpleCommand(RpcMessage.IsRunning);
+            return SendSimpleCommand(RpcMessage.Noop);
         }
 
         public static bool IsRunning(string sandboxPath)
@@ -180,12 +180,12 @@ namespace TelvoVex.Common.Container
             // path; a path with no backslash is used whole.
             var name = sandboxPath.Substring(sandboxPath.LastIndexOf("\\") + 1);
             var client = new CmdClient(name);
-            return client.SendSimpleCommand(RpcMessage.IsRunning);
+            return client.SendSimpleCommand(RpcMessage.Noop);
         }
 
         public bool SendResumeCommand()
         {
-            return SendSimpleCommand(RpcMessage.Resume);
+            return SendSimpleCommand(RpcMessage.ResumeContainer);
         }
 
         public bool SendSimpleCommand(RpcMessage type)
@@ -232,12 +232,12 @@ namespace TelvoVex.Common.Container
 
         public bool SendStopCommand()
         {
-            return SendSimpleCommand(RpcMessage.Stop);
+            return SendSimpleCommand(RpcMessage.StopContainer);
         }
 
         public bool SendSuspendCommand()
         {
-            return SendSimpleCommand(RpcMessage.Suspend);
+            return SendSimpleCommand(RpcMessage.SuspendContainer);
         }
     }
 }

@@ -247,7 +247,7 @@ namespace TelvoVex.Common.Wizard
 
             // The name is appended even when empty, so a blank name reaches the parser and comes
             // back as a failure instead of throwing.
-            return Braretro.Cmd.Images.Image.Parse(sb.ToString(), null, false, false);
+            return Braretro.Cmd.Images.Image.Parse(sb.ToString(), null, false);
         }
 
         /// <summary>Strips &lt;e&gt; error marks from an error message.</summary>
