@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using Braretro.Common.Shared;
+using Environment = System.Environment;
 using System.Runtime.InteropServices;
 using PelvaZa.Build;
 

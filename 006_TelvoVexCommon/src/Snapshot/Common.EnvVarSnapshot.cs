@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 using Braretro.Common.Shared;
+using Environment = System.Environment;
 using Braretro.Common.Utility;
 using PelvaZa.Config;
 using TelvoVex.Common.Logging;

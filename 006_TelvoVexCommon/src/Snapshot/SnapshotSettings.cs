@@ -25,7 +25,7 @@ namespace TelvoVex.Common.Snapshot {
         private const String SettingsFilename = "SnapshotSettings_21.xml";
 
         private static readonly VirtualNodeIsolation[] _ValidFileIsolations = new VirtualNodeIsolation[] {
-            VirtualNodeIsolation.Sandbox, VirtualNodeIsolation.Visible, VirtualNodeIsolation.None
+            VirtualNodeIsolation.Full, VirtualNodeIsolation.Merge, VirtualNodeIsolation.Defaulted
         };
 
         private LogManager _logger;
@@ -228,8 +228,8 @@ namespace TelvoVex.Common.Snapshot {
                 _logger.Trace(LogManager.TraceLevel.Info, "Adding SnapIEMode settings");
                 _AddAllOrNothingRoot(@"HKEY_CURRENT_USER\Software\Microsoft\Internet Explorer", true, _AllOrNothingRoots);
                 _AddAllOrNothingRoot(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Internet Explorer", true, _AllOrNothingRoots);
-                _AddAllOrNothingRoot(Path.Combine(PathReplacer.GetSpecialFolder(SpecialFolder.Appdata, false), @"Internet Explorer"), true, _AllOrNothingRoots);
-                _AddAllOrNothingRoot(Path.Combine(PathReplacer.GetSpecialFolder(SpecialFolder.LocalAppdata, false), @"Internet Explorer"), true, _AllOrNothingRoots);
+                _AddAllOrNothingRoot(Path.Combine(PathReplacer.GetSpecialFolder(SpecialFolder.AppData, false), @"Internet Explorer"), true, _AllOrNothingRoots);
+                _AddAllOrNothingRoot(Path.Combine(PathReplacer.GetSpecialFolder(SpecialFolder.AppDataLocal, false), @"Internet Explorer"), true, _AllOrNothingRoots);
 
                 List<String> lstIEExcludes = new List<String>();
                 hshExcludePaths.Keys.ToList().ForEach(p => {
