@@ -58,7 +58,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
             var compatLayer = new Layer(config);
             config.Layers.Add(compatLayer);
             compatLayer.Name = "hide-icuuc.dll";
-            compatLayer.Condition = new LayerFileCondition(LayerCondition.Operator.NotExists, @"@SYSWOW64@\icuuc.dll");
+            compatLayer.Condition = new LayerFileCondition(LayerCondition.Operator.DoesNotExist, @"@SYSWOW64@\icuuc.dll");
             var icuucFile = compatLayer.Filesystem.GetFile(@"@SYSWOW64@\icuuc.dll", true);
             icuucFile.Isolation = VirtualNodeIsolation.Hide;
         }

@@ -44,8 +44,8 @@ namespace TelvoVex.CaptureSuccess.Transforms
             // Move the system files to a new layer so the will be added to any Windows version before Win10, and not after.
             var layer = new PelvaZa.Config.Layer(config);
             layer.Name= "Pre-Win10-System-Files";
-            // OS condition Win6 is what keeps the new layer to the older Windows versions.
-            layer.Condition = new PelvaZa.Config.LayerOSCondition(PelvaZa.Config.LayerCondition.Operator.And, PelvaZa.Config.LayerOSCondition.OSValue.Win6);
+            // The OS condition (below Win10) is what keeps the new layer to the older Windows versions.
+            layer.Condition = new PelvaZa.Config.LayerOSCondition(PelvaZa.Config.LayerCondition.Operator.Less, PelvaZa.Config.LayerOSCondition.OSValue.Win10);
             config.Layers.Add(layer);
             // Each query is materialized with ToList before moving, because moving removes nodes
             // from the collections being enumerated.
@@ -70,10 +70,10 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 }
 
                 // can't use parent dir node, since it may be shared between the layers and then would affect the parent layer
-                var newParent = layer.Filesystem.GetDir(n.Parent.GetFullPath(), createMissingNodes: true, isolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
+                var newParent = layer.Filesystem.GetDir(n.Parent.GetFullPath(), create: true, defaultIsolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
                 // The file flag must match the source node kind so the copy is the same kind of
                 // node.
-                var newNode = newParent.GetNode(n.Name, isFile: n is PelvaZa.Config.VirtualFileNode, searchChildrenInPath: true);
+                var newNode = newParent.GetNode(n.Name, wantItem: n is PelvaZa.Config.VirtualFileNode, createIf: true);
                 n.CopyNodeMembers(newNode);
 
                 if (n is PelvaZa.Config.VirtualDirNode dirNode)
@@ -102,8 +102,8 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 }
 
                 // can't use parent dir node, since it may be shared between the layers and then would affect the parent layer
-                var newParent = layer.Registry.GetKey(n.Parent.GetFullPath(), createMissingNodes: true, isolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
-                var newNode = newParent.GetNode(n.Name, isFile: n is PelvaZa.Config.VirtualValueNode, searchChildrenInPath: true);
+                var newParent = layer.Registry.GetKey(n.Parent.GetFullPath(), create: true, defaultIsolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
+                var newNode = newParent.GetNode(n.Name, wantItem: n is PelvaZa.Config.VirtualValueNode, createIf: true);
                 n.CopyNodeMembers(newNode);
 
                 if (n is PelvaZa.Config.VirtualKeyNode keyNode)
@@ -127,7 +127,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
             // We only search (root) layers
             foreach (var layer in config.Layers.Where(l => l.Condition == null))
             {
-                var winsxsDir = layer.Filesystem.GetDir(@"@WINDIR@\WinSxS", createMissingNodes: false);
+                var winsxsDir = layer.Filesystem.GetDir(@"@WINDIR@\WinSxS", create: false);
                 if (winsxsDir != null)
                 {
                     // Only direct subfolders are tested; their contents move with them through the
@@ -137,7 +137,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                         yield return subDir;
                     }
 
-                    var manifestDir = winsxsDir.GetDir("Manifests", createMissingNodes: false);
+                    var manifestDir = winsxsDir.GetDir("Manifests", createIf: false);
                     if (manifestDir != null)
                     {
                         // Directories are skipped here, so only manifest files are yielded.
@@ -184,7 +184,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 // We only search (root) layers
                 if (l.Condition == null)
                 {
-                    var sys32 = l.Filesystem.GetDir(@"@SYSTEM@", createMissingNodes: false);
+                    var sys32 = l.Filesystem.GetDir(@"@SYSTEM@", create: false);
                     if (sys32 != null)
                     {
                         // GetAllChildren may return nested entries, so nested files whose name
@@ -204,7 +204,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                         }
                     }
 
-                    var sysWow64 = l.Filesystem.GetDir(@"@SYSWOW64@", createMissingNodes: false);
+                    var sysWow64 = l.Filesystem.GetDir(@"@SYSWOW64@", create: false);
                     if (sysWow64 != null)
                     {
                         var sysWow64Files = sysWow64.GetAllChildren();
