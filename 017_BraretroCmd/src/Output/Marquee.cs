@@ -39,6 +39,8 @@ namespace Braretro.Cmd.Output
             try
             {
                 Console.CursorLeft = 0;
+                // Mono gives a width of 0 where output is redirected (Windows throws): no console.
+                hasConsole = Console.BufferWidth > 0;
             }
             catch
             {
