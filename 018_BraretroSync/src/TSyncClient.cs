@@ -77,7 +77,7 @@ namespace Braretro.Sync
 
         /// <summary>
         /// Downloads uri (relative ones against baseUrl) into a new file at localPath and returns
-        /// the file's digest (Sha128).
+        /// the file's SHA-256 (an image's hash is the SHA-256 of its file).
         /// </summary>
         public static byte[] Download(string baseUrl, Uri uri, string localPath, Credential creds, Action<SyncStatus> callback)
         {
@@ -110,14 +110,14 @@ namespace Braretro.Sync
         }
 
         /// <summary>
-        /// The file's Sha128: the first sixteen bytes of its SHA-256, as in a content description.
+        /// The file's SHA-256.
         /// </summary>
         private static byte[] GetFileHash(string path)
         {
             using (Stream fs = LongFile.OpenRead(path))
             using (SHA256 sha = SHA256.Create())
             {
-                return new Sha128(sha.ComputeHash(fs), false).Bytes;
+                return sha.ComputeHash(fs);
             }
         }
 

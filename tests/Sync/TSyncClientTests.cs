@@ -27,7 +27,7 @@ public class TSyncClientTests
         var file = Path.Combine(tmp.TempPath, "x.svm");
         byte[] digest = TSyncClient.Download(server.Root.ToString(), new Uri("x.svm?t=f", UriKind.Relative), file, null, null);
         Assert.Equal(data, File.ReadAllBytes(file));
-        Assert.Equal(new Sha128(data, true).Bytes, digest);
+        Assert.Equal(System.Security.Cryptography.SHA256.Create().ComputeHash(data), digest);
     }
 
     [Fact]
