@@ -19,7 +19,7 @@ namespace TelvoVex.Common
                 {
                     // Only PE images can be COM servers; when two files share a name, the first
                     // one found wins and later ones are skipped.
-                    if (Vm.Core.Images.PE.PE.IsPE(stream) && !tblDlls.ContainsKey(file.Name))
+                    if (PelvaZa.Core.Images.PE.PE.IsPE(stream) && !tblDlls.ContainsKey(file.Name))
                     {
                         tblDlls.Add(file.Name, PathReplacer.RevertPath(file.GetFullPath(), false));
                     }
@@ -46,7 +46,7 @@ namespace TelvoVex.Common
                     // created and filled from the host.
                     if (keyNonIsolate == null)
                     {
-                        VirtualKeyNode keyNew = configTarget.Layers["Default"].Registry.GetKey(name, true, VirtualNodeIsolation.Virtual);
+                        VirtualKeyNode keyNew = configTarget.Layers["Default"].Registry.GetKey(name, true, VirtualNodeIsolation.Full);
                         _PopulateFromHost(host, keyNew, true);
                     }
                 }
@@ -259,25 +259,25 @@ namespace TelvoVex.Common
         }
 
         /// <summary>
-        /// Only containers whose isolation is neither Virtual nor False are filled, because a
-        /// Virtual or False container already decides where its contents come from.
+        /// Only containers whose isolation is neither Full nor Merge are filled, because a
+        /// Full or Merge container already decides where its contents come from.
         /// </summary>
         private static void _Isolate(IHost host, VirtualContainerNode nodeSrc, VirtualContainerNode nodeTarget)
         {
-            if (nodeTarget.Isolation != VirtualNodeIsolation.Virtual && nodeTarget.Isolation != VirtualNodeIsolation.False)
+            if (nodeTarget.Isolation != VirtualNodeIsolation.Full && nodeTarget.Isolation != VirtualNodeIsolation.Merge)
             {
                 foreach (VirtualContainerNode containerSrc in nodeSrc.Containers)
                 {
                     var containerTarget = (VirtualContainerNode)nodeTarget.GetNode(containerSrc.Name, false);
-                    // A container missing from the target is created as Virtual and filled from
+                    // A container missing from the target is created as Full and filled from
                     // the host; an existing one is walked recursively.
                     if (containerTarget == null)
                     {
-                        containerTarget = (VirtualContainerNode)nodeTarget.GetNode(containerSrc.Name, false, true, VirtualNodeIsolation.Virtual);
+                        containerTarget = (VirtualContainerNode)nodeTarget.GetNode(containerSrc.Name, false, true, VirtualNodeIsolation.Full);
                         // If the host has nothing to copy, the new node falls back to isolation
-                        // False.
+                        // Merge.
                         if (!_PopulateFromHost(host, containerTarget, true))
-                            containerTarget.Isolation = VirtualNodeIsolation.False;
+                            containerTarget.Isolation = VirtualNodeIsolation.Merge;
                     }
                     else
                     {
@@ -294,7 +294,7 @@ namespace TelvoVex.Common
                     {
                         itemTarget = nodeTarget.GetNode(itemSrc.Name, true, true);
                         if (!_PopulateFromHost(host, itemTarget, true))
-                            itemTarget.Isolation = VirtualNodeIsolation.False;
+                            itemTarget.Isolation = VirtualNodeIsolation.Merge;
                     }
                 }
             }
