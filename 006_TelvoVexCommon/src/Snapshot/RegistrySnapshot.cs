@@ -187,7 +187,7 @@ namespace TelvoVex.Common.Snapshot
 			if (snapItem.IsContainer)
 			{
 				string path = PathReplacer.ReplaceKeyPath(snapItem.Name);
-				VirtualNodeIsolation iso = isolate ? VirtualNodeIsolation.FullCopy : VirtualNodeIsolation.Ignore;
+				VirtualNodeIsolation iso = isolate ? VirtualNodeIsolation.Full : VirtualNodeIsolation.Merge;
 				return parent.GetKey(path, true, iso);
 			}
 			else
