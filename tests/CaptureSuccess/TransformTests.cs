@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Braretro.Tests.CaptureSuccess;
 
+[Collection("ImportLog")]
 public class TransformTests : IDisposable
 {
     readonly string _dir = Path.Combine(Path.GetTempPath(), "capture_" + Guid.NewGuid().ToString("N"));

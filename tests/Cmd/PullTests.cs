@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using Braretro.Common.Utility;
 using PelvaZa.Config;
 using Xunit;
@@ -19,9 +20,17 @@ public class PullTests
         info.EnvironmentVariables["TURBOROOT"] = root;
         info.EnvironmentVariables["TURBODOMAIN"] = hub.ToString();
         using var process = Process.Start(info);
-        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output);
+        // Read on threads of their own: the thread pool is kept for the code under test.
+        string output = null, error = null;
+        var readers = new[] { new Thread(() => output = process.StandardOutput.ReadToEnd()), new Thread(() => error = process.StandardError.ReadToEnd()) };
+        foreach (var reader in readers) reader.Start();
+        if (!process.WaitForExit(120000))
+        {
+            process.Kill();
+            Assert.Fail("braretro " + args + " did not end");
+        }
+        foreach (var reader in readers) reader.Join();
+        return (process.ExitCode, output + error);
     }
 
     [Fact]

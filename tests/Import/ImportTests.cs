@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Braretro.Tests.Import;
 
+// ImportLog is one log for the process: the tests that import run one at a time.
+[Collection("ImportLog")]
 public class ImportTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"));

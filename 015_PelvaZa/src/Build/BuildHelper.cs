@@ -19,6 +19,9 @@ namespace PelvaZa.Build
             Action postbuild = null, string postbuildPhaseCaption = null)
         {
             Progress.EnsureNonNull(ref status);
+            // Only a DRM-free build may leave the image without DRM.
+            if (!drmFree)
+                config.VirtualMachine.DisableAllDrm = false;
             _RunPhase(status, prebuild, prebuildPhaseCaption);
             if (plugins != null)
                 foreach (var plugin in plugins)
@@ -58,9 +61,7 @@ namespace PelvaZa.Build
             {
                 long length = ConfigStreamerBinary.OffsetToXLayerPortionOfFile(runtime);
                 runtime.Position = 0;
-                var buffer = new byte[length];
-                runtime.Read(buffer, 0, buffer.Length);
-                output.Write(buffer, 0, buffer.Length);
+                Util.CopyStream(runtime, output, length);
             }
         }
     }
