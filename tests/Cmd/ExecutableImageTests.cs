@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Threading;
 using Braretro.Cmd;
 using Braretro.Common.Utility;
 using PelvaZa.Config;
@@ -45,22 +44,11 @@ public class ExecutableImageTests : IDisposable
         info.EnvironmentVariables["TURBOROOT"] = In("root");
         // the setup cache (Exporter.SetupLayerCache) is under the temp folder
         info.EnvironmentVariables["TMPDIR"] = In("tmp");
-        // no hub here, and the setup program's fixed download address is reached through a closed
-        // port: the download fails at once, as offline
+        // No hub here; the setup program's download goes to a proxy on a closed local port, so its
+        // fixed address is never called and the download fails at once, as offline.
         info.EnvironmentVariables["TURBODOMAIN"] = closed;
         info.EnvironmentVariables["http_proxy"] = info.EnvironmentVariables["https_proxy"] = closed;
-        using var process = Process.Start(info);
-        // Read on threads of their own: the thread pool is kept for the code under test.
-        string output = null, error = null;
-        var readers = new[] { new Thread(() => output = process.StandardOutput.ReadToEnd()), new Thread(() => error = process.StandardError.ReadToEnd()) };
-        foreach (var reader in readers) reader.Start();
-        if (!process.WaitForExit(60000))
-        {
-            process.Kill();
-            Assert.Fail("braretro " + args + " did not end");
-        }
-        foreach (var reader in readers) reader.Join();
-        return (process.ExitCode, output + error);
+        return PullTests.Run(info, "braretro " + args);
     }
 
     private string Svm(string name, string title)

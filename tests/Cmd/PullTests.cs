@@ -19,6 +19,12 @@ public class PullTests
         var info = new ProcessStartInfo("mono", $"\"{ExePath}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         info.EnvironmentVariables["TURBOROOT"] = root;
         info.EnvironmentVariables["TURBODOMAIN"] = hub.ToString();
+        return Run(info, "braretro " + args);
+    }
+
+    // Runs a program to its end (within a time limit) and gives its exit code and output.
+    internal static (int Code, string Output) Run(ProcessStartInfo info, string what)
+    {
         using var process = Process.Start(info);
         // Read on threads of their own: the thread pool is kept for the code under test.
         string output = null, error = null;
@@ -27,7 +33,7 @@ public class PullTests
         if (!process.WaitForExit(120000))
         {
             process.Kill();
-            Assert.Fail("braretro " + args + " did not end");
+            Assert.Fail(what + " did not end");
         }
         foreach (var reader in readers) reader.Join();
         return (process.ExitCode, output + error);
