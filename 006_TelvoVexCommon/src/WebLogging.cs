@@ -9,6 +9,7 @@ using System.Threading;
 using Braretro.Common.Utility;
 using ICSharpCode.SharpZipLib.Zip;
 using Braretro.Common.Net;
+using Proxy = Braretro.Common.Shared.Proxy;
 using PelvaZa.Config;
 
 namespace TelvoVex.Common

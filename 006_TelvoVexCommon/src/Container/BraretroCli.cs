@@ -12,7 +12,6 @@ using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common.Logging;
 using System.Management;
-using TelvoVex.Common.Licensing;
 
 namespace TelvoVex.Common.Container
 {
@@ -140,7 +139,7 @@ namespace TelvoVex.Common.Container
 			images = images ?? GetImages();
 			string ns = image.Namespace == null ? string.Empty : image.Namespace.ToString();
 			string name = image.Name.ToString();
-			string tag = (image.Tag == null || image.Tag.IsUnspecified || image.Tag.IsEmpty) ? null : image.Tag.ToString();
+			string tag = (image.Tag == null || image.Tag.IsEmpty) ? null : image.Tag.ToString();
 			return images.FirstOrDefault(i =>
 			{
 				if (String.Equals(i.Namespace ?? string.Empty, ns, StringComparison.OrdinalIgnoreCase) &&

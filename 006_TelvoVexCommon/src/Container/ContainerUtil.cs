@@ -7,10 +7,10 @@ using Braretro.Cmd;
 using Braretro.Cmd.Hub;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Images.Resolver;
+using Braretro.Cmd.Images.Base;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common.Logging;
-using TelvoVex.Net;
 using PelvaZa.Config;
 using PelvaZa.Core;
 using Guid = System.Guid;
@@ -27,7 +27,7 @@ namespace TelvoVex.Common.Container
             public string Hash { get; set; }
         }
 
-        private static CmdApplication _appFactory = new CmdApplication();
+        private static ApplicationFactory _appFactory = new ApplicationFactory();
 
         internal const string ClientListAllQuery = "/";
 
@@ -187,7 +187,7 @@ namespace TelvoVex.Common.Container
             var name = image.Name.ToString();
             // A missing or unspecified tag becomes the empty release, which selects the latest
             // release.
-            var tag = image.Tag == null || image.Tag.IsUnspecified ? Release.Empty : image.Tag;
+            var tag = image.Tag == null || image.Tag.IsEmpty ? Release.Unspecified : image.Tag;
             var hash = image.Hash ?? Hash.Unspecified;
             // Local entries without a hash are ignored because they cannot be pinned for export.
             var all = localImages.Where(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(i.Hash)).ToList();
@@ -217,7 +217,7 @@ namespace TelvoVex.Common.Container
 
         private static Revision _ToRevision(BraretroCli.LocalImage i)
         {
-            return new Revision { Image = i, Tag = string.IsNullOrEmpty(i.Tag) ? Release.Empty : new Release(i.Tag), Hash = new Hash(i.Hash) };
+            return new Revision { Image = i, Tag = string.IsNullOrEmpty(i.Tag) ? Release.Unspecified : new Release(i.Tag), Hash = new Hash(i.Hash) };
         }
 
         private static Revision _ReleaseForTagAndHash(List<Revision> revisions, Release tag, Hash hash)

@@ -96,7 +96,7 @@ namespace TelvoVex.Common.Container
 				State = RunningContainerState.Error;
 				return;
 			}
-			if (res == AsyncBraretroProcess.Result.Ok)
+			if (res == AsyncBraretroProcess.Result.Success)
 			{
 				var result = output[0].Result;
 				// A failure without a message falls through to the container check and is reported
