@@ -304,6 +304,41 @@ namespace TelvoVex.Common.Container
         }
 
         /// <summary>
+        /// The local repository (017's), at the paths the client uses (Paths.Current), read afresh
+        /// on each use.
+        /// </summary>
+        public static Braretro.Cmd.Repository.LocalRepositories LocalRepos
+        {
+            get { return new Braretro.Cmd.Repository.LocalRepositories(Paths.Current.LocalRepoRootDir, Paths.CurrentAllUsers.LocalRepoRootDir); }
+        }
+
+        /// <summary>
+        /// The client's image downloader for the credential's hub, into the local repository.
+        /// </summary>
+        public static ImageDownloader Downloader(Credential creds)
+        {
+            var factory = new ApplicationFactory();
+            factory.SetLocalRespositories(LocalRepos);
+            factory.SetCredential(creds);
+            return factory.GetImageDownloader(Verbosity.Quiet);
+        }
+
+        /// <summary>
+        /// The .svm file of the local image that best matches 'image', or null when the local
+        /// repository holds none.
+        /// </summary>
+        public static string GetSvmPathForImage(string image)
+        {
+            var match = LocalRepos.GetOneBestMatch(image);
+            if (match.IsFailure)
+            {
+                return null;
+            }
+            var path = Braretro.Cmd.Repository.SvmStorage.FindSvmPath(match.Value.Hash, match.Value.AllUsers);
+            return path == null ? null : path.FilePath;
+        }
+
+        /// <summary>
         /// Browses the hub one page at a time. When signed in through the client, the client answers
         /// the request itself.
         /// </summary>

@@ -167,6 +167,15 @@ namespace TelvoVex.Common.Container
 
 			internal ProcessWaitHandle(Process proc)
 			{
+				if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				{
+					// Without kernel32 (Mono elsewhere) a thread waits for the exit and sets an
+					// event whose handle this one shares.
+					var exited = new ManualResetEvent(false);
+					new Thread(() => { try { proc.WaitForExit(); } catch (Exception) { } exited.Set(); }) { IsBackground = true }.Start();
+					this.SafeWaitHandle = exited.SafeWaitHandle;
+					return;
+				}
 				SafeWaitHandle procHandleCopy = null;
 				IntPtr cur = Process.GetCurrentProcess().Handle;
 				// Duplicates the handle into this same process with the same access; a failure is

@@ -26,16 +26,24 @@ namespace TelvoVex.Common.Logging
             None = 0,
             Listener = 1,
             File = 2,
-            Console = 4
+            Console = 4,
+            /// <summary>A log file rolled over to a new one past the size or age limit (File does so).</summary>
+            Rolling = File
         }
+        /// <summary>
+        /// The studio's callers name some levels as the common logger (Braretro.Common.Logging) does;
+        /// those spellings share the values, so one level casts to the other.
+        /// </summary>
         public enum TraceLevel
         {
             Status = 0,
-            Critical = 1,
-            Medium = 2,
-            Info = 3,
-            Debug = 4
+            Critical = 1, Error = 1, ERROR = 1,
+            Medium = 2, Warning = 2,
+            Info = 3, Configuration = 3,
+            Debug = 4,
+            Verbose = 5
         }
+        private static readonly string[] s_levelNames = { "Status", "Critical", "Medium", "Info", "Debug", "Verbose" };
         public delegate void TraceHandler(TraceLevel level, string trace);
 
         /// <summary>
@@ -228,7 +236,7 @@ namespace TelvoVex.Common.Logging
 
                     // Example line: "03/14/2024 09:05:07.1234 - Debug    - 0x1A2C: text", with the
                     // level padded to eight characters.
-                    string message = string.Format("{0} - {1,-8} - 0x{2:X4}: {3}", now.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss.ffff"), eLevel, (System.Int32)GetCurrentThreadId(), String.Format(sFormat, aArgs));
+                    string message = string.Format("{0} - {1,-8} - 0x{2:X4}: {3}", now.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss.ffff"), (int)eLevel >= 0 && (int)eLevel < s_levelNames.Length ? s_levelNames[(int)eLevel] : eLevel.ToString(), (System.Int32)GetCurrentThreadId(), String.Format(sFormat, aArgs));
 
                     if (_mode.HasFlag(LogMode.Listener))
                     {
