@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Braretro.Tests.Cmd;
 
+[Collection("Paths")]
 public class ContainerStorageTests
 {
     [Fact]
