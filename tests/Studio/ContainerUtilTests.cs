@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using Braretro.Cmd;
 using Braretro.Cmd.Images;
@@ -43,6 +44,19 @@ public class ContainerUtilTests
             Assert.Equal(File.ReadAllBytes(svm), File.ReadAllBytes(path));
             Assert.Equal(path, ContainerUtil.GetSvmPathForImage("acme/notes:1.2"));
             Assert.Null(ContainerUtil.GetSvmPathForImage("acme/other"));
+
+            // The same repository through the command-line client the studio runs.
+            var env = new[] { "TURBOROOT", "PATH" }.ToDictionary(v => v, System.Environment.GetEnvironmentVariable);
+            System.Environment.SetEnvironmentVariable("TURBOROOT", Path.Combine(tmp.TempPath, "root"));
+            System.Environment.SetEnvironmentVariable("PATH", System.AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + env["PATH"]);
+            try
+            {
+                Assert.Equal(new[] { "acme/notes:1.2" }, ContainerUtil.GetAllLocalImageNames());
+            }
+            finally
+            {
+                foreach (var v in env) System.Environment.SetEnvironmentVariable(v.Key, v.Value);
+            }
         }
         finally
         {
