@@ -6,7 +6,7 @@ using System.Reflection;
 using PelvaZa.Config;
 using TelvoVex.Common.Logging;
 
-namespace TelvoVex.Common.Plugins
+namespace TelvoVex.Common
 {
 	/// <summary>
 	/// A plugin that takes part in builds: it may claim a build (the studio then keeps the progress
@@ -19,7 +19,10 @@ namespace TelvoVex.Common.Plugins
 		/// <summary>Returns false when the plugin's own part of the build failed.</summary>
 		bool OnBuildComplete(Configuration config, BuildType buildType, bool autoClose);
 	}
+}
 
+namespace TelvoVex.Common.Plugins
+{
 	/// <summary>
 	/// The build plugins: every public IBuildPlugin class in the assemblies of the Plugins folder
 	/// beside the program, loaded on first use.
