@@ -777,5 +777,29 @@ namespace TelvoVex.UI {
                 return ResourceManager.GetString("WaitForProcessingFormat", resourceCulture);
             }
         }
+        
+        public static string LoginCheckingServer {
+            get {
+                return ResourceManager.GetString("LoginCheckingServer", resourceCulture);
+            }
+        }
+        
+        public static string LoginContinueInBrowser {
+            get {
+                return ResourceManager.GetString("LoginContinueInBrowser", resourceCulture);
+            }
+        }
+        
+        public static string LoginServerRequired {
+            get {
+                return ResourceManager.GetString("LoginServerRequired", resourceCulture);
+            }
+        }
+        
+        public static string LoginServerUnreachable {
+            get {
+                return ResourceManager.GetString("LoginServerUnreachable", resourceCulture);
+            }
+        }
     }
 }

@@ -1321,5 +1321,23 @@ namespace TelvoVex.UI {
                 return ResourceManager.GetString("XmlFilesFilter", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add Shortcut.
+        /// </summary>
+        public static string MsiAddShortcutTitle {
+            get {
+                return ResourceManager.GetString("MsiAddShortcutTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Edit Shortcut.
+        /// </summary>
+        public static string MsiEditShortcutTitle {
+            get {
+                return ResourceManager.GetString("MsiEditShortcutTitle", resourceCulture);
+            }
+        }
     }
 }

@@ -2,7 +2,6 @@ namespace TelvoVex.UI.Transforms {
 	using System.ComponentModel;
 	using System.Windows;
 	using TelvoVex.CaptureSuccess.Controls;
-	using TelvoVex.CaptureSuccess.Threading;
 
 	/// <summary>
 	/// To be implemented by every type that renders a section of the wizard.
