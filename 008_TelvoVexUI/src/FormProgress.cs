@@ -21,6 +21,7 @@ namespace TelvoVex.UI
         private readonly Timer _timer = new Timer { Interval = 100 };
         private IAsyncResult _asyncResult;
         private bool _completed;
+        private bool _cancelled;
 
         protected FormProgressBase(Progress progress)
         {
@@ -53,9 +54,9 @@ namespace TelvoVex.UI
 
         protected override void OnShown(EventArgs e)
         {
-            base.OnShown(e);
             _timer.Start();
             _Poll();
+            base.OnShown(e);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
@@ -80,6 +81,7 @@ namespace TelvoVex.UI
         /// </summary>
         protected void OnCancel()
         {
+            _cancelled = true;
             _timer.Stop();
             Progress.CancelSource.Cancel();
             Cancel?.Invoke();
@@ -112,7 +114,7 @@ namespace TelvoVex.UI
 
         private void _Poll()
         {
-            if (_completed)
+            if (_completed || _cancelled)
                 return;
             Progress.GetProgress(out int phaseIndex, out long done, out long total, out string phaseName, out string currentAction);
             ShowProgress(phaseIndex, done, total, phaseName, currentAction);

@@ -3,6 +3,7 @@ using Xenocode.Client.Attributes;
 
 using System.Windows;
 using Braretro.Common.Shared;
+using TelvoVex.Common;
 
 namespace TelvoVex.UI
 {
