@@ -4,7 +4,6 @@ namespace TelvoVex.UI {
 	using System.Windows.Media;
 	using System.Xml.XPath;
 	using TelvoVex.Common;
-	using TelvoVex.Common.Plugins;
 	using PelvaZa.Config;
 	using Xenocode.Client.Attributes;
 
