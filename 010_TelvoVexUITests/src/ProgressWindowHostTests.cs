@@ -43,7 +43,7 @@ namespace TelvoVex.UI.Tests
 
 				// The ran flag is checked only after the call, which relies on the host having
 				// waited for the work to finish.
-				Assert.IsTrue(ProgressWindow.DoAsyncDialog(null, "Exporting image...", null, ProgressType.Indeterminate, work));
+				Assert.IsTrue(ProgressWindow.DoAsyncDialog(null, "Exporting image...", null, ProgressType.Marquee, work));
 				Assert.IsTrue(ran);
 			}
 
@@ -62,7 +62,7 @@ namespace TelvoVex.UI.Tests
 				// an AggregateException.
 				var ex = Assert.ThrowsException<InvalidOperationException>(() =>
 					ProgressWindow.DoAsyncDialog(null, "Exporting configuration...", null,
-						ProgressType.Indeterminate, task));
+						ProgressType.Marquee, task));
 				Assert.AreEqual("export failed", ex.Message);
 			}
 		}
@@ -80,7 +80,7 @@ namespace TelvoVex.UI.Tests
 				var work = Task.Run(() => cancel.Token.ThrowIfCancellationRequested(), cancel.Token);
 
 				Assert.IsFalse(ProgressWindow.DoAsyncDialog(null, "Importing configuration...", null,
-					ProgressType.Indeterminate, work, cancel));
+					ProgressType.Marquee, work, cancel));
 				Assert.IsTrue(host.CancelOffered);
 			}
 		}
@@ -92,7 +92,7 @@ namespace TelvoVex.UI.Tests
 			using (ProgressWindow.HostProgress(host))
 			{
 				Assert.IsTrue(ProgressWindow.DoAsyncDialogNoThrow(null, "Loading...", null,
-					ProgressType.Indeterminate, Task.Run(() => { })));
+					ProgressType.Marquee, Task.Run(() => { })));
 			}
 
 			CollectionAssert.AreEqual(new[] { "Loading..." }, host.Captions);
@@ -128,10 +128,10 @@ namespace TelvoVex.UI.Tests
 				{
 					// Scopes nest: disposing one must bring back the host that was active before
 					// it, not turn hosting off.
-					ProgressWindow.DoAsyncDialog(null, "inner", null, ProgressType.Indeterminate, Task.Run(() => { }));
+					ProgressWindow.DoAsyncDialog(null, "inner", null, ProgressType.Marquee, Task.Run(() => { }));
 				}
 				// The inner scope has ended - progress again lands in the outer host.
-				ProgressWindow.DoAsyncDialog(null, "outer", null, ProgressType.Indeterminate, Task.Run(() => { }));
+				ProgressWindow.DoAsyncDialog(null, "outer", null, ProgressType.Marquee, Task.Run(() => { }));
 			}
 
 			CollectionAssert.AreEqual(new[] { "inner" }, inner.Captions);
