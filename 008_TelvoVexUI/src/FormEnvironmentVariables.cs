@@ -67,7 +67,7 @@ namespace TelvoVex.UI
 				EnvironmentVariableExIsolationMode.IsolatedAppend :
 				_environmentVariableExGlobalSettings.IsolationMode;
 
-			Text = CommonSettings.ProductNameFlavored + Properties.Resources.DialogTitleSeparator + Properties.Resources.EnvironmentVariables;
+			Text = CommonSettings.ProductNameFlavored + TelvoVex.UI.Resources.DialogTitleSeparator + TelvoVex.UI.Resources.EnvironmentVariables;
 		}
 
 		private void FormEnvironmentVariables_Load(object sender, EventArgs e)

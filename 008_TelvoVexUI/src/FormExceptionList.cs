@@ -30,7 +30,7 @@ namespace TelvoVex.UI
 			
 			_childProcVirtualization = childProcVirtualization;
 
-			Text = CommonSettings.ProductNameFlavored + Properties.Resources.DialogTitleSeparator + Properties.Resources.ChildProcExceptions;
+			Text = CommonSettings.ProductNameFlavored + TelvoVex.UI.Resources.DialogTitleSeparator + TelvoVex.UI.Resources.ChildProcExceptions;
 		}
 
 		private void FormExceptionList_Load(object sender, EventArgs e)

@@ -122,7 +122,7 @@ namespace TelvoVex.UI
                             // leaves the configuration unchanged.
                             lbAskedUser = true;
                             // Ask user if they want to continue
-                            if(!Studio.UI.EditorPanel.Desktop.MsiChangeQuestion.Ask(this))
+                            if(!TelvoVex.UI.EditorPanel.Desktop.MsiChangeQuestion.Ask(this))
                             {
                                 // User doesn't want to continue. Cancel saving of settings
                                 e.Cancel = true;

@@ -32,5 +32,10 @@ namespace PelvaZa.Config
         {
             // NOP
         }
+
+        public void Reset()
+        {
+            // NOP
+        }
     }
 }

@@ -12,6 +12,8 @@ namespace PelvaZa.Config
     {
         void RefreshTitle();
         void RefreshGuiState();
+        /// <summary>Reloads every editor panel from the configuration (after a change such as the target architecture).</summary>
+        void Reset();
         Configuration Config { get; set; }
     }
 }

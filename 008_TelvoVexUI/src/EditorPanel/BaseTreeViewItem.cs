@@ -61,7 +61,7 @@ namespace TelvoVex.UI.EditorPanel
 
         public abstract string Name { get; }
 
-        public abstract ImageSource IconSource { get; }
+        public abstract ImageSource IconSource { get; set; }
 
         // Constructors
         public BaseTreeViewItem()

@@ -227,7 +227,7 @@ namespace TelvoVex.UI.EditorPanel
 
         protected override VirtualSubsystem GetSubsystem()
         {
-            return ConfigApp.ActiveLayer.Filesystem;
+            return ConfigApp.Config.Layers.ActiveLayer.Filesystem;
         }
         protected override TreeView GetTreeView()
         {
@@ -256,7 +256,7 @@ namespace TelvoVex.UI.EditorPanel
 
         public override void Regenerate()
         {
-            if (ConfigApp.ActiveLayer == null)
+            if (ConfigApp.Config.Layers.ActiveLayer == null)
             {
                 return;
             }
@@ -696,7 +696,7 @@ namespace TelvoVex.UI.EditorPanel
                     // The copy mirrors the virtual folder path under the layer's files directory.
                     // For example, the layer files path + "@APPDIR@\bin" + "x.dll" gives a target
                     // like ...\@APPDIR@\bin\x.dll; GetFullPath may return a different form.
-                    targetPath = IOPath.Combine(ConfigApp.Config.GetFilesPathForLayer(ConfigApp.ActiveLayer.Name), configNodeParent.GetFullPath(), name);
+                    targetPath = IOPath.Combine(ConfigApp.Config.GetFilesPathForLayer(ConfigApp.Config.Layers.ActiveLayer.Name), configNodeParent.GetFullPath(), name);
                     if (!_CopySource(!isFile, sourcePath, targetPath, askToOverwrite))
                     {
                         return;

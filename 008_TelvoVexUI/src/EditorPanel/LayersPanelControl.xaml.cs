@@ -10,8 +10,7 @@ using PelvaZa.Config;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
-using TelvoVex.UI.EditorPanel.Windows;
-using TelvoVex.UI.Interop.FileDialogs;
+using static TelvoVex.UI.Interop.FileDialogs;
 
 namespace TelvoVex.UI.EditorPanel
 {
@@ -134,7 +133,7 @@ namespace TelvoVex.UI.EditorPanel
 
         private void ButtonAddFiles_Click(object sender, RoutedEventArgs e)
         {
-            var result = OpenMultiFile.Invoke(null, Messages.ImportComponentFilter);
+            var result = OpenMultiFile.Invoke(null, null, Messages.ImportComponentFilter, null);
             // Null means the dialog was cancelled.
             if (result == null)
                 return;

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using PelvaZa.Config;
 using TelvoVex.Common;
 
 namespace TelvoVex.UI.EditorPanel;

@@ -14,6 +14,7 @@ using System.Threading;
 using PelvaZa.Config;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
+using static TelvoVex.UI.EditorPanel.FormIsolation;
 
 namespace TelvoVex.UI.EditorPanel {
     public abstract class SubsystemPanelControl : UserControl {
@@ -551,7 +552,7 @@ namespace TelvoVex.UI.EditorPanel {
 
             // The first argument tells the dialog whether this panel is the active layer's
             // filesystem, which can change the options it offers.
-            if (FormIsolation.Show(GetSubsystem() == ConfigApp.ActiveLayer.Filesystem, startingIso, out VirtualNodeIsolation iso, out bool recurse)) {
+            if (FormIsolation.Show(GetSubsystem() == ConfigApp.Config.Layers.ActiveLayer.Filesystem, startingIso, out VirtualNodeIsolation iso, out bool recurse)) {
                 foreach (VirtualNodeTreeViewItem item in items) {
                     ApplyIsolation(item, iso, recurse);
                 }
@@ -617,7 +618,7 @@ namespace TelvoVex.UI.EditorPanel {
                     }
                     string result = ConfigNode.Name;
                     if (string.IsNullOrEmpty(result) && ConfigNode is VirtualValueNode) {
-                        result = Properties.Resources.VmRegistryDefaultValueName;
+                        result = TelvoVex.UI.Resources.VmRegistryDefaultValueName;
                     }
                     return result;
                 }

@@ -1,8 +1,7 @@
 using PelvaZa.Config;
 using PelvaZa.Core.Images.Icon;
 using TelvoVex.Common;
-using TelvoVex.Common.Loggers;
-using TelvoVex.UI.Interop.FileDialogs;
+using static TelvoVex.UI.Interop.FileDialogs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +43,7 @@ namespace TelvoVex.UI.Icons
 
         private void buttonXBrowse_Click(object sender, EventArgs e)
         {
-            string path = OpenFile.Invoke("Select Icon File", Resources.IconFilesFilter, null);
+            string path = OpenFile.Invoke(null, "Select Icon File", Resources.IconFilesFilter, null);
             // Cancelling the picker closes the whole dialog, including when Browse is pressed
             // later.
             if (string.IsNullOrEmpty(path))

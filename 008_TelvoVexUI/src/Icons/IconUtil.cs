@@ -6,7 +6,7 @@ namespace TelvoVex.UI.Icons
 {
     public class IconUtil
     {
-        public static BitmapImage ConvertToImage(Vm.Core.Images.Icon.ResourceIcon icon)
+        public static BitmapImage ConvertToImage(PelvaZa.Core.Images.Icon.ResourceIcon icon)
         {
             using (MemoryStream ms = new MemoryStream())
             {

@@ -7,7 +7,7 @@ using PelvaZa.Config;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
-using TelvoVex.UI.Interop.FileDialogs;
+using static TelvoVex.UI.Interop.FileDialogs;
 
 namespace TelvoVex.UI.Merge
 {
@@ -38,7 +38,7 @@ namespace TelvoVex.UI.Merge
         {
             // A save dialog is used because the merged file may not exist yet; cancelling leaves
             // the text unchanged.
-            var sPath = SaveFile.Invoke ( null, Resources.ConfigFilter, this.textBoxMergePath.Text );
+            var sPath = SaveFile.Invoke ( null, null, Resources.ConfigFilter, this.textBoxMergePath.Text );
             if ( ! string.IsNullOrEmpty ( sPath ) )
                 {
                 this.textBoxMergePath.Text = sPath;
@@ -218,7 +218,7 @@ namespace TelvoVex.UI.Merge
 
         private void browse32_Click ( object sender, EventArgs e )
         {
-            var result = OpenFile.Invoke ( "Select Configuration File", Resources.XapplFilter,
+            var result = OpenFile.Invoke ( null, "Select Configuration File", Resources.XapplFilter,
                                               this.textBoxPath32.Text );
             // Cancelling the picker returns empty, which leaves the current path in place.
             if ( ! string.IsNullOrEmpty ( result ) )
@@ -229,7 +229,7 @@ namespace TelvoVex.UI.Merge
 
         private void browse64_Click ( object sender, EventArgs e )
         {
-            var result = OpenFile.Invoke ( "Select Configuration File", Resources.XapplFilter,
+            var result = OpenFile.Invoke ( null, "Select Configuration File", Resources.XapplFilter,
                                               this.textBoxPath64.Text );
             if ( ! string.IsNullOrEmpty ( result ) )
                 {

@@ -120,7 +120,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
             // duplicate ProgID nodes.
             _progidTreeItem.Items.Clear();
 
-            foreach (var progId in _configApp.ActiveLayer.ProgIds)
+            foreach (var progId in _configApp.Config.Layers.ActiveLayer.ProgIds)
             {
                 var progidTreeItem = new ProgIdTreeViewItem(progId, _verbControl, _progidDefaultIcon);
                 _progidTreeItem.AddChild(progidTreeItem);
@@ -216,7 +216,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
             {
                 Items.Clear();
 
-                var shortcuts = Shortcut == null ? _parentControl._configApp.ActiveLayer.Shortcuts : Shortcut.Children;
+                var shortcuts = Shortcut == null ? _parentControl._configApp.Config.Layers.ActiveLayer.Shortcuts : Shortcut.Children;
 
                 foreach (var shortcut in shortcuts)
                 {

@@ -85,7 +85,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
     /// </summary>
     public bool AcceptChanges()
     {
-      var anyOther= _configApp.ActiveLayer.Extensions.Where(e=>(e.Name==ExtensionName) && (e!=_extension)).Any();
+      var anyOther= _configApp.Config.Layers.ActiveLayer.Extensions.Where(e=>(e.Name==ExtensionName) && (e!=_extension)).Any();
       if(anyOther)
       {
         WindowBase.ShowMessageDialog(Window.GetWindow(this), "The extension name is already in use.", MessageBoxButton.OK);

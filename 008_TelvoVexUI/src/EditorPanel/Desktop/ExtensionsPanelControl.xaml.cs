@@ -33,7 +33,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
         public void RefreshSettings()
         {
             // Each call builds a new row list, which resets the grid's selection.
-            dataGrid.ItemsSource = _configApp.Config.Layers.ActiveLayer.MsiExtensions.Select(e => new ExtensionsDataGridItem(_configApp, e, _icon)).ToList();
+            dataGrid.ItemsSource = _configApp.Config.Layers.ActiveLayer.Extensions.Select(e => new ExtensionsDataGridItem(_configApp, e, _icon)).ToList();
         }
     }
 
@@ -43,7 +43,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
         {
             private IConfigApp _configApp;
 
-            public MsiExtension Extension { get; private set; }
+            public Extension Extension { get; private set; }
             public string Name
             {
                 get
@@ -99,7 +99,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
             }
             public ImageSource IconSource { get; private set; }
 
-            public ExtensionsDataGridItem(IConfigApp configApp, MsiExtension ext, ImageSource icon)
+            public ExtensionsDataGridItem(IConfigApp configApp, Extension ext, ImageSource icon)
             {
                 this._configApp = configApp;
 
@@ -141,7 +141,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
             // not disturbed before RefreshSettings.
             foreach (ExtensionsDataGridItem item in dataGrid.SelectedItems)
             {
-                _configApp.Config.Layers.ActiveLayer.MsiExtensions.Remove(item.Extension);
+                _configApp.Config.Layers.ActiveLayer.Extensions.Remove(item.Extension);
             }
 
             RefreshSettings();

@@ -109,7 +109,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
     /// </summary>
     public bool AcceptChanges()
     {
-      var anyOther= _configApp.ActiveLayer.ProgIds.Where(p=>(p.Name==ProgIdName) && (p!=_progId)).Any();
+      var anyOther= _configApp.Config.Layers.ActiveLayer.ProgIds.Where(p=>(p.Name==ProgIdName) && (p!=_progId)).Any();
       if(anyOther)
       {
         WindowBase.ShowMessageDialog(Window.GetWindow(this), "The ProgID name is already in use.", MessageBoxButton.OK);

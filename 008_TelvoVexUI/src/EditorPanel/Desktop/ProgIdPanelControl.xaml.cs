@@ -25,21 +25,21 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 			/// <summary>
 			/// The config's own object, so edits through Name change the layer's entry directly.
 			/// </summary>
-			public MsiProgId ProgId { get; private set; }
+			public ProgId ProgId { get; private set; }
 
 			public string Name
 			{
 				get
 				{
-					return ProgId.ProgIdName;
+					return ProgId.Name;
 				}
 				set
 				{
 					// Compares the untrimmed value but stores it trimmed; the title is refreshed
 					// only when the value differs.
-					if (ProgId.ProgIdName != value)
+					if (ProgId.Name != value)
 					{
-						ProgId.ProgIdName = value.Trim();
+						ProgId.Name = value.Trim();
 						_configApp.RefreshTitle();
 					}
 				}
@@ -83,7 +83,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 				}
 			}
 
-			public ProgIdDataGridItem(IConfigApp configApp, MsiProgId progId, ImageSource defaultIcon)
+			public ProgIdDataGridItem(IConfigApp configApp, ProgId progId, ImageSource defaultIcon)
 			{
 				_configApp = configApp;
 				ProgId = progId;
@@ -117,7 +117,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 		public void RefreshSettings()
 		{
 			// Workaround the DataGrid issue with not updating the icon.
-			dataGrid.ItemsSource = _configApp.Config.Layers.ActiveLayer.MsiProgIds.Select(p => new ProgIdDataGridItem(_configApp, p, _defaultIcon)).ToList();
+			dataGrid.ItemsSource = _configApp.Config.Layers.ActiveLayer.ProgIds.Select(p => new ProgIdDataGridItem(_configApp, p, _defaultIcon)).ToList();
 		}
 
 		private void ButtonAdd_Click(object sender, RoutedEventArgs e)
@@ -163,7 +163,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 			// Only the config list changes in this loop; the grid's items are rebuilt after it.
 			foreach (ProgIdDataGridItem item in dataGrid.SelectedItems)
 			{
-				_configApp.Config.Layers.ActiveLayer.MsiProgIds.Remove(item.ProgId);
+				_configApp.Config.Layers.ActiveLayer.ProgIds.Remove(item.ProgId);
 			}
 			RefreshSettings();
 			_refreshTreeView();

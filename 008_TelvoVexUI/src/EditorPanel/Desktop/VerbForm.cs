@@ -9,21 +9,21 @@ using TelvoVex.Common;
 namespace TelvoVex.UI.EditorPanel.Desktop
 {
     /// <summary>
-    /// Dialog that adds or edits one verb of an MsiProgId. After it closes, Verb holds the saved
+    /// Dialog that adds or edits one verb of an ProgId. After it closes, Verb holds the saved
     /// verb on OK and null on any other result.
     /// </summary>
     public class VerbForm : Form
     {
-        private MsiVerb _verb;
+        private Verb _verb;
         /// <summary>
         /// Verb
         /// </summary>
-        public MsiVerb Verb { get { return _verb; } }
+        public Verb Verb { get { return _verb; } }
 
         /// <summary>
         /// Edit an existing verb.
         /// </summary>
-        public VerbForm(IConfigApp refresh, MsiVerb verb) : this(refresh, verb.Parent)
+        public VerbForm(IConfigApp refresh, Verb verb) : this(refresh, verb.Parent)
         {
             // The chained constructor has already built the controls and filled the target list,
             // so the fields below can be loaded straight from the verb.
@@ -60,7 +60,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
         /// <summary>
         /// Create a new verb.
         /// </summary>
-        public VerbForm(IConfigApp refresh, MsiProgId parent)
+        public VerbForm(IConfigApp refresh, ProgId parent)
         {
             _refresh = refresh;
             _parent = parent;
@@ -86,7 +86,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
             {
                 if (_verb == null)
                 {
-                    _verb = new MsiVerb(_refresh.Config, _parent);
+                    _verb = new Verb(_parent.Layer, _parent);
                     _parent.Verbs.Add(_verb);
                 }
                 _verb.Name = textBoxVerb.Text;
@@ -112,7 +112,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
         }
 
         private readonly IConfigApp _refresh;
-        private readonly MsiProgId _parent;
+        private readonly ProgId _parent;
 
         #region Control events
 

@@ -16,7 +16,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 		#region Fields
 
 		private IConfigApp _configApp;
-		private MsiProgId _progIdParent;
+		private ProgId _progIdParent;
 		private readonly ImageSource _iconNormal;
 		private readonly ImageSource _iconDefault;
 		 
@@ -45,7 +45,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 		 /// <summary>
 		 /// Rebuilds the rows from Verbs into a new list, which drops the selection.
 		 /// </summary>
-		 public void RefreshSettings(MsiProgId progIdParent)
+		 public void RefreshSettings(ProgId progIdParent)
 		 {
 			 _progIdParent = progIdParent;
 			 dataGrid.ItemsSource = _progIdParent.Verbs.Select(v => new VerbDataGridItem(_configApp, v, _iconNormal, _iconDefault)).ToList();
@@ -134,7 +134,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 		 #region Private Classes
 
 		 /// <summary>
-		 /// Grid row for one MsiVerb. The solid icon marks the default verb.
+		 /// Grid row for one Verb. The solid icon marks the default verb.
 		 /// </summary>
 		 private class VerbDataGridItem
 		{
@@ -148,7 +148,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 
 			#region Code
 
-			public MsiVerb Verb { get; private set; }
+			public Verb Verb { get; private set; }
 			public string Name
 			{
 				get
@@ -207,7 +207,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 
 			#region Constructors
 
-			public VerbDataGridItem(IConfigApp configApp, MsiVerb verb, ImageSource iconNormal, ImageSource iconDefault)
+			public VerbDataGridItem(IConfigApp configApp, Verb verb, ImageSource iconNormal, ImageSource iconDefault)
 			{
 				_configApp = configApp;
 				Verb = verb;

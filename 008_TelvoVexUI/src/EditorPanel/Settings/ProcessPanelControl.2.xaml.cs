@@ -25,6 +25,23 @@ public partial class ProcessPanelControl : UserControl
     private bool _refreshing;
 
     /// <summary>
+    /// Fills the choice lists; x64 joins the architectures only while the configuration uses it
+    /// (see RefreshSettings), and the first minimum OS entry stands for "no requirement".
+    /// </summary>
+    public ProcessPanelControl(IConfigApp configApp) {
+        InitializeComponent();
+        _configApp = configApp;
+        foreach (PelvaZa.Config.Subsystem subsystem in Enum.GetValues(typeof(PelvaZa.Config.Subsystem)))
+            this.comboBoxAppType.Items.Add(subsystem);
+        foreach (PelvaZa.Config.TargetArchitecture architecture in Enum.GetValues(typeof(PelvaZa.Config.TargetArchitecture)))
+            if (architecture != PelvaZa.Config.TargetArchitecture.x64)
+                this.comboBoxTargetArchitecture.Items.Add(architecture);
+        this.comboBoxMinOSVer.Items.Add(Resources.MinOSVer_None);
+        foreach (PelvaZa.Config.LayerOSCondition.OSValue os in Enum.GetValues(typeof(PelvaZa.Config.LayerOSCondition.OSValue)))
+            this.comboBoxMinOSVer.Items.Add((PelvaZa.Config.LayerOSCondition.OSValueItem)os);
+    }
+
+    /// <summary>
     /// Copies the whole config into the controls. It is also called from handlers after a confirmed
     /// change that touches several settings.
     /// </summary>

@@ -189,7 +189,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
         {
             // The current splash path is the dialog's starting selection. An empty result means
             // the dialog was cancelled, and config stays unchanged.
-            var result = Interop.FileDialogs.OpenFile.Invoke(null, Messages.SplashImageFilter, _configApp.Config.Splash.SplashPath);
+            var result = Interop.FileDialogs.OpenFile.Invoke(null, null, Messages.SplashImageFilter, _configApp.Config.Splash.SplashPath);
             if (String.IsNullOrEmpty(result)) return;
 
             _configApp.Config.Splash.SplashPath = result;
@@ -459,7 +459,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
         private void ButtonShimDll_Click(object sender, RoutedEventArgs e)
         {
             // The dialog opens with no initial file. An empty result means it was cancelled.
-            var result = Interop.FileDialogs.OpenFile.Invoke(null, Messages.ShimDllFilter, null);
+            var result = Interop.FileDialogs.OpenFile.Invoke(null, null, Messages.ShimDllFilter, null);
             if (String.IsNullOrEmpty(result)) return;
 
             // replace a default shim?
@@ -519,7 +519,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
         /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
         private void ButtonShutdownShimDll_Click(object sender, RoutedEventArgs e)
         {
-            var result = Interop.FileDialogs.OpenFile.Invoke(null, Messages.ShimDllFilter, null);
+            var result = Interop.FileDialogs.OpenFile.Invoke(null, null, Messages.ShimDllFilter, null);
             if (String.IsNullOrEmpty(result)) return;
 
             // replace a default shim?
