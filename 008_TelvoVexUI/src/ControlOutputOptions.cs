@@ -81,7 +81,7 @@ namespace TelvoVex.UI
                 // A new wrapper is found among the items only because IsoLevelWrapper overrides
                 // Equals. With reference equality the selection would stay unchanged.
                 isolation.SelectedItem = new IsoLevelWrapper(braretroExeOutputOptions.IsoLevel);
-                mergeUserIso.Checked = braretroExeOutputOptions.IsoOptions.HasFlag(BraretroExeOutputOptions.IsolationOption.MapUserShellFolders);
+                mergeUserIso.Checked = braretroExeOutputOptions.IsoOptions.HasFlag(BraretroExeOutputOptions.IsolationOption.MergeUser);
                 sync.Checked = braretroExeOutputOptions.EnableSync;
                 showOptions.Checked = braretroExeOutputOptions.ShowLaunchSettings;
                 update.Checked = braretroExeOutputOptions.EnableAutoUpdate;
@@ -125,13 +125,13 @@ namespace TelvoVex.UI
         {
             if (mergeUserIso.Checked)
             {
-                // Only the MapUserShellFolders bit is set or cleared here. Other isolation option
+                // Only the MergeUser bit is set or cleared here. Other isolation option
                 // bits are kept.
-                _configApp.Config.Output.BraretroExeOutputOptions.IsoOptions |= BraretroExeOutputOptions.IsolationOption.MapUserShellFolders;
+                _configApp.Config.Output.BraretroExeOutputOptions.IsoOptions |= BraretroExeOutputOptions.IsolationOption.MergeUser;
             }
             else
             {
-                _configApp.Config.Output.BraretroExeOutputOptions.IsoOptions &= ~BraretroExeOutputOptions.IsolationOption.MapUserShellFolders;
+                _configApp.Config.Output.BraretroExeOutputOptions.IsoOptions &= ~BraretroExeOutputOptions.IsolationOption.MergeUser;
             }
             _configApp.RefreshTitle();
         }

@@ -46,25 +46,25 @@ namespace TelvoVex.UI
 		{
 			InitializeComponent();
 
-			isoBindingSource.Add(EnvironmentVariableExIsolationMode.Shared);
-			isoBindingSource.Add(EnvironmentVariableExIsolationMode.IsolatedPrepend);
-			isoBindingSource.Add(EnvironmentVariableExIsolationMode.IsolatedAppend);
-			mergeBindingSource.Add(EnvironmentVariableExMergeMode.Merge);
-			mergeBindingSource.Add(EnvironmentVariableExMergeMode.MergeStringList);
-			mergeBindingSource.Add(EnvironmentVariableExMergeMode.MergePath);
-			mergeBindingSource.Add(EnvironmentVariableExMergeMode.Ignore);
+			isoBindingSource.Add(EnvironmentVariableExIsolationMode.Inherit);
+			isoBindingSource.Add(EnvironmentVariableExIsolationMode.Full);
+			isoBindingSource.Add(EnvironmentVariableExIsolationMode.WriteCopy);
+			mergeBindingSource.Add(EnvironmentVariableExMergeMode.Replace);
+			mergeBindingSource.Add(EnvironmentVariableExMergeMode.Append);
+			mergeBindingSource.Add(EnvironmentVariableExMergeMode.Prepend);
+			mergeBindingSource.Add(EnvironmentVariableExMergeMode.Host);
 
 			_environmentVariables = environmentVariables;
 			_environmentVariableExGlobalSettings = environmentVariableExGlobalSettings;
 			_environmentVariablesEx = environmentVariablesEx;
 
-			// The global combo offers only the two isolated modes. A stored Shared setting is
-			// shown as IsolatedAppend, so pressing OK writes IsolatedAppend back even if the user
+			// The global combo offers only the two isolated modes. A stored Inherit setting is
+			// shown as WriteCopy, so pressing OK writes WriteCopy back even if the user
 			// changes nothing.
-			comboGlobalIsolationMode.Items.Add(EnvironmentVariableExIsolationMode.IsolatedPrepend);
-			comboGlobalIsolationMode.Items.Add(EnvironmentVariableExIsolationMode.IsolatedAppend);
-			comboGlobalIsolationMode.SelectedItem = (_environmentVariableExGlobalSettings.IsolationMode == EnvironmentVariableExIsolationMode.Shared) ?
-				EnvironmentVariableExIsolationMode.IsolatedAppend :
+			comboGlobalIsolationMode.Items.Add(EnvironmentVariableExIsolationMode.Full);
+			comboGlobalIsolationMode.Items.Add(EnvironmentVariableExIsolationMode.WriteCopy);
+			comboGlobalIsolationMode.SelectedItem = (_environmentVariableExGlobalSettings.IsolationMode == EnvironmentVariableExIsolationMode.Inherit) ?
+				EnvironmentVariableExIsolationMode.WriteCopy :
 				_environmentVariableExGlobalSettings.IsolationMode;
 
 			Text = CommonSettings.ProductNameFlavored + TelvoVex.UI.Resources.DialogTitleSeparator + TelvoVex.UI.Resources.EnvironmentVariables;
@@ -104,14 +104,14 @@ namespace TelvoVex.UI
 				string newEditedName = dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex].Value as string;
 
 				// Defaults apply only when a row is renamed to "path" (any case) from a different
-				// name. For example, "TEMP" to "Path" gets MergePath with ";", while "PATH" to
+				// name. For example, "TEMP" to "Path" gets Prepend with ";", while "PATH" to
 				// "Path" keeps the user's merge settings.
 				if (!_currentEditedName.Equals(newEditedName, StringComparison.OrdinalIgnoreCase)
 				   && "path".Equals(newEditedName, StringComparison.OrdinalIgnoreCase))
 				{
 					EnvVarDataSource dataSource = (EnvVarDataSource)dataGridView.Rows[e.RowIndex].DataBoundItem;
 
-					dataSource.MergeMode = EnvironmentVariableExMergeMode.MergePath;
+					dataSource.MergeMode = EnvironmentVariableExMergeMode.Prepend;
 					dataSource.MergeString = ";";
 				}
 			}

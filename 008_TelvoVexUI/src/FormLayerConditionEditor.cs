@@ -143,31 +143,31 @@ namespace TelvoVex.UI
 
         private class AppArchConditionItem : ConditionItem
         {
-            public AppArchConditionItem() : base("APPARCHITECTURE", LayerAppArchitectureCondition.Operators, Enum.GetNames(typeof(LayerAppArchitectureCondition.MachineValue)))
+            public AppArchConditionItem() : base("APPARCHITECTURE", LayerAppArchitectureCondition.Operators, Enum.GetNames(typeof(OSArchitecture)))
             {
                 ConditionHelpText = "Condition based on the architecture of the application being executed";
             }
 
             public override LayerCondition Create(LayerCondition.Operator op, string value)
             {
-                return new LayerAppArchitectureCondition((LayerAppArchitectureCondition.MachineValue)Enum.Parse(typeof(LayerAppArchitectureCondition.MachineValue), value, true));
+                return new LayerAppArchitectureCondition((OSArchitecture)Enum.Parse(typeof(OSArchitecture), value, true));
             }
         }
 
         private class OSArchConditionItem : ConditionItem
         {
             /// <summary>
-            /// This lists the names of LayerAppArchitectureCondition.MachineValue, the same enum
+            /// This lists the names of OSArchitecture, the same enum
             /// its Create passes to the constructor.
             /// </summary>
-            public OSArchConditionItem() : base("OSARCHITECTURE", LayerOSArchitectureCondition.Operators, Enum.GetNames(typeof(LayerAppArchitectureCondition.MachineValue)))
+            public OSArchConditionItem() : base("OSARCHITECTURE", LayerOSArchitectureCondition.Operators, Enum.GetNames(typeof(OSArchitecture)))
             {
                 ConditionHelpText = "Condition based on the architecture of the operating system being executed on";
             }
 
             public override LayerCondition Create(LayerCondition.Operator op, string value)
             {
-                return new LayerOSArchitectureCondition((LayerAppArchitectureCondition.MachineValue)Enum.Parse(typeof(LayerAppArchitectureCondition.MachineValue), value, true));
+                return new LayerOSArchitectureCondition((OSArchitecture)Enum.Parse(typeof(OSArchitecture), value, true));
             }
         }
 

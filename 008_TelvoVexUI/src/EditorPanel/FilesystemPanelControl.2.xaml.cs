@@ -853,7 +853,7 @@ namespace TelvoVex.UI.EditorPanel
                 if (startupFile.HasReferences && !WindowBase.ShowMessageDialog(Window.GetWindow(this), Messages.StartupFileChangeQuestion, MessageBoxButton.YesNo))
                     return false;
 
-                var res = EditorPanel.Desktop.RemoveStartupFileQuestion.Ask(null, node.GetFullPath().TruncMiddleIf(60));
+                var res = EditorPanel.Desktop.RemoveStartupFileQuestion.Ask(null, Braretro.Common.Utility.Util.TruncMiddleIf(node.GetFullPath(), 60));
                 if (res == System.Windows.Forms.DialogResult.Cancel)
                     return false;
 
@@ -901,7 +901,7 @@ namespace TelvoVex.UI.EditorPanel
         {
             foreach (VirtualNodeDataGridItem dataitem in datagrid.SelectedItems)
             {
-                var startupFile = new StartupFile(ConfigApp.Config, dataitem.ConfigNode.GetFullPath(), IOPath.GetFileNameWithoutExtension((dataitem.ConfigNode.Name.ToUpper())));
+                var startupFile = new StartupFile(ConfigApp.Config, dataitem.ConfigNode.GetFullPath(), IOPath.GetFileNameWithoutExtension((dataitem.ConfigNode.Name.ToUpper())), string.Empty, false);
                 ConfigApp.Config.StartupFiles.Add(startupFile);
             }
             ConfigApp.RefreshGuiState();

@@ -199,7 +199,7 @@ namespace TelvoVex.UI.EditorPanel
             sb.AppendLine(Messages.RemoveComponentWarning);
             foreach (LayersPanelDataGridObject item in dataGrid.SelectedItems)
             {
-                sb.Append(Environment.NewLine);
+                sb.Append(System.Environment.NewLine);
                 sb.AppendFormat(" - {0}", item.Name);
             }
 

@@ -491,7 +491,7 @@ namespace TelvoVex.UI.EditorPanel {
                 return;
             }
 
-            Clipboard.SetText(item.ConfigNode.GetFullPath());
+            System.Windows.Clipboard.SetText(item.ConfigNode.GetFullPath());
         }
 
         protected void CopyPathDataGridMenuItem_Click(object sender, RoutedEventArgs e) {
@@ -505,7 +505,7 @@ namespace TelvoVex.UI.EditorPanel {
 
                 sb.Append(dataGridItem.ConfigNode.GetFullPath());
             }
-            Clipboard.SetText(sb.ToString().Trim());
+            System.Windows.Clipboard.SetText(sb.ToString().Trim());
         }
 
         protected void IsolationTreeViewMenuItem_Click(object sender, RoutedEventArgs e) {

@@ -37,7 +37,7 @@ namespace TelvoVex.UI.Icons
         public static bool ShowDialog(Window owner, out Icon.ResourceIcon icon)
         {
             var dlg = new IconBrowserWindow(
-                $"{CommonSettings.ProductNameFlavored}{Resources.DialogTitleSeparator}{Resources.IconBrowser}");
+                $"{CommonSettings.ProductNameFlavored}{UI.Resources.DialogTitleSeparator}{UI.Resources.IconBrowser}");
 
             dlg.ResizeMode = ResizeMode.CanResize;
             dlg.Owner = owner;

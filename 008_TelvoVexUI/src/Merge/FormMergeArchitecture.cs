@@ -28,7 +28,7 @@ namespace TelvoVex.UI.Merge
         public FormMergeArchitecture()
         {
             this.InitializeComponent();
-            this.Text = CommonSettings.ProductNameFlavored + Resources.DialogTitleSeparator +
+            this.Text = CommonSettings.ProductNameFlavored + UI.Resources.DialogTitleSeparator +
                         "Architecture Merge";
         }
 
@@ -38,7 +38,7 @@ namespace TelvoVex.UI.Merge
         {
             // A save dialog is used because the merged file may not exist yet; cancelling leaves
             // the text unchanged.
-            var sPath = SaveFile.Invoke ( null, null, Resources.ConfigFilter, this.textBoxMergePath.Text );
+            var sPath = SaveFile.Invoke ( null, null, UI.Resources.ConfigFilter, this.textBoxMergePath.Text );
             if ( ! string.IsNullOrEmpty ( sPath ) )
                 {
                 this.textBoxMergePath.Text = sPath;
@@ -167,14 +167,14 @@ namespace TelvoVex.UI.Merge
                 status.SetPhaseCount ( 1 );
                 status.StartPhase ( Resources.StatusMergePrep, 2 );
                 status.StartObject ( string.Format ( Resources.StatusLoadingArchitectureFormat,
-                                                     LayerAppArchitectureCondition.GetMachineValueString ( LayerAppArchitectureCondition.MachineValue.X86 ) ) );
+                                                     LayerAppArchitectureCondition.GetMachineValueString ( OSArchitecture.x86 ) ) );
 
                 // The using blocks are nested so both configurations stay loaded for the merge and
                 // are disposed afterwards.
                 using ( var x86 = this._LoadConfig ( x86ConfigPath ) )
                     {
                     status.StartObject ( string.Format ( Resources.StatusLoadingArchitectureFormat,
-                                                         LayerAppArchitectureCondition.GetMachineValueString ( LayerAppArchitectureCondition.MachineValue.X64 ) ) );
+                                                         LayerAppArchitectureCondition.GetMachineValueString ( OSArchitecture.x64 ) ) );
                     using ( var x64 = this._LoadConfig ( x64ConfigPath ) )
                         {
                         var sXmlPath = this.textBoxMergePath.Text;
@@ -218,7 +218,7 @@ namespace TelvoVex.UI.Merge
 
         private void browse32_Click ( object sender, EventArgs e )
         {
-            var result = OpenFile.Invoke ( null, "Select Configuration File", Resources.XapplFilter,
+            var result = OpenFile.Invoke ( null, "Select Configuration File", UI.Resources.XapplFilter,
                                               this.textBoxPath32.Text );
             // Cancelling the picker returns empty, which leaves the current path in place.
             if ( ! string.IsNullOrEmpty ( result ) )
@@ -229,7 +229,7 @@ namespace TelvoVex.UI.Merge
 
         private void browse64_Click ( object sender, EventArgs e )
         {
-            var result = OpenFile.Invoke ( null, "Select Configuration File", Resources.XapplFilter,
+            var result = OpenFile.Invoke ( null, "Select Configuration File", UI.Resources.XapplFilter,
                                               this.textBoxPath64.Text );
             if ( ! string.IsNullOrEmpty ( result ) )
                 {

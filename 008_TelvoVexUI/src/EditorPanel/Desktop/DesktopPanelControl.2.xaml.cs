@@ -65,9 +65,9 @@ namespace TelvoVex.UI.EditorPanel.Desktop
         /// </summary>
         public void RefreshSettings()
         {
-            // The MSI branch is shown only for a main project type with the build feature allowed;
+            // The MSI branch is shown only for an application project type with the build feature allowed;
             // the same flag later decides whether the MSI editors are refreshed.
-            var showMsiTab = _configApp.Config.ProjectType == ProjectTypeEnum.Main && FeatureFlags.IsAllowedToBuildMsi();
+            var showMsiTab = _configApp.Config.ProjectType == ProjectTypeEnum.Application && FeatureFlags.IsAllowedToBuildMsi();
 
             // A null shortcut marks this item as the root, so RefreshChildren reads the layer's
             // top-level shortcuts instead of a folder's children.

@@ -89,7 +89,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 
 		private void ButtonBrowse_Click(object sender, RoutedEventArgs e)
 		{
-			var path = FileDialogs.SaveFile.Invoke(null, TelvoVex.UI.Resources.SetupFilesFilter, BuildUI.GetFileDialogInitialDirectory(_configApp.Config));
+			var path = FileDialogs.SaveFile.Invoke(null, null, TelvoVex.UI.Resources.SetupFilesFilter, BuildUI.GetFileDialogInitialDirectory(_configApp.Config));
 			if (!string.IsNullOrEmpty(path))
 			{
 				_configApp.Config.Msi.OutputMsiPath = path;
@@ -123,7 +123,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 			// Prompt for output MSI file location if not already specified
 			if (string.IsNullOrEmpty(_configApp.Config.Msi.OutputMsiPath))
 			{
-				var path = FileDialogs.SaveFile.Invoke(null, TelvoVex.UI.Resources.SetupFilesFilter, BuildUI.GetFileDialogInitialDirectory(_configApp.Config));
+				var path = FileDialogs.SaveFile.Invoke(null, null, TelvoVex.UI.Resources.SetupFilesFilter, BuildUI.GetFileDialogInitialDirectory(_configApp.Config));
 				if (!string.IsNullOrEmpty(path))
 				{
 					_configApp.Config.Msi.OutputMsiPath = path;
@@ -142,7 +142,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 					// progress dialog is modal. End is reached only if Package returns normally.
 					Action action = () => 
 					{
-						MsiBuilder.Package(_configApp, status);
+						MsiBuilder.Package(_configApp.Config, status);
 						status.End();
 					};
 					IAsyncResult result = null;

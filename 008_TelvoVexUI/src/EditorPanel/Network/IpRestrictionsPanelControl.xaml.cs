@@ -280,7 +280,7 @@ namespace TelvoVex.UI.EditorPanel.Network
                 {
                     switch (protocolRet.Value.Value)
                     {
-                        case Cmd.BraretroScript.RouteCommand.RouteProtocol.Ip:
+                        case Braretro.Cmd.BraretroScript.RouteCommand.RouteProtocol.Ip:
                             // ok.
                             break;
 

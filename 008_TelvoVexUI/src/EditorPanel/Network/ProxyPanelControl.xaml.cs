@@ -50,16 +50,16 @@ namespace TelvoVex.UI.EditorPanel.Network
                 // Protocol selector
                 switch (networkProxy.Type)
                 {
-                    case NetworkProxyType.SOCKSv5:
+                    case NetworkProxyType.Socks5:
                         radioProxySOCKSv5.IsChecked = true;
                         break;
-                    case NetworkProxyType.SOCKSv4:
+                    case NetworkProxyType.Socks4:
                         radioProxySOCKSv4.IsChecked = true;
                         break;
-                    case NetworkProxyType.HTTPS:
+                    case NetworkProxyType.Https:
                         radioProxyHTTPS.IsChecked = true;
                         break;
-                    case NetworkProxyType.HTTP:
+                    case NetworkProxyType.Http:
                         radioProxyHTTP.IsChecked = true;
                         break;
                     default:
@@ -175,22 +175,22 @@ namespace TelvoVex.UI.EditorPanel.Network
         {
             if (radioProxySOCKSv5.IsChecked.GetValueOrDefault(false))
             {
-                return NetworkProxyType.SOCKSv5;
+                return NetworkProxyType.Socks5;
             }
             else if (radioProxySOCKSv4.IsChecked.GetValueOrDefault(false))
             {
-                return NetworkProxyType.SOCKSv4;
+                return NetworkProxyType.Socks4;
             }
             else if (radioProxyHTTPS.IsChecked.GetValueOrDefault(false))
             {
-                return NetworkProxyType.HTTPS;
+                return NetworkProxyType.Https;
             }
             else if (radioProxyHTTP.IsChecked.GetValueOrDefault(false))
             {
-                return NetworkProxyType.HTTP;
+                return NetworkProxyType.Http;
             }
 
-            return NetworkProxyType.SOCKSv5;
+            return NetworkProxyType.Socks5;
         }
 
         private void RadioAuth_CheckChanged(object sender, RoutedEventArgs e)

@@ -70,11 +70,23 @@ namespace TelvoVex.UI.EditorPanel.Settings
             _startupFileId = null;
         }
 
+        /// <summary>
+        /// The host file inherited from when no startup node is (the default startup file, as
+        /// Configuration.GetInheritNodeInfo falls back to it), or null.
+        /// </summary>
+        private string _InheritFilePath()
+        {
+            if (_configApp.Config.StartupFiles.HasInheritNode())
+                return null;
+            using (var info = _configApp.Config.GetInheritNodeInfo())
+                return info?.SourcePath;
+        }
+
         private void _RefreshSettingsFromStartupFile()
         {
             bool inherited = checkBoxInheritProperties.IsChecked.GetValueOrDefault(false);
             // With no inherit source, inheriting just shows empty boxes.
-            if (!this._configApp.Config.StartupFiles.HasInheritNode() && this._configApp.Config.InheritPE == null)
+            if (!this._configApp.Config.StartupFiles.HasInheritNode() && _InheritFilePath() == null)
             {
                 try
                 {
@@ -104,11 +116,12 @@ namespace TelvoVex.UI.EditorPanel.Settings
                         // Starts from the previous id. If no new id can be found, the cached
                         // resources stay in use.
                         var newStartupFileId = _startupFileId;
-                        if (_configApp.Config.InheritPE != null)
+                        var inheritFilePath = _InheritFilePath();
+                        if (inheritFilePath != null)
                         {
                             // The id is the full source path here, or the hex of the inherit
                             // node's hash below.
-                            newStartupFileId = Path.GetFullPath(_configApp.Config.InheritPE.SourcePath);
+                            newStartupFileId = Path.GetFullPath(inheritFilePath);
                         }
                         else
                         {

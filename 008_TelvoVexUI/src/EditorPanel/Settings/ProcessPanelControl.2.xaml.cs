@@ -36,7 +36,7 @@ public partial class ProcessPanelControl : UserControl
         foreach (PelvaZa.Config.TargetArchitecture architecture in Enum.GetValues(typeof(PelvaZa.Config.TargetArchitecture)))
             if (architecture != PelvaZa.Config.TargetArchitecture.x64)
                 this.comboBoxTargetArchitecture.Items.Add(architecture);
-        this.comboBoxMinOSVer.Items.Add(Resources.MinOSVer_None);
+        this.comboBoxMinOSVer.Items.Add(UI.Resources.MinOSVer_None);
         foreach (PelvaZa.Config.LayerOSCondition.OSValue os in Enum.GetValues(typeof(PelvaZa.Config.LayerOSCondition.OSValue)))
             this.comboBoxMinOSVer.Items.Add((PelvaZa.Config.LayerOSCondition.OSValueItem)os);
     }
@@ -56,12 +56,12 @@ public partial class ProcessPanelControl : UserControl
                 this.checkBoxEnableXenoCmdLine.IsEnabled = enabled;
                 this.checkBoxExeOpt.IsEnabled = enabled;
                 WorkingDirectory.Option option = this._configApp.Config.WorkingDirectory.DirectoryOption;
-                if (option == PelvaZa.Config.WorkingDirectory.Option.StartupFilesLocation)
+                if (option == PelvaZa.Config.WorkingDirectory.Option.StartupFileDirectory)
                 {
                     this.radioStartupFileDir.IsChecked = true;
                     this.textBoxStartDir.IsEnabled = false;
                 }
-                else if (option == PelvaZa.Config.WorkingDirectory.Option.ParentProcessWorkingDirectory)
+                else if (option == PelvaZa.Config.WorkingDirectory.Option.CurrentDirectory)
                 {
                     this.radioCurrentDir.IsChecked = true;
                     this.textBoxStartDir.IsEnabled = false;
@@ -258,10 +258,10 @@ public partial class ProcessPanelControl : UserControl
         // Executable optimization requires the working directory to be the parent process's
         // current directory; turning it on from any other option asks first, and on Yes switches
         // the working directory and reloads the panel so the radio buttons match.
-        if (workingDirEnabled && this._configApp.Config.WorkingDirectory.DirectoryOption != PelvaZa.Config.WorkingDirectory.Option.ParentProcessWorkingDirectory) {
+        if (workingDirEnabled && this._configApp.Config.WorkingDirectory.DirectoryOption != PelvaZa.Config.WorkingDirectory.Option.CurrentDirectory) {
             if (MessageBox.Show(Messages.ExeOptimizationCorequisite, CommonSettings.ProductNameFlavored, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
                 this._configApp.Config.VirtualMachine.ExeOptimization = workingDirEnabled;
-                this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.ParentProcessWorkingDirectory;
+                this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.CurrentDirectory;
                 this.RefreshSettings();
             }
             else {
@@ -308,7 +308,7 @@ public partial class ProcessPanelControl : UserControl
         // Only Checked events are wired, so exactly one radio is checked when this runs.
         if (this.radioCurrentDir.IsChecked.GetValueOrDefault(false))
         {
-            this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.ParentProcessWorkingDirectory;
+            this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.CurrentDirectory;
         }
         else if (this.radioStartupFileDir.IsChecked.GetValueOrDefault(false))
         {
@@ -319,7 +319,7 @@ public partial class ProcessPanelControl : UserControl
             {
                 if (MessageBox.Show(Messages.ExeOptimizationCorequisite, CommonSettings.ProductNameFlavored, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.StartupFilesLocation;
+                    this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.StartupFileDirectory;
 
                     // RefreshSettings below runs with _refreshing set, so the checkbox and radio
                     // it updates do not call back into these handlers.
@@ -335,7 +335,7 @@ public partial class ProcessPanelControl : UserControl
             }
             else
             {
-                this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.StartupFilesLocation;
+                this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.StartupFileDirectory;
             }
         }
         else if (this.radioSpecifiedPath.IsChecked.GetValueOrDefault(false))
@@ -344,7 +344,7 @@ public partial class ProcessPanelControl : UserControl
             {
                 if (MessageBox.Show(Messages.ExeOptimizationCorequisite, CommonSettings.ProductNameFlavored, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.FixedLocation;
+                    this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.SpecificDirectory;
 
                     this.textBoxStartDir.IsEnabled = true;
                     this._configApp.Config.VirtualMachine.ExeOptimization = false;
@@ -358,7 +358,7 @@ public partial class ProcessPanelControl : UserControl
             }
             else
             {
-                this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.FixedLocation;
+                this._configApp.Config.WorkingDirectory.DirectoryOption = PelvaZa.Config.WorkingDirectory.Option.SpecificDirectory;
                 this.textBoxStartDir.IsEnabled = true;
             }
         }

@@ -46,7 +46,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
                 checkBoxReadShare.IsChecked = _configApp.Config.VirtualMachine.ForceReadShareFiles;
                 checkBoxWipeSandbox.IsChecked = _configApp.Config.VirtualMachine.DeleteSandbox;
                 checkBoxIsolateWindowClasses.IsChecked = _configApp.Config.VirtualMachine.IsolateWindowClasses;
-                checkBoxIsolateClipboard.IsChecked = _configApp.Config.Clipboard.IsolationMode == ClipboardIsolationMode.Open;
+                checkBoxIsolateClipboard.IsChecked = _configApp.Config.Clipboard.DirectionMode == ClipboardDirectionMode.Isolated;
                 checkBoxIsolateProcessNames.IsChecked = _configApp.Config.VirtualMachine.IsolateProcessNames;
                 checkBoxIsolateNonSystemDrives.IsChecked = _configApp.Config.VirtualMachine.IsolateNonSystemDrives;
                 checkBoxIsolateNetworkShares.IsChecked = _configApp.Config.VirtualMachine.IsolateNetworkShares;
@@ -180,10 +180,10 @@ namespace TelvoVex.UI.EditorPanel.Settings
                 return;
             }
 
-            // Checked maps to Open and unchecked to Closed. RefreshSettings checks the box only
-            // for Open, so the two must change together.
-            _configApp.Config.Clipboard.IsolationMode = checkBoxIsolateClipboard.IsChecked.GetValueOrDefault(false) ?
-                ClipboardIsolationMode.Open : ClipboardIsolationMode.Closed;
+            // Checked maps to Isolated and unchecked to Bidirectional. RefreshSettings checks the box
+            // only for Isolated, so the two must change together.
+            _configApp.Config.Clipboard.DirectionMode = checkBoxIsolateClipboard.IsChecked.GetValueOrDefault(false) ?
+                ClipboardDirectionMode.Isolated : ClipboardDirectionMode.Bidirectional;
             _configApp.RefreshTitle();
         }
 

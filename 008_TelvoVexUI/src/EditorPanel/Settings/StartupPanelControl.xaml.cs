@@ -289,10 +289,10 @@ namespace TelvoVex.UI.EditorPanel.Settings
                     if (MessageBox.Show(TelvoVex.UI.Resources.SplashChangesQuestion,
                     CommonSettings.ProductNameFlavored, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
                     {
-                        // Accepting also moves the working directory option to SubFolder.
+                        // Accepting also moves the working directory option to the startup file location.
                         // RefreshGuiState lets the rest of the GUI show both changes.
                         _configApp.Config.VirtualMachine.ExeOptimization = true;
-                        _configApp.Config.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.SubFolder;
+                        _configApp.Config.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.StartupFileDirectory;
                         _configApp.RefreshGuiState();
                     }
                     else
@@ -469,13 +469,13 @@ namespace TelvoVex.UI.EditorPanel.Settings
                 // architecture, read from the chosen file, change.
                 var shim = _GetDefaultShim();
                 shim.SourcePath = result;
-                shim.ShimArchitecure = Shim.GetArchitectureOfShim(result);
+                shim.Architecture = Shim.GetArchitectureOfShim(result);
             }
             // or add a new one?
             else
             {
                 // A new shim starts with an empty parameter.
-                _configApp.Config.StartupShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.OnInit);
+                _configApp.Config.StartupShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.User);
             }
 
             RefreshSettings();
@@ -527,12 +527,12 @@ namespace TelvoVex.UI.EditorPanel.Settings
             {
                 var shim = _configApp.Config.ShutdownShims[_configApp.Config.ShutdownShims.Count - 1];
                 shim.SourcePath = result;
-                shim.ShimArchitecure = Shim.GetArchitectureOfShim(result);
+                shim.Architecture = Shim.GetArchitectureOfShim(result);
             }
             // or add a new one?
             else
             {
-                _configApp.Config.ShutdownShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.OnInit);
+                _configApp.Config.ShutdownShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.User);
             }
 
             RefreshSettings();
