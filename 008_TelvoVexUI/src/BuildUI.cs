@@ -21,7 +21,7 @@ using TelvoVex.Common.Container;
 using TelvoVex.Common.Msi;
 using TelvoVex.Common.Plugins;
 using TelvoVex.UI.Controls;
-using TelvoVex.UI.Interop.FileDialogs;
+using static TelvoVex.UI.Interop.FileDialogs;
 using PelvaZa.Build;
 
 namespace TelvoVex.UI {
@@ -305,7 +305,7 @@ namespace TelvoVex.UI {
         public static bool MergeBraretroDependencies(Progress buildStatus, Configuration config) {
             buildStatus.StartMarqueePhase(Resources.DownloadingBaseImages);
 
-            StudioCredential login = LoginControl.TryGetLogin();
+            StudioCredential login = LoginControl.TryGetLogin(null);
             // A missing login fails the merge by returning false. A failed download throws
             // instead.
             if (login == null) {
@@ -354,7 +354,7 @@ namespace TelvoVex.UI {
 
         static bool _PostbuildProcessBraretroExeIf(Progress buildStatus, Configuration config , string originalOutputPath) {
       if (config.ProjectType == ProjectTypeEnum.Application) {
-                StudioCredential login = LoginControl.TryGetLogin();
+                StudioCredential login = LoginControl.TryGetLogin(null);
                 if (login == null) {
                     buildStatus.Exception = true;
                     return false;

@@ -13,7 +13,7 @@ namespace TelvoVex.UI
 		/// Returns remembered credentials if there are any. Otherwise it prompts and remembers the
 		/// result, and returns null only on cancel.
 		/// </summary>
-		public static StudioCredential TryGetLogin(WindowOrForm windowOwner, String defaultServer = null)
+		public static StudioCredential TryGetLogin(Controls.WindowOrForm windowOwner, String defaultServer = null)
 		{
 			StudioCredential creds = LoginManager.GetCredentials();
 			if (null == creds)
@@ -38,7 +38,7 @@ namespace TelvoVex.UI
 		/// <summary>
 		/// Keeps prompting until a login succeeds or the user picks Cancel in the warning box.
 		/// </summary>
-		public static StudioCredential TryGetHubLoginRetry(WindowOrForm windowOwner)
+		public static StudioCredential TryGetHubLoginRetry(Controls.WindowOrForm windowOwner)
 		{
 			do
 			{
@@ -47,7 +47,7 @@ namespace TelvoVex.UI
 					return creds;
 			}
 			while (System.Windows.MessageBoxResult.Cancel !=
-				MessageBox.Show(windowOwner, Messages.HubLoginRequired, CommonSettings.ProductNameFlavored, MessageBoxButton.OKCancel, MessageBoxImage.Exclamation));
+				System.Windows.MessageBox.Show(windowOwner, Messages.HubLoginRequired, CommonSettings.ProductNameFlavored, MessageBoxButton.OKCancel, MessageBoxImage.Exclamation));
 			return null;
 		}
 	}

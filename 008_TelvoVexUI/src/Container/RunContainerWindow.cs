@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using System.Windows.Interop;
 using Braretro.Cmd.Images.Resolver;
 using PelvaZa.Config;
@@ -14,7 +13,7 @@ namespace TelvoVex.UI.Container
     /// </summary>
     public static class RunContainerWindow
     {
-        public static void Show(IWin32Window owner, Configuration config, StudioCredential credential,
+        public static void Show(System.Windows.Forms.IWin32Window owner, Configuration config, StudioCredential credential,
             bool tempContainer, string title)
         {
             // No credential: the sign-in was cancelled, so there is nothing to run.

@@ -34,7 +34,7 @@ namespace TelvoVex.UI.Import
 				if(string.IsNullOrEmpty(svmPath))
 				{
 					// Sign-in is required only when the image must be pulled.
-					StudioCredential login = LoginControl.TryGetLogin();
+					StudioCredential login = LoginControl.TryGetLogin(null);
 					if(null == login)
 					{
 						ImportLog.LogError("{0} Server login required", StringTable.Get("BrandName"));

@@ -12,7 +12,7 @@ namespace TelvoVex.UI.Login
 		/// and ctl are set before they are read. Returns only true or false, and credential stays
 		/// null unless the dialog was accepted.
 		/// </summary>
-		public static bool? Show(WindowOrForm owner, string defaultServer, bool forceBraretroNetServer, out Braretro.Common.Shared.Credential credential)
+		public static bool? Show(TelvoVex.UI.Controls.WindowOrForm owner, string defaultServer, bool forceBraretroNetServer, out Braretro.Common.Shared.Credential credential)
 		{
 			credential = null;
 			bool ret = false;
@@ -22,7 +22,7 @@ namespace TelvoVex.UI.Login
 					if(null == owner)
 					{
 						// A null owner falls back to the application's main window.
-						owner = (WindowOrForm)Application.Current.MainWindow;
+						owner = (TelvoVex.UI.Controls.WindowOrForm)Application.Current.MainWindow;
 					}
 					WindowBase window = new WindowBase((string)null, "Sign In", true, true, false);
 					owner.SetChildOwner(window);

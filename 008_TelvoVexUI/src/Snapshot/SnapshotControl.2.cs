@@ -10,7 +10,7 @@ using TelvoVex.Common;
 using TelvoVex.Common.Logging;
 using TelvoVex.Common.Snapshot;
 using TelvoVex.UI.Controls;
-using TelvoVex.UI.Interop.FileDialogs;
+using static TelvoVex.UI.Interop.FileDialogs;
 using static TelvoVex.UI.Controls.WindowOrForm;
 using TelvoVex.UI.Transforms;
 using TelvoVex.Xapp.Extensions;

@@ -8,7 +8,7 @@ using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
 using TelvoVex.Common.Snapshot;
-using TelvoVex.UI.Interop.FileDialogs;
+using TelvoVex.UI.Interop;
 using TelvoVex.UI.Wizard;
 using TelvoVex.UI.Wizard.Snapshot;
 

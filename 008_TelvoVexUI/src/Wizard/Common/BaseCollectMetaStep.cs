@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Braretro.Client.Controls;
 using Braretro.Cmd;
 using Braretro.Cmd.Images;
-using Braretro.Cmd.Patterns;
 using PelvaZa.Config;
 using Braretro.Common.Shared;
 using Braretro.Common.Utility.Win32;

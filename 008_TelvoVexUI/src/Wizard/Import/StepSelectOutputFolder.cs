@@ -7,7 +7,7 @@ using Braretro.Common.Import;
 using PelvaZa.Import;
 using TelvoVex.Common;
 using TelvoVex.UI.Import;
-using TelvoVex.UI.Interop.FileDialogs;
+using static TelvoVex.UI.Interop.FileDialogs;
 
 namespace TelvoVex.UI.Wizard.Import
 {

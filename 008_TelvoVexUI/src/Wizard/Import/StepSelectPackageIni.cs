@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Braretro.Common.Import;
 using PelvaZa.Import;
 using TelvoVex.Common;
-using TelvoVex.UI.Interop.FileDialogs;
+using static TelvoVex.UI.Interop.FileDialogs;
 
 namespace TelvoVex.UI.Wizard.Import
 {

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PelvaZa.Config;
-using TelvoVex.UI.Wizard.Normalize;
 
 namespace TelvoVex.UI.Wizard.Snapshot
 {
