@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Text;
 using TelvoVex.Common.Debugger.Logs.Win32;
 using TelvoVex.Common.Logging;
+using MemoryProtection = PelvaZa.Platform.MemoryProtection;
+using ObjectInformationClass = PelvaZa.Platform.KenelObjectInfo.ObjectInformationClass;
 
 namespace TelvoVex.Common.Debugger.Logs
 {

@@ -1,0 +1,675 @@
+using System;
+
+namespace TelvoVex.Common.Debugger.Logs.Win32
+{
+    // Flag sets and value lists of the calls the VM logs, with the names and values of the
+    // Windows headers. Flag sets carry [Flags]: TraceResolver names each set bit of a value.
+
+    [Flags]
+    public enum ActivationContextFlag : uint
+    {
+        ACTCTX_FLAG_PROCESSOR_ARCHITECTURE_VALID = 0x001,
+        ACTCTX_FLAG_LANGID_VALID = 0x002,
+        ACTCTX_FLAG_ASSEMBLY_DIRECTORY_VALID = 0x004,
+        ACTCTX_FLAG_RESOURCE_NAME_VALID = 0x008,
+        ACTCTX_FLAG_SET_PROCESS_DEFAULT = 0x010,
+        ACTCTX_FLAG_APPLICATION_NAME_VALID = 0x020,
+        ACTCTX_FLAG_SOURCE_IS_ASSEMBLYREF = 0x040,
+        ACTCTX_FLAG_HMODULE_VALID = 0x080
+    }
+
+    [Flags]
+    public enum ActivationContextQueryFlag : uint
+    {
+        QUERY_ACTCTX_FLAG_USE_ACTIVE_ACTCTX = 0x00000004,
+        QUERY_ACTCTX_FLAG_ACTCTX_IS_HMODULE = 0x00000008,
+        QUERY_ACTCTX_FLAG_ACTCTX_IS_ADDRESS = 0x00000010,
+        QUERY_ACTCTX_FLAG_NO_ADDREF = 0x80000000
+    }
+
+    public enum AdapterFamily : uint
+    {
+        AF_UNSPEC = 0,
+        AF_INET = 2,
+        AF_INET6 = 23
+    }
+
+    [Flags]
+    public enum AllocationType : uint
+    {
+        MEM_COMMIT = 0x00001000,
+        MEM_RESERVE = 0x00002000,
+        MEM_DECOMMIT = 0x00004000,
+        MEM_RELEASE = 0x00008000,
+        MEM_RESET = 0x00080000,
+        MEM_TOP_DOWN = 0x00100000,
+        MEM_WRITE_WATCH = 0x00200000,
+        MEM_PHYSICAL = 0x00400000,
+        MEM_RESET_UNDO = 0x01000000,
+        MEM_LARGE_PAGES = 0x20000000
+    }
+
+    [Flags]
+    public enum CLSCTX : uint
+    {
+        CLSCTX_INPROC_SERVER = 0x1,
+        CLSCTX_INPROC_HANDLER = 0x2,
+        CLSCTX_LOCAL_SERVER = 0x4,
+        CLSCTX_INPROC_SERVER16 = 0x8,
+        CLSCTX_REMOTE_SERVER = 0x10,
+        CLSCTX_INPROC_HANDLER16 = 0x20,
+        CLSCTX_RESERVED1 = 0x40,
+        CLSCTX_RESERVED2 = 0x80,
+        CLSCTX_RESERVED3 = 0x100,
+        CLSCTX_RESERVED4 = 0x200,
+        CLSCTX_NO_CODE_DOWNLOAD = 0x400,
+        CLSCTX_RESERVED5 = 0x800,
+        CLSCTX_NO_CUSTOM_MARSHAL = 0x1000,
+        CLSCTX_ENABLE_CODE_DOWNLOAD = 0x2000,
+        CLSCTX_NO_FAILURE_LOG = 0x4000,
+        CLSCTX_DISABLE_AAA = 0x8000,
+        CLSCTX_ENABLE_AAA = 0x10000,
+        CLSCTX_FROM_DEFAULT_CONTEXT = 0x20000,
+        CLSCTX_ACTIVATE_32_BIT_SERVER = 0x40000,
+        CLSCTX_ACTIVATE_64_BIT_SERVER = 0x80000,
+        CLSCTX_ENABLE_CLOAKING = 0x100000,
+        CLSCTX_APPCONTAINER = 0x400000,
+        CLSCTX_ACTIVATE_AAA_AS_IU = 0x800000,
+        CLSCTX_PS_DLL = 0x80000000
+    }
+
+    [Flags]
+    public enum CryptProtectFlags : uint
+    {
+        CRYPTPROTECT_UI_FORBIDDEN = 0x1,
+        CRYPTPROTECT_LOCAL_MACHINE = 0x4,
+        CRYPTPROTECT_CRED_SYNC = 0x8,
+        CRYPTPROTECT_AUDIT = 0x10,
+        CRYPTPROTECT_NO_RECOVERY = 0x20,
+        CRYPTPROTECT_VERIFY_PROTECTION = 0x40,
+        CRYPTPROTECT_CRED_REGENERATE = 0x80
+    }
+
+    [Flags]
+    public enum DnsQueryOptions : uint
+    {
+        DNS_QUERY_STANDARD = 0x0,
+        DNS_QUERY_ACCEPT_TRUNCATED_RESPONSE = 0x1,
+        DNS_QUERY_USE_TCP_ONLY = 0x2,
+        DNS_QUERY_NO_RECURSION = 0x4,
+        DNS_QUERY_BYPASS_CACHE = 0x8,
+        DNS_QUERY_NO_WIRE_QUERY = 0x10,
+        DNS_QUERY_NO_LOCAL_NAME = 0x20,
+        DNS_QUERY_NO_HOSTS_FILE = 0x40,
+        DNS_QUERY_NO_NETBT = 0x80,
+        DNS_QUERY_WIRE_ONLY = 0x100,
+        DNS_QUERY_RETURN_MESSAGE = 0x200,
+        DNS_QUERY_MULTICAST_ONLY = 0x400,
+        DNS_QUERY_NO_MULTICAST = 0x800,
+        DNS_QUERY_TREAT_AS_FQDN = 0x1000,
+        DNS_QUERY_ADDRCONFIG = 0x2000,
+        DNS_QUERY_DUAL_ADDR = 0x4000,
+        DNS_QUERY_MULTICAST_WAIT = 0x20000,
+        DNS_QUERY_MULTICAST_VERIFY = 0x40000,
+        DNS_QUERY_DONT_RESET_TTL_VALUES = 0x100000,
+        DNS_QUERY_DISABLE_IDN_ENCODING = 0x200000,
+        DNS_QUERY_APPEND_MULTILABEL = 0x800000
+    }
+
+    public enum DnsType : ushort
+    {
+        DNS_TYPE_A = 0x0001,
+        DNS_TYPE_NS = 0x0002,
+        DNS_TYPE_MD = 0x0003,
+        DNS_TYPE_MF = 0x0004,
+        DNS_TYPE_CNAME = 0x0005,
+        DNS_TYPE_SOA = 0x0006,
+        DNS_TYPE_MB = 0x0007,
+        DNS_TYPE_MG = 0x0008,
+        DNS_TYPE_MR = 0x0009,
+        DNS_TYPE_NULL = 0x000a,
+        DNS_TYPE_WKS = 0x000b,
+        DNS_TYPE_PTR = 0x000c,
+        DNS_TYPE_HINFO = 0x000d,
+        DNS_TYPE_MINFO = 0x000e,
+        DNS_TYPE_MX = 0x000f,
+        DNS_TYPE_TEXT = 0x0010,
+        DNS_TYPE_RP = 0x0011,
+        DNS_TYPE_AFSDB = 0x0012,
+        DNS_TYPE_X25 = 0x0013,
+        DNS_TYPE_ISDN = 0x0014,
+        DNS_TYPE_RT = 0x0015,
+        DNS_TYPE_NSAP = 0x0016,
+        DNS_TYPE_NSAPPTR = 0x0017,
+        DNS_TYPE_SIG = 0x0018,
+        DNS_TYPE_KEY = 0x0019,
+        DNS_TYPE_PX = 0x001a,
+        DNS_TYPE_GPOS = 0x001b,
+        DNS_TYPE_AAAA = 0x001c,
+        DNS_TYPE_LOC = 0x001d,
+        DNS_TYPE_NXT = 0x001e,
+        DNS_TYPE_EID = 0x001f,
+        DNS_TYPE_NIMLOC = 0x0020,
+        DNS_TYPE_SRV = 0x0021,
+        DNS_TYPE_ATMA = 0x0022,
+        DNS_TYPE_NAPTR = 0x0023,
+        DNS_TYPE_KX = 0x0024,
+        DNS_TYPE_CERT = 0x0025,
+        DNS_TYPE_A6 = 0x0026,
+        DNS_TYPE_DNAME = 0x0027,
+        DNS_TYPE_SINK = 0x0028,
+        DNS_TYPE_OPT = 0x0029,
+        DNS_TYPE_DS = 0x002B,
+        DNS_TYPE_RRSIG = 0x002E,
+        DNS_TYPE_NSEC = 0x002F,
+        DNS_TYPE_DNSKEY = 0x0030,
+        DNS_TYPE_DHCID = 0x0031,
+        DNS_TYPE_UINFO = 0x0064,
+        DNS_TYPE_UID = 0x0065,
+        DNS_TYPE_GID = 0x0066,
+        DNS_TYPE_UNSPEC = 0x0067,
+        DNS_TYPE_ADDRS = 0x00f8,
+        DNS_TYPE_TKEY = 0x00f9,
+        DNS_TYPE_TSIG = 0x00fa,
+        DNS_TYPE_IXFR = 0x00fb,
+        DNS_TYPE_AXFR = 0x00fc,
+        DNS_TYPE_MAILB = 0x00fd,
+        DNS_TYPE_MAILA = 0x00fe,
+        DNS_TYPE_ALL = 0x00ff,
+        DNS_TYPE_WINS = 0xff01,
+        DNS_TYPE_WINSR = 0xff02
+    }
+
+    [Flags]
+    public enum DuplicateObjectOptions : uint
+    {
+        DUPLICATE_CLOSE_SOURCE = 0x1,
+        DUPLICATE_SAME_ACCESS = 0x2,
+        DUPLICATE_SAME_ATTRIBUTES = 0x4
+    }
+
+    [Flags]
+    public enum FileAttributes : uint
+    {
+        FILE_ATTRIBUTE_READONLY = 0x1,
+        FILE_ATTRIBUTE_HIDDEN = 0x2,
+        FILE_ATTRIBUTE_SYSTEM = 0x4,
+        FILE_ATTRIBUTE_DIRECTORY = 0x10,
+        FILE_ATTRIBUTE_ARCHIVE = 0x20,
+        FILE_ATTRIBUTE_DEVICE = 0x40,
+        FILE_ATTRIBUTE_NORMAL = 0x80,
+        FILE_ATTRIBUTE_TEMPORARY = 0x100,
+        FILE_ATTRIBUTE_SPARSE_FILE = 0x200,
+        FILE_ATTRIBUTE_REPARSE_POINT = 0x400,
+        FILE_ATTRIBUTE_COMPRESSED = 0x800,
+        FILE_ATTRIBUTE_OFFLINE = 0x1000,
+        FILE_ATTRIBUTE_NOT_CONTENT_INDEXED = 0x2000,
+        FILE_ATTRIBUTE_ENCRYPTED = 0x4000,
+        FILE_ATTRIBUTE_INTEGRITY_STREAM = 0x8000,
+        FILE_ATTRIBUTE_VIRTUAL = 0x10000,
+        FILE_ATTRIBUTE_NO_SCRUB_DATA = 0x20000,
+        FILE_ATTRIBUTE_RECALL_ON_OPEN = 0x40000,
+        FILE_ATTRIBUTE_PINNED = 0x80000,
+        FILE_ATTRIBUTE_UNPINNED = 0x100000,
+        FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = 0x400000
+    }
+
+    public enum FileCreateDisposition : uint
+    {
+        FILE_SUPERSEDE = 0,
+        FILE_OPEN = 1,
+        FILE_CREATE = 2,
+        FILE_OPEN_IF = 3,
+        FILE_OVERWRITE = 4,
+        FILE_OVERWRITE_IF = 5
+    }
+
+    [Flags]
+    public enum FileCreateOptions : uint
+    {
+        FILE_DIRECTORY_FILE = 0x00000001,
+        FILE_WRITE_THROUGH = 0x00000002,
+        FILE_SEQUENTIAL_ONLY = 0x00000004,
+        FILE_NO_INTERMEDIATE_BUFFERING = 0x00000008,
+        FILE_SYNCHRONOUS_IO_ALERT = 0x00000010,
+        FILE_SYNCHRONOUS_IO_NONALERT = 0x00000020,
+        FILE_NON_DIRECTORY_FILE = 0x00000040,
+        FILE_CREATE_TREE_CONNECTION = 0x00000080,
+        FILE_COMPLETE_IF_OPLOCKED = 0x00000100,
+        FILE_NO_EA_KNOWLEDGE = 0x00000200,
+        FILE_OPEN_REMOTE_INSTANCE = 0x00000400,
+        FILE_RANDOM_ACCESS = 0x00000800,
+        FILE_DELETE_ON_CLOSE = 0x00001000,
+        FILE_OPEN_BY_FILE_ID = 0x00002000,
+        FILE_OPEN_FOR_BACKUP_INTENT = 0x00004000,
+        FILE_NO_COMPRESSION = 0x00008000,
+        FILE_OPEN_REQUIRING_OPLOCK = 0x00010000,
+        FILE_DISALLOW_EXCLUSIVE = 0x00020000,
+        FILE_SESSION_AWARE = 0x00040000,
+        FILE_RESERVE_OPFILTER = 0x00100000,
+        FILE_OPEN_REPARSE_POINT = 0x00200000,
+        FILE_OPEN_NO_RECALL = 0x00400000,
+        FILE_OPEN_FOR_FREE_SPACE_QUERY = 0x00800000
+    }
+
+    /// <summary>
+    /// What NtCreateFile reports in its I/O status block's Information.
+    /// </summary>
+    public enum FileIoStatusInformation : uint
+    {
+        FILE_SUPERSEDED = 0,
+        FILE_OPENED = 1,
+        FILE_CREATED = 2,
+        FILE_OVERWRITTEN = 3,
+        FILE_EXISTS = 4,
+        FILE_DOES_NOT_EXIST = 5
+    }
+
+    [Flags]
+    public enum FileNotifyFilter : uint
+    {
+        FILE_NOTIFY_CHANGE_FILE_NAME = 0x001,
+        FILE_NOTIFY_CHANGE_DIR_NAME = 0x002,
+        FILE_NOTIFY_CHANGE_ATTRIBUTES = 0x004,
+        FILE_NOTIFY_CHANGE_SIZE = 0x008,
+        FILE_NOTIFY_CHANGE_LAST_WRITE = 0x010,
+        FILE_NOTIFY_CHANGE_LAST_ACCESS = 0x020,
+        FILE_NOTIFY_CHANGE_CREATION = 0x040,
+        FILE_NOTIFY_CHANGE_EA = 0x080,
+        FILE_NOTIFY_CHANGE_SECURITY = 0x100,
+        FILE_NOTIFY_CHANGE_STREAM_NAME = 0x200,
+        FILE_NOTIFY_CHANGE_STREAM_SIZE = 0x400,
+        FILE_NOTIFY_CHANGE_STREAM_WRITE = 0x800
+    }
+
+    [Flags]
+    public enum FileShare : uint
+    {
+        FILE_SHARE_READ = 0x1,
+        FILE_SHARE_WRITE = 0x2,
+        FILE_SHARE_DELETE = 0x4
+    }
+
+    [Flags]
+    public enum FontCharacteristics : uint
+    {
+        FR_PRIVATE = 0x10,
+        FR_NOT_ENUM = 0x20
+    }
+
+    [Flags]
+    public enum GetAdapterAddressesFlags : uint
+    {
+        GAA_FLAG_SKIP_UNICAST = 0x0001,
+        GAA_FLAG_SKIP_ANYCAST = 0x0002,
+        GAA_FLAG_SKIP_MULTICAST = 0x0004,
+        GAA_FLAG_SKIP_DNS_SERVER = 0x0008,
+        GAA_FLAG_INCLUDE_PREFIX = 0x0010,
+        GAA_FLAG_SKIP_FRIENDLY_NAME = 0x0020,
+        GAA_FLAG_INCLUDE_WINS_INFO = 0x0040,
+        GAA_FLAG_INCLUDE_GATEWAYS = 0x0080,
+        GAA_FLAG_INCLUDE_ALL_INTERFACES = 0x0100,
+        GAA_FLAG_INCLUDE_ALL_COMPARTMENTS = 0x0200,
+        GAA_FLAG_INCLUDE_TUNNEL_BINDINGORDER = 0x0400,
+        GAA_FLAG_SKIP_DNS_INFO = 0x0800
+    }
+
+    /// <summary>
+    /// The required-access bits (15-14) of an I/O control code.
+    /// </summary>
+    [Flags]
+    public enum IoControlCodeAccess : uint
+    {
+        FILE_ANY_ACCESS = 0,
+        FILE_READ_ACCESS = 1,
+        FILE_WRITE_ACCESS = 2
+    }
+
+    /// <summary>
+    /// The transfer method (bits 1-0) of an I/O control code.
+    /// </summary>
+    public enum IoControlCodeMethod : uint
+    {
+        METHOD_BUFFERED = 0,
+        METHOD_IN_DIRECT = 1,
+        METHOD_OUT_DIRECT = 2,
+        METHOD_NEITHER = 3
+    }
+
+    /// <summary>
+    /// The device type (bits 31-16) of an I/O control code.
+    /// </summary>
+    public enum IoControlCodeDevice : uint
+    {
+        FILE_DEVICE_BEEP = 0x01,
+        FILE_DEVICE_CD_ROM = 0x02,
+        FILE_DEVICE_CD_ROM_FILE_SYSTEM = 0x03,
+        FILE_DEVICE_CONTROLLER = 0x04,
+        FILE_DEVICE_DATALINK = 0x05,
+        FILE_DEVICE_DFS = 0x06,
+        FILE_DEVICE_DISK = 0x07,
+        FILE_DEVICE_DISK_FILE_SYSTEM = 0x08,
+        FILE_DEVICE_FILE_SYSTEM = 0x09,
+        FILE_DEVICE_INPORT_PORT = 0x0a,
+        FILE_DEVICE_KEYBOARD = 0x0b,
+        FILE_DEVICE_MAILSLOT = 0x0c,
+        FILE_DEVICE_MIDI_IN = 0x0d,
+        FILE_DEVICE_MIDI_OUT = 0x0e,
+        FILE_DEVICE_MOUSE = 0x0f,
+        FILE_DEVICE_MULTI_UNC_PROVIDER = 0x10,
+        FILE_DEVICE_NAMED_PIPE = 0x11,
+        FILE_DEVICE_NETWORK = 0x12,
+        FILE_DEVICE_NETWORK_BROWSER = 0x13,
+        FILE_DEVICE_NETWORK_FILE_SYSTEM = 0x14,
+        FILE_DEVICE_NULL = 0x15,
+        FILE_DEVICE_PARALLEL_PORT = 0x16,
+        FILE_DEVICE_PHYSICAL_NETCARD = 0x17,
+        FILE_DEVICE_PRINTER = 0x18,
+        FILE_DEVICE_SCANNER = 0x19,
+        FILE_DEVICE_SERIAL_MOUSE_PORT = 0x1a,
+        FILE_DEVICE_SERIAL_PORT = 0x1b,
+        FILE_DEVICE_SCREEN = 0x1c,
+        FILE_DEVICE_SOUND = 0x1d,
+        FILE_DEVICE_STREAMS = 0x1e,
+        FILE_DEVICE_TAPE = 0x1f,
+        FILE_DEVICE_TAPE_FILE_SYSTEM = 0x20,
+        FILE_DEVICE_TRANSPORT = 0x21,
+        FILE_DEVICE_UNKNOWN = 0x22,
+        FILE_DEVICE_VIDEO = 0x23,
+        FILE_DEVICE_VIRTUAL_DISK = 0x24,
+        FILE_DEVICE_WAVE_IN = 0x25,
+        FILE_DEVICE_WAVE_OUT = 0x26,
+        FILE_DEVICE_8042_PORT = 0x27,
+        FILE_DEVICE_NETWORK_REDIRECTOR = 0x28,
+        FILE_DEVICE_BATTERY = 0x29,
+        FILE_DEVICE_BUS_EXTENDER = 0x2a,
+        FILE_DEVICE_MODEM = 0x2b,
+        FILE_DEVICE_VDM = 0x2c,
+        FILE_DEVICE_MASS_STORAGE = 0x2d,
+        FILE_DEVICE_SMB = 0x2e,
+        FILE_DEVICE_KS = 0x2f,
+        FILE_DEVICE_CHANGER = 0x30,
+        FILE_DEVICE_SMARTCARD = 0x31,
+        FILE_DEVICE_ACPI = 0x32,
+        FILE_DEVICE_DVD = 0x33,
+        FILE_DEVICE_FULLSCREEN_VIDEO = 0x34,
+        FILE_DEVICE_DFS_FILE_SYSTEM = 0x35,
+        FILE_DEVICE_DFS_VOLUME = 0x36,
+        FILE_DEVICE_SERENUM = 0x37,
+        FILE_DEVICE_TERMSRV = 0x38,
+        FILE_DEVICE_KSEC = 0x39,
+        FILE_DEVICE_FIPS = 0x3a,
+        FILE_DEVICE_INFINIBAND = 0x3b,
+        FILE_DEVICE_VMBUS = 0x3e,
+        FILE_DEVICE_CRYPT_PROVIDER = 0x3f,
+        FILE_DEVICE_WPD = 0x40,
+        FILE_DEVICE_BLUETOOTH = 0x41,
+        FILE_DEVICE_MT_COMPOSITE = 0x42,
+        FILE_DEVICE_MT_TRANSPORT = 0x43,
+        FILE_DEVICE_BIOMETRIC = 0x44,
+        FILE_DEVICE_PMI = 0x45,
+        FILE_DEVICE_EHSTOR = 0x46,
+        FILE_DEVICE_DEVAPI = 0x47,
+        FILE_DEVICE_GPIO = 0x48,
+        FILE_DEVICE_USBEX = 0x49,
+        FILE_DEVICE_CONSOLE = 0x50,
+        FILE_DEVICE_NFP = 0x51,
+        FILE_DEVICE_SYSENV = 0x52,
+        FILE_DEVICE_VIRTUAL_BLOCK = 0x53,
+        FILE_DEVICE_POINT_OF_SERVICE = 0x54
+    }
+
+    [Flags]
+    public enum KeyCreateOptions : uint
+    {
+        REG_OPTION_NON_VOLATILE = 0x0,
+        REG_OPTION_VOLATILE = 0x1,
+        REG_OPTION_CREATE_LINK = 0x2,
+        REG_OPTION_BACKUP_RESTORE = 0x4,
+        REG_OPTION_OPEN_LINK = 0x8,
+        REG_OPTION_DONT_VIRTUALIZE = 0x10
+    }
+
+    public enum KeyCreatedDisposition : uint
+    {
+        REG_CREATED_NEW_KEY = 1,
+        REG_OPENED_EXISTING_KEY = 2
+    }
+
+    [Flags]
+    public enum LoadLibraryFlags : uint
+    {
+        DONT_RESOLVE_DLL_REFERENCES = 0x1,
+        LOAD_LIBRARY_AS_DATAFILE = 0x2,
+        LOAD_WITH_ALTERED_SEARCH_PATH = 0x8,
+        LOAD_IGNORE_CODE_AUTHZ_LEVEL = 0x10,
+        LOAD_LIBRARY_AS_IMAGE_RESOURCE = 0x20,
+        LOAD_LIBRARY_AS_DATAFILE_EXCLUSIVE = 0x40,
+        LOAD_LIBRARY_REQUIRE_SIGNED_TARGET = 0x80,
+        LOAD_LIBRARY_SEARCH_DLL_LOAD_DIR = 0x100,
+        LOAD_LIBRARY_SEARCH_APPLICATION_DIR = 0x200,
+        LOAD_LIBRARY_SEARCH_USER_DIRS = 0x400,
+        LOAD_LIBRARY_SEARCH_SYSTEM32 = 0x800,
+        LOAD_LIBRARY_SEARCH_DEFAULT_DIRS = 0x1000,
+        LOAD_LIBRARY_SAFE_CURRENT_DIRS = 0x2000
+    }
+
+    /// <summary>
+    /// The Attributes of an OBJECT_ATTRIBUTES, and the handle attributes of NtDuplicateObject.
+    /// </summary>
+    [Flags]
+    public enum ObjectAttributes : uint
+    {
+        OBJ_INHERIT = 0x002,
+        OBJ_PERMANENT = 0x010,
+        OBJ_EXCLUSIVE = 0x020,
+        OBJ_CASE_INSENSITIVE = 0x040,
+        OBJ_OPENIF = 0x080,
+        OBJ_OPENLINK = 0x100,
+        OBJ_KERNEL_HANDLE = 0x200,
+        OBJ_FORCE_ACCESS_CHECK = 0x400,
+        OBJ_IGNORE_IMPERSONATED_DEVICEMAP = 0x800,
+        OBJ_DONT_REPARSE = 0x1000
+    }
+
+    public enum ObjectWaitType : uint
+    {
+        WaitAll = 0,
+        WaitAny = 1,
+        WaitNotification = 2,
+        WaitDequeue = 3,
+        WaitDpc = 4
+    }
+
+    [Flags]
+    public enum ProcessCreationFlags : uint
+    {
+        DEBUG_PROCESS = 0x00000001,
+        DEBUG_ONLY_THIS_PROCESS = 0x00000002,
+        CREATE_SUSPENDED = 0x00000004,
+        DETACHED_PROCESS = 0x00000008,
+        CREATE_NEW_CONSOLE = 0x00000010,
+        NORMAL_PRIORITY_CLASS = 0x00000020,
+        IDLE_PRIORITY_CLASS = 0x00000040,
+        HIGH_PRIORITY_CLASS = 0x00000080,
+        REALTIME_PRIORITY_CLASS = 0x00000100,
+        CREATE_NEW_PROCESS_GROUP = 0x00000200,
+        CREATE_UNICODE_ENVIRONMENT = 0x00000400,
+        CREATE_SEPARATE_WOW_VDM = 0x00000800,
+        CREATE_SHARED_WOW_VDM = 0x00001000,
+        CREATE_FORCEDOS = 0x00002000,
+        BELOW_NORMAL_PRIORITY_CLASS = 0x00004000,
+        ABOVE_NORMAL_PRIORITY_CLASS = 0x00008000,
+        INHERIT_PARENT_AFFINITY = 0x00010000,
+        CREATE_PROTECTED_PROCESS = 0x00040000,
+        EXTENDED_STARTUPINFO_PRESENT = 0x00080000,
+        PROCESS_MODE_BACKGROUND_BEGIN = 0x00100000,
+        PROCESS_MODE_BACKGROUND_END = 0x00200000,
+        CREATE_SECURE_PROCESS = 0x00400000,
+        CREATE_BREAKAWAY_FROM_JOB = 0x01000000,
+        CREATE_PRESERVE_CODE_AUTHZ_LEVEL = 0x02000000,
+        CREATE_DEFAULT_ERROR_MODE = 0x04000000,
+        CREATE_NO_WINDOW = 0x08000000,
+        PROFILE_USER = 0x10000000,
+        PROFILE_KERNEL = 0x20000000,
+        PROFILE_SERVER = 0x40000000,
+        CREATE_IGNORE_SYSTEM_DEFAULT = 0x80000000
+    }
+
+    [Flags]
+    public enum REGCLS : uint
+    {
+        REGCLS_SINGLEUSE = 0,
+        REGCLS_MULTIPLEUSE = 1,
+        REGCLS_MULTI_SEPARATE = 2,
+        REGCLS_SUSPENDED = 4,
+        REGCLS_SURROGATE = 8,
+        REGCLS_AGILE = 0x10
+    }
+
+    [Flags]
+    public enum RegistryNotifyFilter : uint
+    {
+        REG_NOTIFY_CHANGE_NAME = 0x1,
+        REG_NOTIFY_CHANGE_ATTRIBUTES = 0x2,
+        REG_NOTIFY_CHANGE_LAST_SET = 0x4,
+        REG_NOTIFY_CHANGE_SECURITY = 0x8,
+        REG_NOTIFY_THREAD_AGNOSTIC = 0x10000000
+    }
+
+    public enum RegistryValueType : uint
+    {
+        REG_NONE = 0,
+        REG_SZ = 1,
+        REG_EXPAND_SZ = 2,
+        REG_BINARY = 3,
+        REG_DWORD = 4,
+        REG_DWORD_BIG_ENDIAN = 5,
+        REG_LINK = 6,
+        REG_MULTI_SZ = 7,
+        REG_RESOURCE_LIST = 8,
+        REG_FULL_RESOURCE_DESCRIPTOR = 9,
+        REG_RESOURCE_REQUIREMENTS_LIST = 10,
+        REG_QWORD = 11
+    }
+
+    [Flags]
+    public enum SectionAttributes : uint
+    {
+        SEC_PARTITION_OWNER_HANDLE = 0x00040000,
+        SEC_64K_PAGES = 0x00080000,
+        SEC_FILE = 0x00800000,
+        SEC_IMAGE = 0x01000000,
+        SEC_PROTECTED_IMAGE = 0x02000000,
+        SEC_RESERVE = 0x04000000,
+        SEC_COMMIT = 0x08000000,
+        SEC_NOCACHE = 0x10000000,
+        SEC_WRITECOMBINE = 0x40000000,
+        SEC_LARGE_PAGES = 0x80000000
+    }
+
+    /// <summary>
+    /// The inherit disposition (SECTION_INHERIT) of NtMapViewOfSection.
+    /// </summary>
+    public enum SectionDisposition : uint
+    {
+        ViewShare = 1,
+        ViewUnmap = 2
+    }
+
+    [Flags]
+    public enum SecurityInformation : uint
+    {
+        OWNER_SECURITY_INFORMATION = 0x00000001,
+        GROUP_SECURITY_INFORMATION = 0x00000002,
+        DACL_SECURITY_INFORMATION = 0x00000004,
+        SACL_SECURITY_INFORMATION = 0x00000008,
+        LABEL_SECURITY_INFORMATION = 0x00000010,
+        ATTRIBUTE_SECURITY_INFORMATION = 0x00000020,
+        SCOPE_SECURITY_INFORMATION = 0x00000040,
+        PROCESS_TRUST_LABEL_SECURITY_INFORMATION = 0x00000080,
+        ACCESS_FILTER_SECURITY_INFORMATION = 0x00000100,
+        BACKUP_SECURITY_INFORMATION = 0x00010000,
+        UNPROTECTED_SACL_SECURITY_INFORMATION = 0x10000000,
+        UNPROTECTED_DACL_SECURITY_INFORMATION = 0x20000000,
+        PROTECTED_SACL_SECURITY_INFORMATION = 0x40000000,
+        PROTECTED_DACL_SECURITY_INFORMATION = 0x80000000
+    }
+
+    public enum ServiceControl : uint
+    {
+        SERVICE_CONTROL_STOP = 0x01,
+        SERVICE_CONTROL_PAUSE = 0x02,
+        SERVICE_CONTROL_CONTINUE = 0x03,
+        SERVICE_CONTROL_INTERROGATE = 0x04,
+        SERVICE_CONTROL_SHUTDOWN = 0x05,
+        SERVICE_CONTROL_PARAMCHANGE = 0x06,
+        SERVICE_CONTROL_NETBINDADD = 0x07,
+        SERVICE_CONTROL_NETBINDREMOVE = 0x08,
+        SERVICE_CONTROL_NETBINDENABLE = 0x09,
+        SERVICE_CONTROL_NETBINDDISABLE = 0x0A,
+        SERVICE_CONTROL_DEVICEEVENT = 0x0B,
+        SERVICE_CONTROL_HARDWAREPROFILECHANGE = 0x0C,
+        SERVICE_CONTROL_POWEREVENT = 0x0D,
+        SERVICE_CONTROL_SESSIONCHANGE = 0x0E,
+        SERVICE_CONTROL_PRESHUTDOWN = 0x0F,
+        SERVICE_CONTROL_TIMECHANGE = 0x10,
+        SERVICE_CONTROL_TRIGGEREVENT = 0x20
+    }
+
+    [Flags]
+    public enum ServiceControlAccepted : uint
+    {
+        SERVICE_ACCEPT_STOP = 0x001,
+        SERVICE_ACCEPT_PAUSE_CONTINUE = 0x002,
+        SERVICE_ACCEPT_SHUTDOWN = 0x004,
+        SERVICE_ACCEPT_PARAMCHANGE = 0x008,
+        SERVICE_ACCEPT_NETBINDCHANGE = 0x010,
+        SERVICE_ACCEPT_HARDWAREPROFILECHANGE = 0x020,
+        SERVICE_ACCEPT_POWEREVENT = 0x040,
+        SERVICE_ACCEPT_SESSIONCHANGE = 0x080,
+        SERVICE_ACCEPT_PRESHUTDOWN = 0x100,
+        SERVICE_ACCEPT_TIMECHANGE = 0x200,
+        SERVICE_ACCEPT_TRIGGEREVENT = 0x400
+    }
+
+    public enum ServiceState : uint
+    {
+        SERVICE_STOPPED = 1,
+        SERVICE_START_PENDING = 2,
+        SERVICE_STOP_PENDING = 3,
+        SERVICE_RUNNING = 4,
+        SERVICE_CONTINUE_PENDING = 5,
+        SERVICE_PAUSE_PENDING = 6,
+        SERVICE_PAUSED = 7
+    }
+
+    [Flags]
+    public enum ServiceType : uint
+    {
+        SERVICE_KERNEL_DRIVER = 0x001,
+        SERVICE_FILE_SYSTEM_DRIVER = 0x002,
+        SERVICE_ADAPTER = 0x004,
+        SERVICE_RECOGNIZER_DRIVER = 0x008,
+        SERVICE_WIN32_OWN_PROCESS = 0x010,
+        SERVICE_WIN32_SHARE_PROCESS = 0x020,
+        SERVICE_USER_SERVICE = 0x040,
+        SERVICE_USERSERVICE_INSTANCE = 0x080,
+        SERVICE_INTERACTIVE_PROCESS = 0x100,
+        SERVICE_PKG_SERVICE = 0x200
+    }
+
+    /// <summary>
+    /// The CreateFlags of NtCreateThreadEx.
+    /// </summary>
+    [Flags]
+    public enum ThreadCreateFlags : uint
+    {
+        THREAD_CREATE_FLAGS_CREATE_SUSPENDED = 0x01,
+        THREAD_CREATE_FLAGS_SKIP_THREAD_ATTACH = 0x02,
+        THREAD_CREATE_FLAGS_HIDE_FROM_DEBUGGER = 0x04,
+        THREAD_CREATE_FLAGS_HAS_SECURITY_DESCRIPTOR = 0x10,
+        THREAD_CREATE_FLAGS_ACCESS_CHECK_IN_TARGET = 0x20,
+        THREAD_CREATE_FLAGS_INITIAL_THREAD = 0x80
+    }
+}
