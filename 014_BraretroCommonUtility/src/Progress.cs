@@ -116,6 +116,19 @@ namespace Braretro.Common.Utility
             CheckAbort();
         }
 
+        /// <summary>
+        /// Counts a further part of the phase, e.g. the bytes of one more chunk, and shows its name.
+        /// </summary>
+        public void StartObject(long count, string name)
+        {
+            lock (_lock)
+            {
+                _done += count;
+                _currentAction = name;
+            }
+            CheckAbort();
+        }
+
         public void PhaseDone()
         {
             lock (_lock)

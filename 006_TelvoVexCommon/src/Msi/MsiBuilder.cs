@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Braretro.Common.Utility;
-using TelvoVex.Common.Exceptions;
 using TelvoVex.Common.Properties;
 using PelvaZa.Config;
 using PelvaZa.Core;
 using PelvaZa.Build.Msi;
 using PelvaZa.Core.Images.Icon;
-using PelvaZa.Layers.Registry;
 
 namespace TelvoVex.Common.Msi {
 	using Msi = PelvaZa.Core.Images.Win32.Msi;
@@ -36,7 +34,7 @@ namespace TelvoVex.Common.Msi {
 			Configuration.RollbackChanges(
 				config,
 				delegate(Configuration c, Stream s, string workingDir) {
-					Vm.Build.VirtualMachineLink.PrebuildConfigChanges(c);
+					PelvaZa.Build.VirtualMachineLink.PrebuildConfigChanges(c);
 
 					string sOutputMsiPath = !string.IsNullOrEmpty(c.Msi.OutputMsiPath) ? c.Msi.OutputMsiPath : Path.ChangeExtension(c.CalculatedOutputFilePath, ".msi");
 					_Package(c.Msi, sOutputMsiPath, c.CalculatedOutputFilePath, c.CreateLiteralSandboxPath(), c.Layers.DefaultLayer.GetAllShortcuts(), c.Layers.DefaultLayer.ProgIds,
@@ -45,7 +43,7 @@ namespace TelvoVex.Common.Msi {
 			);
 		}
 
-		private static void _Package(MsiConfig msiConfig, string sOutputMsiPath, string sApplicationPath, string sSandboxPath, List<Shortcut> alShortcuts, ProgIdCollection alProgIds, ExtensionCollection listExtensions, DefaultProgramCollection listDefaultPrograms, Vm.Core.Images.Icon.ResourceIcon icon, Progress status) {
+		private static void _Package(MsiConfig msiConfig, string sOutputMsiPath, string sApplicationPath, string sSandboxPath, List<Shortcut> alShortcuts, ProgIdCollection alProgIds, ExtensionCollection listExtensions, DefaultProgramCollection listDefaultPrograms, ResourceIcon icon, Progress status) {
 			try {
 				status.StartMarqueePhase(Resources.MsiProgressOverall);
 				status.StartObject(Resources.MsiProgressConfigure);
@@ -60,7 +58,7 @@ namespace TelvoVex.Common.Msi {
 					setup.Database.SummaryInfo.SetStringProperty(Msi.SummaryInfo.PropertySet.Subject, msiConfig.Subject);
 					setup.Database.SummaryInfo.SetStringProperty(Msi.SummaryInfo.PropertySet.Author, msiConfig.Author);
 					setup.Database.SummaryInfo.SetStringProperty(Msi.SummaryInfo.PropertySet.Keywords, msiConfig.Keywords);
-					setup.Database.SummaryInfo.SetStringProperty(Msi.SummaryInfo.PropertySet.Comment, msiConfig.Description);
+					setup.Database.SummaryInfo.SetStringProperty(Msi.SummaryInfo.PropertySet.Comments, msiConfig.Description);
 					// The summary RevisionNumber is the package code. A new braced upper-case GUID
 					// is used on every build, so no two generated packages share one.
 					setup.Database.SummaryInfo.SetStringProperty(Msi.SummaryInfo.PropertySet.RevisionNumber, Guid.NewGuid().ToString("B").ToUpper());

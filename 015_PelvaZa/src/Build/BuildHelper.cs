@@ -19,9 +19,7 @@ namespace PelvaZa.Build
             Action postbuild = null, string postbuildPhaseCaption = null)
         {
             Progress.EnsureNonNull(ref status);
-            // Only a DRM-free build may leave the image without DRM.
-            if (!drmFree)
-                config.VirtualMachine.DisableAllDrm = false;
+            VirtualMachineLink.PrebuildConfigChanges(config, drmFree);
             _RunPhase(status, prebuild, prebuildPhaseCaption);
             if (plugins != null)
                 foreach (var plugin in plugins)

@@ -18,6 +18,11 @@ namespace PelvaZa.Core.Images.Win32.Msi
         RegistryKeys _registryKeys;
         Properties _properties;
         EnvironmentEntries _environment;
+        SummaryInfo _summaryInfo;
+        Upgrades _upgrades;
+        CustomActions _customActions;
+        Icons _icons;
+        Shortcuts _shortcuts;
 
         public IntPtr Handle { get { return _iHandle; } }
 
@@ -35,9 +40,35 @@ namespace PelvaZa.Core.Images.Win32.Msi
         public RegistryKeys RegistryKeys { get { return _registryKeys ?? (_registryKeys = new RegistryKeys(this)); } }
         public Properties Properties { get { return _properties ?? (_properties = new Properties(this)); } }
         public EnvironmentEntries Environment { get { return _environment ?? (_environment = new EnvironmentEntries(this)); } }
+        public SummaryInfo SummaryInfo { get { return _summaryInfo ?? (_summaryInfo = new SummaryInfo(this)); } }
+        public Upgrades Upgrades { get { return _upgrades ?? (_upgrades = new Upgrades(this)); } }
+        public CustomActions CustomActions { get { return _customActions ?? (_customActions = new CustomActions(this)); } }
+        public Icons Icons { get { return _icons ?? (_icons = new Icons(this)); } }
+        public Shortcuts Shortcuts { get { return _shortcuts ?? (_shortcuts = new Shortcuts(this)); } }
+
+        /// <summary>
+        /// Writes the summary information, then commits every change to the package file. A
+        /// database opened in transact mode keeps nothing that is not committed.
+        /// </summary>
+        public void Commit()
+        {
+            _CloseSummaryInfo();
+            if (MsiDll.MsiDatabaseCommit(_iHandle) != 0)
+                throw new MsiException(string.Format(MessageTable.GenericMSIFailureFormat, "DatabaseCommit"));
+        }
+
+        void _CloseSummaryInfo()
+        {
+            if (_summaryInfo != null)
+            {
+                _summaryInfo.Dispose();
+                _summaryInfo = null;
+            }
+        }
 
         public void Dispose()
         {
+            _CloseSummaryInfo();
             if (_iHandle != IntPtr.Zero)
             {
                 MsiDll.MsiCloseHandle(_iHandle);
@@ -86,6 +117,27 @@ namespace PelvaZa.Core.Images.Win32.Msi
         }
 
         protected abstract T CreateRow(Record r);
+
+        /// <summary>
+        /// Inserts a row with the given column values and keeps it under its key.
+        /// </summary>
+        protected void InsertRow(Database db, string sInsert, string sKey, T row, params object[] values)
+        {
+            using (View v = new View(db, sInsert))
+            using (Record r = new Record(values.Length))
+            {
+                for (int i = 0; i < values.Length; i++)
+                {
+                    if (values[i] is int)
+                        r.SetInt(i + 1, (int)values[i]);
+                    else
+                        r.SetString(i + 1, (string)values[i]);
+                }
+                v.Execute(r);
+            }
+            _lRows.Add(row);
+            _dictRows[sKey] = row;
+        }
 
         public int Count { get { return _lRows.Count; } }
 
@@ -141,7 +193,38 @@ namespace PelvaZa.Core.Images.Win32.Msi
 
     public class Components : MsiTable<Component>
     {
-        public Components(Database db) : base(db, "SELECT `Component`, `ComponentId`, `Directory_`, `Attributes` FROM `Component`") { }
+        Database _db;
+
+        public Components(Database db) : base(db, "SELECT `Component`, `ComponentId`, `Directory_`, `Attributes` FROM `Component`") { _db = db; }
+
+        /// <summary>
+        /// The component with that ComponentId, or null.
+        /// </summary>
+        public Component this[Guid guidComponentId]
+        {
+            get
+            {
+                foreach (Component c in this)
+                    if (c.ComponentId == guidComponentId)
+                        return c;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Gives the component a new ComponentId (written braced and upper-case).
+        /// </summary>
+        public void ChangeComponentId(Component component, Guid guidComponentId)
+        {
+            using (View v = new View(_db, "UPDATE `Component` SET `Component`.`ComponentId` = ? WHERE `Component`.`Component` = ?"))
+            using (Record r = new Record(2))
+            {
+                r.SetString(1, guidComponentId.ToString("B").ToUpper());
+                r.SetString(2, component.Id);
+                v.Execute(r);
+            }
+            component.ComponentId = guidComponentId;
+        }
 
         /// <summary>
         /// A component without a ComponentId gets Guid.Empty.
@@ -172,7 +255,21 @@ namespace PelvaZa.Core.Images.Win32.Msi
 
     public class Directories : MsiTable<Directory>
     {
-        public Directories(Database db) : base(db, "SELECT `Directory`, `Directory_Parent`, `DefaultDir` FROM `Directory`") { }
+        Database _db;
+
+        public Directories(Database db) : base(db, "SELECT `Directory`, `Directory_Parent`, `DefaultDir` FROM `Directory`") { _db = db; }
+
+        /// <summary>
+        /// A DefaultDir without a '|' gets its short name put in front, as Shortcut does with its
+        /// file name.
+        /// </summary>
+        public void Add(Directory dir)
+        {
+            if (!dir.DefaultDir.Contains("|"))
+                dir.DefaultDir = MsiDll.CreateDosFilename(dir.DefaultDir) + "|" + dir.DefaultDir;
+            InsertRow(_db, "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES (?,?,?)",
+                dir.DirectoryId, dir, dir.DirectoryId, dir.Directory_Parent, dir.DefaultDir);
+        }
 
         protected override Directory CreateRow(Record r)
         {
@@ -206,6 +303,73 @@ namespace PelvaZa.Core.Images.Win32.Msi
         protected override EnvironmentEntry CreateRow(Record r)
         {
             return new EnvironmentEntry(r.GetString(1), r.GetString(2), r.GetString(3), r.GetString(4));
+        }
+    }
+
+    public class CustomAction
+    {
+        public string Action;
+        public int Type;
+        public string Source;
+        public string Target;
+
+        public CustomAction(string sAction, int iType, string sSource, string sTarget)
+        {
+            Action = sAction;
+            Type = iType;
+            Source = sSource;
+            Target = sTarget;
+        }
+    }
+
+    public class CustomActions : MsiTable<CustomAction>
+    {
+        Database _db;
+
+        public CustomActions(Database db) : base(db, "SELECT `Action`, `Type`, `Source`, `Target` FROM `CustomAction`") { _db = db; }
+
+        protected override CustomAction CreateRow(Record r)
+        {
+            return new CustomAction(r.GetString(1), r.GetInt(2), r.GetString(3), r.GetString(4));
+        }
+
+        public void ChangeTarget(CustomAction action, string sTarget)
+        {
+            using (View v = new View(_db, "UPDATE `CustomAction` SET `CustomAction`.`Target` = ? WHERE `CustomAction`.`Action` = ?"))
+            using (Record r = new Record(2))
+            {
+                r.SetString(1, sTarget);
+                r.SetString(2, action.Action);
+                v.Execute(r);
+            }
+            action.Target = sTarget;
+        }
+    }
+
+    /// <summary>
+    /// The Icon table: icons that shortcuts and the product entry name by key.
+    /// </summary>
+    public class Icons
+    {
+        Database _db;
+
+        public Icons(Database db)
+        {
+            _db = db;
+        }
+
+        /// <summary>
+        /// Adds an icon row whose data is read from the file at sFilePath while the row is inserted.
+        /// </summary>
+        public void Add(string sName, string sFilePath)
+        {
+            using (View v = new View(_db, "INSERT INTO `Icon` (`Name`, `Data`) VALUES (?, ?)"))
+            using (Record r = new Record(2))
+            {
+                r.SetString(1, sName);
+                r.SetStream(2, sFilePath);
+                v.Execute(r);
+            }
         }
     }
 }

@@ -88,6 +88,9 @@ namespace PelvaZa.Core.Images.Win32.Msi
         [DllImport("msi.dll")]
         public static extern int MsiSummaryInfoPersist(IntPtr hSummaryInfo);
 
+        [DllImport("msi.dll")]
+        public static extern int MsiDatabaseCommit(IntPtr hDatabase);
+
         /// <summary>
         /// Makes the 8.3 short name the File and Shortcut tables keep before a '|': letters and
         /// digits only, upper case, a base over 8 characters cut to 6 plus "~1", the extension
