@@ -41,7 +41,18 @@ public static class TokenPrivileges
     /// </summary>
     public static bool EnablePrivilege(string privilege)
     {
-        if (!OpenProcessToken(Process.GetCurrentProcess().Handle, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out var token))
+        IntPtr token;
+        bool opened;
+        try
+        {
+            opened = OpenProcessToken(Process.GetCurrentProcess().Handle, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out token);
+        }
+        catch (DllNotFoundException)
+        {
+            // A system without Windows's process tokens (Mono elsewhere) holds no privilege.
+            return false;
+        }
+        if (!opened)
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());
         }
