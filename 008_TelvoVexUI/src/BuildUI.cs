@@ -96,7 +96,7 @@ namespace TelvoVex.UI {
             if (!EulaManager.DisplayIf(packages, ownerWindow))
                 return false;
 
-            BuildType buildType = app.Config.IsExecutableProjectType ? BuildType.Executable : BuildType.VirtualMachine;
+            BuildType buildType = app.Config.IsExecutableProjectType ? BuildType.Exe : BuildType.XLayer;
 
             // If no plugin claims the project type, then disable showing the build progress window after the build is successfully completed
             bool delay = false;
@@ -162,7 +162,7 @@ namespace TelvoVex.UI {
                                 }
                                 fAnyErrors = !_Build(buildStatus, config, configStream, workingDir, mergeBraretroDependencies, prebuild, prebuildPhaseCaption, postbuild, postbuildPhaseCaption);
                             };
-                        Configuration.RollbackChanges(app, rollback);
+                        Configuration.RollbackChanges(app.Config, rollback);
 
                         TimeSpan timeTaken = DateTime.Now - startTime;
                         // The minimum display time applies only when the dialog auto-closes. For
@@ -216,7 +216,7 @@ namespace TelvoVex.UI {
                     // Must stay equal to the 5 added in CalcPhaseCount.
                     status.SetPhaseCount(5); // Build-Msi
                     var msiBuild = new _MsiBuildDelegate(() => {
-                        MsiBuilder.Package(app, status);
+                        MsiBuilder.Package(app.Config, status);
                         status.End();
                     });
 
@@ -314,7 +314,7 @@ namespace TelvoVex.UI {
             }
 
             Return<RunnableImageSet> imageSetRet = ContainerUtil.Downloader(login)
-                .DownloadRunnableImageSet(DependencyReader.DependenciesOf(config), Enumerable.Empty<Image>(), ImageFetchRule.MayDownload, IsolationLevel.Merged, null, false, true, true);
+                .DownloadRunnableImageSet(DependencyReader.DependenciesOf(config), Enumerable.Empty<Image>(), ImageFetchRule.LocalFirst, IsolationLevel.Merge, null, false, true, true);
 
             if (imageSetRet.IsFailure) {
                 LogManager.Current.Trace(LogManager.TraceLevel.Error, "Failed to resolve dependencies");
@@ -326,7 +326,7 @@ namespace TelvoVex.UI {
             IEnumerable<DownloadedImages> images = imageSetRet.Value.ImagesFlattened;
 
             buildStatus.StartMarqueePhase("Merging hub dependencies");
-            var configs = images.Select(d => new Config.NamedConfiguration(d.Source.PrintIdentifierFull, ConfigStreamerBinary.GetPackageConfig(d.Path))).ToList();
+            var configs = images.Select(d => new PelvaZa.Config.Config.NamedConfiguration(d.Source.PrintIdentifierFull, ConfigStreamerBinary.GetPackageConfig(d.Path, false))).ToList();
 
             foreach (var ent in configs) {
                 // Dependency startup files lose their Default flag. Ones without a tag get a
@@ -386,7 +386,7 @@ namespace TelvoVex.UI {
         public static void Run(IConfigApp app, Window windowOwner) {
             IWin32Window owner = WindowUtil.GetWin32Window(windowOwner);
 
-            if (app.Config.ProjectType == ProjectTypeEnum.BraretroShell) { 
+            if (app.Config.ProjectType == ProjectTypeEnum.Sandbox) { 
                 var credential = LoginControl.TryGetHubLoginRetry(windowOwner);
                 Container.RunContainerWindow.Show(owner, app.Config, credential, true, null);
                 return;
@@ -430,7 +430,7 @@ namespace TelvoVex.UI {
             } else if (!String.IsNullOrEmpty(config.OutputFile)) {
                 initialDirectory = Path.Combine(initialDirectory, Path.ChangeExtension(config.OutputFile, ".xappl"));
             }
-            string filename = SaveFile.Invoke(Resources.ConfigSaveAsTitle, Resources.ConfigFilter, initialDirectory);
+            string filename = SaveFile.Invoke(owner, Resources.ConfigSaveAsTitle, Resources.ConfigFilter, initialDirectory);
             if (!String.IsNullOrEmpty(filename)) {
                 _DoAsyncSaveConfig(owner, config, filename);
                 return true;
@@ -552,7 +552,7 @@ namespace TelvoVex.UI {
             // For example, an executable project gives the filter "(*.exe)|*.exe|All files
             // (*.*)|*.*".
             string sExtension = config.IsExecutableProjectType ? ".exe" : ".svm";
-            string filename = SaveFile.Invoke(Resources.BuildSaveAsTitle, String.Format("(*{0})|*{0}|All files (*.*)|*.*", sExtension), config.CalculatedOutputFileName);
+            string filename = SaveFile.Invoke(null, Resources.BuildSaveAsTitle, String.Format("(*{0})|*{0}|All files (*.*)|*.*", sExtension), Path.GetFileName(config.CalculatedOutputFilePath));
             if (!String.IsNullOrEmpty(filename)) {
                 // The chosen path is split into OutputLocation and OutputFile, so
                 // CalculatedOutputFilePath is no longer empty afterwards.

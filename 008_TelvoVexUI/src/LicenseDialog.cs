@@ -19,7 +19,7 @@ namespace TelvoVex.UI
 		public static bool Show(Window owner, IConfigApp app)
 		{
 			bool ret = false;
-			Util.EnsureOnSTAThread(() =>
+			Braretro.Client.Controls.Util.EnsureOnSTAThread(() =>
 			{
 				LicenseDialog dlg = new LicenseDialog(owner, FeatureFlags.AcceptBraretroAccountForLicense());
 				ret = dlg.ShowDialog();

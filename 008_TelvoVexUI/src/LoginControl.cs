@@ -25,7 +25,7 @@ namespace TelvoVex.UI
 				}
 				
 				Credential trust;
-				LoginDialog.Show(windowOwner, defaultServer, false, out trust);
+				Login.LoginDialog.Show(windowOwner, defaultServer, false, out trust);
 				if (null == trust)	// User cancelled dialog box
 					return null;
 

@@ -67,8 +67,16 @@ namespace PelvaZa.Config
 
         public Layer DefaultLayer => this["Default"];
 
-        /// <summary>The layer that edits and merged sandbox changes go to: the Default layer.</summary>
-        public Layer ActiveLayer => DefaultLayer;
+        private string _activeLayerName = "Default";
+
+        /// <summary>The layer that edits and merged sandbox changes go to: the Default layer unless another was made active.</summary>
+        public Layer ActiveLayer => this[_activeLayerName] ?? DefaultLayer;
+
+        /// <summary>Makes the layer of that name the active one (read by name each time).</summary>
+        public void SetActiveLayer(string sName)
+        {
+            _activeLayerName = sName;
+        }
 
         public Layer GetSystemLayer(SystemLayer layer)
         {

@@ -57,11 +57,11 @@ namespace TelvoVex.UI.Controls
             {
                 switch (_type)
                 {
-                    case ProjectTypeEnum.ManagedEnvironmentStandAloneExe:
+                    case ProjectTypeEnum.Application:
                         return "Standalone/ISV Application (EXE)";
-                    case ProjectTypeEnum.Package:
+                    case ProjectTypeEnum.Component:
                         return "Layer (SVM)";
-                    case ProjectTypeEnum.VmComponentApplicationEXE:
+                    case ProjectTypeEnum.Sandbox:
                         return "Portable Application (EXE)";
                     default:
                         // An unlisted type shows as an empty entry.
@@ -80,9 +80,9 @@ namespace TelvoVex.UI.Controls
         public OutputSettingsControl(IConfigApp refresh) : this()
         {
             _refresh = refresh;
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Package));
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.ManagedEnvironmentStandAloneExe));
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.VmComponentApplicationEXE));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Component));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Application));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Sandbox));
         }
 
         public void RefreshSettings()
@@ -105,7 +105,7 @@ namespace TelvoVex.UI.Controls
             string newExtension = ".exe";
             switch ((ProjectTypeEnum)type)
             {
-                case ProjectTypeEnum.ManagedEnvironmentStandAloneExe:
+                case ProjectTypeEnum.Application:
                     if (!FeatureFlags.IsAllowedToBuildStandaloneExe())
                     {
                         Dialogs.ShowUpsellDialog(Application.Current.MainWindow);
@@ -115,12 +115,12 @@ namespace TelvoVex.UI.Controls
                         return;
                     }
                     break;
-                case ProjectTypeEnum.Package:
+                case ProjectTypeEnum.Component:
                     newExtension = ".svm";
                     // Packages always turn off diagnostic mode.
                     _refresh.Config.Output.DiagnosticMode = false;
                     break;
-                case ProjectTypeEnum.VmComponentApplicationEXE:
+                case ProjectTypeEnum.Sandbox:
                     break;
                 default:
                     throw new InvalidOperationException("Unknown project type");
@@ -154,7 +154,7 @@ namespace TelvoVex.UI.Controls
             CommonSaveFileDialog fd = new CommonSaveFileDialog(TelvoVex.UI.Resources.BuildSaveAsTitle);
             fd.InitialDirectory = BuildUI.GetFileDialogInitialDirectory(config);
             fd.EnsurePathExists = false;
-            fd.DefaultFileName = config.CalculatedOutputFileName;
+            fd.DefaultFileName = Path.GetFileName(config.CalculatedOutputFilePath);
             fd.Filters.Add(new CommonFileDialogFilter("Braretro Image", "*" + extension));
             fd.Filters.Add(new CommonFileDialogFilter("All Files", "*.*"));
 

@@ -128,12 +128,12 @@ namespace TelvoVex.UI.Import
 								/// All layers are private for LCA
 								foreach(var root in layer.Filesystem.Roots)
 								{
-									_IsolateRecurse(root, VirtualNodeIsolation.POLICY_ACCESS_PRIVATE, true);
+									_IsolateRecurse(root, VirtualNodeIsolation.Full, true);
 								}
 
 								foreach(var root in layer.Registry.Roots)
 								{
-									_IsolateRecurse(root, VirtualNodeIsolation.POLICY_ACCESS_PRIVATE, true);
+									_IsolateRecurse(root, VirtualNodeIsolation.Full, true);
 								}
 							}
 
@@ -159,7 +159,7 @@ namespace TelvoVex.UI.Import
 								{
 									// This assigns directly, so it can lower isolation, unlike
 									// _IsolateRecurse.
-									dirNode.Isolation = VirtualNodeIsolation.POLICY_ACCESS_PUBLIC;
+									dirNode.Isolation = VirtualNodeIsolation.Merge;
 								}
 							}
 
@@ -169,13 +169,13 @@ namespace TelvoVex.UI.Import
 							{
 								// The root itself keeps its isolation; only its descendants are
 								// raised.
-								_IsolateRecurse(programFilesDir, VirtualNodeIsolation.POLICY_ACCESS_PASSTHROUGH, false);
+								_IsolateRecurse(programFilesDir, VirtualNodeIsolation.Merge, false);
 							}
 
 							programFilesDir = layer.Filesystem.Roots["@PROGRAMFILES@"];
 							if(null != programFilesDir)
 							{
-								_IsolateRecurse(programFilesDir, VirtualNodeIsolation.POLICY_ACCESS_PASSTHROUGH, false);
+								_IsolateRecurse(programFilesDir, VirtualNodeIsolation.Merge, false);
 							}
 						}
 					}

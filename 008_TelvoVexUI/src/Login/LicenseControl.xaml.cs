@@ -91,7 +91,7 @@ namespace TelvoVex.UI.Login
 
                 if (!licCert.IsValid(_productCode, _publicKey, CommonSettings.AcceptProductCodeALL, CommonSettings.RequiresAccount))
                 {
-                    validator.Text = TelvoVex.Common.Resources.MsgSiteLicenseEnteredInvalid;
+                    validator.Text = TelvoVex.UI.Resources.MsgSiteLicenseEnteredInvalid;
                     validator.Visibility = Visibility.Visible;
                     return;
                 }
@@ -100,7 +100,7 @@ namespace TelvoVex.UI.Login
                 // the invalid message.
                 if (licCert.IsExpired)
                 {
-                    validator.Text = TelvoVex.Common.Resources.MsgSiteLicenseEnteredExpired;
+                    validator.Text = TelvoVex.UI.Resources.MsgSiteLicenseEnteredExpired;
                     validator.Visibility = Visibility.Visible;
                     return;
                 }

@@ -117,5 +117,13 @@ namespace TelvoVex.UI.Login
 			this.InitializeComponent();
 			this.Initialize(parent, username, defaultServer, forceBraretroNetServer);
 		}
+
+		/// <summary>
+		/// The user name and password step for a server already chosen: signs in to that server.
+		/// </summary>
+		public static ServerLoginControl ForServer(BaseWindow parent, System.Uri server)
+		{
+			return new ServerLoginControl(parent, null, server.AbsoluteUri, false);
+		}
 	}
 }

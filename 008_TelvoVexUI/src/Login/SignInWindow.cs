@@ -141,7 +141,7 @@ namespace TelvoVex.UI.Login
                 case ServerAuthKind.Unknown:
                     _serverStep.ShowError(string.Format(Messages.LoginServerUnreachable, server.Host));
                     break;
-                case ServerAuthKind.Client:
+                case ServerAuthKind.OAuth:
                     _browserServer = server;
                     _browserStep = new BrowserSignInControl(server.Host);
                     _NextStep(_browserStep);

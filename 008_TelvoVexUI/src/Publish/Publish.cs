@@ -53,7 +53,7 @@ namespace TelvoVex.UI.Publish {
       _app = app;
       // Build output goes to LocalApplicationData\<Publisher>\PushBuild. This directory is
       // released in Dispose.
-      _workingDir = new TempDirectory(Path.Combine(Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData),
+      _workingDir = new TempDirectory(Path.Combine(System.Environment.GetFolderPath (System.Environment.SpecialFolder.LocalApplicationData),
         string.Format("{0}\\PushBuild", AppSettings.Publisher)));
     }
 
@@ -148,7 +148,7 @@ namespace TelvoVex.UI.Publish {
       try {
         // The build runs as a virtual machine project into the working directory. The finally
         // block restores the type and paths.
-        _app.Config.ProjectType = ProjectTypeEnum.VirtualMachine;
+        _app.Config.ProjectType = ProjectTypeEnum.Component;
         _app.Config.OutputLocation = _workingDir.TempPath;
         if (mergeLayers) {
           // if we're merging the layers, the first image in the layers collection

@@ -64,7 +64,7 @@ namespace TelvoVex.UI.Snapshot
         public static bool TakeAfterSnapshot(IWin32Window owner, Common.Snapshot.Snapshot snapBefore,
             IConfigApp configApp)
         {
-            string dirpath = FileDialogs.OpenFolder.Invoke("Select Output Folder", null);
+            string dirpath = FileDialogs.OpenFolder.Invoke(new Controls.WindowOrForm(owner), "Select Output Folder", null);
             if (string.IsNullOrEmpty(dirpath))
             {
                 // A cancelled folder choice returns before any snapshot work starts.

@@ -156,7 +156,7 @@ namespace TelvoVex.UI.Wizard.Import
 
 		private void buttonBrowse_Click(object sender, EventArgs e)
 		{
-			var path = OpenFolder.Invoke(null, textBoxOutput.Text);
+			var path = OpenFolder.Invoke(WizardForm, null, textBoxOutput.Text);
 			if (!String.IsNullOrEmpty(path))
 			{
 				textBoxOutput.Text = path;

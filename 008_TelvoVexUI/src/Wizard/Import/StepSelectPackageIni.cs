@@ -89,7 +89,7 @@ namespace TelvoVex.UI.Wizard.Import
 
 		private void buttonBrowse_Click(object sender, EventArgs e)
 		{
-			var path = OpenFile.Invoke("Select Installation File", Resources.ImportPackageFilter, textBoxConfig.Text);
+			var path = OpenFile.Invoke(WizardForm, "Select Installation File", Resources.ImportPackageFilter, textBoxConfig.Text);
 			// Cancelling the dialog leaves the typed path unchanged.
 			if (!String.IsNullOrEmpty(path))
 			{

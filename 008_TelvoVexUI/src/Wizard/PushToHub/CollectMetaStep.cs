@@ -61,7 +61,7 @@ namespace TelvoVex.UI.Wizard.PushToHub
 
             // A remembered namespace wins. Otherwise the username is used, keeping only the
             // characters that Namespace.Parse accepts.
-            SetMetadata(_remembered.repoNamespace ?? _NormalizeImageNamespace(_cred.Username));
+            SetMetadata(_remembered.repoNamespace ?? _NormalizeImageNamespace(_cred.Username), null, null);
 
             // Stays disabled until _worker_RunWorkerCompleted re-enables it on the UI thread.
             _EnableForm(false);
@@ -233,11 +233,11 @@ namespace TelvoVex.UI.Wizard.PushToHub
                         {
                             try
                             {
-                                using (var fileStream = file.GetStream())
+                                using (var fileStream = file.CreateStream())
                                 {
                                     if (fileStream != null)
                                     {
-                                        string directory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), string.Format("{0}\\SuggestFileName", AppSettings.Publisher));
+                                        string directory = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), string.Format("{0}\\SuggestFileName", AppSettings.Publisher));
 
                                         using (TempDirectory tempDirectory = new TempDirectory(directory))
                                         {

@@ -42,7 +42,7 @@ namespace TelvoVex.UI.Wizard.PushToHub
             // /admin/hub/.
             var uri = new System.Uri(cred.Server.PortalRoot ?? cred.Server.Domain, isBraretroNet ? "" : "/admin/hub/");
 
-            Util.OpenUrl(uri.AbsoluteUri);
+            TelvoVex.Common.Utility.Util.OpenUrl(uri.AbsoluteUri);
         }
 
         protected override void Dispose(bool disposing)

@@ -33,12 +33,12 @@ namespace TelvoVex.UI.Wizard.Snapshot
             var dir = filesystem.GetDir(@"@PROGRAMFILES@\JDEdwards");
             if (dir != null)
             {
-                _IsolateRecurse(dir, VirtualNodeIsolation.Runtime);
+                _IsolateRecurse(dir, VirtualNodeIsolation.Full);
             }
             dir = filesystem.GetDir(@"@PROGRAMFILESX86@\JDEdwards");
             if (dir != null)
             {
-                _IsolateRecurse(dir, VirtualNodeIsolation.Runtime);
+                _IsolateRecurse(dir, VirtualNodeIsolation.Full);
             }
 
             // Anything captured under the common documents folder in the default layer is removed.
@@ -58,7 +58,7 @@ namespace TelvoVex.UI.Wizard.Snapshot
             Layer layer = new Layer(config);
             config.Layers.Add(layer);
             layer.Name = "hide-icuuc.dll";
-            layer.Condition = new LayerFileCondition(LayerCondition.Operator.IfDoesNotExist, @"@SYSWOW64@\icuuc.dll");
+            layer.Condition = new LayerFileCondition(LayerCondition.Operator.DoesNotExist, @"@SYSWOW64@\icuuc.dll");
             layer.Filesystem.GetFile(@"@SYSWOW64@\icuuc.dll", true).Isolation = VirtualNodeIsolation.Hide;
 
             return null;

@@ -41,8 +41,8 @@ namespace TelvoVex.UI.Wizard.Snapshot {
         /// </summary>
         private void _DoIsolate() {
             var config = ((ConfigWizardBase)this.Wizard).App.Config;
-            _SetTypelibRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Regular);
-            _SetInstallerRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Regular);
+            _SetTypelibRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Full);
+            _SetInstallerRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Full);
         }
 
         /// <summary>
@@ -51,8 +51,8 @@ namespace TelvoVex.UI.Wizard.Snapshot {
         /// </summary>
         private void _DoInterop() {
             var config = ((ConfigWizardBase)this.Wizard).App.Config;
-            _SetTypelibRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Unisolated);
-            _SetInstallerRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Unisolated);
+            _SetTypelibRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Merge);
+            _SetInstallerRegistryIso(config.Layers.DefaultLayer.Registry, VirtualNodeIsolation.Merge);
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace TelvoVex.UI.Wizard.Snapshot {
             var layer = new Layer(wizard.App.Config);
             layer.Name = "Pre-Win10-System-Files";
             // This layer applies only when the OS is Win8_1.
-            layer.Condition = new LayerOSCondition(LayerCondition.Operator.Is, LayerOSCondition.OSValue.Win8_1);
+            layer.Condition = new LayerOSCondition(LayerCondition.Operator.Equal, LayerOSCondition.OSValue.Win81);
             wizard.App.Config.Layers.Add(layer);
 
             _MoveFsNodesToNewLayer(layer, _GetSystem32FilesToMove(wizard.App.Config).ToList());
