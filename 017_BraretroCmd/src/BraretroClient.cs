@@ -19,7 +19,8 @@ namespace Braretro.Cmd
 		/// </summary>
 		public static string FindLatestBin(string fileName)
 		{
-			string currentExeFile = Process.GetCurrentProcess().MainModule.FileName;
+			// Under Mono the process's file is mono's; the program's own file is the entry assembly.
+			string currentExeFile = Type.GetType("Mono.Runtime") != null ? System.Reflection.Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
 			string path = Path.GetDirectoryName(currentExeFile);
 			string exePath = Path.Combine(path, fileName);
 			if (File.Exists(exePath))

@@ -48,7 +48,7 @@ namespace Braretro.Cmd.Images
         public string GetRemoteDisplayName(HubApi hubApi)
         {
             var baseRepoUrlDocker = hubApi.RepoBaseUrl((string)Namespace, (string)Name);
-            var baseUrl = baseRepoUrlDocker.Scheme + "://" + baseRepoUrlDocker.Host;
+            var baseUrl = baseRepoUrlDocker.GetLeftPart(UriPartial.Authority);
             var url = "";
             if (Namespace.IsGlobalOrUnspecified)
             {
