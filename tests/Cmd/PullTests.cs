@@ -14,7 +14,7 @@ public class PullTests
 {
     private static readonly string ExePath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "braretro.exe");
 
-    private static (int Code, string Output) Braretro(string root, System.Uri hub, string args)
+    internal static (int Code, string Output) Braretro(string root, System.Uri hub, string args)
     {
         var info = new ProcessStartInfo("mono", $"\"{ExePath}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         info.EnvironmentVariables["TURBOROOT"] = root;

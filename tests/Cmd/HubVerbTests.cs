@@ -1,0 +1,206 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Braretro.Common.Utility;
+using Braretro.XStream.Model.Assets;
+using Braretro.XStream.Model.Build;
+using PelvaZa.Config;
+using Xunit;
+
+namespace Braretro.Tests.Cmd;
+
+/// <summary>The verbs that talk to the Hub (and, through ksync.exe, copy to it), run as Main runs them.</summary>
+public class HubVerbTests
+{
+    /// <summary>A Hub stand-in on a free port, serving a fresh folder that knows alice (password "secret", API key "key-alice").</summary>
+    private sealed class Hub : IDisposable
+    {
+        private readonly TempDirectory _dir = new TempDirectory();
+        private readonly HubServer.HubServer _server;
+        public string Folder => Path.Combine(_dir.TempPath, "hub");
+
+        public Hub()
+        {
+            HubServer.HubServer.AddAccount(Folder, "users", "alice", "secret");
+            HubServer.HubServer.AddAccount(Folder, "api-keys", "key-alice", "alice");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _server = new HubServer.HubServer(Folder, port);
+        }
+
+        public string Local(string name) => Path.Combine(_dir.TempPath, name);
+
+        public (int Code, string Output) Run(string root, string args) => PullTests.Braretro(Local(root), _server.Root, args);
+
+        /// <summary>Puts an image (an empty configuration) in the Hub's folder under a tag; returns its hash.</summary>
+        public string AddImage(string repoDir, string tag)
+        {
+            var image = Local(Guid.NewGuid().ToString("N"));
+            using (var fs = File.Create(image))
+            {
+                new ConfigStreamerBinary(new Configuration()).Save(fs);
+            }
+            string hash;
+            using (var sha = SHA256.Create())
+            {
+                hash = string.Concat(sha.ComputeHash(File.ReadAllBytes(image)).Select(b => b.ToString("x2")));
+            }
+            var repo = Path.Combine(Folder, repoDir);
+            Directory.CreateDirectory(Path.Combine(repo, "images"));
+            Directory.CreateDirectory(Path.Combine(repo, "tags"));
+            File.Copy(image, Path.Combine(repo, "images", hash + ".svm"), true);
+            File.WriteAllText(Path.Combine(repo, "tags", tag), hash);
+            return hash;
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            _dir.Dispose();
+        }
+    }
+
+    [Fact]
+    public void LoginChecksThePasswordAndTheApiKeyWithTheHub()
+    {
+        using var hub = new Hub();
+        var (code, output) = hub.Run("a", "login alice wrong");
+        Assert.True(code != 0 && output.Contains("Wrong user name or password"), output);
+        Assert.False(File.Exists(Path.Combine(hub.Local("a"), "user.json")), output);
+
+        (code, output) = hub.Run("a", "login alice secret");
+        Assert.True(code == 0 && output.Contains("Logged in as alice"), output);
+
+        (code, output) = hub.Run("b", "login --api-key=key-alice");
+        Assert.True(code == 0 && output.Contains("Logged in as alice"), output);
+        (code, output) = hub.Run("c", "login --api-key=key-bob");
+        Assert.True(code != 0 && output.Contains("Wrong user name or password"), output);
+    }
+
+    [Fact]
+    public void SearchListsTheMatchingRepositoriesOfTheHub()
+    {
+        using var hub = new Hub();
+        hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.AddImage("users/bob/repos/other", "1.0");
+        hub.Run("a", "login alice secret");
+
+        var (code, output) = hub.Run("a", "search too");
+
+        Assert.True(code == 0, output);
+        Assert.Contains("alice/tool", output);
+        Assert.DoesNotContain("bob/other", output);
+    }
+
+    [Fact]
+    public void VmAndVmsShowTheRuntimeVersionOnTheHub()
+    {
+        using var hub = new Hub();
+        hub.AddImage("global/repos/xvm", "9.1.0.5");
+        hub.Run("a", "login alice secret");
+
+        var (code, output) = hub.Run("a", "vm");
+        Assert.True(code == 0 && output.Contains("9.1.0.5"), output);
+        (code, output) = hub.Run("a", "vms");
+        Assert.True(code == 0 && output.Contains("9.1.0.5"), output);
+    }
+
+    [Fact]
+    public void PushedImageLandsInTheHubAndPullsBackIntoAnotherRoot()
+    {
+        using var hub = new Hub();
+        var hash = hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.Run("a", "login alice secret");
+        hub.Run("a", "pull alice/tool");
+
+        var (code, output) = hub.Run("a", "push alice/tool alice/copy:2.0");
+
+        Assert.True(code == 0, output);
+        var repo = Path.Combine(hub.Folder, "users", "alice", "repos", "copy");
+        Assert.True(File.Exists(Path.Combine(repo, "images", hash + ".svm")), output);
+        Assert.Equal(hash, File.ReadAllText(Path.Combine(repo, "tags", "2.0")));
+        (code, output) = hub.Run("b", "pull alice/copy:2.0");
+        Assert.True(code == 0, output);
+        Assert.True(File.Exists(Path.Combine(hub.Local("b"), "repo", "images", hash + ".svm")), output);
+    }
+
+    [Fact]
+    public void PushIntoAnotherUsersNamespaceIsRefused()
+    {
+        using var hub = new Hub();
+        var hash = hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.Run("a", "login alice secret");
+        hub.Run("a", "pull alice/tool");
+
+        var (code, output) = hub.Run("a", "push alice/tool bob/copy:2.0");
+
+        Assert.True(code != 0, output);
+        Assert.False(Directory.Exists(Path.Combine(hub.Folder, "users", "bob")), output);
+    }
+
+    [Fact]
+    public void PushmUploadsTheModelAndRegistersItsRevision()
+    {
+        using var hub = new Hub();
+        hub.AddImage("global/repos/xvm", "9.1.0.5");
+        var hash = hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.Run("a", "login alice secret");
+        hub.Run("a", "pull alice/tool");
+        var model = hub.Local("model");
+        Directory.CreateDirectory(model);
+        foreach (var type in new[] { AssetTypes.AppConfig, AssetTypes.Prefetch, AssetTypes.Model, AssetTypes.ObjectIndex })
+        {
+            File.WriteAllText(Path.Combine(model, ModelCompiler.GetStreamFilename(type, 0)), type.ToString());
+        }
+
+        var (code, output) = hub.Run("a", $"pushm alice/tool \"{model}\"");
+
+        Assert.True(code == 0, output);
+        var stream = Path.Combine(hub.Folder, "users", "alice", "repos", "tool", "streams", hash);
+        Assert.Equal("0", File.ReadAllText(Path.Combine(stream, "revisions")).Trim());
+        Assert.True(File.Exists(Path.Combine(stream, "revs", "0", ModelCompiler.GetStreamFilename(AssetTypes.Prefetch, 0))), output);
+    }
+
+    [Fact]
+    public void PushrUploadsARecipeThatHarvestDownloads()
+    {
+        using var hub = new Hub();
+        hub.AddImage("global/repos/xvm", "9.1.0.5");
+        hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.Run("a", "login alice secret");
+        var recipe = hub.Local("recipe");
+        Directory.CreateDirectory(Path.Combine(recipe, "files"));
+        File.WriteAllText(Path.Combine(recipe, "braretro.me"), "cmd echo hi\n");
+        File.WriteAllText(Path.Combine(recipe, "files", "data.txt"), "data");
+
+        var (code, output) = hub.Run("a", $"pushr alice/tool:1.0 \"{recipe}\"");
+        Assert.True(code == 0, output);
+        Assert.Single(Directory.GetDirectories(Path.Combine(hub.Folder, "users", "alice", "repos", "tool", "recipes")));
+
+        // harvest goes on to build the recipe in a container, on the VM runtime and the clean base image.
+        (code, output) = hub.Run("a", "harvest alice/tool:1.0");
+        Assert.Contains("Pull complete.", output);
+        Assert.True(output.Contains("Step 0: cmd"), output);
+    }
+
+    [Fact]
+    public void InstalliRegistersADeviceKeyWithTheHub()
+    {
+        using var hub = new Hub();
+        hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.Run("a", "login alice secret");
+
+        // installi goes on to install the image, which needs what the container issue mends.
+        var (_, output) = hub.Run("a", "installi alice/tool");
+
+        var keys = Directory.GetFiles(Path.Combine(hub.Folder, "accounts", "device-keys"));
+        Assert.True(keys.Length == 1, output);
+        Assert.Contains("\"user\": \"alice\"", File.ReadAllText(keys[0]));
+        Assert.Contains(Path.GetFileNameWithoutExtension(keys[0]), File.ReadAllText(Path.Combine(hub.Local("a"), "device-keys.json")));
+    }
+}
