@@ -8,7 +8,7 @@ using Braretro.Common.Shared;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
 using TelvoVex.Common.Snapshot;
-using TelvoVex.UI.Interop.FileDialogs;
+using TelvoVex.UI.Interop;
 using TelvoVex.UI.Wizard;
 using TelvoVex.UI.Wizard.Snapshot;
 
@@ -64,7 +64,7 @@ namespace TelvoVex.UI.Snapshot
         public static bool TakeAfterSnapshot(IWin32Window owner, Common.Snapshot.Snapshot snapBefore,
             IConfigApp configApp)
         {
-            string dirpath = FileDialogs.OpenFolder.Invoke("Select Output Folder", null);
+            string dirpath = FileDialogs.OpenFolder.Invoke(new Controls.WindowOrForm(owner), "Select Output Folder", null);
             if (string.IsNullOrEmpty(dirpath))
             {
                 // A cancelled folder choice returns before any snapshot work starts.
