@@ -45,11 +45,11 @@ namespace TelvoVex.Controls
             {
                 switch (_type)
                 {
-                    case ProjectTypeEnum.Native:
+                    case ProjectTypeEnum.Application:
                         return "Standalone/ISV Application (EXE)";
-                    case ProjectTypeEnum.Script:
+                    case ProjectTypeEnum.Component:
                         return "Layer (SVM)";
-                    case ProjectTypeEnum.Virtual:
+                    case ProjectTypeEnum.Sandbox:
                         return "Portable Application (EXE)";
                     default:
                         return "";
@@ -71,9 +71,9 @@ namespace TelvoVex.Controls
 
             // Items are added only by this constructor; a control made with the parameterless one
             // has an empty list and a null config source.
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Script));
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Native));
-            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Virtual));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Component));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Application));
+            projectType.Items.Add(new ProjectTypeItem(ProjectTypeEnum.Sandbox));
         }
 
         public void RefreshSettings()
@@ -95,9 +95,9 @@ namespace TelvoVex.Controls
             // including the revert below, changes nothing.
             if (_refresh.Config.ProjectType == item) return;
             var ext = ".exe";
-            switch (item)
+            switch ((ProjectTypeEnum)item)
             {
-                case ProjectTypeEnum.Native:
+                case ProjectTypeEnum.Application:
                     // Without the feature the selection is put back to the saved type and nothing
                     // in the config is changed.
                     if (!FeatureFlags.IsAllowedToBuildStandaloneExe())
@@ -108,13 +108,13 @@ namespace TelvoVex.Controls
                         return;
                     }
                     break;
-                case ProjectTypeEnum.Script:
+                case ProjectTypeEnum.Component:
                     // Layers use .svm, and diagnostic mode is switched off for them.
                     ext = ".svm";
                     _refresh.Config.Output.DiagnosticMode = false;
 
                     break;
-                case ProjectTypeEnum.Virtual:
+                case ProjectTypeEnum.Sandbox:
                     break;
                 default:
                     throw new InvalidOperationException("Unknown project type");
@@ -149,7 +149,7 @@ namespace TelvoVex.Controls
             var dlg = new CommonSaveFileDialog(UI.Resources.BuildSaveAsTitle);
             dlg.InitialDirectory = BuildUI.GetFileDialogInitialDirectory(config);
             dlg.EnsurePathExists = false;
-            dlg.DefaultFileName = config.CalculatedOutputFileName;
+            dlg.DefaultFileName = Path.GetFileName(config.CalculatedOutputFilePath);
             dlg.Filters.Add(new CommonFileDialogFilter("Braretro Image", $"*{type}"));
             dlg.Filters.Add(new CommonFileDialogFilter("All Files", "*.*"));
 
