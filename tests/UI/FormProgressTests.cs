@@ -21,6 +21,8 @@ public sealed class DisplayFixture : IDisposable
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
             return;
         int display = 90 + Process.GetCurrentProcess().Id % 400;
+        while (File.Exists($"/tmp/.X{display}-lock"))
+            display++;
         _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{display} -screen 0 1024x768x24 -nolisten tcp")
         {
             UseShellExecute = false,
@@ -41,8 +43,11 @@ public sealed class DisplayFixture : IDisposable
     {
         if (_xvfb == null)
             return;
-        _xvfb.Kill();
-        _xvfb.WaitForExit(5000);
+        // SIGTERM, so that Xvfb removes its lock file (Kill would leave it behind).
+        if (!_xvfb.HasExited)
+            Process.Start("kill", $"-TERM {_xvfb.Id}").WaitForExit(5000);
+        if (!_xvfb.WaitForExit(5000))
+            _xvfb.Kill();
         _xvfb.Dispose();
     }
 }
