@@ -9,7 +9,7 @@ namespace Braretro.Tests.UI;
 /// <summary>
 /// WinForms needs an X display under Mono: without one, an Xvfb of our own is started for the tests.
 /// Every WinForms test joins the "Display" collection, so they share the display and never run two
-/// message loops at once.
+/// message loops at once; the collection runs alone, after the tests that run in parallel.
 /// </summary>
 public sealed class DisplayFixture : IDisposable
 {
@@ -51,5 +51,5 @@ public sealed class DisplayFixture : IDisposable
     }
 }
 
-[CollectionDefinition("Display")]
+[CollectionDefinition("Display", DisableParallelization = true)]
 public class DisplayCollection : ICollectionFixture<DisplayFixture> { }
