@@ -19,8 +19,9 @@ namespace Braretro.Cmd
 		/// </summary>
 		public static string FindLatestBin(string fileName)
 		{
-			// Under Mono the process's file is mono's; the program's own file is the entry assembly.
-			string currentExeFile = Type.GetType("Mono.Runtime") != null ? System.Reflection.Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
+			// Under Mono the process's file is mono's; the program's own file is the entry assembly (in a host
+			// without one, such as a test runner, the application's base folder).
+			string currentExeFile = Type.GetType("Mono.Runtime") != null ? (System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName)) : Process.GetCurrentProcess().MainModule.FileName;
 			string path = Path.GetDirectoryName(currentExeFile);
 			string exePath = Path.Combine(path, fileName);
 			if (File.Exists(exePath))
