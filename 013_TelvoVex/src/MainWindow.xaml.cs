@@ -48,7 +48,7 @@ namespace TelvoVex
 				_AddPanel(header, plugin.UserControl, plugin.RefreshGui, plugin.Reset);
 			}
 
-			RefreshGuiState();
+			Reset();
 			// Asked once the window is shown, so the dialog has an owner.
 			ContentRendered += (s, e) =>
 			{
