@@ -112,7 +112,8 @@ namespace TelvoVex.UI.Merge
 
             if ( ! LongFile.FileExists ( this.textBoxPath32.Text ) )
                 {
-                MessageBox.Show ( this, string.Format ( Resources.SnapshotFileDNEFormat, this.textBoxPath32.Text ),
+                MessageBox.Show ( this, string.Format ( Resources.SnapshotFileDNEFormat, this.textBoxPath32.Text,
+                                                 LayerAppArchitectureCondition.GetMachineValueString ( OSArchitecture.x86 ) ),
                                   CommonSettings.ProductNameFlavored, MessageBoxButtons.OK, MessageBoxIcon.Warning );
                 // Cancelling the close keeps the dialog open so the path can be corrected.
                 e.Cancel = true;
@@ -120,7 +121,8 @@ namespace TelvoVex.UI.Merge
                 }
             if ( ! LongFile.FileExists ( this.textBoxPath64.Text ) )
                 {
-                MessageBox.Show ( this, string.Format ( Resources.SnapshotFileDNEFormat, this.textBoxPath64.Text ),
+                MessageBox.Show ( this, string.Format ( Resources.SnapshotFileDNEFormat, this.textBoxPath64.Text,
+                                                 LayerAppArchitectureCondition.GetMachineValueString ( OSArchitecture.x64 ) ),
                                   CommonSettings.ProductNameFlavored, MessageBoxButtons.OK, MessageBoxIcon.Warning );
                 e.Cancel = true;
                 return;
@@ -151,7 +153,7 @@ namespace TelvoVex.UI.Merge
             }
             catch ( Exception ex )
             {
-                ErrorDialog.Show ( this, string.Format ( Resources.GenericErrorFormat1, ex.Message ), ex,
+                ErrorDialog.Show ( this, string.Format ( Resources.GenericErrorFormat1, Resources.GenericError, ex.Message ), ex,
                                    MessageBoxIcon.Error );
                 e.Cancel = true;
             }
