@@ -33,6 +33,8 @@ public class HubVerbTests
             _server = new HubServer.HubServer(Folder, port);
         }
 
+        public Uri Address => _server.Root;
+
         public string Local(string name) => Path.Combine(_dir.TempPath, name);
 
         public (int Code, string Output) Run(string root, string args) => PullTests.Braretro(Local(root), _server.Root, args);
@@ -108,6 +110,18 @@ public class HubVerbTests
         Assert.True(code == 0 && output.Contains("9.1.0.5"), output);
         (code, output) = hub.Run("a", "vms");
         Assert.True(code == 0 && output.Contains("9.1.0.5"), output);
+    }
+
+    [Fact]
+    public void PullOfAMissingReleaseNamesTheHubAddressAndTheReleasesThere()
+    {
+        using var hub = new Hub();
+        hub.AddImage("users/alice/repos/tool", "1.0");
+
+        var (code, output) = hub.Run("a", "pull alice/tool:9.9");
+
+        Assert.True(code != 0, output);
+        Assert.Contains($"Download of alice/tool:9.9 from {hub.Address}users/alice failed. Available releases: 1.0", output);
     }
 
     [Fact]
