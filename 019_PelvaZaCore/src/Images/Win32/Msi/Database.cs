@@ -360,9 +360,16 @@ namespace PelvaZa.Core.Images.Win32.Msi
 
         /// <summary>
         /// Adds an icon row whose data is read from the file at sFilePath while the row is inserted.
+        /// A row of that name (a template's default icon) is replaced, as Streams.SetStream does.
         /// </summary>
         public void Add(string sName, string sFilePath)
         {
+            using (View v = new View(_db, "DELETE FROM `Icon` WHERE `Name` = ?"))
+            using (Record p = new Record(1))
+            {
+                p.SetString(1, sName);
+                v.Execute(p);
+            }
             using (View v = new View(_db, "INSERT INTO `Icon` (`Name`, `Data`) VALUES (?, ?)"))
             using (Record r = new Record(2))
             {
