@@ -113,8 +113,9 @@ namespace PelvaZa.Build.Msi
                 v.Execute();
                 while (v.Fetch())
                 {
-                    if (cab.Streams.Contains(v.Record.GetString(1)))
-                        lCabOrder.Add(v.Record.GetString(1));
+                    string sKey = v.Record.GetString(1);
+                    if (sKey == ApplicationFileKey || cab.Streams.Contains(sKey))
+                        lCabOrder.Add(sKey);
                     iSequence = Math.Max(iSequence, v.Record.GetInt(2));
                 }
             }
