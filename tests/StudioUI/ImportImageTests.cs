@@ -25,6 +25,9 @@ public class ImportImageTests
         {
             var image = new Configuration();
             image.StartupFiles.Add(new StartupFile(image, @"@PROGRAMFILES@\Notes\notes.exe", "notes", "", true));
+            var plugins = new Layer(image) { Name = "plugins" };
+            image.Layers.Add(plugins);
+            plugins.Filesystem.GetDir(@"@APPDATA@\Notes\Plugins", true, VirtualNodeIsolation.Merge);
             var svm = Path.Combine(tmp.TempPath, "notes.svm");
             using (var fs = File.Create(svm))
             {
@@ -42,6 +45,14 @@ public class ImportImageTests
             Assert.Equal(output, project.OutputLocation);
             Assert.Equal(ProjectTypeEnum.Sandbox, project.ProjectType);
             Assert.Contains(project.StartupFiles, f => f.FullPath.EndsWith("notes.exe"));
+            Assert.Equal(VirtualNodeIsolation.Merge, project.Layers["plugins"].Filesystem.GetDir(@"@APPDATA@\Notes\Plugins").Isolation);
+
+            // As a prefab, every folder of a layer other than the default one is made private.
+            var prefab = new Configuration();
+            Assert.True(ImportImage.DoImport(prefab, "acme/notes:1.2", output, true, null), ImportLog.GetFinalLog());
+            Assert.Equal(VirtualNodeIsolation.Full, prefab.Layers["plugins"].Filesystem.GetDir(@"@APPDATA@\Notes\Plugins").Isolation);
+            Assert.Equal(VirtualNodeIsolation.Full, prefab.Layers["plugins"].Filesystem.Roots["@APPDATA@"].Isolation);
+            Assert.True(prefab.VirtualMachine.LaunchChildProcsAsUser);
         }
         finally
         {
