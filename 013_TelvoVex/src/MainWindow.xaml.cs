@@ -13,6 +13,9 @@ using TelvoVex.Common;
 using TelvoVex.Common.Plugins;
 using TelvoVex.UI;
 using TelvoVex.UI.Controls;
+using TelvoVex.UI.EditorPanel;
+using TelvoVex.UI.EditorPanel.Network;
+using TelvoVex.UI.EditorPanel.Settings;
 using TelvoVex.UI.Interop;
 using TelvoVex.UI.Snapshot;
 using TelvoVex.UI.Wizard;
@@ -39,6 +42,18 @@ namespace TelvoVex
 
 			var output = new OutputSettingsControl(this);
 			_AddPanel("Output", output, output.RefreshSettings);
+			var layers = new LayersPanelControl(this);
+			_AddPanel("Layers", layers, layers.RefreshSettings);
+			var filesystem = new FilesystemPanelControl(this);
+			_AddPanel("Filesystem", filesystem, filesystem.RefreshSelectedItem, filesystem.Regenerate);
+			var settings = new SettingsPanelControl(this);
+			_AddPanel("Settings", settings, settings.RefreshSettings, settings.Reset);
+			var network = new NetworkPanelControl(this);
+			_AddPanel("Network", network, network.RefreshSettings, network.Reset);
+			var security = new SecurityPanelControl(this);
+			_AddPanel("Security", security, security.RefreshSettings);
+			var licensing = new LicensingPanelControl(this);
+			_AddPanel("Licensing", licensing, licensing.RefreshSettings);
 			foreach (var plugin in Plugins.All.OfType<IEditorPlugin>())
 			{
 				plugin.Init(this);
