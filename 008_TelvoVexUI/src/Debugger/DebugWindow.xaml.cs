@@ -453,7 +453,7 @@ namespace TelvoVex.UI.Debugger
             if (doc == null || String.IsNullOrEmpty(doc.Path))
                 return;
 
-            Clipboard.SetText(doc.Path);
+            System.Windows.Clipboard.SetText(doc.Path);
         }
 
         private void OpenContainingFolderMenuItem_Click(object sender, RoutedEventArgs e)

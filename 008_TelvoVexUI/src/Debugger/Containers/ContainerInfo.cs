@@ -5,6 +5,7 @@ using Braretro.Cmd.Containers;
 using Braretro.Cmd.Output;
 using Braretro.Cmd.Rpc;
 using TelvoVex.Common.Container;
+using CmdClient = TelvoVex.Common.Container.CmdClient;
 
 namespace TelvoVex.UI.Debugger.Containers
 {

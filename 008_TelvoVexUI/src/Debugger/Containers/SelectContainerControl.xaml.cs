@@ -73,8 +73,7 @@ namespace TelvoVex.UI.Debugger.Containers
 		/// </summary>
 		static IEnumerable<ContainerInfo> _GetContainers()
 		{
-			CmdApplication app = new CmdApplication();
-			Paths paths = app.GetPaths( false );
+			Paths paths = Paths.Current;
 			List<ContainerInfo> list = new List<ContainerInfo>();
 			if( LongFile.DirectoryExists( paths.SandboxRootDir ) )
 			{

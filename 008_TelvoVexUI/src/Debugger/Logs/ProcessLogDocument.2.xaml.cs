@@ -85,7 +85,7 @@ namespace TelvoVex.UI.Debugger.Logs
         {
             get
             {
-                return _log?.Path.TruncMiddleIf(25);
+                return Braretro.Common.Utility.Util.TruncMiddleIf(_log?.Path, 25);
             }
         }
 
@@ -340,12 +340,12 @@ namespace TelvoVex.UI.Debugger.Logs
             if (timeMode == LogTimeMode.Absolute)
             {
                 filterTask = filterTask.ContinueWith(
-                    t => LogsUtil.ResolveTime(_log, absolute: false, cancelSource.Token));
+                    t => LogsUtil.ResolveTime(_log, resolveTicksToTimespan: false, cancelSource.Token));
             }
             else if (timeMode == LogTimeMode.Relative)
             {
                 filterTask = filterTask.ContinueWith(
-                    t => LogsUtil.ResolveTime(_log, absolute: true, cancelSource.Token));
+                    t => LogsUtil.ResolveTime(_log, resolveTicksToTimespan: true, cancelSource.Token));
             }
 
             switch (filter)
@@ -528,7 +528,7 @@ namespace TelvoVex.UI.Debugger.Logs
             public SessionLogItem(SessionLogDocument doc)
             {
                 Document = doc;
-                Name = Document.Path.TruncMiddleIf(70);
+                Name = Braretro.Common.Utility.Util.TruncMiddleIf(Document.Path, 70);
                 if (Name != Document.Path)
                 { Tooltip = Document.Path; }
             }

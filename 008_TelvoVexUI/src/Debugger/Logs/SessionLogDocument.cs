@@ -11,7 +11,6 @@ using System.Windows.Input;
 using Braretro.Common.Utility;
 using TelvoVex.Common;
 using TelvoVex.Common.Debugger.Logs;
-using TelvoVex.UI.Debugger.CallStack;
 using TelvoVex.UI.Debugger.Search;
 
 namespace TelvoVex.UI.Debugger.Logs

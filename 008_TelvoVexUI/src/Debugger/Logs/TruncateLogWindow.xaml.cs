@@ -72,7 +72,7 @@ namespace TelvoVex.UI.Debugger.Logs
                 int endOffsetMb = content.EndLocation;
 
                 var tokenSource = new CancellationTokenSource();
-                if(Util.DoAsync(owner, "Truncating log...", ()=>_TruncateLog(log, startOffsetMb, endOffsetMb), tokenSource))
+                if(TelvoVex.UI.Debugger.Util.DoAsync(owner, "Truncating log...", ()=>_TruncateLog(log, startOffsetMb, endOffsetMb), tokenSource))
                 {
                     return true;
                 }
