@@ -12,7 +12,8 @@ namespace TelvoVex.Debugger
 {
     /// <summary>
     /// Starts the debugger: sets up what the studio's App sets up for its windows (developer and
-    /// studio settings, the rolling log, the UI culture, WinForms styles, the saved skin), then
+    /// studio settings, the rolling log, no inherited compatibility layer, the UI culture, WinForms
+    /// styles, the saved skin), then
     /// runs DebugWindow, whose Closed handler ends the application.
     /// </summary>
     public static class Program
@@ -29,6 +30,8 @@ namespace TelvoVex.Debugger
                 Braretro.Common.Logging.LogManager.Current.OnWriteTrace += _ClientTrace;
                 LogManager.Current.Trace(LogManager.TraceLevel.Info, "{0} v{1}", CommonSettings.DebuggerProductName, CommonSettings.TrueVersionStringWithBuild);
 
+                // The editor and diff tool it starts don't inherit the compatibility layer.
+                Environment.SetEnvironmentVariable("__COMPAT_LAYER", null, EnvironmentVariableTarget.Process);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(CommonSettings.Culture);
 
                 System.Windows.Forms.Application.EnableVisualStyles();
