@@ -189,7 +189,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
         {
             // The current splash path is the dialog's starting selection. An empty result means
             // the dialog was cancelled, and config stays unchanged.
-            var result = Interop.FileDialogs.OpenFile.Invoke(null, Messages.SplashImageFilter, _configApp.Config.Splash.SplashPath);
+            var result = Interop.FileDialogs.OpenFile.Invoke(null, null, Messages.SplashImageFilter, _configApp.Config.Splash.SplashPath);
             if (String.IsNullOrEmpty(result)) return;
 
             _configApp.Config.Splash.SplashPath = result;
@@ -289,10 +289,10 @@ namespace TelvoVex.UI.EditorPanel.Settings
                     if (MessageBox.Show(TelvoVex.UI.Resources.SplashChangesQuestion,
                     CommonSettings.ProductNameFlavored, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
                     {
-                        // Accepting also moves the working directory option to SubFolder.
+                        // Accepting also moves the working directory option to the startup file location.
                         // RefreshGuiState lets the rest of the GUI show both changes.
                         _configApp.Config.VirtualMachine.ExeOptimization = true;
-                        _configApp.Config.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.SubFolder;
+                        _configApp.Config.WorkingDirectory.DirectoryOption = WorkingDirectory.Option.StartupFileDirectory;
                         _configApp.RefreshGuiState();
                     }
                     else
@@ -459,7 +459,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
         private void ButtonShimDll_Click(object sender, RoutedEventArgs e)
         {
             // The dialog opens with no initial file. An empty result means it was cancelled.
-            var result = Interop.FileDialogs.OpenFile.Invoke(null, Messages.ShimDllFilter, null);
+            var result = Interop.FileDialogs.OpenFile.Invoke(null, null, Messages.ShimDllFilter, null);
             if (String.IsNullOrEmpty(result)) return;
 
             // replace a default shim?
@@ -469,13 +469,13 @@ namespace TelvoVex.UI.EditorPanel.Settings
                 // architecture, read from the chosen file, change.
                 var shim = _GetDefaultShim();
                 shim.SourcePath = result;
-                shim.ShimArchitecure = Shim.GetArchitectureOfShim(result);
+                shim.Architecture = Shim.GetArchitectureOfShim(result);
             }
             // or add a new one?
             else
             {
                 // A new shim starts with an empty parameter.
-                _configApp.Config.StartupShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.OnInit);
+                _configApp.Config.StartupShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.User);
             }
 
             RefreshSettings();
@@ -519,7 +519,7 @@ namespace TelvoVex.UI.EditorPanel.Settings
         /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
         private void ButtonShutdownShimDll_Click(object sender, RoutedEventArgs e)
         {
-            var result = Interop.FileDialogs.OpenFile.Invoke(null, Messages.ShimDllFilter, null);
+            var result = Interop.FileDialogs.OpenFile.Invoke(null, null, Messages.ShimDllFilter, null);
             if (String.IsNullOrEmpty(result)) return;
 
             // replace a default shim?
@@ -527,12 +527,12 @@ namespace TelvoVex.UI.EditorPanel.Settings
             {
                 var shim = _configApp.Config.ShutdownShims[_configApp.Config.ShutdownShims.Count - 1];
                 shim.SourcePath = result;
-                shim.ShimArchitecure = Shim.GetArchitectureOfShim(result);
+                shim.Architecture = Shim.GetArchitectureOfShim(result);
             }
             // or add a new one?
             else
             {
-                _configApp.Config.ShutdownShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.OnInit);
+                _configApp.Config.ShutdownShims.Add(result, String.Empty, Shim.GetArchitectureOfShim(result), Shim.ShimType.User);
             }
 
             RefreshSettings();
