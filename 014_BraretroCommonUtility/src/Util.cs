@@ -20,6 +20,12 @@ public static class Util
     public static bool IsOS64Bit => Environment.Is64BitOperatingSystem;
     public static bool IsRunning64Bit => Environment.Is64BitProcess;
 
+    /// <summary>False under Mono on Unix, which lacks Windows' access control lists, message-mode pipes, SIDs and process calls.</summary>
+    public static bool IsWindows => Environment.OSVersion.Platform != PlatformID.Unix;
+
+    /// <summary>The current user's SID; under Mono, which gives no SID, the user's name stands for it.</summary>
+    public static string CurrentUserId => IsWindows ? System.Security.Principal.WindowsIdentity.GetCurrent().User.ToString() : Environment.UserName;
+
     /// <summary>The installed Internet Explorer version, or null when there is none.</summary>
     public static Version IEVersion
     {

@@ -41,13 +41,14 @@ namespace PelvaZa
             _mutex = new Mutex(false, name);
 
             // The ACL grants Everyone full control so processes running under other accounts can
-            // open and wait on the same named mutex.
+            // open and wait on the same named mutex (Mono has no mutex ACLs).
             var allowEveryoneRule = new MutexAccessRule(
                 new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                 MutexRights.FullControl, AccessControlType.Allow);
             var securitySettings = new MutexSecurity();
             securitySettings.AddAccessRule(allowEveryoneRule);
-            _mutex.SetAccessControl(securitySettings);
+            if (Braretro.Common.Utility.Util.IsWindows)
+                _mutex.SetAccessControl(securitySettings);
 
             try
             {

@@ -342,21 +342,26 @@ namespace PelvaZa
 
         public void PauseAll()
         {
-            _ForEachProcess(Win32.NtSuspendProcess);
+            _ForEachProcess(Win32.NtSuspendProcess, Win32.SIGSTOP);
             State = VmState.Paused;
         }
 
         public void ResumeAll()
         {
-            _ForEachProcess(Win32.NtResumeProcess);
+            _ForEachProcess(Win32.NtResumeProcess, Win32.SIGCONT);
             if (State == VmState.Paused)
                 State = VmState.Running;
         }
 
-        void _ForEachProcess(Func<IntPtr, int> action)
+        void _ForEachProcess(Func<IntPtr, int> action, int unixSignal)
         {
             foreach (var pid in GetCurrentProcessIds())
             {
+                if (!Braretro.Common.Utility.Util.IsWindows)
+                {
+                    Win32.kill((int)pid, unixSignal);
+                    continue;
+                }
                 var hProcess = Win32.OpenProcess(Win32.ProcessSuspendResume, false, pid);
                 if (hProcess == IntPtr.Zero)
                     continue;

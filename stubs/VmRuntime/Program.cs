@@ -1,14 +1,19 @@
 // Stand-in for the native VM runtime (vm.dll inside the VM runtime image), which can't run here.
 // A session hands it a launch as "--name value" arguments (file or service, verb, params, dir, env, layer,
 // sandbox, logs, pipe, session, ...). It reports itself as the launched process on the session's
-// pipe, the way VirtualAppIPC reads it, writes what it was asked to run to the logs folder, and exits.
+// pipe, the way VirtualAppIPC reads it, and writes what it was asked to run into the logs folder, in the
+// stream and diagnostic logs that the runtime writes there (xcstream_0x{pid}.txt, xclog_0x{pid}.txt). It
+// cannot run a Windows program, so it stays running, its pipe open, until the session ends it (or the
+// process that launched it is gone); the pipe closing tells the session that the process ended.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 
 static class Program
 {
@@ -17,8 +22,12 @@ static class Program
     const int ConnectExSize = 612;
     const int ConnectExHeaderSize = 28;
 
+    [DllImport("libc")]
+    static extern int getppid();
+
     static int Main(string[] args)
     {
+        int parent = getppid();
         var launch = new List<KeyValuePair<string, string>>();
         for (int i = 0; i + 1 < args.Length; i += 2)
             launch.Add(new KeyValuePair<string, string>(args[i].TrimStart('-'), args[i + 1]));
@@ -26,6 +35,16 @@ static class Program
 
         string file = get("file") ?? get("service") ?? "";
         uint pid = (uint)Process.GetCurrentProcess().Id;
+        string logs = get("logs") ?? Path.Combine(get("sandbox"), "logs");
+        Directory.CreateDirectory(logs);
+        // the first line of each log names the command line, as the logs verb reads it
+        string commandLine = "\"" + file + "\"" + (string.IsNullOrEmpty(get("params")) ? "" : " " + get("params"));
+        string header = string.Format("Process started with command line: {0}, current pid: {1}", commandLine.Replace("\"", "\\\""), pid);
+        File.WriteAllLines(Path.Combine(logs, string.Format("xclog_0x{0:x}.txt", pid)),
+            new[] { header }.Concat(launch.Select(a => a.Key + ": " + a.Value)));
+        File.WriteAllLines(Path.Combine(logs, string.Format("xcstream_0x{0:x}.txt", pid)), new[] { header,
+            string.Format("err {0:HH:mm:ss.fff} The VM stand-in cannot run {1} here; it runs until the container is stopped.", DateTime.Now, commandLine) });
+
         using (var pipe = new NamedPipeClientStream(".", get("pipe"), PipeDirection.Out))
         {
             pipe.Connect(10000);
@@ -43,11 +62,8 @@ static class Program
             writer.Write(path.ToCharArray());
             writer.Write(new byte[ConnectExSize - ConnectExHeaderSize - 2 * (name.Length + path.Length)]);
             writer.Flush();
-
-            string logs = get("logs") ?? Path.Combine(get("sandbox"), "logs");
-            Directory.CreateDirectory(logs);
-            File.WriteAllLines(Path.Combine(logs, string.Format("vmruntime_{0}.log", pid)),
-                launch.Select(a => a.Key + ": " + a.Value));
+            while (getppid() == parent)
+                Thread.Sleep(500);
         }
         return 0;
     }

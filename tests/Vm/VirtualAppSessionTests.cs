@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
@@ -48,16 +49,20 @@ public class VirtualAppSessionTests : IDisposable
                 new Dictionary<string, string> { { "GREETING", "hello" } }))
             {
                 runtimePid = process.Id;
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                // the runtime keeps its process running until the session ends it
+                Assert.True(SpinWait.SpinUntil(() => started.Count == 1, 10000));
+                Assert.False(process.HasExited);
+                session.Shutdown();
+                Assert.True(process.WaitForExit(10000));
             }
             Assert.True(ended.WaitOne(10000));
             Assert.True(session.WaitForIdle(10000));
-            Assert.Equal(VmState.Idle, session.State);
+            Assert.Equal(VmState.Stopping, session.State);
             Assert.Equal(new[] { runtimePid + @" app C:\Apps\app.exe" }, started);
             Assert.Equal(1u, endedPseudoPid);
 
-            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", "vmruntime_" + runtimePid + ".log"));
+            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", string.Format("xclog_0x{0:x}.txt", runtimePid)));
+            Assert.Equal("Process started with command line: \\\"C:\\Apps\\app.exe\\\" -x \\\"a b\\\", current pid: " + runtimePid, log[0]);
             Assert.Contains(@"file: C:\Apps\app.exe", log);
             Assert.Contains("verb: open", log);
             Assert.Contains("params: -x \"a b\"", log);
@@ -78,8 +83,8 @@ public class VirtualAppSessionTests : IDisposable
             session.Init(StartInfo(), 0);
             uint? pid = Utils.LaunchInSandbox(_sandbox, null, @"C:\Apps\tool.exe", "/q", null, new[] { "extra.svm" });
             Assert.NotNull(pid);
-            Assert.True(session.WaitForIdle(10000));
-            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", "vmruntime_" + pid + ".log"));
+            Assert.True(SpinWait.SpinUntil(() => session.GetCurrentProcessIds().Contains(pid.Value), 10000));
+            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", string.Format("xclog_0x{0:x}.txt", pid)));
             Assert.Contains(@"file: C:\Apps\tool.exe", log);
             Assert.Contains("params: /q", log);
             Assert.Contains("merge: extra.svm", log);

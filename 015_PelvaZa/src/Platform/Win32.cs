@@ -91,5 +91,11 @@ namespace PelvaZa.Platform
 
         [DllImport("ntdll")]
         public static extern int NtResumeProcess(IntPtr process);
+
+        // libc's, where Mono runs off Windows: processes are suspended and resumed by signal
+        public const int SIGCONT = 18, SIGSTOP = 19;
+
+        [DllImport("libc")]
+        public static extern int kill(int pid, int signal);
     }
 }

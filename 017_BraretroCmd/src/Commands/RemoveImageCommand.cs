@@ -275,7 +275,7 @@ namespace Braretro.Cmd.Commands
                 foreach (var sandboxDir in Util.GetSandboxDirs(Paths.Current.SandboxRootDir))
                 {
                     // The container id is the last path segment of the sandbox directory.
-                    var id = sandboxDir.Substring(sandboxDir.LastIndexOf("\\") + 1);
+                    var id = Paths.GetContainerIdFromSandboxPath(sandboxDir);
 
                     var client = new CmdClient(id);
                     foreach (var svmPath in client.TryGetSvm())

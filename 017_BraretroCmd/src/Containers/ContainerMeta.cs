@@ -60,7 +60,7 @@ public class ContainerMeta {
     [DataMember(Name = "hosts")] private string[] _hosts;
     [DataMember(Name = "links")] private string[] _links;
     [DataMember(Name = "shortcuts")] private HashSet<string> _registeredShortcuts;
-    [DataMember(Name = "mounts")] public MountConfig MountConfig;
+    [DataMember(Name = "mounts")] public MountConfig MountConfig = new MountConfig();
     [DataMember(Name = "sync")] public ContainerSync ContainerSync;
     [DataMember(Name = "proxy")] public ProxySettings ProxySettings;
     [DataMember(Name = "ad")] private ActiveDirectoryConfig _adConfig;

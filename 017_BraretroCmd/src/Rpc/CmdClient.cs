@@ -24,7 +24,7 @@ namespace Braretro.Cmd.Rpc
 
         public ServiceClient()
         {
-            _pipeName = string.Format(BRARETRO_DAEMON_PIPE_NAME, WindowsIdentity.GetCurrent().User.ToString());
+            _pipeName = string.Format(BRARETRO_DAEMON_PIPE_NAME, Braretro.Common.Utility.Util.CurrentUserId);
             Init();
         }
 
@@ -269,7 +269,7 @@ namespace Braretro.Cmd.Rpc
         /// </summary>
         public static bool IsRunning(string sandboxPath)
         {
-            var client = new CmdClient(sandboxPath.Substring(sandboxPath.LastIndexOf("\\") + 1));
+            var client = new CmdClient(Paths.GetContainerIdFromSandboxPath(sandboxPath));
             return client.SendSimpleCommand(RpcMessage.Noop);
         }
 

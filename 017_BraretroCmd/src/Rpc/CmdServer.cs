@@ -149,7 +149,7 @@ namespace Braretro.Cmd.Rpc
         /// </summary>
         public static string GetPipeName(string containerId)
         {
-            var curUser = WindowsIdentity.GetCurrent().User.ToString();
+            var curUser = Braretro.Common.Utility.Util.CurrentUserId;
             var ret = String.Format("_xcontainer_mgr_{0}_{1}", curUser, containerId);
             if (ret.Length > 255) // named pipe name max len
             {
@@ -164,14 +164,16 @@ namespace Braretro.Cmd.Rpc
         /// </summary>
         void _CreatePipeInstance()
         {
-            var pipeSecurity = new PipeSecurity();
-            var rule = new PipeAccessRule(WindowsIdentity.GetCurrent().Owner, PipeAccessRights.FullControl, AccessControlType.Allow);
-            pipeSecurity.AddAccessRule(rule);
+            // Mono has neither access rules nor message mode: its pipe is a socket in the user's temp folder.
+            bool windows = Braretro.Common.Utility.Util.IsWindows;
+            var pipeSecurity = windows ? new PipeSecurity() : null;
+            if (windows)
+                pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Owner, PipeAccessRights.FullControl, AccessControlType.Allow));
             _serverPipe = new NamedPipeServerStream(
                 _pipeName,
                 PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Message,
+                windows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous,
                 0,
                 0,

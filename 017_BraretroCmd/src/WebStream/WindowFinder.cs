@@ -107,6 +107,12 @@ namespace Braretro.Cmd.WebStream
                     // second.
                     Thread.Sleep(_interval);
                 }
+                catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+                {
+                    // No window list on this platform (Mono off Windows): there is no window to find.
+                    LogManager.Current.Trace(LogManager.TraceLevel.Debug, "WindowFinder stops: {0}", ex.Message);
+                    return;
+                }
                 catch (Exception ex)
                 {
                     LogManager.Current.Trace(LogManager.TraceLevel.Debug, "Exception in WindowFinder thread: {0}", ex);
