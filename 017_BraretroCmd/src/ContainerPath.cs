@@ -44,7 +44,7 @@ namespace Braretro.Cmd.FileSystem
 
     /// <summary>
     /// Makes a copy end's path full: a container path against the container's current directory,
-    /// a host path against the host's.
+    /// then placed in the container's sandbox; a host path against the host's.
     /// </summary>
     public class ContainerPathResolver
     {
@@ -59,11 +59,19 @@ namespace Braretro.Cmd.FileSystem
 
         public Return<string> ResolvePath(ContainerPath path)
         {
-            var context = string.IsNullOrEmpty(path.ContainerId) ? _localContext : _containerContext;
-            var fullPath = context.GetFullPath(path.Path);
+            bool inContainer = !string.IsNullOrEmpty(path.ContainerId);
+            var context = inContainer ? _containerContext : _localContext;
+            // A container path is a Windows path: a drive path is full even where the host has no drives.
+            var fullPath = inContainer && path.Path.Length > 1 && path.Path[1] == ':' ? path.Path : context.GetFullPath(path.Path);
             if (fullPath == null)
             {
                 return Return.Failed(Resources.Config_InvalidContainerPath);
+            }
+            // A container's own copy of a path is in its sandbox, where the VM keeps the container's changes.
+            if (inContainer)
+            {
+                return new VFS.VirtualFileSystem(Paths.Current.GetContainerSandboxPath(path.ContainerId), null, null).GetSandboxedDirectory(fullPath)
+                    .Replace('\\', System.IO.Path.DirectorySeparatorChar);
             }
             return fullPath;
         }
