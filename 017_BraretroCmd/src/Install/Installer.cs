@@ -74,6 +74,7 @@ namespace Braretro.Cmd.Install
                     containerSuccess.Commit();
                     shortcutSuccess.Commit();
                     extsSuccess.Commit();
+                    container.IsInstalled = true;
 
                     _lineOutput.OutputLine(new RpcOutput(Resources.ContainerRegistration_InstallSuccess, container.InstallName) { Event = "install", Name = container.InstallName });
                     return Return.Success();
@@ -189,6 +190,7 @@ namespace Braretro.Cmd.Install
                     Shortcuts.UnregisterShortcuts(container);
                     AddRemoveProgramService.UnregisterContainer(container);
                     Extensions.Unregister(container);
+                    container.IsInstalled = false;
                     _lineOutput.OutputLine(new RpcOutput(Resources.ContainerRegistration_UninstallSuccess1, name) { Event = "uninstall", Name = container.PrintId(false) });
                     return Return.Success();
                 }

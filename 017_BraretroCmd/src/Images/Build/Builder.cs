@@ -90,6 +90,8 @@ namespace Braretro.Cmd.Images.Build
                 string configPath = _paths.GetContainerConfigPath(_container.Id);
                 if (LongFile.FileExists(configPath))
                     config.Load(configPath);
+                else
+                    config.SetConfigurationRootDirPath(tempDir.Path); // the sandbox's files are gathered there
                 PrepareNewImageConfiguration(config, tempDir.Path);
                 if ((_options & CommitOptions.MergeBaseImages) != 0)
                     _MergeImages(config);
