@@ -34,9 +34,12 @@ namespace PelvaZa
             return _process.WaitForExit(milliseconds);
         }
 
+        /// <summary>
+        /// The session keeps the runtime's process until it ends: disposing it here would lose its exit
+        /// (and the session's idle) when a caller lets go of the launch at once.
+        /// </summary>
         public void Dispose()
         {
-            _process.Dispose();
         }
     }
 }

@@ -3,8 +3,9 @@
 // sandbox, logs, pipe, session, ...). It reports itself as the launched process on the session's
 // pipe, the way VirtualAppIPC reads it, and writes what it was asked to run into the logs folder, in the
 // stream and diagnostic logs that the runtime writes there (xcstream_0x{pid}.txt, xclog_0x{pid}.txt). It
-// cannot run a Windows program, so it stays running, its pipe open, until the session ends it (or the
-// process that launched it is gone); the pipe closing tells the session that the process ended.
+// cannot run a Windows program, so a launch in a container (the IsContainer setting) stays running, its pipe
+// open, until the session ends it (or the process that launched it is gone); any other launch ends once
+// reported. The pipe closing tells the session that the process ended.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -62,7 +63,8 @@ static class Program
             writer.Write(path.ToCharArray());
             writer.Write(new byte[ConnectExSize - ConnectExHeaderSize - 2 * (name.Length + path.Length)]);
             writer.Flush();
-            while (getppid() == parent)
+            // a launch in a container stays running; any other launch ends once reported
+            while (launch.Contains(new KeyValuePair<string, string>("enable", "IsContainer")) && getppid() == parent)
                 Thread.Sleep(500);
         }
         return 0;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
@@ -41,7 +40,9 @@ public class VirtualAppSessionTests : IDisposable
             uint endedPseudoPid = 0;
             session.ProcessStarted += (s, pid, pseudoPid, name, path) => started.Add(pid + " " + name + " " + path);
             session.ProcessEnded += (s, pseudoPid) => { endedPseudoPid = pseudoPid; ended.Set(); };
-            session.Init(StartInfo(), 0);
+            var info = StartInfo();
+            info.ForceEnableSettings.Add(VmSettings.IsContainer);
+            session.Init(info, 0);
             Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().Id, (int)Utils.GetAppSessionProcessIds(_sandbox)[0]);
 
             int runtimePid;
@@ -49,7 +50,7 @@ public class VirtualAppSessionTests : IDisposable
                 new Dictionary<string, string> { { "GREETING", "hello" } }))
             {
                 runtimePid = process.Id;
-                // the runtime keeps its process running until the session ends it
+                // in a container the runtime keeps its process running until the session ends it
                 Assert.True(SpinWait.SpinUntil(() => started.Count == 1, 10000));
                 Assert.False(process.HasExited);
                 session.Shutdown();
@@ -83,7 +84,7 @@ public class VirtualAppSessionTests : IDisposable
             session.Init(StartInfo(), 0);
             uint? pid = Utils.LaunchInSandbox(_sandbox, null, @"C:\Apps\tool.exe", "/q", null, new[] { "extra.svm" });
             Assert.NotNull(pid);
-            Assert.True(SpinWait.SpinUntil(() => session.GetCurrentProcessIds().Contains(pid.Value), 10000));
+            Assert.True(session.WaitForIdle(10000));
             var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", string.Format("xclog_0x{0:x}.txt", pid)));
             Assert.Contains(@"file: C:\Apps\tool.exe", log);
             Assert.Contains("params: /q", log);

@@ -57,6 +57,11 @@ namespace Braretro.Cmd.Commands
             }
             string imagePath = download.Value.Path;
             string xvmPath = downloader.DownloadRunnableXvm().Xvm.Path;
+            // A configured debug runtime overrides the image's, as for a container (RunnableSvmSet).
+            if (!string.IsNullOrEmpty(Settings.Current.DebugXvmPath))
+            {
+                xvmPath = Settings.Current.DebugXvmPath;
+            }
             var credential = factory.GetCredential(false);
 
             // One page is 4096 bytes, the block size the VM reports accesses in.
