@@ -31,6 +31,23 @@ namespace Braretro.Cmd.WindowsApi
             if ((pids == null) || (pids.Length==0))
                 return pds.ToArray();
 
+            // Mono has no WMI: the framework's process calls give the same details.
+            if (!Braretro.Common.Utility.Util.IsWindows)
+            {
+                foreach (var pid in pids)
+                {
+                    try
+                    {
+                        using (var process = System.Diagnostics.Process.GetProcessById((int)pid))
+                            pds.Add(new ProcessDetails { Pid = pid, Name = process.ProcessName, User = Environment.UserName,
+                                CommandLine = System.IO.File.ReadAllText("/proc/" + pid + "/cmdline").Replace('\0', ' ').Trim(),
+                                UserTime = (UInt64)process.UserProcessorTime.TotalSeconds, KernelTime = (UInt64)process.PrivilegedProcessorTime.TotalSeconds });
+                    }
+                    catch (ArgumentException) { } // already ended
+                }
+                return pds.ToArray();
+            }
+
             // Each pid becomes one ProcessId clause joined by OR. For example, pids 4 and 8 give
             // ProcessId = "4" OR ProcessId = "8". The values are numeric, so no escaping is
             // needed.
