@@ -352,7 +352,7 @@ namespace PelvaZa.Config
                         string destPath = Path.Combine(fileDestinationRoot, fileNode.GetFullPath());
                         // The parent folders of the copy are created first, since CopyFile does
                         // not create them.
-                        LongFile.CreateDirectory(LongFile.GetDirectoryName(destPath));
+                        LongFile.CreateDirectory(LongFile.GetDirectoryName(destPath), true);
                         // The true argument overwrites a copy left by an earlier merge of the same
                         // file.
                         LongFile.CopyFile(file, destPath, true);
@@ -857,7 +857,7 @@ namespace PelvaZa.Config
                     if (copyFilesToConfig)
                     {
                         string destPath = Path.Combine(layerFileRootPath, vfn.GetFullPath());
-                        LongFile.CreateDirectory(LongFile.GetDirectoryName(destPath));
+                        LongFile.CreateDirectory(LongFile.GetDirectoryName(destPath), true);
                         LongFile.CopyFile(fi.FullName, destPath, true);
                         vfn.SetSourcePath(destPath);
                     }
@@ -1259,7 +1259,7 @@ namespace PelvaZa.Config
                     if (copyFilesToConfig)
                     {
                         string destPath = Path.Combine(layerFileRootPath, vfn.GetFullPath());
-                        LongFile.CreateDirectory(LongFile.GetDirectoryName(destPath));
+                        LongFile.CreateDirectory(LongFile.GetDirectoryName(destPath), true);
                         LongFile.CopyFile(fi.FullName, destPath, true);
                         vfn.SetSourcePath(destPath);
                     }

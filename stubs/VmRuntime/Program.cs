@@ -1,7 +1,8 @@
 // Stand-in for the native VM runtime (vm.dll inside the VM runtime image), which can't run here.
 // A session hands it a launch as "--name value" arguments (file or service, verb, params, dir, env, layer,
 // sandbox, logs, pipe, session, ...). It reports itself as the launched process on the session's
-// pipe, the way VirtualAppIPC reads it, and writes what it was asked to run into the logs folder, in the
+// pipe, the way VirtualAppIPC reads it, marks the sandbox with its layout version (xsandbox.bin), and
+// writes what it was asked to run into the logs folder, in the
 // stream and diagnostic logs that the runtime writes there (xcstream_0x{pid}.txt, xclog_0x{pid}.txt). It
 // cannot run a Windows program, so a launch in a container (the IsContainer setting) stays running, its pipe
 // open, until the session ends it (or the process that launched it is gone); any other launch ends once
@@ -36,6 +37,11 @@ static class Program
 
         string file = get("file") ?? get("service") ?? "";
         uint pid = (uint)Process.GetCurrentProcess().Id;
+        // the runtime marks a sandbox with the layout it keeps there (2.2: local and roaming, each with
+        // meta and modified), as XSandbox reads the mark
+        string sandboxFile = Path.Combine(get("sandbox"), "xsandbox.bin");
+        if (!File.Exists(sandboxFile))
+            File.WriteAllBytes(sandboxFile, Encoding.ASCII.GetBytes("xvmsbox\0").Concat(BitConverter.GetBytes(2)).Concat(BitConverter.GetBytes(2)).ToArray());
         string logs = get("logs") ?? Path.Combine(get("sandbox"), "logs");
         Directory.CreateDirectory(logs);
         // the first line of each log names the command line, as the logs verb reads it
