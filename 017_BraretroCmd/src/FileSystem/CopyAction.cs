@@ -70,7 +70,7 @@ namespace Braretro.Cmd.FileSystem
             
             //Create target dir if required
             if (!LongFile.DirectoryExists(toDirectory))
-                LongFile.CreateDirectory(toDirectory);
+                LongFile.CreateDirectory(toDirectory, true);
 
             //Perform Copy
             using (_lineOutput.OutputMarquee())
