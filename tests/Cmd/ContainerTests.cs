@@ -41,6 +41,7 @@ public class ContainerRoot : IDisposable
         info.EnvironmentVariables["TURBOROOT"] = Root;
         info.EnvironmentVariables["TURBODOMAIN"] = "http://127.0.0.1:1/";
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        info.EnvironmentVariables["SystemDrive"] = "C:"; // a container's C:\ (Windows sets it)
         return Process.Start(info);
     }
 
@@ -103,7 +104,8 @@ public class ContainerTests : IClassFixture<ContainerRoot>
         using var run = _root.RunContainer("logged", @"""--startup-file=C:\Apps\tool.exe""");
         try
         {
-            Assert.Contains(@"The VM stand-in cannot run ""C:\Apps\tool.exe"" here", _root.Run("logs logged"));
+            // the startup file reaches the VM with its drive as a path token
+            Assert.Contains(@"The VM stand-in cannot run ""@SYSDRIVE@\Apps\tool.exe"" here", _root.Run("logs logged"));
             Assert.Contains("enable: IsContainer", _root.Run("logs --diagnostic logged"));
         }
         finally
@@ -162,17 +164,18 @@ public class ContainerTests : IClassFixture<ContainerRoot>
     }
 
     [Fact]
-    public void CommitMakesAnImageOfTheContainersChangesAndRevertDropsThem()
+    public void CopyIntoAContainerThenCommitMakesAnImageOfItAndRevertDropsIt()
     {
         using (var run = _root.RunContainer("committed"))
         {
             _root.Run("stop committed");
             ContainerRoot.Wait(run, "run");
         }
-        string sandbox = _root.SandboxOf("committed");
-        string file = Path.Combine(sandbox, "roaming", "modified", "@SYSDRIVE@", "data", "notes.txt");
-        Directory.CreateDirectory(Path.GetDirectoryName(file));
-        File.WriteAllText(file, "kept");
+        using var dir = new TempDirectory();
+        File.WriteAllText(Path.Combine(dir.TempPath, "notes.txt"), "kept");
+        _root.Run("cp \"" + Path.Combine(dir.TempPath, "notes.txt") + "\" \"committed:C:\\data\\notes.txt\"");
+        string file = Path.Combine(_root.SandboxOf("committed"), "roaming", "modified", "@SYSDRIVE@", "data", "notes.txt");
+        Assert.Equal("kept", File.ReadAllText(file));
 
         _root.Run("commit committed test/notes");
         var hash = Regex.Match(_root.Run("images"), @"([0-9a-f]{8})\s+test/notes").Groups[1].Value;
