@@ -7,8 +7,9 @@
 //   GetValue KEY NAME                 -> one value block
 //   GetDirectoryInfo PATH             -> file info block
 //   CopyFileAndHash SOURCE TARGET     -> 1, the MD5 of the copied bytes in hex, a file info block
-// A count of -1 means the scanner could not answer (missing folder or key, unknown command; also
-// GetShortcutLinkTarget, as installer shortcuts need msi.dll). A file info block is 4, the
+// On a Unix host a backslash in a file path parts folders, as on Windows. A count of -1 means the
+// scanner could not answer (missing folder or key, unknown command; also GetShortcutLinkTarget, as
+// installer shortcuts need msi.dll). A file info block is 4, the
 // attributes, then the creation, last access and last write times as UTC file times, in the order
 // NativeHost hands them to HostFileInfo. A value block is 1, the name, the type (REG_SZ, ...) and
 // the data: a number for REG_DWORD/REG_QWORD, else its bytes in hex (strings in UTF-16). Keys are
@@ -62,18 +63,19 @@ namespace SnapshotScanner
             switch (command)
             {
                 case "GetDirectories":
-                    WriteList(Directory.GetDirectories(path));
+                    WriteList(Directory.GetDirectories(FilePath(path)));
                     break;
                 case "GetFiles":
-                    WriteList(Directory.GetFiles(path));
+                    WriteList(Directory.GetFiles(FilePath(path)));
                     break;
                 case "GetDirectoryInfo":
-                    WriteInfo(path);
+                    WriteInfo(FilePath(path));
                     break;
                 case "CopyFileAndHash":
+                    path = FilePath(path);
                     byte[] hash;
                     using (var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    using (var target = File.Create(argv[2]))
+                    using (var target = File.Create(FilePath(argv[2])))
                     using (var md5 = MD5.Create())
                     using (var hashing = new CryptoStream(target, md5, CryptoStreamMode.Write))
                     {
@@ -107,6 +109,12 @@ namespace SnapshotScanner
                 default:
                     throw new NotSupportedException("unsupported command");
             }
+        }
+
+        /// <summary>File paths come in Windows form: on a Unix host a backslash parts folders too.</summary>
+        static string FilePath(string path)
+        {
+            return Path.DirectorySeparatorChar == '/' ? path.Replace('\\', '/') : path;
         }
 
         static void WriteList(string[] items)

@@ -101,14 +101,40 @@ namespace TelvoVex.Common.Snapshot
             using (var host = new NativeHost(_logger))
             {
                 var populator = new HostPopulator(host);
-                foreach (VirtualNode root in layer.Filesystem.Roots.Cast<VirtualNode>().Concat(layer.Registry.Roots.Cast<VirtualNode>()).ToList())
+                foreach (VirtualContainerNode root in layer.Filesystem.Roots.Cast<VirtualContainerNode>().Concat(layer.Registry.Roots.Cast<VirtualContainerNode>()).ToList())
                 {
                     string destination = copyFiles && root is VirtualDirNode ? Path.Combine(_recipe.GetFilesPathForLayer(layer.Name), root.Name) : null;
-                    populator.PopulateFromHost(root, destination, new CaseInsensativeHashSet(), Progress, 0);
+                    if (root is VirtualDirNode)
+                    {
+                        if (destination != null)
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(destination));
+                        }
+                        populator.PopulateFromHost(root, destination, new CaseInsensativeHashSet(), Progress, 0);
+                    }
+                    _Populate(populator, root, destination);
                 }
                 populator.StoreSnapshotSpecialDirectories(_recipe);
             }
             Progress.End();
+        }
+
+        /// <summary>
+        /// Fills each node below the container from the machine. A fully isolated folder or key
+        /// brings its whole contents along, so only the others are walked into.
+        /// </summary>
+        private void _Populate(HostPopulator populator, VirtualContainerNode parent, string destination)
+        {
+            foreach (VirtualNode node in parent.GetAllChildren().ToList())
+            {
+                string nodeDestination = destination != null ? Path.Combine(destination, node.Name) : null;
+                populator.PopulateFromHost(node, nodeDestination, new CaseInsensativeHashSet(), Progress, 0);
+                var container = node as VirtualContainerNode;
+                if (container != null && container.Isolation != VirtualNodeIsolation.Full)
+                {
+                    _Populate(populator, container, nodeDestination);
+                }
+            }
         }
 
         private void _Take(bool quickSnapshot)
