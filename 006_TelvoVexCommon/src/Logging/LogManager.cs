@@ -236,7 +236,7 @@ namespace TelvoVex.Common.Logging
 
                     // Example line: "03/14/2024 09:05:07.1234 - Debug    - 0x1A2C: text", with the
                     // level padded to eight characters.
-                    string message = string.Format("{0} - {1,-8} - 0x{2:X4}: {3}", now.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss.ffff"), (int)eLevel >= 0 && (int)eLevel < s_levelNames.Length ? s_levelNames[(int)eLevel] : eLevel.ToString(), (System.Int32)GetCurrentThreadId(), String.Format(sFormat, aArgs));
+                    string message = string.Format("{0} - {1,-8} - 0x{2:X4}: {3}", now.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss.ffff"), (int)eLevel >= 0 && (int)eLevel < s_levelNames.Length ? s_levelNames[(int)eLevel] : eLevel.ToString(), (System.Int32)(Braretro.Common.Utility.Util.IsWindows ? GetCurrentThreadId() : (uint)Thread.CurrentThread.ManagedThreadId), String.Format(sFormat, aArgs));
 
                     if (_mode.HasFlag(LogMode.Listener))
                     {
