@@ -40,7 +40,9 @@ public class VirtualAppSessionTests : IDisposable
             uint endedPseudoPid = 0;
             session.ProcessStarted += (s, pid, pseudoPid, name, path) => started.Add(pid + " " + name + " " + path);
             session.ProcessEnded += (s, pseudoPid) => { endedPseudoPid = pseudoPid; ended.Set(); };
-            session.Init(StartInfo(), 0);
+            var info = StartInfo();
+            info.ForceEnableSettings.Add(VmSettings.IsContainer);
+            session.Init(info, 0);
             Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().Id, (int)Utils.GetAppSessionProcessIds(_sandbox)[0]);
 
             int runtimePid;
@@ -48,16 +50,20 @@ public class VirtualAppSessionTests : IDisposable
                 new Dictionary<string, string> { { "GREETING", "hello" } }))
             {
                 runtimePid = process.Id;
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                // in a container the runtime keeps its process running until the session ends it
+                Assert.True(SpinWait.SpinUntil(() => started.Count == 1, 10000));
+                Assert.False(process.HasExited);
+                session.Shutdown();
+                Assert.True(process.WaitForExit(10000));
             }
             Assert.True(ended.WaitOne(10000));
             Assert.True(session.WaitForIdle(10000));
-            Assert.Equal(VmState.Idle, session.State);
+            Assert.Equal(VmState.Stopping, session.State);
             Assert.Equal(new[] { runtimePid + @" app C:\Apps\app.exe" }, started);
             Assert.Equal(1u, endedPseudoPid);
 
-            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", "vmruntime_" + runtimePid + ".log"));
+            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", string.Format("xclog_0x{0:x}.txt", runtimePid)));
+            Assert.Equal("Process started with command line: \\\"C:\\Apps\\app.exe\\\" -x \\\"a b\\\", current pid: " + runtimePid, log[0]);
             Assert.Contains(@"file: C:\Apps\app.exe", log);
             Assert.Contains("verb: open", log);
             Assert.Contains("params: -x \"a b\"", log);
@@ -79,7 +85,7 @@ public class VirtualAppSessionTests : IDisposable
             uint? pid = Utils.LaunchInSandbox(_sandbox, null, @"C:\Apps\tool.exe", "/q", null, new[] { "extra.svm" });
             Assert.NotNull(pid);
             Assert.True(session.WaitForIdle(10000));
-            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", "vmruntime_" + pid + ".log"));
+            var log = File.ReadAllLines(Path.Combine(_sandbox, "logs", string.Format("xclog_0x{0:x}.txt", pid)));
             Assert.Contains(@"file: C:\Apps\tool.exe", log);
             Assert.Contains("params: /q", log);
             Assert.Contains("merge: extra.svm", log);
