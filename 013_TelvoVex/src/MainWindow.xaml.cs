@@ -14,6 +14,7 @@ using TelvoVex.Common.Plugins;
 using TelvoVex.UI;
 using TelvoVex.UI.Controls;
 using TelvoVex.UI.EditorPanel;
+using TelvoVex.UI.EditorPanel.Desktop;
 using TelvoVex.UI.EditorPanel.Network;
 using TelvoVex.UI.EditorPanel.Settings;
 using TelvoVex.UI.Interop;
@@ -50,6 +51,8 @@ namespace TelvoVex
 			_AddPanel("Settings", settings, settings.RefreshSettings, settings.Reset);
 			var network = new NetworkPanelControl(this);
 			_AddPanel("Network", network, network.RefreshSettings, network.Reset);
+			var desktop = new DesktopPanelControl(this);
+			_AddPanel("Desktop", desktop, desktop.RefreshSettings);
 			var security = new SecurityPanelControl(this);
 			_AddPanel("Security", security, security.RefreshSettings);
 			var licensing = new LicensingPanelControl(this);
