@@ -134,6 +134,8 @@ namespace Braretro.Cmd.Rpc
         string _pipeName;
         CmdServerApi _rpcServerApi;
         NamedPipeServerStream _serverPipe;
+        readonly List<JsonRpc> _connections = new List<JsonRpc>();
+        bool _disposed;
 
         public CmdServer(string containerId, long sessionId, VirtualAppManager vam, ContainerSession _containerSession)
         {
@@ -195,7 +197,12 @@ namespace Braretro.Cmd.Rpc
                 {
                     pipe.EndWaitForConnection(result);
 
-                    _CreatePipeInstance();
+                    lock (_connections)
+                    {
+                        if (_disposed)
+                            return;
+                        _CreatePipeInstance();
+                    }
                     _HandleJsonRpc(pipe).Wait();
                 }
                 catch (ObjectDisposedException)
@@ -214,14 +221,28 @@ namespace Braretro.Cmd.Rpc
         {
             using (var jsonRpc = JsonRpc.Attach(pipe, _rpcServerApi))
             {
+                lock (_connections)
+                    _connections.Add(jsonRpc);
                 await jsonRpc.Completion;
+                lock (_connections)
+                    _connections.Remove(jsonRpc);
             }
         }
 
+        /// <summary>
+        /// Connections still open are ended too: under Mono the process does not end while a
+        /// thread pool thread serves one.
+        /// </summary>
         public void Dispose()
         {
-            if (_serverPipe != null)
-                _serverPipe.Dispose();
+            lock (_connections)
+            {
+                _disposed = true;
+                if (_serverPipe != null)
+                    _serverPipe.Dispose();
+                foreach (var connection in _connections.ToArray())
+                    connection.Dispose();
+            }
         }
     }
 }
