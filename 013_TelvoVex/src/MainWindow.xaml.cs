@@ -238,8 +238,12 @@ namespace TelvoVex
 
 		void SignIn_Click(object sender, RoutedEventArgs e)
 		{
-			if (LoginControl.TryGetLogin(this) != null)
+			var window = new TelvoVex.UI.Login.SignInWindow(LicenseManager.GetAccountServer()?.AbsoluteUri) { Owner = this };
+			if (window.ShowDialog() == true && window.Credential != null)
+			{
+				LoginManager.Remember(new StudioCredential(window.Credential));
 				RefreshGuiState();
+			}
 		}
 
 		void Licence_Click(object sender, RoutedEventArgs e) => LicenseDialog.Show(this, this);
