@@ -538,9 +538,9 @@ namespace Braretro.Cmd.Install
             }
             else
             {
-                // Remove older-style shortcuts
-                LongFile.DeleteFile(Path.Combine(GetProgramsDir(allUsers), shortcutName) + ".lnk");
-                var oldStartMenuDir = GetOldStartMenuDir(allUsers);
+                // Remove older-style shortcuts (a platform without a Programs folder, as under Mono, has none)
+                if (Braretro.Common.Utility.Util.IsWindows) LongFile.DeleteFile(Path.Combine(GetProgramsDir(allUsers), shortcutName) + ".lnk");
+                var oldStartMenuDir = Braretro.Common.Utility.Util.IsWindows ? GetOldStartMenuDir(allUsers) : null;
                 if (LongFile.DirectoryExists(oldStartMenuDir))
                 {
                     LongFile.DeleteFile(Path.Combine(oldStartMenuDir, shortcutName) + ".lnk");

@@ -126,12 +126,15 @@ namespace Braretro.Cmd.Subscriptions
             {
                 // LocalMachine is passed on unprotect even for keys protected under CurrentUser;
                 // DPAPI blobs record their own scope, so this flag does not choose between them.
+                // Mono's managed protection keeps one key per scope, so there the user's is tried next.
                 byte[] protectedData = Convert.FromBase64String(PrivateKeyEncrypted);
 
                 // since entropy is "optional entropy" and has no supporting wiki or insructions on when it's needed or how to use it
                 // you can exclude it and it works fine.
 
-                byte[] privateKeyXmlBytes = ProtectedData.Unprotect(protectedData, null, DataProtectionScope.LocalMachine);
+                byte[] privateKeyXmlBytes;
+                try { privateKeyXmlBytes = ProtectedData.Unprotect(protectedData, null, DataProtectionScope.LocalMachine); }
+                catch (CryptographicException) when (!Braretro.Common.Utility.Util.IsWindows) { privateKeyXmlBytes = ProtectedData.Unprotect(protectedData, null, DataProtectionScope.CurrentUser); }
                 string privateKeyXml = Encoding.UTF8.GetString(privateKeyXmlBytes);
                 key.PrivateKeyXml = privateKeyXml;
             }

@@ -16,7 +16,13 @@ namespace Braretro.Cmd.WindowsApi
             SHCNF_NOTIFYRECURSIVE = 0x10000,
         }
 
-        [DllImport("shell32.dll")]
-        public static extern void SHChangeNotify(uint eventId, uint flags, IntPtr item1, IntPtr item2);
+        [DllImport("shell32.dll", EntryPoint = "SHChangeNotify")]
+        static extern void _SHChangeNotify(uint eventId, uint flags, IntPtr item1, IntPtr item2);
+
+        /// <summary>Where shell32 is missing (Mono) there is no Explorer to tell.</summary>
+        public static void SHChangeNotify(uint eventId, uint flags, IntPtr item1, IntPtr item2)
+        {
+            if (Braretro.Common.Utility.Util.IsWindows) _SHChangeNotify(eventId, flags, item1, item2);
+        }
     }
 }
