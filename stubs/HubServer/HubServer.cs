@@ -14,13 +14,13 @@
 //   GET /service/settings                                  the topology (all roots are this server)
 //   GET /0.1/auth/login, /0.1/users/, /0.1/api-keys/login  logins; the answer is a signed JWT ticket
 //   POST /0.1/device-keys, GET /0.1/device-keys/login      device key registration and login
-//   GET /_hub/repo[-global]/...                            repository, revisions, file-extensions;
+//   GET /_hub/repo[-global]/...                            repository, revisions, file-extensions, {name}#{hash}/config;
 //   POST .../revisions, .../file-extensions, .../recipes; PUT .../icon
 //   GET /_hub/repo/search[/{user}]?q=                      search over the folder's repositories
 //   GET /_hub/batch-requests/streams-hashes                tags and revisions of several repositories
 //   GET|POST /_hub/streams/...                             stream revisions (pushm)
 //   GET /_hub/recipes/users/{ns}/repos/{name}[/recipes/{hash}]   recipes (pushr, harvest)
-//   GET /_hub/containers/by-hash/{hash}                    a saved container state
+//   GET /_hub/containers/by-hash/{hash}                    a saved container state (by its hash or a unique start of it)
 //   GET|HEAD|PUT under users/ and global/                  files; a folder answers with its listing
 //   POST under users/ and global/ with X-Ksync-Snapshot    keeps the listed files as a snapshot
 // Writes and per-user calls need a valid ticket (401 without one, 403 for another user's namespace).
@@ -135,7 +135,8 @@ namespace HubServer
         {
             var req = ctx.Request;
             var method = req.HttpMethod;
-            var parts = req.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+            // the raw path: an escaped '#' (name#hash) would end the parsed Url's path
+            var parts = req.RawUrl.Split('?')[0].Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
             var path = string.Join("/", parts);
             if (method == "GET" && path == "service/settings")
             {
@@ -437,8 +438,10 @@ namespace HubServer
             }
             else if (p.Length == 3 && p[0] == "containers" && p[1] == "by-hash" && method == "GET")
             {
-                var state = Path.Combine(_root, "snapshots", Path.GetFileName(p[2]) + ".json");
-                if (File.Exists(state))
+                // a state is named by its hash or by the short hash that `save` prints, when only one starts so
+                var states = Directory.Exists(Path.Combine(_root, "snapshots")) ? Directory.GetFiles(Path.Combine(_root, "snapshots"), "*.json").Where(f => Path.GetFileName(f).StartsWith(p[2], StringComparison.OrdinalIgnoreCase)).ToArray() : new string[0];
+                var state = states.Length == 1 ? states[0] : null;
+                if (state != null)
                 {
                     Text(ctx, File.ReadAllText(state), "application/json");
                 }
@@ -456,6 +459,8 @@ namespace HubServer
         private void HandleRepo(HttpListenerContext ctx, string method, string ns, string name, string[] rest)
         {
             var req = ctx.Request;
+            var hashed = name.Split(new[] { '#' }, 2); // name#hash names one image of the repository
+            name = hashed[0];
             var dir = RepoDir(ns, name);
             var sub = rest.Length > 0 ? rest[0] : "";
             if (method == "GET" && !Directory.Exists(dir))
@@ -476,6 +481,10 @@ namespace HubServer
             else if (method == "GET" && sub == "file-extensions" && File.Exists(Path.Combine(dir, "file-extensions.json")))
             {
                 Text(ctx, File.ReadAllText(Path.Combine(dir, "file-extensions.json")), "application/json");
+            }
+            else if (method == "GET" && sub == "config" && hashed.Length == 2 && File.Exists(Path.Combine(dir, "configs", Path.GetFileName(hashed[1]) + ".xreg")))
+            {
+                SendFile(ctx, Path.Combine(dir, "configs", Path.GetFileName(hashed[1]) + ".xreg")); // the configuration push uploaded
             }
             else if (method == "GET" && sub == "icon.ico" && File.Exists(Path.Combine(dir, "icon")))
             {
