@@ -105,10 +105,11 @@ namespace Braretro.Cmd.Images.Build
                 using (var stream = new FileStream(svmPath, FileMode.Create, FileAccess.ReadWrite))
                     new ConfigStreamerBinary(config).Save(stream);
                 var hash = new Hash(Util.GetHash(svmPath));
-                _localRepositories.ImportSvm(svmPath, hash, output.Update(hash: hash), null);
+                output = output.Update(hash: hash);
+                _localRepositories.ImportSvm(svmPath, hash, output, null);
                 LogManager.Current.Trace(LogManager.TraceLevel.Info, "Committed container {0} to {1}", _container.Id, output);
             }
-            return Result.Success();
+            return new Result { Image = ImageResult.FromImage(output) }; // the image committed (harvest builds on it)
         }
 
         private void _MergeImages(Configuration config)
