@@ -23,6 +23,9 @@ public class ContainerRoot : IDisposable
 
     public string Root => Path.Combine(_dir.TempPath, "root");
 
+    /// <summary>The Hub the verbs talk to; by default a closed port.</summary>
+    public string Hub { get; set; } = "http://127.0.0.1:1/";
+
     public ContainerRoot()
     {
         var svm = Path.Combine(_dir.TempPath, "empty.svm");
@@ -30,7 +33,7 @@ public class ContainerRoot : IDisposable
         {
             new ConfigStreamerBinary(new Configuration()).Save(fs);
         }
-        foreach (var name in new[] { "xvm:12.0.1", "peltelor/base", "test/app" })
+        foreach (var name in new[] { "xvm:12.0.1", "peltelor/base", "peltelor/clean", "test/app" })
             Run("import svm -n " + name + " \"" + svm + "\"");
         Run("config --debug-vm-path=\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VmRuntime.exe") + "\"");
     }
@@ -39,7 +42,7 @@ public class ContainerRoot : IDisposable
     {
         var info = new ProcessStartInfo("mono", $"\"{ExePath}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         info.EnvironmentVariables["TURBOROOT"] = Root;
-        info.EnvironmentVariables["TURBODOMAIN"] = "http://127.0.0.1:1/";
+        info.EnvironmentVariables["TURBODOMAIN"] = Hub;
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
         info.EnvironmentVariables["SystemDrive"] = "C:"; // a container's C:\ (Windows sets it)
         return Process.Start(info);
@@ -68,10 +71,10 @@ public class ContainerRoot : IDisposable
         return output;
     }
 
-    /// <summary>Runs a container in the background until braretro lists it running.</summary>
-    public Process RunContainer(string name, string args = "")
+    /// <summary>Runs a container in the background (or starts it with another verb) until braretro lists it running.</summary>
+    public Process RunContainer(string name, string args = "", string verb = null)
     {
-        var process = Start("run -n " + name + " " + args + " test/app");
+        var process = Start(verb ?? "run -n " + name + " " + args + " test/app");
         _runs.Add(process.Id);
         Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(Run("containers"), name + @"\s.*\srunning"), 30000), "container " + name + " did not start");
         return process;

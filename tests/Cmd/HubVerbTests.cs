@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Braretro.Common.Utility;
 using Braretro.XStream.Model.Assets;
 using Braretro.XStream.Model.Build;
@@ -181,40 +182,90 @@ public class HubVerbTests
     }
 
     [Fact]
-    public void PushrUploadsARecipeThatHarvestDownloads()
+    public void PushrUploadsARecipeThatHarvestBuildsInAContainer()
     {
         using var hub = new Hub();
-        hub.AddImage("global/repos/xvm", "9.1.0.5");
         hub.AddImage("users/alice/repos/tool", "1.0");
-        hub.Run("a", "login alice secret");
+        using var root = new ContainerRoot { Hub = hub.Address.ToString() };
+        root.Run("login alice secret");
         var recipe = hub.Local("recipe");
         Directory.CreateDirectory(Path.Combine(recipe, "files"));
         File.WriteAllText(Path.Combine(recipe, "braretro.me"), "cmd echo hi\n");
         File.WriteAllText(Path.Combine(recipe, "files", "data.txt"), "data");
 
-        var (code, output) = hub.Run("a", $"pushr alice/tool:1.0 \"{recipe}\"");
-        Assert.True(code == 0, output);
+        root.Run($"pushr alice/tool:1.0 \"{recipe}\"");
         Assert.Single(Directory.GetDirectories(Path.Combine(hub.Folder, "users", "alice", "repos", "tool", "recipes")));
 
-        // harvest goes on to build the recipe in a container, on the VM runtime and the clean base image.
-        (code, output) = hub.Run("a", "harvest alice/tool:1.0");
-        Assert.Contains("Pull complete.", output);
-        Assert.True(output.Contains("Step 0: cmd"), output);
+        // harvest downloads the recipe and builds it on the clean base image; the VM stand-in can't run
+        // the cmd step, so its container runs until it is stopped, and the build goes on to commit.
+        using var harvest = root.RunContainer("", verb: "harvest alice/tool:1.0");
+        root.Run("stop " + Regex.Match(root.Run("containers"), @"^(\w{8})\s.*\srunning", RegexOptions.Multiline).Groups[1].Value);
+        var (code, output) = ContainerRoot.Wait(harvest, "harvest");
+        Assert.True(code == 0, output);
+        Assert.Contains("Step 0: cmd", output);
+        Assert.Contains("Output image: alice/tool:1", output);
+        Assert.Matches(@"\salice/tool\s+1\s", root.Run("images"));
     }
 
     [Fact]
-    public void InstalliRegistersADeviceKeyWithTheHub()
+    public void InstalliRegistersADeviceKeyAndInstallsTheImageUntilUninstalli()
     {
         using var hub = new Hub();
         hub.AddImage("users/alice/repos/tool", "1.0");
         hub.Run("a", "login alice secret");
 
-        // installi goes on to install the image, which needs what the container issue mends.
-        var (_, output) = hub.Run("a", "installi alice/tool");
+        // the Start-menu shortcut is a .lnk of the Windows shell, which the verb's own option leaves out
+        var (code, output) = hub.Run("a", "installi --no-start-menu-shortcuts alice/tool");
 
+        Assert.True(code == 0, output);
         var keys = Directory.GetFiles(Path.Combine(hub.Folder, "accounts", "device-keys"));
         Assert.True(keys.Length == 1, output);
         Assert.Contains("\"user\": \"alice\"", File.ReadAllText(keys[0]));
         Assert.Contains(Path.GetFileNameWithoutExtension(keys[0]), File.ReadAllText(Path.Combine(hub.Local("a"), "device-keys.json")));
+        // a second run logs in with the stored (protected) key
+        (code, output) = hub.Run("a", "installi --skip-installed --no-start-menu-shortcuts alice/tool");
+        Assert.True(code == 0, output);
+        (code, output) = hub.Run("a", "installed");
+        Assert.True(code == 0 && output.Contains("alice/tool"), output);
+
+        (code, output) = hub.Run("a", "uninstalli alice/tool");
+        Assert.True(code == 0, output);
+        Assert.DoesNotContain("alice/tool", hub.Run("a", "installed").Output);
+    }
+
+    [Fact]
+    public void SaveUploadsAContainersStateThatContinueRunsAgain()
+    {
+        using var hub = new Hub();
+        using var root = new ContainerRoot { Hub = hub.Address.ToString() };
+        root.Run("login alice secret");
+        string output, file = Path.Combine("roaming", "modified", "@SYSDRIVE@", "data.txt");
+        using (var run = root.RunContainer("saved"))
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root.SandboxOf("saved"), file)));
+                File.WriteAllText(Path.Combine(root.SandboxOf("saved"), file), "written in the container");
+                output = root.Run("save saved");
+            }
+            finally
+            {
+                root.Run("stop saved");
+            }
+            ContainerRoot.Wait(run, "run");
+        }
+        root.Run("rm saved");
+
+        // the state hash as save prints it
+        using var resumed = root.RunContainer("saved", verb: "continue " + Regex.Match(output, @"braretro continue (\w+)").Groups[1].Value);
+        try
+        {
+            Assert.Equal("written in the container", File.ReadAllText(Path.Combine(root.SandboxOf("saved"), file)));
+        }
+        finally
+        {
+            root.Run("stop saved");
+        }
+        ContainerRoot.Wait(resumed, "continue");
     }
 }
