@@ -167,7 +167,7 @@ namespace TelvoVex.Common.Container
 
 			internal ProcessWaitHandle(Process proc)
 			{
-				if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				if (!Braretro.Common.Utility.Util.IsWindows)
 				{
 					// Without kernel32 (Mono elsewhere) a thread waits for the exit and sets an
 					// event whose handle this one shares.
