@@ -40,22 +40,16 @@ public class SnapshotTests
             var output = Path.Combine(tmp.TempPath, "out");
             Directory.CreateDirectory(output);
 
+            // The domain is left to the process's end: unloading a domain can crash Mono.
             var domain = AppDomain.CreateDomain("studio", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.ExecuteAssembly(Path.Combine(bin, "Program.exe"));
-                domain.SetData("host", host);
-                domain.SetData("watched", Path.Combine(host, "@APPDATA@", name));
-                domain.SetData("key", key);
-                domain.SetData("output", output);
-                domain.DoCallBack(Capture);
-                Assert.Equal(new[] { "added.txt" }, (string[])domain.GetData("files"));
-                Assert.Equal(new[] { "added" }, (string[])domain.GetData("values"));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            domain.ExecuteAssembly(Path.Combine(bin, "Program.exe"));
+            domain.SetData("host", host);
+            domain.SetData("watched", Path.Combine(host, "@APPDATA@", name));
+            domain.SetData("key", key);
+            domain.SetData("output", output);
+            domain.DoCallBack(Capture);
+            Assert.Equal(new[] { "added.txt" }, (string[])domain.GetData("files"));
+            Assert.Equal(new[] { "added" }, (string[])domain.GetData("values"));
             Assert.Equal("new", File.ReadAllText(Path.Combine(output, "Files", "Default", "@APPDATA@", name, "added.txt")));
             Assert.Contains("added.txt", File.ReadAllText(Path.Combine(output, "Snapshot.xappl")));
         }
@@ -76,7 +70,7 @@ public class SnapshotTests
         File.WriteAllText(Path.Combine(watched, "kept.txt"), "old");
         using (var k = Registry.CurrentUser.CreateSubKey(key))
             k.SetValue("kept", "old");
-        var logger = new TelvoVex.Common.Logging.LogManager(TelvoVex.Common.Logging.LogManager.LogMode.None);
+        using var logger = new TelvoVex.Common.Logging.LogManager(TelvoVex.Common.Logging.LogManager.LogMode.None);
         var before = Snapshot.GetInitialSnapshotObj(EnvironmentStats.FromHost(), logger);
         before.SnapBefore(true);
         File.WriteAllText(Path.Combine(watched, "added.txt"), "new");
