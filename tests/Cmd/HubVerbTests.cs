@@ -225,6 +225,8 @@ public class HubVerbTests
         // a second run logs in with the stored (protected) key
         (code, output) = hub.Run("a", "installi --skip-installed --no-start-menu-shortcuts alice/tool");
         Assert.True(code == 0, output);
+        (code, output) = hub.Run("a", "installi --no-start-menu-shortcuts alice/tool");
+        Assert.True(code != 0 && output.Contains("tool:1 is already in use"), output);
         (code, output) = hub.Run("a", "installed");
         Assert.True(code == 0 && output.Contains("alice/tool"), output);
 

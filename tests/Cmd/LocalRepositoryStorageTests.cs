@@ -31,4 +31,17 @@ public class LocalRepositoryStorageTests
             Assert.Equal("0123abcd", loaded.Tags.Single().Hash.ToString());
         }
     }
+
+    [Fact]
+    public void AnUnknownImageSuggestsTheNearestImagesOneALine()
+    {
+        using var tmp = new TempDirectory();
+        var repos = new LocalRepositories(tmp.TempPath, null);
+        repos.UpdateImage(Image.Parse("alice/tool:1.0").Value, new Hash(new string('a', 64)), new string[0], System.DateTime.UtcNow, new LocalRepositoryMeta());
+        repos.UpdateImage(Image.Parse("alice/tools:2.0").Value, new Hash(new string('b', 64)), new string[0], System.DateTime.UtcNow, new LocalRepositoryMeta());
+
+        var found = repos.GetOneBestMatch("toolx");
+
+        Assert.EndsWith("\nalice/tool:1.0\nalice/tools:2.0\n", found.ErrorMsg);
+    }
 }
