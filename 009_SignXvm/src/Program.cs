@@ -175,6 +175,8 @@ internal class Program {
 
         // write the xlayer portion back to the file
         xvmFile.Write(xlayerPortion, 0, xlayerPortion.Length);
+        // smaller dlls leave the old file's tail after the xlayer portion
+        xvmFile.SetLength(xvmFile.Position);
     }
 
     private static void _ExtractVmDll(string xvmPath, string vm32Path, string vm64Path, string vmArm64Path = null) {

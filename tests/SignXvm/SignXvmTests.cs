@@ -33,14 +33,17 @@ public class SignXvmTests
     }
 
     [Fact]
-    public void ImportVmPutsTheGivenDllsIntoTheRuntimeFileAndKeepsItsXLayer()
+    public void ImportVmPutsSmallerDllsIntoTheRuntimeFileAndEndsItAfterItsXLayer()
     {
         using var dir = new TempDirectory();
         var xvm = Path.Combine(dir.TempPath, "xvm.exe");
         var old32 = Path.Combine(dir.TempPath, "old32.dll");
         var old64 = Path.Combine(dir.TempPath, "old64.dll");
-        File.WriteAllBytes(old32, Enumerable.Repeat((byte)1, 5000).ToArray());
-        File.WriteAllBytes(old64, Enumerable.Repeat((byte)2, 7000).ToArray());
+        // old dlls that don't compress, so the new, smaller ones end the file an alignment step earlier
+        var old = new byte[100000];
+        new System.Random(1).NextBytes(old);
+        File.WriteAllBytes(old32, old);
+        File.WriteAllBytes(old64, old);
         var xlayer = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
         using (var stream = File.Create(xvm))
         {
@@ -72,10 +75,11 @@ public class SignXvmTests
             Assert.Equal(new64, read64);
             Assert.Null(readArm64);
             stream.Position = 0;
-            Assert.Equal(xlayerOffset, ConfigStreamerBinary.OffsetToXLayerPortionOfFile(stream));
+            Assert.True(ConfigStreamerBinary.OffsetToXLayerPortionOfFile(stream) < xlayerOffset);
             var tail = new byte[xlayer.Length];
             Assert.Equal(tail.Length, stream.Read(tail, 0, tail.Length));
             Assert.Equal(xlayer, tail);
+            Assert.Equal(stream.Length, stream.Position);
         }
     }
 
