@@ -63,9 +63,10 @@ namespace ManyConsole
 
         public OptionSet GetActualOptions() { return _options; }
 
-        public ConsoleCommand HasOption(string prototype, string description, Action<string> action, bool hidden = false)
+        /// <summary>An optional option is marked so in help; it is parsed as any other.</summary>
+        public ConsoleCommand HasOption(string prototype, string description, Action<string> action, bool hidden = false, bool optional = false)
         {
-            _options.Add(prototype, description, action, hidden);
+            _options.Add(prototype, optional ? "(optional) " + description : description, action, hidden);
             return this;
         }
 

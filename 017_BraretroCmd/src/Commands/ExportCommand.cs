@@ -32,9 +32,9 @@ namespace Braretro.Cmd.Commands
             HasOption("type=",
                 Properties.Resources.Export_Command_Types,
                 v => _typeString = v);
-            HasOption("exe-splash=", "Path to an image file to use for the embedded installer splash", v => _exeSplash = v);
-            HasOption("exe-include-dotnet", "Whether to include the .net svm for xp/win7 compat", v => _exeIncludeDotnet = true);
-            HasOption("exe-isolate=", "Isolation level of turboexe output", v => _exeIsolation = v);
+            HasOption("exe-splash=", "Path to an image file to use for the embedded installer splash", v => _exeSplash = v, optional: true);
+            HasOption("exe-include-dotnet", "Whether to include the .net svm for xp/win7 compat", v => _exeIncludeDotnet = true, optional: true);
+            HasOption("exe-isolate=", "Isolation level of turboexe output", v => _exeIsolation = v, optional: true);
             HasAdditionalArguments(2, Properties.Resources.Export_Command_AdditionalArguments);
         }
 
