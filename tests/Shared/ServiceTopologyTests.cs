@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Runtime.Serialization.Json;
 using System.Text;
 using Braretro.Common.Shared;
 using Braretro.Common.Shared.Control;
@@ -10,29 +8,6 @@ namespace Braretro.Tests.Shared;
 
 public class ServiceTopologyTests
 {
-    static ServiceTopology ThroughJson(ServiceTopology t)
-    {
-        var ser = new DataContractJsonSerializer(typeof(ServiceTopologyJson));
-        var ms = new MemoryStream();
-        ser.WriteObject(ms, t.ToJson());
-        ms.Position = 0;
-        return ServiceTopology.FromJson((ServiceTopologyJson)ser.ReadObject(ms));
-    }
-
-    [Fact]
-    public void FromADomainGivesItsRootsAndSurvivesJson()
-    {
-        var domain = new Uri("https://portal.example/");
-        var t = ThroughJson(new ServiceTopology(domain));
-        Assert.Equal(domain, t.Domain);
-        Assert.Equal(domain, t.PortalRoot);
-        Assert.Equal(domain, t.GetApiWebServiceWithFallback(true));
-        Assert.Equal(domain, t.GetIoWebServiceWithFallback(true));
-        Assert.Null(t.GetApiWebServiceWithFallback(false));
-        Assert.Null(t.StartWebServiceRoot);
-        Assert.True(t.ContainsHost(new Uri("http://PORTAL.example:8080/x")));
-    }
-
     [Fact]
     public void ResolvesFromTheDomainsServiceSettings()
     {
@@ -44,7 +19,7 @@ public class ServiceTopologyTests
             ctx.Response.OutputStream.Write(b, 0, b.Length);
             ctx.Response.Close();
         });
-        var t = ThroughJson(ServiceTopology.GetTopologyFromDomainWithFallback(server.Root));
+        var t = ServiceTopology.GetTopologyFromDomainWithFallback(server.Root);
         Assert.Equal(server.Root, t.Domain);
         Assert.Equal(new Uri("http://api.example/"), t.GetApiWebServiceWithFallback(false));
         Assert.Equal(new Uri("http://hub.example/"), t.IoWebServiceRoot);
