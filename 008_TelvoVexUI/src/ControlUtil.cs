@@ -10,13 +10,20 @@ namespace TelvoVex.UI
     public static class ControlUtil
     {
         /// <summary>
-        /// Applies the control's template now, so its parts can be found before it is shown.
+        /// Applies the control's template now, and the templates of the elements it builds down to
+        /// the content (a ContentPresenter's, an ItemsPresenter's), so its parts can be found
+        /// before it is shown.
         /// </summary>
         public static void EnsureVisualsBuilt(this Control control)
         {
-            control.ApplyTemplate();
-            var presenter = FindChildVisual<ItemsPresenter>(control);
-            presenter?.ApplyTemplate();
+            _ApplyTemplates(control);
+        }
+
+        private static void _ApplyTemplates(DependencyObject element)
+        {
+            (element as FrameworkElement)?.ApplyTemplate();
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+                _ApplyTemplates(VisualTreeHelper.GetChild(element, i));
         }
 
         /// <summary>
