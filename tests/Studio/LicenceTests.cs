@@ -118,6 +118,21 @@ public class LicenceTests : IDisposable
     }
 
     [Fact]
+    public void TextThatIsNoLicenceLeavesTheDialogsCertificateEmptyAndInvalid()
+    {
+        Settings(TestPublicKey);
+        // The licence dialog reads the entered text into its default certificate, then checks it.
+        var cert = LicenseCertificate.CreateLicenseCert_ClientSide();
+        foreach (var text in new[] { "not a licence", "<Other><Licensee>Acme</Licensee></Other>" })
+        {
+            cert.ReadFromString(Certificate());
+            cert.ReadFromString(text);
+            Assert.False(cert.IsValid(CommonSettings.ProductCode, CommonSettings.PublicKey, CommonSettings.AcceptProductCodeALL, CommonSettings.RequiresAccount));
+            Assert.Equal(string.Empty, cert.Licensee);
+        }
+    }
+
+    [Fact]
     public void AnExpiredCertificateIsRefused()
     {
         Settings(TestPublicKey);

@@ -57,18 +57,26 @@ namespace TelvoVex.Licensing
 		}
 
 		/// <summary>
-		/// Fills this certificate from its XML text; throws XmlException/FormatException on text
-		/// that is no licence.
+		/// Fills this certificate from its XML text. Text that is no XML or no License element
+		/// leaves it empty, which is invalid; throws FormatException on a License element whose
+		/// fields are malformed.
 		/// </summary>
 		public void ReadFromString(string xml)
 		{
 			_Clear();
 			var doc = new XmlDocument { XmlResolver = null };
-			doc.LoadXml(xml);
+			try
+			{
+				doc.LoadXml(xml);
+			}
+			catch (XmlException)
+			{
+				return;
+			}
 			var root = doc.DocumentElement;
 			if (root == null || root.Name != "License")
 			{
-				throw new XmlException("The text is no licence certificate.");
+				return;
 			}
 			Licensee = _Text(root, "Licensee");
 			Account = _Text(root, "Account");
