@@ -115,7 +115,7 @@ namespace TelvoVex.UI {
             // MergeBraretroDependencies, giving 10.
             int maxPhaseCount = Virtualizer.CalcPhaseCount(app.Config) +
                                 (postbuild == null ? 0 : 1) + (prebuild == null ? 0 : 1);
-    if (app.Config.ProjectType == ProjectTypeEnum.Application) {
+    if (app.Config.ProjectType == ProjectTypeEnum.BraretroApplication) {
                 maxPhaseCount += Virtualizer.CalcPhaseCount(new Configuration()) + 2;
             }
             if (mergeBraretroDependencies) {
@@ -126,7 +126,7 @@ namespace TelvoVex.UI {
 
     // Checked after the phase count is set but before any progress window is shown. Returning here
     // shows no build dialog.
-    if (app.Config.ProjectType == ProjectTypeEnum.Application && String.IsNullOrEmpty(BraretroClient.FindLatestBin("ksync.exe"))) {
+    if (app.Config.ProjectType == ProjectTypeEnum.BraretroApplication && String.IsNullOrEmpty(BraretroClient.FindLatestBin("ksync.exe"))) {
                 Dialogs.ShowDownloadBraretroDialog(ownerWindow);
                 return false;
             }
@@ -265,7 +265,7 @@ namespace TelvoVex.UI {
             // Captured before OutputLocation is redirected to workingDir, so the post-build step
             // still receives the path the user chose.
             var originalOutputPath = config.CalculatedOutputFilePath;
-            if (config.ProjectType == ProjectTypeEnum.Application) {
+            if (config.ProjectType == ProjectTypeEnum.BraretroApplication) {
                 config.OutputLocation = workingDir;
             }
 
@@ -353,7 +353,7 @@ namespace TelvoVex.UI {
         }
 
         static bool _PostbuildProcessBraretroExeIf(Progress buildStatus, Configuration config , string originalOutputPath) {
-      if (config.ProjectType == ProjectTypeEnum.Application) {
+      if (config.ProjectType == ProjectTypeEnum.BraretroApplication) {
                 StudioCredential login = LoginControl.TryGetLogin(null);
                 if (login == null) {
                     buildStatus.Exception = true;

@@ -247,8 +247,8 @@ namespace PelvaZa.Config
     {
         Application,
         Component,
-        Sandbox
-
+        Sandbox,
+        BraretroApplication
     }
 
     /// <summary>

@@ -422,7 +422,8 @@ namespace PelvaZa.Config
             }
         }
 
-        public bool IsExecutableProjectType => ProjectType == ProjectTypeEnum.Application;
+        public bool IsExecutableProjectType => ProjectType == ProjectTypeEnum.Application
+                                               || ProjectType == ProjectTypeEnum.BraretroApplication;
 
         public string Digest
         {
