@@ -10,11 +10,11 @@ namespace PelvaZa
         
         public SvmRef(string sPath)
         {
-            // The path is lowercased before hashing, so Id does not depend on case.
-            _sPath = sPath.ToLowerInvariant();
+            // The path is kept as given; its lowercased form is hashed, so Id does not depend on case.
+            _sPath = sPath;
             // Only the low 32 bits of the 64-bit hash are kept, so two different paths may share
             // an Id.
-            _uHash = (uint)GoodHash.Hash(_sPath, 0);
+            _uHash = (uint)GoodHash.Hash(sPath.ToLowerInvariant(), 0);
         }      
         public string Path {
             get { return _sPath; }

@@ -21,7 +21,7 @@ public class ContainerRoot : IDisposable
     readonly TempDirectory _dir = new TempDirectory();
     readonly System.Collections.Generic.List<int> _runs = new System.Collections.Generic.List<int>();
 
-    public string Root => Path.Combine(_dir.TempPath, "root");
+    public string Root => Path.Combine(_dir.TempPath, "Root"); // a root whose path has capitals
 
     /// <summary>The Hub the verbs talk to; by default a closed port.</summary>
     public string Hub { get; set; } = "http://127.0.0.1:1/";
@@ -109,7 +109,10 @@ public class ContainerTests : IClassFixture<ContainerRoot>
         {
             // the startup file reaches the VM with its drive as a path token
             Assert.Contains(@"The VM stand-in cannot run ""@SYSDRIVE@\Apps\tool.exe"" here", _root.Run("logs logged"));
-            Assert.Contains("enable: IsContainer", _root.Run("logs --diagnostic logged"));
+            var diagnostic = _root.Run("logs --diagnostic logged");
+            Assert.Contains("enable: IsContainer", diagnostic);
+            // the layers reach the VM by the paths they have, capitals kept
+            Assert.Contains("layer: " + Path.Combine(_root.Root, "repo", "images"), diagnostic);
         }
         finally
         {

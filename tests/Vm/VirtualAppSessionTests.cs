@@ -69,7 +69,7 @@ public class VirtualAppSessionTests : IDisposable
             Assert.Contains("params: -x \"a b\"", log);
             Assert.Contains(@"dir: C:\Apps", log);
             Assert.Contains("env: GREETING=hello", log);
-            Assert.Contains("layer: " + Path.Combine(_sandbox, "app.svm").ToLowerInvariant(), log);
+            Assert.Contains("layer: " + Path.Combine(_sandbox, "app.svm"), log);
             Assert.Contains("sandbox: " + _sandbox, log);
         }
         Assert.False(Utils.IsAppSessionRunning(_sandbox));
