@@ -198,6 +198,10 @@ namespace PelvaZa
                 add("merge", file);
             foreach (var variable in _Environment(environment))
                 add("env", variable.Key + "=" + variable.Value);
+            foreach (var map in StartInfo.OverriddenPortMaps)
+                add("port-map", map);
+            foreach (var entry in StartInfo.OverriddenDnsEntries)
+                add("dns", entry);
             foreach (var setting in StartInfo.ForceEnableSettings)
                 add("enable", setting);
             foreach (var setting in StartInfo.ForceDisableSettings)

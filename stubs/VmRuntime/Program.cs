@@ -1,8 +1,9 @@
 // Stand-in for the native VM runtime (vm.dll inside the VM runtime image), which can't run here.
 // A session hands it a launch as "--name value" arguments (file or service, verb, params, dir, env, layer,
-// sandbox, logs, pipe, session, ...). It reports itself as the launched process on the session's
-// pipe, the way VirtualAppIPC reads it, marks the sandbox with its layout version (xsandbox.bin), and
-// writes what it was asked to run into the logs folder, in the
+// sandbox, logs, pipe, session, port-map, dns, ...). It reports itself as the launched process, and the
+// port maps it was given as the ones in force, on the session's pipe, the way VirtualAppIPC reads them,
+// marks the sandbox with its layout version (xsandbox.bin), and writes what it was asked to run into the
+// logs folder, in the
 // stream and diagnostic logs that the runtime writes there (xcstream_0x{pid}.txt, xclog_0x{pid}.txt). It
 // cannot run a Windows program, so a launch in a container (the IsContainer setting) stays running, its pipe
 // open, until the session ends it (or the process that launched it is gone); any other launch ends once
@@ -13,6 +14,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -23,6 +25,22 @@ static class Program
     // bytes of a connect record, its type field included
     const int ConnectExSize = 612;
     const int ConnectExHeaderSize = 28;
+
+    const int PortMappingsType = 8;
+
+    // protobuf's base-128 varints, one after the other
+    static byte[] Varints(params uint[] values)
+    {
+        var bytes = new List<byte>();
+        foreach (uint value in values)
+        {
+            uint v = value;
+            for (; v >= 0x80; v >>= 7)
+                bytes.Add((byte)(v | 0x80));
+            bytes.Add((byte)v);
+        }
+        return bytes.ToArray();
+    }
 
     [DllImport("libc")]
     static extern int getppid();
@@ -68,6 +86,16 @@ static class Program
             writer.Write(name.ToCharArray());
             writer.Write(path.ToCharArray());
             writer.Write(new byte[ConnectExSize - ConnectExHeaderSize - 2 * (name.Length + path.Length)]);
+            // the port maps it was given ("original:mapped/protocol"), reported as the ones in force: a
+            // RuntimePortMappings message, each mapping its original port, mapped port and protocol number
+            var maps = launch.Where(a => a.Key == "port-map").Select(a => a.Value.Split(':', '/')).SelectMany(m =>
+            {
+                var mapping = Varints(0x08, uint.Parse(m[0]), 0x10, uint.Parse(m[1]), 0x18, (uint)(ProtocolType)Enum.Parse(typeof(ProtocolType), m.Length > 2 ? m[2] : "tcp", true));
+                return Varints(0x0A, (uint)mapping.Length).Concat(mapping);
+            }).ToArray();
+            writer.Write(PortMappingsType);
+            writer.Write(maps.Length + 4); // the length counts its own 4 bytes
+            writer.Write(maps);
             writer.Flush();
             // a launch in a container stays running; any other launch ends once reported
             while (launch.Contains(new KeyValuePair<string, string>("enable", "IsContainer")) && getppid() == parent)

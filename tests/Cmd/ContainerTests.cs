@@ -123,6 +123,24 @@ public class ContainerTests : IClassFixture<ContainerRoot>
     }
 
     [Fact]
+    public void NetstatShowsTheRoutesAndHostsTheContainerWasStartedWith()
+    {
+        using var run = _root.RunContainer("routed", "--route-add=tcp://8080:80 --route-add=udp://5353:53 --hosts=db:10.0.0.5");
+        try
+        {
+            var netstat = _root.Run("netstat routed");
+            Assert.Matches(@"(?m)^8080:80$", netstat);
+            Assert.Matches(@"(?m)^5353:53/udp$", netstat);
+            Assert.Contains("10.0.0.5 -> db", netstat);
+        }
+        finally
+        {
+            _root.Run("stop routed");
+        }
+        ContainerRoot.Wait(run, "run");
+    }
+
+    [Fact]
     public void TwoRunningContainersAreListedAndSuspendResumeAndStopReachTheirSessions()
     {
         using var first = _root.RunContainer("first");

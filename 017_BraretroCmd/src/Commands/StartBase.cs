@@ -846,6 +846,18 @@ namespace Braretro.Cmd.Commands
             {
                 meta.ADConfig.GroupPermissions = ActiveDirectoryConfig.MergeGroupPermissions(clearAds, _allowedGroups, _deniedGroups);
             }
+            if (_hosts.Count > 0)
+            {
+                Return<string[]> normalizedHosts = Hosts.NormalizeHosts(_hosts);
+                if (normalizedHosts.IsFailure)
+                {
+                    return normalizedHosts.AsFailed();
+                }
+
+                // Kept with the container, so netstat reads them while it runs; a host given again
+                // (by a later start, or the child of run -d) is kept once.
+                meta.Hosts = meta.Hosts.Union(normalizedHosts.Value).ToArray();
+            }
             if (_appConfig.AppId != null)
             {
                 meta.AppId = _appConfig.AppId;
@@ -908,16 +920,6 @@ namespace Braretro.Cmd.Commands
                 }
 
                 meta.Links = ContainerLinks.Concat(meta.Links, normalizedLinks.Value).ToArray();
-            }
-            if (_hosts.Count > 0)
-            {
-                Return<string[]> normalizedHosts = Hosts.NormalizeHosts(_hosts);
-                if (normalizedHosts.IsFailure)
-                {
-                    return normalizedHosts.AsFailed();
-                }
-
-                meta.Hosts = meta.Hosts.Concat(normalizedHosts.Value).ToArray();
             }
             if (_appConfig.Routes != null && _appConfig.Routes.Count > 0)
             {
