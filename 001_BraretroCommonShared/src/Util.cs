@@ -575,14 +575,18 @@ namespace Braretro.Common.Shared
         /// <summary>
         /// Quotes one argument so the Windows C runtime argv parser gives it back unchanged.
         /// Arguments with no space, tab or quote are appended bare. An empty argument becomes "" so
-        /// it still counts as an argument.
+        /// it still counts as an argument. Mono splits a command line as a shell does (a bare
+        /// backslash escapes the next character, a single quote quotes), so there an argument holding
+        /// either is quoted too; inside double quotes a backslash that is not before a quote or
+        /// another backslash is kept, as Windows keeps it.
         /// </summary>
         private static void _ArgvQuote(string argument, StringBuilder commandLine)
         {
             // Unless we're told otherwise, don't quote unless we actually
             // need to do so --- hopefully avoid problems if programs won't
             // parse quotes properly
-            if (argument.Length != 0 && argument.IndexOfAny(new char[]{' ', '\t', '\"'}) == -1)
+            char[] special = Braretro.Common.Utility.Util.IsWindows ? new char[]{' ', '\t', '\"'} : new char[]{' ', '\t', '\"', '\\', '\''};
+            if (argument.Length != 0 && argument.IndexOfAny(special) == -1)
             {
                 commandLine.Append(argument);
             }

@@ -141,6 +141,21 @@ public class ContainerTests : IClassFixture<ContainerRoot>
     }
 
     [Fact]
+    public void RunDetachedHandsAWindowsPathArgumentOnWhole()
+    {
+        // the detached process is the one that runs the container; its parent ends at once
+        using var run = _root.RunContainer("detached", verb: @"run -d -n detached ""--startup-file=C:\Apps\tool.exe"" test/app");
+        try
+        {
+            Assert.Contains(@"The VM stand-in cannot run ""@SYSDRIVE@\Apps\tool.exe"" here", _root.Run("logs detached"));
+        }
+        finally
+        {
+            _root.Run("stop detached");
+        }
+    }
+
+    [Fact]
     public void TwoRunningContainersAreListedAndSuspendResumeAndStopReachTheirSessions()
     {
         using var first = _root.RunContainer("first");
