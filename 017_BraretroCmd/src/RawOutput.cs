@@ -170,6 +170,12 @@ namespace Braretro.Cmd
         /// <returns>Whether an interactive console is attached</returns>
         public static Boolean IsInteractiveConsoleAttached()
         {
+            // Mono moves the cursor even when output is not a console (Windows throws there), and
+            // with input that is not one no prompt is answered: under Mono the console is asked.
+            if (!Braretro.Common.Utility.Util.IsWindows && (Console.IsInputRedirected || Console.IsOutputRedirected))
+            {
+                return false;
+            }
             try
             {
                 // Setting the cursor throws when no real console is attached; the original column

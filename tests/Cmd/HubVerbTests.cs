@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -83,6 +84,21 @@ public class HubVerbTests
         Assert.True(code == 0 && output.Contains("Logged in as alice"), output);
         (code, output) = hub.Run("c", "login --api-key=key-bob");
         Assert.True(code != 0 && output.Contains("Wrong user name or password"), output);
+    }
+
+    [Fact]
+    public void LoginWithoutAConsoleAsksForNothingAndIsRefused()
+    {
+        using var dir = new TempDirectory();
+        // input and output are pipes, not a console; the input stays open, so a prompt would wait on it
+        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "braretro.exe")}\" login")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.EnvironmentVariables["TURBOROOT"] = dir.TempPath;
+        info.EnvironmentVariables["TURBODOMAIN"] = "http://127.0.0.1:1/";
+
+        var (code, output) = PullTests.Run(info, "braretro login");
+
+        Assert.True(code == 255 && !output.Contains("Login:"), output);
     }
 
     [Fact]
