@@ -102,12 +102,18 @@ namespace Braretro.Common.Shared.Communication
 
         public virtual void Shutdown()
         {
-            // Cleared before Stop so the pending accept's callback sees Alive false and skips
-            // logging its exception.
+            // Cleared before Stop so the listener thread sees Alive false when Stop ends its accept,
+            // and skips logging that exception.
             _fAlive = false;
             _shutdownEvent.Set();
 
             _listener.Stop();
+            // The listener thread has ended when this returns, so no accept is left in flight when
+            // the program exits (on that thread itself it is not waited for).
+            if (_listenerThread != null && _listenerThread != Thread.CurrentThread)
+            {
+                _listenerThread.Join();
+            }
         }
 
         protected string OnRequestReceived(string request)
@@ -130,43 +136,43 @@ namespace Braretro.Common.Shared.Communication
                     // the while then ends because _fAlive is already false.
                     if (0 != WaitHandle.WaitAny(new WaitHandle[] { _shutdownEvent, _readyForConnectEvent }))
                     {
-                        //waits for a connection and sends it to the callback function _AcceptConnection
-                        _listener.BeginAcceptTcpClient(_AcceptConnection, null);
+                        //waits for a connection and sends it to _AcceptConnection on the thread pool
+                        var client = _listener.AcceptTcpClient();
+                        ThreadPool.QueueUserWorkItem(_AcceptConnection, client);
                     }
                 }
             }
             catch (Exception ex)
             {
-                LogManager.Current.Trace(LogManager.TraceLevel.Error, "Exception while accepting connection from client: {0}\n{1}", ex.Message, ex.StackTrace);
-                Shutdown();
+                // Shutdown's Stop ends a waiting accept with an exception, which is no error.
+                if (_fAlive)
+                {
+                    LogManager.Current.Trace(LogManager.TraceLevel.Error, "Exception while accepting connection from client: {0}\n{1}", ex.Message, ex.StackTrace);
+                    Shutdown();
+                }
             }
         }
 
-        private void _AcceptConnection(IAsyncResult result)
+        private void _AcceptConnection(object state)
         {
             try
             {
-                // After Stop the socket is unbound and EndAcceptTcpClient would throw, so late
-                // callbacks fall through.
-                if (_listener.Server.IsBound)
+                using (global::System.Net.Sockets.TcpClient client = (global::System.Net.Sockets.TcpClient)state)
                 {
-                    using (global::System.Net.Sockets.TcpClient client = _listener.EndAcceptTcpClient(result))
+                    // Released before handling, so the next accept is posted while this
+                    // request is still being served.
+                    _readyForConnectEvent.Set();
+
+                    // Compares local and remote addresses; a mismatch closes the connection
+                    // with no reply.
+                    if ( (_fForceLocalConnections) && (!((IPEndPoint)client.Client.LocalEndPoint).Address.Equals(((IPEndPoint)client.Client.RemoteEndPoint).Address)) )
                     {
-                        // Released before handling, so the next accept is posted while this
-                        // request is still being served.
-                        _readyForConnectEvent.Set();
+                        return;
+                    }
 
-                        // Compares local and remote addresses; a mismatch closes the connection
-                        // with no reply.
-                        if ( (_fForceLocalConnections) && (!((IPEndPoint)client.Client.LocalEndPoint).Address.Equals(((IPEndPoint)client.Client.RemoteEndPoint).Address)) )
-                        {
-                            return;
-                        }
-
-                        using (NetworkStream stream = client.GetStream())
-                        {
-                            HandleRequest(client, stream, _encoding);
-                        }
+                    using (NetworkStream stream = client.GetStream())
+                    {
+                        HandleRequest(client, stream, _encoding);
                     }
                 }
             }

@@ -54,8 +54,6 @@ namespace Braretro.Cmd.Commands
 
         protected override Result RunAction(ApplicationFactory factory, LineOutput lineOutput)
         {
-            SyncOperations.WarmUp();
-
             // The online state lookup and the sync both need credentials, so an anonymous user
             // fails here before anything is downloaded.
             var creds = factory.GetCredential();
@@ -79,6 +77,10 @@ namespace Braretro.Cmd.Commands
                 string _sandboxPath = Common.Utility.LongFile.GetFileName(localSandboxPath);
                 return Result.Failed(Properties.Resources.Continue_Command_ContainerRunningFormat1, _sandboxPath);
             }
+
+            // The sync tool is warmed up only once the checks have passed, so a refused continue
+            // exits with no warm-up running.
+            SyncOperations.WarmUp();
 
             var localContainerId = PullContainerState(factory, remote, lineOutput);
 
