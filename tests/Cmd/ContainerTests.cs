@@ -21,7 +21,7 @@ public class ContainerRoot : IDisposable
     readonly TempDirectory _dir = new TempDirectory();
     readonly System.Collections.Generic.List<int> _runs = new System.Collections.Generic.List<int>();
 
-    public string Root => Path.Combine(_dir.TempPath, "root");
+    public string Root => Path.Combine(_dir.TempPath, "Root"); // a root whose path has capitals
 
     /// <summary>The Hub the verbs talk to; by default a closed port.</summary>
     public string Hub { get; set; } = "http://127.0.0.1:1/";
@@ -109,7 +109,10 @@ public class ContainerTests : IClassFixture<ContainerRoot>
         {
             // the startup file reaches the VM with its drive as a path token
             Assert.Contains(@"The VM stand-in cannot run ""@SYSDRIVE@\Apps\tool.exe"" here", _root.Run("logs logged"));
-            Assert.Contains("enable: IsContainer", _root.Run("logs --diagnostic logged"));
+            var diagnostic = _root.Run("logs --diagnostic logged");
+            Assert.Contains("enable: IsContainer", diagnostic);
+            // the layers reach the VM by the paths they have, capitals kept
+            Assert.Contains("layer: " + Path.Combine(_root.Root, "repo", "images"), diagnostic);
         }
         finally
         {
@@ -117,6 +120,39 @@ public class ContainerTests : IClassFixture<ContainerRoot>
         }
         ContainerRoot.Wait(run, "run");
         Assert.Matches(@"logged\s.*\sstopped", _root.Run("containers"));
+    }
+
+    [Fact]
+    public void NetstatShowsTheRoutesAndHostsTheContainerWasStartedWith()
+    {
+        using var run = _root.RunContainer("routed", "--route-add=tcp://8080:80 --route-add=udp://5353:53 --hosts=db:10.0.0.5");
+        try
+        {
+            var netstat = _root.Run("netstat routed");
+            Assert.Matches(@"(?m)^8080:80$", netstat);
+            Assert.Matches(@"(?m)^5353:53/udp$", netstat);
+            Assert.Contains("10.0.0.5 -> db", netstat);
+        }
+        finally
+        {
+            _root.Run("stop routed");
+        }
+        ContainerRoot.Wait(run, "run");
+    }
+
+    [Fact]
+    public void RunDetachedHandsAWindowsPathArgumentOnWhole()
+    {
+        // the detached process is the one that runs the container; its parent ends at once
+        using var run = _root.RunContainer("detached", verb: @"run -d -n detached ""--startup-file=C:\Apps\tool.exe"" test/app");
+        try
+        {
+            Assert.Contains(@"The VM stand-in cannot run ""@SYSDRIVE@\Apps\tool.exe"" here", _root.Run("logs detached"));
+        }
+        finally
+        {
+            _root.Run("stop detached");
+        }
     }
 
     [Fact]
