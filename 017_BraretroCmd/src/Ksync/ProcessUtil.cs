@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Management;
 using Braretro.Common.Logging;
@@ -29,6 +30,7 @@ namespace Braretro.Cmd.Ksync
             }
             catch (ArgumentException) { } // already gone
             catch (InvalidOperationException) { }
+            catch (Win32Exception) { } // ended between the lookup and the kill
         }
     }
 
