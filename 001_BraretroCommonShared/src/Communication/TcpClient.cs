@@ -67,14 +67,18 @@ namespace Braretro.Common.Shared.Communication
             int iBytesRead = 0;
             StringBuilder sb = new StringBuilder();
             byte[] buffer = new Byte[4096];
+            Decoder decoder = _encoding.GetDecoder();
+            char[] chars = new char[_encoding.GetMaxCharCount(buffer.Length)];
             // Read returns 0 only when the peer closes its side, so this blocks until the server
             // ends the connection; the reply is whatever arrived before that.
             while ((iBytesRead = _stream.Read(buffer, 0, buffer.Length)) != 0)
             {
-                // Each 4096-byte chunk is decoded on its own, so a multi-byte character split
-                // across two reads decodes wrongly.
-                sb.Append(_encoding.GetString(buffer, 0, iBytesRead));
+                // Chunks share one decoder, so a multi-byte character split across two reads
+                // is carried over and decoded whole.
+                int iChars = decoder.GetChars(buffer, 0, iBytesRead, chars, 0);
+                sb.Append(chars, 0, iChars);
             }
+            sb.Append(chars, 0, decoder.GetChars(buffer, 0, 0, chars, 0, true));
 
             return sb.ToString();
         }
