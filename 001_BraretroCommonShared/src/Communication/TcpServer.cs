@@ -213,9 +213,12 @@ namespace Braretro.Common.Shared.Communication
             byte[] buffer = new Byte[4096];
             int iBytesRead = 0;
             StringBuilder request = new StringBuilder();
+            Decoder decoder = encoding.GetDecoder();
+            char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
             while ((iBytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
             {
-                request.Append(encoding.GetString(buffer, 0, iBytesRead));
+                int iChars = decoder.GetChars(buffer, 0, iBytesRead, chars, 0);
+                request.Append(chars, 0, iChars);
 
                 // The request ends when no more bytes are buffered, not at a delimiter, so a
                 // request arriving in separate packets can be cut short.
@@ -224,6 +227,8 @@ namespace Braretro.Common.Shared.Communication
                     break;
                 }
             }
+            int iTail = decoder.GetChars(buffer, 0, 0, chars, 0, true);
+            request.Append(chars, 0, iTail);
             return request.ToString();
         }
     }
