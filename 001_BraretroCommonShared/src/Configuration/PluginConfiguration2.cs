@@ -139,12 +139,15 @@ namespace Braretro.Common.Shared.Configuration
             XmlElement oConfig = oParent.OwnerDocument.CreateElement(c_UpgradeSectionName);
             oParent.AppendChild(oConfig);
             oConfig.SetAttribute(c_UpgradeAutoAttributeName, this._fShouldAutoUpgrade.ToString());
-            XmlElement oRevision = oParent.OwnerDocument.CreateElement(c_UpgradeLatestRevisionElementName);
-            oConfig.AppendChild(oRevision);
-            // Throws if no revision was ever read, as in a default-constructed or standalone
-            // configuration.
-            oRevision.SetAttribute(c_UpgradeVersionAttributeName, this._oLatestPluginRevision.ToString());
-            oRevision.InnerText = this.LatestRevisionSource;
+            // The revision element is omitted if no revision was ever read, as in a
+            // default-constructed or standalone configuration.
+            if (null != this._oLatestPluginRevision)
+            {
+                XmlElement oRevision = oParent.OwnerDocument.CreateElement(c_UpgradeLatestRevisionElementName);
+                oConfig.AppendChild(oRevision);
+                oRevision.SetAttribute(c_UpgradeVersionAttributeName, this._oLatestPluginRevision.ToString());
+                oRevision.InnerText = this.LatestRevisionSource;
+            }
         }
 
         /// <summary>
