@@ -565,6 +565,21 @@ namespace Braretro.Common.Shared.Control
             {
                 return base.ToString() + ";" + _url + ";" + _trackingId;
             }
+
+            /// <summary>
+            /// Splits the parameters on the last delimiter only, so the URL may itself contain ';'.
+            /// </summary>
+            /// <param name="sParams">The parameter portion of the message.</param>
+            /// <returns>The parsed parameters.</returns>
+            protected override string[] ParseParams(string sParams)
+            {
+                int nIndex = sParams.LastIndexOf(';');
+                if (nIndex < 0)
+                {
+                    return new string[] { sParams };
+                }
+                return new string[] { sParams.Substring(0, nIndex), sParams.Substring(nIndex + 1) };
+            }
             #endregion
         }
         #endregion
