@@ -82,6 +82,7 @@ namespace Braretro.Common.Shared.Ksync
         private readonly ManualResetEvent _shutdownEvent = new ManualResetEvent(false);
         private KSyncProcess _procKSync;
         private int _iConnected;
+        private int _iConnectionCount;
 
         /// <summary>
         /// Port 0 lets the system choose a free port; the chosen port is handed to the process on
@@ -125,6 +126,7 @@ namespace Braretro.Common.Shared.Ksync
             // Kills any earlier process so the new one is the only one that connects back.
             Cancel();
 
+            var iConnectionsBefore = Thread.VolatileRead(ref _iConnectionCount);
             var proc = new KSyncProcess();
             proc.Start(args.ProcessPath,
                        args.AddionalArguments.Concat(new[] { "--client-mode", Port.ToString() }),
@@ -133,7 +135,7 @@ namespace Braretro.Common.Shared.Ksync
             // Waits up to 300 × 100 ms, about 30 s, for the process to connect back.
             for (var ii = 0; ii < 300; ++ii)
             {
-                if (Connected)
+                if (Connected && Thread.VolatileRead(ref _iConnectionCount) != iConnectionsBefore)
                 {
                     _procKSync = proc;
                     return true;
@@ -167,13 +169,14 @@ namespace Braretro.Common.Shared.Ksync
                     // Connected counts open connections, so it is true while at least one handler
                     // is running.
                     Interlocked.Increment(ref _iConnected);
+                    Interlocked.Increment(ref _iConnectionCount);
 
                     while (Alive && client.Connected)
                     {
                         // Shutdown wakes every handler even when no message arrives.
                         WaitHandle.WaitAny(new WaitHandle[] { _messages.AvailableEvent, _shutdownEvent });
-                        var msg = _messages.Dequeue();
-                        if (msg != null)
+                        Message msg;
+                        while (Alive && client.Connected && (msg = _messages.Dequeue()) != null)
                         {
                             try
                             {
