@@ -74,7 +74,7 @@ namespace Braretro.Common.Shared.UI
             bool fActivated = false;
             Imports.MSG msg = new Imports.MSG();
 
-            while (dlg.Visible)
+            while (!fActivated || dlg.Visible)
             {
                 bool IsWindowUnicode = false;
 
