@@ -273,15 +273,15 @@ namespace Braretro.XStream.Model.Assets {
                 throw new InvalidDataException("Forward sequence version");
 
             long nCount = (long)reader.ReadUInt32();
+            long nRead = 0;
 
-            // The loop ends once the page count reaches nCount. Duplicates are dropped by Append,
-            // so input that repeats pages may never reach that count.
-            while (_lPages.Count < nCount)
-                _LoadPages(reader);
+            // The loop ends once the runs read hold nCount pages, whether or not Append keeps them.
+            while (nRead < nCount)
+                nRead += _LoadPages(reader);
 
         }
 
-        private void _LoadPages(BinaryReader reader) {
+        private int _LoadPages(BinaryReader reader) {
             byte countAndFlag = reader.ReadByte();
             
             // Use flag in byte to say 32 or 16 bit
@@ -296,6 +296,8 @@ namespace Braretro.XStream.Model.Assets {
             
             for (int i = 0; i < count; i++)
                 this.Append(baseValue + i, 0);
+
+            return count;
         }
 
         public void SaveXStream(Stream stmInput, Stream stmOuput, bool compress = true, bool forwardHeaders = false) {
