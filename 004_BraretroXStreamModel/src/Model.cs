@@ -390,6 +390,7 @@ namespace Braretro.XStream.Model
 
 			//Assign generic state number
 
+			sNew.Id = _lNextStateId;
 			_lNextStateId++;
 
 			//Update state lookup
