@@ -133,9 +133,9 @@ namespace Braretro.XStream.Model.Prediction {
             Transition eObj = new Transition(pResult.Tail.Target,_m.ObjectState);
             eObj.ObjectIndexEntry = pMin.ObjectIndexEntry;
             pResult.AddTransition(eObj);
-            // Appends consecutive pages starting at FirstPage, one for each event the object match
-            // covers. For i=10 and NextIndex=13 that is three pages.
-            for(Int32 j=pMin.FirstPage;j<pMin.FirstPage+(pMin.NextIndex-i);j++) pResult.Tail.PageSequence.Append(j);
+            // Appends consecutive pages starting at FirstPage, one for each page access the object
+            // match covers, skipping non-page events.
+            for(Int32 j=i;j<pMin.NextIndex;j++) { PageAccessTranscriptEvent ej = _t[j] as PageAccessTranscriptEvent; if(ej!=null) pResult.Tail.PageSequence.Append(ej.Page); }
             }
           else {
             // Opens a new panic transition unless the tail is already a panic transition with room
