@@ -8,7 +8,7 @@ namespace Braretro.XStream.Model.ThreadTopology {
   public class ThreadTopologyRelation {
     public readonly ThreadTopologyRelationTypes RelationType;
     /// <summary>
-    /// These are set only by the first constructor, and the stream constructor leaves them null.
+    /// These are set by the first constructor, and the stream constructor looks them up in the model.
     /// </summary>
     public readonly ThreadStartState Thread1, Thread2;
 
@@ -23,9 +23,9 @@ namespace Braretro.XStream.Model.ThreadTopology {
       UInt32 iThread1 = reader.ReadUInt32();
       UInt32 iThread2 = reader.ReadUInt32();
       Int16 iRelation = reader.ReadInt16();
-      // The looked-up states are not stored, so Thread1 and Thread2 stay null after loading.
-      m.GetState(iThread1);
-      m.GetState(iThread2);
+      // The looked-up states are stored in Thread1 and Thread2.
+      Thread1 = (ThreadStartState)m.GetState(iThread1);
+      Thread2 = (ThreadStartState)m.GetState(iThread2);
       RelationType = (ThreadTopologyRelationTypes)iRelation;
       }
 
