@@ -67,10 +67,13 @@ namespace Braretro.XStream.Client.Session
         public void SaveTranscript(System.IO.Stream s)
         {
             var transcript = new Transcript(_model.TotalPages);
-            // Enumerates the process list without taking its lock.
-            foreach (var process in _lProcesses)
+            // Enumerates the process list under its lock.
+            lock (_lProcesses)
             {
-                transcript.AddTranscript(process.CreateTranscript());
+                foreach (var process in _lProcesses)
+                {
+                    transcript.AddTranscript(process.CreateTranscript());
+                }
             }
 
             using (var bw = new BinaryWriter(s))
