@@ -67,11 +67,9 @@ namespace Braretro.XStream.Client.Session
         {
             get
             {
-                // This reads the newest transcript event, which may be a blocked event rather than
-                // a page access. In that case -1 is returned even though pages were accessed. It
-                // assumes the transcript is never empty, which the constructor's start event
-                // ensures.
-                PageAccessTranscriptEvent pae = _t[_t.Length - 1] as PageAccessTranscriptEvent;
+                // This reads the newest page access event in the transcript, skipping any later
+                // events of other kinds.
+                PageAccessTranscriptEvent pae = _t.LastPageAccessEvent;
                 if (pae == null)
                     return -1;
                 return pae.Page;
