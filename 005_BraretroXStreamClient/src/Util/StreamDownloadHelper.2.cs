@@ -319,8 +319,8 @@ namespace Braretro.XStream.Client.Util
             catch (Exception e)
             {
                 // The handler's result decides whether to rethrow; with no handler registered the
-                // result is true, so the exception propagates.
-                bool fRethrow = OnDownloadException(e);
+                // exception propagates.
+                bool fRethrow = (DownloadException == null) || !OnDownloadException(e);
                 // Set before rethrowing so a shutdown check made by any other stage also sees the
                 // failed download.
                 Shutdown();
