@@ -67,6 +67,8 @@ namespace TelvoVex.Common.Capture
                   _fileMonitor.Start();
                   _regMonitor.Start();
                }
+               else
+                  throw;
             }
 
             _progress.StartMarqueePhase("Capturing system changes. Proceed with application setup and click Stop when finished.");
