@@ -145,12 +145,12 @@ namespace TelvoVex.Common.Capture
 
         public override int GetHashCode()
         {
-            // ProcessName.GetHashCode throws if the name is null, which the serializer can leave
+            // ProcessName may be null, which the serializer can leave
             // when processName is absent.
             return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Path) ^
                 IsCreated.GetHashCode() ^
                 IsContainer.GetHashCode() ^
-                ProcessName.GetHashCode() ^
+                (ProcessName ?? "").GetHashCode() ^
                 (ValueName ?? "").GetHashCode();
         }
 
