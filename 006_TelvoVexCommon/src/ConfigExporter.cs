@@ -209,7 +209,7 @@ namespace TelvoVex.Common
                dirSecurity1.SetOwner(identity.User);
                Directory.SetAccessControl(parentPath, dirSecurity1);
 
-               DirectorySecurity dirSecurity2 = new DirectorySecurity();
+               DirectorySecurity dirSecurity2 = Directory.GetAccessControl(parentPath);
                dirSecurity2.AddAccessRule(new FileSystemAccessRule(identity.User,
                   FileSystemRights.FullControl, AccessControlType.Allow));
                Directory.SetAccessControl(parentPath, dirSecurity2);
@@ -280,7 +280,8 @@ namespace TelvoVex.Common
                   File.SetAccessControl(Path.GetDirectoryName(sDestinationPath), fileSecurity1);
                }
 
-               FileSecurity fileSecurity2 = new FileSecurity();
+               FileSecurity fileSecurity2 = bDestExists ? File.GetAccessControl(sDestinationPath)
+                  : File.GetAccessControl(Path.GetDirectoryName(sDestinationPath));
                fileSecurity2.AddAccessRule(new FileSystemAccessRule(identity.User, FileSystemRights.FullControl, AccessControlType.Allow));
                if (bDestExists)
                {
@@ -444,9 +445,16 @@ namespace TelvoVex.Common
                // Temporarily install permissions to be able to create key
                RegistryKey openKey = key.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree,
                   RegistryRights.TakeOwnership);
-               RegistrySecurity registrySecurity1 = openKey.GetAccessControl();
+               if (openKey == null)
+               {
+                  throw;
+               }
+               RegistrySecurity registrySecurity1 = new RegistrySecurity();
                registrySecurity1.SetOwner(identity.User);
                openKey.SetAccessControl(registrySecurity1);
+               openKey.Close();
+               openKey = key.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                  RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
 
                RegistrySecurity registrySecurity2 = openKey.GetAccessControl();
                registrySecurity2.AddAccessRule(new RegistryAccessRule(identity.User,
