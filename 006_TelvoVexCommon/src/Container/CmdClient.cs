@@ -109,16 +109,27 @@ namespace TelvoVex.Common.Container
                         throw new InvalidOperationException("Invalid response format");
                     }
 
-                    // The length is used as a character count when reading back, which matches the
-                    // byte count only for ASCII payloads.
+                    // The length is a UTF-8 byte count, so characters are read until their encoded
+                    // size reaches it.
                     int length = int.Parse(contentLengthHeader.Substring("Content-Length: ".Length));
                     // Skips the blank line that ends the header.
                     reader.ReadLine();
 
                     char[] chars = new char[length];
-                    reader.Read(chars, 0, length);
+                    var body = new StringBuilder();
+                    int received = 0;
+                    while (received < length)
+                    {
+                        int read = reader.Read(chars, 0, length - received);
+                        if (read == 0)
+                        {
+                            throw new InvalidOperationException("Invalid response format");
+                        }
+                        body.Append(chars, 0, read);
+                        received = Encoding.UTF8.GetByteCount(body.ToString());
+                    }
 
-                    JObject response = JObject.Parse(new string(chars));
+                    JObject response = JObject.Parse(body.ToString());
 
                     if (response.ContainsKey("error"))
                     {
