@@ -1253,13 +1253,13 @@ namespace TelvoVex.Common.Debugger.Logs {
         }
 
         public void WriteToJson(string jsonFilePath) {
-            // Parent folders are created first, because File.OpenWrite does not create missing
+            // Parent folders are created first, because File.Create does not create missing
             // directories.
-            Directory.CreateDirectory(Path.GetDirectoryName(jsonFilePath));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(jsonFilePath)));
 
             // Only the regex patterns are written. The lowercase step is always rebuilt by the
             // constructor.
-            using (FileStream stream = File.OpenWrite(jsonFilePath)) {
+            using (FileStream stream = File.Create(jsonFilePath)) {
                 this._regexRule.WriteToJson(stream);
             }
         }
