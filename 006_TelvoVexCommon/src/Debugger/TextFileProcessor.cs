@@ -77,6 +77,10 @@ namespace TelvoVex.Common.Debugger
             foreach (var rule in _rules)
             {
                 line = rule.Execute(line);
+                if (line == null)
+                {
+                    break;
+                }
             }
             return line;
         }
