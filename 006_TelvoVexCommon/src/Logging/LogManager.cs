@@ -433,9 +433,9 @@ namespace TelvoVex.Common.Logging
 
         public void Flush(DateTime now)
         {
-            // Exact equality: rollover and flushing happen only in File-only mode, not when File
-            // is combined with other flags.
-            if (LogMode.File == _mode)
+            // Rollover and flushing happen whenever File is among the mode flags, alone or
+            // combined with others.
+            if (_mode.HasFlag(LogMode.File))
             {
                 lock (_traceFileLock)
                 {
