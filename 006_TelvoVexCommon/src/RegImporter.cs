@@ -72,11 +72,11 @@ namespace TelvoVex.Common
                 return;
 
             // A repeated name reuses the existing node, so the last definition wins.
-            VirtualValueNode iValue = _currentKey.Items.Get(sName) as VirtualValueNode;
-            if (iValue == null)
-                iValue = _currentKey.GetValue(sName, true, null);
             // Nothing is trimmed, so no space is allowed after '='.
             string sValue = sLine.Substring(iEqual + 1);
+            VirtualValueNode iValue = _currentKey.Items.Get(sName) as VirtualValueNode;
+            if (iValue == null && _IsStoredType(sValue))
+                iValue = _currentKey.GetValue(sName, true, null);
             if (sValue.StartsWith("\""))
             {
                 int iValueUnformattedLength;
@@ -118,7 +118,7 @@ namespace TelvoVex.Common
                 // sense in letting it read it in from the file.
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the REG_RESOURCE_REQUIREMENTS_LIST value on import: {0}",
-                                         iValue.GetFullPath());
+                                         iValue != null ? iValue.GetFullPath() : sName);
             }
             else if (sValue.StartsWith("hex(b):"))
             {
@@ -174,20 +174,20 @@ namespace TelvoVex.Common
             {
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the REG_RESOURCE_LIST value on import: {0}",
-                                         iValue.GetFullPath());
+                                         iValue != null ? iValue.GetFullPath() : sName);
             }
             else if (sValue.StartsWith("hex(9):"))
             {
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the REG_FULL_RESOURCE_DESCRIPTOR value on import: {0}",
-                                         iValue.GetFullPath());
+                                         iValue != null ? iValue.GetFullPath() : sName);
             }
             else if (sValue[0] == '-')
             {
                 // A "-" value marks a deletion in the file. It is logged and not applied.
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the DELETE value on import: {0}",
-                                         iValue.GetFullPath());
+                                         iValue != null ? iValue.GetFullPath() : sName);
             }
             else if (sValue.StartsWith("hex"))
             {
@@ -196,12 +196,20 @@ namespace TelvoVex.Common
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the unknown type {0} on import: {1}",
                                          sValue.Substring(0, sValue.IndexOf(":")),
-                                         iValue.GetFullPath());
+                                         iValue != null ? iValue.GetFullPath() : sName);
             }
             else
             {
                 throw new RegFormatException("Unknown value format: " + sLine);
             }
+        }
+
+        private static bool _IsStoredType(string sValue)
+        {
+            foreach (string sPrefix in new string[] { "\"", "hex:", "hex(0):", "dword:", "hex(4):", "hex(b):", "hex(7):", "hex(1):", "hex(2):" })
+                if (sValue.StartsWith(sPrefix))
+                    return true;
+            return false;
         }
 
         /// <summary>Splits a series of null-delimited UTF-16 bytes into a list of strings.</summary>
@@ -419,6 +427,8 @@ namespace TelvoVex.Common
                     sb.AppendLine("");
                     sLine = base.ReadLine();
                     _iLineNumber++;
+                    if (sLine == null)
+                        break;
                 }
 
                 return sb.ToString();
