@@ -109,8 +109,8 @@ namespace PelvaZa.Import.AppV
         {
           ImportLog.LogInfo("Found registry key {0} with value {1} and custom value kind 0x{2:X}", key.Name, valueName, customKind);
 
-          const int REG_RESTORE_KEY = 0x7;
-          // The low three bits of the custom type carry the standard kind, e.g. 0x10004 & 0x7 = 4
+          const int REG_RESTORE_KEY = 0xF;
+          // The low four bits of the custom type carry the standard kind, e.g. 0x10004 & 0xF = 4
           // (DWord).
           int kindBits = (customKind & REG_RESTORE_KEY);
           valueKind = (RegistryValueKind)kindBits;  //Force value kind to backup value kind
