@@ -369,9 +369,9 @@ namespace PelvaZa.Import
                 var nodeCommand = nodeVerb.GetKey("Command");
                 if (nodeCommand != null)
                 {
-                    // The value looked up is named "command" on the verb key itself, separate from
-                    // the Command subkey that holds the real command line.
-                    var strCommand = nodeVerb.GetValue("command");
+                    // The value looked up is named "command" inside the Command subkey, separate from
+                    // the default value that holds the real command line.
+                    var strCommand = nodeCommand.GetValue("command");
                     if (strCommand != null)
                         strCommand.RemoveSelf();
                 }
@@ -681,10 +681,9 @@ namespace PelvaZa.Import
                         normalKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strIconPath);
                     if (normalKey != null)
                     {
-                        // A null or non-string default value is passed on as null to the path
-                        // converter.
+                        // A null or non-string default value gives no icon.
                         string strIcon = normalKey.GetValue("") as string;
-                        icon = _GetIconFromDefaultValue(strIcon);
+                        icon = (strIcon != null) ? _GetIconFromDefaultValue(strIcon) : null;
                         if (icon != null)
                             return icon;
                     }
