@@ -227,9 +227,9 @@ namespace PelvaZa.Import
             {
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    // Every entry is opened and copied as a file, including entries that only
-                    // stand for folders. The folder of each target is created on demand, so
-                    // entries can arrive in any order.
+                    // Every file entry is opened and copied as a file. Entries that only stand
+                    // for folders just create that folder. The folder of each target is created
+                    // on demand, so entries can arrive in any order.
                     using (var stream = entry.Open())
                     {
                         // get filepath of file/folder inside of dat
@@ -243,6 +243,16 @@ namespace PelvaZa.Import
                         if (!filePath.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
                         {
                             ImportLog.LogWarning("Skipping archive entry '{0}' located outside of the extraction folder", entry.FullName);
+                            continue;
+                        }
+
+                        // folder entries have no content, only their folder is made
+                        if (relativeEntryPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                        {
+                            if (!LongFile.DirectoryExists(filePath))
+                            {
+                                LongFile.CreateDirectory(filePath, true);
+                            }
                             continue;
                         }
 
@@ -550,6 +560,14 @@ namespace PelvaZa.Import
                     // Because the AppV files are already URI Escaped, unescape them here as they will be escaped again in later phases.                    
                     var fileName = Uri.UnescapeDataString(LongFile.GetFileName(srcFilePath));
                     var destFilePath = Path.Combine(physicalDirPath, fileName);
+
+                    // an unescaped name must still name a file inside this folder
+                    if (!String.Equals(LongFile.GetDirectoryName(LongFile.GetFullPath(destFilePath)),
+                        LongFile.GetFullPath(physicalDirPath).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                    {
+                        ImportLog.LogWarning("Skipping file '{0}' with an invalid name.", srcFilePath);
+                        continue;
+                    }
 
                     var child = dir.GetFile(fileName, true);
                     if (copyFilesToDest)
