@@ -360,13 +360,12 @@ namespace PelvaZa.Import
 
             foreach (string token in s_PathTokens.Keys)
             {
-                // Mapping stops after the first token that changes the string, so at most one
-                // token from the table is replaced per value.
+                // Every token from the table is replaced, so a value may hold several tokens.
                 path = path.Replace(token, s_PathTokens[token]);
 
                 if( path != oldPath )
                 {
-                    break;
+                    oldPath = path;
                 }
             }
             return path;
@@ -642,10 +641,16 @@ namespace PelvaZa.Import
                 }
             }
 
-            // Only directories continue the walk. A part that matches a file gives null.
+            // Only directories continue the walk. A file matching the last part is returned;
+            // a file matching an earlier part gives null.
             if( match is VirtualDirNode )
             {
                 return _GetNodeFromShortPath(match as VirtualDirNode, listShortPathParts);
+            }
+
+            if( listShortPathParts.Count == 0 )
+            {
+                return match;
             }
 
             return null;
@@ -889,7 +894,7 @@ namespace PelvaZa.Import
                         }
 
                         // Each item's hex is decoded as ASCII, one byte per character.
-                        string[] stringValues = blob.Split(new string[] { "00" }, StringSplitOptions.None);
+                        string[] stringValues = _SplitHexOnNullBytes(blob);
                         regNode.StringArrayValue = new string[stringValues.Length];
                         regNode.PathInformationTuplesArray = new int[stringValues.Length][];
                         bool didDefer = false;
@@ -979,6 +984,23 @@ namespace PelvaZa.Import
 
             a_output = sb.ToString();
             return length;
+        }
+
+        private static string[] _SplitHexOnNullBytes(string blob)
+        {
+            // Splits a hex string on "00" bytes, checking only at byte (two character) boundaries
+            List<string> parts = new List<string>();
+            int start = 0;
+            for (int i = 0; i + 1 < blob.Length; i += 2)
+            {
+                if( blob[i] == '0' && blob[i + 1] == '0' )
+                {
+                    parts.Add(blob.Substring(start, i - start));
+                    start = i + 2;
+                }
+            }
+            parts.Add(blob.Substring(start));
+            return parts.ToArray();
         }
 
         private static VirtualNode _BuildRegistryNode(Layer layer, Dictionary<string, List<string>> props, bool fValueNode)
