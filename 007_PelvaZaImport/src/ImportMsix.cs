@@ -118,7 +118,7 @@ namespace PelvaZa.Import
 				{
 					using (var source = entry.Open())
 					{
-						string relativePath = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
+						string relativePath = Uri.UnescapeDataString(entry.FullName).Replace('/', Path.DirectorySeparatorChar);
 						// GetFullPath collapses ".." segments, so an entry named "../x.dll"
 						// resolves outside the extraction folder and is caught by the prefix check
 						// instead of being written beside it.
