@@ -651,11 +651,11 @@ namespace PelvaZa.Import
                                                 ImportLog.LogWarning(string.Format(ImportResources.DisableTracingUnexpectedFormat, sBuildOptionLine));
                                                 iDisableTracing = 0;
                                             }
-                                            // DiagnosticMode is set true only when the value is
+                                            // DiagnosticMode is set false only when the value is
                                             // exactly 1. A value that fails to parse counts as 0,
-                                            // which turns tracing off. A QualityReportingEnabled
+                                            // which leaves tracing on. A QualityReportingEnabled
                                             // line later in the section overwrites this setting.
-                                            config.Output.DiagnosticMode = (iDisableTracing == 1);
+                                            config.Output.DiagnosticMode = (iDisableTracing != 1);
                                         }
                                         else if (sBuildOptionLine.StartsWith("AutoStartServices", StringComparison.InvariantCultureIgnoreCase))
                                         {
@@ -939,6 +939,7 @@ namespace PelvaZa.Import
 
                                         // Late out for important criteria states.
                                         if (!string.IsNullOrEmpty(sCalculatedTargetPath) &&
+                                                false == string.IsNullOrEmpty(sApplicationTarget) &&
                                                 false == fDisabled &&
                                                 false == fIsContainerOnly &&
                                                 false == nonDuplicatingStartupFilter.Contains(sCalculatedTargetPath))
@@ -950,8 +951,8 @@ namespace PelvaZa.Import
                                             nonDuplicatingStartupFilter.Add(sCalculatedTargetPath, true);
 
                                             int[] pathInfoTuples;
-                                            // If the entry has only a command line and no Source,
-                                            // sApplicationTarget is null here.
+                                            // Entries without a Source are skipped above, so
+                                            // sApplicationTarget is set here.
                                             string sApplicationTargetTokenVariables = _ReplacePathTokens(_ReplaceSpecialCharacters(sApplicationTarget), out pathInfoTuples);
                                             string sCmdArgumentsConverted = string.Empty;
                                             if (!string.IsNullOrEmpty(sCmdArguments))
