@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using PelvaZa.Config;
 
 namespace PelvaZa.Import
@@ -37,7 +38,7 @@ namespace PelvaZa.Import
                 string oldPath = nodePath;
                 // Replace substitutes every occurrence of the root name, so a path that repeats it
                 // gets every occurrence tokenized.
-                nodePath = nodePath.Replace(key, s_registryTokens[key]);
+                nodePath = Regex.Replace(nodePath, Regex.Escape(key), s_registryTokens[key], RegexOptions.IgnoreCase);
                 if (nodePath != oldPath)
                 {
                     // Stops at the first root that matched, so at most one kind of root name is
