@@ -132,7 +132,7 @@ namespace PelvaZa.Import
                             // An existing startup file is reused only when its command line equals
                             // the link arguments; otherwise a new entry gets a unique tag based on
                             // the target file name.
-                            if (startupFile == null || startupFile.CommandLine != link.Arguments)
+                            if (startupFile == null || startupFile.CommandLine != PathReplacer.ReplacePath(link.Arguments))
                             {
                                 // Only the first startup file added to an empty list can be the
                                 // default, and only when addDefaultStartupFile is true.
