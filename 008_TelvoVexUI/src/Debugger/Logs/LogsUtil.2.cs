@@ -80,6 +80,7 @@ namespace TelvoVex.UI.Debugger.Logs
 			FileInfo file = new FileInfo( logPath );
 			int hash = file.LastWriteTimeUtc.GetHashCode();
 			hash ^= showFlatList.GetHashCode();
+			hash ^= includeStatusCounts.GetHashCode() << 1;
 			if( !string.IsNullOrEmpty( configPath ) )
 			{
 				hash ^= configPath.GetHashCode();
