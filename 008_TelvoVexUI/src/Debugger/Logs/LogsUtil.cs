@@ -77,6 +77,7 @@ namespace TelvoVex.UI.Debugger.Logs
             var fi = new FileInfo(logPath);
             var hash = fi.LastWriteTimeUtc.GetHashCode();
             hash ^= showFlatList.GetHashCode();
+            hash ^= includeStatusCounts.GetHashCode() << 1;
             if (!string.IsNullOrEmpty(configPath)) {
                 hash ^= configPath.GetHashCode();
                 fi = new FileInfo(configPath);
