@@ -58,7 +58,23 @@ namespace TelvoVex.UI.Debugger.Logs
         {
             if (_log != null)
             {
-                this.DoAsync("Loading file...", () => _LoadDocument(_log.Path));
+                var timeMode = _currentTimeMode;
+                var filter = _currentFilter;
+                if (timeMode == LogTimeMode.Ticks && filter == LogFilter.None)
+                {
+                    this.DoAsync("Loading file...", () => _LoadDocument(_log.Path));
+                }
+                else
+                {
+                    // Regenerate the selected view from the original log.
+                    _currentTimeMode = LogTimeMode.Ticks;
+                    _currentFilter = LogFilter.None;
+                    if (!_UpdateFilter(timeMode, filter))
+                    {
+                        _currentTimeMode = timeMode;
+                        _currentFilter = filter;
+                    }
+                }
             }
         }
 
