@@ -74,6 +74,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop
             // _UpdateTargets selects the first startup file when there is one. Clearing it
             // afterwards makes a new verb start with no target selected.
             comboBoxTarget.SelectedItem = null;
+            _UpdateOK();
         }
 
         /// <summary>
