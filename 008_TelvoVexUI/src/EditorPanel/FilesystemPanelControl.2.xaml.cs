@@ -546,7 +546,11 @@ namespace TelvoVex.UI.EditorPanel
             {
                 return;
             }
-            var treeviewItemParent = (VirtualNodeTreeViewItem)treeview.SelectedItem;
+            var treeviewItemParent = treeview.SelectedItem as VirtualNodeTreeViewItem;
+            if (treeviewItemParent == null || treeviewItemParent.ConfigNode == null)
+            {
+                return;
+            }
             _AddFilesWithProgress(treeviewItemParent, paths);
             RefreshDataGrid(true);
             UpdateActionButtons();
@@ -757,7 +761,14 @@ namespace TelvoVex.UI.EditorPanel
             var progress = new Progress();
             if (!_CopySourcesWarnIf())
             {
-                _AddFiles(treeviewItemParent, paths, false, progress);
+                try
+                {
+                    _AddFiles(treeviewItemParent, paths, false, progress);
+                }
+                catch (AddFileException ex)
+                {
+                    ErrorDialog.ShowMessage(WindowUtil.GetCurrentWin32Window(), ex, System.Windows.Forms.MessageBoxIcon.Error);
+                }
                 return;
             }
             var del = new _AddFilesDelegate(_AddFiles);
