@@ -794,9 +794,16 @@ namespace TelvoVex.UI.EditorPanel
 			var progress = new Braretro.Common.Utility.Progress();
 			if (!_CopySourcesWarnIf())
 			{
-				// Without copying there is no dialog and no catch, so any exception reaches the
-				// caller.
-				this._AddFiles(treeviewItemParent, paths, false, progress);
+				// Without copying there is no progress dialog; an add failure is shown in an
+				// error dialog.
+				try
+				{
+					this._AddFiles(treeviewItemParent, paths, false, progress);
+				}
+				catch (AddFileException e)
+				{
+					ErrorDialog.ShowMessage(WindowUtil.GetCurrentWin32Window(), e, System.Windows.Forms.MessageBoxIcon.Error);
+				}
 			}
 			else
 			{
