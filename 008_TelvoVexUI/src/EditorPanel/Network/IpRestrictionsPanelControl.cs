@@ -86,10 +86,10 @@ namespace TelvoVex.UI.EditorPanel.Network
         private class RouteEntry
         {
             private static readonly Regex _ObjectMapPattern =
-                new Regex(@"(?:(?<protocol>\w+)://)?(?:(?<source>[\w\*\.\-:%]+(/\d*)?)(?:(?<separator>[@])(?<destination>[\w\*\.\-:%]+(/\d*)?))?)",
+                new Regex(@"^(?:(?<protocol>\w+)://)?(?:(?<source>[\w\*\.\-:%]+(/\d*)?)(?:(?<separator>[@])(?<destination>[\w\*\.\-:%]+(/\d*)?))?)\z",
                           RegexOptions.CultureInvariant | RegexOptions.Compiled);
             private static readonly Regex _BlockIPObjectMapPattern =
-                new Regex(@"(?:0+(?:\.0+){3})|(?:0+(?:\.0+){7})",
+                new Regex(@"^(?:(?:0+(?:\.0+){3})|(?:0+(?:\.0+){7}))$",
                           RegexOptions.CultureInvariant | RegexOptions.Compiled);
             private const string _NonRoutableAddress = "0.0.0.0";
             private const string _Wildcard = "*";
@@ -152,6 +152,8 @@ namespace TelvoVex.UI.EditorPanel.Network
                     string separator = _GetSeparator(objectMapMatcher);
                     rawValue += separator + destination;
                 }
+                if (routeAction == null)
+                    rawValue = value;
 
                 return Return.Success(new RouteEntry(action, source, destination, rawValue));
             }
