@@ -60,7 +60,7 @@ namespace TelvoVex.UI.EditorPanel.Network
                     continue;
                 }
 
-                _datagridObjects.Add(new IpRestrictionDataGridObject(_configApp, result.Value));
+                _datagridObjects.Add(new IpRestrictionDataGridObject(_configApp, new RouteEntry(result.Value.RouteAction, result.Value.Source, result.Value.Destination, objectMap)));
             }
 
             dataGrid.ItemsSource = _datagridObjects;
@@ -232,11 +232,11 @@ namespace TelvoVex.UI.EditorPanel.Network
         private class RouteEntry
         {
             // Pattern that matches an ObjectMap.
-            private static readonly Regex _ObjectMapPattern = new Regex(@"(?:(?<protocol>\w+)://)?(?:(?<source>[\w\*\.\-:%]+(/\d*)?)(?:(?<separator>[@])(?<destination>[\w\*\.\-:%]+(/\d*)?))?)",
+            private static readonly Regex _ObjectMapPattern = new Regex(@"^(?:(?<protocol>\w+)://)?(?:(?<source>[\w\*\.\-:%]+(/\d*)?)(?:(?<separator>[@])(?<destination>[\w\*\.\-:%]+(/\d*)?))?)\z",
                 RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
             // Pattern to match a block IP entry (all leading 0s, so 1-N octets of 0). For example, 0.0.0.0.
-            private static readonly Regex _BlockIPObjectMapPattern = new Regex(@"(?:0+(?:\.0+){3})|(?:0+(?:\.0+){7})", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+            private static readonly Regex _BlockIPObjectMapPattern = new Regex(@"^(?:(?:0+(?:\.0+){3})|(?:0+(?:\.0+){7}))\z", RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
             // Addresses we report back for blocking have to be valid IP address strings.
             private const string _NonRoutableAddress = "0.0.0.0";
