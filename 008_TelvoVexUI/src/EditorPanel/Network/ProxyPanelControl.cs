@@ -14,23 +14,28 @@ namespace TelvoVex.UI.EditorPanel.Network
     public partial class ProxyPanelControl : UserControl
     {
         private IConfigApp _configApp;
+        private bool _loading;
         public ProxyPanelControl(IConfigApp configApp)
         {
             InitializeComponent();
             _configApp = configApp;
-            // Sets a default protocol before any config is loaded; its Checked handler already
-            // writes SOCKSv5 into the config.
+            // Sets a default protocol before any config is loaded; it is not written into the
+            // config.
+            _loading = true;
             radioProxySOCKSv5.IsChecked = true;
+            _loading = false;
             _Update();
         }
         public void RefreshSettings()
         {
             NetworkProxy proxy = _configApp.Config.Network.NetworkProxy;
+            // Nothing set below is written back into the config.
+            _loading = true;
             checkBoxEnableTCP.IsChecked = proxy.EnableTCP;
             checkBoxEnableUDP.IsChecked = proxy.EnableUDP;
             // With TCP and UDP both off the stored proxy fields are not shown, and the form falls
-            // back to blank, port 0, SOCKSv5 and no authentication; these resets fire the change
-            // handlers and write those defaults back into the config.
+            // back to blank, port 0, SOCKSv5 and no authentication; these resets are not written
+            // back into the config.
             if (proxy.EnableTCP || proxy.EnableUDP)
             {
                 textProxyServer.Text = proxy.ServerAddress;
@@ -74,6 +79,7 @@ namespace TelvoVex.UI.EditorPanel.Network
                 textProxyUsername.Text = string.Empty;
                 textProxyPassword.Text = string.Empty;
             }
+            _loading = false;
 
             _Update();
         }
@@ -123,12 +129,14 @@ namespace TelvoVex.UI.EditorPanel.Network
         }
         private void TextProxyServer_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (_loading) return;
             _configApp.Config.Network.NetworkProxy.ServerAddress = textProxyServer.Text;
             _Update();
         }
 
         private void NumericProxyPort_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
+            if (_loading) return;
             // The spinner is limited to 0 to 65535, so the cast to UInt16 does not lose digits; an
             // empty spinner becomes port 0.
             _configApp.Config.Network.NetworkProxy.ServerPort = (UInt16)numericProxyPort.Value.GetValueOrDefault();
@@ -141,6 +149,7 @@ namespace TelvoVex.UI.EditorPanel.Network
         /// </summary>
         private void RadioProtocol_CheckChanged(object sender, RoutedEventArgs e)
         {
+            if (_loading) return;
             _configApp.Config.Network.NetworkProxy.Type = _GetSelectedProxyType();
             _Update();
         }
@@ -161,18 +170,21 @@ namespace TelvoVex.UI.EditorPanel.Network
 
         private void RadioAuth_CheckChanged(object sender, RoutedEventArgs e)
         {
+            if (_loading) return;
             _configApp.Config.Network.NetworkProxy.EnableAuthentication = radioBasicAuth.IsChecked.GetValueOrDefault(false);
             _Update();
         }
 
         private void TextProxyUsername_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (_loading) return;
             _configApp.Config.Network.NetworkProxy.Username = textProxyUsername.Text;
             _Update();
         }
 
         private void TextProxyPassword_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (_loading) return;
             _configApp.Config.Network.NetworkProxy.Password = textProxyPassword.Text;
             _Update();
         }
