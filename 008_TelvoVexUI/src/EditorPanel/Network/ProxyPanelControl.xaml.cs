@@ -16,8 +16,8 @@ namespace TelvoVex.UI.EditorPanel.Network
         private IConfigApp _configApp;
 
         /// <summary>
-        /// Checking SOCKSv5 below raises its Checked handler, which already writes SOCKSv5 into the
-        /// config's proxy type.
+        /// Checking SOCKSv5 below raises its Checked handler, which writes SOCKSv5 into the
+        /// config's proxy type; the stored type is put back afterwards.
         /// </summary>
         public ProxyPanelControl(IConfigApp configApp)
         {
@@ -25,19 +25,30 @@ namespace TelvoVex.UI.EditorPanel.Network
             _configApp = configApp;
 
             // Default action
+            var savedType = _configApp.Config.Network.NetworkProxy.Type;
             radioProxySOCKSv5.IsChecked = true;
+            _configApp.Config.Network.NetworkProxy.Type = savedType;
 
             _Update();
         }
 
         /// <summary>
         /// Each assignment below raises the matching change handler, which writes the value back
-        /// into the config. In the disabled branch that stores the blanks, so a disabled proxy's
-        /// server, port, type and credentials are overwritten.
+        /// into the config. In the disabled branch the blanks are stored and then the saved values
+        /// are put back, so a disabled proxy's server, port, type and credentials are kept.
         /// </summary>
         public void RefreshSettings()
         {
             var networkProxy = _configApp.Config.Network.NetworkProxy;
+
+            // Read before the check boxes are set: their handlers blank the credentials when the
+            // proxy is off.
+            var savedAddress = networkProxy.ServerAddress;
+            var savedPort = networkProxy.ServerPort;
+            var savedType = networkProxy.Type;
+            var savedAuth = networkProxy.EnableAuthentication;
+            var savedUsername = networkProxy.Username;
+            var savedPassword = networkProxy.Password;
 
             checkBoxEnableTCP.IsChecked = networkProxy.EnableTCP;
             checkBoxEnableUDP.IsChecked = networkProxy.EnableUDP;
@@ -92,6 +103,14 @@ namespace TelvoVex.UI.EditorPanel.Network
                 radioNoAuth.IsChecked = true;
                 textProxyUsername.Text = string.Empty;
                 textProxyPassword.Text = string.Empty;
+
+                // Keep the stored proxy settings while the proxy is disabled
+                networkProxy.ServerAddress = savedAddress;
+                networkProxy.ServerPort = savedPort;
+                networkProxy.Type = savedType;
+                networkProxy.EnableAuthentication = savedAuth;
+                networkProxy.Username = savedUsername;
+                networkProxy.Password = savedPassword;
             }
 
             _Update();
