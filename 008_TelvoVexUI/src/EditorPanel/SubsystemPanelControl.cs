@@ -210,7 +210,7 @@ namespace TelvoVex.UI.EditorPanel {
 			if (e.Key == Key.Delete)
 			{
 				var treeItem = (VirtualNodeTreeViewItem)GetTreeView().SelectedItem;
-				if (treeItem != null && !treeItem.IsVirtualRootNode)
+				if (treeItem != null && treeItem.ConfigNode != null && !treeItem.IsVirtualRootNode)
 				{
 					DoDeleteFromTree(treeItem);
 				}
@@ -642,6 +642,10 @@ namespace TelvoVex.UI.EditorPanel {
 		/// </summary>
 		private void _ExpandCollapseSubTree(VirtualNodeTreeViewItem item, bool expand)
 		{
+			if (item == null)
+			{
+				return;
+			}
 			item.IsExpanded = expand;
 			foreach (VirtualNodeTreeViewItem child in item.Items)
 			{
@@ -692,6 +696,10 @@ namespace TelvoVex.UI.EditorPanel {
 
 			// If we have a config node then we have an item in the tree selected, otherwise we have a container selected
 			var treeItem = GetTreeView().SelectedItem as VirtualNodeTreeViewItem;
+			if (treeItem == null)
+			{
+				return;
+			}
 			if (treeItem.ConfigNode == null)
 			{
 				// Virtual container hierarchical tree item selected - we can't set a value on it, instead we have to set it on its children (apply to all items)
@@ -713,7 +721,10 @@ namespace TelvoVex.UI.EditorPanel {
 			List<VirtualNodeTreeViewItem> items = new List<VirtualNodeTreeViewItem>();
 			foreach (VirtualNodeDataGridItem dgItem in GetDataGrid().SelectedItems)
 			{
-				items.Add(dgItem.TreeItem);
+				if (dgItem.TreeItem != null)
+				{
+					items.Add(dgItem.TreeItem);
+				}
 			}
 			_DisplayIsolationForm(items);
 		}
