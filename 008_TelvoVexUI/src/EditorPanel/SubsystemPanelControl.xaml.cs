@@ -478,6 +478,9 @@ namespace TelvoVex.UI.EditorPanel {
         }
 
         private void _ExpandCollapseSubTree(VirtualNodeTreeViewItem item, bool expand) {
+            if (item == null) {
+                return;
+            }
             item.IsExpanded = expand;
             foreach (VirtualNodeTreeViewItem child in item.Items) {
                 _ExpandCollapseSubTree(child, expand);
@@ -512,6 +515,9 @@ namespace TelvoVex.UI.EditorPanel {
 
             var treeItems = new List<VirtualNodeTreeViewItem>();
             var selectedTreeItem = GetTreeView().SelectedItem as VirtualNodeTreeViewItem;
+            if (selectedTreeItem == null) {
+                return;
+            }
             // A selected item without a config node is a grouping folder, so the isolation mode is
             // applied to its direct children instead.
             if (selectedTreeItem.ConfigNode == null) {
@@ -528,7 +534,9 @@ namespace TelvoVex.UI.EditorPanel {
         protected void IsolationListViewMenuItem_Click(object sender, RoutedEventArgs e) {
             var treeItems = new List<VirtualNodeTreeViewItem>();
             foreach (VirtualNodeDataGridItem dataGridItem in GetDataGrid().SelectedItems) {
-                treeItems.Add(dataGridItem.TreeItem);
+                if (dataGridItem.TreeItem != null) {
+                    treeItems.Add(dataGridItem.TreeItem);
+                }
             }
 
             _DisplayIsolationForm(treeItems);
