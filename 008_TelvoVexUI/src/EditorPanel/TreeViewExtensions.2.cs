@@ -126,10 +126,10 @@ namespace TelvoVex.UI.EditorPanel
                 }
 
                 // Expanding lets the next level's containers be generated.
-                if (container is TreeViewItem)
+                if (currentContainer is TreeViewItem)
                 {
                     // Visualize the item being selected.
-                    ((TreeViewItem)container).IsExpanded = true;
+                    ((TreeViewItem)currentContainer).IsExpanded = true;
                 }
             }
 
