@@ -120,7 +120,7 @@ namespace TelvoVex.UI.EditorPanel
                     cont = cont.ItemContainerGenerator.ContainerFromItem(hierarchy[i]) as ItemsControl;
                 }
 
-                TreeViewItem tvi = nextCont as TreeViewItem;
+                TreeViewItem tvi = cont as TreeViewItem;
                 if (tvi != null)
                     tvi.IsExpanded = true;
             }
