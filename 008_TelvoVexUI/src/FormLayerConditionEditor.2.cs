@@ -125,10 +125,9 @@ namespace TelvoVex.UI
         private void _RebuildConditionFromSimple()
         {
             var item = (ConditionItem)comboBoxCondition.SelectedItem;
-            // Which control is read depends on the visibility set in
-            // comboBoxCondition_SelectedValueChanged. Items with a fixed value list use the combo
-            // box.
-            string value = textBoxValue.Visible ? textBoxValue.Text : (comboBoxValue.Visible ? (string)comboBoxValue.SelectedValue : null);
+            // Items with a fixed value list use the combo box. The item decides, since Visible
+            // reads false for both controls while the form is not shown.
+            string value = item.ExpectedValues == null ? textBoxValue.Text : (string)comboBoxValue.SelectedValue;
             string error;
 
             // Items without an override use the base check, which only rejects a null or empty
@@ -151,6 +150,7 @@ namespace TelvoVex.UI
 
         private void _RebuildConditionFromAdvanced()
         {
+            LayerCondition parsed = null;
             try
             {
                 using (var sr = new StringReader(textBoxXml.Text))
@@ -168,7 +168,7 @@ namespace TelvoVex.UI
                         {
                             if (xml.Name.Equals("Condition", StringComparison.OrdinalIgnoreCase))
                             {
-                                Condition = LayerCondition.Load(xml);
+                                parsed = LayerCondition.Load(xml);
                                 break;
                             }
                         }
@@ -184,6 +184,7 @@ namespace TelvoVex.UI
                 _SetError(e.Message);
                 return;
             }
+            Condition = parsed;
             _SetError(null);
             _UpdateSimpleEditor();
         }
