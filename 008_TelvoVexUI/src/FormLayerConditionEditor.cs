@@ -281,9 +281,9 @@ namespace TelvoVex.UI
         private void _RebuildConditionFromSimple()
         {
             var condition = (ConditionItem)comboBoxCondition.SelectedItem;
-            // Visible decides which control supplies the value. Both read false while the form is
-            // not shown, so the value is then null and validation fails.
-            var value = textBoxValue.Visible ? textBoxValue.Text : comboBoxValue.Visible ? (string)comboBoxValue.SelectedValue : null;
+            // The selected kind decides which control supplies the value, since Visible reads
+            // false for both while the form is not shown.
+            var value = condition.ExpectedValues == null ? textBoxValue.Text : (string)comboBoxValue.SelectedValue;
 
             string msg;
 
@@ -306,6 +306,7 @@ namespace TelvoVex.UI
 
         private void _RebuildConditionFromAdvanced()
         {
+            LayerCondition parsed = null;
             try
             {
                 using (var reader = new XmlTextReader(new StringReader(textBoxXml.Text)))
@@ -316,14 +317,14 @@ namespace TelvoVex.UI
                     reader.XmlResolver = null;
 
                     // This takes the first element named Condition, at any depth and in any case.
-                    // An end tag reached first stops the scan with Condition unchanged.
+                    // An end tag reached first stops the scan with no condition.
                     while (reader.Read())
                     {
                         if (reader.NodeType == XmlNodeType.Element)
                         {
                             if (reader.Name.Equals("Condition", StringComparison.OrdinalIgnoreCase))
                             {
-                                Condition = LayerCondition.Load(reader);
+                                parsed = LayerCondition.Load(reader);
                                 break;
                             }
                         }
@@ -340,6 +341,7 @@ namespace TelvoVex.UI
                 return;
             }
 
+            Condition = parsed;
             _SetError(null);
             // Change events raised while filling the simple controls do not rebuild, because they
             // check radioButtonSimple first.
@@ -452,7 +454,7 @@ namespace TelvoVex.UI
                 }
                 else
                 {
-                    comboBoxValue.SelectedText = currentCondition.Value;
+                    comboBoxValue.SelectedItem = currentCondition.Value;
                 }
             }
         }
