@@ -53,15 +53,16 @@ namespace TelvoVex.UI.Icons
             }
 
             textBoxXIconPath.Text = path;
-            _alResourceIcons = ResourceIcon.ExtractAllIcons(path);
+            var icons = ResourceIcon.ExtractAllIcons(path);
             // When no icons are found, a warning is shown and the dialog stays open for another
             // pick.
-            if (_alResourceIcons.Count == 0)
+            if (icons.Count == 0)
             {
                 MessageBox.Show(this, Messages.NoIconsError, CommonSettings.ProductNameFlavored, MessageBoxButtons.OK, MessageBoxIcon.Warning);  //Could not extract icons from the specified file/folder. Please try another one.
                 return;
             }
 
+            _alResourceIcons = icons;
             imageListIcons.Images.Clear();
             listViewIcons.Items.Clear();
 
