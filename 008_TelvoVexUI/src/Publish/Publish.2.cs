@@ -296,14 +296,15 @@ namespace TelvoVex.UI.Publish {
 			var uri = _RemoteRepoImageUrl(cred.Server.IoWebServiceRoot.AbsoluteUri, meta.repoNamespace, meta.repoName, hash);
 			var ret = Braretro.Sync.TSyncClient.UploadSync(imagePath, uri, new Sync.Partition.FactorBlockPartitioner(), negotiationDelegateCred: cred);
 			if (!ret.IsSuccessful) {
-				// A failed upload is only logged; the revision post and icon upload below still
-				// run. The message differs depending on whether the user is publishing to their
+				// A failed upload is logged and ends the publish before the revision post and icon
+				// upload. The message differs depending on whether the user is publishing to their
 				// own namespace.
 				if (cred == null || !string.Equals(cred.Username, meta.repoNamespace, StringComparison.InvariantCultureIgnoreCase)) {
 					LogManager.Current.Trace(LogManager.TraceLevel.Error, "Error uploading image. There may be a network issue or your account is not authorized.");
 				} else {
 					LogManager.Current.Trace(LogManager.TraceLevel.Error, "Error uploading image. There may be a network issue or you may require more storage on your server account.");
 				}
+				throw new WebException("Error uploading image.");
 			}
 
 			_PostRevision(cred, meta.repoNamespace, meta.repoName, meta.tag, hash);
