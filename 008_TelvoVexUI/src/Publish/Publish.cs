@@ -331,10 +331,11 @@ namespace TelvoVex.UI.Publish {
           else {
             LogManager.Current.Trace(LogManager.TraceLevel.Error, "Error uploading image. There may be a network issue or you may require more storage on your server account.");
           }
+          throw new WebException("Error uploading image.");
         }
       }
 
-      // The revision and the icon are posted after SyncUp whatever it returned.
+      // The revision and the icon are posted only after SyncUp succeeds.
       _PostRevision(cred, meta.repoNamespace, meta.repoName, meta.tag, hash);
 
       byte[] icon = config.ConvertResourceIcon(ImageFormat.Png);
