@@ -102,6 +102,7 @@ namespace TelvoVex.UI.Wizard.Snapshot {
                     }
 
                     var manDir = winsxsDir.GetDir("Manifests");
+                    if (manDir != null)
                     foreach (var file in manDir.GetAllChildren().Where(f => f is VirtualFileNode).Where(f => _regexWinSxSNames.IsMatch(f.Name))) {
                         yield return file;
                     }
@@ -128,6 +129,7 @@ namespace TelvoVex.UI.Wizard.Snapshot {
             foreach (var layer in config.Layers) {
                 if (layer.Condition == null) {
                     var dir = layer.Filesystem.GetDir("@SYSTEM@");
+                    if (dir != null)
                     foreach (var child in dir.GetAllChildren()) {
                         var file = child as VirtualFileNode;
                         if (file != null && _regexSystem32Files.IsMatch(file.Name)) {
@@ -136,6 +138,7 @@ namespace TelvoVex.UI.Wizard.Snapshot {
                     }
 
                     dir = layer.Filesystem.GetDir("@SYSWOW64@");
+                    if (dir != null)
                     foreach (var child in dir.GetAllChildren()) {
                         var file = child as VirtualFileNode;
                         if (file != null && _regexSystem32Files.IsMatch(file.Name)) {
