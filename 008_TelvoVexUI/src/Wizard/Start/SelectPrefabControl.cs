@@ -247,7 +247,21 @@ namespace TelvoVex.UI.Wizard.Start
                     frmProgress.AsyncResult = result;
                     frmProgress.ShowDialog(this);
 
-                    var delegateResult = getCategoryDelegate.EndInvoke(result);
+                    List<SelectPrefabControlData> delegateResult;
+                    try
+                    {
+                        delegateResult = getCategoryDelegate.EndInvoke(result);
+                    }
+                    catch (UserCancelledException)
+                    {
+                        return;
+                    }
+                    catch (Exception ex)
+                    {
+                        LogManager.Current.Trace(LogManager.TraceLevel.Error, "Exception while loading category: {0}", ex);
+                        System.Windows.Forms.MessageBox.Show(this.ParentForm, "An error occurred while attempting to load repos from the hub: " + ex.Message, CommonSettings.ProductNameFlavored, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                     // An empty result is cached too, so an empty category is not fetched again.
                     this._categoryCache[cat.SearchId] = delegateResult;
                 }
