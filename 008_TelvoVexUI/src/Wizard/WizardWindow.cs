@@ -103,7 +103,9 @@ namespace TelvoVex.UI.Wizard
                 ? System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(owner).Handle)
                 : System.Windows.Forms.Screen.PrimaryScreen;
             var matrix = Matrix.Identity;
-            var source = owner != null ? PresentationSource.FromVisual(owner) : null;
+            var source = owner != null
+                ? PresentationSource.FromVisual(owner)
+                : HwndSource.FromHwnd(new WindowInteropHelper(this).EnsureHandle());
             // Screen areas are in device pixels while WPF sizes are in device-independent units;
             // with 150% scaling a 1920 px wide area becomes 1280 units.
             if (source?.CompositionTarget != null)
