@@ -37,7 +37,7 @@ namespace PelvaZa.Config.Config
             Byte[] buffer = new Byte[iHashBlock];
             BinaryReader binReader = new BinaryReader(fileStream);
             int bytesRead = 0;
-            int totalLength = 0;
+            long totalLength = 0;
             while (true)
             {
                 bytesRead = binReader.Read(buffer, 0, iHashBlock);
