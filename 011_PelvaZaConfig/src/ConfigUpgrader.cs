@@ -538,7 +538,7 @@ namespace PelvaZa.Config
                                 } //end of converting registry entries
 
                                 //Add all of the services to the new Element
-                                XmlNode xmlVirtualServices = xmlRoot.SelectSingleNode("VirtualServices");
+                                XmlNode xmlVirtualServices = xmlLayer.SelectSingleNode("VirtualServices");
                                 if (xmlVirtualServices == null)
                                 {
                                     xmlVirtualServices = xmlDoc.CreateElement("VirtualServices");
@@ -2410,20 +2410,20 @@ namespace PelvaZa.Config
                                 if (xmlNode_RegSvcKey != null)
                                 {
                                     //Get group name from registry
-                                    XmlNode xmlNode_RegSvcGroup = xmlNode_RegSvcKey.SelectSingleNode("Group");
+                                    XmlNode xmlNode_RegSvcGroup = xmlNode_RegSvcKey.SelectSingleNode(_CaseInsensitiveXPath("Value", "Group"));
                                     // A missing registry node gives the default. A node that
                                     // exists without a value adds nothing.
                                     _CopyOrAddAttribute(
                                         xmlDoc, xmlNode_RegSvcGroup, "value", xmlNode_Service, "group", "");
 
                                     //Get wow64 flag from registry
-                                    XmlNode xmlNode_RegSvcWow64 = xmlNode_RegSvcKey.SelectSingleNode("WOW64");
+                                    XmlNode xmlNode_RegSvcWow64 = xmlNode_RegSvcKey.SelectSingleNode(_CaseInsensitiveXPath("Value", "WOW64"));
                                     _CopyOrAddAttribute(
                                         xmlDoc, xmlNode_RegSvcWow64, "value", xmlNode_Service, "wow64", "0");
 
                                     //Get service sid type from registry
                                     XmlNode xmlNode_RegSvcSidType =
-                                        xmlNode_RegSvcKey.SelectSingleNode("ServiceSidType");
+                                        xmlNode_RegSvcKey.SelectSingleNode(_CaseInsensitiveXPath("Value", "ServiceSidType"));
                                     _CopyOrAddAttribute(
                                         xmlDoc, xmlNode_RegSvcSidType, "value", xmlNode_Service, "serviceSidType", "0");
 
@@ -2441,11 +2441,11 @@ namespace PelvaZa.Config
                                         var xmlNode_SvcFailureActions = xmlDoc.CreateElement("FailureActions");
 
                                         XmlNode xmlNode_RegSvcFailureCmd =
-                                            xmlNode_RegSvcKey.SelectSingleNode("FailureCommand");
+                                            xmlNode_RegSvcKey.SelectSingleNode(_CaseInsensitiveXPath("Value", "FailureCommand"));
                                         _CopyOrAddAttribute(xmlDoc, xmlNode_RegSvcFailureCmd, "value",
                                                             xmlNode_SvcFailureActions, "failureCommand", "");
 
-                                        XmlNode xmlNode_RegSvcRebootMsg = xmlNode_RegSvcKey.SelectSingleNode("RebootMessage");
+                                        XmlNode xmlNode_RegSvcRebootMsg = xmlNode_RegSvcKey.SelectSingleNode(_CaseInsensitiveXPath("Value", "RebootMessage"));
                                         _CopyOrAddAttribute(xmlDoc, xmlNode_RegSvcRebootMsg, "value",
                                                             xmlNode_SvcFailureActions, "rebootComputerMessage", "");
 
