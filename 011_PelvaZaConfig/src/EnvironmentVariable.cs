@@ -96,26 +96,33 @@ namespace PelvaZa.Config
 
         /// <summary>
         /// Union of both lists without case-sensitive duplicates, with the first spelling kept. The
-        /// result comes from the Hashtable keys, so the output order is not the input order.
+        /// result keeps the input order, sPath1 entries first.
         /// </summary>
         public static string MergePaths(string sPath1, string sPath2)
         {
             Hashtable htTable = new Hashtable(new EqualityCompareNoCase());
+            ArrayList alOrder = new ArrayList();
 
             foreach (string sEntry in sPath1.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (!htTable.ContainsKey(sEntry))
+                {
                     htTable.Add(sEntry, true);
+                    alOrder.Add(sEntry);
+                }
             }
 
             foreach (string sEntry in sPath2.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (!htTable.ContainsKey(sEntry))
+                {
                     htTable.Add(sEntry, true);
+                    alOrder.Add(sEntry);
+                }
             }
 
             StringBuilder sb = new StringBuilder();
-            foreach (string sEntry in htTable.Keys)
+            foreach (string sEntry in alOrder)
             {
                 sb.Append(sEntry);
                 sb.Append(";");
