@@ -116,8 +116,8 @@ namespace PelvaZa.Config
                 {
                     if (string.Equals(variable.Name, sName, NameComparison))
                     {
-                        // In the case-insensitive branch the value is overwritten without marking
-                        // the configuration changed.
+                        // In the case-insensitive branch the value is overwritten and the
+                        // configuration marked changed.
                         if (NameComparison == StringComparison.Ordinal)
                         {
                             if (!string.Equals(variable.Value, value, StringComparison.Ordinal))
@@ -129,6 +129,7 @@ namespace PelvaZa.Config
                         else
                         {
                             variable.Value = value;
+                            _MarkChanged();
                         }
                         return;
                     }
@@ -275,8 +276,9 @@ namespace PelvaZa.Config
         /// </summary>
         internal EnvironmentVariableCollection CreateDelta(Layer deltaParent, EnvironmentVariableCollection secondary)
         {
-            // Adding a name twice, ignoring case, throws.
-            var primaryVars = new Dictionary<string, EnvironmentVariable>(StringComparer.OrdinalIgnoreCase);
+            // Adding a name twice, under this collection's name comparison, throws.
+            var primaryVars = new Dictionary<string, EnvironmentVariable>(
+                NameComparison == StringComparison.Ordinal ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
 
             EnvironmentVariable primaryPath = null;
             EnvironmentVariable primaryPathExt = null;
