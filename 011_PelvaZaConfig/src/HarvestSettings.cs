@@ -129,7 +129,13 @@ namespace PelvaZa.Config
                             Trace.WriteLine(String.Format("Skipping unknown element {0} in HarvestSettings", reader.Name));
                             // Skips the whole unknown subtree so its end tag cannot end the loop
                             // early.
-                            reader.Skip();
+                            if (!reader.IsEmptyElement)
+                            {
+                                int depth = reader.Depth;
+                                while (reader.Read() && !(reader.NodeType == System.Xml.XmlNodeType.EndElement && reader.Depth == depth))
+                                {
+                                }
+                            }
                             break;
                     }
                 }
