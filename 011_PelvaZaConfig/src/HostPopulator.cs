@@ -46,10 +46,14 @@ namespace PelvaZa.Config
       {
         return this._PopulateFromHost(node, sDestinationPath, hshExceptionPaths, progress, iProgressDepth);
       }
+      catch (UserCancelledException)
+      {
+        throw;
+      }
       catch (Exception ex)
       {
         // Every failure is logged and reported as false, so one bad node does not abort the
-        // capture. Cancellation is swallowed here too.
+        // capture. Cancellation is passed on to the caller.
         Trace.WriteLine(String.Format("Exception while capturing from host '{0}': {1}", node.GetFullPath(), ex));
       }
 
@@ -733,16 +737,16 @@ namespace PelvaZa.Config
             progress.CheckAbort();
             String sVirtualName = value.Name;
 
-            // there's already an override key - skip this one or we'll throw an exception
-            if (node.Items.Get(sVirtualName) != null)
-            {
-              continue;
-            }
-
             int[] pathInformation;
             // Value names are tokenized the same way as data, so machine-specific paths in names
             // become portable.
             String tokenizedValueName = PathReplacer.ReplacePath(sVirtualName, out pathInformation);
+
+            // there's already an override key - skip this one or we'll throw an exception
+            if (node.Items.Get(tokenizedValueName) != null)
+            {
+              continue;
+            }
             
             VirtualValueNode valueNode = node.GetValue(tokenizedValueName, true, pathInformation);
             if (valueNode.Isolation != VirtualNodeIsolation.Hide)
