@@ -252,10 +252,9 @@ namespace PelvaZa.Config
             comp = String.Compare( _sTarget, other.Target );
             if ( comp != 0 )
                 return comp;
-            // Whichever verb is compared first gets -1 when only Default differs, so the ordering
-            // is not symmetric on that field.
+            // When only Default differs, the default verb sorts first.
             if (_fDefault != other.Default)
-                return -1;
+                return _fDefault ? -1 : 1;
 
             return 0;
         }
