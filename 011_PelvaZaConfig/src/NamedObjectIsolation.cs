@@ -121,11 +121,11 @@ namespace PelvaZa.Config
 
       if (!reader.IsEmptyElement)
       {
-        // Reads until the first end element; an Exception element with no regex throws from the
-        // RegexException constructor.
+        // Reads until the first end element other than an Exception end tag; an Exception element
+        // with no regex throws from the RegexException constructor.
         while (reader.Read())
         {
-          if (reader.Name == c_sExceptionName)
+          if (reader.NodeType == XmlNodeType.Element && reader.Name == c_sExceptionName)
           {
             string sRegex = reader.GetAttribute(c_sRegexAttribute);
             string sReplacement = reader.GetAttribute(c_sReplacementAttribute);
@@ -138,7 +138,7 @@ namespace PelvaZa.Config
               _aExceptions.Add(new RegexException(sRegex, sReplacement));
           }
 
-          if (reader.NodeType == XmlNodeType.EndElement)
+          if (reader.NodeType == XmlNodeType.EndElement && reader.Name != c_sExceptionName)
             break;
         }
       }
