@@ -392,9 +392,9 @@ namespace PelvaZa.Config
                 // just above.
                 if (sPath.StartsWith(sPathRoot, StringComparison.OrdinalIgnoreCase) && sPath[sPathRoot.Length] == '\\')
                 {
-                    // The strict '>' means a path that ends exactly in "\Wow6432Node" is not
-                    // recognized as already converted, and gets a second Wow6432Node.
-                    if (sPath.Length > sPathRoot.Length + 1 + @"Wow6432Node".Length &&
+                    // A path that ends exactly in "\Wow6432Node" is also recognized as already
+                    // converted.
+                    if (sPath.Length >= sPathRoot.Length + 1 + @"Wow6432Node".Length &&
                         sPath.Substring(sPathRoot.Length + 1, @"Wow6432Node".Length).Equals(@"Wow6432Node", StringComparison.OrdinalIgnoreCase))
                     {
                         break;
