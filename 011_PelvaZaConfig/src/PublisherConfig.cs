@@ -85,6 +85,7 @@ namespace PelvaZa.Config
             // Loop through children of Publishers tag
             if (!reader.IsEmptyElement)
             {
+                int depth = reader.Depth;
                 while (reader.Read())
                 {
                     // Element names are matched directly against the encoded keys.
@@ -96,7 +97,7 @@ namespace PelvaZa.Config
                             publisher.Load(reader);
                         }
                     }
-                    if (reader.NodeType == XmlNodeType.EndElement)
+                    if (reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth)
                         break;
                 }
             }
