@@ -245,19 +245,17 @@ namespace PelvaZa.Config
 			{
 				while (reader.Read())
 				{
-					// Matches by name without checking the node type, so the Requirement end tag
-					// also matches. A missing type or value throws from the Requirement
-					// constructor.
-					if (reader.Name == c_RequirementElementName)
+					// Matches Requirement elements only, not their end tags. A missing type or
+					// value throws from the Requirement constructor.
+					if (reader.NodeType == XmlNodeType.Element && reader.Name == c_RequirementElementName)
 					{
 						string type = reader.GetAttribute(c_RequirementTypeAttribName);
 						string value = reader.GetAttribute(c_RequirementValueAttribName);
 						_requirements.Add(new Requirement(type, value));
 					}
 
-					// Stops at the first end tag, so a Requirement written as a non-empty element
-					// ends the loop early.
-					if (reader.NodeType == XmlNodeType.EndElement)
+					// Stops at the first end tag that is not a Requirement end tag.
+					if (reader.NodeType == XmlNodeType.EndElement && reader.Name != c_RequirementElementName)
 					{
 						break;
 					}
@@ -288,9 +286,13 @@ namespace PelvaZa.Config
 		{
 			public int Compare(Requirement x, Requirement y)
 			{
-				// Requirement does not override ToString, so this compares type names and every
-				// order is equal.
-				return StringComparer.OrdinalIgnoreCase.Compare(x.ToString(), y.ToString());
+				// Orders by type, then by value.
+				int result = StringComparer.OrdinalIgnoreCase.Compare(x.Type, y.Type);
+				if (result != 0)
+				{
+					return result;
+				}
+				return StringComparer.OrdinalIgnoreCase.Compare(x.Value, y.Value);
 			}
 		}
 
