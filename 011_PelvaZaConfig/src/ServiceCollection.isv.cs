@@ -475,10 +475,14 @@ namespace PelvaZa.Config
 
                         if (!reader.IsEmptyElement)
                         {
-                            while (reader.Read())
+                            bool fOnNextNode = false;
+                            while (fOnNextNode || reader.Read())
                             {
-                                // The sub-loaders must leave the reader on their own end element;
-                                // otherwise the break below ends the service too early.
+                                // A sub-loader given a non-empty element consumes its end tag and
+                                // leaves the reader on the next node, which is checked without
+                                // another Read; the break below only stops at the service's end tag.
+                                fOnNextNode = reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement &&
+                                    (reader.Name == "FailureActions" || reader.Name == "Dependencies" || reader.Name == "RequiredPrivileges");
                                 if (reader.Name == "FailureActions")
                                 {
                                     sfac.Load(reader);
@@ -492,13 +496,12 @@ namespace PelvaZa.Config
                                     spc.Load(reader);
                                 }
 
-                                if (reader.NodeType == XmlNodeType.EndElement)
+                                if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "Service")
                                     break;
                             }
 
-                            // Consumes the service's end tag so that the outer check does not take
-                            // it for the end of the collection.
-                            reader.ReadEndElement();
+                            // The reader stays on the service's end tag, which the outer check does
+                            // not take for the end of the collection.
                         }
 
                         // Create the service and add it:
@@ -508,8 +511,8 @@ namespace PelvaZa.Config
                         _lVirtualServices.Add(newService);
                     }
 
-                    // An end tag reached here belongs to the collection element, so reading stops.
-                    if (reader.NodeType == XmlNodeType.EndElement)
+                    // An end tag other than a service's belongs to the collection element, so reading stops.
+                    if (reader.NodeType == XmlNodeType.EndElement && reader.Name != "Service")
                         break;
                 }
             }
