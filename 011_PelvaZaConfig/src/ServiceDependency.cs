@@ -146,16 +146,15 @@ namespace PelvaZa.Config
             {
                 while (reader.Read())
                 {
-                    // Matches by name only, so an end tag named Dependency is also checked.
-                    // GetAttribute returns null there, and that leads to a null-named dependency.
-                    if (reader.Name == "Dependency")
+                    // Matches start tags named Dependency only; their end tags are skipped.
+                    if (reader.NodeType == System.Xml.XmlNodeType.Element && reader.Name == "Dependency")
                     {
                         ServiceDependency dependency = new ServiceDependency(reader.GetAttribute("name"));
                         _lServiceDependencies.Add(dependency);
                     }
-                    // Stops at the first end tag. ReadEndElement then consumes the enclosing
+                    // Stops at the first end tag not named Dependency. ReadEndElement then consumes the enclosing
                     // element's own end tag.
-                    if (reader.NodeType == System.Xml.XmlNodeType.EndElement)
+                    if (reader.NodeType == System.Xml.XmlNodeType.EndElement && reader.Name != "Dependency")
                     {
                         break;
                     }
