@@ -68,9 +68,13 @@ namespace PelvaZa.Config {
 				return file;
 			}
 			set {
-				// The path is set directly without MarkChanged; the check then rejects a node that
+				// A new path marks the configuration changed; the check then rejects a node that
 				// the lookup does not resolve back to.
-				_sourcePath = value.GetFullPath();
+				string sourcePath = value.GetFullPath();
+				if (sourcePath != _sourcePath) {
+					_sourcePath = sourcePath;
+					MarkChanged();
+				}
 				// verify
 				if (SourceNode != value) {
 					throw new InvalidOperationException("Invalid source node");
@@ -163,6 +167,7 @@ namespace PelvaZa.Config {
 				OSArchitecture.x64 => "_x64",
 				OSArchitecture.x86 => "_x86",
 				OSArchitecture.Arm64 => "_arm64",
+				null => string.Empty,
 				_ => throw new ArgumentException($"Unknown architecture: {_arch}"),
 			};
 
