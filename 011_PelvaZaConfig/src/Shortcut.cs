@@ -43,13 +43,17 @@ namespace PelvaZa.Config
       {
         return _target;
       }
-      // Setting a target also registers this shortcut in the target's shortcut list; the old
-      // target's list is left as it is.
+      // Setting a target also registers this shortcut in the target's shortcut list and takes
+      // it out of the old target's list.
       set
       {
         if (value != _target)
         {
           _layer.Config.MarkChanged();
+          if (_target != null)
+          {
+            _target.Shortcuts.Remove(this);
+          }
           _target = value;
           _AddSelfToTarget();
         }
@@ -337,10 +341,10 @@ namespace PelvaZa.Config
       if (ResourceIcon != null)
         shortcut.ResourceIcon = ResourceIcon.Copy();
       shortcut.ShowCmd = ShowCmd;
-      // The Target setter already adds the shortcut to the target's list, so the Add below can
-      // list it twice.
+      // The Target setter already adds the shortcut to the target's list, so the Add below only
+      // runs when it is not listed yet.
       shortcut.Target = Target;
-      if (shortcut.Target != null)
+      if (shortcut.Target != null && !shortcut.Target.Shortcuts.Contains(shortcut))
       {
         shortcut.Target.Shortcuts.Add(shortcut);
       }
