@@ -315,8 +315,8 @@ namespace PelvaZa.Config {
         /// </summary>
         public int CompareTo(StartupFile virtualStartupFile)
         {
-            if (virtualStartupFile.FullPath.CompareTo(_sFullPath) != 0)
-                return virtualStartupFile.FullPath.CompareTo(_sFullPath);
+            if (string.Compare(virtualStartupFile.FullPath, _sFullPath) != 0)
+                return string.Compare(virtualStartupFile.FullPath, _sFullPath);
             if (string.Compare(virtualStartupFile.Tag, _sTag, true) != 0)
                 return virtualStartupFile.Tag.CompareTo(_sTag);
             // Uses CommandLine and Tag on the argument because those getters turn null into an
