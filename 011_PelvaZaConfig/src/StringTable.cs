@@ -67,7 +67,9 @@ namespace PelvaZa.Config
 		/// </summary>
 		public void LoadStringTable (XmlTextReader reader)
 		{
-			while (reader.Read ()) {
+			bool advanced = false;
+			while (advanced || reader.Read ()) {
+				advanced = false;
 				if (reader.NodeType == XmlNodeType.EndElement)
 					// reached </string-table>
 					break;
@@ -79,6 +81,8 @@ namespace PelvaZa.Config
 					// Add throws on a duplicate element name, whether within one load or across
 					// repeated loads into the same table.
 					_dictionary.Add (key, value);
+					// the reader already sits on the node after this element
+					advanced = true;
 				}
 			}
 		}
