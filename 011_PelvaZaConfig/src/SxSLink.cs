@@ -355,7 +355,8 @@ namespace PelvaZa.Config
 					if (policyLookup.Policy != null) {
 						string newVersion;
 						if (policyLookup.Policy.CanUpgrade (asmRef, out newVersion)) {
-							GenericVersion policyVersion = new GenericVersion (policyLookup.Policy.Version);
+							// The candidate is the redirect target the policy reports.
+							GenericVersion policyVersion = new GenericVersion (newVersion);
 							if (bestVersion == null || policyVersion > bestVersion) {
 								bestManifest = null;
 								bestVersion = policyVersion;
@@ -414,7 +415,12 @@ namespace PelvaZa.Config
 			string sFileName = _GetAsmFileName (manifest);
 			if (manifest.Name.IndexOfAny(Path.GetInvalidFileNameChars()) == -1 && manifest.Name.IndexOf("..", StringComparison.Ordinal) == -1 && manifest.Name != sFileName) {
 				// Prevent major breakage if the assembly name has invalid file name characters. E.g. backslash wrongly inside the name
-				_AddSxSFile (filesystem, string.Format ("{0}\\{1}.manifest", path, manifest.Name), manifestFile);
+				string sTempFile2 = Path.GetTempFileName ();
+				using (FileStream manifestStream2 = new FileStream (sTempFile2, FileMode.Open, FileAccess.Write, FileShare.Read)) {
+					manifest.Save (manifestStream2);
+				}
+				FileStream manifestFile2 = new FileStream (sTempFile2, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+				_AddSxSFile (filesystem, string.Format ("{0}\\{1}.manifest", path, manifest.Name), manifestFile2);
 			}
 			_AddSxSFile (filesystem, string.Format("{0}\\{1}.manifest", path, sFileName), manifestFile);
 		}
