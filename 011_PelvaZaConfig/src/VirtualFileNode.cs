@@ -259,8 +259,8 @@ namespace PelvaZa.Config
                 throw new ArgumentException("Must specify absolute path.");
             }
 
-            // After disposal, the old data stays referenced if sourcePath is empty.
-            if (_filedata != null) { _filedata.Dispose(); }
+            // After disposal, no data stays referenced if sourcePath is empty.
+            if (_filedata != null) { _filedata.Dispose(); _filedata = null; }
             if (!string.IsNullOrEmpty(sourcePath))
             {
                 _filedata = new FileBackedData(Layer.Config, sourcePath, hash, isPE);
