@@ -69,21 +69,25 @@ namespace PelvaZa.Config
                 return;
             }
             // A single OS on a layer with no condition becomes a plain equality test. Otherwise
-            // every OS equality and any existing condition are combined under one AND node, so the
-            // existing condition is kept as well.
+            // every OS equality is combined under one OR node, which is ANDed with any existing
+            // condition, so the existing condition is kept as well.
             if (OSes.Count == 1 && (layer.Condition == null))
             {
                 layer.Condition = new LayerOSCondition(LayerCondition.Operator.Equal, OSes.Single());
                 return;
             }
-            var osCondition = new LayerBoolCondition(LayerCondition.Operator.AND);
+            var osCondition = new LayerBoolCondition(LayerCondition.Operator.OR);
             foreach (var os in OSes)
             {
                 osCondition.Conditions.Add(new LayerOSCondition(LayerCondition.Operator.Equal, os));
             }
             if (layer.Condition != null)
             {
-                osCondition.Conditions.Add(layer.Condition);
+                var andCondition = new LayerBoolCondition(LayerCondition.Operator.AND);
+                andCondition.Conditions.Add(osCondition);
+                andCondition.Conditions.Add(layer.Condition);
+                layer.Condition = andCondition;
+                return;
             }
             layer.Condition = osCondition;
         }
@@ -458,15 +462,14 @@ namespace PelvaZa.Config
                     bool merged = false;
                     foreach (var startupFileCommon in commonConfig.StartupFiles)
                     {
-                        // There is no break, so if several common entries match, the shortcuts are
-                        // added to each of them. Each shortcut's Target ends up pointing at the
-                        // last match.
+                        // There is no break, but setting a shortcut's Target takes it out of
+                        // startupFile's list, so the shortcuts move to the first match only.
                         if (SameStartup(commonConfig, startupFileCommon, startupFile))
                         {
                             merged = true;
 
                             // copy the shortcut references to the new startup file (in common config)
-                            foreach (var shortcut in startupFile.Shortcuts)
+                            foreach (var shortcut in startupFile.Shortcuts.ToList())
                             {
                                 startupFileCommon.Shortcuts.Add(shortcut);
                                 shortcut.Target = startupFileCommon;
@@ -535,14 +538,15 @@ namespace PelvaZa.Config
                 }
                 status.StartPhase(Resources.StatusMergeCopyFiles, iTotalFileCount);
 
-                // All layers copy their files under the common layer's files path, keyed by each
-                // file's virtual path.
+                // Each layer copies its files under its own files path, keyed by each file's
+                // virtual path, so layers with differing files at one path do not overwrite each
+                // other.
                 Merger.MoveFiles(status, commonLayer.Filesystem, sCommonLayerFilesPath);
 
                 // move files for all layers, that were referenced by the common layer as well
                 foreach (Layer l in layers)
                 {
-                    Merger.MoveFiles(status, l.Filesystem, sCommonLayerFilesPath);
+                    Merger.MoveFiles(status, l.Filesystem, Path.Combine(l.Config.FilesRootPath, Configuration.SanitizeLayerNameForPath(l.Name)));
                 }
             }
 
