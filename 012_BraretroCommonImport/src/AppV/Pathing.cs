@@ -146,13 +146,14 @@ namespace Braretro.Common.Import.AppV
             // Pre-compile token replacements
             // Faster to keep an array of pre-compiled tokens than to to
             // do regex compilation at runtime.
+            PathTokenRegExs.Clear();
             foreach (KeyValuePair<string, string> pair in PathTokens)
             {
                 // The pattern is \[{Key}\], which matches the literal text "[{Key}]" ignoring
                 // case, so "[{appdata}]" matches the AppData entry. Keys are not escaped. This
                 // works because every key holds only letters, digits and spaces.
                 var regex = new Regex(@"\[{" + pair.Key + "}\\]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                // Every call appends one entry per table key, and existing entries are kept.
+                // Every call rebuilds the list with one entry per table key.
                 PathTokenRegExs.Add(new BraretroTokenRegex(pair.Value, regex));
             }
         }
