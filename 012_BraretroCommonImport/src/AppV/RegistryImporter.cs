@@ -102,17 +102,17 @@ namespace Braretro.Common.Import.AppV
 				)
 				{
 					ImportLog.LogInfo("Found registry key {0} with value {1} and custom value kind 0x{2:X}", key.Name, valueName, valueFlag);
-					// Only the low three bits of the raw type are kept, e.g. 0x10007 & 0x07 = 7,
+					// Only the low four bits of the raw type are kept, e.g. 0x10007 & 0x0F = 7,
 					// which casts to MultiString.
-					const int rUnknownMask = 0x07;
+					const int rUnknownMask = 0x0F;
 					int rKind = (valueFlag & rUnknownMask);
 					valueKind = (RegistryValueKind)rKind;
 					string valueDataStr = valueData.ToString();
 
-					if (valueKind == RegistryValueKind.DWord) value = UInt32.Parse(valueDataStr);
-					if (valueKind == RegistryValueKind.QWord) value = UInt64.Parse(valueDataStr);
+					if (valueKind == RegistryValueKind.DWord) value = unchecked((int)UInt32.Parse(valueDataStr));
+					else if (valueKind == RegistryValueKind.QWord) value = unchecked((long)UInt64.Parse(valueDataStr));
 
-					if (valueKind == RegistryValueKind.MultiString)
+					else if (valueKind == RegistryValueKind.MultiString)
 					{
 						// The data is one NUL-separated buffer. Trailing NULs are trimmed first so
 						// no empty last entry appears, e.g. "a\0b\0\0" gives {"a","b"}.
