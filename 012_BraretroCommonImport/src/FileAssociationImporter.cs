@@ -127,7 +127,7 @@ namespace Braretro.Common.Import
                 // Resolved once, outside the loop, because every registered application's path is
                 // looked up under each of these software roots.
                 var softwareNodes = _registryPaths.Software.Select(path => _layer.Registry.GetNode(path)).OfType<VirtualContainerNode>().ToArray();
-                foreach (var appsNode in _GetRegisteredApplications(_layer))
+                foreach (var appsNode in _registryPaths.Software.Select(swPath => _layer.Registry.GetKey(_registryPaths.GetRegisteredApplications(swPath))).Where(regAppNode => regAppNode != null))
                 {
                     foreach (var node in appsNode.Items)
                     {
@@ -234,8 +234,8 @@ namespace Braretro.Common.Import
         }
 
         /// <summary>
-        /// Only the value named "command" on the verb key itself is removed, and only when that
-        /// verb also has a Command subkey; the subkey is kept.
+        /// Only the value named "command" inside the verb's Command subkey is removed; the subkey
+        /// and its default value are kept.
         /// </summary>
         private static void _ClearCommandNodes(VirtualKeyNode nodeProgId)
         {
@@ -248,7 +248,7 @@ namespace Braretro.Common.Import
                 var nodeCommand = verb.GetKey("Command");
                 if (nodeCommand != null)
                 {
-                    var nodeCommandValue = verb.GetValue("command");
+                    var nodeCommandValue = nodeCommand.GetValue("command");
                     if (nodeCommandValue != null)
                     {
                         nodeCommandValue.RemoveSelf();
@@ -557,7 +557,8 @@ namespace Braretro.Common.Import
 
                     if (klm != null)
                     {
-                        var iconNative = _GetIconFromDefaultValue(klm.GetValue("") as string);
+                        var iconValue = klm.GetValue("") as string;
+                        var iconNative = iconValue != null ? _GetIconFromDefaultValue(iconValue) : null;
                         if (iconNative != null)
                         {
                             return iconNative;
