@@ -167,6 +167,13 @@ namespace Braretro.Common.Import
                                 "Package entry '{0}' resolves outside of the extraction folder.", entry.FullName));
                         }
 
+                        // Folder entries have no content, only their folder is made
+                        if (entryName.EndsWith(@"\", StringComparison.Ordinal))
+                        {
+                            LongFile.CreateDirectory(fullPath, true);
+                            continue;
+                        }
+
                         // Ensure any directory path exists
                         string dirPath = LongFile.GetDirectoryName(fullPath);
 
@@ -445,6 +452,13 @@ namespace Braretro.Common.Import
                     fileName = Uri.UnescapeDataString(fileName);
 
                     string absoluteDestFile = Path.Combine(absoluteNTFSDir, fileName);
+
+                    if (!String.Equals(LongFile.GetDirectoryName(LongFile.GetFullPath(absoluteDestFile)),
+                        LongFile.GetFullPath(absoluteNTFSDir).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                    {
+                        ImportLog.LogWarning("Skipping file '{0}' with an invalid name.", absoluteSourceFile);
+                        continue;
+                    }
 
                     VirtualFileNode fileNode = vDest.GetFile(fileName, true);
                     LongFile.CopyFile(absoluteSourceFile, absoluteDestFile, true);
