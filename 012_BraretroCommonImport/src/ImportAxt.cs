@@ -420,19 +420,13 @@ namespace Braretro.Common.Import
 		{
 			// AXT allows use of short filenames in the path; we need to convert them into regular paths here as well first
 			path = PathReplacer.ReplacePath(path, TargetArchitecture.AnyCpu);
-			string prevPath = path;
 
 			foreach (string sSearch in s_PathTokens.Keys)
 			{
 				// Replace is case-sensitive even though the dictionary keys compare ignoring case,
-				// so a token only maps when its casing matches the key exactly.
+				// so a token only maps when its casing matches the key exactly. Every token is
+				// substituted, so a value may hold several.
 				path = path.Replace(sSearch, s_PathTokens[sSearch]);
-				// Only the first token that changes the path is substituted, so a value holding
-				// two different tokens keeps the second one unmapped.
-				if (path != prevPath) // Break on first successful substitution
-				{
-					break;
-				}
 			}
 
 			return path;
@@ -883,7 +877,7 @@ namespace Braretro.Common.Import
 						sBlobString = sBlobString.Substring(0, sBlobString.Length - 4);
 					}
 
-					string[] sb = sBlobString.Split(new String[] { "00" }, StringSplitOptions.None);
+					string[] sb = _SplitHexOnNullBytes(sBlobString);
 					valueNode.StringArrayValue = new string[sb.Length];
 					valueNode.PathInformationTuplesArray = new int[sb.Length][];
 					Boolean deferred = false;
@@ -950,6 +944,23 @@ namespace Braretro.Common.Import
 			blob = sb.ToString().ToString();
 
 			return fullLength;
+		}
+
+		private static string[] _SplitHexOnNullBytes(string sHex)
+		{
+			// Splits a hex string on "00" bytes, checking only at byte (two character) boundaries
+			List<string> parts = new List<string>();
+			int start = 0;
+			for (int i = 0; i + 1 < sHex.Length; i += 2)
+			{
+				if (sHex[i] == '0' && sHex[i + 1] == '0')
+				{
+					parts.Add(sHex.Substring(start, i - start));
+					start = i + 2;
+				}
+			}
+			parts.Add(sHex.Substring(start));
+			return parts.ToArray();
 		}
 
 		private static VirtualNode _BuildRegistryNode(Layer layer, Dictionary<string, List<string>> props, bool fValueNode)
