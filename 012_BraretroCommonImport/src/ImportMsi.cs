@@ -401,7 +401,7 @@ namespace Braretro.Common.Import
                     path = Path.Combine(temp + @"\", path);
                 }
 
-                dir = db.Directories[dir.Directory_Parent];
+                dir = (dir.Directory_Parent == dir.DirectoryId) ? null : db.Directories[dir.Directory_Parent];
             }
 
             // Remove the first '\'
@@ -767,7 +767,7 @@ namespace Braretro.Common.Import
                 foreach (PelvaZa.Core.Images.Win32.Msi.Registry reg in gDb.RegistryKeys)
                 {
                     string msiRegKeyPath = _CreateRegistryNodePath(reg, true);
-                    string msiRegValueTyp = _GetKeyType(reg.Value);
+                    string msiRegValueTyp = _GetKeyType(reg.Value ?? String.Empty);
                     VirtualKeyNode key = registry.GetKey(msiRegKeyPath, true, defaultIsolation);
 
                     if (key == null)
@@ -791,7 +791,7 @@ namespace Braretro.Common.Import
                     string msiRegValueName = String.IsNullOrEmpty(reg.Name) ? String.Empty : _ParseFormattedString(reg.Name, false);
                     VirtualValueNode vk = key.GetValue(msiRegValueName, true, null);
 
-                    string nrVal = reg.Value;
+                    string nrVal = reg.Value ?? String.Empty;
                     int[] aPathInfoTuples;
 
                     switch (msiRegValueTyp)
@@ -826,7 +826,7 @@ namespace Braretro.Common.Import
 
                         case "REG_EXPAND_SZ":
                             {
-                                string sFinalValue = _ParseFormattedString(nrVal, true, out aPathInfoTuples);
+                                string sFinalValue = _ParseFormattedString(nrVal.Substring(2), true, out aPathInfoTuples);
                                 vk.ExpandStringValue = sFinalValue;
                                 vk.PathInformationTuples = aPathInfoTuples;
                             }
@@ -1121,7 +1121,7 @@ namespace Braretro.Common.Import
             if (name == ".")				//Root directory ... don't join with parent in this case
                 return @"C:\";
 
-            if (!String.IsNullOrEmpty(dir.Directory_Parent))
+            if (!String.IsNullOrEmpty(dir.Directory_Parent) && dir.Directory_Parent != dir.DirectoryId)
                 return System.IO.Path.Combine(GetFullPath(dir.Directory_Parent), name);
             return name;
         }
@@ -1261,11 +1261,11 @@ namespace Braretro.Common.Import
                 {
                     // PATH values lose their "[~]" markers, so no NUL separators are put into the
                     // path.
-                    userVar.Value = _ParseFormattedString(env.Value.Replace("[~]", ""), true);
+                    userVar.Value = _ParseFormattedString((env.Value ?? String.Empty).Replace("[~]", ""), true);
                 }
                 else
                 {
-                    userVar.Value = _ParseFormattedString(env.Value, true);
+                    userVar.Value = _ParseFormattedString(env.Value ?? String.Empty, true);
                 }
                 defaultLayer.EnvironmentVariables.Add(userVar);
             }
