@@ -567,9 +567,9 @@ namespace Braretro.Common.Import
                                         ImportLog.LogWarning(string.Format(ImportResources.DisableTracingUnexpectedFormat, sSectionLine));
                                         nTracingEnabled = 0;
                                     }
-                                    // Only the value 1 keeps diagnostic mode on. Any other number,
-                                    // or an unparsable value, turns it off.
-                                    config.Output.DiagnosticMode = (nTracingEnabled == 1) ? true : false;
+                                    // Only the value 1 turns diagnostic mode off. Any other number,
+                                    // or an unparsable value, keeps it on.
+                                    config.Output.DiagnosticMode = (nTracingEnabled == 1) ? false : true;
                                 }
                                 else if (sSectionLine.StartsWith("AutoStartServices", StringComparison.InvariantCultureIgnoreCase))
                                 {
@@ -836,7 +836,7 @@ namespace Braretro.Common.Import
                                     keyForStartupFileLookup = source;
                                 }
 
-                                if (!string.IsNullOrEmpty(keyForStartupFileLookup) && ! disabled && !metaDataContainerOnly && !hashStartupFiles.Contains(keyForStartupFileLookup))
+                                if (!string.IsNullOrEmpty(keyForStartupFileLookup) && !string.IsNullOrEmpty(source) && ! disabled && !metaDataContainerOnly && !hashStartupFiles.Contains(keyForStartupFileLookup))
                                 {
                                     hashStartupFiles.Add(keyForStartupFileLookup, true);
 
