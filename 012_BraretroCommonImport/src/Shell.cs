@@ -12,10 +12,14 @@ namespace Braretro.Common.Import
         public const ulong SHCNE_ASSOCCHANGED = 0x08000000;
         public const uint SHCNF_IDLIST = 0x0000;
         /// <summary>
-        /// Marshaling two ulong and uint fields here depends on how the declared types match the
-        /// native signature.
+        /// The event id is passed to the native call as 32 bits, the size of its LONG parameter.
         /// </summary>
-        [DllImport("Shell32.dll")]
-        static extern public void SHChangeNotify(ulong wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
+        static public void SHChangeNotify(ulong wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2)
+        {
+            SHChangeNotifyNative((uint)wEventId, uFlags, dwItem1, dwItem2);
+        }
+
+        [DllImport("Shell32.dll", EntryPoint = "SHChangeNotify")]
+        static extern private void SHChangeNotifyNative(uint wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
     }
 }
