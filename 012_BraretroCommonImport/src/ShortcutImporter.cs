@@ -130,9 +130,9 @@ namespace Braretro.Common.Import
                             string canonicalPath = PathReplacer.ReplacePath(linkTarget, _layer.Config.VirtualMachine.TargetArchitecture);
                             StartupFile startupFile = _layer.Config.StartupFiles.GetStartupFileFromPath(canonicalPath);
                             // An existing startup file is reused only when its command line equals
-                            // the shortcut's arguments; otherwise a new one is added under a
-                            // unique tag.
-                            if (startupFile == null || startupFile.CommandLine != shortcut.Arguments)
+                            // the shortcut's path-replaced arguments; otherwise a new one is added
+                            // under a unique tag.
+                            if (startupFile == null || startupFile.CommandLine != PathReplacer.ReplacePath(shortcut.Arguments))
                             {
                                 // It becomes the default only when requested and it is the first
                                 // startup file in the configuration.
