@@ -177,7 +177,11 @@ namespace Braretro.Common.Utility.Algo
 						ThreadPool.QueueUserWorkItem(_WaitCallback, item);
 					} else {
 						_StartTrackItemIf(item);
-						_funDeqeueue(item);
+						try {
+							_funDeqeueue(item);
+						} catch (Exception ex) {
+							Trace.WriteLine($"Exception in QueueConsumer _funDeqeueue: {ex.Message}\n{ex.StackTrace}");
+						}
 						_EndTrackItemIf(item);
 					}
 				} else {
