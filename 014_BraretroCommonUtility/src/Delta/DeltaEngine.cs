@@ -207,6 +207,14 @@ namespace Braretro.Common.Utility.Delta
                 }
             }
 
+            // no later sample was found in the source, so the rest of the target is inserted.
+            if (i == _listSampleOffsets.Count)
+            {
+                _readerTarget.BaseStream.Seek(_lTargetCursor, SeekOrigin.Begin);
+                return new EditScriptItem(_readerTarget.ReadBytes(
+                    (int)(_readerTarget.BaseStream.Length - _readerTarget.BaseStream.Position)));
+            }
+
             // determine the closest hit to the next sample.
             long lSourceOffset = _hits.GetHitsForPattern(i)[0];
             // The first stored hit is the lowest source offset found, because hits are added in
@@ -215,7 +223,7 @@ namespace Braretro.Common.Utility.Delta
 
             // while the source offset is bigger than the last place
             // we appended overlapping data, then we need to figure out where to start the file.
-            while (lSourceOffset >= _lSourceCursor)
+            while (lSourceOffset >= _lSourceCursor && lTargetOffset >= 0)
             {
                 // These steps walk backwards from the sample hit, one byte at a time. The walk
                 // never goes below the current source cursor.
