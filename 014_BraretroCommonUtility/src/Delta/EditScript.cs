@@ -51,13 +51,16 @@ namespace Braretro.Common.Utility.Delta
             writer.Write((byte)1);
 
             Deflater def = new Deflater(Deflater.BEST_COMPRESSION, true);
-            BinaryWriter comp = new BinaryWriter(new DeflaterOutputStream(writer.BaseStream, def));
+            DeflaterOutputStream defStream = new DeflaterOutputStream(writer.BaseStream, def);
+            BinaryWriter comp = new BinaryWriter(defStream);
 
             foreach (EditScriptItem item in _items)
             {
                 item.Save(comp);
             }
 
+            comp.Flush();
+            defStream.Finish();
             writer.Flush();
         }
 
