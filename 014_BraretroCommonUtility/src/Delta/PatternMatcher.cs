@@ -78,7 +78,7 @@ namespace Braretro.Common.Utility.Delta
             // Seeds the rolling value with the first window of the source.
             lTemp = _ComputeSignature(reader.ReadBytes(_iPatternSize));
 
-            for (int i = 0; i < reader.BaseStream.Length - _iPatternSize; i++)
+            for (int i = 0; i <= reader.BaseStream.Length - _iPatternSize; i++)
             {
                 if (_dictSignatures.ContainsKey(lTemp))
                 {
@@ -97,14 +97,14 @@ namespace Braretro.Common.Utility.Delta
 
                 reader.BaseStream.Seek(i, SeekOrigin.Begin);
                 byte b = reader.ReadByte();
-                // _lHighByteSignature is below Modulus and b is at most 255, so the product stays
-                // below 2^62.
-                lTemp = lTemp + (0 - _lHighByteSignature) * b % Modulus;
 
                 if (i + _iPatternSize < reader.BaseStream.Length)
                 {
                     reader.BaseStream.Seek((int) (i + _iPatternSize), SeekOrigin.Begin);
                     lTemp = _Push(lTemp, reader.ReadByte());
+                    // _lHighByteSignature is below Modulus and b is at most 255, so the product stays
+                    // below 2^62.
+                    lTemp = (lTemp + Modulus - _lHighByteSignature * b % Modulus) % Modulus;
                 }
             }
 
@@ -126,9 +126,9 @@ namespace Braretro.Common.Utility.Delta
         private Int64 _ComputeSignature(byte[] abPattern)
         {
             Int64 lSignature = 0;
-            // Bytes are pushed from last to first. For {1, 2}: push 2 gives 2, then push 1 gives
-            // 2*256+1 = 513.
-            for (int i = abPattern.Length - 1; i >= 0; i--)
+            // Bytes are pushed from first to last. For {1, 2}: push 1 gives 1, then push 2 gives
+            // 1*256+2 = 258.
+            for (int i = 0; i < abPattern.Length; i++)
             {
                 lSignature = _Push(lSignature, abPattern[i]);
             }
