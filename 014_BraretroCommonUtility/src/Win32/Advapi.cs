@@ -118,7 +118,7 @@ namespace Braretro.Common.Utility.Win32
         /// <summary>
         /// This value specifies the right to read data from the service registry key. Windows does not use this value. (?)
         /// </summary>
-        public const int GENERIC_READ = 0x40000000;
+        public const int GENERIC_READ = unchecked((int)0x80000000);
         /// <summary>
         /// This value specifies the right to delete the service key's data in the service registry key. (?)
         /// </summary>
