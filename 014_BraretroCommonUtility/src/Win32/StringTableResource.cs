@@ -45,13 +45,13 @@ namespace Braretro.Common.Utility.Win32
 				foreach (string str in _strings)
 				{
 					// Write length
-					writer.Write((short)str.Length);
+					writer.Write((short)(str.Length > 0 ? str.Length + 1 : 0));
 
 					// Write string
 					if (str.Length > 0)
 					{
 						writer.Write(System.Text.Encoding.Unicode.GetBytes(str));
-						// The extra zero char is not counted in the length prefix; it is written
+						// The extra zero char is counted in the length prefix; it is written
 						// only after non-empty strings.
 						writer.Write((short)0);
 					}
