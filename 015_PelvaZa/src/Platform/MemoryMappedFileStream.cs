@@ -35,9 +35,9 @@ namespace PelvaZa.Platform
       MemoryProtection protection;
       System.IO.FileShare win32Share;
       MemoryMappedFileStream._TranslateCreateFileOptions(access, share, out win32Access, out win32MapAccess, out protection, out win32Share);
-      // Starts as a zero handle so that an empty path maps the paging file instead of a disk file;
-      // it is disposed either way.
-      SafeFileHandle safeFileHandle = new SafeFileHandle(IntPtr.Zero, true);
+      // Starts as the invalid-handle value so that an empty path maps the paging file instead of a
+      // disk file; it is disposed either way.
+      SafeFileHandle safeFileHandle = new SafeFileHandle(new IntPtr(-1), true);
       try
       {
         if (!string.IsNullOrEmpty(sFilePath))
@@ -80,7 +80,7 @@ namespace PelvaZa.Platform
       MemoryProtection protection;
       System.IO.FileShare win32Share;
       MemoryMappedFileStream._TranslateCreateFileOptions(access, share, out win32Access, out win32MapAccess, out protection, out win32Share);
-      SafeFileHandle safeFileHandle = new SafeFileHandle(IntPtr.Zero, true);
+      SafeFileHandle safeFileHandle = new SafeFileHandle(new IntPtr(-1), true);
       try
       {
         if (!string.IsNullOrEmpty(sFilePath))
@@ -177,7 +177,8 @@ namespace PelvaZa.Platform
     public override long Length => this._cbLength;
 
     /// <summary>
-    /// No bounds check here; reads and writes past Length fail in _IterateDataWorker.
+    /// No bounds check here; writes past Length fail in _IterateDataWorker, and reads there return
+    /// fewer bytes.
     /// </summary>
     public override long Position
     {
@@ -187,6 +188,7 @@ namespace PelvaZa.Platform
 
     public override int Read(byte[] buffer, int offset, int count)
     {
+      count = (int) Math.Min((long) count, Math.Max(0L, this._cbLength - this._oPosition));
       return this._IterateDataWorker(buffer, offset, count, new MemoryMappedFileStream.OnData(MemoryMappedFileStream._OnDataRead));
     }
 
@@ -263,7 +265,7 @@ namespace PelvaZa.Platform
 
     /// <summary>
     /// Sets the position without checking range; a negative or past-end position only fails on the
-    /// next read or write.
+    /// next write, or on the next read when negative.
     /// </summary>
     public override long Seek(long offset, System.IO.SeekOrigin origin)
     {
