@@ -775,8 +775,8 @@ namespace PelvaZa.SandboxControl
         }
 
         /// <summary>
-        /// Only Internet and PrivateNetwork are mapped explicitly. Every other wire value comes
-        /// back as None.
+        /// Internet, PrivateNetwork and PolicyDefined are mapped explicitly. Every other wire value
+        /// comes back as None.
         /// </summary>
         private static NetworkPolicy FromProtocol(ProtocolNetworkPolicy policy)
         {
@@ -786,6 +786,8 @@ namespace PelvaZa.SandboxControl
                     return NetworkPolicy.Internet;
                 case ProtocolNetworkPolicy.NetworkPrivate:
                     return NetworkPolicy.PrivateNetwork;
+                case ProtocolNetworkPolicy.NetworkDefinedByPolicy:
+                    return NetworkPolicy.PolicyDefined;
                 default:
                     return NetworkPolicy.None;
             }
