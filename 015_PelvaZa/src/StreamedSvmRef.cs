@@ -52,7 +52,7 @@ namespace PelvaZa
                 }
 
                 _hXLayerInfoMem = Win32.CreateFileMapping(
-                    new SafeFileHandle(IntPtr.Zero, true),
+                    new SafeFileHandle(new IntPtr(-1), true),
                     IntPtr.Zero, MemoryProtection.PageReadWrite,
                     (uint)0, (uint)4096, sPageMapInfoName);
 
