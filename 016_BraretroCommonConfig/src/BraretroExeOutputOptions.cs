@@ -103,7 +103,8 @@ namespace PelvaZa.Config
 		}
 
 		/// <summary>
-		/// Saved as names separated by ';', e.g. "MergeUser". None is never written.
+		/// Saved as names separated by ';', e.g. "MergeUser". None is written only when no flag is
+		/// set.
 		/// </summary>
 		[RenameSymbol(false)]
 		[Flags]
@@ -173,14 +174,16 @@ namespace PelvaZa.Config
 			if (!String.IsNullOrEmpty(attribute))
 			{
 				// Empty entries from doubled or trailing ';' are dropped, and unknown names are
-				// ignored. Names found are ORed into the current options, e.g. "MergeUser;;Other"
-				// adds only MergeUser.
+				// ignored. The names found replace the current options, e.g. "MergeUser;;Other"
+				// gives only MergeUser and "None" clears them.
+				IsolationOption options = IsolationOption.None;
 				foreach (String flag in attribute.Split(new Char[] {';'}, StringSplitOptions.RemoveEmptyEntries))
 				{
 					IsolationOption option;
 					if (Enum.TryParse(flag, true, out option))
-						IsoOptions |= option;
+						options |= option;
 				}
+				IsoOptions = options;
 			}
 
 			// Saved relative to the configuration, the path is turned back into an absolute one
@@ -204,7 +207,7 @@ namespace PelvaZa.Config
 
 			foreach (IsolationOption option in Enum.GetValues(typeof(IsolationOption)))
 			{
-				if (option == IsolationOption.None)
+				if (option == IsolationOption.None || (IsoOptions & option) != option)
 					continue;
 
 				if (sb.Length > 0)
@@ -212,8 +215,9 @@ namespace PelvaZa.Config
 				sb.Append(option.ToString());
 			}
 
-			if (sb.Length > 0)
-				writer.WriteAttributeString("isolationOptions", sb.ToString());
+			if (sb.Length == 0)
+				sb.Append(IsolationOption.None.ToString());
+			writer.WriteAttributeString("isolationOptions", sb.ToString());
 
 			// Omitted when empty. Otherwise written relative to the configuration.
 			if (!String.IsNullOrEmpty(_installSplashImagePath))
