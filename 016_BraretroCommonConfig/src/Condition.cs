@@ -113,17 +113,22 @@ namespace Braretro.Common.Config
 		public static LayerBoolCondition Load(Operator op, XmlTextReader reader)
 		{
 			LayerBoolCondition result = new LayerBoolCondition(op);
+			if (reader.IsEmptyElement)
+			{
+				return result;
+			}
+			int depth = reader.Depth;
 			
-			// Reads child elements until the first end element, which is the closing tag of this
-			// BOOL node, since each child Load leaves the reader inside its own element. A
+			// Reads child elements until the end element at this BOOL node's depth, which is its
+			// closing tag. A leaf child's own closing tag sits one level deeper and is skipped. A
 			// self-closing child emits no end element and is read as a single Element node.
 			while (reader.Read())
 			{
-				if (reader.NodeType == XmlNodeType.Element)
+				if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
 				{
 					result.Conditions.Add(LayerCondition.Load(reader));
 				}
-				else if (reader.NodeType == XmlNodeType.EndElement)
+				else if (reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth)
 				{
 					break;
 				}
