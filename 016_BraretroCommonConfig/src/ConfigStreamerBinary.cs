@@ -1233,6 +1233,7 @@ namespace Braretro.Common.Config
 			while(stm.Position < lEndPosition)
 			{
 				int b = stm.ReadByte();
+				if(b < 0) break;
 				crc = crc ^ (b << (i * 8));
 				i = (i + 1) % 4;
 			}
@@ -1735,7 +1736,7 @@ namespace Braretro.Common.Config
 				}
 
 				// MSI shortcuts
-				msizeWriter.Write((uint)ObjectType.Shortcut | (uint)ObjectType.CollectionBit);
+				msizeWriter.Write((uint)ObjectType.Unspecified | (uint)ObjectType.CollectionBit);
 				using(SizeWriter shortcutWriter = new SizeWriter(msizeWriter.BaseStream))
 				{
 					shortcutWriter.Write(layer.MsiShortcuts.Count);
@@ -1834,7 +1835,7 @@ namespace Braretro.Common.Config
 						// Compatibility mapping from legacy Win2k
 						if(value.Equals("win2k", StringComparison.OrdinalIgnoreCase))
 						{
-							type = LayerOSCondition.OSValue.WinXP.ToString();
+							osvalue = LayerOSCondition.OSValue.WinXP;
 							switch(operation)
 							{
 							case LayerCondition.Operator.Less: operation = LayerCondition.Operator.Less; break;
