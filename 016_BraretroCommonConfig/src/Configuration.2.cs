@@ -28,6 +28,8 @@ namespace Braretro.Common.Config
 				// The parent must be captured first, because RemoveSelf clears _parent and the
 				// node is then re-added under its new name.
 				var oldParent = _parent;
+				VirtualNode existing = oldParent == null ? null : this is VirtualContainerNode ? (VirtualNode)oldParent.Containers.Get(value) : oldParent.Items.Get(value);
+				if(existing != null && !object.ReferenceEquals(existing, this)) throw new ArgumentException("An entry with the same key already exists. " + value);
 				RemoveSelf();
 				_name = value;
 				_AddToParent(oldParent);
