@@ -134,7 +134,12 @@ namespace Braretro.Common.Config
         }
         public bool Remove(CustomMetadataItem item)
         {
-            return _lCustomMetadata.Remove(item);
+            bool fRemoved = _lCustomMetadata.Remove(item);
+            if (fRemoved)
+            {
+                _fChanged = true;
+            }
+            return fRemoved;
         }
         #endregion
     }
