@@ -92,18 +92,22 @@ namespace Braretro.Common.Config
         }
 
         /// <summary>
-        /// Returns the union of both lists under EqualityCompareNoCase. sPath1 must not repeat an
-        /// entry, because Hashtable.Add throws on a duplicate key. The result follows Hashtable key
-        /// order, not input order.
+        /// Returns the union of both lists under EqualityCompareNoCase. Repeated entries in either
+        /// list appear once. The result keeps the input order, sPath1 entries first.
         /// </summary>
         public static string MergePaths(string sPath1, string sPath2)
         {
             char[] acSplitChars = new char[] { ';' };
 
             Hashtable pathHashTable = new Hashtable(new EqualityCompareNoCase());
+            ArrayList pathOrder = new ArrayList();
             foreach (string sPath in sPath1.Split(acSplitChars, StringSplitOptions.RemoveEmptyEntries))
             {
-                pathHashTable.Add(sPath, true);
+                if (!pathHashTable.ContainsKey(sPath))
+                {
+                    pathHashTable.Add(sPath, true);
+                    pathOrder.Add(sPath);
+                }
             }
 
             foreach (string sPath in sPath2.Split(acSplitChars, StringSplitOptions.RemoveEmptyEntries))
@@ -111,11 +115,12 @@ namespace Braretro.Common.Config
                 if (!pathHashTable.ContainsKey(sPath))
                 {
                     pathHashTable.Add(sPath, true);
+                    pathOrder.Add(sPath);
                 }
             }
 
             StringBuilder mergedPaths = new StringBuilder();
-            foreach (string sPath in pathHashTable.Keys)
+            foreach (string sPath in pathOrder)
             {
                 mergedPaths.Append(sPath);
                 mergedPaths.Append(";");
