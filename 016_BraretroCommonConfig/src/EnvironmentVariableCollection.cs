@@ -93,6 +93,7 @@ namespace Braretro.Common.Config
                     if (variable.Name.Equals(sName, StringComparison.OrdinalIgnoreCase))
                     {
                         variable.Value = value;
+                        this._MarkChanged();
                         return;
                     }
                 }
