@@ -120,7 +120,13 @@ namespace Braretro.Common.Config
                                 // Unknown elements are logged and skipped together with their
                                 // content.
                                 Trace.WriteLine(string.Format("Skipping unknown element {0} in HarvestSettings", reader.Name));
-                                reader.Skip();
+                                if (!reader.IsEmptyElement)
+                                {
+                                    int iDepth = reader.Depth;
+                                    while (reader.Read() && reader.Depth > iDepth)
+                                    {
+                                    }
+                                }
                                 continue;
                         }
                     }
