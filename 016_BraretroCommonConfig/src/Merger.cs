@@ -79,19 +79,23 @@ namespace Braretro.Common.Config
             else if (OSes.Count == 1 && layer.Condition == null)
             {
                 // A layer with one OS and no condition gets a plain equality test. In every other
-                // case, the OS tests and any existing condition are combined with AND.
+                // case, the OS tests are combined with OR, and that is combined with any existing
+                // condition using AND.
                 layer.Condition = new LayerOSCondition(LayerCondition.Operator.Equal, OSes.Single());
             }
             else
             {
-                LayerBoolCondition boolCondition = new LayerBoolCondition(LayerCondition.Operator.AND);
+                LayerBoolCondition boolCondition = new LayerBoolCondition(LayerCondition.Operator.OR);
                 foreach (var os in OSes)
                 {
                     boolCondition.Conditions.Add(new LayerOSCondition(LayerCondition.Operator.Equal, os));
                 }
                 if (layer.Condition != null)
                 {
-                    boolCondition.Conditions.Add(layer.Condition);
+                    LayerBoolCondition andCondition = new LayerBoolCondition(LayerCondition.Operator.AND);
+                    andCondition.Conditions.Add(boolCondition);
+                    andCondition.Conditions.Add(layer.Condition);
+                    boolCondition = andCondition;
                 }
                 layer.Condition = boolCondition;
             }
@@ -475,8 +479,8 @@ namespace Braretro.Common.Config
             // pruned during the dedupe process.
             if (copyFiles)
             {
-                // All file data, including data from layers other than the common one, is copied
-                // under the common layer's files folder, keyed by each file's virtual path.
+                // Each layer's file data is copied under that layer's own files folder, keyed by
+                // each file's virtual path.
                 string path = commonLayer.Config.GetFilesPathForLayer(commonLayer.Name);
 
                 int fileCount = commonLayer.Filesystem.Files().Count();
@@ -489,7 +493,7 @@ namespace Braretro.Common.Config
                 MoveFiles(status, commonLayer.Filesystem, path);
                 foreach (var layer in layers)
                 {
-                    MoveFiles(status, layer.Filesystem, path);
+                    MoveFiles(status, layer.Filesystem, layer.Config.GetFilesPathForLayer(layer.Name));
                 }
             }
 
