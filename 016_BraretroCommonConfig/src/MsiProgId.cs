@@ -148,16 +148,16 @@ namespace Braretro.Common.Config
 		/// <returns>The copy of this item.</returns>
 		public MsiProgId Copy(Configuration config)
 		{
-			// Each setter on the new object calls MarkChanged on the target config, so a null
-			// config throws here even though the summary allows it.
+			// Fields on the new object are set directly rather than through the setters, so a
+			// null config is allowed as the summary says.
 			MsiProgId progiddNew = new MsiProgId(config);
-			progiddNew.ProgIdName = _sProgIdName;
-			progiddNew.Description = _sDescription;
+			progiddNew._sProgIdName = _sProgIdName;
+			progiddNew._sDescription = _sDescription;
 			if (_resourceIcon != null)
 			{
 				// The icon is copied rather than shared, so editing the copy's icon leaves this
 				// one untouched.
-				progiddNew.ResourceIcon = _resourceIcon.Copy();
+				progiddNew._resourceIcon = _resourceIcon.Copy();
 			}
 			foreach (MsiVerb verb in _verbs)
 			{
