@@ -74,9 +74,12 @@ namespace Braretro.Common.Config
 				if (value != _target)
 				{
 					_config.MarkChanged();
+					if (_target != null)
+					{
+						_target.Shortcuts.Remove(this);
+					}
 					_target = value;
-					// Registers this shortcut with the new target; the old target's list still
-					// holds it.
+					// Unlinks from the old target, then registers this shortcut with the new one.
 					_AddSelfToTarget();
 				}
 			}
@@ -342,9 +345,9 @@ namespace Braretro.Common.Config
 			}
 			shortcut.ShowCmd = this.ShowCmd;
 			// The Target setter already adds the shortcut to the startup file's list when the
-			// target changes, so this Add can list it twice.
+			// target changes, so this Add only runs when it is not yet listed.
 			shortcut.Target = this.Target;
-			if (shortcut.Target != null)
+			if (shortcut.Target != null && !shortcut.Target.Shortcuts.Contains(shortcut))
 			{
 				shortcut.Target.Shortcuts.Add(shortcut);
 			}
