@@ -123,7 +123,13 @@ namespace Braretro.Common.Config
         {
             public int Compare(Requirement x, Requirement y)
             {
-                return StringComparer.OrdinalIgnoreCase.Compare(x.ToString(), y.ToString());
+                // Orders by type, then by value.
+                int result = StringComparer.OrdinalIgnoreCase.Compare(x.Type, y.Type);
+                if (result != 0)
+                {
+                    return result;
+                }
+                return StringComparer.OrdinalIgnoreCase.Compare(x.Value, y.Value);
             }
         }
 
@@ -262,15 +268,16 @@ namespace Braretro.Common.Config
                 while (reader.Read())
                 {
                     // Loaded items are appended to the existing list without clearing it or
-                    // marking it changed. The loop stops at the first end tag.
-                    if (reader.Name == c_RequirementElementName)
+                    // marking it changed. The loop stops at the first end tag that is not a
+                    // Requirement end tag.
+                    if (reader.NodeType == XmlNodeType.Element && reader.Name == c_RequirementElementName)
                     {
                         string type = reader.GetAttribute(c_RequirementTypeAttribName);
                         string value = reader.GetAttribute(c_RequirementValueAttribName);
                         _requirements.Add(new Requirement(type, value));
                     }
 
-                    if (reader.NodeType == XmlNodeType.EndElement)
+                    if (reader.NodeType == XmlNodeType.EndElement && reader.Name != c_RequirementElementName)
                     {
                         break;
                     }
