@@ -772,13 +772,13 @@ namespace PelvaZa.Config
                     {
                         if (di.Name != "@LOCAL@")
                         {
-                            // The layer variable is not used in the body. Each pass works on the
-                            // active layer's root, so that root is processed once per layer.
+                            // Each layer's own root is used here, so deletions reach every layer
+                            // that has the item.
                             foreach (Layer layer in config.Layers.ToArray())
                             {
-                                // A root that is missing from the active layer gives a null node
+                                // A root that is missing from this layer gives a null node
                                 // here, and _LoadMetaFolder then fails on its first marker file.
-                                _LoadMetaFolder(di, config.Layers.ActiveLayer.Filesystem.GetDir(di.Name, false));
+                                _LoadMetaFolder(di, layer.Filesystem.GetDir(di.Name, false));
                                 returnValue = true;
                             }
                         }
