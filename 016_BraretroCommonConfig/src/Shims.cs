@@ -118,7 +118,11 @@ namespace Braretro.Common.Config {
                 // Takes the node's path and then checks that it resolves back to the same node. A
                 // node outside the storage root or the searched layers throws, and the path stays
                 // changed.
-                _sourcePath = value.GetFullPath();
+                string sourcePath = value.GetFullPath();
+                if (sourcePath != _sourcePath) {
+                    _sourcePath = sourcePath;
+                    MarkChanged();
+                }
                 if (SourceNode != value) {
                     throw new InvalidOperationException("Invalid source node");
                 }
