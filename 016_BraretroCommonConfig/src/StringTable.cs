@@ -75,8 +75,10 @@ namespace Braretro.Common.Config
         /// </summary>
         public void LoadStringTable(XmlTextReader reader)
         {
-            while (reader.Read())
+            bool advance = true;
+            while (!advance || reader.Read())
             {
+                advance = true;
                 if (reader.NodeType == XmlNodeType.EndElement)
                 {
                     return;
@@ -85,6 +87,8 @@ namespace Braretro.Common.Config
                 {
                     string name = reader.Name;
                     string value = reader.ReadElementContentAsString().Trim();
+                    // The reader now sits on the node after this element; examine it before reading on.
+                    advance = false;
                     // Add throws on a duplicate id, including one already loaded or Set.
                     _dictionary.Add(name, value);
                 }
