@@ -378,9 +378,8 @@ namespace Braretro.Common.Config
 
                         if (data.Policy.CanUpgrade(asmRef, out strVersionCandidate))
                         {
-                            // Candidate is the policy's own version, not the redirect target it
-                            // reports.
-                            GenericVersion v = new GenericVersion(data.Policy.Version);
+                            // Candidate is the redirect target the policy reports.
+                            GenericVersion v = new GenericVersion(strVersionCandidate);
                             if (bestVersion == null || v > bestVersion)
                                 bestVersion = v;
                         }
@@ -416,6 +415,7 @@ namespace Braretro.Common.Config
             {
                 manifest.Save(fs);
             }
+            byte[] manifestBytes = File.ReadAllBytes(sTempFilePath);
             FileStream fs2 = new FileStream(sTempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
             string sAsmFilePath = _GetAsmFilePath(manifest);
@@ -427,8 +427,8 @@ namespace Braretro.Common.Config
                 && manifest.Name.IndexOf("..", StringComparison.Ordinal) == -1 
                 && manifest.Name != sAsmFilename)
             {
-                // Both entries take the same stream as source.
-                _AddSxSFile(filesystem, String.Format("{0}\\{1}.manifest", sAsmFilePath, manifest.Name), fs2);
+                // This entry takes its own in-memory copy of the manifest as source.
+                _AddSxSFile(filesystem, String.Format("{0}\\{1}.manifest", sAsmFilePath, manifest.Name), new MemoryStream(manifestBytes));
             };
 
             _AddSxSFile(filesystem, String.Format("{0}\\{1}.manifest", sAsmFilePath, sAsmFilename), fs2);
