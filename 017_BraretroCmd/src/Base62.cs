@@ -83,8 +83,16 @@ public static class Base62
     private static byte[] BaseConvert(byte[] source, int sourceBase, int targetBase)
     {
         List<int> result = new List<int>();
-        // An empty input gives an empty result, and leading zero bytes in the input are lost
-        // because zero quotient digits are never kept.
+        // An empty input gives an empty result, and leading zero digits in the input are kept
+        // as the same number of leading zero digits in the output.
+        int leadingZeros = 0;
+        while (leadingZeros < source.Length && source[leadingZeros] == 0)
+        {
+            leadingZeros++;
+        }
+        var trimmed = new byte[source.Length - leadingZeros];
+        Array.Copy(source, leadingZeros, trimmed, 0, trimmed.Length);
+        source = trimmed;
         while (source.Length > 0)
         {
             var quotient = new List<byte>();
@@ -109,6 +117,7 @@ public static class Base62
             result.Insert(0, remainder);
             source = quotient.ToArray();
         }
+        result.InsertRange(0, new int[leadingZeros]);
 
         var answer = new byte[result.Count];
         for (int i = 0; i < result.Count; i++)
