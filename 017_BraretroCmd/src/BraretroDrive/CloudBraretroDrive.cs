@@ -35,6 +35,43 @@ namespace Braretro.Cmd.BraretroDrive
     internal static class CloudBraretroDrive
     {
         private const int CTRL_C_EVENT = 0;
+        private const uint ATTACH_PARENT_PROCESS = 0xFFFFFFFF;
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool AttachConsole(uint dwProcessId);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool FreeConsole();
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool SetConsoleCtrlHandler(IntPtr handlerRoutine, bool add);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GenerateConsoleCtrlEvent(uint dwCtrlEvent, uint dwProcessGroupId);
+
+        private static void StopWithCtrlC(Process process)
+        {
+            FreeConsole();
+            if (!AttachConsole((uint)process.Id))
+            {
+                AttachConsole(ATTACH_PARENT_PROCESS);
+                process.Kill();
+                return;
+            }
+
+            SetConsoleCtrlHandler(IntPtr.Zero, true);
+            try
+            {
+                GenerateConsoleCtrlEvent((uint)CTRL_C_EVENT, 0);
+                process.WaitForExit();
+            }
+            finally
+            {
+                FreeConsole();
+                AttachConsole(ATTACH_PARENT_PROCESS);
+                SetConsoleCtrlHandler(IntPtr.Zero, false);
+            }
+        }
         private const string CSharpBraretroDriveProcessName = "turbodrive-x64";
         private static readonly string defaultBraretroDriveProcessName;
 
@@ -350,8 +387,8 @@ namespace Braretro.Cmd.BraretroDrive
                             // program from being killed.
                             if (string.Equals(process.ProcessName, CSharpBraretroDriveProcessName))
                             {
-                                LogManager.Current.Trace(LogManager.TraceLevel.Verbose, "Issuing Process.Kill");
-                                process.Kill();
+                                LogManager.Current.Trace(LogManager.TraceLevel.Verbose, "Issuing ctrl+c");
+                                StopWithCtrlC(process);
                                 LogManager.Current.Trace(LogManager.TraceLevel.Verbose, "Waiting for tdrive ctrl+c");
                                 // Waiting for exit comes before the token files and volumes are
                                 // removed below.
