@@ -176,18 +176,19 @@ namespace Braretro.Cmd.BraretroProcess
                 return 0;
             }
             //
-            proc.WaitForExit();
-            //
             if (streamWriter != null)
             {
-                // Standard output is read only after exit. ReadLine strips line breaks and Write
-                // adds none, so lines reach the writer joined together.
-                while (proc.StandardOutput.Peek() > -1)
+                // Standard output is read until it closes, before waiting for exit. Each line is
+                // written with its own line break.
+                string line;
+                while ((line = proc.StandardOutput.ReadLine()) != null)
                 {
-                    streamWriter.Write(proc.StandardOutput.ReadLine());
+                    streamWriter.WriteLine(line);
                 }
                 streamWriter.Flush();
             }
+            //
+            proc.WaitForExit();
             //
             return proc.ExitCode;
         }
