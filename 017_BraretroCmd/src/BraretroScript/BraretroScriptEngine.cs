@@ -462,7 +462,7 @@ namespace Braretro.Cmd.BraretroScript
                     result = rImporter.DoImport(cmd.File, rep);
                 }
 
-                // A failed import result is not returned and the command still reports success.
+                // A failed import result is returned as the command's failure.
                 if (result.IsSuccess)
                 {
                     if (result.Value.HasFailures)
@@ -476,6 +476,8 @@ namespace Braretro.Cmd.BraretroScript
                         _lineOutput.OutputLine(Resources.Build_Command_RegistryImportCompleted);
                     }
                 }
+                else
+                    return (Return<CommandResult>)result.AsFailed();
             }
             else if (cmd.ImportType == ImportType.filesystem)
             {
@@ -499,6 +501,8 @@ namespace Braretro.Cmd.BraretroScript
                         _lineOutput.OutputLine(Resources.BuildRecipe_Command_FileSystemImportCompleted);
                     }
                 }
+                else
+                    return (Return<CommandResult>)result.AsFailed();
             }
             else
             {
