@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Braretro.Cmd.Commands;
 using Braretro.Cmd.Output;
 
@@ -27,9 +28,10 @@ namespace Braretro.Cmd.BraretroScript.Handlers
             if (hostsR.IsFailure)
                 throw new ArgumentException(hostsR.ErrorMsg);
 
-            // The meta hosts are replaced, not appended, so only the last hosts command's entry is
-            // kept.
-            context.Meta.Hosts = hostsR.Value;
+            // The meta hosts are appended, so entries from every hosts command are kept.
+            context.Meta.Hosts = context.Meta.Hosts == null
+                ? hostsR.Value
+                : context.Meta.Hosts.Concat(hostsR.Value).ToArray();
 
             // output result
             if (_scriptFeed == ScriptFeedBack.InteractiveFeedback)
