@@ -62,13 +62,25 @@ namespace Braretro.Cmd.BraretroScript.Handlers
             {
                 // A leading backslash is relative to the root of the current working directory:
                 // "c:\app" with "\tools" gives "c:\tools".
-                workingDir = Path.Combine(Path.GetPathRoot(context.Meta.WorkingDir), workingDir.Substring(1));
+                var referenceDir = context.Meta.WorkingDir;
+                bool haveEnterPrefix = referenceDir.StartsWith("@");
+                if (haveEnterPrefix)
+                {
+                    referenceDir = PathReplacer.RevertPath(referenceDir, false) + Path.DirectorySeparatorChar;
+                }
+                workingDir = Path.Combine(Path.GetPathRoot(referenceDir), workingDir.Substring(1));
                 workingDir = Path.GetFullPath(workingDir + Path.DirectorySeparatorChar);
                 //
                 // Handle trailing namespace in root paths (the drive)
                 // c: would result in c:\path which should be c:\
                 //
                 if (workingDir.Length > 3) { workingDir = workingDir.TrimEnd(Path.DirectorySeparatorChar); }
+
+                // If enter prefix, add back the prefix
+                if (haveEnterPrefix)
+                {
+                    workingDir = PathReplacer.ReplacePath(workingDir);
+                }
             }
             //
             // Validate the working directory
