@@ -45,9 +45,10 @@ namespace Braretro.Cmd.BraretroScript
                         return Return.Failed(Resources.BraretroScript_AdminRequirement);
                     break;
                 case "minosver":
-                    // Version.Parse throws on text that is not a version, such as "10", instead of
-                    // returning a failure.
-                    var minOsVersion = Version.Parse(lowerCaseValue);
+                    // Text that is not a version, such as "10", is reported as a failure.
+                    Version minOsVersion;
+                    if (!Version.TryParse(lowerCaseValue, out minOsVersion))
+                        return Return.Failed(Resources.BraretroScript_InvalidRequirement1, ToString());
                     if (Environment.OSVersion.Version < minOsVersion)
                         return Return.Failed(Resources.BraretroScript_MinOsVersion, minOsVersion);
                     break;
