@@ -66,7 +66,7 @@ namespace Braretro.Cmd.CloudStorage
 						if (webEx != null && webEx.Response != null)
 							message = message + ": " + new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
 						LogManager.Current.Trace(LogManager.TraceLevel.Info, "Download failed, no progress made: {0} Retries: {1}", message, retry);
-						break;
+						throw;
 					}
 				}
 			}
