@@ -177,15 +177,15 @@ namespace Braretro.Cmd.Commands
 				var recipeResult = _GetRecipe(image, hubApi, applicationFactory.GetCredential(false));
 				if (recipeResult.IsFailure) return recipeResult.AsFailed();
 				var recipe = recipeResult.Value;
-				// Takes the revision with the highest release; First throws if the recipe has no
-				// revisions.
-				var revision = recipe.Revisions
-					.Select(r => new 
-					{ 
-						Revision = r,
-						MatchingRelease = new Release(r.Release),
-					})
-					.OrderByDescending(t => t.MatchingRelease).First().Revision;
+				// Takes the revision whose release matches the requested tag and hash.
+				var releases = recipe.Revisions
+					.Select(r => string.IsNullOrEmpty(r.Release)
+						? new MatchingRelease(Release.Unspecified, recipe)
+						: new MatchingRelease(new Release(r.Release), recipe))
+					.ToArray();
+				var match = ReleaseMatchingRules.ReleaseForTagAndHash(
+					releases.OrderByDescending(t => t.Tag).ToArray(), image.Tag, image.Hash);
+				var revision = recipe.Revisions.ElementAt(Array.IndexOf(releases, match));
 				var url = hubApi.RemoteRecipeUrl(image, new Hash(recipe.RecipeId), revision.Revision);
 				var progress = SyncProgressWrapper.Transfer(marquee);
 				var downResult = SyncOperations.DownSyncSandbox(
