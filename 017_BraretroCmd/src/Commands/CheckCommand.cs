@@ -122,9 +122,9 @@ namespace Braretro.Cmd.Commands
                 names.AddRange(sourceConfig.StartupFiles.Where(s => s.Default || String.IsNullOrEmpty(s.Tag)).Select(s => s.Name));
             }
             // A package with no default or untagged startup file, or one that starts cmd.exe, is
-            // treated as a console app. This overrides any --console-app flag given on the command
-            // line.
-            _settings.ConsoleApp = !names.Any() || names.Any(s => s.Equals(@"cmd.exe", StringComparison.OrdinalIgnoreCase));
+            // treated as a console app. A --console-app flag given on the command line also makes
+            // it a console app.
+            _settings.ConsoleApp = _settings.ConsoleApp || !names.Any() || names.Any(s => s.Equals(@"cmd.exe", StringComparison.OrdinalIgnoreCase));
             var sandboxDir = Paths.Current.GetContainerSandboxPath(meta.Id);
 
             try
@@ -652,7 +652,10 @@ namespace Braretro.Cmd.Commands
                 {
                     // This can run on the takers' threads while Run is waiting. Dispose frees the
                     // bitmaps only after the takers have stopped.
-                    _screenshots[shot.hostKey] = shot;
+                    lock (_screenshots)
+                    {
+                        _screenshots[shot.hostKey] = shot;
+                    }
                 }
             }
 
