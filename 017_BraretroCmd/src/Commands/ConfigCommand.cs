@@ -92,9 +92,9 @@ namespace Braretro.Cmd.Commands
 
             // Keyed case-insensitively, so repeating a source replaces its earlier action; true
             // trusts, false blocks, null removes.
-            HasOption<string>("add-trusted-source=", Resources.Config_Help_AddTrustedSource, v => _trustedSources.Add(v, true));
-            HasOption<string>("block-trusted-source=", Resources.Config_Help_BlockTrustedSource, v => _trustedSources.Add(v, false));
-            HasOption<string>("remove-trusted-source=", Resources.Config_Help_RemoveTrustedSource, v => _trustedSources.Add(v, null));
+            HasOption<string>("add-trusted-source=", Resources.Config_Help_AddTrustedSource, v => _trustedSources[v] = true);
+            HasOption<string>("block-trusted-source=", Resources.Config_Help_BlockTrustedSource, v => _trustedSources[v] = false);
+            HasOption<string>("remove-trusted-source=", Resources.Config_Help_RemoveTrustedSource, v => _trustedSources[v] = null);
 
             // Deprecated Options
             HasOption<string>("enable-image-indexing", Resources.Config_Help_EnableImageIndex, opt => _featureParams.Add(new Tuple<string, bool>(Feature.ImageIndexing.ToString(), true)), true);
