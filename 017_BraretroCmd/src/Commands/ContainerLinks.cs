@@ -96,14 +96,14 @@ namespace Braretro.Cmd.Commands
                     throw new ArgumentException(string.Format("Invalid arguments, unpexected format. {0}. Expect format returned by NormalizeContainerLinks", pair));
                 }
 
-                // Dictionary.Add throws on a repeated sandbox path, so two links to the same
-                // container cannot both be converted.
+                // A repeated sandbox path keeps the self name of its last link, so later links to
+                // the same container replace earlier ones.
                 var sandboxPath = paths.GetContainerSandboxPath(splitPair[0]);
 
                 string selfName = splitPair[1];
 
                 // Assumption: Links will have all sandbox paths pointing to the same filesystem.
-                withSandboxPaths.Add(sandboxPath, selfName);
+                withSandboxPaths[sandboxPath] = selfName;
             }
 
             return withSandboxPaths;
