@@ -106,6 +106,10 @@ namespace Braretro.Cmd.Commands
                     var old = oldParse.Value;
                     if (SvmStorage.Exists(old.Hash))
                     {
+                        if (!_overwrite && local.Exists(newImgRet))
+                        {
+                            return Return<Images.Image>.Failed(Resources.Error_Image_Exists);
+                        }
                         //we have the hash, no need to download anything.
                         local.UpdateImage(newImgRet, old.Hash, Enumerable.Empty<string>(), DateTime.UtcNow, new LocalRepositoryMeta());
                         return newImgRet;
