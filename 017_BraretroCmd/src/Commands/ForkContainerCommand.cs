@@ -64,7 +64,7 @@ namespace Braretro.Cmd.Commands
             var isRunning = client.IsRunning();
 
             // A running container is suspended so its sandbox is not changed while it is copied;
-            // the finally block resumes it on every path.
+            // it is resumed on every path.
             if (isRunning)
                 client.SendSuspendCommand();
 
@@ -77,7 +77,11 @@ namespace Braretro.Cmd.Commands
                     .DownloadRunnableImageSet(inputImages, Enumerable.Empty<Image>(), 
                         ImageFetchRule.LocalFirst, forkedMeta.Isolation, forkedMeta.XvmName == null ? null : forkedMeta.Xvm.Tag);
                 if (initialImages.IsFailure)
+                {
+                    if (isRunning)
+                        client.SendResumeCommand();
                     return initialImages.ToResult();
+                }
 
                 forkedMeta.SetInputImages(inputImages);
                 forkedMeta.SetImages(initialImages.Value.LayerImages, lineOutput);
