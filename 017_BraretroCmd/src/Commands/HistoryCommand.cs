@@ -117,7 +117,8 @@ namespace Braretro.Cmd.Commands
             // were cut off.
             const int take = 1;
             var hist = new ImageUsageTracking();
-            return hist.LastUsedImages(_linesToPrint + take).Select(u =>
+            var count = _imageName == "" ? _linesToPrint + take : int.MaxValue;
+            return hist.LastUsedImages(count).Select(u =>
                 new HistoryItem
                 {
                     Hash = u.Hash.ToString(),
@@ -125,7 +126,8 @@ namespace Braretro.Cmd.Commands
                     ImageName = ImageName(u, localRepositories),
                     Tag = Tag(u, localRepositories)
                 })
-                .Where(u => MatchesCommandLine(u.ImageName));
+                .Where(u => MatchesCommandLine(u.ImageName))
+                .Take(_linesToPrint + take);
         }
 
         private ICollection<string[]> HistoryLines(IEnumerable<HistoryItem> items)
