@@ -73,7 +73,12 @@ namespace Braretro.Cmd.Commands
             if (!string.IsNullOrEmpty(_typeString))
             {
                 var typeString = _typeString.Replace("-", "").Trim();
-                _installType = (InstallType)Enum.Parse(typeof(InstallType), typeString, ignoreCase: true);
+                InstallType parsedType;
+                if (!Enum.TryParse(typeString, true, out parsedType))
+                {
+                    return new ConsoleHelpError(Cmd.Properties.Resources.Install_CommandTypes, _typeString);
+                }
+                _installType = parsedType;
             }
 
             _installTarget = RemainingArgumentsBeforeDashDash.FirstOr("");
