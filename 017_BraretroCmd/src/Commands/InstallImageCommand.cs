@@ -131,7 +131,7 @@ namespace Braretro.Cmd.Commands
             // empty.
             if (integrationFlags != Braretro.Cmd.Install.Installer.IntegrationFlags.NoIntegration)
             {
-                if (pull)
+                if (pull || offlineInstall)
                 {
                     // When pulling, we also get the config while we are downloading the image.
                     var download = factory.GetImageDownloader(Verbosity.Verbose)
