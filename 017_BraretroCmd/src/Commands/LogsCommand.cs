@@ -311,8 +311,8 @@ namespace Braretro.Cmd.Commands
                 result = ReadLine(reader);
             }
 
-            // An empty file makes result null, and Regex.Match throws on a null input.
-            var matches = Regex.Match(result, "with command line: (.+), current pid:", RegexOptions.IgnoreCase);
+            // An empty file makes result null, which is matched as an empty string.
+            var matches = Regex.Match(result ?? "", "with command line: (.+), current pid:", RegexOptions.IgnoreCase);
             if (matches.Success)
             {
                 return matches.Groups[1].Value.Replace("\\\"", "\"");
