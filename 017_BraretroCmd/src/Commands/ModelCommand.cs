@@ -26,11 +26,11 @@ namespace Braretro.Cmd.Commands
         private string _modelDir;
 
         /// <summary>
-        /// The default is held as a kilobit string, "1536", yet the option and the parser treat the
-        /// value as megabits. Left unset, it parses as 1536 Mbps and becomes 1536 * 1024 = 1572864
+        /// The default is held as a megabit string, 1.5, as the option and the parser treat the
+        /// value as megabits. Left unset, it parses as 1.5 Mbps and becomes 1.5 * 1024 = 1536
         /// Kbps.
         /// </summary>
-        private string _connectionSpeedInKbps = ((int)(1.5 * 1024)).ToString();
+        private string _connectionSpeedInKbps = (1.5).ToString();
 
         public ModelCommand()
             : base(requiresRuntime: true)
