@@ -213,7 +213,7 @@ namespace Braretro.Cmd.Commands
                     }
                     if (nativeExtensionSvm != null)
                     {
-                        fileSize += DirSize(nativeExtensionSvm);
+                        fileSize += LongFile.GetFileSize(nativeExtensionSvm);
                     }
 
                     var progressTrans = SyncProgressWrapper.Transfer(marquee, fileSize);
