@@ -54,7 +54,7 @@ namespace Braretro.Cmd.Commands
         {
             // Named arguments are appended after the positional ones, so a mix of the two is read
             // in the same positional order.
-            var namedOptions = new[] { "image", "modelDirectory", "remoteImage" }
+            var namedOptions = new[] { "image", "remoteImage", "modelDirectory" }
                 .Select(name => GetNamedArg(name))
                 .Where(value => value != null);
             var allArgs = remainingArguments.Concat(namedOptions).ToArray();
