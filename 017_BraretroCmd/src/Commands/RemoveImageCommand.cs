@@ -26,6 +26,7 @@ namespace Braretro.Cmd.Commands
         bool _all;
         bool _force;
         LocalRepositories _repos;
+        RemoveImageResult _lastRemoveResult;
         Dictionary<Hash, List<string>> _running;
         /// <summary>
         /// The sandbox scan is done lazily and only once, because it queries every container and is
@@ -121,6 +122,11 @@ namespace Braretro.Cmd.Commands
                     foreach (var localImage in delImgs)
                     {
                         var result = _RemoveImage(lineOutput, localRepositories, localImage.Source, localImage.Hash, localImage.AllUsers);
+                        if (_lastRemoveResult != RemoveImageResult.Success)
+                        {
+                            failed = -1;
+                            continue;
+                        }
                         images.Add(result);
                     }
                 }
@@ -150,12 +156,16 @@ namespace Braretro.Cmd.Commands
                     {
                         var image = Image.Create(ns.Namespace, ns.Name, tag.Tag, tag.Hash, null);
                         var result = _RemoveImage(lineOutput, remoteRepositories, image, tag.Hash, ns.AllUsers);
+                        if (_lastRemoveResult != RemoveImageResult.Success)
+                        {
+                            needsDeleted = false;
+                        }
                         images.Add(result);
                     }
                 }
             }
-            // needsDeleted is never cleared, so the images directory is always deleted after
-            // removing every repo entry.
+            // needsDeleted is cleared when any image fails to be removed, so the images directory
+            // is deleted only after every repo entry was removed.
             if (!needsDeleted)
             {
                 lineOutput.OutputLine(Resources.RemoveImage_Command_SomeUsed);
@@ -173,6 +183,7 @@ namespace Braretro.Cmd.Commands
             // The repository entry is deleted only after the files are gone, so an image still in
             // use stays listed.
             var result = _RemoveImageFiles(lineOutput, hash, allUsers);
+            _lastRemoveResult = result;
             if (result == RemoveImageResult.FailRunning)
             {
                 lineOutput.OutputLine(Resources.Image_InUseFormat1, image.PrintIdentifier());
