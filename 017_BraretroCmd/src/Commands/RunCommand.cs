@@ -213,9 +213,10 @@ namespace Braretro.Cmd.Commands
                     }
                     catch (Exception e)
                     {
-                        // Any hub failure falls back to a run without sync. match stays null, so a
-                        // new container is created, not a local match.
+                        // Any hub failure falls back to a run without sync, so only local
+                        // containers are searched.
                         LogManager.Current.Trace(LogManager.TraceLevel.Error, @"Error resolving remote container, run without sync: {0}", e.Message);
+                        match = containerStorage.GetSimilarContainer(searchContainerMeta);
                     }
                 }
                 else
