@@ -265,7 +265,7 @@ namespace Braretro.Cmd.Commands
             });
             HasOption("pull", Properties.Resources.Run_Command_Pull, ignored =>
             {
-                _fetchRule = ImageFetchRule.OnlineOnly;
+                _fetchRule = ImageFetchRule.OnlineFirst;
             });
             HasOption("no-pull", Properties.Resources.Run_Command_NoPull, ignored =>
             {
