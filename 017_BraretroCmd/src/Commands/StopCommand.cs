@@ -63,7 +63,7 @@ namespace Braretro.Cmd.Commands
         public override Result RunWithOutput(string[] remainingArguments, ApplicationFactory factory, LineOutput lineOutput)
         {
             var stopped = new List<ContainerSpec>();
-            Result status;
+            Result status = null;
             if (_all)
             {
                 var containersDir = Paths.Current.SandboxRootDir;
@@ -95,16 +95,14 @@ namespace Braretro.Cmd.Commands
                             }
                             else
                             {
-                                // This failure is overwritten by the result built after the loop,
-                                // so an IPC failure under --all does not change the returned
-                                // status.
+                                // This failure is kept as the returned status, while the
+                                // remaining containers are still sent the stop command.
                                 status = Result.Failed(Resources.Stop_Command_IPCError, containerDesc.ToString());
                             }
                         }
                     }
-                    // Reports every running container found, including those whose stop command
-                    // failed.
-                    status = new Result { Containers = containerResults };
+                    // Reports every running container found, unless a stop command failed.
+                    status = status ?? new Result { Containers = containerResults };
                 }
             }
             else
