@@ -64,7 +64,7 @@ namespace Braretro.Cmd
 
         static void _MoveFileIfUncorrupted(string downloadDir, long expectedSize, string tempFile, WebResponse resp)
         {
-            if (expectedSize >= 0 && LongFile.GetFileSize(tempFile) == expectedSize)
+            if (expectedSize < 0 || LongFile.GetFileSize(tempFile) == expectedSize)
             {
                 if (File.Exists(SetupFile(downloadDir)))
                     File.Delete(SetupFile(downloadDir));
