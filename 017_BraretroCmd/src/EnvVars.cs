@@ -38,9 +38,9 @@ namespace Braretro.Cmd
             {
                 if (arg.StartsWith("--TURBO", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Only the text between the first and second '=' is used, so a value
-                    // containing '=' is cut short.
-                    var namValue = arg.Split('=');
+                    // Everything after the first '=' is used as the value, so a value
+                    // may itself contain '='.
+                    var namValue = arg.Split(new[] { '=' }, 2);
                     if (namValue.Length > 1)
                     {
                         // Case is ignored, so --turbohost=x sets TURBOHOST.
@@ -86,10 +86,10 @@ namespace Braretro.Cmd
 
             var raw = GetEnvVar(TURBONAMEDARGS);
             if (!string.IsNullOrEmpty(raw)) {
-                // Pairs that do not split into exactly two parts are dropped; a repeated key makes
-                // Add throw.
+                // Pairs without '=' are dropped, and a value may itself contain '='; a repeated
+                // key makes Add throw.
                 foreach (var nvp in raw.Split(';')) {
-                    var split = nvp.Split('=');
+                    var split = nvp.Split(new[] { '=' }, 2);
                     if (split.Length == 2) {
                         dict.Add(split[0], split[1]);
                     }
