@@ -328,17 +328,18 @@ namespace Braretro.Cmd
                         totalSize.Add(childItem);
                     }
                     // The item is removed before the check, so when canAdd is false it is added to
-                    // the result only if it was found among the children before the break.
+                    // the result directly, together with any children found before the break.
                     this._Remove(item);
                     if (canAdd)
                     {
                         // The merged parent is queued again with a smaller depth, so it can itself
                         // be merged one level up later.
                         var totalSizeItem = new FileItem(parent.FullName, totalSize.Sum(c => c.Size));
-                        this._Add(totalSizeItem);
+                        this._itemsToProcess[totalSizeItem.Path] = totalSizeItem;
                     }
                     else
                     {
+                        result.Add(item);
                         foreach (var childItem in totalSize)
                         {
                             result.Add(childItem);
