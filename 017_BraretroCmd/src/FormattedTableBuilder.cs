@@ -386,7 +386,7 @@ namespace Braretro.Cmd
         {
             IEnumerable<string[]> both = Headers().Concat(_rows);
             // Only the header lines and the first rows, 15 lines in all, decide the widths; longer
-            // later values are truncated.
+            // later values are truncated in fixed-width output.
             var linesToAnalyse = both.Take(15).ToArray();
             var minAssignedFormatLength = _formatting.MinimumAllocatedLengthPerColumn(linesToAnalyse).ToList();
             var maxAssignedFormatLength = _formatting.MaximumAllocatedLengthPerColumn(linesToAnalyse).ToList();
@@ -424,7 +424,7 @@ namespace Braretro.Cmd
                     CheckColumLengths(row, i);
 
                     var u = row
-                    .Zip(assignedFormatLength, (column, length) =>
+                    .Zip(maxJustFits, (column, length) =>
                     {
                         return HtmlConsole.HtmlTruncate(column, length);
                     });
