@@ -204,25 +204,35 @@ namespace Braretro.Cmd.Hub {
                 IntegrationFlags == other.IntegrationFlags &&
                 PersistSession == other.PersistSession &&
                 ExistingSessionPolicy == other.ExistingSessionPolicy &&
-                RequireBraretroDrive == other.RequireBraretroDrive;
+                RequireBraretroDrive == other.RequireBraretroDrive &&
+                string.Equals(StartupVerb, other.StartupVerb) &&
+                string.Equals(ProxyServer, other.ProxyServer) &&
+                string.Equals(ProxyUsername, other.ProxyUsername) &&
+                string.Equals(ProxyPassword, other.ProxyPassword) &&
+                EnableDiagnostics == other.EnableDiagnostics;
 
-      // If this side is set and other's is null, ADConfig.Equals gets null and SequenceEqual gets
-      // a null argument.
+      // If this side is set and other's is null, ADConfig.Equals gets null and the sequences
+      // compare unequal.
       if (ADConfig != null) { ret &= ADConfig.Equals(other.ADConfig); }
       else { ret &= ADConfig == other.ADConfig; }
 
-      if (Routes != null) { ret &= Routes.SequenceEqual(other.Routes); }
+      if (Routes != null) { ret &= other.Routes != null && Routes.SequenceEqual(other.Routes); }
       else { ret &= Routes == other.Routes; }
 
-      if (RedirectedDomains != null) { ret &= RedirectedDomains.SequenceEqual(other.RedirectedDomains); }
+      if (RedirectedDomains != null) { ret &= other.RedirectedDomains != null && RedirectedDomains.SequenceEqual(other.RedirectedDomains); }
       else { ret &= RedirectedDomains == other.RedirectedDomains; }
 
-      if (Layers != null) { ret &= Layers.SequenceEqual(other.Layers); }
+      if (Layers != null) { ret &= other.Layers != null && Layers.SequenceEqual(other.Layers); }
       else { ret &= Layers == other.Layers; }
 
-      // A null Mounts on this side adds no condition, so it matches any Mounts on other.
-      if (Mounts != null) { ret &= Mounts.SequenceEqual(other.Mounts); }
-      if (Using != null) { ret &= Using.SequenceEqual(other.Using); }
+      // A null Mounts on this side matches only a null Mounts on other.
+      if (Mounts != null) { ret &= other.Mounts != null && Mounts.SequenceEqual(other.Mounts); }
+      else { ret &= Mounts == other.Mounts; }
+
+      if (ProxyTargets != null) { ret &= other.ProxyTargets != null && ProxyTargets.SequenceEqual(other.ProxyTargets); }
+      else { ret &= ProxyTargets == other.ProxyTargets; }
+
+      if (Using != null) { ret &= other.Using != null && Using.SequenceEqual(other.Using); }
       else { ret &= Using == other.Using; }
 
       if (SyncUri != null) { ret &= SyncUri.Equals(other.SyncUri); }
