@@ -485,8 +485,8 @@ namespace Braretro.Cmd.Hub
 				{
 					var filepathTmp = Path.Combine(tmpTarget.Path, file.Name);
 					byte[] bytes = null;
-					// Direct download writes into the temp file, while the sync path is given the
-					// final local path; either way the returned bytes are the digest compared
+					// Both direct and sync download write into the temp file; either way the
+					// returned bytes are the digest compared
 					// below.
 					if (_directImageDownload)
 					{
@@ -494,7 +494,7 @@ namespace Braretro.Cmd.Hub
 					}
 					else
 					{
-						bytes = TSyncClient.DownloadSync(_baseUrl, remoteDownloadUri, localPath, creds, callback);
+						bytes = TSyncClient.DownloadSync(_baseUrl, remoteDownloadUri, filepathTmp, creds, callback);
 					}
 					// The digest is compared as hex text against the expected hash, so a mismatch
 					// throws before anything is moved into place.
