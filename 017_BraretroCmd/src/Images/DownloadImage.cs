@@ -74,7 +74,7 @@ namespace Braretro.Cmd.Images
 
         public override int GetHashCode()
         {
-            return _value.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(_value);
         }
 
         /// <summary>
