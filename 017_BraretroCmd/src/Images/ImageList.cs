@@ -92,7 +92,14 @@ namespace Braretro.Cmd.Images
                 if (allowBase && imgType == typeof(BaseImage) &&
                     parsed.Images.All(i => i.GetType() != typeof(BaseImage) || i.Equals(img)))
                 {
-                    parsed.AddValid(img);
+                    if (parsed.Images.Contains(img))
+                    {
+                        ignored.Add(img);
+                    }
+                    else
+                    {
+                        parsed.AddValid(img);
+                    }
                     continue;
                 }
                 else if (imgType == typeof(Image))
