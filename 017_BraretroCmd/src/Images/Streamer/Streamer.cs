@@ -291,6 +291,7 @@ namespace Braretro.Cmd.Images.Streamer
 						{
 							LogManager.Current.Trace(LogManager.TraceLevel.Error, "Streaming session was interrupted by exception: {0}\n{1}", ex.Message, ex.StackTrace);
 							taskCompletion.TrySetException(ex);
+							launchedOrExitedEvent.Set();
 						}
 					});
 					// Wait for downloader prefetch sequence to complete.
