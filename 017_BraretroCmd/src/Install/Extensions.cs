@@ -99,6 +99,7 @@ namespace Braretro.Cmd.Install
             {
                 if (entries != null && entries.Any())
                 {
+                    File.WriteAllText(extensionsFile, JsonConvert.SerializeObject(entries));
                     var addedProgIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     using (var classesKey = RootRegistry(allusers).OpenSubKey(@"Software\Classes", true))
                     {
@@ -579,7 +580,7 @@ namespace Braretro.Cmd.Install
                             {
                                 // Across images, the first image to provide an extension wins and
                                 // later ones for it are dropped, case-insensitively.
-                                if (!uniqueExtensions.Contains(entry.FileExtension))
+                                if (String.IsNullOrEmpty(entry.FileExtension) || !uniqueExtensions.Contains(entry.FileExtension))
                                 {
                                     uniqueExtensions.Add(entry.FileExtension);
                                     registrationEntries.Add(entry);
