@@ -64,9 +64,8 @@ namespace Braretro.Cmd.Install
                         iconStream.WriteByte(1);
                         // 11
                         iconStream.WriteByte(0);
-                        // The bit depth is taken from the source image's pixel format, which the
-                        // scaled copy shares.
-                        int bitDepth = Image.GetPixelFormatSize(image.PixelFormat);
+                        // The bit depth is taken from the scaled copy's pixel format.
+                        int bitDepth = Image.GetPixelFormatSize(scaledImage.PixelFormat);
                         // 12 bits per pixel
                         iconStream.Write(_ConvertIntToLittleEndianShortBytes(bitDepth), 0, 2);
                         // 14 image data length
@@ -98,12 +97,12 @@ namespace Braretro.Cmd.Install
         }
 
         /// <summary>
-        /// The result is square and keeps the source pixel format. A non-square source is stretched
-        /// to fit.
+        /// The result is square and keeps the source pixel format, except that an indexed format
+        /// becomes 32bpp ARGB. A non-square source is stretched to fit.
         /// </summary>
         private static Image _ScaleImage(Image image, int size)
         {
-            Bitmap bitmap = new Bitmap(size, size, image.PixelFormat);
+            Bitmap bitmap = new Bitmap(size, size, (image.PixelFormat & PixelFormat.Indexed) != 0 ? PixelFormat.Format32bppArgb : image.PixelFormat);
             Graphics graphics = Graphics.FromImage(bitmap);
             graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
             graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
