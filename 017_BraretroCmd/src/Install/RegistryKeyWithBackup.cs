@@ -137,6 +137,7 @@ namespace Braretro.Cmd.Install
             if (key.SubKeyCount != 0) return false;
             if (key.ValueCount == 0) return true;
             if (key.ValueCount > 1) return false;
+            if (!string.IsNullOrEmpty(key.GetValueNames()[0])) return false;
             // A single value counts as content unless it is the default value holding an empty or
             // non-string value.
             if (!string.IsNullOrEmpty(key.GetValue(null) as string)) return false;
@@ -155,7 +156,7 @@ namespace Braretro.Cmd.Install
                 Microsoft.Win32.RegistryValueKind kind = source.GetValueKind(name);
                 Debug.Assert(kind != RegistryValueKind.Unknown);
 
-                object val = source.GetValue(name);
+                object val = source.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 destination.SetValue(name, val, kind);
             }
 
