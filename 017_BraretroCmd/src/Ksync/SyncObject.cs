@@ -913,6 +913,7 @@ namespace Braretro.Cmd.Ksync
         private readonly ManualResetEvent _shutdownEvent = new ManualResetEvent(false);
         private SyncObject.KSyncProcess _procKSync = null;
         private int _iConnected = 0;
+        private int _iConnectionCount = 0;
         public bool Connected => _iConnected > 0;
 
         public SyncServer()
@@ -967,6 +968,7 @@ namespace Braretro.Cmd.Ksync
             // Any earlier helper is killed first, so at most one is owned at a time.
             Cancel();
 
+            int iConnectionsBefore = Thread.VolatileRead(ref _iConnectionCount);
             SyncObject.KSyncProcess procKSync = new SyncObject.KSyncProcess();
             // The helper is told this listener's port so it can connect back.
             procKSync.Start(args.ProcessPath, args.AddionalArguments.Concat(new string[] { "--client-mode", Port.ToString() }), args);
@@ -976,7 +978,7 @@ namespace Braretro.Cmd.Ksync
             const int FAIL_AFTER = 30 * 10; // if not connect after 30 seconds, we have a problem 
             for (int i = 0; i < FAIL_AFTER; ++i)
             {
-                if (Connected)
+                if (Connected && Thread.VolatileRead(ref _iConnectionCount) != iConnectionsBefore)
                 {
                     // connected
                     _procKSync = procKSync;
@@ -1012,13 +1014,15 @@ namespace Braretro.Cmd.Ksync
                         // This counts open helper connections. Connected is true while at least
                         // one handler loop runs.
                         Interlocked.Increment(ref _iConnected);
+                        Interlocked.Increment(ref _iConnectionCount);
                         while (Alive && client.Connected)
                         {
                             // The loop wakes for a new message or for shutdown. After shutdown,
-                            // Dequeue finds nothing because the queue was cleared.
+                            // Dequeue finds nothing because the queue was cleared. Every queued
+                            // message is taken, since one signal can stand for several messages.
                             WaitHandle.WaitAny(new WaitHandle[] { _messages.AvailableEvent, _shutdownEvent });
-                            Message msg = _messages.Dequeue();
-                            if (msg != null)
+                            Message msg;
+                            while (Alive && client.Connected && (msg = _messages.Dequeue()) != null)
                             {
                                 try
                                 {
