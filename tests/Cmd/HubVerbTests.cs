@@ -6,6 +6,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Braretro.Cmd.Ksync;
 using Braretro.Common.Utility;
 using Braretro.XStream.Model.Assets;
 using Braretro.XStream.Model.Build;
@@ -268,5 +271,42 @@ public class HubVerbTests
             root.Run("stop saved");
         }
         ContainerRoot.Wait(resumed, "continue");
+    }
+
+    [Fact]
+    public void TheSyncChannelSendsEveryCommandQueuedWhileTheToolIsBusy()
+    {
+        var server = new SyncServer();
+        server.StartChannel();
+        try
+        {
+            // the sync tool's side: connects back, answers each command line with "exit 0", the first one slowly
+            using var tool = new TcpClient("127.0.0.1", server.Port);
+            var reader = new StreamReader(tool.GetStream());
+            var writer = new StreamWriter(tool.GetStream()) { AutoFlush = true };
+            new Thread(() =>
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    if (line == "first") Thread.Sleep(500);
+                    writer.WriteLine("exit 0");
+                }
+            }) { IsBackground = true }.Start();
+            while (!server.Connected) Thread.Sleep(10);
+
+            Task<bool> Send(string command) => Task.Run(() => server.QueueAndWait(command, reply => false, 5000));
+            var first = Send("first");
+            Thread.Sleep(100);
+            var second = Send("second");
+            var third = Send("third");
+            Assert.True(first.Result);
+            Assert.True(second.Result);
+            Assert.True(third.Result);
+        }
+        finally
+        {
+            server.ShutdownChannel();
+        }
     }
 }
