@@ -407,8 +407,7 @@ namespace PelvaZa.Import.AppV
 
     /// <summary>
     /// This list is filled only by LoadPathTokens, so until then ReplacePathTokens returns its
-    /// input unchanged. Each load appends a full set and never clears the list. Earlier entries are
-    /// applied first, so the first value loaded for a token is the one that takes effect.
+    /// input unchanged. Each load rebuilds the list with one entry per table key.
     /// </summary>
     private static System.Collections.Generic.List<BraretroTokenRegex> PathTokenRegExs = new System.Collections.Generic.List<BraretroTokenRegex>();
     public static void LoadPathTokens(string rootVFSPath)
@@ -419,6 +418,7 @@ namespace PelvaZa.Import.AppV
         // @APPDIR@. The write changes the shared static table, so later loads also see it.
         PathTokens["AppVPackageRoot"] = rootVFSPath;
       }
+      PathTokenRegExs.Clear();
       foreach(System.Collections.Generic.KeyValuePair<string, string> token in PathTokens)
       {
         // Matches the literal form "[{Key}]", ignoring case. For example,
