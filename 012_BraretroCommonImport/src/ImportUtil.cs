@@ -55,7 +55,7 @@ namespace Braretro.Common.Import
             foreach (string key in s_registryTokens.Keys)
             {
                 string _nodePath = nodePath;
-                nodePath = nodePath.Replace(key, s_registryTokens[key]);
+                nodePath = System.Text.RegularExpressions.Regex.Replace(nodePath, System.Text.RegularExpressions.Regex.Escape(key), s_registryTokens[key], System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 // A change in the string, not the key's presence, decides the result; false means
                 // no root name occurred.
