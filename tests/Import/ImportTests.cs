@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using PelvaZa.Config;
 using PelvaZa.Import;
 using Xunit;
@@ -96,6 +97,87 @@ public class ImportTests : IDisposable
             Shortcut shortcut = layer.Shortcuts.GetNodeFromPath(@"@PROGRAMS@\Acme.lnk", false);
             Assert.Same(startup, shortcut.Target);
             Assert.Equal("/start", shortcut.Arguments);
+        }
+    }
+
+    [Fact]
+    public void ThinAppEntryWithCommandLineButNoSourceIsSkipped()
+    {
+        string package = Write("Package.ini",
+            "[BuildOptions]\r\nCapturedUsingVersion=4.7.3\r\n\r\n" +
+            "[Acme.exe]\r\nSource=%ProgramFilesDir%\\Acme.exe\r\n\r\n" +
+            "[Acme Tool]\r\nCommandLine=\"%ProgramFilesDir%\\Acme.exe\" /tool\r\n");
+        Write(Path.Combine("%ProgramFilesDir%", "Acme.exe"), "MZ");
+
+        using (var config = new Configuration())
+        {
+            Assert.True(ImportThinstall.DoImport(config, package, _out, null), ImportLog.GetFinalLog());
+            Assert.NotNull(config.StartupFiles.GetStartupFileFromPath(@"@PROGRAMFILESX86@\Acme.exe"));
+        }
+    }
+
+    [Fact]
+    public void AppVPackageWithFolderEntriesIsImported()
+    {
+        string package = Path.Combine(_src, "Acme.appv");
+        using (var zip = new ZipArchive(File.Create(package), ZipArchiveMode.Create))
+        {
+            zip.CreateEntry("Root/");
+            zip.CreateEntry("Root/VFS/");
+            zip.CreateEntry("Root/VFS/ProgramFilesX86/");
+            foreach (var entry in new[]
+            {
+                new[] { "AppxManifest.xml", "<Package xmlns=\"http://schemas.microsoft.com/appx/2010/manifest\" xmlns:appv=\"http://schemas.microsoft.com/appv/2010/manifest\" />" },
+                new[] { "FilesystemMetadata.xml", "<Metadata xmlns=\"http://schemas.microsoft.com/appv/2010/FilesystemMetadata\"><Filesystem Root=\"C:\\Program Files\\Acme\" /></Metadata>" },
+                new[] { "Root/VFS/ProgramFilesX86/Acme.exe", "MZ" },
+            })
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry(entry[0]).Open()))
+                {
+                    writer.Write(entry[1]);
+                }
+            }
+        }
+
+        using (var config = new Configuration())
+        {
+            Assert.True(ImportAppV.DoImport(config, package, _out, null), ImportLog.GetFinalLog());
+            VirtualFileNode exe = config.Layers.DefaultLayer.Filesystem.GetFile(@"@PROGRAMFILESX86@\Acme.exe", false);
+            Assert.NotNull(exe);
+            Assert.Equal("MZ", File.ReadAllText(exe.SourcePath));
+            Assert.False(Directory.Exists(Path.Combine(_out, "Acme.tmp")));
+        }
+    }
+
+    [Fact]
+    public void AxtMultiStringValueIsSplitOnWholeBytes()
+    {
+        string axt = Write("acme.axt",
+            "AXT_FILE 3.1\r\n" +
+            "[Registry Value Create]\r\nKey=HKEY_LOCAL_MACHINE\\Software\\Acme\r\nName=List\r\nType=multi string\r\n" +
+            "Value=54 4F 50 00 41 00 00 00\r\n\r\n");
+
+        using (var config = new Configuration())
+        {
+            Assert.True(ImportAxt.DoImport(config, axt, _out, null), ImportLog.GetFinalLog());
+
+            string[] list = config.Layers.DefaultLayer.Registry.GetKey(@"@HKLM@\Software\Acme", false).GetValue("List", false).StringArrayValue;
+            Assert.Equal("TOP", list[0]);
+            Assert.Equal("A", list[1]);
+        }
+    }
+
+    [Fact]
+    public void AxtRegistryRootInLowercaseIsImported()
+    {
+        string axt = Write("acme.axt",
+            "AXT_FILE 3.1\r\n" +
+            "[Registry Value Create]\r\nKey=hkey_local_machine\\Software\\Acme\r\nName=Level\r\nType=dword\r\nValue=0x10\r\n\r\n");
+
+        using (var config = new Configuration())
+        {
+            Assert.True(ImportAxt.DoImport(config, axt, _out, null), ImportLog.GetFinalLog());
+            Assert.Equal(16u, config.Layers.DefaultLayer.Registry.GetKey(@"@HKLM@\Software\Acme", false).GetValue("Level", false).UInt32Value);
         }
     }
 
