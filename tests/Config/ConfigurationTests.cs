@@ -146,4 +146,20 @@ public class ConfigurationTests : IDisposable
             Assert.Throws<InvalidDataException>(() => ConfigStreamerBinary.GetPackageConfig(cut, false, true));
         }
     }
+
+    [Fact]
+    public void ClearedIsolationOptionsSurviveSaveAndLoad()
+    {
+        string path = Path.Combine(_dir, "options.xappl");
+        using (var config = new Configuration())
+        {
+            config.Output.BraretroExeOutputOptions.IsoOptions = BraretroExeOutputOptions.IsolationOption.None;
+            config.Save(path);
+        }
+        using (var loaded = new Configuration())
+        {
+            loaded.Load(path);
+            Assert.Equal(BraretroExeOutputOptions.IsolationOption.None, loaded.Output.BraretroExeOutputOptions.IsoOptions);
+        }
+    }
 }
