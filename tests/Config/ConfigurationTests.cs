@@ -162,4 +162,22 @@ public class ConfigurationTests : IDisposable
             Assert.Equal(BraretroExeOutputOptions.IsolationOption.None, loaded.Output.BraretroExeOutputOptions.IsoOptions);
         }
     }
+
+    [Fact]
+    public void Sandbox20DeletionReachesLowerLayer()
+    {
+        Configuration config = LoadSample();
+        string sandbox = Path.Combine(_dir, "sandbox");
+        Directory.CreateDirectory(Path.Combine(sandbox, "META", "@SYSTEM@"));
+        File.WriteAllText(Path.Combine(sandbox, "META", "@SYSTEM@", "extra.dll.__deleted__"), "");
+        using (var bw = new BinaryWriter(File.Create(Path.Combine(sandbox, XSandbox.XSandboxName))))
+        {
+            bw.Write(XSandbox.XSandboxSignature);
+            bw.Write(2);
+            bw.Write(0);
+        }
+
+        Assert.True(SandboxMerge.Merge(sandbox, config, false));
+        Assert.Null(config.Layers["Win10"].Filesystem.GetFile(@"@SYSTEM@\extra.dll"));
+    }
 }
