@@ -664,15 +664,15 @@ namespace Braretro.Common.Config
 						// check for existance because case-sensative names overlap with the
 						// sophisticated value name-lookup algorithms in VirtualValueNode
 						string valueName = result.Name;
-						// A value already present on the node is skipped, so the first one found
-						// wins over case-variant names.
-						if (node.Items.Get(valueName) != null)
-							continue;
-
 						int[] rgtuple;
 						// The value name is tokenized so host-specific paths in names become
 						// portable.
 						string tokenizedValueName = PathReplacer.ReplacePath(valueName, out rgtuple);
+						// A value already present on the node under the tokenized name is skipped,
+						// so the first one found wins over case-variant names.
+						if (node.Items.Get(tokenizedValueName) != null)
+							continue;
+
 						VirtualValueNode valueNode = node.GetValue(tokenizedValueName, true, rgtuple);
 						if (valueNode.Isolation == VirtualNodeIsolation.Hide)
 						{
