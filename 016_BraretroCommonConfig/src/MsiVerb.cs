@@ -239,8 +239,8 @@ namespace Braretro.Common.Config
 			}
 			if (_fDefault != other.Default)
 			{
-				// Differing Default gives -1 from both sides, so the order is not symmetric.
-				return -1;
+				// When only Default differs, the default verb sorts first.
+				return _fDefault ? -1 : 1;
 			}
 			return 0;
 		}
