@@ -150,10 +150,10 @@ namespace Braretro.Common.Config
 			}
 			
 			if (!reader.IsEmptyElement) {
-				// Exception elements are written as empty elements, so the first end element seen
-				// closes this handler's own element.
+				// Exception elements are written as empty elements, and an Exception end tag is
+				// passed over, so the first other end element closes this handler's own element.
 				while (reader.Read()) {
-					if (reader.Name == c_sExceptionName) {
+					if (reader.NodeType == XmlNodeType.Element && reader.Name == c_sExceptionName) {
 						// A missing regex attribute passes null, and the constructor throws.
 						String regex = reader.GetAttribute(c_sRegexAttribute);
 						String replacement = reader.GetAttribute(c_sReplacementAttribute);
@@ -163,7 +163,7 @@ namespace Braretro.Common.Config
 							_aExceptions.Add(new RegexException(regex, replacement));
 						}
 					}
-					if (reader.NodeType == XmlNodeType.EndElement) {
+					if (reader.NodeType == XmlNodeType.EndElement && reader.Name != c_sExceptionName) {
 						break;
 					}
 				}
