@@ -112,9 +112,23 @@ namespace TelvoVex.UI.Debugger.Logs
         {
             if (_log != null)
             {
-                // Reloads the log file itself, not the filtered view, so the filter and time-mode
-                // selections may no longer match what is shown.
-                this.DoAsync("Loading file...", () => _LoadDocument(_log.Path), null);
+                var timeMode = _currentTimeMode;
+                var filter = _currentFilter;
+                if (timeMode == LogTimeMode.Ticks && filter == LogFilter.None)
+                {
+                    this.DoAsync("Loading file...", () => _LoadDocument(_log.Path), null);
+                }
+                else
+                {
+                    // Regenerate the selected view from the original log.
+                    _currentTimeMode = LogTimeMode.Ticks;
+                    _currentFilter = LogFilter.None;
+                    if (!_UpdateFilter(timeMode, filter))
+                    {
+                        _currentTimeMode = timeMode;
+                        _currentFilter = filter;
+                    }
+                }
             }
         }
 
