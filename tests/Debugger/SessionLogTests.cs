@@ -116,6 +116,22 @@ public class SessionLogTests
     }
 
     [Fact]
+    public void AnInventoryReportWithoutStatusCountsIsNotTheCachedOneWithThem()
+    {
+        using var tmp = new TempDirectory();
+        WriteSession(tmp.TempPath);
+        string log = Path.Combine(tmp.TempPath, "xclog_0x100.txt");
+        File.AppendAllLines(log, new[] { Line(0x100, 0x1200, "lvl:err, func:NtOpenFile, status:0xc0000034, path:\"C:\\app\\x.txt\"") });
+
+        string counted = LogsUtil.GenerateInventoryReport(log, null, true, true, null, CancellationToken.None);
+        string plain = LogsUtil.GenerateInventoryReport(log, null, true, false, null, CancellationToken.None);
+
+        Assert.Contains("    0xc0000034 (1)", File.ReadAllLines(counted));
+        Assert.Contains("    0xc0000034", File.ReadAllLines(plain));
+        Assert.DoesNotContain("    0xc0000034 (1)", File.ReadAllLines(plain));
+    }
+
+    [Fact]
     public void ADeltaLogKeepsTheStartAndWhatTheLongerLogAdds()
     {
         using var tmp = new TempDirectory();

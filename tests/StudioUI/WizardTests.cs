@@ -74,4 +74,21 @@ public class WizardTests
         Assert.Null(wizard.StartPage);
         Assert.Equal(DialogResult.OK, form.ShowDialog());
     }
+
+    [Fact]
+    public void TheWin10RuleMovesTheUcrtFilesOfASnapshotWithoutWinSxSManifests()
+    {
+        var config = new Configuration();
+        var fs = config.Layers.ActiveLayer.Filesystem;
+        fs.GetDir("@SYSTEM@").GetFile("ucrtbase.dll", true);
+        fs.GetDir(@"@WINDIR@\WinSxS\amd64_microsoft-windows-ucrt_10.0", true);
+        using var form = new WizardForm("PostSnapWizard");
+
+        using var wizard = new PostSnapConfigWizard(form, new ConfigOnlyApp(config));
+
+        var moved = config.Layers.Single(l => l.Name == "Pre-Win10-System-Files").Filesystem;
+        Assert.NotNull(moved.GetFile(@"@SYSTEM@\ucrtbase.dll"));
+        Assert.NotNull(moved.GetDir(@"@WINDIR@\WinSxS\amd64_microsoft-windows-ucrt_10.0"));
+        Assert.Null(fs.GetFile(@"@SYSTEM@\ucrtbase.dll"));
+    }
 }
