@@ -38,4 +38,17 @@ public class ProgressTests
         Assert.Equal(new[] { 1, 2 }, done);
         Assert.Equal(EnqueueResult.ErrorDisposed, consumer.Enqueue(3));
     }
+
+    [Fact]
+    public void QueueConsumerGoesOnAfterAnItemThrows()
+    {
+        var done = new List<int>();
+        var consumer = QueueConsumer<int>.CreateThreadBacked(new QueueEx<int>(), i => { if (i == 1) throw new System.InvalidOperationException(); lock (done) done.Add(i); }, 10);
+        consumer.Start();
+        Assert.Equal(EnqueueResult.Success, consumer.EnqueueAndWait(1));
+        Assert.Equal(EnqueueResult.Success, consumer.EnqueueAndWait(2));
+        consumer.Dispose();
+
+        Assert.Equal(new[] { 2 }, done);
+    }
 }

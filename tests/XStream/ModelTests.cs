@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Braretro.XStream.Model.Assets;
 using Braretro.XStream.Model.Automata;
 using Braretro.XStream.Model.Build;
 using Braretro.XStream.Model.Prediction;
@@ -75,6 +76,27 @@ public class ModelTests
         Assert.Equal(m.StateCount, loaded.StateCount);
         Assert.Equal(Schedule(m), Schedule(loaded));
         Assert.Equal(saved, Save(loaded));
+    }
+
+    [Fact]
+    public void PathThroughAnObjectHoldsOnlyThePagesRead()
+    {
+        var mb = new ModelBuilder(Guid.Empty);
+        mb.AddSample(MakeTranscript(64, 10, 11, 12));
+        XModel m = mb.Train();
+        m.ObjectIndex.Add(new ObjectIndexEntry("lib.dll", ObjectIndexEntryType.File, 40, 60));
+
+        var t = new Transcript(64);
+        t.AddTranscriptEvent(new ThreadStartTranscriptEvent(2) { ThreadDiscriminant = 7 });
+        foreach (int p in new[] { 10, 11, 12, 40 })
+            t.AddTranscriptEvent(new PageAccessTranscriptEvent(p, p));
+        t.AddTranscriptEvent(new BlockedExecutionTranscriptEvent(41, 40));
+        t.AddTranscriptEvent(new PageAccessTranscriptEvent(42, 41));
+        t.AddTranscriptEvent(new BlockedExecutionTranscriptEvent(43, 41));
+        t.AddTranscriptEvent(new PageAccessTranscriptEvent(50, 50));
+
+        var path = new PathOptimizer(m, t, "app.exe", 7).ConstructOptimalPath();
+        Assert.Equal("40 41", path.Single(e => e.Target == m.ObjectState).PageSequence.ToString());
     }
 
     [Fact]
