@@ -268,4 +268,43 @@ public class ContainerTests : IClassFixture<ContainerRoot>
         var transcript = Directory.GetFiles(dir.TempPath, "t*_0.xt").Single();
         Assert.Contains(transcript, output);
     }
+
+    [Fact]
+    public void AForkWhoseImagesCannotBeHadLeavesItsRunningSourceRunning()
+    {
+        using var run = _root.RunContainer("unforked");
+        try
+        {
+            Assert.Contains("Download of nosuch/image", _root.Run("fork --images=nosuch/image unforked", 255));
+            Assert.Matches(@"unforked\s.*\srunning", _root.Run("containers"));
+        }
+        finally
+        {
+            _root.Run("stop unforked");
+        }
+        ContainerRoot.Wait(run, "run");
+    }
+
+    [Fact]
+    public void CopyiOfAStoredHashKeepsAnExistingNameUnlessOverwriteIsGiven()
+    {
+        _root.Run("copyi test/app test/named");
+        var hash = Regex.Match(_root.Run("images"), @"([0-9a-f]{8})\s+test/named").Groups[1].Value;
+        var images = Path.Combine(_root.Root, "repo", "images");
+        var stored = new string('a', 64); // image data that no name points at
+        File.Copy(Directory.GetFiles(images, hash + "*.svm").Single(), Path.Combine(images, stored + ".svm"));
+
+        Assert.Contains("already exists", _root.Run("copyi gone/app#" + stored + " test/named", 255));
+        Assert.Matches(hash + @"\s+test/named", _root.Run("images"));
+        _root.Run("copyi --overwrite gone/app#" + stored + " test/named");
+        Assert.Matches(@"aaaaaaaa\s+test/named", _root.Run("images"));
+    }
+
+    [Fact]
+    public void ATrustedSourceGivenTwiceToConfigTakesTheLastAction()
+    {
+        _root.Run("config --add-trusted-source=http://twice.example/ --block-trusted-source=http://twice.example/");
+
+        Assert.Matches(@"Blocked sources:\s+http://twice\.example", _root.Run("config"));
+    }
 }

@@ -309,4 +309,26 @@ public class HubVerbTests
             server.ShutdownChannel();
         }
     }
+
+    [Fact]
+    public void HarvestBuildsTheRecipeRevisionOfTheRequestedRelease()
+    {
+        using var hub = new Hub();
+        hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.AddImage("users/alice/repos/tool", "2.0");
+        // one recipe with a revision for each release, as pushr leaves it when pushed for 1.0 and then 2.0
+        var recipe = Path.Combine(hub.Folder, "users", "alice", "repos", "tool", "recipes", new string('c', 64));
+        foreach (var (revision, word) in new[] { ("0", "one"), ("1", "two") })
+        {
+            Directory.CreateDirectory(Path.Combine(recipe, "revs", revision));
+            File.WriteAllText(Path.Combine(recipe, "revs", revision, "braretro.me"), "echo " + word + "\n");
+        }
+        File.WriteAllText(Path.Combine(recipe, "revisions"), "0 1.0\n1 2.0\n");
+        using var root = new ContainerRoot { Hub = hub.Address.ToString() };
+        root.Run("login alice secret");
+
+        var output = root.Run("harvest alice/tool:1.0");
+
+        Assert.Contains("Step 0: echo one", output);
+    }
 }
