@@ -130,4 +130,20 @@ public class ExecutableImageTests : IDisposable
         Assert.Equal(@"@APPDIR@\braretro-setup.exe", setup.FullPath);
         Assert.Contains("--app-title=Tool", setup.CommandLine);
     }
+
+    [Fact]
+    public void TheSetupProgramIsKeptWhenItsServerSendsNoLength()
+    {
+        var setup = new byte[] { 1, 2, 3, 4, 5 };
+        using var server = new Braretro.Tests.Shared.TestHttpServer((ctx, n) =>
+        {
+            ctx.Response.SendChunked = true; // no Content-Length
+            ctx.Response.OutputStream.Write(setup, 0, setup.Length);
+            ctx.Response.Close();
+        });
+
+        var file = DownloadSetupLayer.GetLatest(new Uri(server.Root, "braretro-setup.exe"), In("cache"));
+
+        Assert.Equal(setup, File.ReadAllBytes(file));
+    }
 }
