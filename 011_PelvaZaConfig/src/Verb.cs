@@ -241,11 +241,10 @@ namespace PelvaZa.Config
         return iComp;
       }
 
-      // When only Default differs the result is -1 in both directions, so the order is not
-      // symmetric.
+      // When only Default differs, the default verb sorts first.
       if (_fDefault != other.Default)
       {
-        return -1;
+        return _fDefault ? -1 : 1;
       }
 
       return 0;
