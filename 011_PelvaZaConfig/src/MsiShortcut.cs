@@ -63,9 +63,13 @@ namespace PelvaZa.Config
                 if (value != _target)
                 {
                     _config.MarkChanged( );
+                    if ( _target != null )
+                    {
+                        _target.Shortcuts.Remove( this );
+                    }
                     _target = value;
-                    // Registers this shortcut in the new target's list; the old target's list is
-                    // left as it was.
+                    // Unlinks from the old target's list, then registers this shortcut in the new
+                    // target's list.
                     _AddSelfToTarget( );
                 }
             }
@@ -382,9 +386,8 @@ namespace PelvaZa.Config
             // The Target setter already adds the destination to the target's shortcut list.
             shortcut.Target = Target;
 
-            // Adds the destination a second time without the Contains check that _AddSelfToTarget
-            // makes, so the target's list holds it twice.
-            if ( shortcut.Target != null )
+            // Adds the destination only when the setter has not listed it yet.
+            if ( shortcut.Target != null && !shortcut.Target.Shortcuts.Contains( shortcut ) )
             {
                 shortcut.Target.Shortcuts.Add( shortcut );
             }
