@@ -586,22 +586,23 @@ namespace PelvaZa.Config
         }
 
 		/// <summary>
-		/// Reads sibling Condition elements until the parent's end tag. Each nested
-		/// LayerCondition.Load must consume its own element fully, or the EndElement seen here
-		/// would belong to a child and stop the loop early.
+		/// Reads sibling Condition elements until the parent's end tag, found by its depth. A
+		/// leaf child written with its own closing tag leaves that end tag one level deeper, and
+		/// it is skipped.
 		/// </summary>
 		internal static List<LayerCondition> ReadChildren(XmlTextReader reader)
 		{
 			var list = new List<LayerCondition>();
 			if (!reader.IsEmptyElement)
 			{
+				int depth = reader.Depth;
 				while (reader.Read())
 				{
-					if (reader.NodeType == XmlNodeType.Element)
+					if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
 					{
 						list.Add(LayerCondition.Load(reader));
 					}
-					else if (reader.NodeType == XmlNodeType.EndElement)
+					else if (reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth)
 					{
 						break;
 					}
