@@ -141,8 +141,9 @@ namespace PelvaZa.Config
 
 		private void _CheckMacDestination(VirtualContainerNode? parent, string name)
 		{
-			if (parent == null || !(this is VirtualDirNode || this is VirtualFileNode)
-				|| !_layer.Config.FilesystemNamesExact)
+			// Every kind of node is checked, under the collection's own name comparison, so a
+			// clash throws before the node leaves its parent.
+			if (parent == null)
 				return;
 			// Containers and items live in separate collections, so a folder and a file may share
 			// a name; only same-kind clashes are refused.
