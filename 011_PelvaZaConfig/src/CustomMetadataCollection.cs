@@ -5,8 +5,8 @@ using System.Collections.Generic;
 namespace PelvaZa.Config
 {
     /// <summary>
-    /// Holds free-form property/value pairs saved as CustomMetadataItem elements. Add and Clear set
-    /// the changed flag, but Remove and Load's own additions do not.
+    /// Holds free-form property/value pairs saved as CustomMetadataItem elements. Add, Clear and a
+    /// successful Remove set the changed flag, but Load's own additions do not.
     /// </summary>
     public class CustomMetadataCollection : IEnumerable<CustomMetadataItem>, IEnumerable, ICollection<CustomMetadataItem>, IConfigHandler
     {
@@ -137,7 +137,12 @@ namespace PelvaZa.Config
 
         public bool Remove(CustomMetadataItem item)
         {
-            return _lCustomMetadata.Remove(item);
+            bool fRemoved = _lCustomMetadata.Remove(item);
+            if (fRemoved)
+            {
+                _fChanged = true;
+            }
+            return fRemoved;
         }
 
         #endregion
