@@ -180,4 +180,70 @@ public class ConfigurationTests : IDisposable
         Assert.True(SandboxMerge.Merge(sandbox, config, false));
         Assert.Null(config.Layers["Win10"].Filesystem.GetFile(@"@SYSTEM@\extra.dll"));
     }
+
+    static string LayerXappl(string layerContent) =>
+        "<?xml version=\"1.0\"?><Configuration version=\"10.18\"><Layers><Layer name=\"Default\">"
+        + layerContent + "</Layer></Layers></Configuration>";
+
+    [Fact]
+    public void CompactServicesLoadWithAllTheirSubCollections()
+    {
+        const string attrs = "commandLine=\"s.exe\" friendlyName=\"S\" description=\"\" objectName=\"\" keepAlive=\"false\" start=\"AutoLoad\" type=\"16\" errorControl=\"1\"";
+        string path = WriteFile("services.xappl", LayerXappl("<Services>"
+            + "<Service name=\"one\" " + attrs + "><Dependencies><Dependency name=\"rpc\"/></Dependencies><RequiredPrivileges><Privilege name=\"SeDebug\"/></RequiredPrivileges></Service>"
+            + "<Service name=\"two\" " + attrs + "><Dependencies><Dependency name=\"one\"/></Dependencies></Service>"
+            + "</Services>"));
+        var config = new Configuration();
+        config.Load(path);
+
+        Service[] services = config.Layers["Default"].Services.ToArray();
+        Assert.Equal(new[] { "one", "two" }, services.Select(s => s.Name).ToArray());
+        Assert.Equal("rpc", services[0].Dependencies.Single().Name);
+        Assert.Equal("SeDebug", services[0].Privileges.Single().Name);
+        Assert.Equal("one", services[1].Dependencies.Single().Name);
+    }
+
+    [Fact]
+    public void BoolConditionWithClosedLeafChildrenKeepsBothChildren()
+    {
+        string path = WriteFile("condition.xappl", LayerXappl("<Condition variable=\"BOOL\" operator=\"OR\">"
+            + "<Condition variable=\"OS\" operator=\"Equal\" value=\"Win7\"></Condition>"
+            + "<Condition variable=\"OS\" operator=\"Equal\" value=\"Win8\"></Condition>"
+            + "</Condition>"));
+        var config = new Configuration();
+        config.Load(path);
+
+        var condition = Assert.IsType<LayerBoolCondition>(config.Layers["Default"].Condition);
+        Assert.Equal(new[] { "Win7", "Win8" }, condition.Conditions.Select(c => c.Value).ToArray());
+    }
+
+    [Fact]
+    public void MergingOsConfigsKeepsEachLayersOwnFileContent()
+    {
+        var osConfigs = new System.Collections.Generic.Dictionary<LayerOSCondition.OSValue, string>();
+        foreach (var os in new[] { LayerOSCondition.OSValue.Win7, LayerOSCondition.OSValue.Win10 })
+        {
+            osConfigs[os] = WriteFile(os + ".xappl", LayerXappl("<Filesystem><Directory name=\"@APPDIR@\" isolation=\"Full\" noSync=\"False\">"
+                + "<File name=\"app.exe\" isolation=\"Full\" source=\"" + WriteFile(os + ".bin", "built for " + os) + "\" /></Directory></Filesystem>"));
+        }
+        var common = new Configuration();
+        common.SetConfigurationRootDirPath(Path.Combine(_dir, "merged"));
+        // MoveFiles makes only the last folder level, so the layers' folders exist beforehand.
+        foreach (string layer in new[] { "Default", "Default_Win7", "Default_Win10" })
+            Directory.CreateDirectory(Path.Combine(_dir, "merged", "Files", layer, "@APPDIR@"));
+
+        Merger.MergeOperatingSystems(new Braretro.Common.Utility.Progress(), common, osConfigs,
+            new System.Collections.Generic.Dictionary<LayerOSCondition.OSValue, System.Collections.Generic.List<LayerOSCondition.OSValue>>());
+
+        string[] contents = common.Layers.Skip(1)
+            .Select(l => File.ReadAllText(l.Filesystem.GetFile(@"@APPDIR@\app.exe").SourcePath)).OrderBy(t => t).ToArray();
+        Assert.Equal(new[] { "built for Win10", "built for Win7" }, contents);
+    }
+
+    [Fact]
+    public void MergedPathKeepsSearchOrder()
+    {
+        Assert.Equal(@"C:\Tools;C:\App\bin;C:\Windows;C:\Extra",
+            EnvironmentVariable.MergePaths(@"C:\Tools;C:\App\bin;C:\Windows", @"c:\app\bin;C:\Extra"));
+    }
 }
