@@ -246,4 +246,19 @@ public class ConfigurationTests : IDisposable
         Assert.Equal(@"C:\Tools;C:\App\bin;C:\Windows;C:\Extra",
             EnvironmentVariable.MergePaths(@"C:\Tools;C:\App\bin;C:\Windows", @"c:\app\bin;C:\Extra"));
     }
+
+    [Fact]
+    public void RetargetedShortcutLeavesItsOldStartupFile()
+    {
+        Configuration config = LoadSample();
+        StartupFile first = config.StartupFiles.Single();
+        var second = new StartupFile(config, @"@APPDIR@\data\readme.txt", "readme", "", false);
+        var shortcut = new Shortcut(config.Layers["Default"], null) { Filename = "App", Target = first };
+
+        shortcut.Target = second;
+
+        // A stale entry here made first.ClearReferences() loop forever.
+        Assert.DoesNotContain(shortcut, first.Shortcuts);
+        Assert.Contains(shortcut, second.Shortcuts);
+    }
 }
