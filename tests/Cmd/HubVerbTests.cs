@@ -331,4 +331,19 @@ public class HubVerbTests
 
         Assert.Contains("Step 0: echo one", output);
     }
+
+    [Fact]
+    public void ADownloadThatFailsTheHashCheckLeavesNoImageBehind()
+    {
+        using var hub = new Hub();
+        var repo = Path.Combine(hub.Folder, "users", "alice", "repos", "tool");
+        var served = hub.AddImage("users/alice/repos/tool", "1.0");
+        var hash = new string('a', 64); // not the hash of what the Hub serves
+        File.Move(Path.Combine(repo, "images", served + ".svm"), Path.Combine(repo, "images", hash + ".svm"));
+        File.WriteAllText(Path.Combine(repo, "tags", "1.0"), hash);
+        hub.Run("a", "config --disable-direct-image-download"); // the resuming download
+        var (code, output) = hub.Run("a", "pull alice/tool");
+        Assert.True(code != 0, output);
+        Assert.False(File.Exists(Path.Combine(hub.Local("a"), "repo", "images", hash + ".svm")), output);
+    }
 }

@@ -74,32 +74,4 @@ public class PullTests
             Assert.Matches(hash.Substring(0, 8) + @"\s+alice/tool\s+1\.0", images);
         }
     }
-
-    [Fact]
-    public void ADownloadThatFailsTheHashCheckLeavesNoImageBehind()
-    {
-        using var dir = new TempDirectory();
-        var repo = Path.Combine(dir.TempPath, "hub", "users", "alice", "repos", "tool");
-        Directory.CreateDirectory(Path.Combine(repo, "images"));
-        Directory.CreateDirectory(Path.Combine(repo, "tags"));
-        var hash = new string('a', 64); // not the hash of what the Hub serves
-        using (var fs = File.Create(Path.Combine(repo, "images", hash + ".svm")))
-        {
-            new ConfigStreamerBinary(new Configuration()).Save(fs);
-        }
-        File.WriteAllText(Path.Combine(repo, "tags", "1.0"), hash);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var root = Path.Combine(dir.TempPath, "client");
-
-        using (var hub = new HubServer.HubServer(Path.Combine(dir.TempPath, "hub"), port))
-        {
-            Braretro(root, hub.Root, "config --disable-direct-image-download"); // the resuming download
-            var (code, output) = Braretro(root, hub.Root, "pull alice/tool");
-            Assert.True(code != 0, output);
-            Assert.False(File.Exists(Path.Combine(root, "repo", "images", hash + ".svm")), output);
-        }
-    }
 }
