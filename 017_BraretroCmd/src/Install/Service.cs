@@ -140,9 +140,23 @@ namespace Braretro.Cmd.Install
             }
 
             List<UndoAction> undoActions = new List<UndoAction>();
-            foreach (Service service in services)
+            List<string> registeredNames = new List<string>();
+            try
             {
-                undoActions.Add(_RegisterService(service, installName, runTarget, deviceKey, containerRunFlags));
+                foreach (Service service in services)
+                {
+                    undoActions.Add(_RegisterService(service, installName, runTarget, deviceKey, containerRunFlags));
+                    registeredNames.Add(service.ServiceName);
+                }
+            }
+            catch
+            {
+                registeredNames.Reverse();
+                foreach (string registeredName in registeredNames)
+                {
+                    UnregisterService(installName, registeredName);
+                }
+                throw;
             }
 
             return new ComposedUndoAction(undoActions);
