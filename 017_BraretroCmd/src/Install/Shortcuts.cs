@@ -553,14 +553,25 @@ namespace Braretro.Cmd.Install
 
         private static void _DeleteEmptyDirIf(string path)
         {
-            // Recursion stops at the first folder that is not empty; an empty shell root is also
-            // removed if it is reached.
+            // Recursion stops at the first folder that is not empty, at a missing folder, or at a
+            // shell root, which is never removed.
+            if (string.IsNullOrEmpty(path) || !LongFile.DirectoryExists(path) || _IsShellRoot(path))
+            {
+                return;
+            }
             var contents = LongFile.GetFilesAndDirectories(path, "*");
             if (!contents.Any())
             {
                 LongFile.DeleteDirectory(path, recursive: false, ignoreNotExists: false);
                 _DeleteEmptyDirIf(Path.GetDirectoryName(path));
             }
+        }
+
+        private static bool _IsShellRoot(string path)
+        {
+            var trimmed = path.TrimEnd('\\');
+            var roots = new[] { GetProgramsDir(false), GetProgramsDir(true), GetDesktopDir(false), GetDesktopDir(true), GetSendToDir(false) };
+            return roots.Any(r => !string.IsNullOrEmpty(r) && string.Equals(r.TrimEnd('\\'), trimmed, StringComparison.OrdinalIgnoreCase));
         }
 
         public static void UnregisterShortcuts(ContainerMeta container)
