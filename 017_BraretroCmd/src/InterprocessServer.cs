@@ -149,27 +149,27 @@ namespace Braretro.Cmd
                                 break;
 
                             case IpcMessageType.GetSvms:
-                                // Paths are sent as length-prefixed Unicode strings, each ending
+                                // Paths are sent as plain Unicode characters, each ending
                                 // in '\n', with the entry SVM always first.
                                 using (var writer = new BinaryWriter(pipe, System.Text.Encoding.Unicode))
                                 {
                                     // The set removes duplicates: a dependency that equals the
                                     // entry SVM or an earlier dependency is written only once.
                                     var svms = new HashSet<string>();
-                                    writer.Write(session.StartInfo.EntrySvm.Path + '\n');
+                                    writer.Write((session.StartInfo.EntrySvm.Path + '\n').ToCharArray());
                                     svms.Add(session.StartInfo.EntrySvm.Path);
                                     foreach (var dep in session.StartInfo.DependencySvmPaths)
                                     {
                                         if (!svms.Contains(dep.Path))
                                         {
-                                            writer.Write(dep.Path + '\n');
+                                            writer.Write((dep.Path + '\n').ToCharArray());
                                             svms.Add(dep.Path);
                                         }
                                     }
                                     // Always include disk svm, so that we can use xcontainer -R after starting cloned container to revert to the original image
                                     if (!svms.Contains(session.StartInfo.StartFilesSvm.Path))
                                     {
-                                        writer.Write(session.StartInfo.StartFilesSvm.Path + '\n');
+                                        writer.Write((session.StartInfo.StartFilesSvm.Path + '\n').ToCharArray());
                                     }
                                 }
                                 break;
