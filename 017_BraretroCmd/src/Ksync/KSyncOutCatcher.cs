@@ -35,12 +35,12 @@ namespace Braretro.Cmd.Ksync
                     var hash = msg.Message.SnapshotHash;
                     // Repeating the same hash is allowed; only a different non-null hash after the
                     // first one throws.
-                    if (_snapshotHash != null && _snapshotHash != hash)
+                    if (hash != null && _snapshotHash != null && _snapshotHash != hash)
                     {
                         throw new InvalidOperationException("We already have the hash " + _snapshotHash +
                                                             " Setting a new hash is unexpected. Tried to set: " + hash);
                     }
-                    _snapshotHash = hash;
+                    _snapshotHash = hash ?? _snapshotHash;
                 }
             }
         }
