@@ -730,10 +730,10 @@ namespace Braretro.Cmd.Ksync
             }
 
             StringBuilder bld = new StringBuilder();
-            // These placeholders are filled by string.Format in _BuildSyncUpParams or
+            // The "{0} {1}" placeholders added on return are filled by string.Format in _BuildSyncUpParams or
             // _BuildSyncDownParams, so the result of this method is a format string, not a
             // finished command.
-            bld.Append("{0} {1} -v ");
+            bld.Append(" -v ");
             bld.Append(args.Delete ? " --delete" : string.Empty);
             bld.Append(args.DeleteEncryptedFilesOnExit ? " --encryptOnShutdown" : string.Empty);
             bld.Append(_fIgnoreErrors ? " --ignore-errors" : string.Empty);
@@ -804,7 +804,7 @@ namespace Braretro.Cmd.Ksync
                 }
             }
 
-            return bld.ToString();
+            return "{0} {1}" + bld.ToString().Replace("{", "{{").Replace("}", "}}");
         }
 
         private bool NeedsProxy(Uri remoteHost)
