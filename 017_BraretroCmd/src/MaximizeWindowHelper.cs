@@ -80,6 +80,12 @@ namespace Braretro.Cmd
                                         // DONE!!
                                         return;
                                     }
+                                    else if (DateTime.UtcNow - kvp.Value > TimeSpan.FromSeconds(2 * 60)
+                                        || proc.HasExited)
+                                    {
+                                        LogManager.Current.Trace(LogManager.TraceLevel.Info, "Giving up on bringing to front pid: {0}, reason: Taking too long for main window handle and being idle.", kvp.Key);
+                                        delete.Add(kvp.Key);
+                                    }
 
                                 }
                                 else if (DateTime.UtcNow - kvp.Value > TimeSpan.FromSeconds(2 * 60)
