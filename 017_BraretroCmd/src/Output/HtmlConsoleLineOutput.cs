@@ -32,10 +32,11 @@ namespace Braretro.Cmd.Output
         public override void Output(string content, params object[] objs)
         {
             // The text is formatted here because the marquee takes a finished string. Going
-            // through it keeps the text off the spinner row.
+            // through it keeps the text off the spinner row. As HtmlConsole does, it formats only
+            // when arguments are given, so braces survive in plain text.
             if (Marquee.Current != null)
             {
-                Marquee.Current.Write(string.Format(content, objs));
+                Marquee.Current.Write(objs.Length > 0 ? string.Format(content, objs) : content);
             }
             else
             {
@@ -47,7 +48,7 @@ namespace Braretro.Cmd.Output
         {
             if (Marquee.Current != null)
             {
-                Marquee.Current.WriteLine(string.Format(content, objs));
+                Marquee.Current.WriteLine(objs.Length > 0 ? string.Format(content, objs) : content);
             }
             else
             {
