@@ -64,6 +64,7 @@ namespace Braretro.Cmd.Output
         private AutoResetEvent _event = new AutoResetEvent(false);
         private Thread _worker;
         private bool _disposed = false;
+        private volatile bool _abandoned = false;
 
         public WebOutput(LineOutput original, Uri apiUri, Credential creds)
         {
@@ -108,13 +109,14 @@ namespace Braretro.Cmd.Output
                         catch (WebException wex)
                         {
                             HttpWebResponse response = wex.Response as HttpWebResponse;
-                            // Only 502 and 503 are retried, once a second with no upper limit;
+                            // Only 502 and 503 are retried, once a second until Dispose stops waiting;
                             // every other failure ends the thread.
                             if (response != null && ((response.StatusCode == HttpStatusCode.BadGateway) || (response.StatusCode == HttpStatusCode.ServiceUnavailable)))
                             {
                                 LogManager.Current.Trace(LogManager.TraceLevel.Error, "WebOutput WebException, retrying with response status: {0}", response.StatusCode);
                                 // Attempt to retry:
                                 System.Threading.Thread.Sleep(1000);
+                                if (_abandoned) { return; }
                                 continue;
                             }
                             else
@@ -243,7 +245,10 @@ namespace Braretro.Cmd.Output
             this._disposed = true;
             this._event.Set();  // force thread to wake up
             // Waits at most 15 seconds; events still queued after that are not sent.
-            this._worker.Join(15000);  // wait for thread to finish
+            if (!this._worker.Join(15000))  // wait for thread to finish
+            {
+                this._abandoned = true;  // ends the retries of a post the endpoint keeps refusing
+            }
         }
     }
 }
