@@ -190,7 +190,8 @@ namespace Braretro.Cmd
 
             // Arrays are compared in order, so the same releases listed in a different order make
             // two records unequal.
-            return releasesA.SequenceEqual(releasesB) && IconUrl == other.IconUrl && DisplayName == other.DisplayName &&
+            return releasesA.SequenceEqual(releasesB) && IconUrl == other.IconUrl && IconFullUrl == other.IconFullUrl &&
+                   DisplayName == other.DisplayName &&
                    settingsEquals && Public == other.Public && fileExA.SequenceEqual(fileExB);
         }
 
