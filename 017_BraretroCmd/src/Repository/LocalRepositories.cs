@@ -271,13 +271,12 @@ namespace Braretro.Cmd.Repository
                                                          // This first pass keeps a tag only if its hash
                                                          // starts with the requested hash and the tag is
                                                          // equal to the requested one, or the tag is empty
-                                                         // and a hash was given. It also keeps it only if the
-                                                         // repository is marked for all users.
+                                                         // and a hash was given.
                                                          if (img.Hash.IsPrefixOf(a.tag.Meta.Hash))
                                                          {
                                                              if (a.tag.Tag.Equals(img.Tag) || ((img.Tag.IsEmpty && img.Hash.IsSpecified)))
                                                              {
-                                                                 return a.repo.AllUsers == AllUsers.Enabled;
+                                                                 return true;
                                                              }
                                                          }
                                                          return false;
@@ -308,7 +307,7 @@ namespace Braretro.Cmd.Repository
 				// The hash counts only if its svm file or its stream directory exists on disk.
 				if (!SvmStorage.Exists(hash,kv.Value.AllUsers) && !Streams.IsStreamDirOnDisk(hash))
                 {
-                    return null;
+                    continue;
                 }
                 var img = GetImagesFromHash(hash).FirstOrDefault();
 				if (img!=null)
@@ -375,8 +374,8 @@ namespace Braretro.Cmd.Repository
 					// same tags.
 					if (tag.Meta.Hash.StartsWith(hashPrefix, StringComparison.OrdinalIgnoreCase))
 					{
-						// Dictionary.Add throws ArgumentException if two tags carry the same hash.
-						found.Add(new Hash(tag.Meta.Hash) , r);
+						// A hash carried by several tags is kept once, mapped to the last repository seen.
+						found[new Hash(tag.Meta.Hash)] = r;
 					}
 		        }
 	        }
