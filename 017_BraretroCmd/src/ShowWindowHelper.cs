@@ -35,6 +35,7 @@ namespace Braretro.Cmd
 
         Thread _thread;
         int _cmdShow;
+        bool _shown;
 
         object _lock = new object();
         /// <summary>
@@ -46,8 +47,9 @@ namespace Braretro.Cmd
         public ShowWindowHelper(int cmdShow)
         {
             _cmdShow = cmdShow;
-            // The thread is created once and started by the first TryShow. A Thread can only be
-            // started once, hence the Unstarted check.
+            // The thread is created here and started by TryShow, which replaces it once it has
+            // given up every pid without showing a window. A Thread can only be started once,
+            // hence the Unstarted check.
             _thread = new Thread(new ParameterizedThreadStart(this._ThreadCallback));
         }
 
@@ -60,6 +62,10 @@ namespace Braretro.Cmd
                 if (!_tblPids.ContainsKey(pid))
                 {
                     _tblPids.Add(pid, DateTime.UtcNow);
+                }
+                if ((_thread.ThreadState & System.Threading.ThreadState.Stopped) != 0 && !_shown)
+                {
+                    _thread = new Thread(new ParameterizedThreadStart(this._ThreadCallback));
                 }
                 // Start the worker thread only if it has not been started yet.
                 if (_thread.ThreadState == System.Threading.ThreadState.Unstarted)
@@ -79,6 +85,10 @@ namespace Braretro.Cmd
                         _tblPids.Add(pid, DateTime.UtcNow);
                 }
 
+                if ((_thread.ThreadState & System.Threading.ThreadState.Stopped) != 0 && !_shown)
+                {
+                    _thread = new Thread(new ParameterizedThreadStart(this._ThreadCallback));
+                }
                 // Start the worker thread only if it has not been started yet.
                 if (_thread.ThreadState == System.Threading.ThreadState.Unstarted)
                 {
@@ -135,6 +145,7 @@ namespace Braretro.Cmd
                                             ShowWindowAsync(p.MainWindowHandle, _cmdShow);
                                             // This return ends the whole worker thread, not just
                                             // this pid.
+                                            _shown = true;
                                             return;
                                         }
                                     }
@@ -142,6 +153,7 @@ namespace Braretro.Cmd
                                     {
                                         LogManager.Current.Trace(LogManager.TraceLevel.Verbose, "ShowWindow showing window: {0}", p.MainWindowHandle);
                                         ShowWindowAsync(p.MainWindowHandle, _cmdShow);
+                                        _shown = true;
                                         return;
                                     }
                                 }
