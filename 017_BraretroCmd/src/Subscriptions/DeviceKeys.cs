@@ -206,7 +206,7 @@ namespace Braretro.Cmd.Subscriptions
     public class DeviceKeys
     {
         /// <summary>
-        /// Generates a 1024-bit RSA pair and registers the public half with the service; the
+        /// Generates a 2048-bit RSA pair and registers the public half with the service; the
         /// private key is kept only in the returned object, and saving it is up to the caller.
         /// </summary>
         public static Return<DevicePrivateKey> CreateKey(Credential creds, string @namespace, bool allUser)
@@ -218,7 +218,7 @@ namespace Braretro.Cmd.Subscriptions
 
             try
             {
-                var rsa = new RSACryptoServiceProvider(1024);
+                var rsa = new RSACryptoServiceProvider(2048);
                 var windowsUser = System.Environment.UserName;
                 if (allUser)
                 {
