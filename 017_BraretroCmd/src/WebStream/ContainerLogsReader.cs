@@ -197,14 +197,16 @@ internal class SingleLogReader : IDisposable {
                 HttpRequestPoster poster = new HttpRequestPoster(_webUrl, _creds);
                 poster.Post(jsonChunk);
             });
-            tasks.Add(task);
-            // The List is not synchronized, and Remove runs on pool threads while Add runs here.
-            task.ContinueWith(tsk => { return tasks.Remove(tsk); });
+            lock (tasks) { tasks.Add(task); }
+            // Add and Remove share a lock, since Remove runs on pool threads while Add runs here.
+            task.ContinueWith(tsk => { lock (tasks) { return tasks.Remove(tsk); } });
             logPostBuffer.Clear();
         }
         // This waits on whatever posts are still pending after disposal, but Dispose joins this
         // thread for only 100 ms.
-        Task.WaitAll(tasks.ToArray());
+        Task[] pending;
+        lock (tasks) { pending = tasks.ToArray(); }
+        Task.WaitAll(pending);
         }
     }
 
