@@ -145,9 +145,8 @@ namespace Braretro.Sync.Protocol
         public static long ReadLong(Stream stream)
         {
             byte[] buff = new byte[8];
-            // A single Read call, not ReadFully, so a short read leaves the rest of the buffer as
-            // zeros and no error is raised.
-            stream.Read(buff, 0, 8);
+            // ReadFully, so a short read keeps reading and an early end of stream throws.
+            ReadFully(stream, buff);
             return ((long) buff[0] << 56) +
                    ((long) (buff[1] & 255) << 48) +
                    ((long) (buff[2] & 255) << 40) +
