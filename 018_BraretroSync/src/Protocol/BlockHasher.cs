@@ -196,7 +196,7 @@ namespace Braretro.Sync.Protocol
         private ContentEnvelope CreateContentEnvelope(string filePath, string sourceRelativePath, IncrementalHash incrementalHash, List<Hash> hashList, List<int> blockLengths)
         {
             ContentDescription cd = new ContentDescription(
-                new ContentMeta(new DateTimeOffset(LongFile.GetLastAccessTimeUtc(filePath)).ToUnixTimeMilliseconds(), ContentMeta.Flags.None),
+                new ContentMeta(new DateTimeOffset(File.GetLastWriteTimeUtc(filePath)).ToUnixTimeMilliseconds(), ContentMeta.Flags.None),
                 LongFile.GetFileSize(filePath),
                 new Sha128(incrementalHash.GetHashAndReset(), false),
                 hashList.ToArray(),
