@@ -596,9 +596,14 @@ namespace PelvaZa.Core.CpuModel.IL
 					}
 					else if (il.OpCode.OperandType == OperandType.ShortInlineBrTarget)
 					{
-						// The sbyte cast wraps silently if the distance no longer fits in a short
-						// branch.
-						il.ShortBranchTarget = (sbyte)((uint)hashInstruction[il.BranchTarget] - (uint)hashInstruction[il] - il.GetSize());
+						// A distance that no longer fits in a short branch cannot be encoded and
+						// is rejected.
+						int iShortDelta = (int)((uint)hashInstruction[il.BranchTarget] - (uint)hashInstruction[il] - il.GetSize());
+						if ((iShortDelta > 127) || (iShortDelta < -128))
+						{
+							throw new InvalidILException(MessageTable.Messages.InvalidILAddress);
+						}
+						il.ShortBranchTarget = (sbyte)iShortDelta;
 					}
 					else if (il.OpCode.OperandType == OperandType.InlineSwitch)
 					{
