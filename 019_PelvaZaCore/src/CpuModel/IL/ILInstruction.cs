@@ -92,9 +92,9 @@ namespace PelvaZa.Core.CpuModel.IL {
 					--_iStackChange;
 			}
 			// A variable-push opcode pushes one slot when the signature declares a non-void return
-			// type. This test reads _method without a null check, so a variable-push opcode whose
-			// operand yields no signature throws here.
+			// type. A variable-push opcode whose operand yields no signature keeps the base change.
 			if (_opcode.StackBehaviorPush == StackBehavior.Varpush
+			&& _method != null
 			&& _method.RetType.RetType
 			&& _method.RetType.Type.ElType != ElementType.ElementTypes.Void)
 				++_iStackChange;
