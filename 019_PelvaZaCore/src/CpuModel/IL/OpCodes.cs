@@ -486,7 +486,7 @@ namespace PelvaZa.Core.CpuModel.IL
 
         public static readonly OpCode Ldelem = new OpCode("ldelem", StackBehavior.Popref_popi, StackBehavior.Push1, OperandType.InlineType, OpCodeType.Objmodel, 1, 255, 163, FlowControl.Next, false, -1);
 
-        public static readonly OpCode Stelem = new OpCode("stelem", StackBehavior.Popref_popi_pop1, StackBehavior.Push0, OperandType.InlineType, OpCodeType.Objmodel, 1, 255, 164, FlowControl.Next, false, 0);
+        public static readonly OpCode Stelem = new OpCode("stelem", StackBehavior.Popref_popi_pop1, StackBehavior.Push0, OperandType.InlineType, OpCodeType.Objmodel, 1, 255, 164, FlowControl.Next, false, -3);
 
         /// <summary>
         /// Unbox.any pops the boxed reference and pushes the value, net 0. Unbox (above) pushes
