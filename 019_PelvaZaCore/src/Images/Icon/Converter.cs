@@ -146,6 +146,7 @@ namespace PelvaZa.Core.Images.Icon
 								iconImg.ColorData[DataPos++] = pix.G;
 								iconImg.ColorData[DataPos++] = pix.R;
 							}
+							DataPos = (DataPos + 3) & ~3;
 						}
 						// A zero mask keeps every 24-bit pixel opaque.
 						for (int i2 = 0; i2 < iconImg.Transparency.Length; i2++)
@@ -174,9 +175,8 @@ namespace PelvaZa.Core.Images.Icon
 									{
 										iconImg.Transparency[transparencyByteIndex] = (byte)(iconImg.Transparency[transparencyByteIndex] | biggestBit);
 									}
-									// Mask rows are padded to 4 bytes, but the index only advances
-									// per 8 pixels, so widths not a multiple of 32 shift mask bits
-									// across rows.
+									// Mask rows are padded to 4 bytes; the index advances per 8
+									// pixels and is realigned at the end of each row.
 									if (biggestBit == 1)
 									{
 										biggestBit = 128;
@@ -187,6 +187,12 @@ namespace PelvaZa.Core.Images.Icon
 										biggestBit = (byte)(biggestBit >> 1);
 									}
 								}
+								if (biggestBit != 128)
+								{
+									biggestBit = 128;
+									transparencyByteIndex++;
+								}
+								transparencyByteIndex = (transparencyByteIndex + 3) & ~3;
 							}
 							break;
 						}
