@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using Braretro.Common.Utility.Win32;
 
 namespace PelvaZa.Core.Images.Icon
@@ -8,6 +10,9 @@ namespace PelvaZa.Core.Images.Icon
 		private ExtractIcon()
 		{
 		}
+
+		[DllImport("user32.dll", SetLastError = true)]
+		private static extern bool DestroyIcon(IntPtr hIcon);
 
 		/// <summary>
 		/// The file need not exist: SHGFI_USEFILEATTRIBUTES makes the shell pick the icon from the
@@ -34,9 +39,15 @@ namespace PelvaZa.Core.Images.Icon
 					break;
 			}
 			Braretro.Common.Utility.Win32.Win32Api.SHGetFileInfo(strPath, Braretro.Common.Utility.Win32.Win32Api.FILE_ATTRIBUTE_NORMAL, ref shfi, (uint)cbFileInfo, uFlags);
-			// The handle returned by the shell is wrapped; the result of SHGetFileInfo is not
-			// checked.
-			return System.Drawing.Icon.FromHandle(shfi.hIcon);
+			// The icon is copied and the handle returned by the shell is destroyed; the result of
+			// SHGetFileInfo is not checked.
+			System.Drawing.Icon icon;
+			using (System.Drawing.Icon shellIcon = System.Drawing.Icon.FromHandle(shfi.hIcon))
+			{
+				icon = (System.Drawing.Icon)shellIcon.Clone();
+			}
+			DestroyIcon(shfi.hIcon);
+			return icon;
 		}
 	}
 }
