@@ -132,9 +132,9 @@ namespace PelvaZa.Core.Images.Icon
 
 			// ***** Step 4 *****
 			// Calculate length of Palette Data.
-			int lenOfPaleteData = width * height / 8;
+			int lenOfPaleteData = ((width + 31) / 32) * 4 * height;
 
-			// Mask length assumes widths where each row is a multiple of 4 bytes, e.g. 32 x 32 / 8
+			// Mask rows are padded to a multiple of 4 bytes, e.g. 32 x 32 / 8
 			// = 128.
 			byte[] paletteData = new byte[lenOfPaleteData];
 			for (int i = 0; i < lenOfPaleteData; ++i)
