@@ -539,7 +539,7 @@ namespace PelvaZa.Core.Images.Icon
                 bw.Flush();
 
                 bw.BaseStream.Position = 0;
-                int iDimen = (AvailableSizes[index] == 0 ? 256 : AvailableSizes[index]);
+                int iDimen = (_Dim(index) == 0 ? 256 : _Dim(index));
 
                 return new System.Drawing.Icon(bw.BaseStream, iDimen, iDimen);
             }
