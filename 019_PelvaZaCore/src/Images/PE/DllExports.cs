@@ -129,8 +129,8 @@ namespace PelvaZa.Core.Images.PE
         {
             foreach (DllExport e in _exports)
             {
-                // Assumes every stored export has a non-null name and that sName is not null.
-                if (e.Name.ToLower() == sName.ToLower())
+                // Exports without a name are skipped; assumes sName is not null.
+                if (e.Name != null && e.Name.ToLower() == sName.ToLower())
                 {
                     return e;
                 }
