@@ -169,6 +169,9 @@ namespace PelvaZa.Core.Images.Resx {
 			if (_sQualifiedName.StartsWith(typeof(byte).FullName + ',',
 															StringComparison.InvariantCultureIgnoreCase))
 				return ResourceTypeCodes.Byte;
+			if (_sQualifiedName.StartsWith(typeof(sbyte).FullName + ',',
+			   StringComparison.InvariantCultureIgnoreCase))
+				return ResourceTypeCodes.SByte;
 			if (_sQualifiedName.StartsWith(typeof(short).FullName + ',',
 															StringComparison.InvariantCultureIgnoreCase))
 				return ResourceTypeCodes.Int16;
