@@ -178,7 +178,7 @@ namespace PelvaZa.Core.Images.SxS
                 XmlNodeList dependencyNodeList = _xmldoc.SelectNodes("/ns:assembly/ns:dependency", nsmgr);
                 if (dependencyNodeList != null)
                 {
-                    foreach (XmlNode dependencyNode in dependencyNodeList)
+                    foreach (XmlNode dependencyNode in dependencyNodeList.Cast<XmlNode>().ToList())
                     {
                         // Remove it from the root node.
                         rootNode.RemoveChild(dependencyNode);
