@@ -71,9 +71,14 @@ namespace PelvaZa.Core.Images.Win32.Msi
         {
             // The new value is written to the package first; the cached entry changes only after
             // Execute returns, so a throw leaves both unchanged.
-            using (View view = new View(_db, "UPDATE `Media` SET `Media`.`LastSequence` = '" + iLastSequence + "' WHERE `Media`.`DiskId` = " + m.DiskId))
+            using (View view = new View(_db, "UPDATE `Media` SET `Media`.`LastSequence` = ? WHERE `Media`.`DiskId` = ?"))
             {
-                view.Execute();
+                using (Record r = new Record(2))
+                {
+                    r.SetInt(1, iLastSequence);
+                    r.SetInt(2, m.DiskId);
+                    view.Execute(r);
+                }
             }
 
             m.LastSequence = iLastSequence;
