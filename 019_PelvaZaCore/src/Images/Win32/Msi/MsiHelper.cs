@@ -51,10 +51,14 @@ namespace PelvaZa.Core.Images.Win32.Msi
 		public override int Read(byte[] buffer, int offset, int iCount)
 		{
 			int iCount2=iCount;
+			byte[] target = offset == 0 ? buffer : new byte[iCount];
 			// iCount2 goes in as the buffer size and comes back as the number of bytes read.
-			// offset is not passed on, so reads always start filling at buffer[0].
-			if (MsiDll.MsiRecordReadStream(_r.Handle, _iField, buffer, ref iCount2) != 0)
+			// offset is not passed on, so with a nonzero offset the data is read into a separate
+			// array and then copied to buffer[offset].
+			if (MsiDll.MsiRecordReadStream(_r.Handle, _iField, target, ref iCount2) != 0)
 				throw new MsiException(MessageTable.StreamReadError);
+			if (target != buffer)
+				Array.Copy(target, 0, buffer, offset, iCount2);
 			// Position moves only by the bytes actually read. A return of 0 means the field is
 			// exhausted.
 			_lPos += iCount2;
@@ -235,9 +239,9 @@ namespace PelvaZa.Core.Images.Win32.Msi
 			}
 			set
 			{
-				// Only an existing row is updated. For an unknown key the statement changes no
-				// rows, yet the cache below still gains the key.
-				using (View v = new View(_db, "UPDATE `Property` SET `Property`.`Value` = ? WHERE `Property`.`Property` = ?"))
+				// An existing row is updated. For an unknown key a new row is inserted, and the
+				// cache below gains the key.
+				using (View v = new View(_db, _dictProperties.ContainsKey(sKey) ? "UPDATE `Property` SET `Property`.`Value` = ? WHERE `Property`.`Property` = ?" : "INSERT INTO `Property` (`Value`, `Property`) VALUES (?, ?)"))
 				{
 					using (Record r = new Record(2))
 					{
@@ -834,11 +838,18 @@ namespace PelvaZa.Core.Images.Win32.Msi
 			string szValue = new string('\0', 100);
 			int cchValue = 100;
 			int error;
-			if ((error = MsiDll.MsiSummaryInfoGetProperty(_iHandle, (int)property, ref puType, ref pValue, out pftValue, szValue, ref cchValue)) != 0)
+			error = MsiDll.MsiSummaryInfoGetProperty(_iHandle, (int)property, ref puType, ref pValue, out pftValue, szValue, ref cchValue);
+			if (error == MsiDll.ERROR_MORE_DATA)
+			{
+				cchValue++;
+				szValue = new string('\0', cchValue);
+				error = MsiDll.MsiSummaryInfoGetProperty(_iHandle, (int)property, ref puType, ref pValue, out pftValue, szValue, ref cchValue);
+			}
+			if (error != 0)
 				throw new MsiException(string.Format(MessageTable.GenericMSIFailureFormat, "SummaryInfoGetProperty"));
 
 			// Only VT_LPSTR is accepted. The result is cut at the first null character of the
-			// 100-character buffer.
+			// buffer.
 			if (puType != (uint)DataType.VT_LPSTR)
 				throw new MsiException(string.Format(MessageTable.GenericMsiWrongTypeFormat, "SummaryInfoGetProperty"));
 			return szValue.Remove(szValue.IndexOf('\0'));
