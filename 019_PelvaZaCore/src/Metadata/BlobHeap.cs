@@ -84,11 +84,11 @@ namespace PelvaZa.Core.Metadata
 		/// <value>The list of blobs.</value>
 		public IEnumerable Blobs
 		{
-			// This returns the blob-to-offset table itself, so enumerating it yields
-			// DictionaryEntry items in hash order, not offset order.
+			// This returns the list of blobs itself, so enumerating it yields
+			// byte arrays in offset order.
 			get
 			{
-				return(_hashBlobs);
+				return(_aabBlobs);
 			}
 		}
 		/// <summary>
