@@ -87,10 +87,11 @@ namespace PelvaZa.Core.Metadata
                 return _abResourceData;
             }
 
-            // Setting the data does not clear the cache flag or the parsed table.
+            // Setting the data marks it as cached; the parsed table is not changed.
             set
             {
                 _abResourceData = value;
+                _fResourceDataCached = true;
             }
         }
 
