@@ -197,6 +197,9 @@ namespace PelvaZa.Core.Metadata {
 		
 		public void Write(BlobHeap heapUS, StandAloneSig standalonesig, TypeSpecs typespecs, MethodSpecs methodspecs, BinaryWriter writer)
 		{
+			if (_fRequiresDelayLoad)
+				_LoadILBlock();
+
 			// Offsets must be current before the size and the exception data are computed.
 			_il.ComputeOffsets(new Hashtable(), null);
 
