@@ -36,6 +36,8 @@ namespace PelvaZa.Core.Metadata
       set
       {
         _memberref = value;
+        // Setting a reference clears any definition so the two never both apply.
+        _method = null;
       }
     }
     public Instantiation Instantiation
@@ -126,17 +128,16 @@ namespace PelvaZa.Core.Metadata
     }
 
     /// <summary>
-    /// Consistent with IsEquivalent: equal specs share a name and equivalent arguments. For a
-    /// MemberRef only the short Name is hashed, which still agrees because equal full names imply
-    /// equal names.
+    /// Consistent with IsEquivalent: equal specs share a name and equivalent arguments. The full
+    /// name is hashed for both a Method and a MemberRef.
     /// </summary>
     public override int GetHashCode()
     {
       int iHashCode = 0;
       if (_method != null)
         iHashCode += _method.FullName.GetHashCode();
-      else if (_memberref != null && _memberref.Name != null)
-        iHashCode += _memberref.Name.GetHashCode();
+      else if (_memberref != null && _memberref.FullName != null)
+        iHashCode += _memberref.FullName.GetHashCode();
 
       foreach (Type type in Instantiation.Params)
       {
