@@ -236,12 +236,14 @@ namespace PelvaZa.Core.Metadata
     protected uint _LocateNextRva(uint ulRva, ArrayList aMethodStarts)
     {
 
-      // BinarySearch returns a negative complement when ulRva is absent, and the loop then reads
-      // no match at that index. When present, the loop skips every equal entry to reach the first
-      // larger start; it reads past the end if ulRva is the last start.
+      // BinarySearch returns a negative complement when ulRva is absent, which is turned back into
+      // the index of the first larger start. When present, the loop skips every equal entry to reach
+      // the first larger start; zero is returned if no larger start exists.
       int i = aMethodStarts.BinarySearch(ulRva);
+      if (i < 0)
+        i = ~i;
       for (; i < aMethodStarts.Count && (uint)aMethodStarts[i] == ulRva; i++) ;
-      return (uint)aMethodStarts[i];
+      return i < aMethodStarts.Count ? (uint)aMethodStarts[i] : 0;
     }
 
 
