@@ -55,9 +55,9 @@ namespace PelvaZa.Core.Metadata
 					}
 				}
 
-				// Count is zero when the list start is zero; e.g. start 3, max 6 gives 4
-				// properties.
-				uint ulEventCount = (ulEventListStart == 0 ? 0 : ulMaxListRid - ulEventListStart + 1);
+				// Count is zero when the list start is zero or lies past the range end; e.g. start 3,
+				// max 6 gives 4 properties.
+				uint ulEventCount = (ulEventListStart == 0 || ulMaxListRid < ulEventListStart ? 0 : ulMaxListRid - ulEventListStart + 1);
 
 				// apply mapping data
 				cursorMap.Previous();
