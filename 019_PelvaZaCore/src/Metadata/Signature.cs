@@ -197,10 +197,8 @@ namespace PelvaZa.Core.Metadata
 				{
 					writer.Write((byte)0x41);
 				}
-				else
-				{
-					_paramlist[(int)i].Write(typespecs, writer);
-				}
+
+				_paramlist[(int)i].Write(typespecs, writer);
 			}
 		}
 		public bool IsEquivalent(Signature sig)
