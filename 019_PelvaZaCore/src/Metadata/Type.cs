@@ -195,9 +195,18 @@ namespace PelvaZa.Core.Metadata
             : this()
         {
             _eltype = type._eltype;
-            // Only the element type and, for wrapper kinds, a recursively cloned target type are
-            // copied. The TypeDef, TypeRef, index, signature, shape, generic arguments and
-            // modifiers are not carried over.
+            // The target type and generic arguments are cloned recursively; the TypeDef, TypeRef,
+            // name, index, signature, shape and modifiers are carried over as they are.
+            _typedef = type._typedef;
+            _typeref = type._typeref;
+            _sUnresolvedTypeName = type._sUnresolvedTypeName;
+            _ulIndex = type._ulIndex;
+            _sig = type._sig;
+            _shape = type._shape;
+            foreach (Type t in type._typelist)
+                _typelist.Add(new Type(t));
+            foreach (CustomMod custommod in type._custommods)
+                _custommods.Insert(custommod);
             if (type._eltype == ElementType.ElementTypes.Ptr ||
                 type._eltype == ElementType.ElementTypes.ByRef ||
                 type._eltype == ElementType.ElementTypes.Array ||
@@ -519,9 +528,9 @@ namespace PelvaZa.Core.Metadata
             {
                 case ElementType.ElementTypes.Class:
                 case ElementType.ElementTypes.ValueType:
-                    // When this side has an unresolved name, only the names are compared and
+                    // When either side has an unresolved name, only the names are compared and
                     // TypeDef and TypeRef are ignored.
-                    if (this.UnresolvedTypeName != null)
+                    if (this.UnresolvedTypeName != null || type.UnresolvedTypeName != null)
                         return this.UnresolvedTypeName == type.UnresolvedTypeName;
                     // A TypeDef and a TypeRef are equivalent when their full names match, which
                     // lets a reference match its definition.
@@ -534,25 +543,25 @@ namespace PelvaZa.Core.Metadata
                 case ElementType.ElementTypes.MVar:
                     return this.Index == type.Index;
                 case ElementType.ElementTypes.With:
-                    // Nested comparisons use the single-argument overload, so generic context is
-                    // not passed down into arguments or target types.
-                    if (!_type.IsEquivalent(type._type))
+                    // Nested comparisons pass the generic context down into arguments and target
+                    // types.
+                    if (!_type.IsEquivalent(type._type, typesClassThis, typesMethodThis, typesClass, typesMethod))
                         return false;
                     if (this.GenericParams.Count != type.GenericParams.Count)
                         return false;
                     for (int i = 0; i < this.GenericParams.Count; i++)
-                        if (!this.GenericParams[i].IsEquivalent(type.GenericParams[i]))
+                        if (!this.GenericParams[i].IsEquivalent(type.GenericParams[i], typesClassThis, typesMethodThis, typesClass, typesMethod))
                             return false;
                     return true;
                 case ElementType.ElementTypes.Ptr:
                 case ElementType.ElementTypes.ByRef:
-                    return _type.IsEquivalent(type._type);
+                    return _type.IsEquivalent(type._type, typesClassThis, typesMethodThis, typesClass, typesMethod);
                 case ElementType.ElementTypes.FnPtr:
                     return _sig.IsEquivalent(type._sig);
                 case ElementType.ElementTypes.Array:
-                    return _type.IsEquivalent(type._type) && _shape.IsEquivalent(type._shape);
+                    return _type.IsEquivalent(type._type, typesClassThis, typesMethodThis, typesClass, typesMethod) && _shape.IsEquivalent(type._shape);
                 case ElementType.ElementTypes.SzArray:
-                    return _type.IsEquivalent(type._type);
+                    return _type.IsEquivalent(type._type, typesClassThis, typesMethodThis, typesClass, typesMethod);
                 default:
                     return true;
             }
