@@ -703,7 +703,7 @@ namespace PelvaZa.Core.Metadata
          {
             if (m.Name == method.Name)
             {
-               if (m.MethodSig.IsEquivalent(method.MethodSig, typesClassThis, null, typesClass, typesMethod, fMatchingInterface))
+               if (m.MethodSig.IsEquivalent(method.MethodSig, typesClassThis, typesMethodThis, typesClass, typesMethod, fMatchingInterface))
                   return m;
             }
          }
