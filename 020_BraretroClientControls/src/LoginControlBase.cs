@@ -312,6 +312,12 @@ namespace Braretro.Client.Controls
 
 		void ActionButton_Click(object sender, RoutedEventArgs e)
 		{
+			if (_worker.IsBusy)
+			{
+				e.Handled = true;
+				return;
+			}
+
 			if (_DoValidation(true))
 			{
 				// Copy the values in so we don't worry about access conflicts when changing server URL below.
@@ -345,8 +351,8 @@ namespace Braretro.Client.Controls
 				}
 
 				_parent.Cursor = Cursors.Wait;
-				// The button stays disabled while the worker runs, so a second RunWorkerAsync
-				// cannot start on a busy worker.
+				// The button is disabled while the worker runs, and the busy check above keeps a
+				// second RunWorkerAsync from starting on a busy worker.
 				_parent.SetActionButtonEnabled(false);
 				_worker.RunWorkerAsync(new LoginArgs(uriServer, user, pw, null, true));
 			}
