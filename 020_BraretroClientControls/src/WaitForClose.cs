@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace Braretro.Client.Controls
 {
@@ -12,19 +13,39 @@ namespace Braretro.Client.Controls
         /// </summary>
         public WaitForClose(Window window)
         {
-            if(window.IsVisible)
+            if(window.Dispatcher.CheckAccess())
             {
-                _waitForClose = new AutoResetEvent(false);
+                if(window.IsVisible)
+                {
+                    _frame = new DispatcherFrame();
+                    window.Closed += _window_Closed;
+                    Dispatcher.PushFrame(_frame);
+                }
+                return;
+            }
+            _waitForClose = new AutoResetEvent(false);
+            bool visible = (bool)window.Dispatcher.Invoke(DispatcherPriority.Send, new Func<bool>(() =>
+            {
+                if(!window.IsVisible)
+                    return false;
                 window.Closed += _window_Closed;
+                return true;
+            }));
+            if(visible)
+            {
                 _waitForClose.WaitOne();
             }
         }
 
         private void _window_Closed(object sender, EventArgs e)
         {
-            _waitForClose.Set();
+            if(_frame != null)
+                _frame.Continue = false;
+            if(_waitForClose != null)
+                _waitForClose.Set();
         }
 
         private AutoResetEvent _waitForClose;
+        private DispatcherFrame _frame;
     }
 }
