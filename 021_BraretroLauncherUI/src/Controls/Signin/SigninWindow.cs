@@ -226,8 +226,18 @@ namespace Braretro.Launcher.UI.Controls.Signin
             _loginControl.Init(server, user, isAnonymous, _autoSigninAnonymous);
             // Set only after the in-progress flag is taken; EndSignIn() clears it again.
             _autoSignIn = true;
-            // Throws if server is not an absolute URI, and the in-progress flag then stays set.
-            _loginControl.SignIn(new Uri(server), user, password, ticket, rememberMe, notifyCallback);
+            // Throws if server is not an absolute URI, after releasing the in-progress flag.
+            Uri serverUri;
+            try
+            {
+                serverUri = new Uri(server);
+            }
+            catch
+            {
+                EndSignIn();
+                throw;
+            }
+            _loginControl.SignIn(serverUri, user, password, ticket, rememberMe, notifyCallback);
         }
 
         /// <summary>
