@@ -346,4 +346,19 @@ public class HubVerbTests
         Assert.True(code != 0, output);
         Assert.False(File.Exists(Path.Combine(hub.Local("a"), "repo", "images", hash + ".svm")), output);
     }
+
+    [Fact]
+    public void PushWithAnImageAccessKeyInBracesUploadsTheImage()
+    {
+        using var hub = new Hub();
+        var hash = hub.AddImage("users/alice/repos/tool", "1.0");
+        hub.Run("a", "login alice secret");
+        hub.Run("a", "pull alice/tool");
+
+        // the key goes to the sync tool as a --header value in its command line
+        var (code, output) = hub.Run("a", "push --TURBOIMAGEACCESS={3F2504E0-4F89-11D3-9A0C-0305E82C3301} alice/tool alice/copy:2.0");
+
+        Assert.True(code == 0, output);
+        Assert.True(File.Exists(Path.Combine(hub.Folder, "users", "alice", "repos", "copy", "images", hash + ".svm")), output);
+    }
 }
