@@ -148,6 +148,11 @@ namespace Braretro.Cmd
                                             _shown = true;
                                             return;
                                         }
+                                        else if (DateTime.UtcNow - pidTime.Value > TimeSpan.FromMinutes(2) || p.HasExited)
+                                        {
+                                            LogManager.Current.Trace(LogManager.TraceLevel.Warning, "Giving up on ShowWindow pid: {0}, reason: Taking too long for main window handle and being idle.", pidTime.Key);
+                                            removedPids.Add(pidTime.Key);
+                                        }
                                     }
                                     else
                                     {
