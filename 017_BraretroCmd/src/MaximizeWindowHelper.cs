@@ -27,10 +27,11 @@ namespace Braretro.Cmd
         static Thread s_thread = new Thread(_ThreadCallback);
         static object s_lock = new object();
         static Dictionary<int, DateTime> s_tblPids = new Dictionary<int, DateTime>();
+        static bool s_maximized;
 
         /// <summary>
         /// Safe to call from any thread; a pid is queued once, keeping its first timestamp, and the
-        /// worker thread starts only on the first call.
+        /// worker thread starts on the first call, and again once it has given up every pid.
         /// </summary>
         public static void TryMaximize(int pid)
         {
@@ -38,6 +39,8 @@ namespace Braretro.Cmd
             {
                 if (!s_tblPids.ContainsKey(pid))
                     s_tblPids.Add(pid, DateTime.UtcNow);
+                if ((s_thread.ThreadState & System.Threading.ThreadState.Stopped) != 0 && !s_maximized)
+                    s_thread = new Thread(_ThreadCallback);
                 if (s_thread.ThreadState == System.Threading.ThreadState.Unstarted)
                     s_thread.Start();
             }
@@ -45,7 +48,7 @@ namespace Braretro.Cmd
 
         /// <summary>
         /// Polls every 200 ms until the first window is maximized or every pid is given up; it then
-        /// exits and the thread cannot be started again.
+        /// exits, and after a maximize the thread is not started again.
         /// </summary>
         static void _ThreadCallback(object ignore)
         {
@@ -78,6 +81,7 @@ namespace Braretro.Cmd
                                     {
                                         ShowWindowAsync(proc.MainWindowHandle, SW_MAXIMIZE);
                                         // DONE!!
+                                        s_maximized = true;
                                         return;
                                     }
                                     else if (DateTime.UtcNow - kvp.Value > TimeSpan.FromSeconds(2 * 60)
