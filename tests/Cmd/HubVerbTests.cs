@@ -361,4 +361,17 @@ public class HubVerbTests
         Assert.True(code == 0, output);
         Assert.True(File.Exists(Path.Combine(hub.Folder, "users", "alice", "repos", "copy", "images", hash + ".svm")), output);
     }
+
+    [Fact]
+    public void AnRpcVerbEndsWhileTheEventEndpointKeepsAnswering503()
+    {
+        using var hub = new Hub();
+        hub.Run("a", "login alice secret");
+        using var events = new Braretro.Tests.Shared.TestHttpServer((ctx, n) => { ctx.Response.StatusCode = 503; ctx.Response.Close(); });
+
+        var (code, output) = PullTests.Braretro(hub.Local("a"), events.Root, "version --format=rpc");
+
+        Assert.True(code == 0, output);
+        lock (events.Requests) Assert.Contains(events.Requests, r => r.StartsWith("POST /events/sessions/"));
+    }
 }
