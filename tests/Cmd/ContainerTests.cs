@@ -307,4 +307,14 @@ public class ContainerTests : IClassFixture<ContainerRoot>
 
         Assert.Matches(@"Blocked sources:\s+http://twice\.example", _root.Run("config"));
     }
+
+    [Fact]
+    public void CopyiOfAFullHashThatSeveralNamesShareCopiesTheImage()
+    {
+        var hash = Regex.Match(_root.Run("images"), @"([0-9a-f]{8})\s+test/app").Groups[1].Value;
+        var full = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(_root.Root, "repo", "images"), hash + "*.svm").Single());
+
+        _root.Run("copyi " + full + " test/byhash"); // peltelor/base, peltelor/clean and test/app hold it
+        Assert.Matches(hash + @"\s+test/byhash", _root.Run("images"));
+    }
 }
