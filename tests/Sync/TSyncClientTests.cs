@@ -97,4 +97,21 @@ public class TSyncClientTests
         ms.Position = 0;
         Assert.Equal(65, ContentDescription.FromStream(ms).Length);
     }
+
+    sealed class Trickle : MemoryStream
+    {
+        public Trickle(byte[] b) : base(b) { }
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
+    }
+
+    [Fact]
+    public void RecordsAreReadWholeFromAStreamThatGivesAFewBytesPerRead()
+    {
+        var ms = new MemoryStream();
+        BeginStream.Current.WriteStream(ms);
+        new ContentEnvelope("a", ContentDescription.Empty, ContentEnvelopeFlags.None).WriteStream(ms);
+        EndOfStream.Current.WriteStream(ms);
+        var read = Binary.ReadStream(new Trickle(ms.ToArray()));
+        Assert.Equal("a", Assert.IsType<ContentEnvelope>(Assert.Single(read)).RelativePath);
+    }
 }
