@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -38,6 +40,20 @@ public class ImagesTests
         {
             icon.CreateIcoFile(ms);
             Assert.Equal(File.ReadAllBytes(Path.Combine(OutDir, "app.ico")), ms.ToArray());
+        }
+    }
+
+    [Fact]
+    public void A16PixelWideBitmapKeepsItsTransparentPixelInItsMaskRow()
+    {
+        using (var bmp = new Bitmap(16, 2, PixelFormat.Format32bppArgb))
+        {
+            using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Black);
+            bmp.SetPixel(0, 0, Color.Transparent);
+            byte[] data = ((ResourceEntry)Converter.BitmapToIcon(bmp).Icons[0].ResourceTable.IdEntries[0]).Data;
+            // 40-byte header, 16 x 2 pixels of 4 bytes, then mask rows of 2 bytes padded to 4,
+            // bottom row first: the top row's first pixel (transparent) is bit 7 of byte 4.
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 0x80, 0, 0, 0 }, data.Skip(40 + 128).ToArray());
         }
     }
 }
