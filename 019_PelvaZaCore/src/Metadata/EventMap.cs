@@ -37,7 +37,7 @@ namespace PelvaZa.Core.Metadata
                 }
                 // A start of 3 with a next start of 7 gives last rid 6 and count 4. A start of 0
                 // means no events.
-                ulEventCount = ulEventListStart == 0 ? 0 : ulEventCount-ulEventListStart+1;
+                ulEventCount = ulEventListStart == 0 || ulEventCount < ulEventListStart ? 0 : ulEventCount-ulEventListStart+1;
                 cursorEventMap.Previous();
 
                 _ApplyEventMapEntry(assembly, cursorEvent, cursorEventMap, cursorEventPtr, reader.StringsHeap, ulEventListStart, ulEventCount);
