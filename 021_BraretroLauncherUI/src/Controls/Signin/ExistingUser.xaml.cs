@@ -36,8 +36,9 @@ namespace Braretro.Launcher.UI.Controls.Signin
         void ExistingUser_Loaded(object sender, RoutedEventArgs e)
         {
             // An anonymous user is signed in again without asking, unless the window was told not to.
-            if (_isAnonymous && _autoSigninAnonymous && _window.StartSignIn())
-                SignIn(new Uri(server.Text), null, null, null, false, null);
+            Uri uri;
+            if (_isAnonymous && _autoSigninAnonymous && Uri.TryCreate(server.Text, UriKind.Absolute, out uri) && _window.StartSignIn())
+                SignIn(uri, null, null, null, false, null);
             else
                 user.Focus();
         }
