@@ -9,7 +9,7 @@ using TelvoVex.Common.Logging;
 namespace TelvoVex.UI.Debugger.Containers
 {
 	/// <summary>
-	/// Interaction logic for ContainerDocument.xaml
+	/// Interaction logic for ContainerDocument.SessionLogs.xaml
 	/// </summary>
 	public partial class ContainerDocument : UserControl, IDocumentControl
 	{
