@@ -16,7 +16,7 @@ namespace TelvoVex.UI.Debugger.Logs
     using TelvoVex.UI.Debugger.TextEditor;
 
     /// <summary>
-    /// Interaction logic for ProcessLogDocument.xaml
+    /// Interaction logic for ProcessLogDocument.Truncation.xaml
     /// </summary>
     public partial class ProcessLogDocument : System.Windows.Controls.UserControl, IDocumentControl
     {
