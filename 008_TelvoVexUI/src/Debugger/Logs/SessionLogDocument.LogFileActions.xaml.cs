@@ -16,7 +16,7 @@ using TelvoVex.UI.Debugger.Search;
 namespace TelvoVex.UI.Debugger.Logs
 {
     /// <summary>
-    /// Interaction logic for SessionLogDocument.xaml
+    /// Interaction logic for SessionLogDocument.LogFileActions.xaml
     /// </summary>
     public partial class SessionLogDocument : UserControl, IDocumentControl
     {
