@@ -12,7 +12,7 @@ namespace TelvoVex.UI.EditorPanel.Desktop {
 	using PelvaZa.Config;
 
 	/// <summary>
-	/// Interaction logic for ShortcutPanelControl.xaml
+	/// Interaction logic for ShortcutPanelControl.LayerShortcuts.xaml
 	/// </summary>
 	public partial class ShortcutPanelControl : UserControl {
 		/// <summary>
