@@ -381,10 +381,10 @@ namespace TelvoVex.UI.Debugger
 
             // Tabs are bound to the document collection, so moving the item there reorders the
             // tabs. The dragged tab takes the target's index and the tabs in between shift by one.
-            int ss = _workspace.Documents.IndexOf((IDocumentControl)source.Content);
-            int tt = _workspace.Documents.IndexOf((IDocumentControl)target.Content);
+            int sourceIndex = _workspace.Documents.IndexOf((IDocumentControl)source.Content);
+            int targetIndex = _workspace.Documents.IndexOf((IDocumentControl)target.Content);
 
-            _workspace.Documents.Move(ss, tt);
+            _workspace.Documents.Move(sourceIndex, targetIndex);
         }
 
         private IDocumentControl _GetDocForTabContextMenu(MenuItem menuItem)
@@ -615,14 +615,12 @@ namespace TelvoVex.UI.Debugger
                     // Each side is filtered to its own thread, then the filtered file, not the raw
                     // log, is normalized. The "tid" + ID tag names both steps.
                     string filePath = LogsUtil.GenerateFilteredLogFile(logFile.Path, "tid" + leftTid, FilterRules.CreateThreadRules(leftTid), cancelToken);
-                    string normPath = LogsUtil.GenerateNormalizedLogFile(this, filePath, "tid" + leftTid, null, cancelToken);
-                    return normPath;
+                    return LogsUtil.GenerateNormalizedLogFile(this, filePath, "tid" + leftTid, null, cancelToken);
                 },
                 (logFile, cancelToken) =>
                 {
                     string filePath = LogsUtil.GenerateFilteredLogFile(logFile.Path, "tid" + rightTid, FilterRules.CreateThreadRules(rightTid), cancelToken);
-                    string normPath = LogsUtil.GenerateNormalizedLogFile(this, filePath, "tid" + rightTid, null, cancelToken);
-                    return normPath;
+                    return LogsUtil.GenerateNormalizedLogFile(this, filePath, "tid" + rightTid, null, cancelToken);
                 });
         }
 
@@ -636,14 +634,12 @@ namespace TelvoVex.UI.Debugger
                 (logFile, cancelToken) =>
                 {
                     string filteredPath = LogsUtil.GenerateFilteredLogFile(logFile.Path, filterName, filters, cancelToken);
-                    string normPath = LogsUtil.GenerateNormalizedLogFile(this, filteredPath, filterName, null, cancelToken);
-                    return normPath;
+                    return LogsUtil.GenerateNormalizedLogFile(this, filteredPath, filterName, null, cancelToken);
                 },
                 (logFile, cancelToken) =>
                 {
                     string filteredPath = LogsUtil.GenerateFilteredLogFile(logFile.Path, filterName, filters, cancelToken);
-                    string normPath = LogsUtil.GenerateNormalizedLogFile(this, filteredPath, filterName, null, cancelToken);
-                    return normPath;
+                    return LogsUtil.GenerateNormalizedLogFile(this, filteredPath, filterName, null, cancelToken);
                 });
         }
 
