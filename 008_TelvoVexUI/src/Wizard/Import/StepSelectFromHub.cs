@@ -40,18 +40,18 @@ namespace TelvoVex.UI.Wizard.Import
       // Builds RepoImageId as owner/name:version, for example "acme/tools:1.2".
       if (this._selection.SelectedRepo == null)
         return WizardPageResult.Fail;
-      ((ImportWizard) this._wizard).RepoImageId = string.Format("{0}/{1}:{2}", (object) this._selection.SelectedRepo.Owner, (object) this._selection.SelectedRepo.Name, (object) this._selection.SelectedVersion);
+      ((ImportWizard) this._wizard).RepoImageId = string.Format("{0}/{1}:{2}", this._selection.SelectedRepo.Owner, this._selection.SelectedRepo.Name, this._selection.SelectedVersion);
       return WizardPageResult.Ok;
     }
 
     private void _SetServerLoginLinkText(StudioCredential creds)
     {
-      const string cc = "change";
-      this.serverLink.Text = string.Format("Select the repo to import from {0} ({1}).", (object) creds.Server.Domain.Host, (object) cc);
+      const string linkText = "change";
+      this.serverLink.Text = string.Format("Select the repo to import from {0} ({1}).", creds.Server.Domain.Host, linkText);
       // LastIndexOf puts the link on the trailing "change" even when the host name contains that
       // word, such as "change.example".
-      var linkLen = this.serverLink.Text.LastIndexOf(cc);
-      this.serverLink.LinkArea = new LinkArea(linkLen, cc.Length);
+      var linkStart = this.serverLink.Text.LastIndexOf(linkText);
+      this.serverLink.LinkArea = new LinkArea(linkStart, linkText.Length);
     }
 
     private void _selection_SelectionChanged(object sender, EventArgs e)
@@ -70,13 +70,13 @@ namespace TelvoVex.UI.Wizard.Import
     {
       // The current credentials are saved and then cleared before asking for a new login. They are
       // restored if no new login is given.
-      var cc = LoginManager.GetCredentials();
+      var savedCredentials = LoginManager.GetCredentials();
 
       LoginManager.Remember(null);
       var creds = LoginControl.TryGetLogin(this._wizard.WizardForm, null);
       if (creds == null)
       {
-        LoginManager.Remember(cc);
+        LoginManager.Remember(savedCredentials);
         return;
       }
 
