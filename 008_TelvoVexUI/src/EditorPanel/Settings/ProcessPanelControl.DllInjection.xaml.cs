@@ -74,7 +74,7 @@ public partial class ProcessPanelControl : UserControl
                 // The specific directory is shown even when another option is chosen; the box is
                 // then only disabled.
                 this.textBoxStartDir.Text = this._configApp.Config.WorkingDirectory.SpecificDirectory;
-                this.comboBoxAppType.SelectedItem = (object)this._configApp.Config.VirtualMachine.SubSystem;
+                this.comboBoxAppType.SelectedItem = this._configApp.Config.VirtualMachine.SubSystem;
                 try
                 {
                     // The handler is detached while the item list changes, because removing or
@@ -85,12 +85,12 @@ public partial class ProcessPanelControl : UserControl
                     // removed, so the user cannot pick it here.
                     if (this._configApp.Config.VirtualMachine.TargetArchitecture == PelvaZa.Config.TargetArchitecture.x64)
                     {
-                        if (!this.comboBoxTargetArchitecture.Items.Contains((object)PelvaZa.Config.TargetArchitecture.x64))
-                            this.comboBoxTargetArchitecture.Items.Add((object)PelvaZa.Config.TargetArchitecture.x64);
+                        if (!this.comboBoxTargetArchitecture.Items.Contains(PelvaZa.Config.TargetArchitecture.x64))
+                            this.comboBoxTargetArchitecture.Items.Add(PelvaZa.Config.TargetArchitecture.x64);
                     }
                     else
-                        this.comboBoxTargetArchitecture.Items.Remove((object)PelvaZa.Config.TargetArchitecture.x64);
-                    this.comboBoxTargetArchitecture.SelectedItem = (object)this._configApp.Config.VirtualMachine.TargetArchitecture;
+                        this.comboBoxTargetArchitecture.Items.Remove(PelvaZa.Config.TargetArchitecture.x64);
+                    this.comboBoxTargetArchitecture.SelectedItem = this._configApp.Config.VirtualMachine.TargetArchitecture;
                 }
                 finally
                 {
@@ -111,7 +111,7 @@ public partial class ProcessPanelControl : UserControl
                     // Detached so that setting the selection from the config does not write a
                     // requirement back.
                     this.comboBoxMinOSVer.SelectionChanged -= new SelectionChangedEventHandler(this.ComboBoxMinOSVer_SelectionChanged);
-                    bool flag = false;
+                    bool osSelected = false;
                     // The first MinOsVer requirement that maps to an OS value decides the
                     // selection; requirements of that type that do not map are skipped.
                     foreach (PelvaZa.Config.Requirements.Requirement requirement in this._configApp.Config.Requirements.RequirementList)
@@ -121,8 +121,8 @@ public partial class ProcessPanelControl : UserControl
                             PelvaZa.Config.LayerOSCondition.OSValue? forRequirement = PelvaZa.Config.Requirements.Requirement.GetOSForRequirement(requirement);
                             if (forRequirement.HasValue)
                             {
-                                flag = true;
-                                this.comboBoxMinOSVer.SelectedItem = (object)(PelvaZa.Config.LayerOSCondition.OSValueItem)forRequirement.Value;
+                                osSelected = true;
+                                this.comboBoxMinOSVer.SelectedItem = (PelvaZa.Config.LayerOSCondition.OSValueItem)forRequirement.Value;
                                 break;
                             }
                         }
@@ -130,7 +130,7 @@ public partial class ProcessPanelControl : UserControl
                     // With no usable requirement the first item is shown;
                     // ComboBoxMinOSVer_SelectionChanged removes the requirement when the selection
                     // is not an OSValueItem.
-                    if (!flag)
+                    if (!osSelected)
                         this.comboBoxMinOSVer.SelectedIndex = 0;
                 }
                 finally
@@ -209,14 +209,14 @@ public partial class ProcessPanelControl : UserControl
     private void CheckBoxCompress_CheckChanged(object sender, RoutedEventArgs e) {
         if (this._refreshing)
             return;
-        bool flag = this.checkBoxCompress.IsChecked.GetValueOrDefault(false);
+        bool compress = this.checkBoxCompress.IsChecked.GetValueOrDefault(false);
         // Only enabling compression asks for confirmation; disabling is applied directly. On No,
         // unchecking re-enters this handler with false, which stores false, so the config never
         // keeps true.
-        if (flag && MessageBox.Show("Enabling this setting will decrease container performance. Do you want to continue?", CommonSettings.ProductNameFlavored, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+        if (compress && MessageBox.Show("Enabling this setting will decrease container performance. Do you want to continue?", CommonSettings.ProductNameFlavored, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             this.checkBoxCompress.IsChecked = new bool?(false);
         else {
-            this._configApp.Config.VirtualMachine.CompressPayload = flag;
+            this._configApp.Config.VirtualMachine.CompressPayload = compress;
             this._configApp.RefreshTitle();
         }
     }
