@@ -19,10 +19,10 @@ namespace TelvoVex.UI.Debugger.Logs
 
         private static string _ResolveFlags(uint flags, ulong flagsEx)
         {
-            List<ConfigStreamerBinary.VmFlag> flgs;
-            List<ConfigStreamerBinary.VmFlagEx> flgsEx;
+            List<ConfigStreamerBinary.VmFlag> flagList;
+            List<ConfigStreamerBinary.VmFlagEx> flagExList;
 
-            LogsUtil.ResolveVmFlags(flags, flagsEx, out flgs, out flgsEx);
+            LogsUtil.ResolveVmFlags(flags, flagsEx, out flagList, out flagExList);
 
             var lines = new List<string>();
             // The header prints the raw mask unpadded, so the flags listed below can be checked
@@ -30,7 +30,7 @@ namespace TelvoVex.UI.Debugger.Logs
             lines.Add(string.Format("VM Settings Flags: 0x{0:X}", flags));
             // X8 pads to the eight hex digits of a uint, so flag values line up; for example, 0x10
             // prints as 00000010.
-            flgs.ForEach(f => lines.Add(string.Format("{0} - {1}", ((uint)f).ToString("X8"), f.ToString())));
+            flagList.ForEach(f => lines.Add(string.Format("{0} - {1}", ((uint)f).ToString("X8"), f.ToString())));
 
             // The empty entry becomes a blank line between the two sections after the join.
             lines.Add(string.Empty);
@@ -38,7 +38,7 @@ namespace TelvoVex.UI.Debugger.Logs
             lines.Add(string.Format("VM Extended Settings Flags: 0x{0:X}", flagsEx));
             // X16 pads to the sixteen hex digits of a ulong, matching the width of the extended
             // flag type.
-            flgsEx.ForEach(f => lines.Add(string.Format("{0} - {1}", ((ulong)f).ToString("X16"), f.ToString())));
+            flagExList.ForEach(f => lines.Add(string.Format("{0} - {1}", ((ulong)f).ToString("X16"), f.ToString())));
 
             return string.Join("\n", lines);
         }
