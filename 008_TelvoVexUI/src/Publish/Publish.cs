@@ -130,9 +130,9 @@ namespace TelvoVex.UI.Publish {
       bool success = false;
       // This flag is set for the whole build so the temporary edits below happen with it on. The
       // finally block restores the saved value after the layers and paths are put back.
-      bool sc = _app.Config.SuspendChanged;
+      bool suspendChangedAtStart = _app.Config.SuspendChanged;
       _app.Config.SuspendChanged = true;
-      ProjectTypeEnum pt = _app.Config.ProjectType;
+      ProjectTypeEnum projectTypeAtStart = _app.Config.ProjectType;
       string pathAtStart = _app.Config.OutputLocation;
       string outputFileAtStart = _app.Config.OutputFile;
       // store the active layer so it can be restored afterwards
@@ -228,10 +228,10 @@ namespace TelvoVex.UI.Publish {
         // Set the active layer only after every layer has been re-added, because it is looked up
         // by name.
         _app.Config.Layers.SetActiveLayer(activeLayerName);
-        _app.Config.ProjectType = pt;
+        _app.Config.ProjectType = projectTypeAtStart;
         _app.Config.OutputLocation = pathAtStart;
         _app.Config.OutputFile = outputFileAtStart;
-        _app.Config.SuspendChanged = sc;
+        _app.Config.SuspendChanged = suspendChangedAtStart;
         // Trigger an event to update the UI
         _app.RefreshGuiState();
       }
