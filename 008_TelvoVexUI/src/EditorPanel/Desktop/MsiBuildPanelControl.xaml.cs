@@ -226,29 +226,29 @@ namespace TelvoVex.UI.EditorPanel.Desktop
 			// If we change the product name or company name, we update the
 			// app folder by default.  No biggie if the user changes it later.
 			// Basically, trigger the change...
-			var s1 = _CleanFilename(textCompanyName.Text);
-			var s2 = _CleanFilename(textProductName.Text);
+			var companyFolder = _CleanFilename(textCompanyName.Text);
+			var productFolder = _CleanFilename(textProductName.Text);
 
 			// If we have a product version, let's append it to the folder name
 			if (!string.IsNullOrEmpty(textProductVersion.Text))
 			{
-				s2 = string.Format(TelvoVex.UI.Resources.MsiProductNameFolderFormat, s2, textProductVersion.Text);
+				productFolder = string.Format(TelvoVex.UI.Resources.MsiProductNameFolderFormat, productFolder, textProductVersion.Text);
 			}
 
 			// Each part is skipped when empty. Company "Foo", product "Bar" gives "Foo\Bar" with
 			// the version added through the format string. Setting Text fires
 			// TextAppFolder_TextChanged, which stores it, so a hand-edited folder is replaced.
-			if (string.IsNullOrEmpty(s1))
+			if (string.IsNullOrEmpty(companyFolder))
 			{
-				textAppFolder.Text = s2;
+				textAppFolder.Text = productFolder;
 			}
-			else if (string.IsNullOrEmpty(s2))
+			else if (string.IsNullOrEmpty(productFolder))
 			{
-				textAppFolder.Text = s1;
+				textAppFolder.Text = companyFolder;
 			}
 			else
 			{
-				textAppFolder.Text = Path.Combine(s1, s2);
+				textAppFolder.Text = Path.Combine(companyFolder, productFolder);
 			}
 		}
 
