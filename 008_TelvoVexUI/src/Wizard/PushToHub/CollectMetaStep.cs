@@ -111,10 +111,10 @@ namespace TelvoVex.UI.Wizard.PushToHub
                         }
                     };
 
-                    IAsyncResult result1 = action.BeginInvoke(null, null);
-                    form.AsyncResult = result1;
+                    IAsyncResult asyncResult = action.BeginInvoke(null, null);
+                    form.AsyncResult = asyncResult;
                     form.ShowDialog(ParentForm);
-                    action.EndInvoke(result1);
+                    action.EndInvoke(asyncResult);
                 }
 
                 // Null or empty means no conflicts. Answering No returns Fail, which keeps the
