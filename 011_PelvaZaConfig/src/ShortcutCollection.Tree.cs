@@ -159,21 +159,21 @@ namespace PelvaZa.Config
           case "@DESKTOP@":
           case "@DESKTOPCOMMON@":
           case Desktop:
-            parent = _listShortcuts[0];
+            parent = _listShortcuts[DesktopIndex];
             iStartIndex = 1;
             break;
 
           case "@PROGRAMS@":
           case "@PROGRAMSCOMMON@":
           case ProgramsMenu:
-            parent = _listShortcuts[1];
+            parent = _listShortcuts[ProgramsMenuIndex];
             iStartIndex = 1;
             break;
 
           case "@SENDTO@":
           case "@SENDTOCOMMON@":
           case SendTo:
-            parent = _listShortcuts[2];
+            parent = _listShortcuts[SendToIndex];
             iStartIndex = 1;
             break;
 
@@ -187,15 +187,15 @@ namespace PelvaZa.Config
               switch (asPath[1])
               {
                 case Desktop:
-                  parent = _listShortcuts[0];
+                  parent = _listShortcuts[DesktopIndex];
                   break;
 
                 case ProgramsMenu:
-                  parent = _listShortcuts[1];
+                  parent = _listShortcuts[ProgramsMenuIndex];
                   break;
 
                 case SendTo:
-                  parent = _listShortcuts[2];
+                  parent = _listShortcuts[SendToIndex];
                   break;
 
                 default:
