@@ -324,11 +324,11 @@ namespace PelvaZa.Config {
 		}
 
 		public Shim Add(string sDllSourcePath, string sOnInitParam, OSArchitecture? arch, Shim.ShimType type) {
-			var cod = new Shim(this, sDllSourcePath, sOnInitParam, arch, type);
-			_shims.Add(cod);
+			var shim = new Shim(this, sDllSourcePath, sOnInitParam, arch, type);
+			_shims.Add(shim);
 			MarkChanged();
 
-			return cod;
+			return shim;
 		}
 
 		public void Clear() {
