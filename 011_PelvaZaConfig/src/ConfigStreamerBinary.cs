@@ -1530,7 +1530,7 @@ namespace PelvaZa.Config
                     bool fAvailableLimitEnabled = _config.VirtualMachine.MinimumSandboxSpaceAvail >= 0;
                     int dwMinimumSandboxSpaceAvail = _config.VirtualMachine.MinimumSandboxSpaceAvail;
 
-                    stmEncrypted.Write((uint)uiFlags);
+                    stmEncrypted.Write(uiFlags);
                     stmEncrypted.Write(ConfigSettings.BrandingTextColor);
                     stmEncrypted.Write(_config.VirtualMachine.SandboxLocation);
                     stmEncrypted.Write(_config.WorkingDirectory.SpecificDirectory);

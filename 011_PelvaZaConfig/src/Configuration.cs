@@ -1131,7 +1131,7 @@ namespace PelvaZa.Config
                 if (s == "..") al.RemoveAt(al.Count - 1);
                 else if (s != ".") al.Add(s);
             }
-            StringBuilder sb = new StringBuilder((string)al[0]);
+            StringBuilder sb = new StringBuilder(al[0]);
 
             for (int i = 1; i < al.Count; i++)
             {

@@ -101,19 +101,19 @@ namespace PelvaZa.Config
                     {
                         if (reader.Name == "Runtime")
                         {
-                            string sName = (string)reader.GetAttribute("name");
+                            string sName = reader.GetAttribute("name");
                             // Enum.Parse ignores case here; a missing or unknown platform throws.
-                            PackagePlatform platform = (PackagePlatform)Enum.Parse(typeof(PackagePlatform), (string)reader.GetAttribute("platform"), true);
-                            string sVersion = (string)reader.GetAttribute("version");
+                            PackagePlatform platform = (PackagePlatform)Enum.Parse(typeof(PackagePlatform), reader.GetAttribute("platform"), true);
+                            string sVersion = reader.GetAttribute("version");
 
                             _runtime = PackageDescription.GetPackageDescription(sName, platform, sVersion);
                         }
                         else if (reader.Name == "Settings")
                         {
-                            string sStartupType = (string)reader.GetAttribute("startupType");
-                            _sClassPath = (string)reader.GetAttribute("classpath");
-                            _sOptions = (string)reader.GetAttribute("options");
-                            _sStartup = (string)reader.GetAttribute("startup");
+                            string sStartupType = reader.GetAttribute("startupType");
+                            _sClassPath = reader.GetAttribute("classpath");
+                            _sOptions = reader.GetAttribute("options");
+                            _sStartup = reader.GetAttribute("startup");
                             // A missing startupType throws; the attributes read before it have
                             // already been assigned by then.
                             _startFileType = (JavaStartupType)Enum.Parse(typeof(JavaStartupType), sStartupType, true);

@@ -268,7 +268,7 @@ namespace PelvaZa.Config
             if (!_props.ContainsKey(key))
                 return null;
 
-            return (string)_props[key];
+            return _props[key];
         }
     }
 

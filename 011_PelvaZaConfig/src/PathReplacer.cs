@@ -638,7 +638,7 @@ namespace PelvaZa.Config
                 lastIndex = match.Index + match.Length;
 
                 // Trim the trailing whitespace off the match
-                string originalMatch = oldPath.Substring(index, (int)match.Length);
+                string originalMatch = oldPath.Substring(index, match.Length);
                 Match mWhitespace = _regexTrailingWhitespace.Match(originalMatch);
                 string strTrailingWhitespace = string.Empty;
                 if (mWhitespace.Success)
@@ -697,7 +697,7 @@ namespace PelvaZa.Config
                     if (iTruncated != -1)
                     {
                         // All these path pieces should be placed in front of what was previously chopped off.
-                        trailingDebrisFromGetLongPathName.Insert(0, (string)originalMatch.Substring(iTruncated, originalMatch.Length - iTruncated));
+                        trailingDebrisFromGetLongPathName.Insert(0, originalMatch.Substring(iTruncated, originalMatch.Length - iTruncated));
                         checkPath = checkPath.Substring(0, checkPath.Length - (checkPath.Length - iTruncated));
                         originalMatch = originalMatch.Substring(0, originalMatch.Length - (originalMatch.Length - iTruncated));
                         originalMatchCollapsed = originalMatchCollapsed.Substring(0, originalMatchCollapsed.Length - (originalMatchCollapsed.Length - iTruncated));
@@ -706,7 +706,7 @@ namespace PelvaZa.Config
                     {
                         // No separator left: the whole match becomes debris, checkPath becomes
                         // empty, and the loop ends once the lookup fails on the empty string.
-                        trailingDebrisFromGetLongPathName.Insert(0, (string)originalMatch);
+                        trailingDebrisFromGetLongPathName.Insert(0, originalMatch);
                         checkPath = string.Empty;
                         originalMatchCollapsed = string.Empty;
                         originalMatch = string.Empty;
