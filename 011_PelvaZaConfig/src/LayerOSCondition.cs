@@ -196,8 +196,7 @@ namespace PelvaZa.Config
 
             public static explicit operator OSValueItem(OSValue os)
             {
-                OSValueItem osValue = new OSValueItem(os);
-                return osValue;
+                return new OSValueItem(os);
             }
 
             public override string ToString()
