@@ -268,7 +268,7 @@ namespace PelvaZa.Config {
             _config.MarkChanged();
         }
 
-        public StartupFile(Configuration config, string sFullPath, string sTag, string sCommandLine, bool fDefault, TargetArchitecture architectue = TargetArchitecture.AnyCpu)
+        public StartupFile(Configuration config, string sFullPath, string sTag, string sCommandLine, bool fDefault, TargetArchitecture architecture = TargetArchitecture.AnyCpu)
             : this(config)
         {
             // FullPath goes through its setter so that Name and Dir are derived. The other fields
@@ -277,7 +277,7 @@ namespace PelvaZa.Config {
             _sTag = sTag;
             _sCommandLine = sCommandLine;
             _fDefault = fDefault;
-            _eArchitecture = architectue;
+            _eArchitecture = architecture;
         }
 
         public void ClearReferences()
