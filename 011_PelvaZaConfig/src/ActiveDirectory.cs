@@ -18,7 +18,7 @@ namespace PelvaZa.Config
         /// Caption, domain permissions and group permissions joined by semicolons. For example,
         /// caption "AD" with domain "r" and group "rw" gives "AD;r;rw".
         /// </summary>
-        private const string c_sOnIntializeParameterFormat = "{0};{1};{2}";
+        private const string c_sOnInitializeParameterFormat = "{0};{1};{2}";
         #endregion
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace PelvaZa.Config
             // For the string to read back through FromShimParameter, the caption and domain
             // permissions must contain no semicolon. The group value may contain one, because it
             // takes everything after the second semicolon.
-            return string.Format(c_sOnIntializeParameterFormat, sCaption, _sDomainPermissions, _sGroupPermissions);
+            return string.Format(c_sOnInitializeParameterFormat, sCaption, _sDomainPermissions, _sGroupPermissions);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace Braretro.Common.Config
         /// Caption, domains, groups. Example: "App", "corp", "Admins" gives "App;corp;Admins",
         /// which FromShimParameter splits back.
         /// </summary>
-        private const string c_sOnIntializeParameterFormat = "{0};{1};{2}";
+        private const string c_sOnInitializeParameterFormat = "{0};{1};{2}";
 
         private readonly Configuration _config;
         private string _sDomainPermissions;
@@ -98,7 +98,7 @@ namespace Braretro.Common.Config
 
             // The caption must not contain ';'. FromShimParameter takes the first two semicolons
             // as slot boundaries, so only the group slot may hold further semicolons.
-            return String.Format(c_sOnIntializeParameterFormat,
+            return String.Format(c_sOnInitializeParameterFormat,
                 sCaption, _sDomainPermissions, _sGroupPermissions);
         }
 
