@@ -83,7 +83,7 @@ namespace TelvoVex.UI {
 
             // Merging happens only when requested and the configuration has external dependencies.
             // It then requires a hub login.
-            bool mergeBraretroDependencies = mergeBraretroDependenciesIf && app.Config.Dependencies.HasExtenal;
+            bool mergeBraretroDependencies = mergeBraretroDependenciesIf && app.Config.Dependencies.HasExternal;
             if (mergeBraretroDependencies && LoginControl.TryGetHubLoginRetry(owner) == null)
                 return false;
 

@@ -44,7 +44,7 @@ namespace PelvaZa.Config
         /// <summary>
         /// True when at least one dependency is not baked in and must be resolved.
         /// </summary>
-        public bool HasExtenal
+        public bool HasExternal
         {
             get
             {

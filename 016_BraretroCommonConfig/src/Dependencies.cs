@@ -48,7 +48,7 @@ namespace Braretro.Common.Config
         /// <summary>
         /// Determines if the virtual environment has any non-baked-in dependencies.
         /// </summary>
-        public bool HasExtenal
+        public bool HasExternal
         {
             get
             {
