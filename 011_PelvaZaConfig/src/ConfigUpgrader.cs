@@ -37,8 +37,8 @@ namespace PelvaZa.Config
 
             // Only the first version component is compared. Major 10 is accepted, and any major
             // above 10 is rejected before anything is changed.
-            if (inVersion.Cardinality > 0 && inVersion[0] > 10)
-                throw new InvalidConfigException(string.Format("This xappl was saved by a newer version (format {0}); this version reads format {1} and older.", version, 10));
+            if (inVersion.Cardinality > 0 && inVersion[0] > Configuration.MajorVersion)
+                throw new InvalidConfigException(string.Format("This xappl was saved by a newer version (format {0}); this version reads format {1} and older.", version, Configuration.MajorVersion));
 
             // This stays null until the first step that applies, and it is loaded only once. Every
             // later step edits the same in-memory document in place.
