@@ -295,7 +295,7 @@ namespace PelvaZa.Config
                 }
             }
 
-            var sAdjustedLayerName = SanitizeLayerNameForPath(layerName);  // BUILD-2574 make sure this doesn't contain any invalid chars for a path
+            var sAdjustedLayerName = SanitizeLayerNameForPath(layerName);  // make sure this doesn't contain any invalid chars for a path
             return Path.Combine(FilesRootPath, sAdjustedLayerName);
         }
 
@@ -1215,7 +1215,7 @@ namespace PelvaZa.Config
                         {
                             switch (reader.Name)
                             {
-                                // BUILD-4473 Keeping the old one around for any old xva that haven't been
+                                // Keeping the old one around for any old xva that haven't been
                                 // upgraded to the latest format
                                 case "IconPath":
                                     string iconPath = reader.GetAttribute(ValueAttribute);
@@ -1260,7 +1260,7 @@ namespace PelvaZa.Config
 
                                 case ProjectTypeName:
                                     string projectType = reader.GetAttribute(ValueAttribute);
-                                    // BUILD-4138 handle default assumption due to Appliance project type being deprecated
+                                    // handle default assumption due to Appliance project type being deprecated
                                     if (projectType == "Appliance") projectType = "Application";
                                     ProjectType = (ProjectTypeEnum)Enum.Parse(typeof(ProjectTypeEnum), projectType, true);
                                     break;

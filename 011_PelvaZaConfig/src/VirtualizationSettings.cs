@@ -604,7 +604,7 @@ namespace PelvaZa.Config
         /// Suppress the error that occurs when a app creation has conflicting assembly or sandbox
         /// settings
         /// 
-        /// For scenario #476 (white label)
+        /// For the white-label scenario.
         /// </summary>
         public bool SuppressSandboxCollisionCheck
         {
