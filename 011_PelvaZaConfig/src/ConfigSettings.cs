@@ -81,8 +81,7 @@ namespace PelvaZa.Config
                 if (reader.Name == "BrandingTextColor") {
 					// Parsed as bare hex, so "FF00FF" gives 16711935; a "0x" prefix or non-hex
 					// text makes uint.Parse throw.
-					uint temp = uint.Parse (reader.ReadElementContentAsString ().Trim(), NumberStyles.HexNumber);
-					_uiBrandingTextColor = temp;
+					_uiBrandingTextColor = uint.Parse (reader.ReadElementContentAsString ().Trim(), NumberStyles.HexNumber);
 				}
 				else return false;
 

@@ -139,8 +139,7 @@ namespace PelvaZa.Config
             if (temp != 0)
                 return temp;
 
-            temp = string.Compare(_sMimeType, other.MimeType);
-            return temp;
+            return string.Compare(_sMimeType, other.MimeType);
         }
     }
 }
