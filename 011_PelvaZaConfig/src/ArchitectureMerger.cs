@@ -227,12 +227,12 @@ namespace PelvaZa.Config
 
             foreach (var startupFile in config.StartupFiles)
             {
-                _AddArchitecutreStartupFile(commonConfig, machine, startupFile);
+                _AddArchitectureStartupFile(commonConfig, machine, startupFile);
             }
 
             foreach (var layer in config.Layers)
             {
-                _AddArchitecutreLayer(prefix, commonConfig, machine, layer);
+                _AddArchitectureLayer(prefix, commonConfig, machine, layer);
             }
         }
 
@@ -252,7 +252,7 @@ namespace PelvaZa.Config
             }
         }
 
-        private static void _AddArchitecutreStartupFile(Configuration commonConfig, OSArchitecture machine, StartupFile startupFile)
+        private static void _AddArchitectureStartupFile(Configuration commonConfig, OSArchitecture machine, StartupFile startupFile)
         {
             var fileArchitecture = _MachineValueToTargetArchitecture(machine);
             var startup = commonConfig.StartupFiles.GetStartupFileFromPath(startupFile.FullPath, startupFile.Tag);
@@ -271,7 +271,7 @@ namespace PelvaZa.Config
             }
         }
 
-        private static void _AddArchitecutreLayer(string prefix, Configuration commonConfig, OSArchitecture machineValue, Layer layer)
+        private static void _AddArchitectureLayer(string prefix, Configuration commonConfig, OSArchitecture machineValue, Layer layer)
         {
             var newLayer = layer.CreateCopy(commonConfig, false);
             // For example, prefix "x64" and layer "Base" give "x64_Base".

@@ -182,16 +182,16 @@ namespace Braretro.Common.Config
 
             foreach (StartupFile sf in config.StartupFiles)
             {
-                _AddArchitecutreStartupFile(commonConfig, machine, sf);
+                _AddArchitectureStartupFile(commonConfig, machine, sf);
             }
 
             foreach (Layer layer in config.Layers)
             {
-                _AddArchitecutreLayer(prefix, commonConfig, machine, layer);
+                _AddArchitectureLayer(prefix, commonConfig, machine, layer);
             }
         }
 
-        private static void _AddArchitecutreStartupFile(Configuration commonConfig, LayerAppArchitectureCondition.MachineValue machine, StartupFile startupFile)
+        private static void _AddArchitectureStartupFile(Configuration commonConfig, LayerAppArchitectureCondition.MachineValue machine, StartupFile startupFile)
         {
             // Any value other than x64 maps to x86.
             TargetArchitecture _target = machine == LayerAppArchitectureCondition.MachineValue.x64 ? TargetArchitecture.x64 : TargetArchitecture.x86;
@@ -210,7 +210,7 @@ namespace Braretro.Common.Config
             commonConfig.StartupFiles.Add(file);
         }
 
-        private static void _AddArchitecutreLayer(string prefix, Configuration commonConfig, LayerAppArchitectureCondition.MachineValue machineValue, Layer layer)
+        private static void _AddArchitectureLayer(string prefix, Configuration commonConfig, LayerAppArchitectureCondition.MachineValue machineValue, Layer layer)
         {
             Layer newLayer = layer.CreateCopy(commonConfig, false);
             // The prefix keeps names distinct: "Base" becomes "x86_Base" and "x64_Base".
