@@ -10,7 +10,7 @@ namespace PelvaZa.Config
         private const string XmlNodeGroup = "Dependencies";
         private const string XmlNodeElement = "Dependency";
 
-        private const string XmlIdendifier = "Identifier";
+        private const string XmlIdentifier = "Identifier";
         private const string XmlHash = "Hash";
         private const string XmlBakedIn = "BakedIn";
 
@@ -71,7 +71,7 @@ namespace PelvaZa.Config
             {
                 writer.WriteStartElement(XmlNodeElement);
                 {
-                    writer.WriteAttributeString(XmlIdendifier, d.Identifier);
+                    writer.WriteAttributeString(XmlIdentifier, d.Identifier);
                     writer.WriteAttributeString(XmlHash, d.HashHex);
                     writer.WriteAttributeString(XmlBakedIn, d.BakedIn.ToString(CultureInfo.InvariantCulture));
                 }
@@ -90,7 +90,7 @@ namespace PelvaZa.Config
                 {
                     if (reader.Name == XmlNodeElement)
                     {
-                        string identifier = reader.GetAttribute(XmlIdendifier);
+                        string identifier = reader.GetAttribute(XmlIdentifier);
                         string hash = reader.GetAttribute(XmlHash);
                         bool bakedIn = _IsBakedIn(reader);
                         this._values.Add(Dependency.Create(identifier, hash, bakedIn));

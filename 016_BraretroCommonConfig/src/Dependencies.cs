@@ -13,7 +13,7 @@ namespace Braretro.Common.Config
         private const string XmlNodeGroup = "Dependencies";
         private const string XmlNodeElement = "Dependency";
 
-        private const string XmlIdendifier = "Identifier";
+        private const string XmlIdentifier = "Identifier";
         private const string XmlHash = "Hash";
         private const string XmlBakedIn = "BakedIn";
 
@@ -70,7 +70,7 @@ namespace Braretro.Common.Config
             foreach (Dependency dependency in _values)
             {
                 writer.WriteStartElement(XmlNodeElement);
-                writer.WriteAttributeString(XmlIdendifier, dependency.Identifier);
+                writer.WriteAttributeString(XmlIdentifier, dependency.Identifier);
                 writer.WriteAttributeString(XmlHash, dependency.HashHex);
                 writer.WriteAttributeString(XmlBakedIn, dependency.BakedIn.ToString(CultureInfo.InvariantCulture));
                 writer.WriteEndElement();
@@ -94,7 +94,7 @@ namespace Braretro.Common.Config
             {
                 if (reader.Name == XmlNodeElement)
                 {
-                    string identifier = reader.GetAttribute(XmlIdendifier);
+                    string identifier = reader.GetAttribute(XmlIdentifier);
                     string hash = reader.GetAttribute(XmlHash);
                     var bakedIn = _IsBakedIn(reader);
 
