@@ -78,19 +78,19 @@ namespace PelvaZa.Config
         ///<summary>
         /// Arguments to pass to the target executable.
         ///</summary>
-        private string _sArguemnts;
+        private string _sArguments;
         ///<summary>
         /// Arguments to pass to the target executable.
         ///</summary>
         public string Arguments
         {
-            get { return _sArguemnts; }
+            get { return _sArguments; }
             set
             {
-                if (value != _sArguemnts)
+                if (value != _sArguments)
                 {
                     _config.MarkChanged( );
-                    _sArguemnts = value;
+                    _sArguments = value;
                 }
             }
         }
@@ -246,7 +246,7 @@ namespace PelvaZa.Config
             // Fields are set directly so constructing a shortcut never marks the configuration as
             // changed.
             _sFilename = "";
-            _sArguemnts = "";
+            _sArguments = "";
             // 1 is one of the three ShowCmd values Load accepts.
             _wShowCmd = 1;
             _sDescription = "";
@@ -451,7 +451,7 @@ namespace PelvaZa.Config
 
                 if ( sArguments != null )
                 {
-                    _sArguemnts = sArguments;
+                    _sArguments = sArguments;
                 }
 
                 string sShowCommand = reader.GetAttribute( "showCmd" );
@@ -525,7 +525,7 @@ namespace PelvaZa.Config
 
                 // Arguments, showCmd and description are always written, even when empty, so they
                 // round-trip through Load.
-                writer.WriteAttributeString( "arguments", _sArguemnts );
+                writer.WriteAttributeString( "arguments", _sArguments );
                 writer.WriteAttributeString( "showCmd", _wShowCmd.ToString( ) );
                 writer.WriteAttributeString( "description", _sDescription );
 

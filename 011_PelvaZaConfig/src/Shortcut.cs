@@ -65,18 +65,18 @@ namespace PelvaZa.Config
     {
       get
       {
-        return _sArguemnts;
+        return _sArguments;
       }
       set
       {
-        if (value != _sArguemnts)
+        if (value != _sArguments)
         {
           _layer.Config.MarkChanged();
-          _sArguemnts = value;
+          _sArguments = value;
         }
       }
     }
-    private string _sArguemnts;
+    private string _sArguments;
 
     public short ShowCmd
     {
@@ -224,7 +224,7 @@ namespace PelvaZa.Config
       _layer = layer;
       _alChildren = new ShortcutCollection(layer, this);
       _sFilename = "";
-      _sArguemnts = "";
+      _sArguments = "";
       _wShowCmd = 1;
       _sDescription = "";
       _sWorkingDirectory = "";
@@ -390,7 +390,7 @@ namespace PelvaZa.Config
       string sArguments = reader.GetAttribute("arguments");
       if (sArguments != null)
       {
-        _sArguemnts = sArguments;
+        _sArguments = sArguments;
       }
 
       string sShowCmd = reader.GetAttribute("showCmd");
@@ -459,7 +459,7 @@ namespace PelvaZa.Config
         writer.WriteAttributeString("targetParameter", _target.Tag);
       }
 
-      writer.WriteAttributeString("arguments", _sArguemnts);
+      writer.WriteAttributeString("arguments", _sArguments);
       writer.WriteAttributeString("showCmd", _wShowCmd.ToString());
       writer.WriteAttributeString("description", _sDescription);
       writer.WriteAttributeString("workingDirectory", _sWorkingDirectory);

@@ -27,7 +27,7 @@ namespace Braretro.Common.Config
 			// folders.
 			_alChildren = new MsiShortcutCollection(config, this);
 			_sFilename = "";
-			_sArguemnts = "";
+			_sArguments = "";
 			// Default show mode 1; Load accepts only 1, 3 or 7.
 			_wShowCmd = 1;
 			_sDescription = "";
@@ -90,13 +90,13 @@ namespace Braretro.Common.Config
 		/// </summary>
 		public string Arguments
 		{
-			get { return _sArguemnts; }
+			get { return _sArguments; }
 			set
 			{
-				if (value != _sArguemnts)
+				if (value != _sArguments)
 				{
 					_config.MarkChanged();
-					_sArguemnts = value;
+					_sArguments = value;
 				}
 			}
 		}
@@ -404,7 +404,7 @@ namespace Braretro.Common.Config
 			string sArguments = reader.GetAttribute("arguments");
 			if (sArguments != null)
 			{
-				_sArguemnts = sArguments;
+				_sArguments = sArguments;
 			}
 
 			string sShowCmd = reader.GetAttribute("showCmd");
@@ -469,7 +469,7 @@ namespace Braretro.Common.Config
 				// Written together with targetPath because Load looks the target up using both.
 				writer.WriteAttributeString("targetParameter", _target.Tag);
 			}
-			writer.WriteAttributeString("arguments", _sArguemnts);
+			writer.WriteAttributeString("arguments", _sArguments);
 			writer.WriteAttributeString("showCmd", _wShowCmd.ToString());
 			writer.WriteAttributeString("description", _sDescription);
 			
@@ -533,7 +533,7 @@ namespace Braretro.Common.Config
 		/// <summary>
 		/// The arguments to launch the shortcut with.
 		/// </summary>
-		private string _sArguemnts;
+		private string _sArguments;
 
 		/// <summary>
 		/// How to open the shortcut.
