@@ -33,7 +33,7 @@ namespace PelvaZa.Config
 
             private readonly FolderArchScope _archScope;
 
-            public string EnvrionmentVariable { get { return _environmentVariable; } }
+            public string EnvironmentVariable { get { return _environmentVariable; } }
             public string FullPath { get { return _fullPath; } }
             public string FullPathFrontSlash { get { return _fullPathFrontSlash; } }
             public FolderArchScope ArchScope { get { return _archScope; } }
@@ -99,7 +99,7 @@ namespace PelvaZa.Config
             public override string ToString()
             {
                 StringBuilder builder = new StringBuilder();
-                builder.AppendFormat("\"{0}\" -> \"{1}\"", EnvrionmentVariable, FullPath);
+                builder.AppendFormat("\"{0}\" -> \"{1}\"", EnvironmentVariable, FullPath);
                 if (ArchScope == FolderArchScope.Native64Bit)
                 {
                     builder.Append(", 64-bit only (x64/arm64)");
@@ -340,8 +340,8 @@ namespace PelvaZa.Config
             {
                 // The token itself is the folder name, so the folder names under the root are the
                 // tokens.
-                string newPath = Path.Combine(sRootPath, mapping.EnvrionmentVariable);
-                newMappings.Add(new PathReplaceMapping(mapping.EnvrionmentVariable,
+                string newPath = Path.Combine(sRootPath, mapping.EnvironmentVariable);
+                newMappings.Add(new PathReplaceMapping(mapping.EnvironmentVariable,
                                                        newPath,
                                                        FolderArchScope.AllArchitectures,
                                                        null));
@@ -420,7 +420,7 @@ namespace PelvaZa.Config
                     // The token is used as a regex pattern. The current tokens contain only
                     // letters, digits and '@', so they match literally. The replacement is the
                     // forward-slash form of the folder path.
-                    oldPath = Regex.Replace(oldPath, mapping.EnvrionmentVariable, mapping.FullPathFrontSlash, RegexOptions.IgnoreCase);
+                    oldPath = Regex.Replace(oldPath, mapping.EnvironmentVariable, mapping.FullPathFrontSlash, RegexOptions.IgnoreCase);
                 }
             }
 
@@ -439,7 +439,7 @@ namespace PelvaZa.Config
                     // Turns forward-slash folder paths inside registry text into tokens. The path
                     // is escaped so its characters match literally; '$' in a token would be taken
                     // as a substitution in the replacement.
-                    oldPath = Regex.Replace(oldPath, Regex.Escape(mapping.FullPathFrontSlash), mapping.EnvrionmentVariable, RegexOptions.IgnoreCase);
+                    oldPath = Regex.Replace(oldPath, Regex.Escape(mapping.FullPathFrontSlash), mapping.EnvironmentVariable, RegexOptions.IgnoreCase);
                 }
             }
 
@@ -463,9 +463,9 @@ namespace PelvaZa.Config
                 {
                     // Every occurrence of that one token is replaced, but no other token is
                     // touched.
-                    if (oldPath.Contains(mapping.EnvrionmentVariable))
+                    if (oldPath.Contains(mapping.EnvironmentVariable))
                     {
-                        oldPath = oldPath.Replace(mapping.EnvrionmentVariable, mapping.FullPath);
+                        oldPath = oldPath.Replace(mapping.EnvironmentVariable, mapping.FullPath);
 
                         // Only the first matching token is replaced; use RevertAllPath to replace all of them.
                         return oldPath;
@@ -491,9 +491,9 @@ namespace PelvaZa.Config
                 if ((mapping.HonorFolderRedirection == null) ||
                     (mapping.HonorFolderRedirection == honorFolderMapping))
                 {
-                    if (oldPath.Contains(mapping.EnvrionmentVariable))
+                    if (oldPath.Contains(mapping.EnvironmentVariable))
                     {
-                        oldPath = oldPath.Replace(mapping.EnvrionmentVariable, mapping.FullPath);
+                        oldPath = oldPath.Replace(mapping.EnvironmentVariable, mapping.FullPath);
                     }
                 }
             }
@@ -769,7 +769,7 @@ namespace PelvaZa.Config
                                         }
                                     }
 
-                                    pathThatExists = mappings[iMapping].EnvrionmentVariable + strRemaining;
+                                    pathThatExists = mappings[iMapping].EnvironmentVariable + strRemaining;
                                 }
                             }
                         }
@@ -1049,7 +1049,7 @@ namespace PelvaZa.Config
         /// </summary>
         public static bool IsNative64BitRoot(string root)
         {
-            return Mappings.First(m => m.EnvrionmentVariable == root).ArchScope == FolderArchScope.Native64Bit;
+            return Mappings.First(m => m.EnvironmentVariable == root).ArchScope == FolderArchScope.Native64Bit;
         }
 
         public static string GetNativeRegPathFromVirtual(string sRegPath)
