@@ -244,7 +244,7 @@ namespace PelvaZa.Config
             VirtualRootDirNode root = _roots.Get(name);
             // Only @HOME@ and @TMP@ are created on demand, matched without regard to case; any
             // other unknown name goes on to the indexer.
-            if (root == null && SPtestroots.Contains(name, StringComparer.InvariantCultureIgnoreCase))
+            if (root == null && OnDemandRoots.Contains(name, StringComparer.InvariantCultureIgnoreCase))
             {
                 root = new VirtualRootDirNode(this, name, VirtualNodeIsolation.Merge);
                 _roots.AddOnDemandRootInternal(root);
@@ -254,7 +254,7 @@ namespace PelvaZa.Config
             return root ?? _roots[name];
         }
 
-        private static readonly string[] SPtestroots =
+        private static readonly string[] OnDemandRoots =
         {
             "@HOME@",
             "@TMP@"
