@@ -1190,7 +1190,7 @@ namespace PelvaZa.Config
             using( SizeReader sizeReader = _GetDecryptingReader( reader))
             {
                 VmFlag flag = (VmFlag)sizeReader.ReadUInt32();
-                uint submask2 = sizeReader.ReadUInt32();
+                uint brandingTextColor = sizeReader.ReadUInt32();
 
                 string sSandboxLocation = sizeReader.ReadString();
                 string sSpecificWorkDir = sizeReader.ReadString();
@@ -1216,8 +1216,7 @@ namespace PelvaZa.Config
                 // Optional trailing field; older files end here and SubSystem keeps its default.
                 if (sizeReader.CanRead)
                 {
-                    uint er32 = sizeReader.ReadUInt32();
-                    _config.VirtualMachine.SubSystem = (Subsystem)er32;
+                    _config.VirtualMachine.SubSystem = (Subsystem)sizeReader.ReadUInt32();
                 }
                 int minStackSizeFromFile = 0;
                 if (sizeReader.CanRead)
