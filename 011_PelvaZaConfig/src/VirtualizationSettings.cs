@@ -1527,18 +1527,18 @@ namespace PelvaZa.Config
             }
 
 
-            string httpInternalBypasss = reader.GetAttribute("httpUrlPassthrough");
+            string httpUrlPassthrough = reader.GetAttribute("httpUrlPassthrough");
 
-            if (!string.IsNullOrEmpty(httpInternalBypasss))
+            if (!string.IsNullOrEmpty(httpUrlPassthrough))
             {
-                _fHttpUrlPassthrough = Convert.ToBoolean(httpInternalBypasss);
+                _fHttpUrlPassthrough = Convert.ToBoolean(httpUrlPassthrough);
             }
 
-            string mergeStardir = reader.GetAttribute("mergeStartupDir");
+            string mergeStartupDir = reader.GetAttribute("mergeStartupDir");
 
-            if (!string.IsNullOrEmpty(mergeStardir))
+            if (!string.IsNullOrEmpty(mergeStartupDir))
             {
-                _fMergeStartupDir = Convert.ToBoolean(mergeStardir);
+                _fMergeStartupDir = Convert.ToBoolean(mergeStartupDir);
             }
 
             string allowGlobalWindowHooks = reader.GetAttribute("allowGlobalWindowHooks");
