@@ -349,11 +349,11 @@ namespace PelvaZa.Config
                     xmlDefaultLayer.AppendChild(xmlEnv);
                 }
                 // services
-                XmlNode xmlVirtSerivces = xmlVM.SelectSingleNode("VirtualServices");
-                if (xmlVirtSerivces != null)
+                XmlNode xmlVirtualServices = xmlVM.SelectSingleNode("VirtualServices");
+                if (xmlVirtualServices != null)
                 {
-                    xmlVM.RemoveChild(xmlVirtSerivces);
-                    xmlDefaultLayer.AppendChild(xmlVirtSerivces);
+                    xmlVM.RemoveChild(xmlVirtualServices);
+                    xmlDefaultLayer.AppendChild(xmlVirtualServices);
                 }
 
                 xmlVirtualLayers.AppendChild(xmlDefaultLayer);
@@ -1013,9 +1013,9 @@ namespace PelvaZa.Config
                     // the new element.
                     xmlVM.Attributes.Remove(xmlSpawnVM);
 
-                    XmlElement xmlMsole = xmlDoc.CreateElement("ChildProcessVirtualization");
-                    xmlMsole.Attributes.Append(xmlSpawnVM);
-                    xmlVM.AppendChild(xmlMsole);
+                    XmlElement xmlChildProcessVirtualization = xmlDoc.CreateElement("ChildProcessVirtualization");
+                    xmlChildProcessVirtualization.Attributes.Append(xmlSpawnVM);
+                    xmlVM.AppendChild(xmlChildProcessVirtualization);
                 }
             }
         }

@@ -103,11 +103,11 @@ namespace PelvaZa.Config
         {
             // Maps a layer name back to its enum value; names not in the table return null instead
             // of creating a layer.
-            var laysetTypes = _systemLayersTypes.Where(kvp => kvp.Value == name).Select(kvp => kvp.Key);
-            if (!laysetTypes.Any())
+            var layerTypes = _systemLayersTypes.Where(kvp => kvp.Value == name).Select(kvp => kvp.Key);
+            if (!layerTypes.Any())
                 return null;
 
-            return GetSystemLayer(laysetTypes.First());
+            return GetSystemLayer(layerTypes.First());
         }
 
         // IEnumerable impl

@@ -116,16 +116,16 @@ namespace PelvaZa.Config
     /// </summary>
     public void ClearEmptyProgIds()
     {
-      List<ProgId> prids = new List<ProgId>();
+      List<ProgId> emptyProgIds = new List<ProgId>();
       foreach (ProgId progId in this)
       {
         if (progId.Verbs.Count == 0)
         {
-          prids.Add(progId);
+          emptyProgIds.Add(progId);
         }
       }
 
-      foreach (ProgId progId in prids)
+      foreach (ProgId progId in emptyProgIds)
       {
         Remove(progId);
       }
