@@ -230,14 +230,14 @@ namespace PelvaZa
                 var idSession = reader.ReadInt64();
                 var pid = reader.ReadUInt32();
                 var pseudoPid = reader.ReadUInt32();
-                int cc1 = reader.ReadInt32();
-                int cc2 = reader.ReadInt32();
+                int cchProcessName = reader.ReadInt32();
+                int cchStartupFilePath = reader.ReadInt32();
                 // Lengths are UTF-16 code units, 2 bytes each, matching the Unicode reader.
-                if (cc1 * 2 + cc2 * 2 > reader.BaseStream.Length - reader.BaseStream.Position)
+                if (cchProcessName * 2 + cchStartupFilePath * 2 > reader.BaseStream.Length - reader.BaseStream.Position)
                     return false;
 
-                var s1 = new string(reader.ReadChars(cc1));
-                var s2 = new string(reader.ReadChars(cc2));
+                var sProcessName = new string(reader.ReadChars(cchProcessName));
+                var sStartupFilePath = new string(reader.ReadChars(cchStartupFilePath));
 
                 // Each connect record is 612 bytes including its type field. Unread tail fields
                 // are skipped to reach the next message.
@@ -247,7 +247,7 @@ namespace PelvaZa
                     return false;
                 reader.BaseStream.Position += cbRemainingForTailFields;
 
-                _OnConnectionInfo(idSession, pid, pseudoPid, s1, s2);
+                _OnConnectionInfo(idSession, pid, pseudoPid, sProcessName, sStartupFilePath);
                 return true;
             }
 
