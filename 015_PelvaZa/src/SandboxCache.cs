@@ -20,10 +20,10 @@ namespace PelvaZa
         {
             // Formats the hash as 16 uppercase hex digits. A negative long keeps its
             // two's-complement bits.
-            var _ulSandboxHash = string.Format("{0,16:X16}", Sandbox.Hash());
+            var sSandboxHash = string.Format("{0,16:X16}", Sandbox.Hash());
             // The two 8-digit halves are swapped in the key name: hash 0x0123456789ABCDEF gives
             // key "89ABCDEF01234567".
-            return string.Format("{0}{1}", @"Software\Spoon\SandboxCache\", _ulSandboxHash.Substring(8) + _ulSandboxHash.Substring(0, 8));
+            return string.Format("{0}{1}", @"Software\Spoon\SandboxCache\", sSandboxHash.Substring(8) + sSandboxHash.Substring(0, 8));
         }
     }
 }
