@@ -30,12 +30,12 @@ namespace PelvaZa
                 _tblBlocksWritten = new Dictionary<int, bool>();
                 // One bit per block, rounded up to whole bytes: 3 blocks need 1 byte, 9 blocks
                 // need 2.
-                long sPageMapSize = ((long)_cBlocks + 7) / 8;
+                long cbPageMap = ((long)_cBlocks + 7) / 8;
                 string sPageMapInfoName = string.Format(@"_xmgr_{0}_mem_xlayerinfo_0x{1}", _name, _uHash.ToString("X8"));
 
                 _stmPageMapFile = MemoryMappedFileStream.Create(
                     null, null, FileAccess.ReadWrite, FileShare.ReadWrite, false,
-                    FileMode.Create, FileAttributes.Normal, sPageMapSize);
+                    FileMode.Create, FileAttributes.Normal, cbPageMap);
 
                 if (_stmPageMapFile.Handle.IsInvalid)
                 {
@@ -54,7 +54,7 @@ namespace PelvaZa
                 _hXLayerInfoMem = Win32.CreateFileMapping(
                     new SafeFileHandle(new IntPtr(-1), true),
                     IntPtr.Zero, MemoryProtection.PageReadWrite,
-                    (uint)0, (uint)4096, sPageMapInfoName);
+                    0, 4096, sPageMapInfoName);
 
                 if (_hXLayerInfoMem.IsInvalid)
                 {
@@ -63,7 +63,7 @@ namespace PelvaZa
 
                 _pXLayerInfoMem = Win32.MapViewOfFile(_hXLayerInfoMem,
                     FileMapAccess.Write | FileMapAccess.Read,
-                    (uint)0, (uint)0, (uint)0);
+                    0, 0, 0);
 
                 if (_pXLayerInfoMem.IsInvalid)
                 {
