@@ -26,12 +26,12 @@ namespace PelvaZa.Platform {
 		/// </summary>
 		public static KenelObjectInfo GetInfo(IntPtr h)
 		{
-			ObjectBasicInformation ompi = new ObjectBasicInformation();
+			ObjectBasicInformation basicInfo = new ObjectBasicInformation();
 			uint cbNeeded;
 			// The unsigned counts are cast to int, which goes negative above int.MaxValue.
-			return NtQueryObject(h, ObjectInformationClass.ObjectBasicInformation, ref ompi, 
-				(uint)Marshal.SizeOf(ompi), out cbNeeded) == 0
-				? new KenelObjectInfo(ompi.AccessMask, (int)ompi.HandleCount, (int)ompi.ReferenceCount)
+			return NtQueryObject(h, ObjectInformationClass.ObjectBasicInformation, ref basicInfo, 
+				(uint)Marshal.SizeOf(basicInfo), out cbNeeded) == 0
+				? new KenelObjectInfo(basicInfo.AccessMask, (int)basicInfo.HandleCount, (int)basicInfo.ReferenceCount)
 				: null;
 		}
 		
