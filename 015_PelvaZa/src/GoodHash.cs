@@ -64,7 +64,7 @@ namespace PelvaZa
             int iLength = k.Length;
             // level seeds a and b, so different levels give independent hashes of the same input.
             a = b = level;               
-            c = (UInt64)0x9e3779b97f4a7c13; 
+            c = 0x9e3779b97f4a7c13; 
             // Whole 24-byte blocks are read little-endian into a, b and c, 8 bytes each, and then
             // mixed.
             for (; iLength >= 24; iLength -= 24)
