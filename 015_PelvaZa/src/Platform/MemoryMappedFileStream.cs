@@ -111,7 +111,7 @@ namespace PelvaZa.Platform
     /// </summary>
     public static MemoryMappedFileStream OpenOrCreateSection(string sMappingName, long cbMaximum)
     {
-      MemoryMappedFileStream fileStream = MemoryMappedFileStream.Create((string) null, sMappingName, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite, false, System.IO.FileMode.OpenOrCreate, System.IO.FileAttributes.Normal, cbMaximum);
+      MemoryMappedFileStream fileStream = MemoryMappedFileStream.Create(null, sMappingName, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite, false, System.IO.FileMode.OpenOrCreate, System.IO.FileAttributes.Normal, cbMaximum);
       try
       {
         // An existing section can have a different size than cbMaximum, so the length is read back
@@ -148,10 +148,10 @@ namespace PelvaZa.Platform
       {
         if (addr.IsInvalid)
           Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
-        MemoryBasicInformation buffer2;
-        if (Win32.VirtualQuery(addr.DangerousGetHandle(), out buffer2, (UIntPtr) (ulong) Marshal.SizeOf(typeof (MemoryBasicInformation))) == UIntPtr.Zero)
+        MemoryBasicInformation memoryInfo;
+        if (Win32.VirtualQuery(addr.DangerousGetHandle(), out memoryInfo, (UIntPtr) (ulong) Marshal.SizeOf(typeof (MemoryBasicInformation))) == UIntPtr.Zero)
           Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
-        return (long) ((UIntPtr) buffer2.regionSize).ToUInt64();
+        return (long) memoryInfo.regionSize.ToUInt64();
       }
     }
 
@@ -188,7 +188,7 @@ namespace PelvaZa.Platform
 
     public override int Read(byte[] buffer, int offset, int count)
     {
-      count = (int) Math.Min((long) count, Math.Max(0L, this._cbLength - this._oPosition));
+      count = (int) Math.Min(count, Math.Max(0L, this._cbLength - this._oPosition));
       return this._IterateDataWorker(buffer, offset, count, new MemoryMappedFileStream.OnData(MemoryMappedFileStream._OnDataRead));
     }
 
@@ -218,18 +218,18 @@ namespace PelvaZa.Platform
       MemoryMappedFileStream.OnData onData)
     {
       long cbRemaining = this._cbLength - this._oPosition;
-      if ((long) count > cbRemaining)
+      if (count > cbRemaining)
         throw new ArgumentOutOfRangeException();
       if (count != 0)
       {
         long oAbsolute = this._oStart + this._oPosition;
         // Rounds down to a granularity boundary, e.g. with 65536 granularity, offset 70000 gives
         // view start 65536 and view offset 4464.
-        long oViewStart = oAbsolute / (long) MemoryMappedFileStream.cbAllocationGranularity * (long) MemoryMappedFileStream.cbAllocationGranularity;
-        int cbViewOffset = (int) (oAbsolute % (long) MemoryMappedFileStream.cbAllocationGranularity);
+        long oViewStart = oAbsolute / MemoryMappedFileStream.cbAllocationGranularity * MemoryMappedFileStream.cbAllocationGranularity;
+        int cbViewOffset = (int) (oAbsolute % MemoryMappedFileStream.cbAllocationGranularity);
         // The view never extends past the end of the stream, so a short tail section is mapped
         // with only the bytes it holds.
-        int cbViewSize = (int) Math.Min((long) MemoryMappedFileStream.cbAllocationGranularity, cbRemaining + (long) cbViewOffset);
+        int cbViewSize = (int) Math.Min(MemoryMappedFileStream.cbAllocationGranularity, cbRemaining + cbViewOffset);
         int cbDone = 0;
         do
         {
@@ -240,7 +240,7 @@ namespace PelvaZa.Platform
             if (this._pCachedView != null)
             {
               this._pCachedView.Close();
-              this._pCachedView = (SafeMappedViewHandle) null;
+              this._pCachedView = null;
             }
             this._pCachedView = Win32.MapViewOfFile(this._hFileMapping, this._eAccess, (uint) (oViewStart >> 32), (uint) oViewStart, (uint) cbViewSize);
             if (this._pCachedView.IsInvalid)
@@ -249,16 +249,16 @@ namespace PelvaZa.Platform
             this._cbView = cbViewSize;
           }
           int cbChunk = Math.Min(count - cbDone, this._cbView - cbViewOffset);
-          onData(buffer, offset + cbDone, new IntPtr(this._pCachedView.DangerousGetHandle().ToInt64() + (long) cbViewOffset), cbChunk);
+          onData(buffer, offset + cbDone, new IntPtr(this._pCachedView.DangerousGetHandle().ToInt64() + cbViewOffset), cbChunk);
           cbDone += cbChunk;
-          cbRemaining -= (long) cbChunk;
+          cbRemaining -= cbChunk;
           // Later chunks start at the next boundary with an offset of zero.
-          oViewStart += (long) MemoryMappedFileStream.cbAllocationGranularity;
+          oViewStart += MemoryMappedFileStream.cbAllocationGranularity;
           cbViewOffset = 0;
-          cbViewSize = (int) Math.Min((long) MemoryMappedFileStream.cbAllocationGranularity, cbRemaining);
+          cbViewSize = (int) Math.Min(MemoryMappedFileStream.cbAllocationGranularity, cbRemaining);
         }
         while (cbDone < count);
-        this._oPosition += (long) cbDone;
+        this._oPosition += cbDone;
       }
       return count;
     }
@@ -294,12 +294,12 @@ namespace PelvaZa.Platform
       if (this._pCachedView != null)
       {
         this._pCachedView.Close();
-        this._pCachedView = (SafeMappedViewHandle) null;
+        this._pCachedView = null;
       }
       if (this._hFileMapping != null)
       {
         this._hFileMapping.Close();
-        this._hFileMapping = (SafeFileHandle) null;
+        this._hFileMapping = null;
       }
       base.Close();
     }
