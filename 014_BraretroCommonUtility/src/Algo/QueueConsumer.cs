@@ -17,9 +17,9 @@ namespace Braretro.Common.Utility.Algo
 		private const int DefaultMaxThreads = 10;
 		private const int MaxQueueSize = 100;
 
-		private DequeueDelegate _funDeqeueue;
+		private DequeueDelegate _funDequeue;
 		private object _oLock;
-		private int _fMaxQueueSize;
+		private int _iMaxQueueSize;
 		private IQueue<T> _q;
 		private Thread _thread;
 		private bool _fRunning;
@@ -131,8 +131,8 @@ namespace Braretro.Common.Utility.Algo
 			_oLock = new object();
 			_q = q;
 			_fRunning = true;
-			_funDeqeueue = funDequeue;
-			_fMaxQueueSize = iMaxQueueSize;
+			_funDequeue = funDequeue;
+			_iMaxQueueSize = iMaxQueueSize;
 			_aActiveItems = new List<T>();
 			_tblWaitingThreads = new Dictionary<T, ManualResetEvent>();
 
@@ -149,7 +149,7 @@ namespace Braretro.Common.Utility.Algo
 			if (!_fRunning) {
 				return EnqueueResult.ErrorDisposed;
 			}
-			if (_q.Count > _fMaxQueueSize) {
+			if (_q.Count > _iMaxQueueSize) {
 				return EnqueueResult.QueueFull;
 			}
 
@@ -178,7 +178,7 @@ namespace Braretro.Common.Utility.Algo
 					} else {
 						_StartTrackItemIf(item);
 						try {
-							_funDeqeueue(item);
+							_funDequeue(item);
 						} catch (Exception ex) {
 							Trace.WriteLine($"Exception in QueueConsumer _funDeqeueue: {ex.Message}\n{ex.StackTrace}");
 						}
@@ -233,7 +233,7 @@ namespace Braretro.Common.Utility.Algo
 			T item = (T)state;
 			_StartTrackItemIf(item);
 			try {
-				_funDeqeueue(item);
+				_funDequeue(item);
 			}
 			catch (Exception ex){
 				Trace.WriteLine($"Exception in QueueConsumer _funDeqeueue: {ex.Message}\n{ex.StackTrace}");
