@@ -58,12 +58,12 @@ namespace Braretro.Common.Utility.Delta
             switch (Type)
             {
                 case EditScriptItemType.Copy:
-                    writer.Write((long) SourceOffset);
-                    writer.Write((int) Length);
+                    writer.Write(SourceOffset);
+                    writer.Write(Length);
                     break;
                 case EditScriptItemType.Insert:
-                    writer.Write((int) Blob.Length);
-                    writer.Write((byte[]) Blob);
+                    writer.Write(Blob.Length);
+                    writer.Write(Blob);
                     break;
             }
         }
