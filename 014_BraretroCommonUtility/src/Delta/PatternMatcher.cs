@@ -72,17 +72,17 @@ namespace Braretro.Common.Utility.Delta
         {
             PatternMatcherHitCollection hits = new PatternMatcherHitCollection();
 
-            Int64 lTemp = 0;
+            Int64 lWindowSignature = 0;
 
             reader.BaseStream.Seek(0, SeekOrigin.Begin);
             // Seeds the rolling value with the first window of the source.
-            lTemp = _ComputeSignature(reader.ReadBytes(_iPatternSize));
+            lWindowSignature = _ComputeSignature(reader.ReadBytes(_iPatternSize));
 
             for (int i = 0; i <= reader.BaseStream.Length - _iPatternSize; i++)
             {
-                if (_dictSignatures.ContainsKey(lTemp))
+                if (_dictSignatures.ContainsKey(lWindowSignature))
                 {
-                    foreach (int iPattern in _dictSignatures[lTemp])
+                    foreach (int iPattern in _dictSignatures[lWindowSignature])
                     {
                         // _ExplicitMatch reads from the current position, so the stream must be
                         // moved back to window start i before each candidate is checked.
@@ -100,11 +100,11 @@ namespace Braretro.Common.Utility.Delta
 
                 if (i + _iPatternSize < reader.BaseStream.Length)
                 {
-                    reader.BaseStream.Seek((int) (i + _iPatternSize), SeekOrigin.Begin);
-                    lTemp = _Push(lTemp, reader.ReadByte());
+                    reader.BaseStream.Seek(i + _iPatternSize, SeekOrigin.Begin);
+                    lWindowSignature = _Push(lWindowSignature, reader.ReadByte());
                     // _lHighByteSignature is below Modulus and b is at most 255, so the product stays
                     // below 2^62.
-                    lTemp = (lTemp + Modulus - _lHighByteSignature * b % Modulus) % Modulus;
+                    lWindowSignature = (lWindowSignature + Modulus - _lHighByteSignature * b % Modulus) % Modulus;
                 }
             }
 
