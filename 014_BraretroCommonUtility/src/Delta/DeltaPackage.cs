@@ -47,10 +47,10 @@ namespace Braretro.Common.Utility.Delta
 
         public DeltaPackageEntry(BinaryReader reader)
         {
-            MD5 cp = new MD5CryptoServiceProvider();
+            MD5 md5 = new MD5CryptoServiceProvider();
 
-            SourceMd5 = reader.ReadBytes(cp.HashSize / 8);
-            TargetMd5 = reader.ReadBytes(cp.HashSize / 8);
+            SourceMd5 = reader.ReadBytes(md5.HashSize / 8);
+            TargetMd5 = reader.ReadBytes(md5.HashSize / 8);
             // The script is read from the same underlying stream, right after the two digests.
             EditScript = new EditScript(reader.BaseStream);
         }
