@@ -100,7 +100,7 @@ internal static class ResourceManager {
             var callback = new EnumResNameDelegate((hModule, type, resId, param) => {
                 var hResInfo = FindResource(hModule, resId, type);
                 if ( hResInfo == IntPtr.Zero ) {
-                    Trace.WriteLine(string.Format(@"Unable to find resource {0} in {1}", (uint)(IntPtr)resId, dllPath));
+                    Trace.WriteLine(string.Format(@"Unable to find resource {0} in {1}", (uint)resId, dllPath));
                 }
                 else {
                     var size  = SizeofResource(hModule, hResInfo);
