@@ -76,10 +76,10 @@ namespace Braretro.Common.Utility.Win32
 			if (handle == IntPtr.Zero)
 				Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
-			StringTableResource str = new StringTableResource(value, resourceIndex);
+			StringTableResource table = new StringTableResource(value, resourceIndex);
 			// Type 6 is RT_STRING, and the whole block for this language is replaced, so other
 			// strings in the same block are lost.
-			if (!Win32Api.UpdateResource(handle, 6, resourceId, langCode, str.GetBytes()))
+			if (!Win32Api.UpdateResource(handle, 6, resourceId, langCode, table.GetBytes()))
 				Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
 			// Passing false commits the changes to the file.
