@@ -290,11 +290,11 @@ namespace PelvaZa.Core.Images.Icon
             IntPtr hFile = Win32Api.BeginUpdateResource(sPath, false);
             if (IntPtr.Zero == hFile)
                 return false;
-            if (!Win32Api.UpdateResource(hFile, 14, 32512, (ushort)GroupIcon.CodePage, (GroupIcon.ResourceTable.IdEntries[0] as ResourceEntry).Data))
+            if (!Win32Api.UpdateResource(hFile, (int)ResourceEntry.ResourceTypeId.Rt_groupIcon, 32512, (ushort)GroupIcon.CodePage, (GroupIcon.ResourceTable.IdEntries[0] as ResourceEntry).Data))
                 return false;
             foreach (ResourceEntry ie in Icons)
             {
-                if (!Win32Api.UpdateResource(hFile, 3, (int)ie.Id, (ushort)ie.CodePage, (ie.ResourceTable.IdEntries[0] as ResourceEntry).Data))
+                if (!Win32Api.UpdateResource(hFile, (int)ResourceEntry.ResourceTypeId.Rt_icon, (int)ie.Id, (ushort)ie.CodePage, (ie.ResourceTable.IdEntries[0] as ResourceEntry).Data))
                     return false;
             }
             if (!Win32Api.EndUpdateResource(hFile, false))
@@ -311,7 +311,7 @@ namespace PelvaZa.Core.Images.Icon
             {
                 ResourceEntry r = new ResourceEntry();
                 r.ResourceTable = new ResourceTable();
-                r.Id = 14;
+                r.Id = (uint)ResourceEntry.ResourceTypeId.Rt_groupIcon;
                 r.ResourceTable.IdEntries.Add(GroupIcon);
                 return r;
             }
@@ -326,7 +326,7 @@ namespace PelvaZa.Core.Images.Icon
             {
                 ResourceEntry r = new ResourceEntry();
                 r.ResourceTable = new ResourceTable();
-                r.Id = 3;
+                r.Id = (uint)ResourceEntry.ResourceTypeId.Rt_icon;
                 r.ResourceTable.IdEntries.AddRange(Icons);
                 return r;
             }
@@ -635,9 +635,9 @@ namespace PelvaZa.Core.Images.Icon
                 ResourceEntry reIcons = null;
                 foreach (ResourceEntry re in pe.ResourceTable.IdEntries)
                 {
-                    if (re.Id == 3)  // rt_Icon
+                    if (re.Id == (uint)ResourceEntry.ResourceTypeId.Rt_icon)
                         reIcons = re;
-                    else if (re.Id == 14) // rt_GroupIcon
+                    else if (re.Id == (uint)ResourceEntry.ResourceTypeId.Rt_groupIcon)
                         reGroup = re;
                 }
 
