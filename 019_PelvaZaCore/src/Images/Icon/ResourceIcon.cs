@@ -350,9 +350,7 @@ namespace PelvaZa.Core.Images.Icon
 
         public bool Compare(ResourceIcon ri)
         {
-            string s1 = WriteToString(ri);
-            string s2 = WriteToString(this);
-            return s1 == s2;
+            return WriteToString(ri) == WriteToString(this);
         }
 
         public ResourceIcon Copy()
@@ -501,8 +499,7 @@ namespace PelvaZa.Core.Images.Icon
             {
                 CreateIcoFile(ms);
                 ms.Seek(0, SeekOrigin.Begin);
-                System.Drawing.Icon ico = new System.Drawing.Icon(ms, new System.Drawing.Size(iDimension, iDimension));
-                return ico;
+                return new System.Drawing.Icon(ms, new System.Drawing.Size(iDimension, iDimension));
             }
         }
 
@@ -554,13 +551,11 @@ namespace PelvaZa.Core.Images.Icon
         {
             try
             {
-                System.Drawing.Icon ico = GetIcon(iDimension);
-                return ico.ToBitmap();
+                return GetIcon(iDimension).ToBitmap();
             }
             catch (Exception)
             {
-                Bitmap bmp = new Bitmap(iDimension, iDimension);
-                return bmp;
+                return new Bitmap(iDimension, iDimension);
             }
         }
 
@@ -764,8 +759,7 @@ namespace PelvaZa.Core.Images.Icon
         {
             if (sData == null)
                 return null;
-            byte[] aBytes = Util.StringToBlob(sData);
-            return CreateFromBinary(aBytes);
+            return CreateFromBinary(Util.StringToBlob(sData));
         }
 
         public static ResourceIcon CreateFromBinary(byte[] aData)
