@@ -151,7 +151,7 @@ namespace PelvaZa.Core.Images.PE
 
         public System.Collections.Generic.IEnumerator<DllExport> GetEnumerator()
         {
-            return (System.Collections.Generic.IEnumerator<DllExport>)_exports.GetEnumerator();
+            return _exports.GetEnumerator();
         }
 
         #endregion
@@ -160,7 +160,7 @@ namespace PelvaZa.Core.Images.PE
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)_exports.GetEnumerator();
+            return _exports.GetEnumerator();
         }
 
         #endregion
