@@ -45,7 +45,7 @@ namespace PelvaZa.Core.Images.PE
             if ((long)nFunctions * 4 > streamLength || (long)nNames * 6 > streamLength)
                 throw new BadImageFormatException("Export directory counts exceed the image size.");
             System.Collections.Generic.List<uint> functions = new System.Collections.Generic.List<uint>();
-            System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<string> forwarders = new System.Collections.Generic.List<string>();
             pe.ReadAtRVA(nFunctionsPtr, reader);
             for (uint i = 0; i < nFunctions; i++)
             {
@@ -56,9 +56,9 @@ namespace PelvaZa.Core.Images.PE
                 // forwarder string rather than code, so the string is read and the entry is marked
                 // as forwarded.
                 if (entry.ContainsRva(function))
-                    names.Add(pe.ReadASCIIAtRva(function, reader));
+                    forwarders.Add(pe.ReadASCIIAtRva(function, reader));
                 else
-                    names.Add(null);
+                    forwarders.Add(null);
             }
 
             System.Collections.Generic.List<uint> namelist =
@@ -93,7 +93,7 @@ namespace PelvaZa.Core.Images.PE
                 uint offset = 0;
                 // Forwarded entries get rva 0, so they carry no section and offset; an entry whose
                 // RVA is itself 0 also skips the section lookup.
-                uint rva = names[(int)i] != null ? 0 : functions[(int)i];
+                uint rva = forwarders[(int)i] != null ? 0 : functions[(int)i];
                 if (rva != 0)
                 {
                     s = pe.Sections.FindSectionForRva(rva);
@@ -101,16 +101,16 @@ namespace PelvaZa.Core.Images.PE
                         throw new BadImageFormatException("Export RVA does not lie in any section.");
                     offset = rva - s.RVA;
                 }
-                string expindex = null;
+                string exportName = null;
                 if (ordtoname.ContainsKey((ushort)i))
                 {
-                    expindex = ordtoname[(ushort)i];
+                    exportName = ordtoname[(ushort)i];
                 }
                 // The public ordinal is OrdinalBase plus the table index, e.g. base 1 and index 4
                 // give ordinal 5.
                 DllExport export = new DllExport((ushort)(OrdinalBase + i),
-                    expindex,
-                    names[(int)i] != null, names[(int)i],
+                    exportName,
+                    forwarders[(int)i] != null, forwarders[(int)i],
                     s, offset);
                 this.Add(export);
 
