@@ -50,19 +50,19 @@ namespace PelvaZa.Core.Images.Win32.Msi
 
 		public override int Read(byte[] buffer, int offset, int iCount)
 		{
-			int iCount2=iCount;
+			int iBytesRead=iCount;
 			byte[] target = offset == 0 ? buffer : new byte[iCount];
-			// iCount2 goes in as the buffer size and comes back as the number of bytes read.
+			// iBytesRead goes in as the buffer size and comes back as the number of bytes read.
 			// offset is not passed on, so with a nonzero offset the data is read into a separate
 			// array and then copied to buffer[offset].
-			if (MsiDll.MsiRecordReadStream(_r.Handle, _iField, target, ref iCount2) != 0)
+			if (MsiDll.MsiRecordReadStream(_r.Handle, _iField, target, ref iBytesRead) != 0)
 				throw new MsiException(MessageTable.StreamReadError);
 			if (target != buffer)
-				Array.Copy(target, 0, buffer, offset, iCount2);
+				Array.Copy(target, 0, buffer, offset, iBytesRead);
 			// Position moves only by the bytes actually read. A return of 0 means the field is
 			// exhausted.
-			_lPos += iCount2;
-			return iCount2;
+			_lPos += iBytesRead;
+			return iBytesRead;
 		}
 
 		public override long Seek(long offset, SeekOrigin origin)
@@ -681,16 +681,16 @@ namespace PelvaZa.Core.Images.Win32.Msi
 		{
 			get
 			{
-				IList<string> lisd = new List<string>();
+				IList<string> lNames = new List<string>();
 				using (View v = new View(_db, "SELECT `Name` FROM `_Streams`"))
 				{
 					v.Execute();
 					while (v.Fetch())
 					{
-						lisd.Add(v.Record.GetString(1));
+						lNames.Add(v.Record.GetString(1));
 					}
 				}
-				return lisd;
+				return lNames;
 			}
 		}
 
@@ -860,8 +860,8 @@ namespace PelvaZa.Core.Images.Win32.Msi
 			System.Runtime.InteropServices.ComTypes.FILETIME f= new System.Runtime.InteropServices.ComTypes.FILETIME();
 			f.dwHighDateTime = f.dwLowDateTime = 0;
 			// The FILETIME is zeroed because only the string argument matters for VT_LPSTR.
-			int l=MsiDll.MsiSummaryInfoSetProperty(_iHandle, (uint)property,(uint)DataType.VT_LPSTR,0,ref f,sValue);
-			if (l != 0)
+			int iError=MsiDll.MsiSummaryInfoSetProperty(_iHandle, (uint)property,(uint)DataType.VT_LPSTR,0,ref f,sValue);
+			if (iError != 0)
 			{
 				throw new MsiException(string.Format(MessageTable.GenericMSIFailureFormat, "SummaryInfoSetProperty"));
 			}
@@ -872,8 +872,8 @@ namespace PelvaZa.Core.Images.Win32.Msi
 			System.Runtime.InteropServices.ComTypes.FILETIME f = new System.Runtime.InteropServices.ComTypes.FILETIME();
 			f.dwHighDateTime = f.dwLowDateTime = 0;
 			// For VT_I4 only iValue is used, and the time and string arguments are ignored.
-			int l = MsiDll.MsiSummaryInfoSetProperty(_iHandle, (uint)property, (uint)DataType.VT_I4, iValue, ref f, "");
-			if (l != 0)
+			int iError = MsiDll.MsiSummaryInfoSetProperty(_iHandle, (uint)property, (uint)DataType.VT_I4, iValue, ref f, "");
+			if (iError != 0)
 			{
 				throw new MsiException(string.Format(MessageTable.GenericMSIFailureFormat, "SummaryInfoSetProperty"));
 			}
@@ -933,8 +933,8 @@ namespace PelvaZa.Core.Images.Win32.Msi
 					{
 						// A text that is not a valid GUID throws a FormatException. It is not an
 						// MsiException, so it is not caught below.
-						Upgrade reg = new Upgrade(new Guid(v.Record.GetString(1)), v.Record.GetString(2), v.Record.GetString(3), v.Record.GetString(4), v.Record.GetInt(5), v.Record.GetString(6), v.Record.GetString(7));
-						_lUpgrades.Add(reg);
+						Upgrade upgrade = new Upgrade(new Guid(v.Record.GetString(1)), v.Record.GetString(2), v.Record.GetString(3), v.Record.GetString(4), v.Record.GetInt(5), v.Record.GetString(6), v.Record.GetString(7));
+						_lUpgrades.Add(upgrade);
 					}
 				}
 			}
