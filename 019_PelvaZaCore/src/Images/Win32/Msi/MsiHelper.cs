@@ -83,7 +83,7 @@ namespace PelvaZa.Core.Images.Win32.Msi
 			_r = r;
 			_iField = iField;
 			// The length is taken once, from the field's data size at construction.
-			_lLength = (long)MsiDll.MsiRecordDataSize(_r.Handle, _iField);
+			_lLength = MsiDll.MsiRecordDataSize(_r.Handle, _iField);
 		}
 	}
 	public class ProgId
