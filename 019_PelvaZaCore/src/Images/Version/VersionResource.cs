@@ -248,16 +248,16 @@ namespace PelvaZa.Core.Images.Version
 
 			// Passing false keeps the executable's other resources; only the version entry with
 			// name id 1 and language 0 is replaced.
-			IntPtr intPtr = Win32Api.BeginUpdateResource(sPath, false);
+			IntPtr hUpdate = Win32Api.BeginUpdateResource(sPath, false);
 			System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-			if (intPtr == IntPtr.Zero)
+			if (hUpdate == IntPtr.Zero)
 				return false;
 			// On failure here the update handle stays open and no changes are written.
-			if (!Win32Api.UpdateResource(intPtr, (int)Win32VersionResourceType, 1, 0, abData))
+			if (!Win32Api.UpdateResource(hUpdate, (int)Win32VersionResourceType, 1, 0, abData))
 				return false;
 
 
-			if (!Win32Api.EndUpdateResource(intPtr, false))
+			if (!Win32Api.EndUpdateResource(hUpdate, false))
 				return false;
 
 			return true;
