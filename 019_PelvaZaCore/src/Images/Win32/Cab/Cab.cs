@@ -168,10 +168,10 @@ namespace PelvaZa.Core.Images.Win32.Cab
             while (!dirInfo.Exists)
                 dirInfo = new DirectoryInfo(Path.GetDirectoryName(dirInfo.FullName));
 
-            String shortName = longName.Substring(dirInfo.FullName.Length);
+            String remainder = longName.Substring(dirInfo.FullName.Length);
 
             GetShortPathName(dirInfo.FullName, builder, buffSize);
-            builder.Append(shortName);
+            builder.Append(remainder);
 
             return builder.ToString();
         }
