@@ -131,24 +131,24 @@ namespace PelvaZa.Core.Images.SxS
                 _xmldoc.SelectNodes("/ns:assembly/ns:dependency/ns:dependentAssembly/ns:assemblyIdentity", nsmgr);
             if (dependentAssemblyAssemblyIdentityNodeList != null)
             {
-                foreach (XmlNode dependentAssembyAssemblyIdentityNode in dependentAssemblyAssemblyIdentityNodeList)
+                foreach (XmlNode dependentAssemblyIdentityNode in dependentAssemblyAssemblyIdentityNodeList)
                 {
-                    if (dependentAssembyAssemblyIdentityNode.Attributes != null)
+                    if (dependentAssemblyIdentityNode.Attributes != null)
                     {
-                        string sName = dependentAssembyAssemblyIdentityNode.Attributes["name"].Value;
+                        string sName = dependentAssemblyIdentityNode.Attributes["name"].Value;
                         string sVersion = String.Empty;
                         string sLanguage = String.Empty;
                         string sProcessorArch = String.Empty;
 
-                        XmlAttribute xma = dependentAssembyAssemblyIdentityNode.Attributes["version"];
+                        XmlAttribute xma = dependentAssemblyIdentityNode.Attributes["version"];
                         if (xma != null)
                             sVersion = xma.Value;
 
-                        xma = dependentAssembyAssemblyIdentityNode.Attributes["language"];
+                        xma = dependentAssemblyIdentityNode.Attributes["language"];
                         if (xma != null)
                             sLanguage = _NormalizeLanguage(xma.Value);
 
-                        xma = dependentAssembyAssemblyIdentityNode.Attributes["processorArchitecture"];
+                        xma = dependentAssemblyIdentityNode.Attributes["processorArchitecture"];
                         if (xma != null)
                             sProcessorArch = _NormalizeArchitecture(xma.Value);
 
