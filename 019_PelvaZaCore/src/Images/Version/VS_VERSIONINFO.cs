@@ -514,9 +514,7 @@ namespace PelvaZa.Core.Images.Version
 
 		public override List<byte> ToBytes(int iIndex)
 		{
-			List<byte> aReturn = base.ToBytes(iIndex);
-
-			return aReturn;
+			return base.ToBytes(iIndex);
 		}
 
 		protected override byte[] GetValueBytes(int iIndex)
