@@ -118,8 +118,7 @@ namespace Braretro.Sync.Protocol
                 string msg;
                 if (ex is WebException)
                 {
-                    WebException we = ex as WebException;
-                    msg = string.Format("Error with partitioned block hashing or de-duplication HTTP PUT request: {0}", we.Message);
+                    msg = string.Format("Error with partitioned block hashing or de-duplication HTTP PUT request: {0}", ex.Message);
                 }
                 else
                 {

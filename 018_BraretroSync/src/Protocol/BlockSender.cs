@@ -82,8 +82,7 @@ namespace Braretro.Sync.Protocol
                 string msg;
                 if (ex is WebException)
                 {
-                    WebException we = ex as WebException;
-                    msg = string.Format("Error with block HTTP POST request: {0}", we.Message);
+                    msg = string.Format("Error with block HTTP POST request: {0}", ex.Message);
                 }
                 else
                 {
