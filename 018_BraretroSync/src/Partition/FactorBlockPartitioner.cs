@@ -189,10 +189,10 @@ namespace Braretro.Sync.Partition
         {
             FactorizationWindow expectedWindowToSearch = new FactorizationWindow(bufferOffset, 0, numBytesToProcess);
 
-            var topologies = Factor(buffer, bufferOffset, numBytesToProcess, expectedWindowToSearch);
+            var candidates = Factor(buffer, bufferOffset, numBytesToProcess, expectedWindowToSearch);
             
-            int candidateIdx = FindLmsrIdx(buffer, topologies, expectedWindowToSearch);
-            return topologies[candidateIdx]._start;
+            int candidateIdx = FindLmsrIdx(buffer, candidates, expectedWindowToSearch);
+            return candidates[candidateIdx]._start;
         }
 
         /// <summary>
