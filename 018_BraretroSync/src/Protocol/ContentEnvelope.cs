@@ -22,7 +22,7 @@ namespace Braretro.Sync.Protocol
 			get
 			{
 				// Sixteen header bytes hold the version and path length.
-				return headerLength + Encoding.UTF8.GetByteCount(_relativePath) + _cd.Length + 8; // 8 bytes for ContentDescriptionFlags
+				return headerLength + Encoding.UTF8.GetByteCount(_relativePath) + _cd.Length + 8; // 8 bytes for ContentEnvelopeFlags
 			}
 		}
 
