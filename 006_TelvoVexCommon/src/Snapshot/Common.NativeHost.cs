@@ -269,7 +269,7 @@ namespace TelvoVex.Common.Snapshot
         /// </summary>
         class ScannerReader : IDisposable
         {
-            Process _p;
+            Process _process;
             StreamWriter _commandWriter;
             string _tempPath;
             TempDirectory _tempDir;
@@ -310,7 +310,7 @@ namespace TelvoVex.Common.Snapshot
             {
                 try
                 {
-                    string output = _p.StandardOutput.ReadLine();
+                    string output = _process.StandardOutput.ReadLine();
                     if ( output == null )
                     {
                         // End of stream means the process has gone, which is treated as a protocol
@@ -399,10 +399,10 @@ namespace TelvoVex.Common.Snapshot
             /// </summary>
             private void _Reset()
             {
-                if ( _p != null && !_p.HasExited )
+                if ( _process != null && !_process.HasExited )
                 {
-                    _p.Kill();
-                    _p = null;
+                    _process.Kill();
+                    _process = null;
                     _commandWriter.Dispose();
                     _commandWriter = null;
                 }
@@ -410,7 +410,7 @@ namespace TelvoVex.Common.Snapshot
 
             private void _StartScannerIf()
             {
-                if ( _p != null && !_p.HasExited )
+                if ( _process != null && !_process.HasExited )
                 {
                     return;
                 }
@@ -441,15 +441,15 @@ namespace TelvoVex.Common.Snapshot
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.CreateNoWindow = true;
 
-                Process startInf = new Process();
-                startInf.StartInfo = startInfo;
-                startInf.ErrorDataReceived += new DataReceivedEventHandler( process_ErrorDataReceived );
-                startInf.Start();
+                Process process = new Process();
+                process.StartInfo = startInfo;
+                process.ErrorDataReceived += new DataReceivedEventHandler( process_ErrorDataReceived );
+                process.Start();
                 // Stderr is drained asynchronously into the log so that it cannot fill up and
                 // block the scanner.
-                startInf.BeginErrorReadLine();
-                _p = startInf;
-                _commandWriter = new StreamWriter( _p.StandardInput.BaseStream, Encoding.Unicode );
+                process.BeginErrorReadLine();
+                _process = process;
+                _commandWriter = new StreamWriter( _process.StandardInput.BaseStream, Encoding.Unicode );
             }
 
             private void process_ErrorDataReceived( object sender, DataReceivedEventArgs e )
