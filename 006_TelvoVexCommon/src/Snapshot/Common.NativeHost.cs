@@ -54,13 +54,12 @@ namespace TelvoVex.Common.Snapshot
             {
                 return null;
             }
-            var groups = new List<string>();
+            var directories = new List<string>();
             for ( int i = 0 ; i < numberParams ; i++ )
             {
-                string s = _scanner.ReadString();
-                groups.Add( s );
+                directories.Add( _scanner.ReadString() );
             }
-            return groups;
+            return directories;
         }
 
         public HostFileInfo GetDirectoryInfo( string dirPath )
@@ -77,13 +76,12 @@ namespace TelvoVex.Common.Snapshot
             {
                 return null;
             }
-            var groups = new List<string>();
+            var files = new List<string>();
             for ( int i = 0 ; i < numberParams ; i++ )
             {
-                string s = _scanner.ReadString();
-                groups.Add( s );
+                files.Add( _scanner.ReadString() );
             }
-            return groups;
+            return files;
         }
 
         /// <summary>
