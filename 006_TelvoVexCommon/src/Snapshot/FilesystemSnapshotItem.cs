@@ -7,11 +7,11 @@ using System.Xml;
 
 namespace TelvoVex.Common.Snapshot {
 	class FilesystemSnapshotItem : SnapshotItem{
-		private static MD5 _hash;
+		private static MD5 _md5;
 		private byte[] _itemValueHash;
 
 		static FilesystemSnapshotItem(){
-			_hash	= System.Security.Cryptography.MD5.Create();
+			_md5	= System.Security.Cryptography.MD5.Create();
 		}
 
 		public FilesystemSnapshotItem(String sName, String sFullPath, Boolean fIsFolder, SnapshotItem parent, Boolean fQuickSnap) : base(parent, sName){
@@ -28,15 +28,14 @@ namespace TelvoVex.Common.Snapshot {
 				if (fQuickSnap){
 					DateTime	dtCreated, dtModified, dtAccessed;
 					LongFile.GetFileTimes(sFullPath, out dtCreated, out dtAccessed, out dtModified);
-					Int64 lTemp	= dtModified.ToBinary();
-					_itemValueHash	= BitConverter.GetBytes(lTemp);
+					_itemValueHash	= BitConverter.GetBytes(dtModified.ToBinary());
 				}else{
 					// Opening with FileShare.ReadWrite lets files that other processes hold open
 					// for writing still be hashed.
 					using (System.IO.FileStream fs	= new System.IO.FileStream(sFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.SequentialScan)) {
 						// The single shared MD5 instance is not synchronized, so items must not be
 						// hashed from several threads at once.
-						_itemValueHash	= _hash.ComputeHash(fs);
+						_itemValueHash	= _md5.ComputeHash(fs);
 					}
 				}
 			}
