@@ -88,8 +88,8 @@ namespace TelvoVex.Common.Container
 					proc.BeginOutputReadLine();
 					using (var exited = new RpcBraretroProcess.ProcessWaitHandle(proc))
 					{
-						int handle = WaitHandle.WaitAny(new WaitHandle[] { exited, cancelToken.WaitHandle });
-						if (handle == 1)
+						int signaled = WaitHandle.WaitAny(new WaitHandle[] { exited, cancelToken.WaitHandle });
+						if (signaled == 1)
 						{
 							// kill all braretro-spawned child processes (the client)
 							_KillClient(proc);
@@ -247,13 +247,13 @@ namespace TelvoVex.Common.Container
 				for (int i = 0; i < tree.Count; ++i)
 				{
 					DateTime parentCreated;
-					List<Tuple<int, string>> tmp;
+					List<Tuple<int, string>> childrenOfParent;
 					// A process with no known creation time adds no children, so the walk may stop
 					// at the client itself.
-					if (children.TryGetValue(tree[i], out tmp) && created.TryGetValue(tree[i], out parentCreated))
+					if (children.TryGetValue(tree[i], out childrenOfParent) && created.TryGetValue(tree[i], out parentCreated))
 					{
 						tree.AddRange(
-							tmp.Where(c => !c.Item2.StartsWith("ksync", StringComparison.OrdinalIgnoreCase))
+							childrenOfParent.Where(c => !c.Item2.StartsWith("ksync", StringComparison.OrdinalIgnoreCase))
 								.Where(c => created.ContainsKey(c.Item1) && created[c.Item1] >= parentCreated).Select(c => c.Item1)
 								.Where(id => !tree.Contains(id)));
 					}
