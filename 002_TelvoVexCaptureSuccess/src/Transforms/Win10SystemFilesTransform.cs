@@ -70,7 +70,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 }
 
                 // can't use parent dir node, since it may be shared between the layers and then would affect the parent layer
-                var newParent = layer.Filesystem.GetDir(n.Parent.GetFullPath(), create: true, defaultIsolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
+                var newParent = layer.Filesystem.GetDir(n.Parent.GetFullPath(), create: true, defaultIsolation: n.Parent.Isolation);
                 // The file flag must match the source node kind so the copy is the same kind of
                 // node.
                 var newNode = newParent.GetNode(n.Name, wantItem: n is PelvaZa.Config.VirtualFileNode, createIf: true);
@@ -102,7 +102,7 @@ namespace TelvoVex.CaptureSuccess.Transforms
                 }
 
                 // can't use parent dir node, since it may be shared between the layers and then would affect the parent layer
-                var newParent = layer.Registry.GetKey(n.Parent.GetFullPath(), create: true, defaultIsolation: n.Parent.Isolation) as PelvaZa.Config.VirtualContainerNode;
+                var newParent = layer.Registry.GetKey(n.Parent.GetFullPath(), create: true, defaultIsolation: n.Parent.Isolation);
                 var newNode = newParent.GetNode(n.Name, wantItem: n is PelvaZa.Config.VirtualValueNode, createIf: true);
                 n.CopyNodeMembers(newNode);
 
