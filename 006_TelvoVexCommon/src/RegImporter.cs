@@ -74,32 +74,32 @@ namespace TelvoVex.Common
             // A repeated name reuses the existing node, so the last definition wins.
             // Nothing is trimmed, so no space is allowed after '='.
             string sValue = sLine.Substring(iEqual + 1);
-            VirtualValueNode iValue = _currentKey.Items.Get(sName) as VirtualValueNode;
-            if (iValue == null && _IsStoredType(sValue))
-                iValue = _currentKey.GetValue(sName, true, null);
+            VirtualValueNode valueNode = _currentKey.Items.Get(sName) as VirtualValueNode;
+            if (valueNode == null && _IsStoredType(sValue))
+                valueNode = _currentKey.GetValue(sName, true, null);
             if (sValue.StartsWith("\""))
             {
                 int iValueUnformattedLength;
                 int[] Offsets;
                 string val = PathReplacer.ReplacePath(_ReadQuotedString(sValue, out iValueUnformattedLength), out Offsets);
-                iValue.StringValue = val;
-                iValue.PathInformationTuples = Offsets;
+                valueNode.StringValue = val;
+                valueNode.PathInformationTuples = Offsets;
             }
             else if (sValue.StartsWith("hex:"))
             {
                 string value = sValue.Substring(4);
-                iValue.BlobValue = _ConvertToBytes(value);
+                valueNode.BlobValue = _ConvertToBytes(value);
             }
             else if (sValue.StartsWith("hex(0):"))
             {
                 // Any bytes listed after hex(0): are ignored.
-                iValue.BlobValue = new byte[] { };
+                valueNode.BlobValue = new byte[] { };
             }
             else if (sValue.StartsWith("dword:"))
             {
                 string value = sValue.Substring(6);
                 // Parsed as hex digits, e.g. dword:0000000a gives 10.
-                iValue.UInt32Value = UInt32.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                valueNode.UInt32Value = UInt32.Parse(value, System.Globalization.NumberStyles.HexNumber);
             }
             else if (sValue.StartsWith("hex(4):"))
             {
@@ -110,7 +110,7 @@ namespace TelvoVex.Common
                 for (int i = 0; i < bytes.Length; i++)
                     sum += (uint)(bytes[i] * Math.Pow(256, i));
 
-                iValue.UInt32Value = sum;
+                valueNode.UInt32Value = sum;
             }
             else if (sValue.StartsWith("hex(a):"))
             {
@@ -118,7 +118,7 @@ namespace TelvoVex.Common
                 // sense in letting it read it in from the file.
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the REG_RESOURCE_REQUIREMENTS_LIST value on import: {0}",
-                                         iValue != null ? iValue.GetFullPath() : sName);
+                                         valueNode != null ? valueNode.GetFullPath() : sName);
             }
             else if (sValue.StartsWith("hex(b):"))
             {
@@ -129,7 +129,7 @@ namespace TelvoVex.Common
                 for (int i = 0; i < bytes.Length; i++)
                     sum += (ulong)(bytes[i] * Math.Pow(256, i));
 
-                iValue.UInt64Value = sum;
+                valueNode.UInt64Value = sum;
             }
             else if (sValue.StartsWith("hex(7):"))
             {
@@ -146,8 +146,8 @@ namespace TelvoVex.Common
                     strippedValues.Add(PathReplacer.ReplacePath(val, out Offsets));
                     offsetsList.Add(Offsets);
                 }
-                iValue.StringArrayValue = strippedValues.ToArray();
-                iValue.PathInformationTuplesArray = offsetsList.ToArray();
+                valueNode.StringArrayValue = strippedValues.ToArray();
+                valueNode.PathInformationTuplesArray = offsetsList.ToArray();
             }
             else if (sValue.StartsWith("hex(1):") || sValue.StartsWith("hex(2):"))
             {
@@ -164,30 +164,30 @@ namespace TelvoVex.Common
                 // hex(1) is a plain string and hex(2) an expandable one. Both keep the path
                 // offsets.
                 if(sValue.StartsWith("hex(1):"))
-                    iValue.StringValue = fixedValue;
+                    valueNode.StringValue = fixedValue;
                 else
-                    iValue.ExpandStringValue = fixedValue;
+                    valueNode.ExpandStringValue = fixedValue;
 
-                iValue.PathInformationTuples = Offsets;
+                valueNode.PathInformationTuples = Offsets;
             }
             else if (sValue.StartsWith("hex(8):"))
             {
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the REG_RESOURCE_LIST value on import: {0}",
-                                         iValue != null ? iValue.GetFullPath() : sName);
+                                         valueNode != null ? valueNode.GetFullPath() : sName);
             }
             else if (sValue.StartsWith("hex(9):"))
             {
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the REG_FULL_RESOURCE_DESCRIPTOR value on import: {0}",
-                                         iValue != null ? iValue.GetFullPath() : sName);
+                                         valueNode != null ? valueNode.GetFullPath() : sName);
             }
             else if (sValue[0] == '-')
             {
                 // A "-" value marks a deletion in the file. It is logged and not applied.
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the DELETE value on import: {0}",
-                                         iValue != null ? iValue.GetFullPath() : sName);
+                                         valueNode != null ? valueNode.GetFullPath() : sName);
             }
             else if (sValue.StartsWith("hex"))
             {
@@ -196,7 +196,7 @@ namespace TelvoVex.Common
                 LogManager.Current.Trace(LogManager.TraceLevel.Critical,
                                          "Skipping the unknown type {0} on import: {1}",
                                          sValue.Substring(0, sValue.IndexOf(":")),
-                                         iValue != null ? iValue.GetFullPath() : sName);
+                                         valueNode != null ? valueNode.GetFullPath() : sName);
             }
             else
             {
@@ -252,10 +252,10 @@ namespace TelvoVex.Common
             // in range.
             if (bytes.Length % 2 != 0)
             {
-                byte[] tmp = new byte[bytes.Length + 1];
-                bytes.CopyTo(tmp, 0);
-                tmp[tmp.Length - 1] = 0;
-                bytes = tmp;
+                byte[] padded = new byte[bytes.Length + 1];
+                bytes.CopyTo(padded, 0);
+                padded[padded.Length - 1] = 0;
+                bytes = padded;
             }
             return bytes;
         }
@@ -438,15 +438,15 @@ namespace TelvoVex.Common
             {
                 // Inside quotes the character after a backslash is skipped, so \" does not close
                 // the string.
-                bool iOpenQuote = false;
+                bool fOpenQuote = false;
                 for (int i = 0; i < sLine.Length; i++)
                 {
                     if (sLine[i] == '"')
-                        iOpenQuote = !iOpenQuote;
-                    else if (iOpenQuote && sLine[i] == '\\')
+                        fOpenQuote = !fOpenQuote;
+                    else if (fOpenQuote && sLine[i] == '\\')
                         i++;
                 }
-                return iOpenQuote;
+                return fOpenQuote;
             }
         }
     }
