@@ -55,12 +55,12 @@ namespace TelvoVex.Common.Debugger.Config {
                 destLayer.ProgIds.Add(el);
             }
 
-            foreach (var el in (StringCollection)sourceLayer.ObjectMaps) {
-                ((StringCollection)destLayer.ObjectMaps).Add(el);
+            foreach (var el in sourceLayer.ObjectMaps) {
+                destLayer.ObjectMaps.Add(el);
             }
 
-            foreach (var el in (StringCollection)sourceLayer.PortMaps) {
-                ((StringCollection)destLayer.PortMaps).Add(el);
+            foreach (var el in sourceLayer.PortMaps) {
+                destLayer.PortMaps.Add(el);
             }
 
             foreach (var el in sourceLayer.Services) {
