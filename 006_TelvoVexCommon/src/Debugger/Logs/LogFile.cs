@@ -243,7 +243,7 @@ namespace TelvoVex.Common.Debugger.Logs
 
                             if (!match.Success)
                             {
-                                if (preSplitInjectionVersion && (VmFlagsEx & 0x40000000000UL) != 0)
+                                if (preSplitInjectionVersion && (VmFlagsEx & (ulong)PelvaZa.Config.ConfigStreamerBinary.VmFlagEx.UseDllInjection) != 0)
                                 {
                                     match = _regexEndOfVmInitFor_Pre23_11_2_DllInjection.Match(line);
                                 }
