@@ -102,10 +102,10 @@ namespace TelvoVex.Common.Debugger.Logs
 
                 writer.WriteLine();
                 writer.WriteLine("In both:");
-                foreach (var path2 in Both.OrderBy(b => b.Path.ToLower()))
+                foreach (var inventoryPath in Both.OrderBy(b => b.Path.ToLower()))
                 {
-                    writer.WriteLine("BOTH    {0}", path2.Path);
-                    foreach (var detail in path2.GetDetailsStrings())
+                    writer.WriteLine("BOTH    {0}", inventoryPath.Path);
+                    foreach (var detail in inventoryPath.GetDetailsStrings())
                     {
                         writer.WriteLine("BOTH        {0}", detail);
                     }
@@ -113,10 +113,10 @@ namespace TelvoVex.Common.Debugger.Logs
 
                 writer.WriteLine();
                 writer.WriteLine("Only in left:");
-                foreach (var path2 in OnlyLeft.OrderBy(b => b.Path.ToLower()))
+                foreach (var inventoryPath in OnlyLeft.OrderBy(b => b.Path.ToLower()))
                 {
-                    writer.WriteLine("LEFT    {0}", path2.Path);
-                    foreach (var detail in path2.GetDetailsStrings())
+                    writer.WriteLine("LEFT    {0}", inventoryPath.Path);
+                    foreach (var detail in inventoryPath.GetDetailsStrings())
                     {
                         writer.WriteLine("LEFT        {0}", detail);
                     }
@@ -124,10 +124,10 @@ namespace TelvoVex.Common.Debugger.Logs
 
                 writer.WriteLine();
                 writer.WriteLine("Only in right:");
-                foreach (var path2 in OnlyRight.OrderBy(b => b.Path.ToLower()))
+                foreach (var inventoryPath in OnlyRight.OrderBy(b => b.Path.ToLower()))
                 {
-                    writer.WriteLine("RIGHT    {0}", path2.Path);
-                    foreach (var detail in path2.GetDetailsStrings())
+                    writer.WriteLine("RIGHT    {0}", inventoryPath.Path);
+                    foreach (var detail in inventoryPath.GetDetailsStrings())
                     {
                         writer.WriteLine("RIGHT        {0}", detail);
                     }
