@@ -54,8 +54,7 @@ namespace TelvoVex.Common.Debugger.Config {
 
                     if (includeVersion) {
                         try {
-                            var ver = LongFile.GetFileVersion(file.SourcePath);
-                            item.Versions.Add(ver);
+                            item.Versions.Add(LongFile.GetFileVersion(file.SourcePath));
                         }
                         catch (ArgumentException) {
                         }
