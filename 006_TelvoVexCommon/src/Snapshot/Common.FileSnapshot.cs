@@ -27,10 +27,10 @@ namespace TelvoVex.Common.Snapshot
 			{
 				// Roots that RevertPath maps to an empty string are dropped; the reverted form
 				// serves as both the name and the path of the root item.
-				string type = PathReplacer.RevertPath( root, false );
-				if ( !string.IsNullOrEmpty( type ) )
+				string rootPath = PathReplacer.RevertPath( root, false );
+				if ( !string.IsNullOrEmpty( rootPath ) )
 				{
-					var fs = new FilesystemSnapshotItem( type, type, true, null, false );
+					var fs = new FilesystemSnapshotItem( rootPath, rootPath, true, null, false );
 					fs.IsRoot = true;
 					Files.Add( fs );
 				}
@@ -63,26 +63,26 @@ namespace TelvoVex.Common.Snapshot
 			{
 				throw new InvalidOperationException( "Can only diff against file snapshot" );
 			}
-			// Several configured roots can revert to the same type, and only the first one gets
+			// Several configured roots can revert to the same path, and only the first one gets
 			// mapped to a recipe directory.
 			var visited = new CaseInsensativeHashSet();
 			var roots = new Dictionary<SnapshotItem, VirtualNode>();
 			VirtualFilesystem fs = recipe.Layers.DefaultLayer.Filesystem;
 			foreach ( string fileRoot in Settings.FileRoots )
 			{
-				string type = PathReplacer.RevertPath( fileRoot, false );
-				if ( !string.IsNullOrEmpty( type ) )
+				string rootPath = PathReplacer.RevertPath( fileRoot, false );
+				if ( !string.IsNullOrEmpty( rootPath ) )
 				{
 					// Native 64-bit roots are mapped only when running as a 64-bit process.
 					if ( Util.IsRunning64Bit || !PathReplacer.IsNative64BitRoot( fileRoot ) )
 					{
-						if ( !visited.Contains( type ) )
+						if ( !visited.Contains( rootPath ) )
 						{
-							visited.Add( type );
+							visited.Add( rootPath );
 							VirtualNode parent = fs.GetDir( fileRoot, true );
 							// Maps each root snapshot item to its recipe directory.
 							// AddSnapItemDiffToRecipe stops its upward walk at these entries.
-							roots[ Files.GetItem( type, true ) ] = parent;
+							roots[ Files.GetItem( rootPath, true ) ] = parent;
 						}
 					}
 				}
@@ -180,11 +180,11 @@ namespace TelvoVex.Common.Snapshot
 			{
 				// A null result means the scanner reported a failure, and the directory's files
 				// are then skipped.
-				IEnumerable<string> dirs = host.GetFiles( dirPath );
+				IEnumerable<string> files = host.GetFiles( dirPath );
 
-				if ( dirs != null )
+				if ( files != null )
 				{
-					foreach ( var subFile in dirs )
+					foreach ( var subFile in files )
 					{
 						try
 						{
