@@ -89,10 +89,10 @@ namespace TelvoVex.Common.Container
 			string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 			foreach (string dir in new[] { Path.Combine(programW6432, "Braretro", "Client"), Path.Combine(localAppData, "Programs", "Braretro", "Client") })
 			{
-				string reg = Path.Combine(dir, "Bin", "braretro.exe");
-				if (File.Exists(reg))
+				string clientFile = Path.Combine(dir, "Bin", "braretro.exe");
+				if (File.Exists(clientFile))
 				{
-					return reg;
+					return clientFile;
 				}
 			}
 
