@@ -342,9 +342,7 @@ namespace Braretro.Common.Authentication
 			using (var resp = ProxyHelper.GetWebResponse(wr))
 			using (var reader = new StreamReader(resp.GetResponseStream()))
 			{
-				string data = reader.ReadToEnd();
-
-                return data;
+				return reader.ReadToEnd();
 			}
 		}
 
@@ -372,8 +370,7 @@ namespace Braretro.Common.Authentication
 			using (var resp = ProxyHelper.GetWebResponse(wr))
 			using (var reader = new StreamReader(resp.GetResponseStream()))
 			{
-				string result = reader.ReadToEnd();
-				return result;
+				return reader.ReadToEnd();
 			}
 		}
 
@@ -423,9 +420,7 @@ namespace Braretro.Common.Authentication
             // throws IndexOutOfRangeException here, and the header and signature segments are
             // never read or checked.
             var encodedBody = ticket.Split('.')[1];
-            var decodedBody = JWT.Headers<Dictionary<string, object>>(encodedBody);
-
-            return decodedBody;
+            return JWT.Headers<Dictionary<string, object>>(encodedBody);
         }
 
         static UserTicket ToUserTicket(string user, string ticket)
@@ -638,9 +633,8 @@ namespace Braretro.Common.Authentication
 
             try
             {
-                var ticket = Api.GetOpenIDTicket(username, authInfo.IdToken, authInfo.AccessToken, this.Authority,
+                return Api.GetOpenIDTicket(username, authInfo.IdToken, authInfo.AccessToken, this.Authority,
                    this.ClientID, authInfo.TenantId, rememberMe);
-                return ticket;
             }
 
             catch (WebException ex)
@@ -653,21 +647,18 @@ namespace Braretro.Common.Authentication
             }
 
             // not found; create an account for them
-            var userName = username;
             var password = _CreateDefaultPassword();
-            var em = email;
             var firstName = authInfo.UserInfo == null ? "" : (authInfo.UserInfo.GivenName ?? "");
             var lastName = authInfo.UserInfo == null ? "" : (authInfo.UserInfo.FamilyName ?? "");
             var site = "https://vendor.example";
             // The Azure AD tenant id is recorded as the new account's provider.
             var ssoProvider = authInfo.TenantId;
-            Api.CreateUser(userName, password, em, firstName, lastName, site, ssoProvider);
+            Api.CreateUser(username, password, email, firstName, lastName, site, ssoProvider);
 
             // Login is retried once with the same SSO tokens. If this second attempt fails, the
             // exception reaches the caller.
-            var newTicket = Api.GetOpenIDTicket(username, authInfo.IdToken, authInfo.AccessToken, this.Authority,
+            return Api.GetOpenIDTicket(username, authInfo.IdToken, authInfo.AccessToken, this.Authority,
                    this.ClientID, authInfo.TenantId, rememberMe);
-            return newTicket;
         }
 
         UserTicket _LoginOrCreateUserADFS(string email, AuthenticationResult authInfo, 
@@ -682,10 +673,9 @@ namespace Braretro.Common.Authentication
 
             try
             {
-                var ticket = Api.GetADFSTicket(username, 
+                return Api.GetADFSTicket(username, 
                     authInfo.AccessToken, this.ADFSIssuer, this.ADFSSigningCertThumbprint, this.ADFSSigningCertName,
                     rememberMe);
-                return ticket;
             }
 
             catch (WebException ex)
@@ -698,21 +688,18 @@ namespace Braretro.Common.Authentication
             }
 
             // not found; create an account for them
-            var userName = username;
             var password = _CreateDefaultPassword();
-            var em = email;
             var firstName = authInfo.UserInfo == null ? "" : (authInfo.UserInfo.GivenName ?? "");
             var lastName = authInfo.UserInfo == null ? "" : (authInfo.UserInfo.FamilyName ?? "");
             var site = "https://vendor.example";
             // For ADFS the configured issuer, not a tenant id, is recorded as the new account's
             // provider.
             var ssoProvider = ADFSIssuer;
-            Api.CreateUser(userName, password, em, firstName, lastName, site, ssoProvider);
+            Api.CreateUser(username, password, email, firstName, lastName, site, ssoProvider);
 
-            var newTicket = Api.GetADFSTicket(username, 
+            return Api.GetADFSTicket(username, 
                 authInfo.AccessToken, this.ADFSIssuer, this.ADFSSigningCertThumbprint, this.ADFSSigningCertName,
                 rememberMe);
-            return newTicket;
         }
 
         // Generate a random password.
