@@ -468,7 +468,7 @@ namespace Braretro.Common.Shared
                                 return string.Empty;
 
                         }
-                        return String.Format(Resource.AuthError_StatusCodeFormat3, (object)serverRoot, (int)httpResponse.StatusCode, httpResponse.StatusDescription);
+                        return String.Format(Resource.AuthError_StatusCodeFormat3, serverRoot, (int)httpResponse.StatusCode, httpResponse.StatusDescription);
                     }
                     return String.Format(Resource.AuthError_NetworkIssuesFormat1, ex.Status);
                 case WebExceptionStatus.Success:
@@ -548,8 +548,7 @@ namespace Braretro.Common.Shared
             if (!String.IsNullOrEmpty(sTicket))
             {
                 bool fIsAnnonymous = er == AuthenticateTokenResult.AnnonymousUser;
-                Credential cred = new Credential(server, sUserId, sTicket, fIsAnnonymous);
-                return cred;
+                return new Credential(server, sUserId, sTicket, fIsAnnonymous);
             }
 
             return null;

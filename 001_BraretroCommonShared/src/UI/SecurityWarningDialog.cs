@@ -133,13 +133,13 @@ namespace Braretro.Common.Shared.UI
             // Values start right of the widest caption so all three rows line up. For example,
             // caption widths 40, 62 and 35, X 12 and left margin 3 put the values at 12 + 62 + 3 =
             // 77.
-            int val1 = Math.Max(lblNameCaption.Size.Width,
+            int iCaptionWidth = Math.Max(lblNameCaption.Size.Width,
                                 Math.Max(lblPublisherCaption.Size.Width, lblFromCaption.Size.Width));
-            int val2 = lblNameCaption.Location.X + val1 + lblNameCaption.Margin.Left ;
+            int iValueLeft = lblNameCaption.Location.X + iCaptionWidth + lblNameCaption.Margin.Left ;
 
-            lblName.Location      = new Point(val2, lblName.Location.Y);
-            lblPublisher.Location = new Point(val2, lblPublisher.Location.Y);
-            lblLocation.Location  = new Point(val2, lblLocation.Location.Y);
+            lblName.Location      = new Point(iValueLeft, lblName.Location.Y);
+            lblPublisher.Location = new Point(iValueLeft, lblPublisher.Location.Y);
+            lblLocation.Location  = new Point(iValueLeft, lblLocation.Location.Y);
 
             // The line spans the client width inside its own margins. For example, a client width
             // of 400 with margins of 3 gives X 3 and width 394.
