@@ -363,19 +363,19 @@ namespace Braretro.XStream.Model
 			_stateOrigin = CreateGenericState();
 			// Origin, panic and object states get fixed ids 0, -1 and -2 after creation,
 			// overwriting whatever id the new state had.
-			_stateOrigin.Id = 0;
+			_stateOrigin.Id = OriginStateId;
 
 			//Create panic state
 
 			_statePanic = CreateGenericState();
 			// The state was stored in the lookup under its earlier id, so the lookup key and the
 			// state Id now differ until UpdateIdsAndIndexes runs.
-			_statePanic.Id = -1;
+			_statePanic.Id = PanicStateId;
 
 			//Create singleton object state
 
 			ObjectState = CreateGenericState();
-			ObjectState.Id = -2;
+			ObjectState.Id = ObjectStateId;
 		}
 
 		/// <summary>
@@ -813,7 +813,7 @@ namespace Braretro.XStream.Model
 
 					//If state id is the origin state update origin pointer
 
-					if (i == 0)
+					if (i == OriginStateId)
 					{
 						OriginState = sNew;
 					}

@@ -42,7 +42,7 @@ namespace Braretro.XStream.Model.Automata
 				{
 					// Targets with Id -1 or -2 are skipped, so the result is the last target whose
 					// id is neither of these, or the first source if there is none.
-					if (_lTransitions[i].Target.Id != -1 && _lTransitions[i].Target.Id != -2)
+					if (_lTransitions[i].Target.Id != Model.PanicStateId && _lTransitions[i].Target.Id != Model.ObjectStateId)
 					{
 						lastState = _lTransitions[i].Target;
 					}

@@ -254,7 +254,7 @@ namespace Braretro.XStream.Model.Automata
     {
       // A transition into the state with Id -1 is printed by its source as "p<id>", and every
       // other transition is printed as "e<id>".
-      if (Target.Id == -1)
+      if (Target.Id == Model.PanicStateId)
       {
         return "p" + Source.Id.ToString();
       }

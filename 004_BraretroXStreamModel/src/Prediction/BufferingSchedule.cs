@@ -20,7 +20,7 @@ namespace Braretro.XStream.Model.Prediction {
     public static bool IsBufferState(State s) {
       // Buffer points are explicit buffer states, state id 0, thread starts, and states with
       // degree 0.
-      return s is BufferState || s.Id==0 || s is ThreadStartState || s.Degree==0;
+      return s is BufferState || s.Id==Model.OriginStateId || s is ThreadStartState || s.Degree==0;
       }
 
     public State MaximumLikelihoodNextBufferState { get { return _sMaximumLikelihoodNextBufferState; } }
