@@ -300,13 +300,13 @@ namespace Braretro.XStream.Model
 					int idx1 = (dictMatrix[s1][s2].Count * TimeDeltaPercentile) / 100;
 					int idx2 = (idx1 + 1 < dictMatrix[s1][s2].Count) ? (idx1 + 1) : idx1;
 
-					int iPage1 = dictMatrix[s1][s2][idx1];
-					int iPage2 = dictMatrix[s1][s2][idx2];
+					int iTimeDelta1 = dictMatrix[s1][s2][idx1];
+					int iTimeDelta2 = dictMatrix[s1][s2][idx2];
 
 					// Integer division rounds down, so the tie-break favours the lower value.
-					int iMiddlePage = (iPage1 + iPage2) / 2;
+					int iMiddleTimeDelta = (iTimeDelta1 + iTimeDelta2) / 2;
 
-					_dictMatrix[s1][s2] = iMiddlePage;
+					_dictMatrix[s1][s2] = iMiddleTimeDelta;
 				}
 			}
 		}
@@ -405,13 +405,13 @@ namespace Braretro.XStream.Model
 					// but columns can be missing and are written as -1.
 					if(_dictMatrix[s1].ContainsKey(s2))
 					{
-						writer.Write((int)_dictMatrix[s1][s2]);
+						writer.Write(_dictMatrix[s1][s2]);
 					}
 					else
 					{ 
 						// The matrix is written dense: N ids then N × N ints, so size grows as N
 						// squared.
-						writer.Write((int)(-1));
+						writer.Write(-1);
 					}
 				}
 			}
