@@ -81,7 +81,6 @@ namespace Braretro.XStream.Model.Build
 
     private void _CreateStrideStates(Model m)
     {
-      const int iStrideLength = StrideLength;
       List<Transition> lTransitions = new List<Transition>();
 
       // Transitions are copied first because splitting changes the transition lists being walked.
@@ -95,7 +94,7 @@ namespace Braretro.XStream.Model.Build
 
       foreach (Transition t in lTransitions)
       {
-        if (t.PageSequence.Length > iStrideLength)
+        if (t.PageSequence.Length > StrideLength)
         {
           _CreateStrideStates(t);
         }
@@ -106,16 +105,15 @@ namespace Braretro.XStream.Model.Build
 
     private void _CreateStrideStates(Transition t)
     {
-      const int iStrideLength = StrideLength;
       List<int> lSplitIndexes = new List<int>();
 
       // Splits at every 128 pages; for 300 pages the cuts fall at 128 and 256, giving runs of 128,
       // 128 and 44.
-      int iCurrentSplitIndex = iStrideLength;
+      int iCurrentSplitIndex = StrideLength;
       while (iCurrentSplitIndex < t.PageSequence.Length)
       {
         lSplitIndexes.Add(iCurrentSplitIndex);
-        iCurrentSplitIndex += iStrideLength;
+        iCurrentSplitIndex += StrideLength;
       }
 
       _SplitTransition(t, lSplitIndexes, StateTypes.Stride);

@@ -368,7 +368,7 @@ namespace Braretro.XStream.Model.Build
 				Directory.CreateDirectory(sPath);
 			}
 
-			using (FileStream fs = new FileStream(System.IO.Path.Combine(sPath, "model.xm"), FileMode.Create, FileAccess.Write, FileShare.Read))
+			using (FileStream fs = new FileStream(System.IO.Path.Combine(sPath, ModelFilename), FileMode.Create, FileAccess.Write, FileShare.Read))
 			{
 				_m.Save(fs);
 			}

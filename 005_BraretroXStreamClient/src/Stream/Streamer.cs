@@ -110,7 +110,7 @@ namespace Braretro.XStream.Client.Stream
             foreach (var fi in new DirectoryInfo(sOutputPath).GetFiles())
             {
                 string sExt = fi.Extension.TrimStart(new char [] { '.' });
-                if (sExt == "xm" || sExt == "xs")
+                if (sExt == ModelCompiler.ModelExtension || sExt == ModelCompiler.XStreamExtension)
                 {
                     lTotalSize += fi.Length;
                 }
