@@ -32,7 +32,7 @@ namespace Braretro.XStream.Model.Automata
 
 		public TransitionProbabilityDist Predict(Path p, Transcript.Transcript t)
 		{
-			TransitionProbabilityDist p1 = new TransitionProbabilityDist();
+			TransitionProbabilityDist dist = new TransitionProbabilityDist();
 
 			List<Transition> lFeasible = new List<Transition>();
 			long lTotalFeasibleWeight = 0;
@@ -49,10 +49,10 @@ namespace Braretro.XStream.Model.Automata
 			{
 				// Each probability is the weight over the total feasible weight: weights 1 and 3
 				// give 0.25 and 0.75. When the total weight is zero the division gives NaN.
-				p1.AddTransition(e, ((double)e.Weight) / ((double)lTotalFeasibleWeight));
+				dist.AddTransition(e, ((double)e.Weight) / ((double)lTotalFeasibleWeight));
 			}
 
-			return p1;
+			return dist;
 		}
 
 		private bool _IsFeasible(Transition e, Path p, Transcript.Transcript t)

@@ -186,11 +186,11 @@ namespace Braretro.XStream.Model.Automata
 					writer.Write((UInt32)prop);
 					if (IsIntProperty(prop))
 					{
-						writer.Write((Int64)_alValues[i]);
+						writer.Write(_alValues[i]);
 					}
 					else
 					{
-						writer.Write((String)_asValues[i]);
+						writer.Write(_asValues[i]);
 					}
 				}
 			}
@@ -202,7 +202,7 @@ namespace Braretro.XStream.Model.Automata
 
 			for (UInt32 i = 0; i < cEnvProps; i++)
 			{
-				UInt32 prop = (UInt32)reader.ReadUInt32();
+				UInt32 prop = reader.ReadUInt32();
 				// A string property with a null value would throw in Save, since BinaryWriter
 				// cannot write a null string.
 				if (IsIntProperty((PropertyVector.Properties)prop))

@@ -49,7 +49,7 @@ namespace Braretro.XStream.Model.Automata
 		public override void Save(BinaryWriter writer)
 		{
 			base.Save(writer);
-			writer.Write((Int64)ThreadDiscriminant);
+			writer.Write(ThreadDiscriminant);
 		}
 
 		public override void Load(BinaryReader reader)

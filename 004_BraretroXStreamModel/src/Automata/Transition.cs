@@ -164,8 +164,7 @@ namespace Braretro.XStream.Model.Automata
         return;
       }
 
-      long lTickDelta = _sTarget.TranscriptEvent.Ticks - _sSource.TranscriptEvent.Ticks;
-      _lTickDelta = lTickDelta;
+      _lTickDelta = _sTarget.TranscriptEvent.Ticks - _sSource.TranscriptEvent.Ticks;
     }
 
     #endregion // Compute Ticks
