@@ -54,8 +54,8 @@ namespace Braretro.XStream.Model.Assets
     {
       writer.Write(this.Name);
       writer.Write((byte)this.Type);
-      writer.Write((int)this.StartPage);
-      writer.Write((int)this.EndPage);
+      writer.Write(this.StartPage);
+      writer.Write(this.EndPage);
     }
 
     #endregion // Load/Save

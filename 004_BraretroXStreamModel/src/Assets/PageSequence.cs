@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using Braretro.Common.Utility;
+using Braretro.XStream.Model.Build;
 
 namespace Braretro.XStream.Model.Assets { 
     /// <summary>
@@ -272,7 +273,7 @@ namespace Braretro.XStream.Model.Assets {
             if (reader.ReadByte() > Version)
                 throw new InvalidDataException("Forward sequence version");
 
-            long nCount = (long)reader.ReadUInt32();
+            long nCount = reader.ReadUInt32();
             long nRead = 0;
 
             // The loop ends once the runs read hold nCount pages, whether or not Append keeps them.
@@ -285,14 +286,14 @@ namespace Braretro.XStream.Model.Assets {
             byte countAndFlag = reader.ReadByte();
             
             // Use flag in byte to say 32 or 16 bit
-            bool flag = ((countAndFlag & 128) != 0);
+            bool is32BitBase = ((countAndFlag & 128) != 0);
             // The low 7 bits hold the run length, from 1 to 127.
             byte count = (byte)(countAndFlag & 127);
             int baseValue;
-            if (flag)
+            if (is32BitBase)
                 baseValue = (int)reader.ReadUInt32();
             else
-                baseValue = (int)reader.ReadUInt16();
+                baseValue = reader.ReadUInt16();
             
             for (int i = 0; i < count; i++)
                 this.Append(baseValue + i, 0);
@@ -306,7 +307,7 @@ namespace Braretro.XStream.Model.Assets {
             // Call the helper function in SequencedFile
             //
 
-            SequencedFile.MakeSequencedFile(stmInput, _lPages, stmOuput, 4096, -1, compress, forwardHeaders);
+            SequencedFile.MakeSequencedFile(stmInput, _lPages, stmOuput, ModelCompiler.PageSize, -1, compress, forwardHeaders);
         }
 
         #region object overrides
