@@ -5,6 +5,7 @@ using Braretro.XStream.Model.Automata;
 using Braretro.XStream.Model.Transcript;
 using Braretro.XStream.Model.Assets;
 using Braretro.XStream.Model.Automata.Traversals;
+using Braretro.XStream.Model.Build;
 
 namespace Braretro.XStream.Model.Prediction {
 
@@ -79,7 +80,7 @@ namespace Braretro.XStream.Model.Prediction {
         if(p2!=null) {
           Boolean fPathContainsBufferedState = p2.ContainsIntermediateBufferingState();
           // The page size is taken as 4096 bytes.
-          Int64 iCurrentBufferSizeBytes = (Int64)p2.TotalPages * 4096;
+          Int64 iCurrentBufferSizeBytes = (Int64)p2.TotalPages * ModelCompiler.PageSize;
           Int64 iBufferThresholdBytes;
           if(fBlockedOnRootState && !fPathContainsBufferedState) {
             // A zero threshold means the whole path must be prefetched.
@@ -101,7 +102,7 @@ namespace Braretro.XStream.Model.Prediction {
               if(iBytesBuffered >= iBytesLeftToBuffer) break;
               // Transitions shared between paths are listed once.
               if(!_lTransitions.Contains(et)) _lTransitions.Add(et);
-              iBytesBuffered += et.PageSequence.Length * 4096L;
+              iBytesBuffered += (Int64)et.PageSequence.Length * ModelCompiler.PageSize;
               }
             }
           }

@@ -165,7 +165,7 @@ namespace Braretro.XStream.Model.Transcript {
     /// page access event exists.</returns>
     public Int64 GetPageAccessEventIndex(Int64 lPage) {
       if(!_dictAccessedPages.ContainsKey(lPage)) return -1;
-      return (Int64)_dictAccessedPages[lPage];
+      return _dictAccessedPages[lPage];
     }
 
     /// <summary>Saves the transcript to the specified BinaryWriter.</summary>

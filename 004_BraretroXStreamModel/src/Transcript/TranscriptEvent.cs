@@ -57,7 +57,7 @@ namespace Braretro.XStream.Model.Transcript {
       _lNormalizedTicks = reader.ReadInt64();
       // Values that fit in 32 bits are taken as milliseconds and scaled to 100ns ticks. For
       // example, 1500 becomes 15,000,000.
-      if(_lNormalizedTicks<=0xFFFFFFFF) _lNormalizedTicks *= (Int64)10000;
+      if(_lNormalizedTicks<=0xFFFFFFFF) _lNormalizedTicks *= TimeSpan.TicksPerMillisecond;
     }
     }
   }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using PelvaZa;
 using Braretro.Common.Utility;
+using Braretro.XStream.Model.Build;
 using Braretro.XStream.Model.Transcript;
 
 namespace Braretro.XStream.Client.Util
@@ -133,8 +134,8 @@ namespace Braretro.XStream.Client.Util
 				}
 
 				// add each page of this event to the transcript.
-				int iStart = (int)(stat.Offset / 4096);
-				int iEnd = (int)((stat.Offset + stat.Bytes - 1) / 4096);
+				int iStart = (int)(stat.Offset / ModelCompiler.PageSize);
+				int iEnd = (int)((stat.Offset + stat.Bytes - 1) / ModelCompiler.PageSize);
 				for (int ix = iStart; ix <= iEnd; ix++)
 				{
 					// record that the page was accessed at tick X.

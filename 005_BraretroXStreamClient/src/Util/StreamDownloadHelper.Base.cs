@@ -501,11 +501,11 @@ namespace Braretro.XStream.Client.Util
 
             // Pass page access to the thread session.  DecodedCallback will call BlockDecoded above, indicating that the
             // page access has been processed.
-            int iStartPage = (int)(stat.Offset / 4096);
+            int iStartPage = (int)(stat.Offset / ModelCompiler.PageSize);
             // The last byte decides the end page. Example: offset 4000 and 200 bytes cover bytes
             // 4000 to 4199, which is pages 0 to 1. With zero bytes the end page falls before the
             // start page and no page is touched.
-            int iEndPage = (int)((stat.Offset + stat.Bytes - 1) / 4096);
+            int iEndPage = (int)((stat.Offset + stat.Bytes - 1) / ModelCompiler.PageSize);
 
             for (int iPage = iStartPage; iPage <= iEndPage; iPage++)
             {
@@ -952,7 +952,7 @@ namespace Braretro.XStream.Client.Util
                 _hshProcessInfo.Clear();
 
                 // Set the length of the XLayer.
-                _oXLayer.Init(_model.TotalPages * 4096L);
+                _oXLayer.Init((long)_model.TotalPages * ModelCompiler.PageSize);
 
                 // Create the decoder callback instance.
                 _oCallback = new DecodedCallback(this);
