@@ -84,14 +84,14 @@ namespace Braretro.XStream.Client.Stream
                 {
                     _dictPseudoThreads[pss.ProcessName] = new Dictionary<long, PseudoThread>();
                 }
-                foreach (var thrEe in pss.Transitions)
+                foreach (var tThreadStart in pss.Transitions)
                 {
-                    var thrS = thrEe.Target as Braretro.XStream.Model.Automata.ThreadStartState;
-                    var pt = new PseudoThread(_app.Model, thrS);
+                    var threadStart = tThreadStart.Target as Braretro.XStream.Model.Automata.ThreadStartState;
+                    var pt = new PseudoThread(_app.Model, threadStart);
                     _lPseudoThreads.Add(pt);
                     // A repeated discriminant within one process overwrites the dictionary entry,
                     // but both pseudo threads stay in the list.
-                    _dictPseudoThreads[pss.ProcessName][thrS.ThreadDiscriminant] = pt;
+                    _dictPseudoThreads[pss.ProcessName][threadStart.ThreadDiscriminant] = pt;
                 }
             }
 
@@ -380,9 +380,9 @@ namespace Braretro.XStream.Client.Stream
                 return null;
             }
 
-            var newB = new TransferBlock(this, Model.Assets.AssetTypes.Rest, null, _lRestXfers.Count, 0, -1);
-            _lRestXfers.Add(newB);
-            return newB;
+            var xferRest = new TransferBlock(this, Model.Assets.AssetTypes.Rest, null, _lRestXfers.Count, 0, -1);
+            _lRestXfers.Add(xferRest);
+            return xferRest;
         }
 
         /// <summary>

@@ -70,9 +70,9 @@ namespace Braretro.XStream.Client.Stream
             var mb = new ModelBuilder(cfg.BuildId);
             // Matches files named t<svm name>_*.xt, the same pattern _CreateUniqueTranscript
             // writes.
-            foreach (var strXT in Directory.GetFiles(sTranscriptFolder, string.Format (c_sTranscriptFormat, Path.GetFileNameWithoutExtension (sSvmPath), "*")))
+            foreach (var sTranscriptFile in Directory.GetFiles(sTranscriptFolder, string.Format (c_sTranscriptFormat, Path.GetFileNameWithoutExtension (sSvmPath), "*")))
             {
-                using (var br = new BinaryReader(File.OpenRead (strXT)))
+                using (var br = new BinaryReader(File.OpenRead (sTranscriptFile)))
                 {
                     var t = new Transcript(br);
                     mb.AddSample(t);
@@ -126,7 +126,7 @@ namespace Braretro.XStream.Client.Stream
         {
             // Converts bytes to MiB. Values of 100 or more are shown with no decimals, smaller
             // ones with one; for example, 1572864 bytes shows as 1.5.
-            var dMBytes = (double) ((double) lBytes / 1024.0 / 1024.0);
+            var dMBytes = (double) lBytes / 1024.0 / 1024.0;
 
             if (dMBytes >= 100)
             {
