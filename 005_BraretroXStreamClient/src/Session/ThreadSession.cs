@@ -347,17 +347,17 @@ namespace Braretro.XStream.Client.Session
             if (_p.Length == 0)
                 return _p.Suffix.Length;
 
-            int cb;
-            cb = 0;
+            int cPages;
+            cPages = 0;
 
             // Pages already folded into a PANIC or OBJECT tail count toward the tail length. For a
             // normal state, only the pending suffix counts.
             if (_p.Tail.Target == _process.ApplicationSession.Model.PanicState || _p.Tail.Target == _process.ApplicationSession.Model.ObjectState)
-                cb += _p.Tail.PageSequence.Length;
+                cPages += _p.Tail.PageSequence.Length;
 
-            cb += _p.Suffix.Length;
+            cPages += _p.Suffix.Length;
 
-            return cb;
+            return cPages;
         }
 
         /// <summary>
