@@ -809,9 +809,9 @@ namespace Braretro.XStream.Client.Util
                 {
                     // The entire range has already been decoded - it can be mapped to its decoded offset
                     // directly without downloading the stream data.
-                    for (int iBlock = (int)(_xferblock.Offset + _xferblock.Length), lBlockIndex = (int)_xferblock.Offset; lBlockIndex < iBlock; lBlockIndex++)
+                    for (int iEndBlock = (int)(_xferblock.Offset + _xferblock.Length), iBlock = (int)_xferblock.Offset; iBlock < iEndBlock; iBlock++)
                     {
-                        _xferblock.OnPageReceived(oDecoder.GetTargetBlock(lBlockIndex));
+                        _xferblock.OnPageReceived(oDecoder.GetTargetBlock(iBlock));
                     }
                 }
                 else
@@ -819,7 +819,7 @@ namespace Braretro.XStream.Client.Util
                     // The receive queue length is in 4 KB pages, hence the factor of 4096 in the
                     // trace.
                     _lBufferQueueLength = lReceiveQueueLength;
-                    TraceInfo(string.Format("Transfer buffer size is {0} bytes.", _lBufferQueueLength * 4096));
+                    TraceInfo(string.Format("Transfer buffer size is {0} bytes.", _lBufferQueueLength * ModelCompiler.PageSize));
 
                     if (_lBufferQueueLength > 0)
                     {
@@ -896,7 +896,7 @@ namespace Braretro.XStream.Client.Util
                                 // Give up and throw back to the caller.
                                 throw;
                             }
-                            (oDecoder as System.IO.Stream).Seek(0, SeekOrigin.Begin);
+                            oDecoder.Seek(0, SeekOrigin.Begin);
                         }
                     }
                 }
