@@ -73,7 +73,7 @@ namespace Braretro.XStream.Client.Util
 		public HttpStreamDownloader(StreamedSvmRef xlayerRef, String sModelPath, bool fLocalCache) : base(xlayerRef, fLocalCache)
 		{
 			_sModelPath = sModelPath;
-			// The directory keeps its trailing slash so that the relative Uri at 92 resolves
+			// The directory keeps its trailing slash so that the relative Uri in BuildSequencePath resolves
 			// inside it rather than replacing the last segment. With no '/' at all, iSlash is -1
 			// and the directory becomes empty.
 			int iSlash = sModelPath.LastIndexOf('/');
