@@ -147,7 +147,7 @@ namespace Braretro.XStream.Client.Util
                         // This requires that ThreadStarted was recorded for the thread.
                         if (thrd.Transcript.Length == 1)
                             ((ThreadStartTranscriptEvent) thrd.Transcript[0]).ThreadDiscriminant = _tblThreadDiscriminants[stat.PseudoTid];
-						thrd.Transcript.AddTranscriptEvent(new PageAccessTranscriptEvent(stat.TickCount, (int)ix));
+						thrd.Transcript.AddTranscriptEvent(new PageAccessTranscriptEvent(stat.TickCount, ix));
 						// Only the first access to each page per thread is kept, so later accesses
 						// to the same page add no events.
 						thrd.AccessedBlocks[ix] = true;
