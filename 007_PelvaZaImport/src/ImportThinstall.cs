@@ -1292,20 +1292,20 @@ namespace PelvaZa.Import
                             {
                                 // Options:
                                 //  "  Value=<param_value_name>" or "  Value~<param_value_name>"
-                                int nameStartStasis = 7;
+                                int indexOfSeparator = 7;
 
                                 // Value lines have the form "  Value=name" or "  Value~name", so
                                 // the marker sits at index 7, right after the two spaces and the
                                 // five letters of "Value". A line that is exactly "  Value" throws
                                 // here, and the exception aborts the whole import.
-                                char cNameStartConst = sValueLine[nameStartStasis];
+                                char cNameStartConst = sValueLine[indexOfSeparator];
                                 if (cNameStartConst != '=' && cNameStartConst != '~')
                                 {
                                     ImportLog.LogWarning(string.Format(ImportResources.UnexpectedFormat, sValueLine));
                                     continue;
                                 }
 
-                                string sSubValueName = sValueLine.Substring(nameStartStasis + 1);
+                                string sSubValueName = sValueLine.Substring(indexOfSeparator + 1);
 
                                 // Expand macros
                                 int[] nameSubstitutionLocations;
@@ -1346,15 +1346,15 @@ namespace PelvaZa.Import
                                     // "  REG_SZ" is 8 characters and "  REG_EXPAND_SZ" is 15, so
                                     // the '=' or '~' marker sits at that index. For example, in "
                                     // REG_SZ~abc" the data starts at index 9.
-                                    int strValueStasis = sValueData.StartsWith("  REG_SZ", StringComparison.InvariantCultureIgnoreCase) ? 8 : 15;
+                                    int indexOfDataType = sValueData.StartsWith("  REG_SZ", StringComparison.InvariantCultureIgnoreCase) ? 8 : 15;
 
-                                    char cStartConstant = sValueData[strValueStasis];
+                                    char cStartConstant = sValueData[indexOfDataType];
                                     if (cStartConstant != '=' && cStartConstant != '~')
                                     {
                                         ImportLog.LogWarning(string.Format(ImportResources.UnexpectedFormat, sValueData));
                                         continue;
                                     }
-                                    string sRegistryValueData = sValueData.Substring(strValueStasis + 1);
+                                    string sRegistryValueData = sValueData.Substring(indexOfDataType + 1);
 
                                     if (cStartConstant == '~')
                                     {
@@ -1389,14 +1389,14 @@ namespace PelvaZa.Import
                                 {
                                     // "  REG_MULTI_SZ" is 14 characters, so the marker is at index
                                     // 14 and the data starts at index 15.
-                                    int multiStringStasis = 14;
-                                    char cStartConstant = sValueData[multiStringStasis];
+                                    int indexOfDataType = 14;
+                                    char cStartConstant = sValueData[indexOfDataType];
                                     if (cStartConstant != '=' && cStartConstant != '~')
                                     {
                                         ImportLog.LogWarning(string.Format(ImportResources.UnexpectedFormat, sValueData));
                                         continue;
                                     }
-                                    string sMultiStringRegistryValueData = sValueData.Substring(multiStringStasis + 1);
+                                    string sMultiStringRegistryValueData = sValueData.Substring(indexOfDataType + 1);
 
                                     string[] values;
                                     bool unicode = cStartConstant == '~';
