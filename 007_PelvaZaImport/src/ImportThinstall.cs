@@ -1667,22 +1667,22 @@ namespace PelvaZa.Import
         /// </summary>
         private static bool _ReadToEndBlock(StreamReader sr, StringBuilder sb, string sBlock)
         {
-            int iBlockPostion = -1;
+            int indexInBlock = -1;
 
 
             while (false == sr.EndOfStream)
             {
-                iBlockPostion++;
+                indexInBlock++;
 
-                char block = (char)sr.Read();
+                char c = (char)sr.Read();
 
                 // A CR followed by LF (or LF followed by CR) is consumed as one break, so the next
                 // read starts on the following line.
-                if (block == '\n' || block == '\r')
+                if (c == '\n' || c == '\r')
                 {
                     // Consume remaining new line characters
-                    block = (char)sr.Peek();
-                    if (block == '\n' || block == '\r')
+                    c = (char)sr.Peek();
+                    if (c == '\n' || c == '\r')
                     {
                         sr.Read();
                     }
@@ -1690,28 +1690,28 @@ namespace PelvaZa.Import
                     return false;
                 }
 
-                sb.Append(block);
+                sb.Append(c);
 
                 // This is a simple matcher that falls back on a mismatch. For example, with the
                 // block "#00", the input "##00" restarts at the second '#' and still matches. It
                 // does not do full KMP backtracking, so blocks with repeated internal prefixes
                 // such as "#00#00" can miss an overlapping match.
-                if (block != sBlock[iBlockPostion])
+                if (c != sBlock[indexInBlock])
                 {
                     // Restart matching if the character starts the block.
-                    if (block == sBlock[0])
+                    if (c == sBlock[0])
                     {
-                        iBlockPostion = 0;
+                        indexInBlock = 0;
                     }
                     else
                     {
                         // Reset if pattern mismatch.
-                        iBlockPostion = -1;
+                        indexInBlock = -1;
                     }
                 }
 
                 // The whole block was matched
-                if (iBlockPostion == sBlock.Length - 1)
+                if (indexInBlock == sBlock.Length - 1)
                 {
                     // Discard the rest of the line.
                     sr.ReadLine();
