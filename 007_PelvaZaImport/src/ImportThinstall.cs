@@ -260,15 +260,15 @@ namespace PelvaZa.Import
             {
                 // On disk, a token folder is the key plus a closing '%'. For example, "%AppData"
                 // becomes "<source>\%AppData%". The '?'-prefixed aliases are probed here as well.
-                string sSaPath = Path.Combine(sSourcePath, sPathToken) + "%";
-                if (LongFile.DirectoryExists(sSaPath))
+                string pathToImport = Path.Combine(sSourcePath, sPathToken) + "%";
+                if (LongFile.DirectoryExists(pathToImport))
                 {
                     // Warn on folder macros that might have unexpected results
                     if (_folderMacroWarnings.Contains(sPathToken))
                     {
-                        ImportLog.LogWarning(string.Format(ImportResources.TokenNotFullySupported, sSaPath));
+                        ImportLog.LogWarning(string.Format(ImportResources.TokenNotFullySupported, pathToImport));
                     }
-                    _ReadFilesRecurse(fs, filesRootPath, sSaPath, _dictPathTokens[sPathToken], defaultIsolation, status);
+                    _ReadFilesRecurse(fs, filesRootPath, pathToImport, _dictPathTokens[sPathToken], defaultIsolation, status);
                 }
             }
         }
