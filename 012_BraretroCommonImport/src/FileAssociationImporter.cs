@@ -10,7 +10,7 @@ using PelvaZa.Core.Images.Icon;
 namespace Braretro.Common.Import
 {
     /// <summary>
-    /// Turns the captured Software\Classes keys into package extensions and ProgIds; Discvoer must
+    /// Turns the captured Software\Classes keys into package extensions and ProgIds; Discover must
     /// run before Import, or Import sees an empty list.
     /// </summary>
     class FileAssociationImporter
@@ -44,7 +44,7 @@ namespace Braretro.Common.Import
         /// <summary>
         /// Replaces any earlier discovery, so calling it twice does not double the count.
         /// </summary>
-        public void Discvoer()
+        public void Discover()
         {
             // discover class nodes that are valid for import
             _classesNodes = new List<VirtualContainerNode>();

@@ -59,7 +59,7 @@ namespace Braretro.Common.Import
             _shortcuts = new ShortcutImporter(_layer, _host, _logger, _progress, _pathConverter);
             _shortcuts.Discover();
             _fileAssocs = new FileAssociationImporter(_layer, _logger, _progress, _pathConverter);
-            _fileAssocs.Discvoer();
+            _fileAssocs.Discover();
             _shellExts = new ShellExtensionImporter(_layer, _logger, _progress);
             _shellExts.Discover();
         }
