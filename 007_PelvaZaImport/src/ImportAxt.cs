@@ -499,7 +499,7 @@ namespace PelvaZa.Import
 
             if (name.Equals(c_TargetPath, StringComparison.OrdinalIgnoreCase))
             {
-                // C-19322: The short target path is used regularly in shortcuts, adding a special case here
+                // The short target path is used regularly in shortcuts, adding a special case here
                 //  to replace with the new value of the target path, as well.
                 s_PathTokens[c_ShortTargetPath] = sValue;
             }
@@ -883,7 +883,7 @@ namespace PelvaZa.Import
                             ImportLog.LogWarning(string.Format(ImportResources.UnknownRegistryNodeFormat, regNode.Name));
                         }
 
-                        // C-21184: In multi-string (type==2) registry entries, the last entry ends with 4 null bytes,
+                        // In multi-string (type==2) registry entries, the last entry ends with 4 null bytes,
                         //   instead of this one being an empty item in the final results, we should remove the last
                         //   two NULL items.
                         if( blob.EndsWith("0000") )
