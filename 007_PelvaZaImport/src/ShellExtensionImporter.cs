@@ -35,12 +35,12 @@ namespace PelvaZa.Import
       // Handlers come before items, and roots are read in the order HKCR, HKLM, HKCU. The same
       // CLSID or verb found under several roots gives one entry per root.
       this._shellExts = new List<ShellExtension>();
-      this._shellExts.AddRange((IEnumerable<ShellExtension>) this._GetContextMenuHandlers(this._layer.Registry.GetKey("@HKCR@", false, new VirtualNodeIsolation?())));
-      this._shellExts.AddRange((IEnumerable<ShellExtension>) this._GetContextMenuHandlers(this._layer.Registry.GetKey("@HKLM@\\Software\\Classes", false, new VirtualNodeIsolation?())));
-      this._shellExts.AddRange((IEnumerable<ShellExtension>) this._GetContextMenuHandlers(this._layer.Registry.GetKey("@HKCU@\\Software\\Classes", false, new VirtualNodeIsolation?())));
-      this._shellExts.AddRange((IEnumerable<ShellExtension>) this._GetContextMenuItems(this._layer.Registry.GetKey("@HKCR@", false, new VirtualNodeIsolation?())));
-      this._shellExts.AddRange((IEnumerable<ShellExtension>) this._GetContextMenuItems(this._layer.Registry.GetKey("@HKLM@\\Software\\Classes", false, new VirtualNodeIsolation?())));
-      this._shellExts.AddRange((IEnumerable<ShellExtension>) this._GetContextMenuItems(this._layer.Registry.GetKey("@HKCU@\\Software\\Classes", false, new VirtualNodeIsolation?())));
+      this._shellExts.AddRange(this._GetContextMenuHandlers(this._layer.Registry.GetKey("@HKCR@", false, new VirtualNodeIsolation?())));
+      this._shellExts.AddRange(this._GetContextMenuHandlers(this._layer.Registry.GetKey("@HKLM@\\Software\\Classes", false, new VirtualNodeIsolation?())));
+      this._shellExts.AddRange(this._GetContextMenuHandlers(this._layer.Registry.GetKey("@HKCU@\\Software\\Classes", false, new VirtualNodeIsolation?())));
+      this._shellExts.AddRange(this._GetContextMenuItems(this._layer.Registry.GetKey("@HKCR@", false, new VirtualNodeIsolation?())));
+      this._shellExts.AddRange(this._GetContextMenuItems(this._layer.Registry.GetKey("@HKLM@\\Software\\Classes", false, new VirtualNodeIsolation?())));
+      this._shellExts.AddRange(this._GetContextMenuItems(this._layer.Registry.GetKey("@HKCU@\\Software\\Classes", false, new VirtualNodeIsolation?())));
     }
 
     private List<ShellExtension> _GetContextMenuHandlers(VirtualKeyNode classesNode)
@@ -66,7 +66,7 @@ namespace PelvaZa.Import
               if(serverKey != null)
               {
                 string dllPath = serverKey.GetDefaultValue();
-                ShellExtension shellExt = ShellExtension.CreateContextMenuHandler(this._layer, clsid, dllPath, (IEnumerable<string>) null);
+                ShellExtension shellExt = ShellExtension.CreateContextMenuHandler(this._layer, clsid, dllPath, null);
                 handlers.Add(shellExt);
               }
             }
@@ -89,7 +89,7 @@ namespace PelvaZa.Import
             string description = itemNode.GetDefaultValue();
             if(string.IsNullOrEmpty(description))
             {
-              Trace.WriteLine(string.Format("Context menu item '{0}' was skipped because it did not have a description string", (object) itemNode.GetFullPath()));
+              Trace.WriteLine(string.Format("Context menu item '{0}' was skipped because it did not have a description string", itemNode.GetFullPath()));
             }
             else
             {
@@ -100,7 +100,7 @@ namespace PelvaZa.Import
               string command = commandKey != null ? commandKey.GetDefaultValue() : string.Empty;
               if(string.IsNullOrEmpty(command))
               {
-                Trace.WriteLine(string.Format("Context menu item '{0}' was skipped because it did not have a command string", (object) itemNode.GetFullPath()));
+                Trace.WriteLine(string.Format("Context menu item '{0}' was skipped because it did not have a command string", itemNode.GetFullPath()));
               }
               else
               {

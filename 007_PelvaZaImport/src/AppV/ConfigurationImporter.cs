@@ -59,7 +59,7 @@ namespace PelvaZa.Import.AppV
                 shortcut.Target = config.StartupFiles.GetStartupFileFromPath(targetPath);
                 if(shortcut.Target == null)
                 {
-                  StartupFile startupFile = new StartupFile(config, Pathing.ReplacePathTokens(targetPath), shortcut.Filename, (string) null, false, TargetArchitecture.AnyCpu);
+                  StartupFile startupFile = new StartupFile(config, Pathing.ReplacePathTokens(targetPath), shortcut.Filename, null, false, TargetArchitecture.AnyCpu);
                   config.StartupFiles.Add(startupFile);
                   shortcut.Target = startupFile;
                 }

@@ -45,7 +45,7 @@ namespace PelvaZa.Import.AppV
       }
     }
 
-    public static System.Collections.Generic.Dictionary<string, string> PathTokens = new System.Collections.Generic.Dictionary<string, string>((System.Collections.Generic.IEqualityComparer<string>) new Braretro.Common.Utility.EqualityCompareNoCase())
+    public static System.Collections.Generic.Dictionary<string, string> PathTokens = new System.Collections.Generic.Dictionary<string, string>(new Braretro.Common.Utility.EqualityCompareNoCase())
     {
             {
                 "AccountPictures",
@@ -467,7 +467,7 @@ namespace PelvaZa.Import.AppV
       {
         return false;
       }
-      ImportLog.LogInfo(ImportResources.ImportDeploymentConfigurationFormat, (object) xmlPath);
+      ImportLog.LogInfo(ImportResources.ImportDeploymentConfigurationFormat, xmlPath);
       XElement userXml = root.Element(ns + "UserConfiguration");
       if (userXml != null)
       {
