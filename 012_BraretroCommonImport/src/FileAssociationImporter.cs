@@ -445,7 +445,7 @@ namespace Braretro.Common.Import
                     var verb = commandNode.GetNode("") as VirtualValueNode;
                     if (verb != null)
                     {
-                        var command = (string)verb.ValueText;
+                        var command = verb.ValueText;
                         if (!string.IsNullOrEmpty(command))
                         {
                             var commandExec = Util.CommandLineToArgs(command).FirstOrDefault();
@@ -521,7 +521,7 @@ namespace Braretro.Common.Import
                 var nodeClsIdValue = nodeClsId.GetValue("");
                 if (nodeClsIdValue != null)
                 {
-                    var clsId = (string)nodeClsIdValue.AnyStringValue;
+                    var clsId = nodeClsIdValue.AnyStringValue;
 
                     // look in the user and computer hives.
                     nodeIcon = registry.GetKey(string.Format(@"@HKCU@\SOFTWARE\Classes\CLSID\{0}\DefaultIcon", clsId));

@@ -197,7 +197,7 @@ namespace Braretro.Common.Import
         {
             ImportLog.LogInfo(ImportResources.ExtractMsiFiles);
 
-            status.StartPhase(ImportResources.ExtractMsiFiles, (long)gDb.Files.Count);
+            status.StartPhase(ImportResources.ExtractMsiFiles, gDb.Files.Count);
 
             String sMsiAppPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
@@ -476,7 +476,7 @@ namespace Braretro.Common.Import
         private static void _ReadFiles(Configuration config, string sourcePath, VirtualNodeIsolation defaultIsolation, Progress status)
         {
             ImportLog.LogInfo(ImportResources.ImportFilesystem);
-            status.StartPhase(ImportResources.ImportFilesystem, (long)gDb.Files.Count);
+            status.StartPhase(ImportResources.ImportFilesystem, gDb.Files.Count);
 
             try
             {
@@ -760,7 +760,7 @@ namespace Braretro.Common.Import
         private static void _ReadRegistry(VirtualRegistry registry, VirtualNodeIsolation defaultIsolation, bool fPerUser, Progress status)
         {
             ImportLog.LogInfo(ImportResources.ReadMsiRegistry);
-            status.StartPhase(ImportResources.ReadMsiRegistry, (long)gDb.RegistryKeys.Count);
+            status.StartPhase(ImportResources.ReadMsiRegistry, gDb.RegistryKeys.Count);
 
             try
             {

@@ -60,7 +60,7 @@ namespace Braretro.Common.Import
                             var serverNode = classesNode.GetKey(@"CLSID\" + clsId + @"\InProcServer32");
                             if (serverNode != null)
                             {
-                                var dllPath = (string)serverNode.GetDefaultValue();
+                                var dllPath = serverNode.GetDefaultValue();
                                 var item = ShellExtension.CreateContextMenuHandler(_layer.Config, clsId, dllPath, null);
 
                                 exts.Add(item);
