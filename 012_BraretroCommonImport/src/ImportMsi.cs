@@ -849,9 +849,7 @@ namespace Braretro.Common.Import
                                     cTemp.TrimEnd(param);
                                     cTemp.TrimStart(param);
 
-                                    string temp = cTemp;
-
-                                    temp = _ParseFormattedString(temp, true, out aPathInfoTuples);
+                                    string temp = _ParseFormattedString(cTemp, true, out aPathInfoTuples);
                                     listStrings.Add(temp);
                                     listPathInfoTuples.Add(aPathInfoTuples);
                                 }
