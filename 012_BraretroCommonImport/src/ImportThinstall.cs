@@ -300,11 +300,11 @@ namespace Braretro.Common.Import
                 return;
             }
 
-            using (StreamReader sw = new StreamReader(sPath))
+            using (StreamReader sr = new StreamReader(sPath))
             {
-                while (!sw.EndOfStream)
+                while (!sr.EndOfStream)
                 {
-                    string sLine = sw.ReadLine().TrimStart();
+                    string sLine = sr.ReadLine().TrimStart();
                     if (string.IsNullOrEmpty(sLine))
                         continue;
 
@@ -313,9 +313,9 @@ namespace Braretro.Common.Import
                         // The inner loop reads until the first DirectoryIsolationMode line that
                         // has an '='. Lines in between are skipped silently, even new section
                         // headers.
-                        while (!sw.EndOfStream)
+                        while (!sr.EndOfStream)
                         {
-                            string sSectionLine = sw.ReadLine().TrimStart();
+                            string sSectionLine = sr.ReadLine().TrimStart();
                             if (sSectionLine.StartsWith("DirectoryIsolationMode", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 int indexOfEquals = sSectionLine.IndexOf('=');
@@ -331,9 +331,9 @@ namespace Braretro.Common.Import
                     }
                     else if (sLine.StartsWith("[FileList]", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        while (!sw.EndOfStream)
+                        while (!sr.EndOfStream)
                         {
-                            string sSectionLine = sw.ReadLine().TrimStart();
+                            string sSectionLine = sr.ReadLine().TrimStart();
                             if (sSectionLine.StartsWith("ExcludePattern", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 int indexOfEquals = sSectionLine.IndexOf('=');
@@ -354,9 +354,9 @@ namespace Braretro.Common.Import
                     }
                     else if (sLine.StartsWith("[Compression]", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        while (!sw.EndOfStream)
+                        while (!sr.EndOfStream)
                         {
-                            string sSectionLine = sw.ReadLine().TrimStart();
+                            string sSectionLine = sr.ReadLine().TrimStart();
                             if (string.IsNullOrEmpty(sSectionLine))
                             {
                                 break;
