@@ -1298,8 +1298,8 @@ namespace PelvaZa.Import
                                 // the marker sits at index 7, right after the two spaces and the
                                 // five letters of "Value". A line that is exactly "  Value" throws
                                 // here, and the exception aborts the whole import.
-                                char cNameStartConst = sValueLine[indexOfSeparator];
-                                if (cNameStartConst != '=' && cNameStartConst != '~')
+                                char cSeparator = sValueLine[indexOfSeparator];
+                                if (cSeparator != '=' && cSeparator != '~')
                                 {
                                     ImportLog.LogWarning(string.Format(ImportResources.UnexpectedFormat, sValueLine));
                                     continue;
@@ -1309,7 +1309,7 @@ namespace PelvaZa.Import
 
                                 // Expand macros
                                 int[] nameSubstitutionLocations;
-                                if (cNameStartConst == '~')
+                                if (cSeparator == '~')
                                 {
                                     // Trailing NULs left over after the special characters are
                                     // decoded are stripped from value names. The '=' form keeps
@@ -1348,15 +1348,15 @@ namespace PelvaZa.Import
                                     // REG_SZ~abc" the data starts at index 9.
                                     int indexOfDataType = sValueData.StartsWith("  REG_SZ", StringComparison.InvariantCultureIgnoreCase) ? 8 : 15;
 
-                                    char cStartConstant = sValueData[indexOfDataType];
-                                    if (cStartConstant != '=' && cStartConstant != '~')
+                                    char cDataSeparator = sValueData[indexOfDataType];
+                                    if (cDataSeparator != '=' && cDataSeparator != '~')
                                     {
                                         ImportLog.LogWarning(string.Format(ImportResources.UnexpectedFormat, sValueData));
                                         continue;
                                     }
                                     string sRegistryValueData = sValueData.Substring(indexOfDataType + 1);
 
-                                    if (cStartConstant == '~')
+                                    if (cDataSeparator == '~')
                                     {
                                         sRegistryValueData = _ReplaceAllTokens(sRegistryValueData, out formatStream);
                                     }
@@ -1390,8 +1390,8 @@ namespace PelvaZa.Import
                                     // "  REG_MULTI_SZ" is 14 characters, so the marker is at index
                                     // 14 and the data starts at index 15.
                                     int indexOfDataType = 14;
-                                    char cStartConstant = sValueData[indexOfDataType];
-                                    if (cStartConstant != '=' && cStartConstant != '~')
+                                    char cDataSeparator = sValueData[indexOfDataType];
+                                    if (cDataSeparator != '=' && cDataSeparator != '~')
                                     {
                                         ImportLog.LogWarning(string.Format(ImportResources.UnexpectedFormat, sValueData));
                                         continue;
@@ -1399,7 +1399,7 @@ namespace PelvaZa.Import
                                     string sMultiStringRegistryValueData = sValueData.Substring(indexOfDataType + 1);
 
                                     string[] values;
-                                    bool unicode = cStartConstant == '~';
+                                    bool unicode = cDataSeparator == '~';
                                     if (unicode)
                                     {
                                         // In '~' (unicode) data the string separator is the
