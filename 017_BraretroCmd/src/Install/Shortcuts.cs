@@ -423,9 +423,9 @@ namespace Braretro.Cmd.Install
             if (deviceKeyId != null)
                 args.Add("--device-key-id=" + deviceKeyId.ToString());
             target.AddRunTargetArgs(args);
-            foreach (var f0 in flags)
+            foreach (var flag in flags)
             {
-                args.Add(f0);
+                args.Add(flag);
             }
             string shortcutTextPath = CmdLineFilePath(registrationId, shortcutName, allUsers);
             LongFile.CreateDirectory(LongFile.GetDirectoryName(shortcutTextPath), recursive: true);
