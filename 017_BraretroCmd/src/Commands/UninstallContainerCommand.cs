@@ -38,8 +38,8 @@ namespace Braretro.Cmd.Commands
             }
             else if (containers.Count() > 1)
             {
-                var offitNames = containers.Select(o => o.PrintId(true));
-                return Result.Failed(Properties.Resources.Utils_MultipleContainers, string.Join(", ", offitNames));
+                var matchingIds = containers.Select(o => o.PrintId(true));
+                return Result.Failed(Properties.Resources.Utils_MultipleContainers, string.Join(", ", matchingIds));
             }
 
             // Unregister
