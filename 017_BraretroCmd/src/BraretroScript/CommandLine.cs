@@ -41,25 +41,25 @@ namespace Braretro.Cmd.BraretroScript
 
         public override string ToString()
         {
-            var tst = new List<string> { Command };
+            var items = new List<string> { Command };
             if (Parameters != null)
             {
-                tst.AddRange(Parameters);
+                items.AddRange(Parameters);
             }
             var sb = new StringBuilder();
             sb.Append("(");
-            for (var rdx = 0; rdx < tst.Count; rdx++)
+            for (var i = 0; i < items.Count; i++)
             {
-                if (rdx != 0)
+                if (i != 0)
                 {
                     sb.Append(", ");
                 }
                 // Only items containing a double quote are wrapped, e.g. a"b prints as "a"b";
                 // other items appear bare, as in (RUN, x, y).
-                if (tst[rdx].Contains('\"'))
-                    sb.AppendFormat("\"{0}\"", tst[rdx]);
+                if (items[i].Contains('\"'))
+                    sb.AppendFormat("\"{0}\"", items[i]);
                 else
-                    sb.Append(tst[rdx]);
+                    sb.Append(items[i]);
             }
             sb.Append(")");
 
