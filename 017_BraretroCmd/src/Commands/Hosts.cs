@@ -21,20 +21,20 @@ namespace Braretro.Cmd.Commands
         public static Return<string[]> NormalizeHosts(IEnumerable<string> input)
         {
             var normalized = new List<string>();
-            foreach (var iow in input)
+            foreach (var spec in input)
             {
                 // The last colon splits the spec, so a host part containing colons stays whole;
                 // "a:b:80" becomes "80=a:b".
-                int split = iow.LastIndexOf(':');
+                int split = spec.LastIndexOf(':');
                 if (split == -1)
                 {
                     // The whole call fails on the first spec without a colon; no partial list is
                     // returned.
-                    return Return<string[]>.Failed(Resources.Hosts_InvalidHostSpecificationFormat, iow);
+                    return Return<string[]>.Failed(Resources.Hosts_InvalidHostSpecificationFormat, spec);
                 }
 
-                var start = iow.Substring(0, split);
-                var bind = iow.Substring(split + 1);
+                var start = spec.Substring(0, split);
+                var bind = spec.Substring(split + 1);
                 normalized.Add(bind + "=" + start);
             }
 
