@@ -49,8 +49,7 @@ namespace Braretro.Cmd.BraretroScript
             {
                 // Each call pops at most one scope, so dropping back several levels takes repeated
                 // calls.
-                var result = Pop();
-                return result;
+                return Pop();
             }
             if (indent > Current.Indention)
                 Push(new Scope(this, indent));

@@ -245,8 +245,7 @@ namespace Braretro.Cmd.Commands
             try
             {
                 var containerStorage = new ContainerStorage();
-                var containerRunResult = StartContainer(meta, containerStorage, factory, lineOutput, Enumerable.Empty<string>(), meta.Images(true), true, false);
-                return containerRunResult;
+                return StartContainer(meta, containerStorage, factory, lineOutput, Enumerable.Empty<string>(), meta.Images(true), true, false);
             }
             catch (Exception e)
             {

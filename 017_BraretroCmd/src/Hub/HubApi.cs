@@ -641,8 +641,7 @@ namespace Braretro.Cmd.Hub
 		public Uri RemoteContainerUrl(string ns, string containerId)
 		{
 			var path = $"users/{Uri.EscapeDataString(ns)}/containers/{Uri.EscapeDataString(containerId)}";
-			var uri = new Uri(Paths.UrlCombine(_baseUrl, path) + "?t=d");
-			return uri;
+			return new Uri(Paths.UrlCombine(_baseUrl, path) + "?t=d");
 		}
 
 		public ContainerState RemoteContainerCurrentVersion(string stateHash, Credential creds)

@@ -313,8 +313,7 @@ namespace Braretro.Cmd.Images
         {
             var typeString = GetTypeString();
             var prettyName = PrintNameTag();
-            var message = String.Format(Resources.Utils_UseLocal2, typeString, prettyName);
-            return message;
+            return String.Format(Resources.Utils_UseLocal2, typeString, prettyName);
         }
 
 

@@ -156,8 +156,7 @@ namespace Braretro.Cmd.Ksync
         public static SyncObject GetInstance()
         {
             var args = _GetKSyncLaunchArgs();
-            var sync = new SyncObject(false, SyncObject.KSyncLogFormat.Json, args);
-            return sync;
+            return new SyncObject(false, SyncObject.KSyncLogFormat.Json, args);
         }
 
         /// <summary>

@@ -61,8 +61,7 @@ namespace Braretro.Cmd.VFS
         {
             // The path is run through PathReplacer so the sandbox copy sits under the replaced
             // form of the path.
-            var result = Path.Combine(_sandboxFileSystemPath, PathReplacer.ReplacePath(path));
-            return result;
+            return Path.Combine(_sandboxFileSystemPath, PathReplacer.ReplacePath(path));
         }
 
         public string GetVirtualDirectory(string path)

@@ -244,8 +244,7 @@ internal class SingleLogReader : IDisposable {
     private string ContainerLogFile(string containerId, uint pid) {
         string containerSandboxPath = Paths.Current.GetContainerSandboxPath(containerId);
         // The log file path is built from the sandbox logs folder and the PID.
-        string logPath = Path.Combine(Paths.GetLogsPathFromSandbox(containerSandboxPath), Paths.CombineLogStreamFilename(pid));
-        return logPath;
+        return Path.Combine(Paths.GetLogsPathFromSandbox(containerSandboxPath), Paths.CombineLogStreamFilename(pid));
    }
 }
 
