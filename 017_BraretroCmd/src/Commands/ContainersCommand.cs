@@ -145,11 +145,11 @@ namespace Braretro.Cmd.Commands
 
         private bool _IsColumnIncluded(Column col)
         {
-            // Despite its name, this flag is true when output is non-interactive. In that case
+            // This flag is true when output is non-interactive. In that case
             // every column is filled, as it also is for CSV and no-trunc output, so structured
             // results are never cut down to the display columns.
-            var isInteractive = !Interactive;
-            return (_include.Contains(col) || _csv || _noTruncate || isInteractive);
+            var isNonInteractive = !Interactive;
+            return (_include.Contains(col) || _csv || _noTruncate || isNonInteractive);
         }
 
         private IEnumerable<RawContainerInfo> _GetRawContainersInfo(string sbdir, ApplicationFactory factory)
