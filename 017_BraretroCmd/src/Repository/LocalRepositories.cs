@@ -157,9 +157,9 @@ namespace Braretro.Cmd.Repository
                 // The flag is true when removing the hash leaves duplicates, meaning two matches
                 // differ only by hash, or when the user typed a hash. In either case the listed
                 // lines must show hashes to be told apart.
-                bool distinctNames = matching.Select(i => i.Source.Update(null,null,null,Hash.Unspecified)).Distinct().Count() < matching.Count() || searchPattern.Hash.IsSpecified;
+                bool includeHash = matching.Select(i => i.Source.Update(null,null,null,Hash.Unspecified)).Distinct().Count() < matching.Count() || searchPattern.Hash.IsSpecified;
                 var text = Resources.Generic_MultipleImageMatch;
-                var matches = _MatchLines(matching, distinctNames);
+                var matches = _MatchLines(matching, includeHash);
                 return Return.Failed(text, searchPattern.PrintIdentifierFull, matches);
             }
 
