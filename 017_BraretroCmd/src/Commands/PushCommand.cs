@@ -358,7 +358,7 @@ namespace Braretro.Cmd.Commands
                     {
                         return _MissingDependencyImages(creds, depedencies);
                     }
-                    if (_HashExistsRemotely(result, depedency))
+                    if (_HashMissingRemotely(result, depedency))
                     {
                         return _MissingDependencyImages(creds, depedencies);
                     }
@@ -390,10 +390,10 @@ namespace Braretro.Cmd.Commands
         }
 
         /// <summary>
-        /// Returns true when no tag's revision matches the dependency hash. Despite the name, true
-        /// means the exact hash was not found remotely.
+        /// Returns true when no tag's revision matches the dependency hash, that is when the exact
+        /// hash was not found remotely.
         /// </summary>
-        private static bool _HashExistsRemotely(Dictionary<Image, MutliRequestTagInfo> result, Image depedency)
+        private static bool _HashMissingRemotely(Dictionary<Image, MutliRequestTagInfo> result, Image depedency)
         {
             return result[depedency].Tags.All(t => t.Revision.ImageId != depedency.Hash.ToString());
         }
