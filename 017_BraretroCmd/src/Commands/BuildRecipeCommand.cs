@@ -133,7 +133,7 @@ namespace Braretro.Cmd.Commands
 			if (string.IsNullOrEmpty(BuildSettings.ImageName))
 			{
 				// Falls back to the source image's name when no output name was given.
-				BuildSettings.WithImageName(image.PrintIdentifier(TagDisplay.Trimmed, false)); // GH-3467 don't convert to Windows paths
+				BuildSettings.WithImageName(image.PrintIdentifier(TagDisplay.Trimmed, false)); // don't convert to Windows paths
 			}
 
 			var mountString = "C:\\=" + FileSystemImporter.CDriveMountPoint;
