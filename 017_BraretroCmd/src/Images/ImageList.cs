@@ -125,9 +125,9 @@ namespace Braretro.Cmd.Images
 
                 if (allowBase)
                 {
-                    var all1 = parsed.Images.OfType<BaseImage>().Concat(new[] { img });
+                    var baseImages = parsed.Images.OfType<BaseImage>().Concat(new[] { img });
                     return Return.Failed(
-                            Properties.Resources.New_Commnad_OnlyOnBase1, string.Join(",", all1));
+                            Properties.Resources.New_Commnad_OnlyOnBase1, string.Join(",", baseImages));
                 }
                 else
                 {
