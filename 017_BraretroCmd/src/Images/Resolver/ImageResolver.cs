@@ -333,7 +333,7 @@ namespace Braretro.Cmd.Images.Resolver
         {
             var localTags = _repo.GetRepoTags(ns, imageName);
             // Local tags are marked as such in the listing. Hub failures leave only local tags.
-            var hold = new HashSet<Release>(localTags);
+            var localTagSet = new HashSet<Release>(localTags);
             var merged = localTags;
             try
             {
@@ -351,7 +351,7 @@ namespace Braretro.Cmd.Images.Resolver
             // line.
             foreach (var tag in merged.Where(t => XvmMinimumSupportedVersion.IsSatisfied(t)).OrderByDescending(t => t))
             {
-                if (hold.Contains(tag))
+                if (localTagSet.Contains(tag))
                     tagsString.AppendFormat(Properties.Resources.Vms_Command_RemoteImageLocalFormat1, tag.ToString());
                 else
                     tagsString.Append(tag.ToString());
