@@ -78,10 +78,10 @@ namespace Braretro.Cmd
             // Runs cleanup, such as removing temp folders, before the possible wait for the user.
             ProgramExitTriggers.TriggerEvents();
 
-            var cmd1 = result.Cmd as OutputCommand;
+            var outputCommand = result.Cmd as OutputCommand;
 
-            var waitForUserOnError = cmd1 != null && cmd1.WaitAfterError;
-            var waitForUserAlways = cmd1 != null && cmd1.WaitAfterExit;
+            var waitForUserOnError = outputCommand != null && outputCommand.WaitAfterError;
+            var waitForUserAlways = outputCommand != null && outputCommand.WaitAfterExit;
             if ((waitForUserOnError && result.ExitCode != 0) || waitForUserAlways)
             {
                 try
