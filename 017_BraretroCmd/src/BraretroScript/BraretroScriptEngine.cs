@@ -433,10 +433,10 @@ namespace Braretro.Cmd.BraretroScript
                 Config.WorkingDirectory.SpecificDirectory = path;
                 // The config is updated before validation, so a failed check still leaves the new
                 // directory in Config.
-                var rwdr = WorkdirHandler.ValidateWorkingDir(Meta, path, LayerImages);
-                if (rwdr.IsFailure)
+                var workdirResult = WorkdirHandler.ValidateWorkingDir(Meta, path, LayerImages);
+                if (workdirResult.IsFailure)
                 {
-                    return (Return<CommandResult>) rwdr.AsFailed();
+                    return (Return<CommandResult>) workdirResult.AsFailed();
                 }
             }
             return Return.Success<CommandResult>(null);
