@@ -69,10 +69,10 @@ namespace Braretro.Cmd.BraretroScript
 
         private static bool IsMetaComandWithData(Command cmd)
         {
-            if (!(cmd is MetaCommand tstCmd))
+            if (!(cmd is MetaCommand metaCommand))
                 return false;
 
-            return !string.IsNullOrEmpty(tstCmd.Value);
+            return !string.IsNullOrEmpty(metaCommand.Value);
         }
 
 
