@@ -110,12 +110,12 @@ namespace Braretro.Cmd.Releases
         {
             if (other == null)
                 throw new ArgumentNullException("other");
-            var list1 = this._tokens;
-            var list2 = other._tokens;
-            var count2 = list2.Count;
+            var tokens = this._tokens;
+            var otherTokens = other._tokens;
+            var otherCount = otherTokens.Count;
             // Token equality is ordinal on the text, unlike ordering. "1.2.3" starts with "1.2",
             // but "01.2" does not start with "1.2", and "Beta" does not match "beta".
-            return list2.SequenceEqual(list1.Take(count2));
+            return otherTokens.SequenceEqual(tokens.Take(otherCount));
         }
     }
 }
