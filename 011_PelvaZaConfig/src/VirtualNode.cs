@@ -356,19 +356,19 @@ namespace PelvaZa.Config
 			// so absent values are never inherited from a parent when loading.
 			var isolation = string.IsNullOrEmpty(isoStr) ? VirtualNodeIsolation.Full : (VirtualNodeIsolation)Enum.Parse(typeof(VirtualNodeIsolation), isoStr, true);
 			var readOnlyStr = reader.GetAttribute("readOnly");
-			var readOnlyStr2 = !string.IsNullOrEmpty(readOnlyStr) && bool.Parse(readOnlyStr);
+			var readOnly = !string.IsNullOrEmpty(readOnlyStr) && bool.Parse(readOnlyStr);
 			var hideStr = reader.GetAttribute("hide");
-			var hideStr2 = !string.IsNullOrEmpty(hideStr) && bool.Parse(hideStr);
+			var hide = !string.IsNullOrEmpty(hideStr) && bool.Parse(hideStr);
 			var createdStr = reader.GetAttribute("created");
-			var createdStr2 = !string.IsNullOrEmpty(createdStr) ? XmlConvert.ToDateTime(createdStr, XmlDateTimeSerializationMode.Utc) : (DateTime?)null;
+			var created = !string.IsNullOrEmpty(createdStr) ? XmlConvert.ToDateTime(createdStr, XmlDateTimeSerializationMode.Utc) : (DateTime?)null;
 			var modifiedStr = reader.GetAttribute("modified");
-			var modifiedStr2 = !string.IsNullOrEmpty(modifiedStr) ? XmlConvert.ToDateTime(modifiedStr, XmlDateTimeSerializationMode.Utc) : (DateTime?)null;
+			var modified = !string.IsNullOrEmpty(modifiedStr) ? XmlConvert.ToDateTime(modifiedStr, XmlDateTimeSerializationMode.Utc) : (DateTime?)null;
 			var nameRegex = reader.GetAttribute("nameRegex");
 			vals.Add("isolation", isolation);
-			vals.Add("readOnly", readOnlyStr2);
-			vals.Add("hide", hideStr2);
-			vals.Add("created", createdStr2);
-			vals.Add("modified", modifiedStr2);
+			vals.Add("readOnly", readOnly);
+			vals.Add("hide", hide);
+			vals.Add("created", created);
+			vals.Add("modified", modified);
 			vals.Add("pattern", nameRegex);
 			var unixMode = reader.GetAttribute("unixMode");
 			// reader.Name is the element being read, so this relies on the reader still sitting on
