@@ -63,6 +63,8 @@ namespace Braretro.Common.Shared.Communication
                 _stream.Write(header, 0, header.Length);
             }
             _SendMsg(request);
+            // Shutting down the sending side marks the end of the request for the server.
+            _client.Client.Shutdown(SocketShutdown.Send);
 
             int iBytesRead = 0;
             StringBuilder sb = new StringBuilder();
@@ -102,6 +104,7 @@ namespace Braretro.Common.Shared.Communication
             // branch reuses _reader so buffered data carries over between calls.
             if (closeConnection)
             {
+                _client.Client.Shutdown(SocketShutdown.Send);
                 using (StreamReader sr = new StreamReader(_stream, _encoding))
                 {
                     _ReadLines(sr, funcCallback);

@@ -215,17 +215,12 @@ namespace Braretro.Common.Shared.Communication
             StringBuilder request = new StringBuilder();
             Decoder decoder = encoding.GetDecoder();
             char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
+            // The request ends when the client shuts down its sending side, however many packets
+            // it arrives in.
             while ((iBytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
             {
                 int iChars = decoder.GetChars(buffer, 0, iBytesRead, chars, 0);
                 request.Append(chars, 0, iChars);
-
-                // The request ends when no more bytes are buffered, not at a delimiter, so a
-                // request arriving in separate packets can be cut short.
-                if (!stream.DataAvailable)
-                {
-                    break;
-                }
             }
             int iTail = decoder.GetChars(buffer, 0, 0, chars, 0, true);
             request.Append(chars, 0, iTail);
