@@ -108,11 +108,11 @@ namespace Braretro.XStream.Client.Session
                 if (_p.Length == 0)
                     return false;
                 State s = _p.Tail.Target;
-                // A tail state with no outgoing transitions, or a BufferState, is treated as not
+                // A tail state with no outgoing transitions, or a BufferState, is treated as
                 // buffering.
                 if (s.Degree == 0 || s is BufferState)
-                    return false;
-                return true;
+                    return true;
+                return false;
             }
         }
 
