@@ -155,8 +155,6 @@ namespace TelvoVex.Common
       /// </summary>
       private static DateTime _GetDirLastWrite(string path)
       {
-         // Only directory times are compared, so an edit to an existing file in place that leaves
-         // its directory's time unchanged is not seen.
          DateTime dtLastWrite = Directory.GetLastWriteTimeUtc(path);
 
          // Go through directories
@@ -171,7 +169,16 @@ namespace TelvoVex.Common
             }
          }
 
-         // Directories are done, ignore files as they change mtime of directory too
+         // Go through files, since an edit in place leaves the directory's time unchanged
+
+         foreach (string file in Directory.GetFiles(path))
+         {
+            DateTime dtFileLastWrite = File.GetLastWriteTimeUtc(file);
+            if (DateTime.Compare(dtLastWrite, dtFileLastWrite) < 0)
+            {
+               dtLastWrite = dtFileLastWrite;
+            }
+         }
 
          return dtLastWrite;
       }
