@@ -111,12 +111,12 @@ namespace TelvoVex.Common.Capture
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
 
-            // WaitForExit comes before ReadToEnd, so a listing larger than the pipe buffer could
-            // keep logman from exiting.
+            // The output is read before WaitForExit, so a listing larger than the pipe buffer
+            // cannot keep logman from exiting.
             Process logmanProc = Process.Start(startInfo);
-            logmanProc.WaitForExit();
-
             string logmanSessions = logmanProc.StandardOutput.ReadToEnd();
+
+            logmanProc.WaitForExit();
 
             // Matches the prefix followed by the Guid.ToString form, 8-4-4-4-12 characters.
             string pattern = Regex.Escape(_sessionNamePrefix) + "-" + @"[a-z0-9]{8}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{12}";
