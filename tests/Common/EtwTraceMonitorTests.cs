@@ -22,7 +22,7 @@ public class EtwTraceMonitorTests
     }
 
     [Fact]
-    public void ALongSessionListingDoesNotKeepStopSessionOrphansWaiting()
+    public async Task ALongSessionListingDoesNotKeepStopSessionOrphansWaiting()
     {
         if (!EtwTraceMonitor.IsSupported())
             return;
@@ -36,7 +36,7 @@ public class EtwTraceMonitorTests
         try
         {
             Task stop = Task.Run(() => new Monitor().StopSessionOrphans());
-            Assert.True(stop.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(20))));
         }
         finally
         {
