@@ -150,6 +150,35 @@ public class ImportTests : IDisposable
     }
 
     [Fact]
+    public void AppVPackagesImportedOneAfterTheOtherEachUseTheirOwnRoot()
+    {
+        foreach (string name in new[] { "Acme", "Bolt" })
+        {
+            string package = Path.Combine(_src, name + ".appv");
+            using (var zip = new ZipArchive(File.Create(package), ZipArchiveMode.Create))
+            {
+                foreach (var entry in new[]
+                {
+                    new[] { "AppxManifest.xml", "<Package xmlns=\"http://schemas.microsoft.com/appx/2010/manifest\" xmlns:appv=\"http://schemas.microsoft.com/appv/2010/manifest\"><appv:Applications><appv:Application Id=\"" + name + "\"><appv:Target>[{AppVPackageRoot}]\\" + name + ".exe</appv:Target></appv:Application></appv:Applications></Package>" },
+                    new[] { "FilesystemMetadata.xml", "<Metadata xmlns=\"http://schemas.microsoft.com/appv/2010/FilesystemMetadata\"><Filesystem Root=\"C:\\Program Files\\" + name + "\" /></Metadata>" },
+                })
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry(entry[0]).Open()))
+                    {
+                        writer.Write(entry[1]);
+                    }
+                }
+            }
+
+            using (var config = new Configuration())
+            {
+                Assert.True(ImportAppV.DoImport(config, package, Directory.CreateDirectory(Path.Combine(_out, name)).FullName, null), ImportLog.GetFinalLog());
+                Assert.EndsWith(@"Program Files\" + name + @"\" + name + ".exe", Assert.Single(config.StartupFiles).FullPath);
+            }
+        }
+    }
+
+    [Fact]
     public void AxtMultiStringValueIsSplitOnWholeBytes()
     {
         string axt = Write("acme.axt",
