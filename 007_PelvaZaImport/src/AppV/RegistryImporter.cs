@@ -133,6 +133,11 @@ namespace PelvaZa.Import.AppV
             // "a\0b\0\0" gives ["a", "b"].
             value = restoreValue.TrimEnd('\0').Split('\0'); //Split string into component pieces
           }
+          else if (valueKind == RegistryValueKind.Binary)
+          {
+            // The data was read as wide characters; each character gives back its two bytes.
+            value = restoreValue.SelectMany(c => BitConverter.GetBytes(c)).ToArray();
+          }
           else
           {
             value = restoreValue;

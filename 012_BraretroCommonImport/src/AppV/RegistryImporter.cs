@@ -118,6 +118,8 @@ namespace Braretro.Common.Import.AppV
 						// no empty last entry appears, e.g. "a\0b\0\0" gives {"a","b"}.
 						value = valueDataStr.TrimEnd('\0').Split('\0');
 					}
+					// The data was read as wide characters; each character gives back its two bytes.
+					else if (valueKind == RegistryValueKind.Binary) value = valueDataStr.SelectMany(c => BitConverter.GetBytes(c)).ToArray();
 					else
 					{
 						value = valueDataStr;
