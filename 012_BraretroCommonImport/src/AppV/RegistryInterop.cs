@@ -27,9 +27,9 @@ namespace Braretro.Common.Import.AppV {
         }
         public struct TOKEN_PRIVILEGES
         {
+            public Int32 PrivilegeCount;
             public LUID Luid;
             public Int32 Attributes;
-            public Int32 PrivilegeCount;
         }
 
 
