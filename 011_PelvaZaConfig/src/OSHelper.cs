@@ -84,12 +84,12 @@ namespace PelvaZa.Config
                         {
                             if (lOSCondition.Value != eOSValue.ToString())
                             {
-                                // A name with no matching layer still adds a null entry to the
-                                // child list, but sets no parent link.
-                                _dictChildLayers[layer].Add(_layers[lOSCondition.Value]);
+                                // A name with no matching layer adds neither a child nor a
+                                // parent link.
                                 Layer lLayer = _layers[lOSCondition.Value];
                                 if (lLayer != null)
                                 {
+                                    _dictChildLayers[layer].Add(lLayer);
                                     _dictParentLayer[lLayer] = layer;
                                 }
                             }

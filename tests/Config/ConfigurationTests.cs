@@ -218,6 +218,28 @@ public class ConfigurationTests : IDisposable
     }
 
     [Fact]
+    public void OrLayerNamingAnOsWithNoLayerTakesAParent()
+    {
+        string path = WriteFile("oslayers.xappl", "<?xml version=\"1.0\"?><Configuration version=\"10.18\"><Layers><Layer name=\"Default\" />"
+            + "<Layer name=\"Win7\"><Condition variable=\"BOOL\" operator=\"OR\">"
+            + "<Condition variable=\"OS\" operator=\"Equal\" value=\"Win7\"></Condition>"
+            + "<Condition variable=\"OS\" operator=\"Equal\" value=\"Vista\"></Condition>"
+            + "<Condition variable=\"OS\" operator=\"Equal\" value=\"Win8\"></Condition>"
+            + "</Condition></Layer><Layer name=\"Vista\" />"
+            + "<Layer name=\"Win10\"><Condition variable=\"OS\" operator=\"Equal\" value=\"Win10\" /></Layer></Layers></Configuration>");
+        var config = new Configuration();
+        config.Load(path);
+        Layer win7 = config.Layers["Win7"], win10 = config.Layers["Win10"];
+
+        OSHelper.SetInheritLayer(config.Layers, win7, win10);
+
+        Assert.Null(win7.Condition);
+        var condition = Assert.IsType<LayerBoolCondition>(win10.Condition);
+        Assert.Equal(new[] { "Win10", "Vista", "Win7" }, condition.Conditions.Select(c => c.Value).ToArray());
+        Assert.Same(win10, OSHelper.GetInheritLayer(config.Layers, win7));
+    }
+
+    [Fact]
     public void MergingOsConfigsKeepsEachLayersOwnFileContent()
     {
         var osConfigs = new System.Collections.Generic.Dictionary<LayerOSCondition.OSValue, string>();
