@@ -20,6 +20,7 @@ namespace PelvaZa.Config {
 		private const string c_sPathAttribute   = "path";
 		private const string c_sParamAttribute  = "param";
 		private const string c_sArchAttribute   = "arch";
+		private const string c_sTypeAttribute   = "type";
 		private const string c_sDllExt          = ".dll";
 
 		//----------------------------
@@ -209,6 +210,9 @@ namespace PelvaZa.Config {
 			if (_arch.HasValue) {
 				writer.WriteAttributeString(c_sArchAttribute, _arch.Value.ToString());
 			}
+			if (_type != ShimType.User) {
+				writer.WriteAttributeString(c_sTypeAttribute, _type.ToString());
+			}
 
 			writer.WriteEndElement();
 		}
@@ -236,8 +240,14 @@ namespace PelvaZa.Config {
 				arch = archv;
 			}
 
-			// Every loaded shim is typed User, because the type is not saved.
-			shims.Add(path, param, arch, ShimType.User);
+			// An absent type (User is not written) or an unparsable one loads as User.
+			ShimType type = ShimType.User;
+			var sType = reader.GetAttribute(c_sTypeAttribute);
+			if (!string.IsNullOrEmpty(sType) && Enum.TryParse(sType, true, out ShimType typev)) {
+				type = typev;
+			}
+
+			shims.Add(path, param, arch, type);
 		}
 
 		public static OSArchitecture? GetArchitectureOfShim(String path) {

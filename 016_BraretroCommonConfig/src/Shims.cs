@@ -26,6 +26,7 @@ namespace Braretro.Common.Config {
         // Init
         const string c_sParamAttribute = "param";
         const string c_sArchAttribute = "arch";
+        const string c_sTypeAttribute = "type";
 
         const string c_sDllExt = ".dll";
 
@@ -230,6 +231,8 @@ namespace Braretro.Common.Config {
             writer.WriteAttributeString(c_sPathAttribute, sPath);
             writer.WriteAttributeString(c_sParamAttribute, _param);
             writer.WriteAttributeString(c_sArchAttribute, _arch.ToString());
+            if (_type != ShimType.User)
+                writer.WriteAttributeString(c_sTypeAttribute, _type.ToString());
             writer.WriteEndElement();
         }
 
@@ -239,8 +242,8 @@ namespace Braretro.Common.Config {
         /// <param name="reader"></param>
         internal static void Load(Configuration config, Shims shims, XmlTextReader reader) {
             // A missing path throws, and a missing param becomes empty. Arch names match
-            // case-insensitively and unknown ones throw. Loaded shims are always User, because
-            // type is not saved.
+            // case-insensitively and unknown ones throw. A missing type (User is not written)
+            // loads as User.
             string path = reader.GetAttribute(c_sPathAttribute);
             if (String.IsNullOrEmpty(path))
                 throw new InvalidConfigException();
@@ -256,9 +259,14 @@ namespace Braretro.Common.Config {
             if (!String.IsNullOrEmpty(sArch)) {
                 arch = (Architecure)Enum.Parse(typeof(Architecure), sArch, true);
             }
+            ShimType type = ShimType.User;
+            string sType = reader.GetAttribute(c_sTypeAttribute);
+            if (!String.IsNullOrEmpty(sType)) {
+                type = (ShimType)Enum.Parse(typeof(ShimType), sType, true);
+            }
             // Add marks the collection changed, so a freshly loaded collection reports Changed
             // until ResetChanged.
-            shims.Add(path, param, arch, ShimType.User);
+            shims.Add(path, param, arch, type);
         }
         #endregion //Internal methods
 

@@ -164,6 +164,25 @@ public class ConfigurationTests : IDisposable
     }
 
     [Fact]
+    public void ShimTypesSurviveSaveAndLoad()
+    {
+        string path = Path.Combine(_dir, "shims.xappl");
+        using (var config = new Configuration())
+        {
+            config.StartupShims.Add(@"@APPDIR@\__Xenocode\user.dll", "", OSArchitecture.x64, Shim.ShimType.User);
+            config.StartupShims.Add(@"@APPDIR@\__Xenocode\script.dll", @"C:\start.cmd|false", OSArchitecture.x64, Shim.ShimType.Script);
+            config.ShutdownShims.Add(@"@APPDIR@\__Xenocode\ad.dll", "App;corp;Admins", OSArchitecture.x64, Shim.ShimType.ActiveDirectory);
+            config.Save(path);
+        }
+        using (var loaded = new Configuration())
+        {
+            loaded.Load(path);
+            Assert.Equal(new[] { Shim.ShimType.Script, Shim.ShimType.User }, loaded.StartupShims.OrderBy(s => s.SourcePath).Select(s => s.Type).ToArray());
+            Assert.Equal(Shim.ShimType.ActiveDirectory, loaded.ShutdownShims.Single().Type);
+        }
+    }
+
+    [Fact]
     public void Sandbox20DeletionReachesLowerLayer()
     {
         Configuration config = LoadSample();
