@@ -197,6 +197,20 @@ namespace Braretro.Cmd
       }
     }
 
+    // Whether or not to keep a cache of the images' assemblies
+    public bool EnableAssemblyCache
+    {
+      get
+      {
+        bool? result = _ComposeProperty(_settings.EnableAssemblyCache, _parentSettings.EnableAssemblyCache, _parentSettings.Mode);
+        return result ?? false;
+      }
+      set
+      {
+        _settings.EnableAssemblyCache = value;
+      }
+    }
+
     // Whether or not to use local RDP gateway server for -rdp sessions
     public bool EnableRdpGateway
     {
@@ -572,6 +586,7 @@ namespace Braretro.Cmd
       _PrintPropertyEnabled(lineOutput, _settings.EnableImageIndexing, _parentSettings.EnableImageIndexing, _parentSettings.Mode, Resources.Settings_ImageIndexingFormat1);
       _PrintPropertyEnabled(lineOutput, _settings.EnableMergeIsolation, _parentSettings.EnableMergeIsolation, _parentSettings.Mode, Resources.Settings_MergeIsolationFormat1);
       _PrintPropertyEnabled(lineOutput, _settings.EnableLocalNetworkAccess, _parentSettings.EnableLocalNetworkAccess, _parentSettings.Mode, Resources.Settings_LocalNetworkAccessFormat1);
+      _PrintPropertyEnabled(lineOutput, _settings.EnableAssemblyCache, _parentSettings.EnableAssemblyCache, _parentSettings.Mode, Resources.Settings_AssemblyCacheFormat1);
       _PrintPropertyEnabled(lineOutput, _settings.EnableDirectImageDownload, _parentSettings.EnableDirectImageDownload, _parentSettings.Mode, Resources.Settings_DirectImageDownloadFormat1);
       _PrintPropertyEnabled(lineOutput, _settings.EnableRdpGateway, _parentSettings.EnableRdpGateway, _parentSettings.Mode, Resources.Settings_RdpGatewayFormat1, defaultValueToShow: isInherit ? DefaultRdpGateway : (bool?)null);
       _PrintSizeProperty(lineOutput, _settings.ImageCacheSizeLimit, _parentSettings.ImageCacheSizeLimit, _parentSettings.Mode, Resources.Settings_ImageCacheSizeFormat1);
@@ -778,6 +793,10 @@ namespace Braretro.Cmd
       // json name will be "enableLocalNetworkAccess"
       [DataMember(Name = "enableLocalNetworkAccess", EmitDefaultValue = false)]
       public bool? EnableLocalNetworkAccess;
+
+      // json name will be "enableAssemblyCache"
+      [DataMember(Name = "enableAssemblyCache", EmitDefaultValue = false)]
+      public bool? EnableAssemblyCache;
 
       // json name will be "enableRdpGateway"
       [DataMember(Name = "enableRdpGateway", EmitDefaultValue = false)]

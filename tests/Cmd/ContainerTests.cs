@@ -309,6 +309,14 @@ public class ContainerTests : IClassFixture<ContainerRoot>
     }
 
     [Fact]
+    public void ConfigStoresTheAssemblyCacheStateItIsGiven()
+    {
+        Assert.Contains("Assembly cache: Enabled", _root.Run("config --enable=AssemblyCache"));
+        Assert.Contains("Assembly cache: Disabled", _root.Run("config --disable=AssemblyCache"));
+        Assert.Contains("Assembly cache: Disabled", _root.Run("config"));
+    }
+
+    [Fact]
     public void CopyiOfAFullHashThatSeveralNamesShareCopiesTheImage()
     {
         var hash = Regex.Match(_root.Run("images"), @"([0-9a-f]{8})\s+test/app").Groups[1].Value;

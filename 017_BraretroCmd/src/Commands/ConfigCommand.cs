@@ -433,9 +433,9 @@ namespace Braretro.Cmd.Commands
             {
                 settings.EnableLocalNetworkAccess = enabled;
             }
-            if (features.TryGetValue(Feature.LocalNetworkAccess, out enabled))
+            if (features.TryGetValue(Feature.AssemblyCache, out enabled))
             {
-                settings.EnableLocalNetworkAccess = enabled;
+                settings.EnableAssemblyCache = enabled;
             }
             return Result.Success();
         }
