@@ -40,10 +40,17 @@ namespace Braretro.Cmd.Repository
                             string cachedPath = Path.Combine(Paths.Current.AssemblyCacheDir, fileName);
                             if (!LongFile.FileExists(cachedPath))
                             {
-                                using (var dst = LongFile.Open(cachedPath, FileMode.CreateNew))
-                                using (var src = vf.CreateStream(true))
+                                // The copy takes the hash name only when complete; a failed copy
+                                // leaves nothing that a later run would take as cached.
+                                string tempPath = cachedPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                                using (new TempFile(tempPath))
                                 {
-                                    Util.CopyStream(src, dst);
+                                    using (var dst = LongFile.Open(tempPath, FileMode.CreateNew))
+                                    using (var src = vf.CreateStream(true))
+                                    {
+                                        Util.CopyStream(src, dst);
+                                    }
+                                    LongFile.Move(tempPath, cachedPath);
                                 }
                                 copiedCount++;
                             }
