@@ -1,11 +1,17 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using Braretro.Cmd;
 using Braretro.Cmd.Images;
 using Braretro.Cmd.Repository;
 using Braretro.Common.Utility;
+using PelvaZa.Config;
 using Xunit;
 
 namespace Braretro.Tests.Cmd;
 
+[Collection("Paths")]
 public class LocalRepositoryStorageTests
 {
     [Fact]
@@ -43,5 +49,45 @@ public class LocalRepositoryStorageTests
         var found = repos.GetOneBestMatch("toolx");
 
         Assert.EndsWith("\nalice/tool:1.0\nalice/tools:2.0\n", found.ErrorMsg);
+    }
+
+    [Fact]
+    public void APrecacheWhoseCopyFailsLeavesNoFileUnderTheHashName()
+    {
+        using var tmp = new TempDirectory();
+        var saved = Paths.Current;
+        Paths.Current = new Paths(Path.Combine(tmp.TempPath, "root"));
+        try
+        {
+            // an image whose lib.dll data is damaged on disk, so reading it fails partway
+            var data = new byte[100000];
+            new Random(1).NextBytes(data);
+            File.WriteAllBytes(Path.Combine(tmp.TempPath, "lib.dll"), data);
+            var svm = Path.Combine(tmp.TempPath, "lib.svm");
+            using (var config = new Configuration())
+            {
+                config.VirtualMachine.CompressPayload = true;
+                var lib = config.Layers.DefaultLayer.Filesystem.GetFile(@"@APPDIR@\lib.dll", true);
+                lib.SetSourcePath(Path.Combine(tmp.TempPath, "lib.dll"));
+                lib.Precacheable = true;
+                using (var fs = File.Create(svm))
+                    new ConfigStreamerBinary(config).Save(fs);
+            }
+            var bytes = File.ReadAllBytes(svm);
+            for (int i = bytes.Length / 2; i < bytes.Length / 2 + 400; i++)
+                bytes[i] ^= 0xff;
+            File.WriteAllBytes(svm, bytes);
+            var image = new DownloadedImage(new SvmPath(svm, false), new Hash(new string('c', 64)), Image.Parse("test/lib").Value);
+            string cached = Path.Combine(Paths.Current.AssemblyCacheDir, Braretro.Common.Utility.Util.BlobToString(MD5.Create().ComputeHash(data)) + ".dll");
+
+            Assert.ThrowsAny<Exception>(() => AssemblyCache.Precache(image, null));
+            Assert.False(File.Exists(cached));
+            ExecutablesCache.Precache(image, null);
+            Assert.False(File.Exists(cached));
+        }
+        finally
+        {
+            Paths.Current = saved;
+        }
     }
 }

@@ -319,16 +319,22 @@ public class ExecutablesCache
 
                         _CreateCachePaths(exeCacheDir, file, out string cacheFilePath, out string cacheExeFilePath);
 
-                        // An existing hash file is reused. CreateNew makes a concurrent writer
-                        // fail rather than overwrite.
+                        // An existing hash file is reused. The copy takes the hash name only
+                        // when complete, and the move makes a concurrent writer fail rather than
+                        // overwrite.
                         if (!LongFile.FileExists(cacheFilePath))
                         {
-                            using (var dest = LongFile.Open(cacheFilePath, FileMode.CreateNew))
+                            string tempFilePath = cacheFilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                            using (new TempFile(tempFilePath))
                             {
-                                using (var src = file.CreateStream())
+                                using (var dest = LongFile.Open(tempFilePath, FileMode.CreateNew))
                                 {
-                                    Util.CopyStream(src, dest);
+                                    using (var src = file.CreateStream())
+                                    {
+                                        Util.CopyStream(src, dest);
+                                    }
                                 }
+                                LongFile.Move(tempFilePath, cacheFilePath);
                             }
                             linked++;
                         }
