@@ -48,7 +48,7 @@ namespace Braretro.Cmd.CloudStorage
                 // before it are cut off, leaving the remote folder. For example "docs/a.txt" with
                 // name "a.txt" gives "docs" (10 - 5 - 1 = 4 characters); "a.txt" alone, a file at
                 // the drive root, gives "".
-                if (!string.IsNullOrEmpty(_remotePath) && _remotePath.EndsWith(_fileName))
+                if (!string.IsNullOrEmpty(_remotePath) && _fileName != null && _remotePath.EndsWith(_fileName))
                 {
                     _remotePath = _remotePath.Substring(0, Math.Max(0, _remotePath.Length - _fileName.Length - 1));
                 }
