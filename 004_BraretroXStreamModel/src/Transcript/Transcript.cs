@@ -124,7 +124,7 @@ namespace Braretro.XStream.Model.Transcript {
     /// <summary>Finds the Nth page access event from a specified index.</summary>
     /// <param name="i">The index in this transcript from which to start scanning.</param>
     /// <param name="n">The Nth instance of a page access event.</param>
-    /// <returns>The transcript index of the Nth page access event from index <paramref name="i"/>, or -1 if not such index/page access event exists.</returns>
+    /// <returns>The transcript index just past the Nth page access event from index <paramref name="i"/>, or -1 if not such index/page access event exists.</returns>
     public Int32 FindNthPageAccessEvent(Int32 i, Int32 n) {
       // Counts page accesses from i and returns the index just past the nth one. For events
       // [P,x,P] with i=0 and n=2 it returns 3. With n<=0 it returns -1 unless the list is empty,
