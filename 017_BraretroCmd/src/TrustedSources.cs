@@ -74,8 +74,8 @@ namespace Braretro.Cmd
 		/// </summary>
 		public static TrustedSources Load(Settings.CompositionMode compMode)
 		{
-			string path1 = Paths.Current.TrustedSourcesFile(allUsers: false);
-			string path2 = Paths.Current.TrustedSourcesFile(allUsers: true);
+			string path1 = Paths.Current.TrustedSourcesFile(allUsers: true);
+			string path2 = Paths.Current.TrustedSourcesFile(allUsers: false);
 
 			// When both paths resolve to the same file there is only one level, so composition is
 			// skipped and a single unparented list is used.
