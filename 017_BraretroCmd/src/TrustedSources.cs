@@ -436,8 +436,8 @@ namespace Braretro.Cmd
 						throw new NotImplementedException("Unknown composition mode");
 				}
 			// Only tried when nothing matched, so a record for the exact URL with credentials
-			// takes precedence.
-			if (r == null && location.Contains("@"))
+			// takes precedence; an at-sign in the path or query is no login to strip.
+			if (r == null && location.Contains("@") && new UriBuilder(location).Uri.UserInfo.Length > 0)
 			{
 				UriBuilder ub = new UriBuilder(location);
 				ub.UserName = null; //remove username

@@ -42,4 +42,16 @@ public class TrustedSourcesTests
             Paths.Current = saved;
         }
     }
+
+    [Fact]
+    public void AnAtSignOutsideTheLoginFallsThroughToTheWildcard()
+    {
+        var sources = new TrustedSources();
+        Assert.True(sources.IsTrusted("https://user:pw@vendor.example"));
+        Assert.False(sources.IsTrusted("https://other.example/a@b"));
+        Assert.False(sources.IsBlocked("https://other.example/?mail=a@b"));
+
+        sources.Block(TrustedSources.Wildcard);
+        Assert.True(sources.IsBlocked("https://other.example/a@b"));
+    }
 }
