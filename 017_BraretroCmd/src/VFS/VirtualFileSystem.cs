@@ -492,6 +492,10 @@ namespace Braretro.Cmd.VFS
                 {
                     mountComponents = mountComponents.Substring(0, firstBackslash);
                 }
+                if (!regexFromPrefix.IsMatch(mountComponents.Substring(replacedDirectoryName.Length)))
+                {
+                    continue;
+                }
 
                 result.Add(_AddTrailingSlash(PathReplacer.RevertPath(mountComponents)));
             }
