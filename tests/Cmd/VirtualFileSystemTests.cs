@@ -35,4 +35,15 @@ public class VirtualFileSystemTests
         Assert.Equal(new[] { PathReplacer.RevertPath(@"@SYSDRIVE@\data\alpha\") }, vfs.GetFilesAndDirectories(@"@SYSDRIVE@\data", "al"));
         Assert.Equal(2, vfs.GetFilesAndDirectories(@"@SYSDRIVE@\data", "").Count());
     }
+
+    [Fact]
+    public void ListingLeavesAHiddenSubdirectoryOut()
+    {
+        using var tmp = new TempDirectory();
+        var vfs = Create(tmp.TempPath, out var fs);
+        fs.GetDir(@"@SYSDRIVE@\data\open", true, VirtualNodeIsolation.Merge);
+        fs.GetDir(@"@SYSDRIVE@\data\secret", true, VirtualNodeIsolation.Hide);
+
+        Assert.Equal(new[] { Path.Combine(@"@SYSDRIVE@\data", "open") + "\\" }, vfs.GetFilesAndDirectories(@"@SYSDRIVE@\data", ""));
+    }
 }

@@ -442,6 +442,12 @@ namespace Braretro.Cmd.VFS
                     if (regexFromPrefix.IsMatch(child.Name) && child.Isolation == VirtualNodeIsolation.Hide)
                     {
                         result.Add(Path.Combine(directoryName, child.Name));
+                        // The virtual listing gives a directory a trailing backslash, so that form
+                        // is subtracted too.
+                        if (child is VirtualContainerNode)
+                        {
+                            result.Add(_AddTrailingSlash(Path.Combine(directoryName, child.Name)));
+                        }
                     }
                 }
             }
