@@ -46,4 +46,15 @@ public class VirtualFileSystemTests
 
         Assert.Equal(new[] { Path.Combine(@"@SYSDRIVE@\data", "open") + "\\" }, vfs.GetFilesAndDirectories(@"@SYSDRIVE@\data", ""));
     }
+
+    [Fact]
+    public void ADirectoryKnownOnlyToALayerExists()
+    {
+        using var tmp = new TempDirectory();
+        var vfs = Create(tmp.TempPath, out var fs);
+        fs.GetDir(@"@SYSDRIVE@\data\app", true, VirtualNodeIsolation.Full);
+
+        Assert.True(vfs.DirectoryExists(@"@SYSDRIVE@\data\app"));
+        Assert.False(vfs.DirectoryExists(@"@SYSDRIVE@\data\app\missing"));
+    }
 }

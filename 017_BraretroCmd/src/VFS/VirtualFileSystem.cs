@@ -227,8 +227,8 @@ namespace Braretro.Cmd.VFS
             for (int i = 0; i < pathComponents.Length; i++)
             {
                 // The prefix is rebuilt one component deeper each round, so the last match found
-                // is the deepest.
-                var subPath = string.Join(Path.DirectorySeparatorChar.ToString(), pathComponents, 0, i + 1).ToLowerInvariant();
+                // is the deepest. It is joined with backslashes, as the layers' full paths are.
+                var subPath = string.Join("\\", pathComponents, 0, i + 1).ToLowerInvariant();
                 VirtualNodeIsolation isolation;
                 if (virtualDirs.TryGetValue(subPath, out isolation))
                 {
