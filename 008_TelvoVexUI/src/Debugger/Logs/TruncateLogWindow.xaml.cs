@@ -72,7 +72,8 @@ namespace TelvoVex.UI.Debugger.Logs
                 int endOffsetMb = content.EndLocation;
 
                 var tokenSource = new CancellationTokenSource();
-                if(TelvoVex.UI.Debugger.Util.DoAsync(owner, "Truncating log...", ()=>_TruncateLog(log, startOffsetMb, endOffsetMb), tokenSource))
+                // The path may have been edited to another log; that log is the one truncated.
+                if(TelvoVex.UI.Debugger.Util.DoAsync(owner, "Truncating log...", ()=>_TruncateLog(logFilePath == log.Path ? log : LogFile.Create(logFilePath, tokenSource.Token), startOffsetMb, endOffsetMb), tokenSource))
                 {
                     return true;
                 }
