@@ -850,8 +850,8 @@ namespace TelvoVex.UI.EditorPanel {
 
 			private IConfigApp _configApp;
 
-			private static readonly IEnumerable<VirtualNodeIsolation> _itemIsoOptions;
-			private static readonly IEnumerable<VirtualNodeIsolation> _containerIsoOptions;
+			private static readonly IEnumerable<VirtualNodeIsolation> _itemIsoOptions = FormIsolation.GetIsolations(false, false);
+			private static readonly IEnumerable<VirtualNodeIsolation> _containerIsoOptions = FormIsolation.GetIsolations(true, false);
 
 			public VirtualNode ConfigNode { get; private set; }
 
