@@ -341,9 +341,11 @@ namespace TelvoVex.UI.Wizard.Start
                 progress.CurrentAction = "Searching...";
                 using (FormProgressMini frmProgress = new FormProgressMini(progress, false, false, false))
                 {
+                    // The search runs on a pool thread, so the text is read here on the UI thread.
+                    string searchText = this.searchTextBox.Text;
                     Func<List<SelectPrefabControlData>> searchDelegate = () =>
                     {
-                        return this._GetDataForRepos(ContainerUtil.SearchHubRepos(_creds, this.searchTextBox.Text, _creds.IsBraretroNet));
+                        return this._GetDataForRepos(ContainerUtil.SearchHubRepos(_creds, searchText, _creds.IsBraretroNet));
                     };
                     var result = searchDelegate.BeginInvoke(null, null);
 
