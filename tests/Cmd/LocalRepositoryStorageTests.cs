@@ -51,6 +51,19 @@ public class LocalRepositoryStorageTests
         Assert.EndsWith("\nalice/tool:1.0\nalice/tools:2.0\n", found.ErrorMsg);
     }
 
+    [Theory]
+    [InlineData("null")]
+    [InlineData("{\"images\": [\"ab")]
+    public void AnExeCacheRecordThatIsNullOrCutOffReadsAsEmpty(string record)
+    {
+        using var tmp = new TempDirectory();
+        File.WriteAllText(Path.Combine(tmp.TempPath, "exe-cache.json"), record);
+
+        var info = new ExecutablesCacheInfo(tmp.TempPath);
+
+        Assert.False(info.ContainsImage(new Hash(new string('a', 64)), false));
+    }
+
     [Fact]
     public void APrecacheWhoseCopyFailsLeavesNoFileUnderTheHashName()
     {

@@ -83,8 +83,7 @@ public class ExecutablesCacheInfo
     }
 
     /// <summary>
-    /// A missing file gives an empty set. Only IO errors are caught, so a malformed file throws out
-    /// of the constructor.
+    /// A missing, unreadable, malformed or null file gives an empty set.
     /// </summary>
     private ExecutablesCacheInfoJson? _Load(string path)
     {
@@ -95,15 +94,19 @@ public class ExecutablesCacheInfo
         }
         try
         {
-            // JSON of "null" makes this return null, which later Images lookups would fail on.
+            // JSON of "null" gives null, which is replaced by the empty set below.
             result = JsonConvert.DeserializeObject<ExecutablesCacheInfoJson>(LongFile.ReadAllText(path));
         }
         catch (IOException exc)
         {
             Braretro.Common.Logging.LogManager.Current.Trace(Braretro.Common.Logging.LogManager.TraceLevel.Error, "[ExecutablesCacheInfo] failed to open: {0}", exc);
         }
+        catch (JsonException exc)
+        {
+            Braretro.Common.Logging.LogManager.Current.Trace(Braretro.Common.Logging.LogManager.TraceLevel.Error, "[ExecutablesCacheInfo] {0} corrupted: {1}", path, exc);
+        }
 
-        return result;
+        return result ?? new ExecutablesCacheInfoJson();
     }
 
     public bool ContainsImage(Hash hash, bool allUsers)
