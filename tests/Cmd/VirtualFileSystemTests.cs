@@ -37,6 +37,15 @@ public class VirtualFileSystemTests
     }
 
     [Fact]
+    public void ListingADirectoryTypedInAnotherCaseKeepsItsMounts()
+    {
+        using var tmp = new TempDirectory();
+        var vfs = Create(tmp.TempPath, out _, @"@SYSDRIVE@\Data\alpha");
+
+        Assert.Equal(new[] { PathReplacer.RevertPath(@"@SYSDRIVE@\Data\alpha\") }, vfs.GetFilesAndDirectories(@"@SYSDRIVE@\DATA", "al"));
+    }
+
+    [Fact]
     public void ListingLeavesAHiddenSubdirectoryOut()
     {
         using var tmp = new TempDirectory();

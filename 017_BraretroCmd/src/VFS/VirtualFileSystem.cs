@@ -484,9 +484,9 @@ namespace Braretro.Cmd.VFS
             var replacedDirectoryName = _AddTrailingSlash(PathReplacer.ReplacePath(directoryName));
             foreach (var mount in _mountConfig.Mounts)
             {
-                // The comparison is ordinal and case-sensitive, unlike the lower-cased matching
-                // used for mounts elsewhere.
-                if (!mount.TargetPath.StartsWith(replacedDirectoryName))
+                // The comparison ignores case, as the lower-cased matching used for mounts
+                // elsewhere does; being ordinal, it keeps the lengths used below equal.
+                if (!mount.TargetPath.StartsWith(replacedDirectoryName, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
