@@ -32,15 +32,28 @@ namespace Braretro.Common.Utility.Delta
         }
 
         /// <summary>
-        /// Reads an Int64 item count and then that many items. A count of 0 leaves the list empty.
+        /// Reads what Save writes: the version byte, then the deflated items up to the end of the
+        /// deflated data, which is read byte by byte so the stream is left just after it.
         /// </summary>
         public void Load(BinaryReader reader)
         {
-            long lCount = reader.ReadInt64();
+            reader.ReadByte();
 
-            for (long l = 0; l < lCount; l++)
+            Inflater inf = new Inflater(true);
+            MemoryStream items = new MemoryStream();
+            InflatorOutputStream infStream = new InflatorOutputStream(items, inf);
+
+            while (!inf.IsFinished)
             {
-                _items.Add(new EditScriptItem(reader));
+                infStream.WriteByte(reader.ReadByte());
+            }
+
+            items.Position = 0;
+            BinaryReader comp = new BinaryReader(items);
+
+            while (items.Position < items.Length)
+            {
+                _items.Add(new EditScriptItem(comp));
             }
         }
 
