@@ -214,7 +214,7 @@ namespace TelvoVex.UI.EditorPanel.Network
                 if (source.Success)
                 {
                     if (source.Value == _Wildcard)
-                        return _NonRoutableAddress;
+                        return _Wildcard;
                     return source.Value;
                 }
                 return _NonRoutableAddress;

@@ -431,8 +431,8 @@ namespace TelvoVex.UI.EditorPanel.Network
                 {
                     if (sourceGroup.Value == _Wildcard)
                     {
-                        // * is not allowed, since it's slated to be replaced and Telvovex doesn't allow it.
-                        return _NonRoutableAddress;
+                        // * is kept, not turned into 0.0.0.0, so allowing it stores *@* and denying it *@0.0.0.0.
+                        return _Wildcard;
                     }
 
                     return sourceGroup.Value;
