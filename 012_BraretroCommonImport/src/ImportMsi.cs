@@ -834,9 +834,11 @@ namespace Braretro.Common.Import
 
                         case "REG_MULTI_SZ":
                             {
-                                // Each '~' piece is parsed on its own. TrimEnd and TrimStart
-                                // return new strings and their results are not used here, so any
-                                // brackets reach the parser as they are.
+                                // Each '~' piece is parsed on its own, after the '[' and ']'
+                                // left from the "[~]" markers around it are trimmed, e.g.
+                                // "[~]a[~]b[~]" gives "", "a", "b", "". Only a trailing '[' and
+                                // a leading ']' are trimmed, so a "[INSTALLDIR]" at either end
+                                // stays whole.
                                 string[] aStrings = nrVal.Split(new Char[] { '~' });
                                 List<string> listStrings = new List<string>();
 
@@ -846,8 +848,8 @@ namespace Braretro.Common.Import
                                 foreach (string s in aStrings)
                                 {
                                     string cTemp = s;
-                                    cTemp.TrimEnd(param);
-                                    cTemp.TrimStart(param);
+                                    cTemp = cTemp.TrimEnd(param[0]);
+                                    cTemp = cTemp.TrimStart(param[1]);
 
                                     string temp = _ParseFormattedString(cTemp, true, out aPathInfoTuples);
                                     listStrings.Add(temp);
