@@ -62,6 +62,28 @@ public class WizardTests
     }
 
     [Fact]
+    public void APackageFileChosenAfterARepositoryImageIsTheOneImported()
+    {
+        using var tmp = new TempDirectory();
+        var package = Path.Combine(tmp.TempPath, "app.appv");
+        File.WriteAllText(package, "");
+        using var form = new WizardForm("ImportWizard");
+        using var wizard = new ImportWizard(form);
+        form.Wizard = wizard;
+        // What the hub or local repository page leaves when the user then goes back to the type page.
+        wizard.RepoImageId = "acme/tools:1.2";
+
+        Find<RadioButton>(form.CurrentPage, "radioButtonTypeFile").Checked = true;
+        Assert.True(form.Next());
+        Find<TextBox>(form.CurrentPage, "textBoxConfig").Text = package;
+        Assert.True(form.Next());
+
+        Assert.IsType<StepSelectOutputFolder>(form.CurrentPage);
+        Assert.True(string.IsNullOrEmpty(wizard.RepoImageId));
+        Assert.Equal(package, wizard.PackagePath);
+    }
+
+    [Fact]
     public void AWizardWithoutPagesClosesAsSoonAsItIsShown()
     {
         using var form = new WizardForm("HideWizard");

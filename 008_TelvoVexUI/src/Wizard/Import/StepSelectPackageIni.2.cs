@@ -42,8 +42,10 @@ namespace TelvoVex.UI.Wizard.Import
             fileExt = fileExt.ToLower();
 
             // Stored before verification, so FileExt keeps this value even when the step fails
-            // below.
+            // below. A repository image picked on an earlier pass is dropped, since
+            // StepSelectOutputFolder imports it ahead of any file.
             importWizard.FileExt = fileExt;
+            importWizard.RepoImageId = null;
 
             switch (fileExt) {
                 case ".ini":

@@ -46,8 +46,10 @@ namespace TelvoVex.UI.Wizard.Import
 			// values.
 			ext = ext.ToLower();
 			// FileExt is stored even when the checks below reject the file. Only PackagePath waits
-			// for a pass.
+			// for a pass. A repository image picked on an earlier pass is dropped, since
+			// StepSelectOutputFolder imports it ahead of any file.
 			w.FileExt = ext;
+			w.RepoImageId = null;
 
 			switch (ext)
 			{
